@@ -1,0 +1,33 @@
+using Lib.Core;
+using Lib.Core.Logging;
+using UnityEngine;
+using Game.Controllers.Base;
+using Game.Models;
+using Lib.Core.Components;
+using Lib.Engine.Avatar.Container;
+using Lib.Engine.GameData;
+using Lib.Engine.GameData.Formatting;
+using Lib.Engine.Platform.Unity;
+
+/// <summary>
+/// Waits a number of frames before starting game pre-init. NumFramesWeb and NumFramesEditor are not
+/// read here.
+/// </summary>
+public class DelayedGameInit : TaldevexBehaviour
+{
+    public int NumFrames = 30;
+    public int NumFramesWeb = 0;
+    public int NumFramesEditor = 0;
+
+    void Update()
+    {
+        // Post-decrement, so with NumFrames = 30 the start fires on the 31st Update. A value of 0
+        // or less fires on the first frame.
+        if (NumFrames-- <= 0)
+        {
+            Game.Game.Inst.StartPreInit();
+            // Removes only this component, so StartPreInit cannot run a second time.
+            DestroyObject(this);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace Game.Controllers
+{
+	/// <summary>
+	/// The values are set explicitly, so they stay fixed if the members are reordered.
+	/// </summary>
+	public enum CombatState
+	{
+		Init = 0,
+		CountDown = 1,
+		Begun = 2,
+		End = 3,
+	}
+	
+	public enum CombatType
+	{
+		Fleet2Fleet = 0,
+		Fleet2Base = 1,
+		BaseEncounter = 2
+	}
+}

@@ -1,0 +1,35 @@
+using Game.Descriptor;
+using Lib.Engine.Display.Model;
+namespace Game.Entity.Meta
+{
+    /// <summary>
+    /// Describes an effect on a map object; each constructor sets exactly one of FxPlacement or
+    /// FxPlacementParams and leaves the other null.
+    /// </summary>
+    public struct MetaFxInstance
+    {
+        public uint Id;
+        public FxPlacementDescr FxPlacement;
+		public FxPlacementParams FxPlacementParams;
+        public bool DirectionAlwaysUp;
+		public bool SelectionEffect;
+
+		public MetaFxInstance(uint id0, FxPlacementDescr fxDesc, bool alwaysUp, bool selectionEffect)
+		{
+			this.Id = id0;
+			this.FxPlacement = fxDesc;
+			this.FxPlacementParams = null;
+			this.DirectionAlwaysUp = alwaysUp;
+			this.SelectionEffect = selectionEffect;
+		}
+
+		public MetaFxInstance(uint id0, FxPlacementParams fxPlacementParams, bool alwaysUp, bool selectionEffect)
+		{
+			this.Id = id0;
+			this.FxPlacement = null;
+			this.FxPlacementParams = fxPlacementParams;
+			this.DirectionAlwaysUp = alwaysUp;
+			this.SelectionEffect = selectionEffect;
+		}
+    }
+}

@@ -1,0 +1,20 @@
+namespace Game.Leaderboard
+{
+	using Lib.Serialization;
+
+	public class SectorLeaderboardItem : SimpleLeaderboardItem
+	{
+		public SectorLeaderboardItem() { }
+
+		protected override int RowType
+		{
+			get { return (int)eLeaderboardEntryTypes.CIVIL_WAR_SECTOR; }
+		}
+
+		protected override void ProcessName(string name)
+		{
+			// Every sector row gets the same localisation key as its name.
+			mName = "[/s.civil_war_lb_sector_row]";
+		}
+	}
+}

@@ -1,0 +1,23 @@
+namespace Game.UIControllers.ChatDialog.Data
+{
+	public enum ChatMessageType
+	{
+		Chat,
+		SystemInfo,
+		SystemError,
+		SystemPlayerLine,
+		Macro,
+		BattleReplay,
+	}
+	
+	/// <summary>
+	/// The flag values are powers of two, so Private and Announcement can be combined. No member
+	/// stands for zero.
+	/// </summary>
+	[System.Flags]
+	public enum ChatMessageAttribute
+	{
+		Private = 0x1,
+		Announcement = 0x2,
+	}
+}

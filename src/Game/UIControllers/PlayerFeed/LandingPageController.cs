@@ -1,0 +1,18 @@
+using Lib.Engine.Components;
+using Lib.Engine.Network;
+using Lib.Engine.UIManagement;
+
+namespace Game.UIControllers.PlayerFeed
+{
+	/// <summary>
+	/// Dialog with no behaviour beyond DialogController.
+	/// </summary>
+	public sealed class LandingPageController : DialogController
+	{
+		// Methods
+
+		public LandingPageController()
+		{
+		}
+	}
+}

@@ -1,0 +1,414 @@
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Game.Accounts;
+using Game.Descriptor.Framework;
+using Game.Entity;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.Common.Tab;
+using Lib.Core.Logging;
+using Lib.Core.Process;
+using Lib.Core.Utils;
+using Lib.Engine.ClientSettings;
+using Lib.Engine.GameData;
+using Lib.Engine.Platform.TorvaRio;
+using Lib.Engine.UIManagement;
+using UnityEngine;
+
+namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
+{
+  /// <summary>
+  /// Settings tab: e-mail with live validation, per-notification switches plus an all-off switch,
+  /// client-setting bool rows, logout, support, licence and language sections.
+  /// </summary>
+  public class PlayerSettingsContent : TabContent
+  {
+    private static Logger log = Log.GetLoggerForClass(typeof (PlayerSettingsContent));
+    private readonly Regex mEmailValidation = StringUtil.CreateEmailValidationRegex();
+    public UIStretch mStretch;
+    public UIAnchor mAnchor;
+    public NotificationSettingsButton[] mSettings;
+    public MultiStateButton mTurnOffAllNotifications;
+    [SerializeField]
+    private UIInput mEmailLabel;
+    [SerializeField]
+    private GameObject mValidEmailObject;
+    [SerializeField]
+    private GameObject mInvalidEmailObject;
+    [SerializeField]
+    private UITable SettingsTable;
+    [SerializeField]
+    private GameObject AccountLogoutRow;
+    [SerializeField]
+    private GameObject GenericBoolRowPrefab;
+    [SerializeField]
+    private UIWidget GenericContainer;
+    [SerializeField]
+    private UITable GenericContainerTable;
+    [SerializeField]
+    private UIScrollView ScrollView;
+    [SerializeField]
+    private GameObject LangaugeSection;
+    [SerializeField]
+    private GameObject TranslationGroup;
+    private List<PlayerSettingsButton> mPlayerSettingsButtons = new List<PlayerSettingsButton>();
+    private bool mAll;
+    private int mRefreshCount;
+    private bool mRefreshTable;
+    private EventDelegate mOnEmailChangedDelegate;
+
+    private void Awake()
+    {
+      // Disabled by default so Update only runs while a table refresh is pending; later steps
+      // re-enable it when rows or the logout row need laying out.
+      this.enabled = false;
+      FrameworkPlayerSettingsDescr playerSettings = Singleton<RootView>.Inst.FrameworkPlayerSettings;
+      // Drops any earlier onChange handler before adding a new one, so OnEmailChanged is never
+      // registered twice on the same input.
+      if (this.mOnEmailChangedDelegate != null)
+      {
+        this.mEmailLabel.onChange.Remove(this.mOnEmailChangedDelegate);
+        this.mOnEmailChangedDelegate = (EventDelegate) null;
+      }
+      this.mOnEmailChangedDelegate = new EventDelegate((MonoBehaviour) this, "OnEmailChanged");
+      this.mEmailLabel.onChange.Add(this.mOnEmailChangedDelegate);
+      int length = this.mSettings.Length;
+      // With no player settings, every control is locked and the all-off switch is shown selected,
+      // so nothing can be edited or saved.
+      if (playerSettings == null)
+      {
+        if ((Object) this.mEmailLabel != (Object) null)
+          this.mEmailLabel.GetComponent<Collider>().enabled = false;
+        for (int index = 0; index < length; ++index)
+        {
+          if ((Object) this.mSettings[index].Switch != (Object) null)
+            this.mSettings[index].Switch.ButtonEnabled = false;
+        }
+        if ((Object) this.mTurnOffAllNotifications != (Object) null)
+        {
+          this.mTurnOffAllNotifications.ButtonEnabled = false;
+          this.mTurnOffAllNotifications.Selected = true;
+        }
+      }
+      else
+      {
+        if ((Object) this.mEmailLabel != (Object) null)
+          this.mEmailLabel.value = playerSettings.Email;
+        int num = 0;
+        for (int index = 0; index < length; ++index)
+        {
+          NotificationSettingsButton mSetting = this.mSettings[index];
+          if ((Object) mSetting.Switch != (Object) null)
+          {
+            // Indexed by SettingKey here and in SaveSettings, but SwitchAllNotifications writes by
+            // the GameObject name, so the two must match.
+            mSetting.Switch.Selected = playerSettings.NotificationSettings[mSetting.SettingKey];
+            if (mSetting.Switch.Selected)
+              ++num;
+          }
+        }
+        // All switches on means num equals length; an empty mSettings (length 0) also meets this
+        // and runs SwitchAllNotifications.
+        if (num == length && (Object) this.mTurnOffAllNotifications != (Object) null)
+        {
+          this.mTurnOffAllNotifications.Selected = true;
+          // Since Selected is true, SwitchAllNotifications sets each switch to off and disabled.
+          this.SwitchAllNotifications();
+        }
+      }
+      if ((Object) this.AccountLogoutRow != (Object) null)
+      {
+        this.AccountLogoutRow.SetActive(true);
+        // Two Update passes: the table is re-laid out on two frames before it is shown.
+        this.mRefreshCount = 2;
+        this.mRefreshTable = true;
+        this.enabled = true;
+      }
+      if (Singleton<Config>.Inst.ENFORCE_SINGLE_LANGUAGE && (Object) this.LangaugeSection != (Object) null)
+        this.LangaugeSection.SetActive(false);
+      if (!Singleton<RootView>.Inst.BaseControl.GameFeatures.IsEnabled("chat_translation") && (Object) this.TranslationGroup != (Object) null && (Object) this.GenericContainerTable != (Object) null)
+      {
+        this.TranslationGroup.SetActive(false);
+        // Hiding the group leaves a gap until the table is repositioned.
+        this.GenericContainerTable.Reposition();
+      }
+      this.CreateClientSettingsValues();
+      this.RegisterToClientSettingsManager();
+      // Runs once so the valid/invalid markers match the e-mail loaded above before the player
+      // types.
+      this.OnEmailChanged();
+    }
+
+    /// <summary>
+    /// Order matters: unregister first, then OnTabContentDisabled saves pending changes, then the
+    /// e-mail handler is removed.
+    /// </summary>
+    protected override void OnTaldevexDestroy()
+    {
+      this.UnregisterFromClientSettingsManager();
+      this.OnTabContentDisabled();
+      if (this.mOnEmailChangedDelegate != null && (Object) this.mEmailLabel != (Object) null && this.mEmailLabel.onChange != null)
+      {
+        this.mEmailLabel.onChange.Remove(this.mOnEmailChangedDelegate);
+        this.mOnEmailChangedDelegate = (EventDelegate) null;
+      }
+      base.OnTaldevexDestroy();
+    }
+
+    private void RegisterToClientSettingsManager()
+    {
+      // Unsubscribing first keeps a repeated call from adding a second handler.
+      this.UnregisterFromClientSettingsManager();
+      Singleton<ClientSettingsManager>.Inst.OnValueChanged += new System.Action<string>(this.OnClientSettingValueChanged);
+    }
+
+    private void UnregisterFromClientSettingsManager()
+    {
+      Singleton<ClientSettingsManager>.Inst.OnValueChanged -= new System.Action<string>(this.OnClientSettingValueChanged);
+    }
+
+    /// <summary>
+    /// Reloads only the first row whose key matches; keys not shown on this page are ignored.
+    /// </summary>
+    private void OnClientSettingValueChanged(string key)
+    {
+      foreach (PlayerSettingsButton mPlayerSettingsButton in this.mPlayerSettingsButtons)
+      {
+        if (mPlayerSettingsButton.ClientSettingsDetails.Key == key)
+        {
+          mPlayerSettingsButton.LoadGenericSettingsButton();
+          break;
+        }
+      }
+    }
+
+    /// <summary>
+    /// Builds one row per visible bool client setting; hidden-flag and non-bool entries get no row.
+    /// Needs the table, prefab and container, or nothing is built.
+    /// </summary>
+    private void CreateClientSettingsValues()
+    {
+      if ((Object) this.GenericContainerTable == (Object) null || (Object) this.GenericBoolRowPrefab == (Object) null || (Object) this.GenericContainer == (Object) null)
+        return;
+      ClientSettingsManager.SettingsDialogDetails[] dialogDetailsArray = Singleton<ClientSettingsManager>.Inst.ValuesVisibleInSettingsDialog;
+      if (dialogDetailsArray == null || dialogDetailsArray.Length <= 0)
+      {
+        NGUITools.SetActive(this.GenericContainer.gameObject, false);
+      }
+      else
+      {
+        UIWidget component1 = this.GenericContainerTable.GetComponent<UIWidget>();
+        if ((Object) component1 == (Object) null)
+          return;
+        UIWidget component2 = this.SettingsTable.GetComponent<UIWidget>();
+        // The settings table stays invisible (alpha 0) until Update has laid it out, so rows are
+        // not seen jumping into place.
+        if ((Object) component2 != (Object) null)
+          component2.alpha = 0.0f;
+        // Stops the table from auto-laying out while rows are added; placement is done by hand
+        // below.
+        this.GenericContainerTable.enabled = false;
+        for (int index = 0; index < dialogDetailsArray.Length; ++index)
+        {
+          // An entry is hidden only when it names a flag and that feature is off; an empty flag
+          // always shows.
+          bool flag = !string.IsNullOrEmpty(dialogDetailsArray[index].HideBehindFlag) && !Singleton<RootView>.Inst.IsFeatureEnabled(dialogDetailsArray[index].HideBehindFlag);
+          if (!flag && dialogDetailsArray[index].ValueType == typeof (bool))
+          {
+            GameObject gameObject = NGUITools.AddChild(this.GenericContainerTable.gameObject, this.GenericBoolRowPrefab);
+            PlayerSettingsButton component3 = gameObject.GetComponent<PlayerSettingsButton>();
+            component3.ClientSettingsDetails = dialogDetailsArray[index];
+            UIWidget component4 = component3.GetComponent<UIWidget>();
+            if ((Object) component4 != (Object) null)
+            {
+              component4.leftAnchor.target = this.GenericContainerTable.transform;
+              component4.leftAnchor.Set(0.0f, 10f);
+              component4.rightAnchor.target = this.GenericContainerTable.transform;
+              component4.UpdateAnchors();
+              // Each row goes 20 units below the current container bottom; the height then grows
+              // by row height plus twice the vertical padding. E.g. height 100, row 40, padding.y
+              // 5: row at y = -120, new height 150.
+              component3.transform.localPosition = new Vector3(0.0f, (float) (-(double) this.GenericContainer.height - 20.0), 0.0f);
+              this.GenericContainer.height = (int) ((double) this.GenericContainer.height + (double) component4.height + (double) this.GenericContainerTable.padding.y * 2.0);
+            }
+            // Puts the row's widgets above everything already in the table so they draw on top.
+            NGUITools.AdjustDepth(gameObject, NGUITools.CalculateNextDepth(this.GenericContainerTable.gameObject));
+            this.mPlayerSettingsButtons.Add(component3);
+          }
+        }
+        NGUITools.SetActive(this.GenericContainer.gameObject, true);
+        this.mRefreshCount = 2;
+        this.mRefreshTable = true;
+        this.enabled = true;
+      }
+    }
+
+    private void UpdateTable()
+    {
+      if ((Object) this.SettingsTable != (Object) null)
+      {
+        this.SettingsTable.UpdateNow();
+        if ((Object) this.ScrollView != (Object) null)
+          this.ScrollView.ResetPosition();
+      }
+    }
+
+    public void OnLogoutButtonClicked()
+    {
+      GenericPopupDialogController.ButtonSetup[] buttons = new GenericPopupDialogController.ButtonSetup[2]
+      {
+        new GenericPopupDialogController.ButtonSetup()
+        {
+          buttonType = GenericPopupDialogController.ButtonType.GenBlue,
+          label = "[/s.ok:U]",
+          id = "ok"
+        },
+        new GenericPopupDialogController.ButtonSetup()
+        {
+          buttonType = GenericPopupDialogController.ButtonType.GenBlue,
+          label = "[/s.contextbutton_cancel:U]",
+          id = "cancel"
+        }
+      };
+      Singleton<GameEventManager>.Inst.AddPopupDialog("ACCOUNT_LOGOUT_WARNING", "[/s.dialog_mr_title]", "[/s.logout_warn]", buttons, Call<GameObject>.Make(new Delegate<GameObject>(this.OnLogoutButtonWarningResult)), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+    }
+
+    /// <summary>
+    /// Only the button with id "ok" logs out; a null result or any other button does nothing.
+    /// </summary>
+    private void OnLogoutButtonWarningResult(GameObject obj)
+    {
+      if (!((Object) obj != (Object) null) || !(obj.name == "ok"))
+        return;
+      Game.Inst.Logout();
+    }
+
+    public void OnCustomerSupportButtonClicked()
+    {
+      // Saves before leaving, as the support flow may leave the screen.
+      this.SaveSettings();
+      PlayerSettingsContent.log.Info("OnCustomerSupportButtonClicked dhu: ", (object) Singleton<Config>.Inst.USE_TORVARIO_CUSTOMER_SERVICE);
+      if (Singleton<Config>.Inst.USE_TORVARIO_CUSTOMER_SERVICE)
+      {
+        DHCustomerService.UserInfo info = new DHCustomerService.UserInfo()
+        {
+          Userid = Singleton<UserAccountManager>.Inst.DH_ID,
+          Nickname = Singleton<RootView>.Inst.BaseControl.PlayerInfo.PlayerName.Replace(' ', '_'),
+          Level = Singleton<RootView>.Inst.BaseControl.PlayerInfo.PlayerLevel
+        };
+        DHCustomerService.Launch(info);
+      }
+      else
+        Singleton<UIManager>.Inst.QueueDialog("CSDialog", "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", Call<GameObject>.Make(new Delegate<GameObject>(this.OnCustomerSupportDialogLoaded)), 50, 0);
+    }
+
+    private void OnCustomerSupportDialogLoaded(GameObject obj)
+    {
+    }
+
+    public void OnLicenseAgreementClicked()
+    {
+      Singleton<Services>.Inst.WebService.SpawnExternalUrl(Singleton<Config>.Inst.LICENSE_AGREEMENT_URL);
+    }
+
+    /// <summary>
+    /// Selected on the all-off button turns every switch off and locks it; deselected turns them on
+    /// and unlocks them.
+    /// </summary>
+    public void SwitchAllNotifications()
+    {
+      if ((Object) this.mTurnOffAllNotifications == (Object) null)
+        return;
+      bool flag = this.mTurnOffAllNotifications.Selected;
+      FrameworkPlayerSettingsDescr playerSettings = Singleton<RootView>.Inst.FrameworkPlayerSettings;
+      int length = this.mSettings.Length;
+      PlayerSettingsContent.log.Info("Switch All Offline Notifications Clicked!");
+      for (int index = 0; index < length; ++index)
+      {
+        if ((Object) this.mSettings[index].Switch != (Object) null)
+        {
+          this.mSettings[index].Switch.Selected = !flag;
+          this.mSettings[index].Switch.ButtonEnabled = !flag;
+          playerSettings.NotificationSettings[((Object) this.mSettings[index]).name] = !flag;
+          PlayerSettingsContent.log.Info("Switching Offline Notification ", (object) ((Object) this.mSettings[index]).name, " to state ", (object) flag.ToString());
+        }
+      }
+    }
+
+    public override void OnTabContentDisabled()
+    {
+      base.OnTabContentDisabled();
+      this.SaveSettings();
+    }
+
+    private bool IsValidEmail()
+    {
+      // An empty or whitespace-only address counts as valid, so the e-mail can be cleared; the
+      // trimmed text is matched.
+      return string.IsNullOrEmpty(this.mEmailLabel.value.Trim()) || this.mEmailValidation.IsMatch(this.mEmailLabel.value.Trim());
+    }
+
+    public void OnEmailChanged()
+    {
+      bool flag = this.IsValidEmail();
+      if ((Object) this.mValidEmailObject != (Object) null)
+        this.mValidEmailObject.SetActive(flag);
+      if (!((Object) this.mInvalidEmailObject != (Object) null))
+        return;
+      this.mInvalidEmailObject.SetActive(!flag);
+    }
+
+    /// <summary>
+    /// Writes the e-mail and switch states into player settings and saves only if something
+    /// differs.
+    /// </summary>
+    private void SaveSettings()
+    {
+      FrameworkPlayerSettingsDescr playerSettings = Singleton<RootView>.Inst.FrameworkPlayerSettings;
+      if (Singleton<Config>.Inst.BUILD_ENV != "sandbox")
+        DebugUtils.Assert(playerSettings != null, (object) "Player settings are null");
+      if (playerSettings == null || this.mSettings == null)
+        return;
+      bool flag = false;
+      string str = (Object) this.mEmailLabel != (Object) null ? this.mEmailLabel.value.Trim() : string.Empty;
+      if (str != null && str != playerSettings.Email && this.IsValidEmail())
+      {
+        flag = true;
+        // The comparison and validation use the trimmed text, but the stored value is the
+        // untrimmed input.
+        playerSettings.Email = this.mEmailLabel.value;
+      }
+      int length = this.mSettings.Length;
+      for (int index = 0; index < length; ++index)
+      {
+        NotificationSettingsButton mSetting = this.mSettings[index];
+        if ((Object) mSetting.Switch != (Object) null && mSetting.Switch.Selected != playerSettings.NotificationSettings[mSetting.SettingKey])
+        {
+          flag = true;
+          playerSettings.NotificationSettings[mSetting.SettingKey] = mSetting.Switch.Selected;
+        }
+      }
+      if (!flag)
+        return;
+      Singleton<RootView>.Inst.SaveFrameworkPlayerSettings();
+    }
+
+    /// <summary>
+    /// Refreshes the table once per frame until mRefreshCount reaches zero, then shows it and turns
+    /// itself off.
+    /// </summary>
+    private void Update()
+    {
+      if (!this.mRefreshTable)
+        return;
+      this.UpdateTable();
+      --this.mRefreshCount;
+      if (this.mRefreshCount > 0)
+        return;
+      UIWidget component = this.SettingsTable.GetComponent<UIWidget>();
+      if ((Object) component != (Object) null)
+        component.alpha = 1f;
+      this.mRefreshTable = false;
+      this.enabled = false;
+    }
+  }
+}

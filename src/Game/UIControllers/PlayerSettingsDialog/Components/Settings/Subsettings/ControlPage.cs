@@ -1,0 +1,36 @@
+using Lib.Core.Components;
+using UnityEngine;
+
+namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsettings
+{
+  /// <summary>
+  /// Page whose UIStretch follows the container given in Init.
+  /// </summary>
+  public class ControlPage : TaldevexBehaviour
+  {
+    [SerializeField]
+    public UIStretch mStretch;
+    private GameObject mPivot;
+
+    private void Start()
+    {
+      // Covers Init being called before Start, when mStretch may not be assigned yet; Start
+      // applies the stored pivot then.
+      if (!((Object) this.mStretch != (Object) null) || !((Object) this.mPivot != (Object) null))
+        return;
+      this.mStretch.container = this.mPivot;
+    }
+
+    public virtual void Init(GameObject stretchContainer)
+    {
+      this.mPivot = stretchContainer;
+      if (!((Object) this.mStretch != (Object) null))
+        return;
+      this.mStretch.container = this.mPivot;
+    }
+
+    public virtual void OnTabClosed()
+    {
+    }
+  }
+}

@@ -1,0 +1,19 @@
+using UnityEngine;
+
+/// <summary>
+/// Static wrappers that return the current screen size in pixels.
+/// </summary>
+public class UniWebViewHelper
+{
+	public static int screenHeight {
+		get {
+			return Screen.height;
+		}
+	}
+	
+	public static int screenWidth {
+		get {
+			return Screen.width;
+		}
+	}
+}

@@ -1,0 +1,26 @@
+using UnityEngine;
+
+using Lib.Core.Components;
+
+[RequireComponent(typeof(UIWidget))]
+[ExecuteInEditMode]
+public class WidgetAlphaAnimation : TaldevexBehaviour {
+    
+    private UIWidget mWidget;
+
+	/// <summary>
+	/// Not applied to the widget in the shown code.
+	/// </summary>
+	public float alpha = 1f;
+	
+	void Start () {
+		mWidget = GetComponent<UIWidget>();
+	}
+    
+    /// <summary>
+    /// Reassigning the colour each frame, including in edit mode, forces the widget to refresh.
+    /// </summary>
+    void Update () {			
+    	mWidget.color = mWidget.color;
+    }	
+}
