@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using ExitGames.Client.Photon;
 
 using game.combat.request;
 using ship_modifiers;

@@ -7,6 +7,7 @@ using Game.Encyclopedia;
 using Lib.Engine.Components;
 using Lib.Engine.Database;
 using Lib.Engine.GameData;
+using Game.Entity;
 
 /// <summary>
 /// Keeps the HUD button bound to one mission context and reloads it when missions change or the
@@ -18,7 +19,7 @@ public class DesktopMissionsHUDButton : TaldevexBehaviour
 	protected MissionsController mMissionController;
 
 	[SerializeField]
-	protected Game.UIControllers.Breadcrumb.BreadcrumbCounterController mBreadcrumbController;
+	protected UIControllers.Breadcrumb.BreadcrumbCounterController mBreadcrumbController;
 	#endregion
 
 	#region unity methods

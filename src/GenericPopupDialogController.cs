@@ -41,6 +41,8 @@ public class GenericPopupDialogController
     IPropertyInitialisableDialog<Game.UIControllers.GenericPopup.PriorityErrorPopupInitData>
 {
     public const string ID_OK = "ok";
+    public const string kOk = ID_OK;
+    public const string kCancel = ID_CANCEL;
     public const string ID_CANCEL = "cancel";
     public const string ID_SPEEDUP = "speedup";
     public const string ID_YES = "yes";
@@ -593,7 +595,7 @@ public class GenericPopupDialogController
         }
     }
 
-    public static ButtonSetup[] OkButtonSetup(ButtonType btype)
+    public static ButtonSetup[] OkButtonSetup(ButtonType btype = ButtonType.GenBlue)
     {
         ButtonSetup[] buttonsetups = new ButtonSetup[1]{
             new ButtonSetup{ buttonType = btype, id = ID_OK, label = LABEL_OK }

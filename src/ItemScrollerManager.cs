@@ -422,7 +422,7 @@ public class ItemScrollerManager : TaldevexBehaviour
     /// <summary>
     /// Unlike AddItem, does not request a grid reposition; the caller supplies the position.
     /// </summary>
-    public Item AddItemAndReturn(BaseObjectController s, GameObject prefab, Vector3 pos, bool baseItem)
+    public Item AddItemAndReturn(BaseObjectController s, GameObject prefab, Vector3 pos, bool baseItem = false)
     {
         Item item = CreateItem(prefab);
         if (item != null)
@@ -435,7 +435,7 @@ public class ItemScrollerManager : TaldevexBehaviour
         return null;
     }
 
-    public Item AddItemAndReturn(string s, GameObject prefab, Vector3 pos, bool baseItem)
+    public Item AddItemAndReturn(string s, GameObject prefab, Vector3 pos, bool baseItem = false)
     {
         Item item = CreateItem(prefab);
         if (item != null)

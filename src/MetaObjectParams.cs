@@ -82,7 +82,10 @@ public class FxPlacementParams {
 	public enum ViewFlag {
 		All = 0,
 		SectorOnly = 1,
-		PlanetOnly = 2
+		PlanetOnly = 2,
+		Both = All,
+		Sector = SectorOnly,
+		Local = PlanetOnly
 	}
 
 	public static FxPlacementParams Create() {

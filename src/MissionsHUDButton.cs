@@ -4,7 +4,6 @@ using Lib.Core.Utils;
 using Lib.Engine.Localization;
 using Lib.Engine.UIManagement;
 using Game.UIControllers;
-using DG.Tweening;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.HUD;
 using Game.Utils;

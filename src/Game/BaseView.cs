@@ -40,6 +40,7 @@ using Lib.Engine.UIManagement;
 using GenericPopupDialogController = Game.UIControllers.GenericPopupDialog.GenericPopupDialogController;
 using Game.UIControllers.FleetManagerDialogV2;
 using Lib.Core;
+using UnityEngine;
 
 namespace Game
 {
@@ -308,7 +309,7 @@ namespace Game
         {
             // Either side may have been disposed while the load was in flight; in that case, or if
             // the entity is not a Module, the completion is dropped.
-            if (Process.Disposable.IsNullOrDisposed(entity) || Process.Disposable.IsNullOrDisposed(controller) || !(entity is Module))
+            if (Lib.Core.Process.Disposable.IsNullOrDisposed(entity) || Lib.Core.Process.Disposable.IsNullOrDisposed(controller) || !(entity is Module))
             { return; }
             ((Module)entity).OnUpgradeReloadCompleted();
         }

@@ -3030,7 +3030,7 @@ namespace Game
             }
         }
 
-        public virtual void ToggleAIMode(bool updateUI)
+        public virtual void ToggleAIMode(bool updateUI = true)
         {
             if (BattleComms != null)
             {

@@ -6,7 +6,7 @@ namespace Game
 	/// <summary>
 	/// Damage Type Data 
 	/// </summary>
-	public class DamageTypeObjectContext : Game.Data.ObjectContext
+	public class DamageTypeObjectContext : global::Game.Data.ObjectContext
 	{
 		/// <summary>
 		/// Data object for a damage type, with "damageTypeVersion" and "sortOrder" as int keys. Its

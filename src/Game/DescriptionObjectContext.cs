@@ -7,7 +7,7 @@ namespace Game
 	/// <summary>
 	/// Description Data 
 	/// </summary>
-	public class DescriptionObjectContext : Game.Data.ObjectContext, Game.Data.GameState.IParseCustom
+	public class DescriptionObjectContext : global::Game.Data.ObjectContext, global::Game.Data.GameState.IParseCustom
 	{
 		/// <summary>
 		/// Data object holding one "description" string. Through IParseCustom it turns a missing,

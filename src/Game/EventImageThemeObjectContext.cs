@@ -6,7 +6,7 @@ namespace Game
 	/// <summary>
 	/// Event Theme Data 
 	/// </summary>
-	public class EventImageThemeObjectContext : Game.Data.ObjectContext
+	public class EventImageThemeObjectContext : global::Game.Data.ObjectContext
 	{
 		/// <summary>
 		/// Data object for an event's image paths and banners; accepts only the string keys listed

@@ -6,7 +6,7 @@ namespace Game
 	/// <summary>
 	/// Event Info Popup Data 
 	/// </summary>
-	public class EventInfoPopupObjectContext : Game.Data.ObjectContext
+	public class EventInfoPopupObjectContext : global::Game.Data.ObjectContext
 	{
 		/// <summary>
 		/// Data object for an event's info popup: image root path, image file, logo, title and

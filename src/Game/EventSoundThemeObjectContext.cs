@@ -6,7 +6,7 @@ namespace Game
 	/// <summary>
 	/// Event Theme Data 
 	/// </summary>
-	public class EventSoundThemeObjectContext : Game.Data.ObjectContext
+	public class EventSoundThemeObjectContext : global::Game.Data.ObjectContext
 	{
 		/// <summary>
 		/// Data object for an event's start and end sounds, held as the string keys

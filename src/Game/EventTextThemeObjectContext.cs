@@ -6,7 +6,7 @@ namespace Game
 	/// <summary>
 	/// Event Theme Data 
 	/// </summary>
-	public class EventTextThemeObjectContext : Game.Data.ObjectContext
+	public class EventTextThemeObjectContext : global::Game.Data.ObjectContext
 	{
 		/// <summary>
 		/// Data object for an event's texts and notification strings. "showPreviewOnlyBanner" is

@@ -407,7 +407,7 @@ namespace Game {
 			SafeRegister("[forcedRecall]==['1']", c => SafeGet(c, "forcedRecall", 0) == 1);
 
 			// Persistant
-			SafeRegister("IsPersistentComponent([tag])", Game.Controllers.Base.PersistentComponentController.IsPersistentComponent);
+			SafeRegister("IsPersistentComponent([tag])", global::Game.Controllers.Base.PersistentComponentController.IsPersistentComponent);
 
 			// Pirates
 			SafeRegister("ShowBuyGoldmineInCoinStore([tag][/instances.base.GameFeatures.goldmine_purchasable][/instances.base.GameFeatures.goldmine_unpurchasable_state])", ShowBuyGoldmineInCoinStore);

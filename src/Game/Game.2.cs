@@ -48,8 +48,8 @@ namespace Game
     public struct MetaInitParams
     {
         public int MapId { get; set; }
-        public Game.Controllers.MetaConnectionHandle PrimaryConnection { get; set; }
-        public Game.Controllers.MetaConnectionHandle SecondaryConnection { get; set; }
+        public global::Game.Controllers.MetaConnectionHandle PrimaryConnection { get; set; }
+        public global::Game.Controllers.MetaConnectionHandle SecondaryConnection { get; set; }
         public String ViewFleetId { get; set; }
     }
 }

@@ -12,7 +12,6 @@ using Lib.Engine.Graphics.Display;
 using Lib.Engine.Params;
 using Game.Params;
 
-using Vectrosity;
 
 /// <summary>
 /// responsible for creating (mostly display) entities and secondary objects

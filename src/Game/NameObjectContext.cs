@@ -7,7 +7,7 @@ namespace Game
 	/// <summary>
 	/// Name Data 
 	/// </summary>
-	public class NameObjectContext : Game.Data.ObjectContext, Game.Data.GameState.IParseCustom
+	public class NameObjectContext : global::Game.Data.ObjectContext, global::Game.Data.GameState.IParseCustom
 	{
 		/// <summary>
 		/// Data object holding one "name" string. Through IParseCustom it turns a missing, null or

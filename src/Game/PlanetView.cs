@@ -64,7 +64,7 @@ namespace Game
 {
     public class PlanetView : MetaView
     {
-        static Lib.Core.Logging.Logger log = Lib.Core.Logging.Log.GetLoggerForClass(typeof(Game.PlanetView));
+        static Lib.Core.Logging.Logger log = Lib.Core.Logging.Log.GetLoggerForClass(typeof(global::Game.PlanetView));
         private static readonly float PI_2 = Mathf.PI * 2f;
 
         #region 3D Environment
@@ -137,7 +137,7 @@ namespace Game
             mScrollCamera = mGameCamera.gameObject.GetComponent<ScrollCamera>();
             mScrollCamera.Init(this, mGameCamera, -1f, 1f, GetMetaController, 1600f, mParams.ZoomLevelSettingsPath, true);
             CommonView.UpdateCameraParameters(mScrollCamera, mPlanetViewParams.Data.GameCamera);
-            Gfx.Inst.FxManager.CameraShakeCallbackFunction = Call<Game.Params.FxObjectEventParams>.Make(mScrollCamera.CameraShakeCallback);
+            Gfx.Inst.FxManager.CameraShakeCallbackFunction = Call<global::Game.Params.FxObjectEventParams>.Make(mScrollCamera.CameraShakeCallback);
 
             mPlanetEntityLayer = new Lib.Engine.Entity.Layer("PlanetEntityLayer", true);
             mPlanetEntityLayer.Init();
@@ -553,7 +553,7 @@ namespace Game
                     // skin, no main planet is chosen and no star is searched for.
                     if (planet.PlanetId == GetPlanetController.MapId)
                     {
-                        if (planet.CurrentContext.TryGetValue("type.meshPlanet", out var skin))
+                        if (planet.CurrentContext.TryGetValue("type.meshPlanet", out string skin))
                         {
                             mMainPlanetController = planet;
                             log.Info($"  found, loading mesh: {skin}");

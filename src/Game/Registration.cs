@@ -5,6 +5,7 @@ using Game.Entity;
 using Game.Entity.Base;
 using Game.Entity.Meta;
 using Game.Entity.Combat;
+using Lib.Core.Utils;
 
 namespace Game
 {

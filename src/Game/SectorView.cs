@@ -1,6 +1,7 @@
 using UnityEngine;
 using Game.Controllers;
 using Game.Controllers.Meta.Sector;
+using Game.Controllers.Meta;
 using Game.Entity.Meta;
 using Lib.Core.Logging;
 using Lib.Core.Worker;

@@ -6,7 +6,7 @@ namespace Game
 	/// <summary>
 	/// Stacking Bonuses Data 
 	/// </summary>
-	public class StackingBonusesObjectContext : Game.Data.ObjectContext
+	public class StackingBonusesObjectContext : global::Game.Data.ObjectContext
 	{
 		/// <summary>
 		/// Data object for a stacking bonus. Its names, stats, effects, tags and fleet stat changes

@@ -6,7 +6,7 @@ namespace Game
 	/// <summary>
 	/// Store Page Data 
 	/// </summary>
-	public class StorePageObjectContext : Game.Data.ObjectContext
+	public class StorePageObjectContext : global::Game.Data.ObjectContext
 	{
 		/// <summary>
 		/// Data object for a store page: prefab, visual type, dialog tag and dialog open override

@@ -151,6 +151,11 @@ namespace Game.Accounts{
 			return false;
 		}
 
+		public bool TorvaRioGameQuitDialog()
+		{
+			return DHUnionGameQuitDialog();
+		}
+
 		protected void DHUnionInit()
 		{
 			log.Trace("DHUnionInit state: ", mDHUnionSdkState);
@@ -505,6 +510,12 @@ namespace Game.Accounts{
 				log.Error("User not logged into KXL. Cancelled by user");
 				OnLoginFailed(AuthPlatform.BELVORA);
 			}
+		}
+
+		//the web login page answers through the same flow as the KXL one
+		public void OnSELVAVOWebLogin(string token)
+		{
+			OnKXLWebLogin(token);
 		}
 
 		//====MOCK ID INFO====// 

@@ -9,7 +9,7 @@ namespace Game.Controllers {
 
   using game.combat.comms;
 
-  using Game.Controllers.Interfaces;
+  using global::Game.Controllers.Interfaces;
 
   using Lib.Core.Logging;
   using Lib.Core.Utils;
@@ -228,14 +228,14 @@ namespace Game.Controllers {
       mBattleSetupContext[ "isComplete" ] = 0;
       mBattleSetupContext[ "isFvF" ] = 1;
       mBattleSetupContext[ "isBaseDef" ] = 0;
-      mBattleSetupContext[ "isSpectator" ] = Singleton<Game.Entity.RootView>.Inst.CombatParams.IsSpectator ? 1 : 0;
+      mBattleSetupContext[ "isSpectator" ] = Singleton<global::Game.Entity.RootView>.Inst.CombatParams.IsSpectator ? 1 : 0;
       mBattleOutcomeRecieved = false;
       mBattleModContext = Context.Root.Get( BATTLE_MODIFIERS_DATA_CONTEXT_STR, () => { return new ContextList(); } ) as ContextList;
 
       InternetStatusComponent.CombatIssue = false;
       mBattleInstancesContext[ "weapChargeRem" ] = 0;
       mBattleInstancesContext[ "spectatorCount" ] = 0;
-      mIsSpectator = Singleton<Game.Entity.RootView>.Inst.CombatParams.IsSpectator;
+      mIsSpectator = Singleton<global::Game.Entity.RootView>.Inst.CombatParams.IsSpectator;
       Context.Root[ CombatStarsGroup.NumStarsContextString ] = 0;
     }
 
@@ -625,7 +625,7 @@ namespace Game.Controllers {
         }
       }
 
-      CombatView combatView = Singleton<Game.Entity.RootView>.Inst.CurrentView as CombatView;
+      CombatView combatView = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
       for( int ii = 0; ii < COMBAT_PARTICIPANT_LIMIT; ++ii ) {
         if( mParticipantsJoinTime[ ii ] > 0.0f ) {
           // Join times are in milliseconds. Once a countdown reaches zero it is pinned to 0, the
@@ -715,7 +715,7 @@ namespace Game.Controllers {
       }
 
       if( OnBattleEnded != null ) {
-        OnBattleEnded( mBattleLog, Singleton<Game.Entity.RootView>.Inst.CurrBattleIDShort );
+        OnBattleEnded( mBattleLog, Singleton<global::Game.Entity.RootView>.Inst.CurrBattleIDShort );
       }
     }
 
@@ -906,7 +906,7 @@ namespace Game.Controllers {
         // that already has a state.
         if( isNew ) {
           TriggerNewObjectCallback( shipController );
-          var combatView = Singleton<Game.Entity.RootView>.Inst.CurrentView as CombatView;
+          var combatView = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
           // Ships created while the view expects warped-in ships and that have not warped yet get
           // a warp animation.
           if( combatView != null && combatView.InitShipWarped && !shipController.HasWarped ) {
@@ -926,7 +926,7 @@ namespace Game.Controllers {
 
       List<ProjectileState> projectileStates = playerState.projectilestates;
       int size = playerState.projectilestates.Count;
-      var combatView = Singleton<Game.Entity.RootView>.Inst.CurrentView as CombatView;
+      var combatView = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
       for( int ii = 0; ii < size; ++ii ) {
         var state = projectileStates[ ii ];
 
@@ -1438,7 +1438,7 @@ namespace Game.Controllers {
 
     private void OnObstacleVisualLoaded( Visual vis, ObstacleData obstData ) {
       if( vis != null ) {
-        GameView gameView = Singleton<Game.Entity.RootView>.Inst.CurrentView as GameView;
+        GameView gameView = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as GameView;
         if( gameView != null ) {
           Vector2 isoPos = gameView.Iso.serverToIsoCoords( obstData.mPosition );
           vis.Pos = isoPos;
@@ -1456,7 +1456,7 @@ namespace Game.Controllers {
       for( int stateIndex = 0; stateIndex < stateCount; ++stateIndex ) {
         var playerState = battleState.playerstates[ stateIndex ];
         int participantIndex = GetParticipantIndex( (int)playerState.userid );
-        CombatView combatView = Singleton<Game.Entity.RootView>.Inst.CurrentView as CombatView;
+        CombatView combatView = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
 
         // Only a non-spectator learns its own side, and only from its own state.
         if( !mIsSpectator && playerState.sideSpecified ) {
@@ -1758,7 +1758,7 @@ namespace Game.Controllers {
             }
 
             // Show joining allies in the view
-            CombatView view = Singleton<Game.Entity.RootView>.Inst.CurrentView as CombatView;
+            CombatView view = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
             // Only slot 2, the ally slot, is shown as a joining ally.
             if( view != null && participantIndex > ( COMBAT_PARTICIPANT_LIMIT - 2 ) ) {
               view.AddAllyParticipant( participantIndex, mParticipants[ participantIndex ].Name, mHasReceivedFullState );
@@ -1783,14 +1783,14 @@ namespace Game.Controllers {
           if( specstate.useridSpecified && specstate.connectedSpecified ) {
             if( specstate.connected ) { //Spectator has joined
               log.Info( "Spectator " + specstate.userid + " has joined combat" );
-              CombatView view = Singleton<Game.Entity.RootView>.Inst.CurrentView as CombatView;
+              CombatView view = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
               if( view != null ) {
                 view.AddSpectator( (int)specstate.userid, specstate.playernameSpecified ? specstate.playername : "?????" );
               }
               mBattleInstancesContext[ "spectatorCount" ] = mBattleInstancesContext.GetValueOrElse<int>( "spectatorCount", 0 ) + 1;
             } else { //Spectator has left
               log.Info( "Spectator " + specstate.userid + " has left combat" );
-              CombatView view = Singleton<Game.Entity.RootView>.Inst.CurrentView as CombatView;
+              CombatView view = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
               if( view != null ) {
                 view.RemoveSpectator( (int)specstate.userid );
               }

@@ -1,8 +1,8 @@
 namespace Game.Controllers
 {
-    using Game.Comms.Sector;
-    using Game.Controllers.Meta.Planet;
-    using Game.Utils;
+    using global::Game.Comms.Sector;
+    using global::Game.Controllers.Meta.Planet;
+    using global::Game.Utils;
     using Lib.Engine.GameData;
     using UnityEngine;
 

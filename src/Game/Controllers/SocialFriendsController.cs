@@ -1,10 +1,10 @@
 namespace Game.Controllers
 {
-    using Game.Controllers.Social;
-    using Game.Entity;
-    using Game.UIControllers;
-    using Game.UIControllers.PlayerFeed;
-    using Game.Utils;
+    using global::Game.Controllers.Social;
+    using global::Game.Entity;
+    using global::Game.UIControllers;
+    using global::Game.UIControllers.PlayerFeed;
+    using global::Game.Utils;
     using Lib.Core.Logging;
     using Lib.Core.Process;
     using Lib.Core.Utils;
@@ -66,7 +66,7 @@ namespace Game.Controllers
 
         #region Implementation
 
-        private static Lib.Core.Logging.Logger log = Lib.Core.Logging.Log.GetLoggerForClass(typeof(Game.Controllers.SocialFriendsController));
+        private static Lib.Core.Logging.Logger log = Lib.Core.Logging.Log.GetLoggerForClass(typeof(global::Game.Controllers.SocialFriendsController));
 
         /// <summary>
         /// The counters are written into the context before the first "enum" request, so bindings

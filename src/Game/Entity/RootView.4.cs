@@ -800,7 +800,7 @@ namespace Game.Entity
             {
                 DisableLoadingScreen();
                 Disposable.SafeDispose(ref mBattleReplayStream);
-                Game.UIControllers.GameEventManager.Inst.AddPopupDialog("battleReplayFail", "/dialog.messagebox.battleReplayFail", Call<GameObject>.Make((GameObject o) => { }),
+                global::Game.UIControllers.GameEventManager.Inst.AddPopupDialog("battleReplayFail", "/dialog.messagebox.battleReplayFail", Call<GameObject>.Make((GameObject o) => { }),
                     string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", LAYER_WARNING_DIALOGS, 0);
                 return;
             }
@@ -832,7 +832,7 @@ namespace Game.Entity
                 return;
             }
 
-            Game.UIControllers.GameEventManager.Inst.RemoveAllNotificationsByType(NOTIF_TYPE_PVE);
+            global::Game.UIControllers.GameEventManager.Inst.RemoveAllNotificationsByType(NOTIF_TYPE_PVE);
 
             // ignore request if currently loading same battle
             if (mCombatInitParams.BattleId == battleId && mBattleComms != null && mCombatInitParams.IsSpectator == isSpectator)
@@ -871,7 +871,7 @@ namespace Game.Entity
                 return false;
             }
 
-            Game.UIControllers.GameEventManager.Inst.RemoveAllNotificationsByType(NOTIF_TYPE_PVE);
+            global::Game.UIControllers.GameEventManager.Inst.RemoveAllNotificationsByType(NOTIF_TYPE_PVE);
 
             // ignore request if currently loading same battle
             if (mCombatInitParams.EncounterId == encounterId && mBattleComms != null)

@@ -621,7 +621,7 @@ namespace Game.Entity {
             // A fleet is located only when its template exists under "objects" and has a rank; the
             // rank also decides whether the bookmark is a sector fleet.
             if(fleetContext != null && fleetContext.TryGetValue("rank", out rank)) {
-                BookmarkTagController.SetAsTarget(fleetObjId, Game.Utils.GameContextUtils.IsSectorFleet(fleetObjId, rank));
+                BookmarkTagController.SetAsTarget(fleetObjId, global::Game.Utils.GameContextUtils.IsSectorFleet(fleetObjId, rank));
                 LocateMissionFleet(rank, fleetObjId, peakLookupStr);
             }
         }

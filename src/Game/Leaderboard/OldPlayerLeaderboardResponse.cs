@@ -3,7 +3,7 @@ namespace Game.Leaderboard
 	using Lib.Engine.GameData;
 	using Lib.Core;
 	using Lib.Serialization;
-	using Game.Controllers;
+	using global::Game.Controllers;
 	using Controllers.Base;
 
 	public abstract class OldLeaderboardResponse : SyviTia

@@ -12,9 +12,9 @@ namespace Game.Maintenance
 	using System.Collections.Generic;
 	using UnityEngine;
 	using Game;
-	using Game.Entity;
-	using Game.UIControllers;
-	using Game.Utils;
+	using global::Game.Entity;
+	using global::Game.UIControllers;
+	using global::Game.Utils;
 
 	/// <summary>
 	/// Check to see whether the system is doing maintenance or not.

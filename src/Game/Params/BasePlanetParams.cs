@@ -30,7 +30,6 @@ using Game.Params.Combat;
 using Game.Params.Impl.Combat;
 using Lib.Core.Components;
 using Game.Com.Impl;
-using NUnit.Framework;
 using Lib.Core.Procedure;
 
 namespace Game.Params

@@ -3,7 +3,7 @@ namespace Game.Params
 	using UnityEngine;
 	using System;
 	using System.Collections.Generic;
-	using Game.Params.UI;
+	using global::Game.Params.UI;
 	using Lib.Core.Utils;
 	using Lib.Engine.Graphics;
 	using Lib.Engine.Audio;

@@ -408,7 +408,7 @@ namespace Game.Script
 
             if (controller.IsOwnedByLocalPlayer)
             {
-                Singleton<Game.Controllers.Managers.FleetManager>.Inst.SelectFleet(controller.FleetId.ToString());
+                Singleton<global::Game.Controllers.Managers.FleetManager>.Inst.SelectFleet(controller.FleetId.ToString());
             }
         }
 
@@ -417,7 +417,7 @@ namespace Game.Script
             if (!CheckMetaHandle()) { return; }
             // Asteroids are looked up by id on the primary connection. A missing asteroid is
             // logged and skipped.
-            Game.Controllers.Meta.Planet.PlanetAsteroidController controller = mMetaHandle.Controller.FindObj<Game.Controllers.Meta.Planet.PlanetAsteroidController>(id);
+            global::Game.Controllers.Meta.Planet.PlanetAsteroidController controller = mMetaHandle.Controller.FindObj<global::Game.Controllers.Meta.Planet.PlanetAsteroidController>(id);
             if (controller == null)
             {
                 log.Error(LogPrefix(), "Unable to find asteroid: ", id);
@@ -432,7 +432,7 @@ namespace Game.Script
         private void SetMaxElapsedTimer(string id, float max)
         {
             if (!CheckMetaHandle()) { return; }
-            Game.Controllers.Meta.Planet.PlanetAsteroidController controller = mMetaHandle.Controller.FindObj<Game.Controllers.Meta.Planet.PlanetAsteroidController>(id);
+            global::Game.Controllers.Meta.Planet.PlanetAsteroidController controller = mMetaHandle.Controller.FindObj<global::Game.Controllers.Meta.Planet.PlanetAsteroidController>(id);
             if (controller == null)
             {
                 log.Error(LogPrefix(), "Unable to find asteroid: ", id);

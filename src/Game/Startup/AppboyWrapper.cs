@@ -40,7 +40,7 @@ namespace Game.Startup
 					// Notifications are registered only once, even when the player id changes.
 					if (!mInitialized)
 					{
-						Singleton<Game.Entity.RootView>.Inst.PlatformComms.RegisterAppboyNotifications();
+						Singleton<global::Game.Entity.RootView>.Inst.PlatformComms.RegisterAppboyNotifications();
 						mInitialized = true;
 					}
 

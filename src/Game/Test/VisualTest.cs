@@ -20,7 +20,7 @@ namespace Game.Test
         public class TestInstance
         {
             public global::Game.Params.VisualTestParams.Test Params;
-            public Visual Instance;
+            public Lib.Engine.Entity.Visual Instance;
             public float Angle;
             public float TimeToAnimationTrigger = 0;
             public int CurrentAnimationTrigger = -1;
@@ -93,9 +93,9 @@ namespace Game.Test
             if (IsDisposed)
                 return;
 
-            if (entity is Visual)
+            if (entity is Lib.Engine.Entity.Visual)
             {
-                Visual v = entity as Visual;
+                Lib.Engine.Entity.Visual v = entity as Lib.Engine.Entity.Visual;
                 instance.Instance = v;
                 v.Skin = skin;
                 mRootEntity.AddChild(v);

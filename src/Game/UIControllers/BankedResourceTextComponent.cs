@@ -39,7 +39,7 @@ namespace Game.UIControllers
             string resourceType;
             if (this.ResourceTypeToColor != null && this.ResourceTypeToColor.Length > 0 &&
                 this.mModule != null && this.mModule.CurrentContext != null && 
-                this.mModule.CurrentContext.TryGetValue("type." + Game.Config.NODE_PRODUCES, out resourceType) && !string.IsNullOrEmpty(resourceType))
+                this.mModule.CurrentContext.TryGetValue("type." + global::Game.Config.NODE_PRODUCES, out resourceType) && !string.IsNullOrEmpty(resourceType))
             {
                 for (int i = 0, len = ResourceTypeToColor.Length; i < len; ++i)
                 {

@@ -1,11 +1,11 @@
 namespace Game.UIControllers {
 	using System;
 	using com.belvora.net.proto;
-	using Game.Controllers;
-	using Game.Controllers.Base;
-	using Game.Entity;
-	using Game.UIControllers.Bookmarks;
-	using Game.Workers.ViewSwitch.Meta;
+	using global::Game.Controllers;
+	using global::Game.Controllers.Base;
+	using global::Game.Entity;
+	using global::Game.UIControllers.Bookmarks;
+	using global::Game.Workers.ViewSwitch.Meta;
 	using Lib.Core.Components;
 	using Lib.Core.Data;
 	using Lib.Core.Logging;

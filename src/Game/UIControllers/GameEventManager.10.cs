@@ -1,10 +1,10 @@
 namespace Game.UIControllers
 {
     using com.belvora.net.proto;
-    using Game.Controllers;
-    using Game.Controllers.Base;
-    using Game.Entity;
-    using Game.UIControllers.Common;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
+    using global::Game.UIControllers.Common;
     using Lib.Core.Logging;
     using Lib.Core.Process;
     using Lib.Core.Utils;
@@ -70,7 +70,7 @@ namespace Game.UIControllers
             }
         }
 
-        public void SpawnBookmarksDialog(string id)
+        public void SpawnBookmarksDialog(string id = "")
         {
             // While the base is in combat, a message box is shown in place of the bookmarks
             // dialog.

@@ -1,8 +1,5 @@
 #pragma warning disable 183, 219, 282, 436, 464, 472, 621, 660, 661, 692, 693, 1570, 1571, 1572, 1573, 1574, 1584, 1591, 1610, 1634, 1692, 1712, 1717
 
-using com.ootii.Cameras;
-using ExitGames.Client.Photon.LoadBalancing;
-using FacebookAPI;
 using System;
 using UnityEngine;
 using Game.Controllers.Managers;

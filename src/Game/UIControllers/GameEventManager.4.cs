@@ -9,18 +9,18 @@ using System.Collections.Generic;
 	using Lib.Engine.Audio;
 	using Lib.Engine.GameData;
 	using Lib.Engine.UIManagement;
-	using Game.Comms.Base;
-	using Game.Controllers;
-	using Game.Controllers.Base;
-	using Game.Entity;
-	using Game.Entity.Base;
-	using Game.UIControllers.ResearchDialogV2;
-	using Game.UIControllers.ResearchDialogV2.InitData;
-	using Game.UIControllers.PlayerFeed;
-	using Game.UIControllers.Engagement;
-	using Game.UIControllers.StoreDialog.Components.Events;
-	using Game.UIControllers.EventInfoPopup;
-	using Game.UIControllers.Event.InitData;
+	using global::Game.Comms.Base;
+	using global::Game.Controllers;
+	using global::Game.Controllers.Base;
+	using global::Game.Entity;
+	using global::Game.Entity.Base;
+	using global::Game.UIControllers.ResearchDialogV2;
+	using global::Game.UIControllers.ResearchDialogV2.InitData;
+	using global::Game.UIControllers.PlayerFeed;
+	using global::Game.UIControllers.Engagement;
+	using global::Game.UIControllers.StoreDialog.Components.Events;
+	using global::Game.UIControllers.EventInfoPopup;
+	using global::Game.UIControllers.Event.InitData;
 
 	using UnityEngine;
 	#endregion
@@ -639,11 +639,21 @@ using System.Collections.Generic;
             }
             
             Singleton<UIManager>.Inst.QueueDialog(
-                new Game.UIControllers.Blueprints.DynamicBlueprintsDialog.BlueprintsInitData
+                new global::Game.UIControllers.Blueprints.DynamicBlueprintsDialog.BlueprintsInitData
                 {
                     TargetBlueprintContextPath = controllerId
                 }
             );
+        }
+
+        public const string ALLIANCE_NOTIFICATION_PAGE_INVITES = AllianceDialog.AllianceDialogController.TAB_INVITATIONS;
+
+        /// <summary>
+        /// Opens the research dialog of the given lab.
+        /// </summary>
+        public void SpawnResearchDialog(string labId)
+        {
+            Singleton<UIManager>.Inst.QueueDialog(new ResearchDialogV2.InitData.ResearchDialogInitData(labId));
         }
 
         public void OnAllianceNotificationClick(string tab)
@@ -730,7 +740,7 @@ using System.Collections.Generic;
             go.GetComponent<EventInfoPopupDialog>().Init(controller);
         }
 
-        public void SpawnStoreDialog(String tab, String blueprintId)
+        public void SpawnStoreDialog(String tab, String blueprintId = "")
         {
             GameFeatureController gfeatures = this.BaseController.GameFeatures;
             // When the events feature is off or GameFeatures is null, an informational popup is
@@ -758,7 +768,7 @@ using System.Collections.Generic;
 
         private void OnStoreDialogLoaded(GameObject dialog, String tab, String blueprintId)
         {
-            Game.UIControllers.StoreDialog.StoreDialogController controller = dialog.GetComponent<Game.UIControllers.StoreDialog.StoreDialogController>();
+            global::Game.UIControllers.StoreDialog.StoreDialogController controller = dialog.GetComponent<global::Game.UIControllers.StoreDialog.StoreDialogController>();
 
             controller.Init(tab, blueprintId);
         }

@@ -149,7 +149,7 @@ namespace Game.UIControllers
         }
 
         // Player Settings dialog
-        public void SpawnPlayerSettings(string tab)
+        public void SpawnPlayerSettings(string tab = "")
         {
             UIManager.Inst.QueueDialog("PlayerSettings",
                 "GameAssets/UI/Prefabs/Desktop/PlayerSettings/PlayerSettings.prefab",
@@ -383,7 +383,7 @@ namespace Game.UIControllers
         }
 
         // Mission Dialog
-        public void SpawnMissionsDialog(string missionId)
+        public void SpawnMissionsDialog(string missionId = "")
         {
             UIManager.Inst.QueueDialog("Missions",
                 "UIAssets/Prefabs/Missions/Missions2/MissionsDialog.prefab",

@@ -42,7 +42,7 @@ namespace Game.UIControllers
             }
         }
 
-        public void SpawnAccountLinkingDialog(bool newGame)
+        public void SpawnAccountLinkingDialog(bool newGame = false)
         {
             log.Info("SpawnAccountLinkingDialog. New Game: ", newGame);
             Singleton<RootView>.Inst.LoadingScreen.Disable();

@@ -715,7 +715,7 @@ namespace Game.UIControllers
             return StringUtil.EmptyStringBuilder.Append("ErrorPopup_").Append(tag).ToString();
         }
 
-        public void AddPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback,
+        public void AddPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback = null,
 			bool dismissable = false, bool forceInteractableInTutorial = false, string prefab = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", int layer = 40, int subPriority = 0, string contextPath = "")
 		{
 			UIManager.Inst.QueueDialog(new GenericPopupInitData(tag, title, message, buttonList, contextPath)
@@ -728,7 +728,17 @@ namespace Game.UIControllers
 			});
 		}
 
-        public void AddPopupDialog(string tag, string contextStr, Call<GameObject> callback, string contextPath = "", string backButtonCallback = "", string prefab = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", int layer = 40, int subPriority = 0)
+        /// <summary>
+        /// A popup that blocks input cannot be dismissed by clicking beside it; the prefab is
+        /// always loaded through the data manager.
+        /// </summary>
+        public void AddPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback,
+			bool blockInputOnPopup, bool loadFromResource)
+		{
+			AddPopupDialog(tag, title, message, buttonList, callback, !blockInputOnPopup);
+		}
+
+        public void AddPopupDialog(string tag, string contextStr, Call<GameObject> callback = null, string contextPath = "", string backButtonCallback = "", string prefab = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", int layer = 40, int subPriority = 0)
         {
             UIManager.Inst.QueueDialog(new ContextPopupInitData(tag, contextStr)
             {
@@ -740,7 +750,7 @@ namespace Game.UIControllers
             });
         }
 
-        public void AddErrorPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback,
+        public void AddErrorPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback = null,
 			bool dismissable = false, bool forceInteractableInTutorial = false)
 		{
 			UIManager.Inst.QueueDialog(new ErrorPopupInitData(tag, title, message, buttonList)
@@ -751,7 +761,7 @@ namespace Game.UIControllers
 			});
 		}
 
-		public void AddPriorityErrorPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback,
+		public void AddPriorityErrorPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback = null,
 			bool dismissable = false, bool forceInteractableInTutorial = false)
 		{
 			UIManager.Inst.QueueDialog(new PriorityErrorPopupInitData(tag, title, message, buttonList)
@@ -788,7 +798,7 @@ namespace Game.UIControllers
 
 		private void OnCharacterBioPopupLoaded(GameObject dialog, string character)
 		{
-			Game.UIControllers.CharacterBioPopup.CharacterBioPopupDialog popup = dialog.GetComponent<Game.UIControllers.CharacterBioPopup.CharacterBioPopupDialog>();
+			global::Game.UIControllers.CharacterBioPopup.CharacterBioPopupDialog popup = dialog.GetComponent<global::Game.UIControllers.CharacterBioPopup.CharacterBioPopupDialog>();
 			if(popup != null)
 			{
 

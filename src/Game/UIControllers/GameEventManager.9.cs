@@ -454,7 +454,7 @@ namespace Game.UIControllers {
 
 		public void PlayPeakPlayAudio(string audio) {
 			if (this.TutorialState == RootView.TutorialStateType.Active) return;
-			Sound sound = Singleton<AudioEngine>.Inst.GetSoundFromBankName(audio, null);
+			SoundInitParams sound = Singleton<AudioEngine>.Inst.GetSoundFromBankName(audio, null);
 			Singleton<AudioEngine>.Inst.Play(sound);
 			
 		}

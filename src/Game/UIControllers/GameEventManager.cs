@@ -527,7 +527,7 @@ public partial class GameEventManager : Singleton<GameEventManager>
 	
 	private void OnCoinStoreDialogLoaded(GameObject dialog, string id, string directPurchase, bool scrollToAds, bool spawnedByVIPBenefitsDialog)
 	{
-		var ctrl = BaseController.FindFirstObj<Game.Controllers.Base.BuyCoinsController>();
+		var ctrl = BaseController.FindFirstObj<global::Game.Controllers.Base.BuyCoinsController>();
 		DebugUtils.Assert(ctrl != null, "Buy coins controller is null");
 		// The store must not already be open when a dialog finishes loading. OpenBuyCoinsDialog
 		// only asks the server while mCoinStoreUI is null.

@@ -45,7 +45,7 @@ namespace Game.UIControllers {
         protected StateIcons[] mIcons;
 
         [SerializeField]
-        protected Game.UIControllers.Common.MultiStateButton.MultiStateButton mButton;
+        protected global::Game.UIControllers.Common.MultiStateButton.MultiStateButton mButton;
 
         [SerializeField]
         protected ContextPathComponent mContextPath;

@@ -3,7 +3,7 @@ namespace Game.Utils
     using System.Collections.Generic;
     using Lib.Engine.GameData;
     using MiniJSON;
-    using Game.Controllers.Base;
+    using global::Game.Controllers.Base;
     using Game.Models;
     using Game.VO;
 

@@ -5,6 +5,7 @@ using Lib.Engine.Graphics;
 using Lib.Engine.Params;
 using UnityEngine;
 using Lib.Core.Logging;
+using Game.Params.UI;
 
 namespace Game.Visual
 {

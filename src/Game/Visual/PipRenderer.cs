@@ -82,7 +82,7 @@ namespace Game.Visual
 
             FxManager mFxManager = Singleton<Gfx>.Inst.FxManager;
 
-            CombatView view = (CombatView)Singleton<Game.Entity.RootView>.Inst.CurrentView;
+            CombatView view = (CombatView)Singleton<global::Game.Entity.RootView>.Inst.CurrentView;
             float offScreenLength = 0.0f;
             if (Singleton<Gfx>.Inst.QualitySettings.CurrentDevice == com.belvora.net.proto.DeviceTypes.TABLET)
             {

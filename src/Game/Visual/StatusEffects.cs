@@ -137,7 +137,7 @@ namespace Game.Visual
         /// <summary>
         /// Copies parameter placements into descriptors so both constructors share one lookup form.
         /// </summary>
-        public StatusEffects(List<Game.Params.FxPlacementStatusParam> StatusFxPlacements)
+        public StatusEffects(List<global::Game.Params.FxPlacementStatusParam> StatusFxPlacements)
         {
 
             mStatusFxPlacements = new FxPlacementDescr[StatusFxPlacements.Count];

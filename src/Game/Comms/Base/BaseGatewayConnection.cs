@@ -2,14 +2,10 @@ using System;
 using System.Text;
 using System.Collections.Generic;
 using UnityEngine;
-using Lib.Core.Collection;
-using Lib.Core.Configuration;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Engine.Bookmark;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Comms;
-using Lib.Engine.EnvironmentSettings;
 using Lib.Engine.Script;
 using Lib.Engine.Utils;
 
@@ -170,7 +166,7 @@ namespace Game.Comms.Base
             Out(NewString.Append("dif ").Append(platform).Append(' ').Append(deviceType).ToString());
         }
 
-        public void Build(string objectTypeId, bool instant)
+        public void Build(string objectTypeId, bool instant = false)
         {
             if (instant)
             {

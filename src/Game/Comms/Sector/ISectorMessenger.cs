@@ -1,6 +1,4 @@
-using com.belvora.net.conn.tcp;
 using Lib.Core.Data;
-using com.belvora.net.tcp;
 
 namespace Game.Comms.Sector
 {

@@ -1,6 +1,5 @@
 using System;
 using Game.Leaderboard;
-using Game.Comms.Command;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 

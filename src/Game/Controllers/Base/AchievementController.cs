@@ -52,7 +52,7 @@ namespace Game.Controllers.Base {
         /// Stays null until the platform list loads; progress events arriving before then are
         /// dropped.
         /// </summary>
-        private global::System.Collections.Generic.List<Game.Descriptor.Achievements.PlatformAchievementDescr> mPlatformAchievements;
+        private global::System.Collections.Generic.List<global::Game.Descriptor.Achievements.PlatformAchievementDescr> mPlatformAchievements;
 
         /// <summary>
         /// Non-null only while a list retry is scheduled, which stops a second retry timer being
@@ -147,7 +147,7 @@ namespace Game.Controllers.Base {
 
         private global::System.String AchievementIdToPlatformId(global::System.String id)
         {
-            Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
+            global::Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
             if(null != comms && comms.AppendGameAndEnvToAchievements)
             {
                 // With this flag set, id "x" becomes "vc_" + BUILD_ENV + "_x"; stored and reported
@@ -177,12 +177,12 @@ namespace Game.Controllers.Base {
             mListRetryCount = 0;
 
             // Before going any further, we need to initialise the achievements and validate game council status
-            Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
+            global::Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
             Lib.Core.Utils.DebugUtils.Assert(null != comms, "Unable to start achievement system as platform comms is null");
             if(null != comms)
             {
                 log.Info("Requesting platform achievements");
-                comms.RequestPlatformAchievementList(Lib.Core.Process.Call<Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformAchievementListResult));
+                comms.RequestPlatformAchievementList(Lib.Core.Process.Call<global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformAchievementListResult));
             }
         }
 
@@ -227,7 +227,7 @@ namespace Game.Controllers.Base {
 
                     log.Info("Checking achievement progress for ID: ", id, ", Cur: ", cur, ", Max: ", max, ", Perc: ", perc);
 
-                    Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
+                    global::Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
                     Lib.Core.Utils.DebugUtils.Assert(null != comms, "Unable to update achievement as platform comms is null");
                     if(null == comms)
                     {
@@ -257,7 +257,7 @@ namespace Game.Controllers.Base {
 
                             if(update)
                             {
-                                Game.Descriptor.Achievements.PlatformAchievementDescr descr = mPlatformAchievements[i];
+                                global::Game.Descriptor.Achievements.PlatformAchievementDescr descr = mPlatformAchievements[i];
                                 descr.percentComplete = perc;
                                 descr.cur = cur;
                                 descr.max = max;
@@ -267,7 +267,7 @@ namespace Game.Controllers.Base {
                                 mPlatformAchievements[i] = descr;
 
                                 log.Info("Updating existing achievement");
-                                comms.ReportAchievementProgress(id, cur, max, perc, Lib.Core.Process.Call<Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, cur, max, perc));
+                                comms.ReportAchievementProgress(id, cur, max, perc, Lib.Core.Process.Call<global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, cur, max, perc));
                             }
                             else
                             {
@@ -284,9 +284,9 @@ namespace Game.Controllers.Base {
                     // if we have got this far, then we are adding a new achievement
                     log.Info("Platform achievement not found, adding new one");
                     // The local copy is added before posting so later events and resends find it.
-                    mPlatformAchievements.Add(new Game.Descriptor.Achievements.PlatformAchievementDescr { id=id, percentComplete=perc, cur=cur, max=max });
+                    mPlatformAchievements.Add(new global::Game.Descriptor.Achievements.PlatformAchievementDescr { id=id, percentComplete=perc, cur=cur, max=max });
 
-                    comms.ReportAchievementProgress(id, cur, max, perc, Lib.Core.Process.Call<Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, cur, max, perc));
+                    comms.ReportAchievementProgress(id, cur, max, perc, Lib.Core.Process.Call<global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, cur, max, perc));
                     break;
                 }
             default:
@@ -297,11 +297,11 @@ namespace Game.Controllers.Base {
             return true;
         }
 
-        private void OnPlatformAchievementListResult(Game.Descriptor.Achievements.IPlatformAchievementResultDesc result)
+        private void OnPlatformAchievementListResult(global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc result)
         {
             // This check comes before the null check; an unsupported platform leaves tracking
             // disabled without logging an error.
-            if(result is Game.Descriptor.Achievements.PlatformAchievementUnsupported)
+            if(result is global::Game.Descriptor.Achievements.PlatformAchievementUnsupported)
             { // if we are not operating a platform for achievments then quit
                 log.Info("Platform achievements unsupported, disabling achivement controller");
                 return;
@@ -314,7 +314,7 @@ namespace Game.Controllers.Base {
                 return;
             }
 
-            Game.Descriptor.Achievements.PlatformAchievementListResponseDescr listResult = result as Game.Descriptor.Achievements.PlatformAchievementListResponseDescr;
+            global::Game.Descriptor.Achievements.PlatformAchievementListResponseDescr listResult = result as global::Game.Descriptor.Achievements.PlatformAchievementListResponseDescr;
             if(null == listResult)
             {
                 log.Remote("ERROR.AchievementController.AchievementListResp", "Platform achievement list result is an unexpected type: ", result.GetType().FullName);
@@ -355,7 +355,7 @@ namespace Game.Controllers.Base {
             if(string.IsNullOrEmpty(mPlatformCode))
             {
                 // request code from platforms comms...
-                Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
+                global::Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
                 Lib.Core.Utils.DebugUtils.Assert(null != comms, "Unable to finish starting achievement system as platform comms is null");
                 if(null == comms)
                 {
@@ -369,11 +369,11 @@ namespace Game.Controllers.Base {
             if(null == listResult.achievements || listResult.achievements.Length == 0)
             {
                 // An empty list is still valid; every progress event then adds a new entry.
-                mPlatformAchievements = new global::System.Collections.Generic.List<Game.Descriptor.Achievements.PlatformAchievementDescr>();
+                mPlatformAchievements = new global::System.Collections.Generic.List<global::Game.Descriptor.Achievements.PlatformAchievementDescr>();
             }
             else
             {
-                mPlatformAchievements = new global::System.Collections.Generic.List<Game.Descriptor.Achievements.PlatformAchievementDescr>(listResult.achievements);
+                mPlatformAchievements = new global::System.Collections.Generic.List<global::Game.Descriptor.Achievements.PlatformAchievementDescr>(listResult.achievements);
             }
 
             // got this far, lets post the platform request for achievements...we dont care about the response
@@ -393,22 +393,22 @@ namespace Game.Controllers.Base {
             mPendingRequestList = null;
 
             // Before going any further, we need to initialise the achievements and validate game council status
-            Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
+            global::Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
             Lib.Core.Utils.DebugUtils.Assert(null != comms, "Unable to start achievement system as platform comms is null");
             if(null != comms)
             {
                 log.Info("Re-Requesting platform achievements");
-                comms.RequestPlatformAchievementList(Lib.Core.Process.Call<Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformAchievementListResult));
+                comms.RequestPlatformAchievementList(Lib.Core.Process.Call<global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformAchievementListResult));
             }
         }
 
-        private void OnPlatformUpdateResponse(Game.Descriptor.Achievements.IPlatformAchievementResultDesc result, global::System.String id, global::System.Int32 cur, global::System.Int32 max, global::System.Single progress)
+        private void OnPlatformUpdateResponse(global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc result, global::System.String id, global::System.Int32 cur, global::System.Int32 max, global::System.Single progress)
         {
             // remove pending retry info before anything else so, we are only left with resend event if applicable
             global::System.Int32 reTryCount = RemovePendingRetry(id);
 
             // Proof check the result records
-            if(result is Game.Descriptor.Achievements.PlatformAchievementUnsupported)
+            if(result is global::Game.Descriptor.Achievements.PlatformAchievementUnsupported)
             {
                 log.Remote("ERROR.AchievementController.PostResp", "Request to update progress has resulted in unsupported command");
                 return;
@@ -420,7 +420,7 @@ namespace Game.Controllers.Base {
                 return;
             }
 
-            Game.Descriptor.Achievements.PlatformAchievementPostResultDescr postResult = result as Game.Descriptor.Achievements.PlatformAchievementPostResultDescr;
+            global::Game.Descriptor.Achievements.PlatformAchievementPostResultDescr postResult = result as global::Game.Descriptor.Achievements.PlatformAchievementPostResultDescr;
             if(null == postResult)
             {
                 log.Remote("ERROR.AchievementController.PostResp", "Post request resulted in an unknown response type: ", result.GetType().FullName);
@@ -508,7 +508,7 @@ namespace Game.Controllers.Base {
             }
 
             // hack lookup to find an achievement with the specified id so we know what to send.
-            Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
+            global::Game.Comms.Platform.IPlatformComms comms = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.PlatformComms;
             Lib.Core.Utils.DebugUtils.Assert(null != comms, "Unable to re-send achievement as platform comms is null");
             if(null == comms)
             {
@@ -521,10 +521,10 @@ namespace Game.Controllers.Base {
             {
                 if(mPlatformAchievements[i].id == id)
                 {
-                    Game.Descriptor.Achievements.PlatformAchievementDescr descr = mPlatformAchievements[i];
+                    global::Game.Descriptor.Achievements.PlatformAchievementDescr descr = mPlatformAchievements[i];
 
                     log.Info("Resending achivement: ", id, ", Current: ", descr.cur, ", Max: ", descr.max, ", Progress: ", descr.percentComplete);
-                    comms.ReportAchievementProgress(id, descr.cur, descr.max, descr.percentComplete, Lib.Core.Process.Call<Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, descr.cur, descr.max, descr.percentComplete));
+                    comms.ReportAchievementProgress(id, descr.cur, descr.max, descr.percentComplete, Lib.Core.Process.Call<global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, descr.cur, descr.max, descr.percentComplete));
                     break;
                 }
             }

@@ -65,7 +65,7 @@ namespace Game.Controllers.Base
                     if(tokens[3] == "0")
                     {
                         //notify the user
-                        Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
+                        Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
                                     //button
                                     "ALLI_NAME_CHANGE_FAILED",
                                     //title
@@ -85,7 +85,7 @@ namespace Game.Controllers.Base
                     CurrentContext["busy"] = 0;
 
                     //notify the user
-                    Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
+                    Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
                                 //button
                                 "ALLI_CREATE_FAILED",
                                 //title
@@ -101,7 +101,7 @@ namespace Game.Controllers.Base
                 // not raised.
                 case "jf":
                     //notify the user
-                    Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
+                    Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
                                 //button
                                 "ALLI_JOIN_FAILED",
                                 //title
@@ -117,7 +117,7 @@ namespace Game.Controllers.Base
                 // outside.
                 case "jr":
                     //notify the user
-                    Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddPopupDialog(
+                    Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddPopupDialog(
                                 //button
                                 "ALLI_REQ_INVITE",
                                 //title
@@ -139,7 +139,7 @@ namespace Game.Controllers.Base
                     CurrentContext["busy"] = 0;
 
                     //notify the user
-                    Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
+                    Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
                                 //button
                                 "ALLI_FAIL_CREATE",
                                 //title
@@ -157,7 +157,7 @@ namespace Game.Controllers.Base
                         this.OnFailedJoin();
 
                     //notify the user
-                    Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
+                    Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
                                 //button
                                 "ALLI_FAIL_JOIN",
                                 //title
@@ -177,7 +177,7 @@ namespace Game.Controllers.Base
                     CurrentContext["busy"] = 0;
 
                     //notify the user
-                    Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
+                    Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
                                 //button
                                 "ALLI_FAIL_LEAVE",
                                 //title
@@ -194,7 +194,7 @@ namespace Game.Controllers.Base
                         this.OnFailedKick();
 
                     //notify the user
-                    Lib.Core.Utils.Singleton<Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
+                    Lib.Core.Utils.Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddErrorPopupDialog(
                                 //button
                                 "ALLI_FAIL_KICK",
                                 //title

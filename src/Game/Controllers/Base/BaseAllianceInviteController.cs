@@ -48,7 +48,7 @@ namespace Game.Controllers.Base
                         OnNewAllianceInvite(this);
 
                     // Observers run before the alliance leaves the requested list.
-                    Lib.Core.Utils.Singleton<Game.Entity.RootView>.Inst.AllianceControl.RemoveFromRequested(mAllianceId);
+                    Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.AllianceControl.RemoveFromRequested(mAllianceId);
 
                     return true;
 

@@ -711,7 +711,7 @@ namespace Game.Controllers.Base
                                     {
                                         int pieces = exists.GetValueOrElse("pieces", 0);
 
-                                        int playerOwnedBlueprintAmount = Game.Utils.BlueprintHelper.GetNumPieces(typePath);
+                                        int playerOwnedBlueprintAmount = global::Game.Utils.BlueprintHelper.GetNumPieces(typePath);
 
                                         // Quantity is first capped at the blueprint's piece count.
                                         // If the player already owns all pieces, it becomes 0 and

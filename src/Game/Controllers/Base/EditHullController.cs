@@ -68,7 +68,7 @@ namespace Game.Controllers.Base
 
 		private List<ConsumableController> mPreviousConsumableControllers;
 
-		private List<Game.Controllers.Interfaces.EquipedComponent> mPreviousPersistentComponents;
+		private List<global::Game.Controllers.Interfaces.EquipedComponent> mPreviousPersistentComponents;
 
 		private Dictionary<string, int> mStartingEquipmentTally;
 		private Dictionary<string, int> mCurrentEquipmentTally;
@@ -169,7 +169,7 @@ namespace Game.Controllers.Base
 			BaseShipController shipController = Controller.FindObj<BaseShipController>(this.CurrentContext.GetValueOrElse("_inherits.Id", "-1"));
 			if (shipController != null)
 			{
-				mPreviousPersistentComponents = new List<Game.Controllers.Interfaces.EquipedComponent >();
+				mPreviousPersistentComponents = new List<global::Game.Controllers.Interfaces.EquipedComponent >();
 				foreach(var c in Equipment)
 				{
 					PersistentComponentController pcc = (c.Component as PersistentComponentController);
@@ -282,7 +282,7 @@ namespace Game.Controllers.Base
 			}
 		}
 
-		protected override void OnComponentEquipped(Game.Controllers.Interfaces.EquipedComponent component)
+		protected override void OnComponentEquipped(global::Game.Controllers.Interfaces.EquipedComponent component)
 		{
 			// Token usage is recounted before the base handler runs.
 			UpdateUsedTokens();

@@ -839,7 +839,7 @@ namespace Game.Controllers.Base
 						if (num > 0)
 						{
 							bool isUnlimited = false;
-							int rem = Game.Utils.GameContextUtils.GetRemainingTillMax(cons, out isUnlimited);
+							int rem = global::Game.Utils.GameContextUtils.GetRemainingTillMax(cons, out isUnlimited);
 							// A content already at its cap adds an error with WillGet 0 and does
 							// not count as claimable.
 							if (rem <= 0)

@@ -195,7 +195,7 @@ namespace Game.Controllers.Base
       }
        
       mCurrentTimer = null;
-      Singleton<Game.UIControllers.GameEventManager>.Inst.RemoveAllNotificationsByType(COST_MODIFIER_TYPE);
+      Singleton<global::Game.UIControllers.GameEventManager>.Inst.RemoveAllNotificationsByType(COST_MODIFIER_TYPE);
     }
   }
 }

@@ -3,7 +3,6 @@ namespace Game.Controllers.Base
     using System.Collections.Generic;
     using Lib.AssetServer.Commands;
     using Lib.Services;
-    using UnityAsync;
     using Game.UI.Screens;
     using Lib;
     using Lib.Core;
@@ -13,7 +12,7 @@ namespace Game.Controllers.Base
     using Lib.Engine.Event;
     using Lib.Engine.GameData;
     using Lib.UI.Screens;
-    using Game.Controllers.Interfaces;
+    using global::Game.Controllers.Interfaces;
     using Game.Model.Enums;
     using Game.Services;
 

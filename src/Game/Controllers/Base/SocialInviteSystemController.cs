@@ -2,7 +2,6 @@ using com.belvora.net.proto;
 using Game.Accounts;
 using Game.Comms.Framework;
 using Game.Entity;
-using JetBrains.Annotations;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;

@@ -1,7 +1,7 @@
 namespace Game.Controllers.Base
 {
 	using Game.UI.UIComponents;
-	using Game.UIControllers.Crafting.Web;
+	using global::Game.UIControllers.Crafting.Web;
 	using System.Collections.Generic;
 	using Lib.Engine.GameData;
 

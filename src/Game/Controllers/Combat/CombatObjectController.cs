@@ -10,7 +10,7 @@ namespace Game.Controllers.Combat
         {
             get { return mController; }
         }
-        public Game.Comms.Combat.IBattleComms Comms
+        public global::Game.Comms.Combat.IBattleComms Comms
         {
             get { return Controller.Comms; }
         }

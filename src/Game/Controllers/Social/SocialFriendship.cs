@@ -1,8 +1,8 @@
 namespace Game.Controllers.Social
 {
-    using Game.Entity;
-    using Game.UIControllers;
-    using Game.Utils;
+    using global::Game.Entity;
+    using global::Game.UIControllers;
+    using global::Game.Utils;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using Lib.Engine.Event;
@@ -16,7 +16,7 @@ namespace Game.Controllers.Social
     /// </summary>
     public class SocialFriendship : Lib.Core.Process.Disposable, IComparable
     {
-        private Game.Controllers.SocialFriendsController mParentController;
+        private global::Game.Controllers.SocialFriendsController mParentController;
         private Lib.Engine.GameData.Context mContext;
         private Lib.Engine.Event.ProgressProcess mTimer;
         private bool mOnline;
@@ -31,7 +31,7 @@ namespace Game.Controllers.Social
         /// The context defaults are written before parsing so bindings never see missing keys, and
         /// the online status request is sent only after parsing because it needs OtherPlayer.
         /// </summary>
-        public SocialFriendship(string id, string data, Game.Controllers.SocialFriendsController parent)
+        public SocialFriendship(string id, string data, global::Game.Controllers.SocialFriendsController parent)
         {
             this.mId = id;
             this.mParentController = parent;
@@ -58,7 +58,7 @@ namespace Game.Controllers.Social
         /// </summary>
         public int CompareTo(object x)
         {
-            Game.Controllers.Social.SocialFriendship friendship = x as Game.Controllers.Social.SocialFriendship;
+            global::Game.Controllers.Social.SocialFriendship friendship = x as global::Game.Controllers.Social.SocialFriendship;
             if (this.IsAccepted == friendship.IsAccepted)
             {
                 if (this.IsOnline == friendship.IsOnline)
@@ -130,7 +130,7 @@ namespace Game.Controllers.Social
             foreach (string str in responseData.PlayerIds)
             {
                 responseData.WriteToContext(str, this.CurrentContext);
-                Game.Utils.PlayerOnlineGameInfo playerInfo = (Game.Utils.PlayerOnlineGameInfo) responseData.GetPlayerInfo(str);
+                global::Game.Utils.PlayerOnlineGameInfo playerInfo = (global::Game.Utils.PlayerOnlineGameInfo) responseData.GetPlayerInfo(str);
                 this.SetOnlineStatus(playerInfo.online);
                 if (this.IsAccepted)
                 {
@@ -264,7 +264,7 @@ namespace Game.Controllers.Social
             return Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append(plId).Append("/").Append(userId).ToString();
         }
 
-        public Game.Controllers.SocialFriendsController ParentController
+        public global::Game.Controllers.SocialFriendsController ParentController
         {
             get
             {

@@ -55,7 +55,7 @@ namespace Game.Entity.Base
         {
             DebugUtils.Assert(controller != null, "Module controller is null");
             mModule = module;
-            InitController((Game.Controllers.ObjectController)controller);
+            InitController((global::Game.Controllers.ObjectController)controller);
 
             Vector2 pos = new Vector2(slotPosition.x, slotPosition.y);
             ModuleParams mparams = module.ModuleParams;
@@ -95,7 +95,7 @@ namespace Game.Entity.Base
             if (mController == null)
                 return;
 
-            if (mController is Game.Controllers.Combat.CombatComponentController)
+            if (mController is global::Game.Controllers.Combat.CombatComponentController)
                 SetDirection((mController as CombatComponentController).Direction);
         }
 

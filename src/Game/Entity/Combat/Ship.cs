@@ -130,9 +130,9 @@ namespace Game.Entity.Combat {
 
     private int mOverloadTimeout = 1;
 
-    protected Game.Params.Combat.ShipParams mShipParams;
+    protected global::Game.Params.Combat.ShipParams mShipParams;
 
-    protected Game.Visual.DamageVolume mDamageVolume = null;
+    protected global::Game.Visual.DamageVolume mDamageVolume = null;
 
     private ShipCombatUI mShipCombatUI;
     private CombatEntityUI mShipUI;
@@ -366,7 +366,7 @@ namespace Game.Entity.Combat {
     public override void Construct(EntityParams p) {
       base.Construct(p);
 
-      mShipParams = p as Game.Params.Combat.ShipParams;
+      mShipParams = p as global::Game.Params.Combat.ShipParams;
       mStrikers = new List<Striker>();
 
       if (Singleton<Gfx>.Inst.QualitySettings.IsAnyTabletPlatform()) {

@@ -3,9 +3,9 @@ using Lib.Engine.Audio;
 using UnityEngine;
 
 namespace Game.Entity.Meta {
-using Game.Controllers.Meta;
-using Game.Controllers.Meta.Sector;
-using Game.Controllers.Meta.World;
+using global::Game.Controllers.Meta;
+using global::Game.Controllers.Meta.Sector;
+using global::Game.Controllers.Meta.World;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
@@ -15,7 +15,7 @@ using Lib.Engine.Graphics.Display2D;
 using Lib.Engine.Graphics.Display3D;
 using Logging = Lib.Core.Logging;
 using Game.Gameplay;
-using Game.Params;
+using global::Game.Params;
 using UnityEngine;
 
 /// <summary>

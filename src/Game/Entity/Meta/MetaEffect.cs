@@ -1,6 +1,6 @@
 namespace Game.Entity.Meta {
 using System.Collections.Generic;
-using Game.Controllers.Meta;
+using global::Game.Controllers.Meta;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;

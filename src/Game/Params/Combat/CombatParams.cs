@@ -12,7 +12,6 @@ using Lib.Core.Utils;
 using Lib.Core.Parsing;
 using com.belvora.net.proto;
 using Lib.Core.Component;
-using NUnit.Framework;
 using Lib.Core.Scenegraph;
 using Game.Com.Info;
 using Game.Com.Enum.Util;

@@ -7,6 +7,9 @@ namespace Game.UIControllers.AccountLinking
 		/// </summary>
 		Normal = 0,
 		NewGame,
-		GooglePlayGames
+		GooglePlayGames,
+		LoginToRemote,
+		CREATE_ACCOUNT = NewGame,
+		LINK_ACCOUNT = Normal
 	}
 }

@@ -1,19 +1,18 @@
 namespace Game.UIControllers.Bookmarks
 {
 	using System.Collections.Generic;
-	using Game.Controllers;
-	using Game.Controllers.Base;
-	using Game.Entity;
-	using Game.UIControllers.Common.MultiStateButton;
-	using Game.Workers.ViewSwitch.Meta;
+	using global::Game.Controllers;
+	using global::Game.Controllers.Base;
+	using global::Game.Entity;
+	using global::Game.UIControllers.Common.MultiStateButton;
+	using global::Game.Workers.ViewSwitch.Meta;
 	using Lib.Core.Process;
 	using Lib.Core.Utils;
 	using Lib.Engine.Components;
 	using Lib.Engine.Components.GUI;
 	using Lib.Engine.GameData;
 	using Lib.Engine.UIManagement;
-	using Ngui.Extensions;
-	using Game.Utils;
+	using global::Game.Utils;
 	using UnityEngine;
 
 	/// <summary>

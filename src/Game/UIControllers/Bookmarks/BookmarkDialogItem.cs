@@ -9,9 +9,9 @@ using Lib.Engine.Components.GUI;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Lib.External.NGUI.Scripts;
-using Ngui.Extensions;
 using Game.Utils;
 using UnityEngine;
+using Game.Workers.ViewSwitch.Meta;
 
 namespace Game.UIControllers.Bookmarks
 {

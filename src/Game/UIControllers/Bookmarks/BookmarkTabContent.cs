@@ -40,7 +40,7 @@ namespace Game.UIControllers.Bookmarks
 
 		protected BookmarkItemController mBookmarkItemController;
 
-		private Game.Entity.RootView.ViewType mCurrentView;
+		private global::Game.Entity.RootView.ViewType mCurrentView;
 
 		/// <summary>
 		/// Starts in bookmark mode, which matches the button states set in Init and the

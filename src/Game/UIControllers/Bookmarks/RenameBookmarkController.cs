@@ -2,10 +2,9 @@ namespace Game.UIControllers.Bookmarks
 {
 	using System;
 	using System.Text;
-	using Ngui.Extensions;
-	using Game.Boot;
-	using Game.Controllers.Base;
-	using Game.Entity;
+	using global::Game.Boot;
+	using global::Game.Controllers.Base;
+	using global::Game.Entity;
 	using global::Game.Utils;
 	using Lib.Engine.GameData;
 	using Lib.Engine.UIManagement;

@@ -1,6 +1,6 @@
 namespace Game.UIControllers.CancelProcessConfirmationDialog
 {
-    using Game.Controllers.Base;
+    using global::Game.Controllers.Base;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using Lib.Engine.Components;

@@ -16,7 +16,6 @@ using Game.UIControllers.Common;
 using Game.UIControllers.Common.BlueprintPopupDialog.Handheld;
 using Game.UIControllers.Common.ResearchPopupDialog.Handheld;
 using Game.Utils;
-using RSG;
 using UnityEngine;
 using Game.Data;
 using Game.EventSystem.NPC.Components;

@@ -51,7 +51,7 @@ namespace Game.UIControllers.CivilWar
                 tableKey = pathTokens[level - 3];
             }
 
-            Game.Controllers.Base.CivilWarController civWarController = Lib.Core.Utils.Singleton<Game.Entity.RootView>.Inst.GetCivilWarById(tableKey);
+            global::Game.Controllers.Base.CivilWarController civWarController = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.GetCivilWarById(tableKey);
             // With no matching event, "eventActive" is left as it was.
             if (civWarController != null)
             {

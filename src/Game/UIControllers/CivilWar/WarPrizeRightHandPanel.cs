@@ -1,8 +1,8 @@
 namespace Game.UIControllers.CivilWar
 {
     using System.Collections.Generic;
-    using Game.Controllers.Base;
-    using Game.Entity;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
     using Lib.Core.Utils;
     using Lib.Engine.Analytics;
     using Lib.Engine.Components;

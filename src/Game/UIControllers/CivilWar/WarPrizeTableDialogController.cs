@@ -2,8 +2,8 @@ namespace Game.UIControllers.CivilWar
 {
     using System;
     using System.Collections.Generic;
-    using Game.Controllers.Base;
-    using Game.Entity;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
     using Lib.Core;
     using Lib.Core.Process;
     using Lib.Core.Utils;

@@ -166,7 +166,7 @@ namespace Game.UIControllers.Common
 
         private void OnHullSelectorPopupDialogLoaded(GameObject obj)
         {
-            Game.UIControllers.Common.HullSelectorPopupDialog.Handheld.HandheldHullSelectorPopupDialog hullSelector = obj.GetComponent<Game.UIControllers.Common.HullSelectorPopupDialog.Handheld.HandheldHullSelectorPopupDialog>();
+            global::Game.UIControllers.Common.HullSelectorPopupDialog.Handheld.HandheldHullSelectorPopupDialog hullSelector = obj.GetComponent<global::Game.UIControllers.Common.HullSelectorPopupDialog.Handheld.HandheldHullSelectorPopupDialog>();
             if (hullSelector != null)
             {
                 hullSelector.Init(mBaseShipController, true);

@@ -11,7 +11,7 @@ namespace Game.UIControllers.Common
     {
         public ContextPathComponent PathComponent;
         public ContextLabelComponent LabelComponent;
-        public MultiStateButton Button;
+        public MultiStateButton.MultiStateButton Button;
 
         /// <summary>
         /// Forwards the enabled state straight to the button.

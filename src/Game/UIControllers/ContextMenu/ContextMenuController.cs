@@ -4,20 +4,20 @@ namespace Game.UIControllers.ContextMenu
     using System.Collections.Generic;
     using System.Text;
     using System.Text.RegularExpressions;
-    using Game.Controllers;
-    using Game.Controllers.Base;
-    using Game.Controllers.Common;
-    using Game.Controllers.Fleet;
-    using Game.Controllers.Managers;
-    using Game.Controllers.Meta;
-    using Game.Controllers.Meta.Planet;
-    using Game.Controllers.Meta.Sector;
-    using Game.Controllers.Module;
-    using Game.Entity;
-    using Game.Params.UI;
-    using Game.UIControllers.Common.MultiStateButton;
-    using Game.UIControllers.ContextMenu.Components;
-    using Game.Utils;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Base;
+    using global::Game.Controllers.Common;
+    using global::Game.Controllers.Fleet;
+    using global::Game.Controllers.Managers;
+    using global::Game.Controllers.Meta;
+    using global::Game.Controllers.Meta.Planet;
+    using global::Game.Controllers.Meta.Sector;
+    using global::Game.Controllers.Module;
+    using global::Game.Entity;
+    using global::Game.Params.UI;
+    using global::Game.UIControllers.Common.MultiStateButton;
+    using global::Game.UIControllers.ContextMenu.Components;
+    using global::Game.Utils;
     using Lib.Core.Utils;
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Game.UIControllers.CustomerSupport
 {
 using Data;
-using Game.Entity;
+using global::Game.Entity;
 using Lib.Core.Logging;
 using Lib.Core.Logging.Targets;
 using Lib.Engine.GameData;

@@ -1,8 +1,8 @@
 namespace Game.UIControllers.CustomerSupport
 {
 using Data;
-using Game.Descriptor.Framework;
-using Game.Entity;
+using global::Game.Descriptor.Framework;
+using global::Game.Entity;
 using Lib.Core.Process;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;

@@ -1,4 +1,5 @@
 using Game.Controllers.Base;
+using Game.Entity;
 using Game.UIControllers.Common.ScrollingCardDialog;
 using Game.UIControllers.EventChooseFaction;
 using Game.UIControllers.Event.InitData;
@@ -76,7 +77,7 @@ namespace Game.UIControllers.Event
             base.Close();
 
             // Child popups opened from this dialog are closed together with it.
-            Singleton<UIManager> singleton = Singleton<UIManager>.Inst;
+            UIManager singleton = Singleton<UIManager>.Inst;
             singleton.CloseDialogWithTag("EventInfoPopup");
             singleton.CloseDialogWithTag("EventSelectFaction");
         }

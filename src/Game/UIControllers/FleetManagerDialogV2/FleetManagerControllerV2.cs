@@ -137,7 +137,7 @@ namespace Game.UIControllers.FleetManagerDialogV2
             IsDismissable = true;
         }
 
-        private void HandleOnTabDoubleClicked(Tab.Tab selectedTab)
+        private void HandleOnTabDoubleClicked(global::Game.UIControllers.Common.Tab.Tab selectedTab)
         {
             if (selectedTab is FleetSlotV2)
             {

@@ -25,7 +25,6 @@ using Lib.Engine.UIManagement;
 using Game.Script;
 using Lib.Engine.GameData.ModelAttributes;
 using Object = UnityEngine.Object;
-using Vectrosity;
 
 namespace Game.UIControllers.FleetTabs
 {

@@ -1,7 +1,7 @@
 namespace Game.UIControllers.GenericInputStringPopup
 {
-    using Game.UIControllers.Common;
-    using Game.UIControllers.GenericInputStringPopup.InitData;
+    using global::Game.UIControllers.Common;
+    using global::Game.UIControllers.GenericInputStringPopup.InitData;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using Lib.Engine.GameData;

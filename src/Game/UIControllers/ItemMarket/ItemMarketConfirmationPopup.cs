@@ -123,7 +123,7 @@ namespace Game.UIControllers.ItemMarket
 
     public void OnAgreeClicked()
     {
-      ItemMarketController controller = Singleton<Game.Entity.RootView>.Inst.BaseControl.ItemMarket;
+      ItemMarketController controller = Singleton<global::Game.Entity.RootView>.Inst.BaseControl.ItemMarket;
       if (Disposable.IsAlive(controller) && !string.IsNullOrEmpty(mItemId))
       {
         // A purchase is requested only if the controller is alive and an item id is set; the popup

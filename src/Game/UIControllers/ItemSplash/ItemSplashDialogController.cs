@@ -56,7 +56,7 @@ namespace Game.UIControllers.ItemSplash
 			// starts the reveal half a second after Init.
 			mNextUpdateTime = m_BarAnimationDelayTime;
 
-			FxObject bgEffect = Lib.Core.Utils.Singleton<Game.Entity.RootView>.Inst.CurrentView.PlayUIEffect(m_BarAnimationUrl, m_BarAnimationAnchor);
+			FxObject bgEffect = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.CurrentView.PlayUIEffect(m_BarAnimationUrl, m_BarAnimationAnchor);
 
 			if (bgEffect != null)
 			{
@@ -228,7 +228,7 @@ namespace Game.UIControllers.ItemSplash
 		private UISprite[] m_AnimatedItemBackings;
 
 		[SerializeField]
-		private Game.UIController.MysteryBox.RarityAnimation m_ItemAnimation;
+		private global::Game.UIController.MysteryBox.RarityAnimation m_ItemAnimation;
 
 		[SerializeField]
 		private GameObject m_QuantityRoot;

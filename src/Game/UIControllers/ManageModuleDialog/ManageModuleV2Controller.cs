@@ -47,13 +47,13 @@ namespace Game.UIControllers.ManageModuleDialog
         /// The get resources dialog navigation for this scene
         /// </summary>
         [SerializeField]
-        protected Game.UIControllers.Common.GetResourcesComponent.GetResourcesComponent mGetResourcesComponent;
+        protected global::Game.UIControllers.Common.GetResourcesComponent.GetResourcesComponent mGetResourcesComponent;
 
         /// <summary>
         /// A reference to all the build buttons in the scene, used to disable when module hasn't changed
         /// </summary>
         [SerializeField]
-        protected Game.UIControllers.Common.MultiStateButton.MultiStateButton[] mBuildButtons;
+        protected global::Game.UIControllers.Common.MultiStateButton.MultiStateButton[] mBuildButtons;
 
         /// <summary>
         /// A context binder to listen for chagnes in the current layout

@@ -1,10 +1,10 @@
 namespace Game.UIControllers.ModuleCTA
 {
-    using Game.Controllers.Base;
-    using Game.Entity;
-    using Game.Entity.Base;
-    using Game.UIControllers.Breadcrumb.InitData;
-    using Game.Utils;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
+    using global::Game.Entity.Base;
+    using global::Game.UIControllers.Breadcrumb.InitData;
+    using global::Game.Utils;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using Lib.Engine.Graphics;

@@ -4,6 +4,7 @@ using Lib.Engine.Components;
 using Lib.Engine.Localization;
 using Lib.Engine.UIManagement;
 using Game.Controllers.Base;
+using Game.Entity;
 using Game.Entity.Base;
 using Game.UIControllers.ModuleCTA.InitData;
 using Game.Utils;

@@ -314,7 +314,7 @@ namespace Game.UIControllers.MultiStoreMenu
                     Singleton<GameEventManager>.Inst.OpenBuyCoinsDialog(string.Empty, false, false);
                     break;
                 case "Blueprints":
-                    Singleton<UIManager>.Inst.QueueDialog(new DynamicBlueprintsDialog.BlueprintsInitData());
+                    Singleton<UIManager>.Inst.QueueDialog(new Blueprints.DynamicBlueprintsDialog.BlueprintsInitData());
                     break;
                 case "ItemMarket":
                     Singleton<UIManager>.Inst.QueueDialog(new ItemMarketInitData

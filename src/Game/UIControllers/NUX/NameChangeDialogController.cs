@@ -392,8 +392,8 @@ namespace Game.UIControllers.NUX {
 		[SerializeField] public TweenAlpha VisibleTweener = null;
 		[SerializeField] public UILabel ErrorLable = null;
 
-		[SerializeField] public Game.UIControllers.Common.MultiStateButton.MultiStateButton AcceptButton = null;	
-		[SerializeField] public Game.UIControllers.Common.MultiStateButton.MultiStateButton ValidateButton = null;		
+		[SerializeField] public global::Game.UIControllers.Common.MultiStateButton.MultiStateButton AcceptButton = null;	
+		[SerializeField] public global::Game.UIControllers.Common.MultiStateButton.MultiStateButton ValidateButton = null;		
 		
 		[SerializeField] public NameInputFeedback NameFeedback = null;
 		

@@ -21,7 +21,7 @@ namespace Game.UIControllers.ShipFactoryDialog
 
     using Common.MultiStateButton;
 
-    using Game.UIControllers.ShipFactoryDialog.InitData;
+    using global::Game.UIControllers.ShipFactoryDialog.InitData;
 
     // this controller is used for the ship build / refit dialog
     // data contexts for the dialog are stored within the ship controller and bound to the dialog

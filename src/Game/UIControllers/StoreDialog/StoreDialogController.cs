@@ -1,9 +1,9 @@
 namespace Game.UIControllers.StoreDialog
 {
     using Engine.UIManagement;
-    using Game.Controllers.Base;
-    using Game.Entity;
-    using Game.UIControllers.Common.Tab;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
+    using global::Game.UIControllers.Common.Tab;
     using Lib.Core.Utils;
     using Lib.Engine.UIManagement;
     using UnityEngine;

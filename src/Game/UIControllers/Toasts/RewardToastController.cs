@@ -264,7 +264,7 @@ namespace Game.UIControllers.Toasts
       }
     }
 
-    public void AddBlueprintReward(string item, int number, Game.Controllers.Base.BlueprintController controller)
+    public void AddBlueprintReward(string item, int number, global::Game.Controllers.Base.BlueprintController controller)
     {
       // Without a live controller, the blueprint is shown as a plain item reward when a name and a
       // positive count are given.
@@ -345,7 +345,7 @@ namespace Game.UIControllers.Toasts
 
       if (tr != null)
       {
-        Game.Controllers.Base.DestroyCargoEventController controller = Game.Controllers.Base.DestroyCargoEventController.GetControllerForId(eventId);
+        global::Game.Controllers.Base.DestroyCargoEventController controller = global::Game.Controllers.Base.DestroyCargoEventController.GetControllerForId(eventId);
 
         if (controller != null)
         {

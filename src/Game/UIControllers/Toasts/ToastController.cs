@@ -2,7 +2,7 @@ namespace Game.UIControllers.Toasts
 {
   using System;
   using System.Collections.Generic;
-  using Game.Entity;
+  using global::Game.Entity;
   using Lib.Core;
   using Lib.Core.Components;
   using Lib.Core.Utils;

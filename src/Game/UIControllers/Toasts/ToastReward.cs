@@ -9,7 +9,7 @@ namespace Game.UIControllers.Toasts
   using Lib.Engine.Components;
   using Lib.Engine.GameData;
   using Lib.Material;
-  using Game.UIControllers.FleetFormation.Components;
+  using global::Game.UIControllers.FleetFormation.Components;
 
   using UnityEngine;
 

@@ -115,7 +115,7 @@ namespace Game.UIControllers.Tooltip
             if (mShowingTooltip != show)
             {               
                 // A held controller is reused so clearing targets the same tooltip that was shown.
-                TooltipUIController tooltip = mTooltip != null ? mTooltip : Singleton<Game.Entity.RootView>.Inst.Tooltip;
+                TooltipUIController tooltip = mTooltip != null ? mTooltip : Singleton<global::Game.Entity.RootView>.Inst.Tooltip;
                 if (tooltip == null)
                 {
                     return;

@@ -14,9 +14,9 @@ namespace Game.UIControllers.WhatsNew
 {
 	using Logger = global::Lib.Core.Logging.Logger;
 	using Log = global::Lib.Core.Logging.Log;
-	using Game.Controllers.Base;
-	using Game.UIControllers.Common.MultiStateButton;
-	using Game.Descriptor.Framework;
+	using global::Game.Controllers.Base;
+	using global::Game.UIControllers.Common.MultiStateButton;
+	using global::Game.Descriptor.Framework;
 
 	public struct WhatsNewImageLoaderResponse
 	{

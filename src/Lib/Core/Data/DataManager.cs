@@ -16,7 +16,6 @@ using DebugUtils = Lib.Core.Utils.DebugUtils;
 using Game;
 using TimeManager = Lib.Core.Utils.TimeManager;
 using Services = Lib.Core.Utils.Services;
-using Mem = Lib.Core.Serialization.Mem;
 using Reader = Lib.Core.Serialization.Reader;
 
 namespace Lib.Core.Data

@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using Lib.Core.Data;
 using Lib.Core.Math;
-using Lib.Core.Text;
 
 namespace Lib.Core.Data
 {
@@ -43,6 +42,10 @@ namespace Lib.Core.Data
 		List<int> SerializeBasicList(List<int> list);
 		List<float> SerializeBasicList(List<float> list);
 		List<string> SerializeBasicList(List<string> list);
+		/// <summary>
+		/// The same for a list whose element type is named at the call: int, float, string or Vector4.
+		/// </summary>
+		List<T> SerializeBasicList<T>(List<T> list);
 
 		//complex type interface
 		ISerializable SerializeClass(ISerializable obj);

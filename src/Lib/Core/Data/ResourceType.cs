@@ -6,6 +6,10 @@ namespace Lib.Core.Data
 		/// None is 0, the default value of an unset field.
 		/// </summary>
 		None,
+		/// <summary>
+		/// The type of a url whose extension GetResourceType does not know; the same value as None.
+		/// </summary>
+		Unknown = None,
 		Image,
 		Text,
 		Prefab,

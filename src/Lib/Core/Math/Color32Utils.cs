@@ -44,7 +44,7 @@ namespace Lib.Core.Math
 		/// Expects six hex digits in RRGGBB order, for example "FF8000" gives 255, 128, 0. Alpha
 		/// always stays 255 from White, and bad text throws FormatException.
 		/// </summary>
-		public static Color32 ToColor32(string hexColorString)
+		public static Color32 ToColor32(this string hexColorString)
 		{
 			Color32 color = Color32Utils.White;
 			

@@ -6,6 +6,11 @@ namespace Lib.Core.Utils
     public static class ArrayUtils
     {
         /// <summary>
+        /// Separator array for string.Split on ':', shared so callers don't allocate one each time.
+        /// </summary>
+        public static readonly char[] SingletonColon = new char[] { ':' };
+
+        /// <summary>
         /// Joins the arrays.
         /// </summary>
         /// <returns>The arrays.</returns>

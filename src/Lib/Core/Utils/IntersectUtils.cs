@@ -527,6 +527,53 @@ namespace Lib.Core.Utils
 
 
         /// <summary>
+        /// Direction from the arc centre to a circular target, kept inside the arc: a direction
+        /// outside the cone is snapped to the nearer edge. Returns the cosine between arc.dir and
+        /// fireDir, or 2 when the target does not overlap the arc or the snapped edge misses it.
+        /// </summary>
+        public static float GetFireDir( float targetx, float targety, float targetRad, Game.Utils.FireArc arc, out Vector2 fireDir )
+        {
+            fireDir.x = targetx - arc.x;
+            fireDir.y = targety - arc.y;
+            // A target on the arc centre has no direction of its own, so the arc's facing is used.
+            float dist = Mathf.Sqrt( fireDir.x * fireDir.x + fireDir.y * fireDir.y );
+            if( dist < 1.0f )
+            {
+                fireDir.x = arc.dirx;
+                fireDir.y = arc.diry;
+            }
+            else
+            {
+                fireDir.x /= dist;
+                fireDir.y /= dist;
+            }
+
+            if( !CircleIntersectArc( targetx, targety, targetRad, arc ) )
+                return 2.0f;
+
+            float fireCos = FixFireDir( arc, fireDir );
+            if( fireCos < -1.5f )
+                return 2.0f;
+
+            if( arc.cosa > -0.999f && arc.dirx * fireDir.x + arc.diry * fireDir.y < arc.cosa )
+            {
+                // Same choice as FixFireDir: the edge closer in angle.
+                float l1 = arc.leftEdgeX * fireDir.x + arc.leftEdgeY * fireDir.y;
+                float l2 = arc.rightEdgeX * fireDir.x + arc.rightEdgeY * fireDir.y;
+                fireDir.x = l1 > l2 ? arc.leftEdgeX : arc.rightEdgeX;
+                fireDir.y = l1 > l2 ? arc.leftEdgeY : arc.rightEdgeY;
+
+                // The edge ray from min to max range (plus the owner's size) must reach the target.
+                float startx = arc.x + fireDir.x * arc.minRange;
+                float starty = arc.y + fireDir.y * arc.minRange;
+                float len = arc.maxRange + arc.ownerRadius - arc.minRange;
+                if( LineCircleIntersect( startx, starty, fireDir.x * len, fireDir.y * len, targetx, targety, targetRad ) == 0 )
+                    return 2.0f;
+            }
+            return fireCos;
+        }
+
+        /// <summary>
         /// Cosine between arc.dir and fireDir. A direction outside the cone is first snapped to the
         /// nearer edge, and -2 is returned if even that edge falls outside. The snapped vector is a
         /// local copy; only the cosine is returned.

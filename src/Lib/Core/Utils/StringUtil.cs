@@ -16,6 +16,9 @@ using Mathf = UnityEngine.Mathf;
 
 namespace Lib.Core.Utils
 {
+    // Inside Lib.Core the name Math means the namespace Lib.Core.Math.
+    using Math = System.Math;
+
     public static class StringUtil
     {
         // Constants
@@ -122,6 +125,14 @@ namespace Lib.Core.Utils
             }
             // Trim First Character from string (generally ',')
             return values[1].Substring(1);
+        }
+
+        /// <summary>
+        /// string.Format with the invariant culture, so numbers read the same on every device.
+        /// </summary>
+        public static string FormatInvariant(string format, params object[] args)
+        {
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args);
         }
 
         /// <summary>

@@ -2,10 +2,8 @@ using System;
 using UnityEngine;
 using System.Text.RegularExpressions;
 using Lib.Core.Profile;
-using Lib.Core.Extension;
 using Lib.Core.Utils;
 using Lib.Engine.Analytics;
-using Lib.Engine.GameStates;
 using MiniJson = MiniJSON.Json;
 
 namespace Lib.Core.Utils

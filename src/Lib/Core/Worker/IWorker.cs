@@ -12,6 +12,10 @@ namespace Lib.Core.Worker
 		/// until it returns Completed or Failed.
 		/// </summary>
 		Running,
+		/// <summary>
+		/// Another name for Running.
+		/// </summary>
+		InProgress = Running,
 		Completed,
 		Failed
 	}

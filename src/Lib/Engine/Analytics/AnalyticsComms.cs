@@ -1,9 +1,7 @@
 using System;
 using Lib.Core.Process;
-using Lib.Core.Services;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
-using Lib.Engine.GameStates;
 
 namespace Lib.Engine.Analytics
 {

@@ -1,36 +1,24 @@
 using Game.Data;
 
 
-using Game.Tables;
-using Game.Desc;
 using Game.Params;
 using Game.Descriptor;
 using Game.Data;
 using Game.Data.GameState;
-using Game.Desc.Bounty;
 using Lib.Core.Data;
 using UnityEngine;
 using Lib.Core.Logging;
-using Lib.Engine.GUI;
 using UnityEngine;
-using Foundation.Controller;
-using Game.Comms.MessageOut;
 using Game.Data;
 using Game.Data.GameState;
-using Game.Data.GameActionQueue;
 using Game.Descriptor;
 using Lib.Core.Data;
 using Lib.Core.Process;
-using Lib.Core.Events;
 using Game.Comms;
-using Game.Desc;
 
-using Game.Desc.Desc;
 using Game.UIControllers;
-using Lib.Core.Events;
 using UnityEngine;
 using Game.Data;
-using Game.Comms.MessageOut;
 using Lib.Engine.Event;
 using Lib.Core.Data;
 using Lib.Core.Logging;
@@ -41,7 +29,6 @@ using Lib.Engine.GameData;
 
 
 using Lib.Core.Logging;
-using Lib.Engine.GUI;
 using Game.Data;
 using Game.Data;
 using Lib.Engine.Event;

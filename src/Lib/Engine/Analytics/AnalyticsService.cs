@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Lib.Core.Utils;
 using MiniJson = MiniJSON.Json;
-using Lib.Core.Extension;
 using Lib.Core.Logging;
-using Lib.Engine.GameStates;
 using Lib.Engine.Graphics;
 using Game;
 

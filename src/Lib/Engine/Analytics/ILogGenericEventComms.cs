@@ -1,5 +1,4 @@
 using System;
-using Game.Desc;
 
 using Lib.Core.Data;
 using Game.Data.GameState;
@@ -8,7 +7,6 @@ using Game.Data.GameState;
 using Lib.Core.Worker;
 using Lib.Core.Data;
 using Lib.Engine.Event;
-using Lib.Core.Events;
 
 namespace Lib.Engine.Analytics
 {

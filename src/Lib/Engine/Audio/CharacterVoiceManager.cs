@@ -6,7 +6,6 @@ using Lib.Core.Logging;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Components;
-using Lib.Core.Input;
 
 using Lib.Engine.Params;
 using Lib.Engine.Event;

@@ -9,9 +9,6 @@ using Lib.Core.Logging;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Components;
-using Lib.Core.Input;
-using Lib.Core.Text;
-using Lib.Core.Time;
 
 using Lib.Engine.Params;
 

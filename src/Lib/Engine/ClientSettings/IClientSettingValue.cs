@@ -1,13 +1,10 @@
 using System;
 using Game.Comms;
-using Game.Desc;
-using Lib.Core.Events;
 using Game.Data;
 using Game.Data.GameState;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Engine.GameData;
-using Lib.Engine.GUI;
 
 namespace Lib.Engine.ClientSettings {
 	/// <summary>

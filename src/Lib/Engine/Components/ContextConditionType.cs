@@ -1,4 +1,3 @@
-using Lib.Core.Events;
 
 namespace Lib.Engine.Components
 {

@@ -5,6 +5,7 @@ namespace Lib.Engine.Components
 	using Lib.Engine.GameData;
 
 	using System.Text;
+	using UnityEngine;
 
 	/// <summary>
 	/// Evaluates the conditions in order and applies the value of the first one that matches, or

@@ -1,10 +1,8 @@
 using Lib.Core;
 using Lib.Core.Logging;
-using Lib.Core.Messaging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using UnityEngine;
-using LevelComponent = Lib.Engine.Components.LevelComponent;
 
 namespace Lib.Engine.Components
 {

@@ -1,9 +1,7 @@
 using Lib.Core;
-using Lib.Core.Messaging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using UnityEngine;
-using LevelComponent = Lib.Engine.Components.LevelComponent;
 using Lib.Core.Logging;
 
 namespace Lib.Engine.Components

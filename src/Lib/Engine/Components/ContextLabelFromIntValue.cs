@@ -1,5 +1,4 @@
 using System.Text;
-using Lib.Core.Messaging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using UnityEngine;

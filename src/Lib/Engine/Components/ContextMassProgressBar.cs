@@ -2,7 +2,6 @@ using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Engine.Systems;
 using ReadOnlyContext = Lib.Engine.GameData.Context;
 
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Lib.Core.Math;
-using Lib.Engine.GUI;
 
 namespace Lib.Engine.Event {
 

@@ -5,7 +5,6 @@ using System.Text;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
-using Lib.Core.Messaging;
 using Lib.Engine;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Graphics;
@@ -13,13 +12,14 @@ using Lib.Engine.GameData;
 using Lib.Engine.Entity;
 using Game.Entity;
 using UnityEngine;
-using VcProto.Common;
 
 using U3dQuaternion = UnityEngine.Quaternion;
 using U3dColor = UnityEngine.Color;
 
 namespace Lib.Engine.Event
 {
+	using Event = UnityEngine.Event;
+
 	public class InputManager : Singleton<InputManager>
 	{
 		#region Temp Fix!
@@ -125,6 +125,105 @@ namespace Lib.Engine.Event
 			None,
 			Active,
 			End
+		}
+
+		/// <summary>
+		/// The action ids that the control schemes of GameInputMap raise and that entities, views
+		/// and dialogs test for in OnInputChanged.
+		/// </summary>
+		public enum GameInputAction
+		{
+			SelectFleetTab = 0,
+			Deactivate = 1,
+			CombatDrag = 2,
+			Drag = 3,
+			SelectBegin = 4,
+			SelectEnd = 5,
+			Select = 6,
+			SecAltSec = 7,
+			GoBack = 8,
+			AltSelect = 9,
+			CtrlSelect = 10,
+			DoubleTapFleetTab = 11,
+			MoveCameraLeft = 12,
+			MoveCameraRight = 13,
+			MoveCameraUp = 14,
+			MoveCameraDown = 15,
+			ToggleSelectAll = 16,
+			SelectGroup = 17,
+			SetSelectionAsGroup = 18,
+			AddSelectionToGroup = 19,
+			ShiftGroupSelectionLeft = 20,
+			ShiftGroupSelectionRight = 21,
+			ContextMenuAttack = 22,
+			ContextMenuDefend = 23,
+			SetPrimaryTarget = 24,
+			SetSecondaryTarget = 25,
+			ClearTarget = 26,
+			ShiftSecondaryDrag = 27,
+			Activate = 28,
+			RightLongHold = 29,
+			RightVertLockCamera = 30,
+			RightHorizLockCamera = 31,
+			RightVertLockCameraSwipe = 32,
+			RightHorizLockCameraSwipe = 33,
+			ContextMenuMergeFleets = 34,
+			ContextMenuPatrol = 35,
+			ContextMenuMove = 36,
+			TertiaryTrigger = 37,
+			PickUpModule = 38,
+			PickUpModuleTouch = 39,
+			DragModule = 40,
+			RotateModuleLeft = 41,
+			RotateModuleRight = 42,
+			DropModule = 43,
+			InstantEquipItem = 44,
+			CancelShowInfo = 45,
+			CancelInstantEquip = 46,
+			LassoEnd = 47,
+			SelectDragRect = 48,
+			SelectDragRectUpdate = 49,
+			MoveShips = 50,
+			StrafeShips = 51,
+			MoveShipsDynamicStrafe = 52,
+			MoveAndSetEndRotation = 53,
+			CancelAction = 54,
+			SecondaryDragStart = 55,
+			MultiObjectSelect = 56,
+			ShiftSecondaryDragStart = 57,
+			ContextMenuButton1 = 58,
+			ContextMenuButton2 = 59,
+			ContextMenuButton3 = 60,
+			ContextMenuButton4 = 61,
+			Pan = 62,
+			Zoom = 63,
+			ZoomMin = 64,
+			ZoomMax = 65,
+			ZoomMinKey = 66,
+			ZoomMaxKey = 67,
+			SecondaryDrag = 68,
+			OpenBookmarkTab = 69,
+			ResourceScan = 70,
+			QuitGame = 71,
+		}
+
+		/// <summary>
+		/// The action values the dispatch itself tests for.
+		/// </summary>
+		public static class Action
+		{
+			/// <summary>GetNextValidAction's answer when no key map matches.</summary>
+			public const int ACTION_INVALID = -1;
+			public const int ACTION_KEY_ESCAPE = (int)GameInputAction.GoBack;
+		}
+
+		/// <summary>
+		/// Device-neutral names for two of the actions.
+		/// </summary>
+		public enum InputCommandType
+		{
+			MOUSE_MOVE = (int)GameInputAction.Pan,
+			GAMEPAD_BACK = (int)GameInputAction.GoBack,
 		}
 		public NGUI_STATE NGUIInput
 		{

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Lib.Core.Utils;
 using Lib.Core.Data;
-using Lib.Core.Serial;
 using Lib.Core.Logging;
 
 namespace Lib.Engine.GameData

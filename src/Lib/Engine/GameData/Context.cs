@@ -5,7 +5,6 @@ using UnityEngine;
 using System.Text;
 using Lib.Core;
 using Lib.Core.Logging;
-using Lib.Core.UI;
 using Lib.Core.Utils;
 
 namespace Lib.Engine.GameData
@@ -299,6 +298,55 @@ namespace Lib.Engine.GameData
 			return WriteLookupGetData(key, newNode);
 		}
 
+		public T Get<T>(string key) where T : Context
+		{
+			return Get(key) as T;
+		}
+
+		public T Get<T>(string key, Func<T> newNode) where T : Context
+		{
+			return Get(key, () => newNode()) as T;
+		}
+
+		/// <summary>
+		/// Writes each key of this context on its own line after the prefix; a child context follows
+		/// its key one indent further in. A context met a second time, as through a redirect, is
+		/// not written again.
+		/// </summary>
+		public StringBuilder GetDebugString(StringBuilder builder, string indent, string prefix = "", HashSet<Context> written = null)
+		{
+			if (written == null)
+			{
+				written = new HashSet<Context>();
+			}
+			if (!written.Add(this))
+			{
+				builder.Append(prefix).Append("(written above)").AppendLine();
+				return builder;
+			}
+			IEnumerable<string> keys = Keys;
+			if (keys == null)
+			{
+				return builder;
+			}
+			foreach (string key in keys)
+			{
+				object value = GetRawValue(key);
+				Context child = value as Context;
+				builder.Append(prefix).Append(key);
+				if (child != null)
+				{
+					builder.Append(':').AppendLine();
+					child.GetDebugString(builder, indent, prefix + indent, written);
+				}
+				else
+				{
+					builder.Append(" = ").Append(value).AppendLine();
+				}
+			}
+			return builder;
+		}
+
 		public Context Get(IEnumerable<string> keys)
 		{
 			return WriteLookupGetData(keys);
@@ -405,6 +453,14 @@ namespace Lib.Engine.GameData
 		/// Mirrors the template walk in Process, but only registers binds and never builds text. A
 		/// parentContext of null means Root.
 		/// </summary>
+		/// <summary>
+		/// Adds the binds of value for bind to binds, starting at the top recursion level.
+		/// </summary>
+		public static void SetContextBindsInternal(IBindable bind, Context parentContext, string contextPath, string value, List<IBind> binds)
+		{
+			SetContextBindsInternal(bind, parentContext, contextPath, value, binds, 0);
+		}
+
 		protected static void SetContextBindsInternal(IBindable bind, Context parentContext, string contextPath, string value, List<IBind> binds, int recurseDepth)
 		{
 			if (recurseDepth > PROCESS_RECURSE_MAX)

@@ -198,6 +198,28 @@ namespace Lib.Engine.GameData
             return TryGetValue(key, out value) ? value : orElse;
         }
 
+        public T GetValueOrElse<T>(string key, T orElse)
+        {
+            T value;
+            return TryGetValue(key, out value) ? value : orElse;
+        }
+
+        /// <summary>
+        /// Typed form of the int, float and string lookups; any other type is read as the raw
+        /// value and found only when it has that type.
+        /// </summary>
+        public bool TryGetValue<T>(string key, out T value)
+        {
+            object result;
+            bool found;
+            if (typeof(T) == typeof(int)) { int v; found = TryGetValue(key, out v); result = v; }
+            else if (typeof(T) == typeof(float)) { float v; found = TryGetValue(key, out v); result = v; }
+            else if (typeof(T) == typeof(string)) { string v; found = TryGetValue(key, out v); result = v; }
+            else { result = GetRawValue(key); found = result is T; }
+            value = result is T ? (T)result : default(T);
+            return found;
+        }
+
         public string GetNonEmptyStringOrElse(string key, string orElse)
         {
             string value;

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using Lib.Core.Audio;
 using Lib.Core.Data;
 using Lib.Core.Logging;
-using Lib.Core.Serial;
 using Lib.Core.Utils;
 
 namespace Lib.Engine.GameData

@@ -1,6 +1,5 @@
 using Lib.Core.Logging;
 using Lib.Core.Data;
-using Lib.Core.Serial;
 
 namespace Lib.Engine.GameData
 {

@@ -1,7 +1,6 @@
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Core.Data;
-using Lib.Core.Serial;
 using Lib.Core.Logging;
 
 namespace Lib.Engine.GameData

@@ -49,6 +49,8 @@ namespace Lib.Engine.Graphics
             Lerp = 1,
             Add = 2,
             Max = 3,
+            Additive = Add,
+            Default = Lerp,
         }
 
         /// <summary>
@@ -178,7 +180,7 @@ namespace Lib.Engine.Graphics
 
         private void SetFullscreenEnabled(bool enabled)
         {
-            Debug.Log("Gfx.SetFullscreenEnabled, Current State:" + Screen.fullScreen + ". Setting to:" + enabled);
+            UnityEngine.Debug.Log("Gfx.SetFullscreenEnabled, Current State:" + Screen.fullScreen + ". Setting to:" + enabled);
 
             if (Screen.fullScreen == enabled)
             {
@@ -187,12 +189,12 @@ namespace Lib.Engine.Graphics
 
             if (enabled == false)
             {
-                Debug.Log("Gfx.SetFullscreenEnabled, switching to windowed mode");
+                UnityEngine.Debug.Log("Gfx.SetFullscreenEnabled, switching to windowed mode");
                 Screen.fullScreen = false;
             }
             else
             {
-                Debug.Log("Gfx.SetFullscreenEnabled, switching to fullscreen mode, res: " + Screen.currentResolution.width + " x " + Screen.currentResolution.height);
+                UnityEngine.Debug.Log("Gfx.SetFullscreenEnabled, switching to fullscreen mode, res: " + Screen.currentResolution.width + " x " + Screen.currentResolution.height);
                 Screen.SetResolution(Screen.currentResolution.width, Screen.currentResolution.height, true);
             }
         }

@@ -25,6 +25,14 @@ namespace Lib.Engine.Graphics
 			}
 		}
 
+		/// <summary>
+		/// The curve names as the effect params hold them.
+		/// </summary>
+		public static class Type
+		{
+			public const Engine.Params.ParametricCurvesParams.CurveName None = Engine.Params.ParametricCurvesParams.CurveName.None;
+		}
+
 		private Data[] Values = new Data[Enum.GetNames(typeof(Engine.Params.ParametricCurvesParams.CurveName)).Length];
 
 		public GfxParametricCurves()

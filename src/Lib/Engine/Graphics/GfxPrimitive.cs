@@ -3,7 +3,6 @@ using Lib.Core.Process;
 using System.Diagnostics;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
-using Lib.Core.Resource;
 
 namespace Lib.Engine.Graphics
 {

@@ -2,20 +2,14 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using Lib.Core.Action;
-using Lib.Core.Evt;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Segment;
 using Lib.Core.Utils;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics.Display3D;
 using Lib.Engine.Graphics.Fx;
 using Lib.Engine.Graphics.Keyframer;
-using Lib.Engine.Graphics.Vfx;
 using Lib.Engine.Params;
-using Lib.Facade.Event;
-using GUI = Lib.Engine.Graphics.GUI;
 using Logger = Lib.Core.Logging.Logger;
 
 namespace Lib.Engine.Graphics

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using System.Collections.Generic;
-using Lib.Engine.Graphics.Gfx;
 using Lib.Core.Math;
 using System.Linq;
 

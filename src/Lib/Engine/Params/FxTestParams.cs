@@ -21,7 +21,8 @@ namespace Lib.Engine.Params
             Left,
             Right,
             Up,
-            Down
+            Down,
+            None
         }
 
         [Serializable]

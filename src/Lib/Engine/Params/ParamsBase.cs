@@ -1,5 +1,4 @@
 using System;
-using Lib.Core.Assertions;
 using Lib.Core.Components;
 using UnityEngine;
 

@@ -1,6 +1,6 @@
 using UnityEngine;
 using System;
-using Lib.Engine.Graphics.Gfx;
+using static Lib.Engine.Graphics.Gfx;
 
 namespace Lib.Engine.Params
 {

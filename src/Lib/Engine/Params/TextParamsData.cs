@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Lib.Core.Math;
-using Lib.Core.Rendering;
 
 namespace Lib.Engine.Params
 {

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
-using Lib.Core.Assertions;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics;
 using Lib.Engine.Utils;
@@ -73,6 +72,11 @@ namespace Lib.Engine.Params
         public FxGroupsParams FxGroups;
 
         public Vector2 HotSpot;
+
+        /// <summary>
+        /// The visual's size; x and y offset its centre from the hot spot.
+        /// </summary>
+        public Rect Area;
         public Texture2D HitMaskTexture;
         public byte[] HitMask { get { return mHitMask; } }
         public int HitMaskWidth { get { return mHitMaskWidth; } }

@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Engine;
-using Lib.Engine.Timing;
-using Lib.Core.GameStateManagement;
-using Lib.UI;
-using Lib.UI.Animations;
 
 namespace Lib.Engine.UIManagement
 {

@@ -1,4 +1,3 @@
-using Lib.Core.Cache;
 using UnityEngine;
 
 namespace Lib.Engine.UIManagement

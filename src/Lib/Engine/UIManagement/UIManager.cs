@@ -2,15 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Game;
-using Game.Briefings;
 using Game.Entity;
-using Game.Tutorials;
 using Game.UIControllers.Toasts;
 using Game.UIControllers.Toasts.BattleResultToast;
-using Lib.Core.Animation;
 using Lib.Core.Data;
 using Lib.Core.Logging;
-using Lib.Core.Model;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Event;
@@ -664,6 +660,34 @@ namespace Lib.Engine.UIManagement
                 log.Remote("ERROR.UIManager.QueueDialog", "QueueDialog is called before dialog registration is set");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// How a dialog queued without a priority queue is shown: on the primary dialogs, or as a
+        /// modal over them.
+        /// </summary>
+        public enum Modals
+        {
+            None,
+            Modal,
+        }
+
+        private const int PRIMARY_DIALOG_QUEUE = 50;
+        private const int MODAL_DIALOG_QUEUE = 45;
+
+        public void QueueDialog(string tag, string path, Call<GameObject> onLoad)
+        {
+            QueueDialog(tag, path, onLoad, PRIMARY_DIALOG_QUEUE, 0);
+        }
+
+        public void QueueDialog(string tag, string path, Call<GameObject> onLoad, int priorityQueue)
+        {
+            QueueDialog(tag, path, onLoad, priorityQueue, 0);
+        }
+
+        public void QueueDialog(string tag, string path, Call<GameObject> onLoad, Modals modal)
+        {
+            QueueDialog(tag, path, onLoad, modal == Modals.Modal ? MODAL_DIALOG_QUEUE : PRIMARY_DIALOG_QUEUE, 0);
         }
 
         public void QueueDialog(string tag, string path, Call<GameObject> onLoad, int priorityQueue, int subPriority)

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Core.WebService;
+using static Lib.Core.WebService;
 using UnityEngine;
 using Logger = Lib.Core.Logging.Logger;
 

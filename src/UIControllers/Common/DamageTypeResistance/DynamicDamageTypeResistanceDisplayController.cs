@@ -11,6 +11,7 @@ using Lib.Engine.GameData;
 using Context = Lib.Engine.GameData.Context;
 
 using Game.Entity;
+using Lib.Engine.Components;
 
 namespace UIControllers.Common.DamageTypeResistance
 {

@@ -8,7 +8,6 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Utils;
-using com.belvora.core.shared;
 using MiniJSON;
 
 namespace Game.Comms.Platform.Implementation

@@ -9,8 +9,6 @@ using Lib.Core.Utils;
 using Lib.Engine.Analytics;
 using Lib.Engine.Utils;
 using System.Collections.Generic;
-using com.belvora.core.shared;
-using JSONTypes;
 
 namespace Game.Comms.Platform.Implementation
 {

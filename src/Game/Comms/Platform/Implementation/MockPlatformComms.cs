@@ -8,7 +8,6 @@ using Lib.Engine.Utils;
 
 using System.Linq;
 using MiniJSON;
-using com.belvora.core.shared;
 
 namespace Game.Comms.Platform.Implementation
 {

@@ -2,7 +2,6 @@ using com.belvora.net.proto;
 using Game.Descriptor.Achievements;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using com.belvora.core.shared;
 
 namespace Game.Comms.Platform.Implementation
 {

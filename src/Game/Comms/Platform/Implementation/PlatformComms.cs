@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using com.belvora.core.shared;
 
 using Game.Descriptor.Achievements;
 

@@ -2,9 +2,9 @@ namespace Game.Comms.Platform.Implementation
 {
     using System;
     using System.Collections.Generic;
-    using Game.Comms.Framework;
-    using Game.Descriptor.Achievements;
-    using Game.Entity;
+    using global::Game.Comms.Framework;
+    using global::Game.Descriptor.Achievements;
+    using global::Game.Entity;
     using Lib.Core.Logging;
     using Lib.Core.Process;
     using Lib.Core.Utils;

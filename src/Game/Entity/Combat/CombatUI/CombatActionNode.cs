@@ -21,7 +21,7 @@ namespace Game.Entity.Combat.CombatUI
     {
         public enum MOVE_STATE
         {
-            normal, strafe
+            normal, strafe, Move = normal, Strafe = strafe
         }
 
         const float SHIP_TO_NODE_VISIBILITY_THRESHOLD = 30f;

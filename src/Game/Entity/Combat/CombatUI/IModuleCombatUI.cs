@@ -23,7 +23,7 @@ namespace Game.Entity.Combat.CombatUI {
 		/// </summary>
 		bool Visible { set; }
 		float Alpha { set; }
-		void Init(Game.Entity.Base.Module target, GameView gameview, string viewport);
+		void Init(global::Game.Entity.Base.Module target, GameView gameview, string viewport);
 		void SetRanges(float rangeMin, float rangeMax);
 		void OnUpdate();
 	}

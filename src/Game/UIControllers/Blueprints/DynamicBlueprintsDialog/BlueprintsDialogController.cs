@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Game.UIControllers.Blueprints.DynamicBlueprintsDialog
 {
-    class BlueprintsDialogController : Game.UIControllers.MultiStoreMenu.StoreFlowDialogController, IPropertyInitialisableDialog<BlueprintsInitData>
+    class BlueprintsDialogController : global::Game.UIControllers.MultiStoreMenu.StoreFlowDialogController, IPropertyInitialisableDialog<BlueprintsInitData>
     {
         private const string BLUEPRINTS_SETTINGS_SAVED_TAB = "dialog.blueprints.tab";
 
@@ -67,7 +67,7 @@ namespace Game.UIControllers.Blueprints.DynamicBlueprintsDialog
 
             // While the base is in combat without full base data, a popup is shown instead of
             // opening the dialog.
-            if(Singleton<Game.Entity.RootView>.Inst.BaseInCombat && !Singleton<Game.Entity.RootView>.Inst.HasFullBaseDataLoaded)
+            if(Singleton<global::Game.Entity.RootView>.Inst.BaseInCombat && !Singleton<global::Game.Entity.RootView>.Inst.HasFullBaseDataLoaded)
             {
                 Singleton<GameEventManager>.Inst.AddPopupDialog("buabp", "/dialog.messagebox.buabp");
             }
@@ -90,7 +90,7 @@ namespace Game.UIControllers.Blueprints.DynamicBlueprintsDialog
 
             mJustLaunched = true;
 
-            mBlueprintVersion = Singleton<Game.Entity.RootView>.Inst.GetFeatureVersion("blueprint_version");
+            mBlueprintVersion = Singleton<global::Game.Entity.RootView>.Inst.GetFeatureVersion("blueprint_version");
 
             LoadBlueprints();
 
@@ -155,7 +155,7 @@ namespace Game.UIControllers.Blueprints.DynamicBlueprintsDialog
         {
             // Removing the handlers first keeps a repeated InitDialog from subscribing them twice.
             DeregisterControllerEvents();
-            Singleton<Game.Entity.RootView>.Inst.OnBaseCombatStateChanged += HandleOnBaseCombatStateChanged;
+            Singleton<global::Game.Entity.RootView>.Inst.OnBaseCombatStateChanged += HandleOnBaseCombatStateChanged;
             if (m_DialogTabs != null)
             {
                 m_DialogTabs.OnTabEnabled += HandleOnDialogTabSelected;
@@ -168,7 +168,7 @@ namespace Game.UIControllers.Blueprints.DynamicBlueprintsDialog
 
         private void DeregisterControllerEvents()
         {
-            Singleton<Game.Entity.RootView>.Inst.OnBaseCombatStateChanged -= HandleOnBaseCombatStateChanged;
+            Singleton<global::Game.Entity.RootView>.Inst.OnBaseCombatStateChanged -= HandleOnBaseCombatStateChanged;
             if (m_DialogTabs != null)
             {
                 m_DialogTabs.OnTabEnabled -= HandleOnDialogTabSelected;
@@ -239,8 +239,8 @@ namespace Game.UIControllers.Blueprints.DynamicBlueprintsDialog
         /// </summary>
         private void LoadBlueprints()
         {
-            string[] blueprintsArray = Singleton<Game.Entity.RootView>.Inst.BlueprintsList();
-            string[] eventBlueprints = Singleton<Game.Entity.RootView>.Inst.EventBlueprints();
+            string[] blueprintsArray = Singleton<global::Game.Entity.RootView>.Inst.BlueprintsList();
+            string[] eventBlueprints = Singleton<global::Game.Entity.RootView>.Inst.EventBlueprints();
 
             mHullsList = new List<string>();
             mWeaponsList = new List<string>();

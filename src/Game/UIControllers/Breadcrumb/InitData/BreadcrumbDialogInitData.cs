@@ -1,6 +1,6 @@
 namespace Game.UIControllers.Breadcrumb.InitData
 {
-    using Game.Entity.Base;
+    using global::Game.Entity.Base;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using Lib.Engine.UIManagement;

@@ -376,7 +376,7 @@ namespace Game.UIControllers.ChatDialog.Components {
 					body = StringUtil.EmptyStringBuilder.Append('[').Append(mChatUIController.PlayerNameColourStr).Append(']').Append(sanitisedName).Append("[-]\n").Append(body).ToString();
 				} else if (channel == ChatChannelType.Alliance && !row.ContinuationMessage) {
 					// Cheesy solution for wedging the MOTD into the alliance chat stream
-					body = StringUtil.EmptyStringBuilder.Append(GameData.Context.Root.Process("[/s.chat_alliance_message_of_the_day]")).Append(body).ToString();
+					body = StringUtil.EmptyStringBuilder.Append(Lib.Engine.GameData.Context.Root.Process("[/s.chat_alliance_message_of_the_day]")).Append(body).ToString();
 				}
 				return body;
 			}
@@ -742,7 +742,7 @@ namespace Game.UIControllers.ChatDialog.Components {
 					row.m_ActionButton.gameObject.SetActive(true);
 					// The label is set once at setup because every row handled by this controller
 					// carries the replay button.
-					row.m_ActionButtonLabel.text = GameData.Context.Root.Process("[/s.replay_watch:U]");
+					row.m_ActionButtonLabel.text = Lib.Engine.GameData.Context.Root.Process("[/s.replay_watch:U]");
 				}
 			}
 

@@ -8,6 +8,7 @@ namespace Game.UIControllers.ChatDialog.Data
 		SystemPlayerLine,
 		Macro,
 		BattleReplay,
+		Text = Chat,
 	}
 	
 	/// <summary>
@@ -17,6 +18,7 @@ namespace Game.UIControllers.ChatDialog.Data
 	[System.Flags]
 	public enum ChatMessageAttribute
 	{
+		None = 0x0,
 		Private = 0x1,
 		Announcement = 0x2,
 	}

@@ -20,6 +20,7 @@ namespace Game.UIControllers.CombatHUD.Components
         public enum GROUPS
         {
             FIRST = 0,
+            START = FIRST,
             SECOND,
             THIRD,
             FOURTH,
@@ -139,7 +140,7 @@ namespace Game.UIControllers.CombatHUD.Components
 		/// Groups are scanned in dictionary order. The first empty group found takes the ship, but
 		/// its tab is neither enabled nor resized here.
 		/// </summary>
-		public CombatCardGroupManager.GROUPS AddToEmptyGroup( int shipIndex, Transform t )
+		public CombatCardGroupManager.GROUPS AddToEmptyGroup( int shipIndex, Transform t = null )
 		{
 			foreach(var kvp in mGroups)
 			{

@@ -94,7 +94,7 @@ namespace Game.UIControllers.CombatHUD.Components
                 // Selection is matched by label text, so a hidden button that still shows an old
                 // label can also be marked selected.
                 bool selected = m_ButtonLabels[i].text == (group + 1).ToString();
-                m_Buttons[i].GetComponent<Game.UIControllers.Common.SimpleButton>().Button.Selected = selected;
+                m_Buttons[i].GetComponent<global::Game.UIControllers.Common.SimpleButton>().Button.Selected = selected;
             }
         }
 
@@ -102,7 +102,7 @@ namespace Game.UIControllers.CombatHUD.Components
         {
             for (int i = 0; i < m_Buttons.Length; i++)
             {
-                m_Buttons[i].GetComponent<Game.UIControllers.Common.SimpleButton>().Button.Selected = false;
+                m_Buttons[i].GetComponent<global::Game.UIControllers.Common.SimpleButton>().Button.Selected = false;
             }
         }
     }

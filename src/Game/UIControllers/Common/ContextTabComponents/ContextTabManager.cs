@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using Lib.Core.Utils;
 using Lib.Engine.Components.GUI;
-using CodeStage.AntiCheat.ObscuredTypes;
 
 using Lib.Core;
 using Lib.Core.Logging;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using Lib.Core.Components;
 
-using CodeStage.AntiCheat.ObscuredTypes;
 
 using Lib.Core;
 using Lib.Core.Logging;

@@ -206,7 +206,7 @@ namespace Game.UIControllers.Common.ScrollingCardDialog
             }
         }
 
-        public void FadeIn(float delay)
+        public void FadeIn(float delay = 0f)
         {
             if (mTweenAlpha != null)
             {

@@ -262,7 +262,7 @@ namespace Game.UIControllers.Common.ShipUpgradePopupDialog
                 if (!string.IsNullOrEmpty(upgradeRecipeType))
                 {
                     Singleton<GameEventManager>.Inst.SpawnCraftingDialog(
-                        Game.UIControllers.Crafting.Web.CraftingDialog.OPEN_TO_TAB.DONT_CARE, upgradeRecipeType);
+                        global::Game.UIControllers.Crafting.Web.CraftingDialog.OPEN_TO_TAB.DONT_CARE, upgradeRecipeType);
                 }
             }
         }

@@ -89,9 +89,9 @@ namespace Game.UIControllers.Common.SingleI
 		private HandheldItemSelectorDialog mItemSelectorDialog;
 
 		// single item bar keeps track of it's own selected item
-		private Game.UIControllers.TBar.Components.Item mPreviousSelectedItem;
-		private Game.UIControllers.TBar.Components.Item mCurrentSelectedItem;
-		private Game.UIControllers.TBar.Components.ItemSlot mCurrentSelectedItemSlot;
+		private global::Game.UIControllers.TBar.Components.Item mPreviousSelectedItem;
+		private global::Game.UIControllers.TBar.Components.Item mCurrentSelectedItem;
+		private global::Game.UIControllers.TBar.Components.ItemSlot mCurrentSelectedItemSlot;
 
 		/// <summary>
 		/// These two fields together with mUpdateItem form the deferred-equip request that Update
@@ -125,7 +125,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// Setting this deselects the old slot before selecting the new one, so at most one slot
 		/// shows as Selected. A null value hides both selection sprites.
 		/// </summary>
-		public Game.UIControllers.TBar.Components.ItemSlot CurrentSelectedItemSlot
+		public global::Game.UIControllers.TBar.Components.ItemSlot CurrentSelectedItemSlot
 		{
 			get
 			{
@@ -173,7 +173,7 @@ namespace Game.UIControllers.Common.SingleI
 			}
 		}
 
-		protected Game.UIControllers.TBar.Components.Item CurrentSelectedItem
+		protected global::Game.UIControllers.TBar.Components.Item CurrentSelectedItem
 		{
 			get
 			{
@@ -193,13 +193,13 @@ namespace Game.UIControllers.Common.SingleI
 		/// </summary>
 		protected virtual void Awake()
 		{
-			Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotChanged += HandleOnItemSlotChanged;
-			Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotClicked += OnItemSlotClicked;
-			Game.UIControllers.TBar.Components.Item.OnItemClicked += OnItemClicked;
-			Game.UIControllers.TBar.Components.Item.OnItemDoubleClicked += OnItemDoubleClicked;
-			Game.UIControllers.TBar.Components.Item.OnInstantEquipItem += OnItemInstantEquipped;
-			Game.UIControllers.TBar.Components.Item.OnItemDroppedOnSlot += HandleOnItemDroppedOnSlot;
-			Game.UIControllers.TBar.Components.Item.OnItemDroppedInvalid += HandleOnItemDroppedInvalid;
+			global::Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotChanged += HandleOnItemSlotChanged;
+			global::Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotClicked += OnItemSlotClicked;
+			global::Game.UIControllers.TBar.Components.Item.OnItemClicked += OnItemClicked;
+			global::Game.UIControllers.TBar.Components.Item.OnItemDoubleClicked += OnItemDoubleClicked;
+			global::Game.UIControllers.TBar.Components.Item.OnInstantEquipItem += OnItemInstantEquipped;
+			global::Game.UIControllers.TBar.Components.Item.OnItemDroppedOnSlot += HandleOnItemDroppedOnSlot;
+			global::Game.UIControllers.TBar.Components.Item.OnItemDroppedInvalid += HandleOnItemDroppedInvalid;
 
 			if (mSlotSelectionSprite != null)
 			{
@@ -274,13 +274,13 @@ namespace Game.UIControllers.Common.SingleI
 			mSlotGroupManager.OnLayoutViewChanged -= HandleOnLayoutViewChanged;
 			mSlotGroupManager.OnPreLayoutViewChange -= HandleOnLayoutViewChange;
 
-			Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotChanged -= HandleOnItemSlotChanged;
-			Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotClicked -= OnItemSlotClicked;
-			Game.UIControllers.TBar.Components.Item.OnItemClicked -= OnItemClicked;
-			Game.UIControllers.TBar.Components.Item.OnItemDoubleClicked -= OnItemDoubleClicked;
-			Game.UIControllers.TBar.Components.Item.OnInstantEquipItem -= OnItemInstantEquipped;
-			Game.UIControllers.TBar.Components.Item.OnItemDroppedOnSlot -= HandleOnItemDroppedOnSlot;
-			Game.UIControllers.TBar.Components.Item.OnItemDroppedInvalid -= HandleOnItemDroppedInvalid;
+			global::Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotChanged -= HandleOnItemSlotChanged;
+			global::Game.UIControllers.TBar.Components.ItemSlot.OnItemSlotClicked -= OnItemSlotClicked;
+			global::Game.UIControllers.TBar.Components.Item.OnItemClicked -= OnItemClicked;
+			global::Game.UIControllers.TBar.Components.Item.OnItemDoubleClicked -= OnItemDoubleClicked;
+			global::Game.UIControllers.TBar.Components.Item.OnInstantEquipItem -= OnItemInstantEquipped;
+			global::Game.UIControllers.TBar.Components.Item.OnItemDroppedOnSlot -= HandleOnItemDroppedOnSlot;
+			global::Game.UIControllers.TBar.Components.Item.OnItemDroppedInvalid -= HandleOnItemDroppedInvalid;
 
 			if (mCurrentSelectedItemSlot != null)
 			{
@@ -508,7 +508,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// A slot argument means a slot was clicked, and the scroller shows that item's category. A
 		/// null slot means a scroller item was clicked, and it is equipped into the current slot.
 		/// </summary>
-		public void OnItemClicked(Game.UIControllers.TBar.Components.Item item, Game.UIControllers.TBar.Components.ItemSlot slot)
+		public void OnItemClicked(global::Game.UIControllers.TBar.Components.Item item, global::Game.UIControllers.TBar.Components.ItemSlot slot)
 		{
 			mPreviousSelectedItem = CurrentSelectedItem;
 			CurrentSelectedItem = item;
@@ -561,7 +561,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// <summary>
 		/// Same flow as a scroller click, but with no sounds and no blueprint check.
 		/// </summary>
-		public void OnItemInstantEquipped(Game.UIControllers.TBar.Components.Item item)
+		public void OnItemInstantEquipped(global::Game.UIControllers.TBar.Components.Item item)
 		{
 			mPreviousSelectedItem = CurrentSelectedItem;
 			CurrentSelectedItem = item;
@@ -591,7 +591,7 @@ namespace Game.UIControllers.Common.SingleI
 			UpdateHighlightedLevel();
 		}
 
-		public void OnItemDoubleClicked(Game.UIControllers.TBar.Components.Item item, Game.UIControllers.TBar.Components.ItemSlot slot)
+		public void OnItemDoubleClicked(global::Game.UIControllers.TBar.Components.Item item, global::Game.UIControllers.TBar.Components.ItemSlot slot)
 		{
 			mPreviousSelectedItem = CurrentSelectedItem;
 			CurrentSelectedItem = item;
@@ -622,14 +622,14 @@ namespace Game.UIControllers.Common.SingleI
 			}
 		}
 
-		private void OnNewItemSelected(Game.UIControllers.TBar.Components.Item item)
+		private void OnNewItemSelected(global::Game.UIControllers.TBar.Components.Item item)
 		{
 		}
 
 		/// <summary>
 		/// A slot click resets the scroller and opens the selector in equip-on-select mode.
 		/// </summary>
-		private void OnItemSlotClicked(Game.UIControllers.TBar.Components.ItemSlot it)
+		private void OnItemSlotClicked(global::Game.UIControllers.TBar.Components.ItemSlot it)
 		{
 			// keep track of the clicked slot
 			CurrentSelectedItemSlot = it;
@@ -654,7 +654,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// scroller builds a fresh item at the clicked item's local position, and that fresh item
 		/// goes into the slot.
 		/// </summary>
-		private void AddItemToSlot(Game.UIControllers.TBar.Components.Item item)
+		private void AddItemToSlot(global::Game.UIControllers.TBar.Components.Item item)
 		{
 			if (item == null)
 			{
@@ -686,7 +686,7 @@ namespace Game.UIControllers.Common.SingleI
 				// if we have an item scroller, we let it create the item and then place it in the slot
 				if (mItemScroller != null)
 				{
-					Game.UIControllers.TBar.Components.Item newItem;
+					global::Game.UIControllers.TBar.Components.Item newItem;
 					if (item.Controller != null)
 					{
 						newItem = mItemScroller.AddItemAndReturn(item.Controller, mItemPrefab, localPos, false);
@@ -730,7 +730,7 @@ namespace Game.UIControllers.Common.SingleI
 				// keep track for later replacement
 				var localPos = mCurrentSelectedItemSlot.transform.localPosition;
 
-				Game.UIControllers.TBar.Components.Item item = mItemScroller.AddItemAndReturn(context, mItemPrefab, localPos, false);
+				global::Game.UIControllers.TBar.Components.Item item = mItemScroller.AddItemAndReturn(context, mItemPrefab, localPos, false);
 				mCurrentSelectedItemSlot.PlaceItemInSlot(item);
 
 				UpdateHighlightedLevel();
@@ -1002,7 +1002,7 @@ namespace Game.UIControllers.Common.SingleI
 			}
 		}
 
-		private void OnResearchPopupDialogLoaded(GameObject obj, Game.UIControllers.TBar.Components.Item item)
+		private void OnResearchPopupDialogLoaded(GameObject obj, global::Game.UIControllers.TBar.Components.Item item)
 		{
 			mResearchPopupDialog = obj.GetComponent<HandheldStatsPopupDialog>();
 
@@ -1097,7 +1097,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// Occupancy decides which of the two selection sprites is visible, so the sprites are
 		/// refreshed whenever the selected slot fills.
 		/// </summary>
-		private void HandleOnItemSlotOccupied(Game.UIControllers.TBar.Components.ItemSlot slot)
+		private void HandleOnItemSlotOccupied(global::Game.UIControllers.TBar.Components.ItemSlot slot)
 		{
 			SetSelectionSprite();
 		}
@@ -1106,7 +1106,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// Reacts only to the selected slot, and only while it holds an item. That item's category
 		/// must be in mCategories.
 		/// </summary>
-		private void HandleOnItemSlotChanged(Game.UIControllers.TBar.Components.ItemSlot slot)
+		private void HandleOnItemSlotChanged(global::Game.UIControllers.TBar.Components.ItemSlot slot)
 		{
 			if (mCurrentSelectedItemSlot == slot && mCurrentSelectedItemSlot.Occupied != null)
 			{
@@ -1118,7 +1118,7 @@ namespace Game.UIControllers.Common.SingleI
 			}
 		}
 
-		private void HandleOnItemDroppedOnSlot(Game.UIControllers.TBar.Components.Item item, Game.UIControllers.TBar.Components.ItemSlot slot)
+		private void HandleOnItemDroppedOnSlot(global::Game.UIControllers.TBar.Components.Item item, global::Game.UIControllers.TBar.Components.ItemSlot slot)
 		{
 			CurrentSelectedItem = item;
 			CurrentSelectedItemSlot = slot;
@@ -1128,7 +1128,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// A failed drop reselects the scroller copy of the item, which may be null when no copy is
 		/// found.
 		/// </summary>
-		private void HandleOnItemDroppedInvalid(Game.UIControllers.TBar.Components.Item item)
+		private void HandleOnItemDroppedInvalid(global::Game.UIControllers.TBar.Components.Item item)
 		{
 			if (mItemScroller != null && CurrentSelectedItem == item)
 			{

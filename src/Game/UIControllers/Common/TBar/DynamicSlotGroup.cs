@@ -19,7 +19,7 @@ namespace Game.UIControllers.Common.TBar
     /// Slot group that finds its slots and loading placeholders among its children and reports
     /// completion once every placeholder has been removed.
     /// </summary>
-    public class DynamicSlotGroup : Game.UIControllers.TBar.Components.SlotGroup
+    public class DynamicSlotGroup : global::Game.UIControllers.TBar.Components.SlotGroup
     {
         
         #region fields

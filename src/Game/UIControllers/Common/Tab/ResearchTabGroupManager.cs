@@ -1,7 +1,7 @@
 namespace Game.UIControllers.Common.Tab
 {
 	using UnityEngine;
-	using Game.UIControllers.ResearchDialogV2;
+	using global::Game.UIControllers.ResearchDialogV2;
 
 	public class ResearchTabGroupManager : TabGroupManager 
 	{

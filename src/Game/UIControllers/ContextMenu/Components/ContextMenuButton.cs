@@ -2,8 +2,8 @@ namespace Game.UIControllers.ContextMenu.Components
 {
     using System.Collections.Generic;
     using System.Text.RegularExpressions;
-    using Game.Entity;
-    using Game.Params.UI;
+    using global::Game.Entity;
+    using global::Game.Params.UI;
     using Lib.Core.Components;
     using Lib.Core.Utils;
     using Lib.Engine.Components;

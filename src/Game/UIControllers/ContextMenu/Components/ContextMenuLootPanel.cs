@@ -2,7 +2,7 @@ namespace Game.UIControllers.ContextMenu.Components
 {
 	using UnityEngine;
 	using System.Collections.Generic;
-	using Game.Entity;
+	using global::Game.Entity;
 
 	/// <summary>
 	/// Shows up to four loot entries for the current context target: general loot table items
@@ -125,7 +125,7 @@ namespace Game.UIControllers.ContextMenu.Components
 						// is not advanced, so the next entry overwrites the same slot, but if no
 						// entry follows the slot stays visible without a matching mCurrentItems
 						// entry.
-						if(Game.Utils.LootHelper.CanDisplayLootTable(Lib.Engine.GameData.Context.Root.Exists(path) as Lib.Engine.GameData.Context)){
+						if(global::Game.Utils.LootHelper.CanDisplayLootTable(Lib.Engine.GameData.Context.Root.Exists(path) as Lib.Engine.GameData.Context)){
 							mCurrentItems.Add (new DisplayedLootItem() { Tag = tag, FullPath = path, Type = type });
 							numLootItemsDisplayed++;
 						}
@@ -176,7 +176,7 @@ namespace Game.UIControllers.ContextMenu.Components
 						m_Items[numLootItemsDisplayed].PathComponent.Path = path;
 						m_Items[numLootItemsDisplayed].PathComponent.gameObject.SetActive(true);
 
-                        if(Game.Utils.LootHelper.CanDisplayLootTable(Lib.Engine.GameData.Context.Root.Exists(path) as Lib.Engine.GameData.Context)){
+                        if(global::Game.Utils.LootHelper.CanDisplayLootTable(Lib.Engine.GameData.Context.Root.Exists(path) as Lib.Engine.GameData.Context)){
                             mCurrentItems.Add (new DisplayedLootItem() { Tag = tag, FullPath = path, Type = type });
                             numLootItemsDisplayed++;
                         }

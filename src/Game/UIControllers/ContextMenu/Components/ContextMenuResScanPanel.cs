@@ -2,8 +2,8 @@ namespace Game.UIControllers.ContextMenu.Components
 {
 	using UnityEngine;
 	
-	using Game.Controllers.Meta.Planet;
-	using Game.Entity;
+	using global::Game.Controllers.Meta.Planet;
+	using global::Game.Entity;
 
     /// <summary>
     /// Shows a scan button that requests the target base's resources, then the resources once

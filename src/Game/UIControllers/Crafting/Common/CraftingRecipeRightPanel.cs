@@ -239,7 +239,7 @@ namespace Game.UIControllers.Crafting.Common
 
 			if (cost > 0)
 			{
-				Singleton<UIManager>.Inst.QueueDialog(new Game.UIControllers.SpendConfirmation.InitData.SpendConfirmInitData(cost, Lib.Core.Process.Call.Make(OnInstantRecipeConfirmed), gameObject, "craftingrecipe_accelerateblocker"));
+				Singleton<UIManager>.Inst.QueueDialog(new global::Game.UIControllers.SpendConfirmation.InitData.SpendConfirmInitData(cost, Lib.Core.Process.Call.Make(OnInstantRecipeConfirmed), gameObject, "craftingrecipe_accelerateblocker"));
 			}
 			else
 			{

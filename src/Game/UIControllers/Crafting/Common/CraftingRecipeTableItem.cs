@@ -305,7 +305,7 @@ namespace Game.UIControllers.Crafting.Common
 			// Sends nothing when the recipe has no type or no workshop is found.
 			if(recipe.TryGetValue("type", out recipeType) && !string.IsNullOrEmpty(recipeType))
 			{
-				var workshop = Singleton<RootView>.Inst.BaseControl.FindFirstObj<Game.Controllers.Base.WorkshopController>();
+				var workshop = Singleton<RootView>.Inst.BaseControl.FindFirstObj<global::Game.Controllers.Base.WorkshopController>();
 
 				if(workshop != null)
 				{

@@ -1,10 +1,10 @@
 namespace Game.UIControllers.Crafting.Web {
-    using Game.Controllers;
-    using Game.Controllers.Base;
-    using Game.Entity;
-    using Game.UIController.Crafting.Web;
-    using Game.UIControllers.Common;
-    using Game.UIControllers.TableSort;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
+    using global::Game.UIController.Crafting.Web;
+    using global::Game.UIControllers.Common;
+    using global::Game.UIControllers.TableSort;
     using Lib.Core;
     using Lib.Core.Process;
     using Lib.Core.Utils;
@@ -17,7 +17,7 @@ namespace Game.UIControllers.Crafting.Web {
     using Lib.Engine.Components;
     using UnityEngine;
     using UnityEngine.UI;
-    using Game.UIControllers.Common.Crafting;
+    using global::Game.UIControllers.Common.Crafting;
     using Taldevex;
 
     //-------------------------------------------------------------------------

@@ -8,7 +8,6 @@ using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Engine.Utils;
 using Game.Controllers.Base;
-using FlurryUnity.EventsEnums;
 using Game.Entity;
 using Game.UIControllers.Common.ScrollingCardDialog;
 using Game.UIControllers.Event.Utils;

@@ -28,7 +28,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
     //                      Once by ControlLogic.SetActiveContext(..) and once by PlayerController.SetActiveContext(..)
     //The 1st call by Controllogic subscribes to context update events and performs an update
     //The 2nd call subscribes to registration/de-registration for control events
-    public class ShipDetailsPanel : Game.UIControllers.TBar.Components.DetailsPanel
+    public class ShipDetailsPanel : global::Game.UIControllers.TBar.Components.DetailsPanel
     {
         /// <summary>
         /// Panel for one selected ship: shows its hull layout, writes its combined health to the

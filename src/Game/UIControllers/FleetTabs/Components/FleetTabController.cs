@@ -13,6 +13,7 @@ using Lib.Engine.Script;
 using Game.Entity;
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
+using Lib.Core;
 
 namespace Game.UIControllers.FleetTabs.Components
 {

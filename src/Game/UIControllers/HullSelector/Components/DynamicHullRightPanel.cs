@@ -8,14 +8,14 @@ namespace Game.UIControllers.HullSelector.Components
     using Lib.Engine;
     using Lib.Engine.GameData;
     using Lib.Engine.UIManagement;
-    using Game.Controllers.Base;
-    using Game.Entity;
-    using Game.UIControllers.Common;
-    using Game.UIControllers.Common.MultiStateButton;
-    using Game.UIControllers.Common.HullSelectorPopupDialog.Handheld;
-    using Game.UIControllers.Crafting.Web;
-    using Game.UIControllers.ShipFactoryDialog.InitData;
-    using Game.UIControllers.ShipUpgrade;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
+    using global::Game.UIControllers.Common;
+    using global::Game.UIControllers.Common.MultiStateButton;
+    using global::Game.UIControllers.Common.HullSelectorPopupDialog.Handheld;
+    using global::Game.UIControllers.Crafting.Web;
+    using global::Game.UIControllers.ShipFactoryDialog.InitData;
+    using global::Game.UIControllers.ShipUpgrade;
 
     /// <summary>
     /// Side panel for the selected hull: fleet add/remove, refit, scrap, upgrade, details, and ship

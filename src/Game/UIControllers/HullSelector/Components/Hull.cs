@@ -225,7 +225,7 @@ namespace Game.UIControllers.HullSelector.Components
             }
 
             string fleet = Context.Root.GetRawValue(context + ".Fleet") as string;
-            Game.Controllers.Fleet.ProxyFleet proxyFleet = null;
+            global::Game.Controllers.Fleet.ProxyFleet proxyFleet = null;
             string fleetId = string.Empty;
 
             // A hull being built or refitted shows "refitting" whatever its fleet says.
@@ -248,7 +248,7 @@ namespace Game.UIControllers.HullSelector.Components
                 // the else branch always runs.
                 if (!string.IsNullOrEmpty(fleetId) && !string.IsNullOrEmpty(mEmptyHullId) && fleetId != mEmptyHullId)
                     {
-                        proxyFleet = Singleton<Game.Controllers.Managers.FleetManager>.Inst.GetFleetFromBaseId(fleetId);
+                        proxyFleet = Singleton<global::Game.Controllers.Managers.FleetManager>.Inst.GetFleetFromBaseId(fleetId);
                         if (proxyFleet != null)
                         {
                             string simpleState = proxyFleet.GetSimpleState();

@@ -203,7 +203,7 @@ namespace Game.UIControllers.ItemMarket.Components
               {
                 //Grab how many elements remain. If greater than 0, we don't necessary have to keep bindings. If it has no more remaining
                 //space, it may have been turned into something else.
-                string[] bindPaths = Game.Utils.GameContextUtils.GetRemainingTillMaxBindPaths(typeContext);
+                string[] bindPaths = global::Game.Utils.GameContextUtils.GetRemainingTillMaxBindPaths(typeContext);
                 if (bindPaths != null && bindPaths.Length > 0)
                 {
                   // The shared builder holds the common "[/objects.<type>." prefix. AppendAndReset
@@ -398,7 +398,7 @@ namespace Game.UIControllers.ItemMarket.Components
               bool atMax;
               // The atMax output is not read; only remaining decides. A remaining of 0 or less
               // counts the item as full.
-              int remaining = Game.Utils.GameContextUtils.GetRemainingTillMax(typeContext, out atMax);
+              int remaining = global::Game.Utils.GameContextUtils.GetRemainingTillMax(typeContext, out atMax);
               if (remaining > 0)
               {
                 anyNotAtMax = true;

@@ -44,9 +44,9 @@ namespace Game.UIControllers.ItemMarket.InitData
     {
       // The market cannot open while the base is in combat; a message popup is raised instead and
       // the load is refused.
-      if(Singleton<Game.Entity.RootView>.Inst.BaseInCombat)
+      if(Singleton<global::Game.Entity.RootView>.Inst.BaseInCombat)
       {
-        Singleton<Game.GameEventManager>.Inst.AddPopupDialog("buaim", "/dialog.messagebox.buaim", null);
+        Singleton<global::Game.UIControllers.GameEventManager>.Inst.AddPopupDialog("buaim", "/dialog.messagebox.buaim", null);
         return false;
       }
 

@@ -42,7 +42,7 @@ namespace Game.UIControllers.MessagingDialog.Components
         private MessagesConversationController MessageSelector;
         #endregion
         [SerializeField]
-        private Game.UIControllers.Common.MultiStateButton.MultiStateButton IgnoreConversationButton;
+        private global::Game.UIControllers.Common.MultiStateButton.MultiStateButton IgnoreConversationButton;
         #region public propertys
         /// <summary>
         /// Gets the private conversation table handler.

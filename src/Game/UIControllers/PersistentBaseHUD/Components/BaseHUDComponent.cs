@@ -11,7 +11,7 @@ namespace Game.UIControllers.PersistentBaseHUD.Components
 	{
 		public BaseHudController.AnchorPoint Point;
 		
-		protected Game.Controllers.BaseController mBaseController;
+		protected global::Game.Controllers.BaseController mBaseController;
 		protected bool mVisible = true;
 
 		#region Init

@@ -530,7 +530,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
 
         #endregion
 
-        protected override bool SendPurchaseResourcesCommand(Game.Controllers.BaseController baseControl)
+        protected override bool SendPurchaseResourcesCommand(global::Game.Controllers.BaseController baseControl)
         {
             // Returns true to report that the purchase request was sent.
             baseControl.BaseComms.PurchaseResourcesForResearch(mLabController.Id, mResItemId);

@@ -109,7 +109,7 @@ namespace Game.UIControllers.ShipFactory.Components {
 		public virtual void OnBuyBlueprintPiecesClick() {	
 			int cost = mCurrentBlueprintController.CurrentContext.GetValueOrElse("completeCost.Coins.cost", 0);
 			if(cost > 0) {
-				Singleton<UIManager>.Inst.QueueDialog(new Game.UIControllers.SpendConfirmation.InitData.SpendConfirmInitData(cost, Call.Make(OnBuyBlueprintConfirm), this.gameObject, "blueprint_complete"));
+				Singleton<UIManager>.Inst.QueueDialog(new global::Game.UIControllers.SpendConfirmation.InitData.SpendConfirmInitData(cost, Call.Make(OnBuyBlueprintConfirm), this.gameObject, "blueprint_complete"));
 			} else {
 				mCurrentBlueprintController.BuyBlueprint();
 				if(OnBuyAllBlueprintPieces != null) {

@@ -1,8 +1,8 @@
 namespace Game.UIControllers.ShipFactoryDialog.InitData
 {
-    using Game.Controllers;
-    using Game.Controllers.Base;
-    using Game.Entity;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
 
     using Lib.Core.Process;
     using Lib.Core.Utils;

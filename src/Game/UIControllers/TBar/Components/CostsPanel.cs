@@ -51,7 +51,7 @@ namespace Game.UIControllers.TBar.Components
 
         public void OnBuyResourcesButtonClicked()
         {
-            Game.Controllers.BaseController baseControl = Lib.Core.Utils.Singleton<Game.Entity.RootView>.Inst.BaseControl;
+            global::Game.Controllers.BaseController baseControl = Lib.Core.Utils.Singleton<global::Game.Entity.RootView>.Inst.BaseControl;
             if (baseControl != null)
             {
                 if (this.SendPurchaseResourcesCommand(baseControl))
@@ -65,7 +65,7 @@ namespace Game.UIControllers.TBar.Components
         /// Subclasses send the actual purchase command; returning true makes the panel listen for
         /// the shop's result.
         /// </summary>
-        protected virtual bool SendPurchaseResourcesCommand(Game.Controllers.BaseController baseControl)
+        protected virtual bool SendPurchaseResourcesCommand(global::Game.Controllers.BaseController baseControl)
         {
             return false;
         }

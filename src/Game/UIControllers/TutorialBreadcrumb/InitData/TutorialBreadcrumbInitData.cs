@@ -10,9 +10,9 @@ namespace Game.UIControllers.TutorialBreadcrumb.InitData
     {
         BaseView mView;
         string[] mCodes;
-        Game.Entity.Base.Module mModule;
+        global::Game.Entity.Base.Module mModule;
 
-        public TutorialBreadcrumbInitData(BaseView view, string[] codes, Game.Entity.Base.Module module)
+        public TutorialBreadcrumbInitData(BaseView view, string[] codes, global::Game.Entity.Base.Module module)
         {
             mView = view;
             mCodes = codes;
@@ -29,7 +29,7 @@ namespace Game.UIControllers.TutorialBreadcrumb.InitData
             get { return mCodes; }
         }
 
-        public Game.Entity.Base.Module ModuleEntity
+        public global::Game.Entity.Base.Module ModuleEntity
         {
             get { return mModule; }
         }

@@ -21,6 +21,8 @@ namespace Lib.Core.Process.Detail
             mFunc = func;
         }
 
+        public FunctionVoid(Lib.Core.Process.Action<A,B,C,D,E,F,G,H,I,J> func) : this(new Action<A,B,C,D,E,F,G,H,I,J>(func)) {}
+
         public override object Invoke(string[] args)
         {
             var a = Arg<A>(0,args);
@@ -52,6 +54,8 @@ namespace Lib.Core.Process.Detail
             mFunc = func;
         }
 
+        public FunctionVoid(Lib.Core.Process.Action<A,B,C,D,E,F,G,H,I,J,K> func) : this(new Action<A,B,C,D,E,F,G,H,I,J,K>(func)) {}
+
         public override object Invoke(string[] args)
         {
             var a = Arg<A>(0,args);
@@ -80,6 +84,8 @@ namespace Lib.Core.Process.Detail
         {
             mFunc = func;
         }
+
+        public FunctionVoid(Lib.Core.Process.Action<A,B,C,D,E,F,G,H,I,J,K,L> func) : this(new Action<A,B,C,D,E,F,G,H,I,J,K,L>(func)) {}
 
         public override object Invoke(string[] args)
         {

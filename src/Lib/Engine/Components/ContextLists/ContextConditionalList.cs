@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Lib.Core;
 using Lib.Core.Logging;
+using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using ReadOnlyContext = Lib.Engine.GameData.Context;
 using UnityEngine;

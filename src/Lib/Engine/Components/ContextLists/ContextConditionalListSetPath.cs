@@ -2,6 +2,7 @@ using System;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
+using Lib.Engine.GameData;
 using UnityEngine;
 
 namespace Lib.Engine.Components.ContextLists

@@ -3,7 +3,6 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using UnityEngine;
-using LevelComponent = Lib.Engine.Components.LevelComponent;
 
 namespace Lib.Engine.Components.ContextLists
 {

@@ -1,7 +1,6 @@
 using Lib.Engine.GameData;
 using System.Collections.Generic;
 using UnityEngine;
-using LevelComponent = Lib.Engine.Components.LevelComponent;
 
 namespace Lib.Engine.Components.ContextLists
 {

@@ -1,10 +1,6 @@
-using Lib.Components;
-using Lib.Components.GUI;
-using Lib.Components.GUI.TaldevexTable;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Core.Utils.Collections;
 using Lib.Engine.Components.GUI.TaldevexTable;
 using System;
 using System.Collections;

@@ -25,7 +25,8 @@ namespace Lib.Engine.Components.GUI
 		{
 			Stretch,
 			AdjustColumns,
-			StretchAndAdjust
+			StretchAndAdjust,
+			StretchAndFit
 		}
         
         public enum Sorting

@@ -5,8 +5,6 @@ namespace Lib.Engine.Graphics.Debug {
     using Lib.Core.Logging;
     using Lib.Core.Math;
     using Lib.Core.Utils;
-    using Lib.Core.Math.Collision;
-    using Lib.Core.Strings;
     using Lib.Core.Data;
     using Lib.Core.Process;
 

@@ -5,7 +5,6 @@ namespace Lib.Engine.Graphics.Display
     using UnityEngine;
     using Lib.Core.Utils;
     using Lib.Core.Logging;
-    using Lib.Core.Timing;
     using Lib.Engine.Params;
     using Lib.Engine.GameData;
 

@@ -15,7 +15,7 @@ namespace Lib.Engine.Graphics.Display
     {
         bool mVisible = true;
         Color32 mColor = Color32Utils.White;
-        Color mColorF = Color.white;
+        Color mColorF = UnityEngine.Color.white;
         /// <summary>
         /// Tessellation count for the generated mesh; rect shapes need a square number such as 16
         /// (4x4).

@@ -3,7 +3,6 @@ using UnityEngine;
 using Lib.Core.Process;
 
 using Lib.Core.Utils;
-using Lib.Core.View;
 using Lib.Engine;
 
 using Lib.Engine.GameData;

@@ -3,18 +3,14 @@ using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
 
-using Enums;
-using Vectrosity;
 using Lib.Core.Process;
 using Lib.Core.Data;
 using Lib.Engine.Graphics;
 using Lib.Core.Logging;
 
 using Lib.Core.Utils;
-using SerialData;
 using Lib.Engine.Params;
 using Game;
-using Lib.Core.Graphics;
 
 
 namespace Lib.Engine.Graphics.Display3D
@@ -45,7 +41,7 @@ namespace Lib.Engine.Graphics.Display3D
          // nothing to remove from the viewport.
          if (Viewport != null && Root != null)
          {
-            Viewport.RemoveUnityMesh(Root, runDependencies:true, isStatic:true);
+            Viewport.RemoveUnityMesh(Root, recursive:true, rootLevel:true);
          }
          mRootMeshBehaviour = null;
          mMeshBehavious = null;
@@ -361,7 +357,7 @@ namespace Lib.Engine.Graphics.Display3D
             ProcessAnimator();
             ProcessParticleSystems();
 
-            Viewport.AddUnityMesh(Root, runDependencies:true, isStatic:true);
+            Viewport.AddUnityMesh(Root, recursive:true, isRoot:true);
 
             // Each high-res texture that is already on disk adds a child call to this callback.
             // The load-complete callback is meant to fire only after every child has been disposed

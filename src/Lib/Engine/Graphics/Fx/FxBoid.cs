@@ -3,7 +3,6 @@ using Game.Params;
 using Lib.Core.Logging;
 using Lib.Core.Math;
 using Lib.Core.Utils;
-using SerialData;
 using UnityEngine;
 
 namespace Lib.Engine.Graphics.Fx

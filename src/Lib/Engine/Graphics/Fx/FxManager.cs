@@ -10,7 +10,6 @@ using Lib.Core.Data;
 using Lib.Core.Logging;
 using Lib.Core.Math;
 using Lib.Core.Utils;
-using Lib.Core.Config;
 using Lib.Core.Process;
 using Lib.Engine.Audio;
 using Lib.Engine.Params;
@@ -278,7 +277,7 @@ namespace Lib.Engine.Graphics.Fx
             mFreeSpritesThisFrame       = new List<FxSprite>();
             // The old pool is disposed before a new one replaces it, so game objects from the old
             // pool are not kept.
-            SafeDispose(ref FreeGameObjectPool);
+            Disposable.SafeDispose(ref FreeGameObjectPool);
             FreeGameObjectPool          = new GameObjectPool("FxFreeGameObjectPool", GameObject.Find("Debugging"));
 
             mObjects                    = mObjects0;
@@ -477,6 +476,11 @@ namespace Lib.Engine.Graphics.Fx
         }
 
         //------------------------------------------------------------------------------------------------------------------
+        public UInt32 CreateFxObjectInternal(string descID)
+        {
+            return CreateFxObjectInternal(descID, 0f, 0f);
+        }
+
         public UInt32 CreateFxObjectInternal(string descID, float posx, float posy, FxObject.Flag flags = FxObject.Flag.None)
         {
             FxObjectDescrParams fxodp       = GetDescr(descID);

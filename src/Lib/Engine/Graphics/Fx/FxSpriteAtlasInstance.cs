@@ -5,7 +5,6 @@ using Lib.Core.Utils;
 using Lib.Core.Math;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Engine.Graphics.UI;
 
 namespace Lib.Engine.Graphics.Fx
 {

@@ -8,8 +8,6 @@ using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics.Fx;
-using Lib.Engine.Graphics.GUI;
-using Lib.Engine.Graphics.Vfx;
 using Lib.Engine.Graphics.Display3D;
 using Lib.Engine.Params;
 
@@ -61,7 +59,10 @@ namespace Lib.Engine.Graphics.Keyframer
 			CameraMovement,
 			CameraMovementAndZoom,
 			CameraMovementHold,
-			CameraMovementAndZoomHold
+			CameraMovementAndZoomHold,
+			CameraMovementZoom = CameraMovementAndZoom,
+			CameraAutoHold = CameraMovementHold,
+			CameraAutoHoldZoom = CameraMovementAndZoomHold
 		};
 
 		//-------------------------------------------------------------------------

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.UI;
 
 namespace Lib.Engine.UIManagement.Registration
 {

@@ -25,9 +25,9 @@ public class AllianceCreateContent : TabContent
 	[SerializeField] private UIInput mName;
 	[SerializeField] private UIInput mTag;
 	[SerializeField] private UIInput mDescription;
-	[SerializeField] private Game.UIControllers.Common.MultiStateButton.MultiStateButton mPublic;
+	[SerializeField] private global::Game.UIControllers.Common.MultiStateButton.MultiStateButton mPublic;
 	[SerializeField] private AllianceInputValidator mInputValidator;
-	[SerializeField] private Game.UIControllers.Common.MultiStateButton.MultiStateButton mAccept;
+	[SerializeField] private global::Game.UIControllers.Common.MultiStateButton.MultiStateButton mAccept;
 	[SerializeField] private float mCheckDelay;
 	[SerializeField] private Collider[] mInputColliders;
 	[SerializeField] private UIWidget mLevelLow;

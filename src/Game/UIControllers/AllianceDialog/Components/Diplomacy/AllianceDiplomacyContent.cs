@@ -1,12 +1,12 @@
 namespace Game.UIControllers.AllianceDialog.Components.Diplomacy {
-    using Game.Entity;
-    using Game.Comms.Messages;
-    using Game.Controllers;
-    using Game.Controllers.Alliance;
-    using Game.Controllers.Base;
-    using Game.UIControllers.AllianceDialog.Components.Join;
-    using Game.UIControllers.Common.MultiStateButton;
-    using Game.UIControllers.Common.Tab;
+    using global::Game.Entity;
+    using global::Game.Comms.Messages;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Alliance;
+    using global::Game.Controllers.Base;
+    using global::Game.UIControllers.AllianceDialog.Components.Join;
+    using global::Game.UIControllers.Common.MultiStateButton;
+    using global::Game.UIControllers.Common.Tab;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using Lib.Engine.Components;

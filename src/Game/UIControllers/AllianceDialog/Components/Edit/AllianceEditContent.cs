@@ -8,14 +8,14 @@ namespace Game.UIControllers.AllianceDialog.Components.Edit
     using Lib.Engine.GameData;
     using Lib.Engine.UIManagement;
 
-    using Game.Comms.Messages;
-    using Game.Entity;
+    using global::Game.Comms.Messages;
+    using global::Game.Entity;
     using UnityEngine;
 
-    using Game.UIControllers.SpendConfirmation.InitData;
-    using Game.UIControllers.AllianceDialog.Components.Join;
+    using global::Game.UIControllers.SpendConfirmation.InitData;
+    using global::Game.UIControllers.AllianceDialog.Components.Join;
 
-    using Game.Utils;
+    using global::Game.Utils;
 
     /// <summary>
     /// Edit panel for the alliance name, tag, description, visibility and language. Each field has

@@ -3,7 +3,6 @@ using Game.UIControllers.Common.Tab;
 using System.Collections.Generic;
 using UnityEngine;
 using Lib.Core.Utils;
-using SimpleJSON;
 using Lib.Core.Logging;
 using Game.Controllers;
 using Game.Controllers.AllianceModalPopups;
@@ -415,7 +414,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Join
         
         private void RemoveInvite(string inviteId) 
         {
-            var allianceInviteController = RootView.Inst.BaseControl.FindObj<Game.Controllers.Base.BaseAllianceInviteController>(inviteId);
+            var allianceInviteController = RootView.Inst.BaseControl.FindObj<global::Game.Controllers.Base.BaseAllianceInviteController>(inviteId);
             if (allianceInviteController != null)
             {
                 allianceInviteController.Dispose();
@@ -431,7 +430,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Join
             bool publicJoin = ((int)ctx["public"] == 0) ? false : true;
             string inviteId = null;
 
-            foreach (var allianceInvite in RootView.Inst.BaseControl.FindAllObjectsOf<Game.Controllers.Base.BaseAllianceInviteController>()) 
+            foreach (var allianceInvite in RootView.Inst.BaseControl.FindAllObjectsOf<global::Game.Controllers.Base.BaseAllianceInviteController>()) 
             {
                 if (allianceInvite.AllianceId == id) 
                 {

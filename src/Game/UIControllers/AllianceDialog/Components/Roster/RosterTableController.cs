@@ -9,6 +9,7 @@ using Lib.Engine.Components;
 using Lib.Engine.Components.GUI.TaldevexTable;
 using Game.Controllers.Alliance;
 using System.Collections.Generic;
+using Lib.Engine.GameData;
 
 namespace Game.UIControllers.AllianceDialog.Components.Roster
 {

@@ -14,7 +14,6 @@ using Lib.Core.Device;
 using Lib.Engine.GameData;
 using Game.UIControllers.ManageModuleDialog;
 using Game.UIControllers.Common.MultiStateButton;
-using GameSparks.Core;
 namespace Game.UIControllers.Common.ResearchPopupDialog.Handheld
 {
 	/// <summary>
@@ -169,9 +168,9 @@ namespace Game.UIControllers.Common.ResearchPopupDialog.Handheld
 
 		public void SetResearchItemProcess(bool isActive)
 		{
-			if(this.mResearch is Game.UIControllers.ResearchDialogV2.Components.Handheld.HandheldResearchItem)
+			if(this.mResearch is global::Game.UIControllers.ResearchDialogV2.Components.Handheld.HandheldResearchItem)
 			{
-				var researchItem = this.mResearch as Game.UIControllers.ResearchDialogV2.Components.Handheld.HandheldResearchItem;
+				var researchItem = this.mResearch as global::Game.UIControllers.ResearchDialogV2.Components.Handheld.HandheldResearchItem;
 				if(researchItem != null && researchItem.ResearchProcess != null)
 				{
 					researchItem.ResearchProcess.SetActive(isActive);

@@ -5,7 +5,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
     using Lib.Core.Utils;
     using Lib.Engine.GameData;
     using Lib.Engine.Components;
-    using Game.UIControllers.Common.ScrollingCardDialog;
+    using global::Game.UIControllers.Common.ScrollingCardDialog;
     using System.Collections.Generic;
 
     /// <summary>

@@ -21,7 +21,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
 	/// recent, assigned and unassigned tabs. Each section reuses the same card table, so every
 	/// switch destroys the old list before building the new one.
 	/// </summary>
-	public class HandheldHullSelectorDialog : Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardDialogController
+	public class HandheldHullSelectorDialog : global::Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardDialogController
 	{
         public const string TAB_RECENT = "recent";
         public const string TAB_ASSIGNED = "assigned";
@@ -332,7 +332,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
             ReinitSection();
             // After the rebuild, counts on the cards still in the list are refreshed so their ship
             // totals stay current.
-            foreach(Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController card in mCardList)
+            foreach(global::Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController card in mCardList)
             {
                 card.UpdateContent();
             }
@@ -351,12 +351,12 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
             }
         }
 
-        protected override void RegisterNewCardEvents(Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController c)
+        protected override void RegisterNewCardEvents(global::Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController c)
         {
             base.RegisterNewCardEvents(c);
         }
 
-        protected override void SetupCardData(Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController c, string contextStr)
+        protected override void SetupCardData(global::Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController c, string contextStr)
         {
             base.SetupCardData(c, contextStr);
             HandheldHullCategoryCard hullCat = c as HandheldHullCategoryCard;
@@ -554,7 +554,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
             return hullControllers;
         }
 
-        protected override void HandleOnCardSelected(Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController obj)
+        protected override void HandleOnCardSelected(global::Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController obj)
         {
             base.HandleOnCardSelected(obj);
             InitialiseNewSection(obj);
@@ -564,7 +564,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
         /// Loading placeholders in the type and hull sections are swapped for real cards of the
         /// matching prefab. Position and index are copied so the layout does not jump.
         /// </summary>
-        protected override void HandleOnCardFadedIn(Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController obj)
+        protected override void HandleOnCardFadedIn(global::Game.UIControllers.Common.ScrollingCardDialog.ScrollingCardController obj)
         {
             if (mCurrentSection == HULL_SELECTOR_SECTION.category)
             {

@@ -59,7 +59,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
                 }
                 string fleet = string.Empty;
                 string fleetId = string.Empty;
-                Game.Controllers.Fleet.ProxyFleet proxyFleet = null;
+                global::Game.Controllers.Fleet.ProxyFleet proxyFleet = null;
 
                 // Controller exists
                 if (mBaseShipController != null && mBaseShipController.CurrentContext != null)
@@ -116,7 +116,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
                         // fleet, so no fleet state is checked.
                         if (!string.IsNullOrEmpty(fleetId) && !string.IsNullOrEmpty(mEmptyHullId) && fleetId != mEmptyHullId)
                         {
-                            proxyFleet = Singleton<Game.Controllers.Managers.FleetManager>.Inst.GetFleetFromBaseId(fleetId);
+                            proxyFleet = Singleton<global::Game.Controllers.Managers.FleetManager>.Inst.GetFleetFromBaseId(fleetId);
                             if (proxyFleet != null)
                             {
                                 string simpleState = proxyFleet.GetSimpleState();

@@ -15,7 +15,6 @@ using Game.UIControllers.SocialDialog;
 using Lib.Engine.Audio;
 using Lib.Engine.Components.GUI;
 using Lib.Core;
-using UIWidgets;
 
 #endregion
 

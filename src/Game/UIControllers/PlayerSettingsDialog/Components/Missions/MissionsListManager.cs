@@ -61,11 +61,11 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions
 
             string[] sortedValues = new string[mListItems.Count];
 
-            for (HashMap<string, AccordionListItem>.Enumerator enumerator = mListItems.GetEnumerator(); enumerator.MoveNext(); )
+            for (Dictionary<string, AccordionListItem>.Enumerator enumerator = mListItems.GetEnumerator(); enumerator.MoveNext(); )
             {
                 var listItem = enumerator.Current.Value;
 
-                ContextPath criteriaPath = listItem.mContextPath;
+                Lib.Engine.Components.ContextPathComponent criteriaPath = listItem.mContextPath;
                 Context criteria = Context.Root.Get(criteriaPath.Path);
 
                 if (null != criteria)
@@ -155,7 +155,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions
                 // lacked a context, sortedValues[0] is null and nothing matches.
                 System.Array.Sort(sortedValues, System.StringComparer.InvariantCultureIgnoreCase);
 
-                for (HashMap<string, AccordionListItem>.Enumerator enumerator = mListItems.GetEnumerator(); enumerator.MoveNext(); )
+                for (Dictionary<string, AccordionListItem>.Enumerator enumerator = mListItems.GetEnumerator(); enumerator.MoveNext(); )
                 {
                     var listItem = enumerator.Current.Value;
 
@@ -241,7 +241,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions
             List<string> toRemove = new List<string>();
 
             //Remove all with no context
-            for (HashMap<string, AccordionListItem>.Enumerator enumerator = mListItems.GetEnumerator(); enumerator.MoveNext(); )
+            for (Dictionary<string, AccordionListItem>.Enumerator enumerator = mListItems.GetEnumerator(); enumerator.MoveNext(); )
             {
                 var listKey = enumerator.Current.Key;
                 bool add = true;

@@ -62,6 +62,8 @@ using Game.UIControllers.Viral.Components;
 using Game.Events;
 using Game.UIControllers.SpendConfirmation;
 using Game.UIControllers.SpendConfirmation.InitData;
+using Game.Utils;
+using Lib.Engine.Platform.DHUnion;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 {

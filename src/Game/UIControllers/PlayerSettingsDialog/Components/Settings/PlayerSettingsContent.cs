@@ -13,6 +13,7 @@ using Lib.Engine.GameData;
 using Lib.Engine.Platform.TorvaRio;
 using Lib.Engine.UIManagement;
 using UnityEngine;
+using Lib.Engine.Platform.DHUnion;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 {

@@ -4,11 +4,11 @@ using UnityEngine;
 
 namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 {
-    using Game.Controllers.Base;
+    using global::Game.Controllers.Base;
     using Common.ScrollingCardDialog;
-    using Game.UIControllers.ShipFactory.Components;
-    using Game.UIControllers.ShipFactory.Components.Handheld.Prefab;
-    using Game.UIControllers.ManageModuleDialog;
+    using global::Game.UIControllers.ShipFactory.Components;
+    using global::Game.UIControllers.ShipFactory.Components.Handheld.Prefab;
+    using global::Game.UIControllers.ManageModuleDialog;
     using Utils;
 
     /// <summary>

@@ -23,7 +23,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 		private global::Game.UIControllers.ResearchDialogV2.Components.Handheld.HandheldResearchItem mResearch;
 
 		[SerializeField]
-		private global::Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld.HandheldSFHullSelectorStatsPanel mStatsPanel;
+		private global::HandheldSFHullSelectorStatsPanel mStatsPanel;
 
 		public override void Init(int index, string contextPath)
 		{

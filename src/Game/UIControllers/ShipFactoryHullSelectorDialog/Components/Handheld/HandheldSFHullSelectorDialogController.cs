@@ -480,7 +480,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 					}
 					// The visible list is rebuilt only when the completed item is a hull in the
 					// open category.
-					if (context.TryGetValue("filter", out var value) && value == "Hull" && context.TryGetValue("hullCategory", out var value2) && value2 == mCurrentCategory)
+					if (context.TryGetValue("filter", out string value) && value == "Hull" && context.TryGetValue("hullCategory", out string value2) && value2 == mCurrentCategory)
 					{
 						DestroyCardList();
 						mScrollView.ResetPosition();

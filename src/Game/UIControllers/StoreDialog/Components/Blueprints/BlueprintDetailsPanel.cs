@@ -151,10 +151,10 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
                                piecesNeeded);
 
             // The purchase runs only through the popup's confirm callback, never right here.
-            SpendConfirmInitData confirmData = new SpendConfirmInitData(itemCost: itemCost,
+            SpendConfirmInitData confirmData = new SpendConfirmInitData(cost: itemCost,
                                                                        onConfirm: Call.Make<StoreFlowAnalyticsManager.AnalyticsPurchaseData>(OnConfirmBlueprintPurchase, purchaseData),
-                                                                       dialogGameObject: gameObject,
-                                                                       analyticsReason: "blueprint_complete");
+                                                                       gameObj: gameObject,
+                                                                       reason: "blueprint_complete");
             Singleton<UIManager>.Inst.QueueDialog(confirmData);
         }
 

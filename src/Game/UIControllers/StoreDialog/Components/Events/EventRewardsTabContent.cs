@@ -1,10 +1,10 @@
 namespace Game.UIControllers.StoreDialog.Components.Events
 {
     using Engine.UIManagement;
-    using Game.Controllers;
-    using Game.Controllers.Base;
-    using Game.UIControllers.Common.Tab;
-    using Game.UIControllers.Event.Utils;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Base;
+    using global::Game.UIControllers.Common.Tab;
+    using global::Game.UIControllers.Event.Utils;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using System.Collections.Generic;

@@ -1,17 +1,17 @@
 namespace Game.UIControllers.StoreDialog.Components.Events
 {
     #region Using Statements
-    using Game.Controllers.Base;
-    using Game.UIControllers.Common.Tab;
+    using global::Game.Controllers.Base;
+    using global::Game.UIControllers.Common.Tab;
     using Lib.Core.Process;
     using Lib.Core.Utils;
     using Lib.Engine.GameData;
     using UnityEngine;
-    using Game.Entity;
-    using Game.UIControllers.Event.Utils;
-    using Game.UIControllers.Common;
-    using Game.Workers.ViewSwitch.Utils;
-    using Game.Workers.ViewSwitch.Meta.Sector;
+    using global::Game.Entity;
+    using global::Game.UIControllers.Event.Utils;
+    using global::Game.UIControllers.Common;
+    using global::Game.Workers.ViewSwitch.Utils;
+    using global::Game.Workers.ViewSwitch.Meta.Sector;
     using Lib.Engine.Components.GUI;
     using Lib.Core.Logging;
     #endregion

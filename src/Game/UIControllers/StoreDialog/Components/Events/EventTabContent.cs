@@ -2,12 +2,12 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 {
     #region Using Statements
     using Engine.UIManagement;
-    using Game.Controllers;
-    using Game.Controllers.Base;
-    using Game.Entity;
-    using Game.UIControllers.Common.Tab;
-    using Game.UIControllers.Event.Utils;
-    using Game.UIControllers.EventChooseFaction;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
+    using global::Game.UIControllers.Common.Tab;
+    using global::Game.UIControllers.Event.Utils;
+    using global::Game.UIControllers.EventChooseFaction;
     using Lib.Core;
     using Lib.Core.Process;
     using Lib.Core.Utils;

@@ -4,7 +4,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
     using UnityEngine;
     using Lib.Engine.Components.GUI;
     using Lib.Engine.Components;
-    using Game.UIControllers.Common.MultiStateButton;
+    using global::Game.UIControllers.Common.MultiStateButton;
     #endregion
 
     /// <summary>

@@ -1,18 +1,18 @@
 namespace Game.UIControllers.StoreDialog.Components.Events
 {
     #region Using Statements
-    using Game.Controllers;
+    using global::Game.Controllers;
     using Lib.Core.Utils;
     using UnityEngine;
     using Lib.Engine.Components;
-    using Game.Entity;
+    using global::Game.Entity;
     using Lib.Engine.Event;
     using Lib.Core.Process;
     using Lib.Engine.GameData;
-    using Game.UIControllers.PlayerFeed;
-    using Game.UIControllers.Common;
+    using global::Game.UIControllers.PlayerFeed;
+    using global::Game.UIControllers.Common;
     using Lib.Engine.Components.GUI;
-    using Game.UIControllers.Common.MultiStateButton;
+    using global::Game.UIControllers.Common.MultiStateButton;
     #endregion
 
     /// <summary>

@@ -1,10 +1,10 @@
 namespace Game.UIControllers.StoreDialog.Components.ResourcesProtection
 {
     using Engine.UIManagement;
-    using Game.UIControllers.SpendConfirmation.InitData;
-    using Game.Controllers.Base;
-    using Game.Controllers.Managers;
-    using Game.Entity;
+    using global::Game.UIControllers.SpendConfirmation.InitData;
+    using global::Game.Controllers.Base;
+    using global::Game.Controllers.Managers;
+    using global::Game.Entity;
     using Lib.Core.Components;
     using Lib.Core.Process;
     using Lib.Core.Utils;

@@ -1,15 +1,15 @@
 namespace Game.UIControllers.StoreDialog.Components.Viral
 {
-    using Game.Controllers;
-    using Game.Controllers.Base;
-    using Game.Entity;
-    using Game.UIControllers.Common;
-    using Game.UIControllers.Common.ContextComponents;
+    using global::Game.Controllers;
+    using global::Game.Controllers.Base;
+    using global::Game.Entity;
+    using global::Game.UIControllers.Common;
+    using global::Game.UIControllers.Common.ContextComponents;
     using Lib.Engine.Components.GUI;
     using Lib.Engine.GameData;
     using Lib.Core.Utils;
     using UnityEngine;
-    using Game.Utils;
+    using global::Game.Utils;
 
     public class ViralPrizeRowController : DynamicTaldevexTableItem
     {

@@ -1,7 +1,5 @@
 using System;
 using Lib.Engine.Components.GUI;
-using Lib.Engine.Components.GUI.Page;
-using Lib.Engine.GUI.TaldevexTable;
 
 namespace Lib.Engine.Components.GUI.TaldevexTable
 {

@@ -3,7 +3,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Help.Handheld
     using UnityEngine;
 
     using Lib.Core.Components;
-    using Game.Entity;
+    using global::Game.Entity;
 
     /// <summary>
     /// Class to handle most things for the alliance help dialog

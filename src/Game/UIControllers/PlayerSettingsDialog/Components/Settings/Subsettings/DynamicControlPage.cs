@@ -4,6 +4,7 @@ using Lib.Core.Components;
 using Lib.Core.Utils;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.GameData;
+using Game.Entity;
 using UnityEngine;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsettings

@@ -1,0 +1,6 @@
+namespace Game.Controllers.Base
+{
+	public class BaseQueueAgent : Lib.Core.Process.Disposable
+	{
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Lib.Engine.Components
+{
+	[Serializable]
+	public class RangeString : Range<string>
+	{
+	}
+}

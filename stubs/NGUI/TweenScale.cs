@@ -1,0 +1,26 @@
+// Stands in for NGUI: TweenScale, a tween of its object's local scale.
+using UnityEngine;
+
+public class TweenScale : UITweener
+{
+	public Vector3 from = Vector3.one;
+	public Vector3 to = Vector3.one;
+
+	public Transform cachedTransform { get { return transform; } }
+
+	public Vector3 value
+	{
+		get { return cachedTransform.localScale; }
+		set { cachedTransform.localScale = value; }
+	}
+
+	protected override void OnUpdate(float factor, bool isFinished)
+	{
+		value = from * (1f - factor) + to * factor;
+	}
+
+	public override void SetStartToCurrentValue() { from = value; }
+	public override void SetEndToCurrentValue() { to = value; }
+	public override void SetCurrentValueToStart() { value = from; }
+	public override void SetCurrentValueToEnd() { value = to; }
+}
