@@ -115,7 +115,7 @@ public class BookmarkTagController : BaseBookmarkController
         }
     }
 
-    public static void SetAsTarget(string fleetType, bool isOnPlanet, bool addIfNotFound)
+    public static void SetAsTarget(string fleetType, bool isOnPlanet, bool addIfNotFound = true)
     {
         if (Singleton<RootView>.Inst.BaseControl == null)
             return;

@@ -16,8 +16,8 @@ public class TEST_TaldevexItem : DynamicTaldevexTableItem
         // ToString.
         if (Data is LeaderboardTaldevexTableDataView.LeaderboardRowData)
         {
-            m_Label.text = "D:" + (Data as LeaderboardTaldevexTableDataView.LeaderboardRowData).GlobalPositionIndex;
-            Debug.LogFormat("Creating LB Row With ID {0}", (Data as LeaderboardTaldevexTableDataView.LeaderboardRowData).GlobalPositionIndex);
+            m_Label.text = "D:" + ((LeaderboardTaldevexTableDataView.LeaderboardRowData)Data).GlobalPositionIndex;
+            Debug.LogFormat("Creating LB Row With ID {0}", ((LeaderboardTaldevexTableDataView.LeaderboardRowData)Data).GlobalPositionIndex);
         }
         else
         {

@@ -290,6 +290,7 @@ namespace Game
 			}
 			WAIT_FOR_CDN_PATH = Read(s, "waitForCdnPath", WAIT_FOR_CDN_PATH);
 			MAINTENANCE_URL = Read(s, "maintenanceUrl", MAINTENANCE_URL ?? string.Empty);
+			INTERNET_CHECK_ADDRESS = Read(s, "internetCheckAddress", INTERNET_CHECK_ADDRESS ?? "127.0.0.1");
 			FRAMEWORK_EXTERNAL_API_HOST_ROOT = Read(s, "frameworkExternalApiHostRoot", FRAMEWORK_EXTERNAL_API_HOST_ROOT ?? string.Empty);
 			AWS_ROOT_URL = Read(s, "awsRootUrl", AWS_ROOT_URL ?? string.Empty);
 			AWS_TARGET_BUCKET = Read(s, "awsTargetBucket", AWS_TARGET_BUCKET ?? string.Empty);
@@ -509,6 +510,11 @@ namespace Game
 		public string CDN_URL { get; private set; }
 		public bool WAIT_FOR_CDN_PATH { get; private set; }
 		public string MAINTENANCE_URL { get; private set; }
+
+		/// <summary>
+		/// The address the start-up internet check pings.
+		/// </summary>
+		public string INTERNET_CHECK_ADDRESS { get; private set; }
 		public string FRAMEWORK_EXTERNAL_API_HOST_ROOT { get; private set; }
 		public string AWS_ROOT_URL { get; private set; }
 		public string AWS_TARGET_BUCKET { get; private set; }

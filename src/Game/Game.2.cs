@@ -1,23 +1,11 @@
-using Attrib;
-using Dest.Comm;
 using Dest.Math;
-using Device;
-using Fibers;
 using Game.Controllers;
 using Game.Entity;
-using Game.Factions;
-using Game.Instance;
-using Game.PlatformServices;
-using Game.UI.MessageBox;
-using Game.Visual.Tutorial;
-using GameData;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.VCProto.Serial.Vcproto;
 using System;
 using System.Runtime.CompilerServices;
-using UIControllers.Popup.Common;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1978,7 +1978,7 @@ namespace Game
 			mBackupInternetCheckPerformed = false;
 			mInternetConnectionVerified = false;
 			mInternetConnectionTest = new InternetConnectionTest();
-			mInternetConnectionTest.Init();
+			mInternetConnectionTest.Init(Config.Inst.INTERNET_CHECK_ADDRESS);
 		}
 
 		private void UpdateInitialInternetCheck()

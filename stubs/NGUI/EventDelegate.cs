@@ -29,23 +29,6 @@ public class EventDelegate
 		Set(target, methodName);
 	}
 
-	public MonoBehaviour target { get { return mTarget; } }
-	public string methodName { get { return mMethodName; } }
-
-	public bool isValid
-	{
-		get { return mCachedCallback != null || (mTarget != null && !string.IsNullOrEmpty(mMethodName)); }
-	}
-
-	public bool isEnabled
-	{
-		get
-		{
-			if (mCachedCallback != null) return true;
-			return mTarget != null && mTarget.enabled && mTarget.gameObject != null && mTarget.gameObject.activeInHierarchy;
-		}
-	}
-
 	public void Set(Callback call)
 	{
 		Clear();
@@ -113,12 +96,6 @@ public class EventDelegate
 		return mMethodName != null ? mMethodName.GetHashCode() : 0;
 	}
 
-	public override string ToString()
-	{
-		if (mTarget != null) return mTarget.GetType().Name + "." + mMethodName;
-		return mCachedCallback != null ? mMethodName : "[delegate]";
-	}
-
 	/// <summary>Runs every delegate of the list in order; one-shot ones leave the list.</summary>
 	public static void Execute(List<EventDelegate> list)
 	{
@@ -139,35 +116,12 @@ public class EventDelegate
 		}
 	}
 
-	public static bool IsValid(List<EventDelegate> list)
-	{
-		if (list == null) return false;
-		foreach (EventDelegate del in list) if (del != null && del.isValid) return true;
-		return false;
-	}
-
-	/// <summary>Replaces the list's contents with the one callback.</summary>
-	public static EventDelegate Set(List<EventDelegate> list, Callback callback)
-	{
-		if (list == null) return null;
-		EventDelegate del = new EventDelegate(callback);
-		list.Clear();
-		list.Add(del);
-		return del;
-	}
-
-	public static EventDelegate Add(List<EventDelegate> list, Callback callback)
-	{
-		return Add(list, callback, false);
-	}
-
 	/// <summary>Adds the callback unless the list holds it already.</summary>
-	public static EventDelegate Add(List<EventDelegate> list, Callback callback, bool oneShot)
+	public static EventDelegate Add(List<EventDelegate> list, Callback callback)
 	{
 		if (list == null) return null;
 		foreach (EventDelegate del in list) if (del != null && del.Equals(callback)) return del;
 		EventDelegate added = new EventDelegate(callback);
-		added.oneShot = oneShot;
 		list.Add(added);
 		return added;
 	}

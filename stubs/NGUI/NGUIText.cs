@@ -1,5 +1,6 @@
 // Stands in for NGUI: NGUIText, shared text settings: the dynamic font and the HTML codes that
-// stand for characters the label markup would otherwise read.
+// stand for characters the label markup would otherwise read. The labels here print with one
+// dynamic font whose glyph texture is a blank placeholder.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -25,6 +26,20 @@ public static class NGUIText
 		new CharCode("&#93;", "]"),
 	};
 
-	/// <summary>The font labels print with when it is set.</summary>
-	public static Font dynamicFont;
+	private static Font sDynamicFont;
+
+	/// <summary>The dynamic font that labels print with.</summary>
+	public static Font dynamicFont
+	{
+		get
+		{
+			if (sDynamicFont == null)
+			{
+				sDynamicFont = new Font("Dynamic");
+				sDynamicFont.material = new Material(Shader.Find("UI/Text"));
+				sDynamicFont.material.mainTexture = new Texture2D(1, 1);
+			}
+			return sDynamicFont;
+		}
+	}
 }

@@ -21,14 +21,6 @@ public static class NGUITools
 		return go;
 	}
 
-	/// <summary>A new child of parent carrying a component of type T.</summary>
-	public static T AddChild<T>(GameObject parent) where T : Component
-	{
-		GameObject go = AddChild(parent);
-		go.name = typeof(T).Name;
-		return go.AddComponent<T>();
-	}
-
 	private static void Attach(GameObject go, GameObject parent)
 	{
 		if (go == null || parent == null) return;

@@ -43,7 +43,7 @@ public class UIGrid : MonoBehaviour
 	}
 
 	/// <summary>The children that take a cell, in order.</summary>
-	public List<Transform> GetChildList()
+	private List<Transform> GetChildList()
 	{
 		Transform t = transform;
 		List<Transform> list = new List<Transform>();

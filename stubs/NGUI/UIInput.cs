@@ -1,7 +1,7 @@
-// Stands in for NGUI: UIInput, a text field. It keeps its value, shows it (or the default text)
-// on its label, checks typed characters with onValidate and the character limit, and runs its
-// delegates when the value changes, text is inserted or editing ends. No keyboard is read: text
-// comes in through value and Insert.
+// Stands in for NGUI: UIInput, a text field. It keeps its value (within the character limit),
+// shows it (or the default text) on its label, and runs its delegates when the value changes or
+// editing ends. No keyboard is read, so nothing is typed: text comes in through value, and the
+// validator and insert delegates are only kept.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -26,7 +26,6 @@ public class UIInput : MonoBehaviour
 	public bool readOnly = false;
 
 	public List<EventDelegate> onChange = new List<EventDelegate>();
-	public List<EventDelegate> onSubmit = new List<EventDelegate>();
 	/// <summary>Run when text has been inserted.</summary>
 	public List<EventDelegate> onInsert = new List<EventDelegate>();
 	/// <summary>Run when editing ends.</summary>
@@ -76,28 +75,6 @@ public class UIInput : MonoBehaviour
 	void Start()
 	{
 		UpdateLabel();
-	}
-
-	/// <summary>Types text at the end of the value: each character passes onValidate and the limit.</summary>
-	public void Insert(string text)
-	{
-		if (readOnly || string.IsNullOrEmpty(text)) return;
-		StringBuilder sb = new StringBuilder(mValue);
-		foreach (char typed in text)
-		{
-			if (characterLimit > 0 && sb.Length >= characterLimit) break;
-			char c = onValidate != null ? onValidate(sb, sb.Length, typed) : typed;
-			if (c != 0) sb.Append(c);
-		}
-		value = sb.ToString();
-		Run(onInsert);
-	}
-
-	/// <summary>Ends editing with the value as it is: the submit delegates run.</summary>
-	public void Submit()
-	{
-		Run(onSubmit);
-		if (isSelected) OnSelect(false);
 	}
 
 	void OnSelect(bool selected)

@@ -24,13 +24,10 @@ public class UILabel : UIWidget
 	/// <summary>When set, the text is a key that the label looks up in Localization.</summary>
 	public bool Localise = false;
 
-	public bool supportEncoding = true;
-
 	[SerializeField] private string mText = string.Empty;
 	[SerializeField] private int mFontSize = 16;
 	[SerializeField] private Overflow mOverflow = Overflow.ShrinkContent;
 	[SerializeField] private int mMaxLineCount = 0;
-	[SerializeField] private int mSpacingY = 0;
 
 	private string mProcessedText = string.Empty;
 	private List<string> mLines = new List<string>();
@@ -90,12 +87,6 @@ public class UILabel : UIWidget
 		}
 	}
 
-	public int spacingY
-	{
-		get { return mSpacingY; }
-		set { mSpacingY = value; mTextChanged = true; }
-	}
-
 	/// <summary>The text as laid out: wrapped, clamped and with the HTML codes turned into characters.</summary>
 	public string processedText
 	{
@@ -107,7 +98,7 @@ public class UILabel : UIWidget
 	}
 
 	private float Advance { get { return mFontSize * 0.5f; } }
-	private float LineHeight { get { return mFontSize + mSpacingY; } }
+	private float LineHeight { get { return mFontSize; } }
 
 	public override void SetDimensions(int w, int h)
 	{
@@ -146,7 +137,7 @@ public class UILabel : UIWidget
 
 		if (mOverflow == Overflow.ClampContent || mMaxLineCount > 0)
 		{
-			int fit = mOverflow == Overflow.ClampContent ? Mathf.Max(1, Mathf.FloorToInt((mHeight + mSpacingY) / Mathf.Max(1f, LineHeight))) : int.MaxValue;
+			int fit = mOverflow == Overflow.ClampContent ? Mathf.Max(1, Mathf.FloorToInt(mHeight / Mathf.Max(1f, LineHeight))) : int.MaxValue;
 			if (mMaxLineCount > 0) fit = Mathf.Min(fit, mMaxLineCount);
 			if (mLines.Count > fit) mLines.RemoveRange(fit, mLines.Count - fit);
 		}
@@ -161,7 +152,7 @@ public class UILabel : UIWidget
 				foreach (string line in mLines) longest = Mathf.Max(longest, PrintedLength(line) * Advance);
 				w = Mathf.CeilToInt(longest);
 			}
-			int h = Mathf.CeilToInt(mLines.Count * LineHeight - mSpacingY);
+			int h = Mathf.CeilToInt(mLines.Count * LineHeight);
 			if (w != mWidth || h != mHeight)
 			{
 				// The size follows the text and keeps the rectangle's pivot where it is.
@@ -200,7 +191,7 @@ public class UILabel : UIWidget
 	/// <summary>The number of characters that print: markup takes no room.</summary>
 	private int PrintedLength(string line)
 	{
-		return supportEncoding ? sMarkup.Replace(line, string.Empty).Length : line.Length;
+		return sMarkup.Replace(line, string.Empty).Length;
 	}
 
 	/// <summary>The index in line just after the given count of printed characters.</summary>
@@ -220,7 +211,7 @@ public class UILabel : UIWidget
 
 	private int MarkupLength(string s, int index)
 	{
-		if (!supportEncoding || s[index] != '[') return 0;
+		if (s[index] != '[') return 0;
 		Match m = sMarkup.Match(s, index);
 		return m.Success && m.Index == index ? m.Length : 0;
 	}

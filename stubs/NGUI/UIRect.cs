@@ -109,17 +109,12 @@ public abstract class UIRect : MonoBehaviour
 		SetAnchor(go != null ? go.transform : null, 0, 0, 0, 0);
 	}
 
-	public void SetAnchor(Transform t)
-	{
-		SetAnchor(t, 0, 0, 0, 0);
-	}
-
 	public void SetAnchor(GameObject go, int left, int bottom, int right, int top)
 	{
 		SetAnchor(go != null ? go.transform : null, left, bottom, right, top);
 	}
 
-	public void SetAnchor(Transform t, int left, int bottom, int right, int top)
+	private void SetAnchor(Transform t, int left, int bottom, int right, int top)
 	{
 		leftAnchor.Set(t, 0f, left);
 		rightAnchor.Set(t, 1f, right);

@@ -44,8 +44,6 @@ public class UIScrollView : MonoBehaviour
 		}
 	}
 
-	public bool isDragging { get { return mPressed && mDragStarted; } }
-
 	/// <summary>The box around the content in the panel's space.</summary>
 	public Bounds bounds { get { return NGUIMath.CalculateRelativeWidgetBounds(transform, transform); } }
 
@@ -90,13 +88,6 @@ public class UIScrollView : MonoBehaviour
 			panel.clipOffset = co;
 		}
 		UpdateScrollbars(false);
-	}
-
-	/// <summary>Moves the content by a world-space offset.</summary>
-	public void MoveAbsolute(Vector3 absolute)
-	{
-		Transform t = transform;
-		MoveRelative(t.InverseTransformPoint(absolute) - t.InverseTransformPoint(Vector3.zero));
 	}
 
 	/// <summary>Stops a spring that moves the view.</summary>

@@ -17,7 +17,6 @@ public class UISprite : UIWidget
 	[SerializeField] private string mSpriteName;
 	[SerializeField] private Type mType = Type.Simple;
 	[SerializeField] private float mFillAmount = 1f;
-	[SerializeField] private bool mInvert = false;
 
 	public UIAtlas atlas
 	{
@@ -61,17 +60,6 @@ public class UISprite : UIWidget
 			float v = Mathf.Clamp01(value);
 			if (mFillAmount == v) return;
 			mFillAmount = v;
-			MarkAsChanged();
-		}
-	}
-
-	public bool invert
-	{
-		get { return mInvert; }
-		set
-		{
-			if (mInvert == value) return;
-			mInvert = value;
 			MarkAsChanged();
 		}
 	}

@@ -153,16 +153,6 @@ public class UIWidget : UIRect
 		return b;
 	}
 
-	/// <summary>The widget's rectangle in relativeParent's space.</summary>
-	public Bounds CalculateBounds(Transform relativeParent)
-	{
-		if (relativeParent == null) return CalculateBounds();
-		Vector3[] c = worldCorners;
-		Bounds b = new Bounds(relativeParent.InverseTransformPoint(c[0]), Vector3.zero);
-		for (int i = 1; i < 4; ++i) b.Encapsulate(relativeParent.InverseTransformPoint(c[i]));
-		return b;
-	}
-
 	public virtual void SetDimensions(int w, int h)
 	{
 		w = Mathf.Max(w, minWidth);
@@ -212,7 +202,7 @@ public class UIWidget : UIRect
 		return PanelCompareFunc(left, right);
 	}
 
-	public static int PanelCompareFunc(UIWidget left, UIWidget right)
+	private static int PanelCompareFunc(UIWidget left, UIWidget right)
 	{
 		if (left.mDepth < right.mDepth) return -1;
 		if (left.mDepth > right.mDepth) return 1;

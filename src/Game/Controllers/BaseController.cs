@@ -1383,7 +1383,7 @@ namespace Game.Controllers
             defaultData["helpable"] = 1;
 		}
 		
-		public void OnStartConstruction(ModuleController module, ModuleStates.ProgressState state, string queue)
+		public void OnStartConstruction(ModuleController module, Base.ModuleStates.ProgressState state, string queue)
 		{
 			log.Info("OnStartConstruction for module ", module.Id, ". State:", state.Tag, ". Queue:", queue);
 			

@@ -194,6 +194,10 @@ namespace Game.Controllers
 			ObjectController existing;
 			if (id != null && mObjectsById.TryGetValue(id, out existing))
 			{
+				if (existing is IErrorOnRecreate)
+				{
+					log.Error(ControllerTypeName, ": object ", id, " of kind '", existing.Kind, "' was created again");
+				}
 				existing.Dispose();
 			}
 			if (mSingleInstanceTypes.Contains(type))

@@ -15,7 +15,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using VCProto;
 using System.Text;
 
 namespace Game.Controllers

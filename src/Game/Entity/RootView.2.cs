@@ -40,7 +40,6 @@ using Lib.Engine.Event;
 using Game.UIControllers.RateGame;
 using AudioEngine = Lib.Engine.Audio.AudioEngine;
 using Guid = System.Guid;
-using Status = VCProto.Status;
 using System.Collections.Generic;
 using System.Diagnostics;
 

@@ -19,7 +19,6 @@ using Lib.Engine.Controllers;
 using Lib.Engine.Comms;
 using Lib.Engine.Resources;
 using Lib.Engine.ClientSettings;
-using VCProto;
 using Game;
 using Entity;
 using Game.AO;

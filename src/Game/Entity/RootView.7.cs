@@ -548,6 +548,28 @@ namespace Game.Entity {
         /// Enumerates the stats with the given name on every object in the entire context tree.
         /// Useful in debugging to see what sources are contributing to the stat in question.
         /// </summary>
+        /// <summary>
+        /// The objects of type T held by every live controller: the base, the alliance, the
+        /// friends list, the battle, the current view's controller and each open map.
+        /// </summary>
+        public IEnumerable<T> FindAllObjectsOf<T>() where T : class {
+            List<GameController> controllers = new List<GameController> {
+                mBaseController, mAllianceController, mSocialFriends, mPrivateMessaging, mCombatController, CurrentController
+            };
+            foreach (MetaConnectionInfo info in mMetaConnections.Values) {
+                controllers.Add(info.Controller);
+            }
+            HashSet<GameController> visited = new HashSet<GameController>();
+            foreach (GameController controller in controllers) {
+                if (controller == null || controller.IsDisposed || !visited.Add(controller)) {
+                    continue;
+                }
+                foreach (T obj in controller.FindAllObjectsOf<T>()) {
+                    yield return obj;
+                }
+            }
+        }
+
         public IEnumerable<string> GetStats(string statName) {
             // Lazy: each controller type is scanned only as the caller enumerates, and results are
             // listed as "<context path>.<stat name>".

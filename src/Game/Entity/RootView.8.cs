@@ -18,7 +18,6 @@ using Game.Comms.Meta;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Event;
-using Game.GameView.Fleet;
 using Game.Processes;
 using Game.Spatial.Absolute;
 using Game.UIControllers;
@@ -47,7 +46,10 @@ namespace Game.Entity
             BaseCombat,
             CombatReplay,
             CombatReplayPending,
-            Loading
+            BaseDeCloakPending,
+            CombatPending,
+            Loading,
+            Undefined = None
         }
 
         public enum TutorialStateType
@@ -55,6 +57,15 @@ namespace Game.Entity
             Unknown,
             Active,
             Inactive,
+            Undefined = Unknown,
+        }
+
+        /// <summary>
+        /// Locates a fleet given by its template.
+        /// </summary>
+        public void LocateMissionFleet(int level, string type, string missionId)
+        {
+            LocateMissionFleet(level, type, missionId, FindFleetTargetWorker.FleetLocationType.FleetTemplate);
         }
 
         public void LocateMissionFleet(int level, string type, string missionId, FindFleetTargetWorker.FleetLocationType locationType)

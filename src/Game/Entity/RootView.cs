@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -28,7 +29,6 @@ using Lib.Engine.Profile;
 using Lib.Engine.UIManagement;
 using Lib.Utils;
 
-using VCProto;
 
 using UnityEngine;
 
@@ -44,7 +44,6 @@ using Game.Comms.MessageStream;
 using Game.Comms.Platform;
 using Game.Comms.Sector;
 using Game.Comms.Services;
-using Game.Config.ShipBlueprint;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;

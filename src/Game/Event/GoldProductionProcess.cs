@@ -67,6 +67,10 @@ namespace Game.Event {
             }
         }
 
+        public void Init(Call onComplete, float duration, float completedTime, Context context, float capacity) {
+            Init(onComplete, duration, completedTime, context, capacity, false);
+        }
+
         public void Init(Call onComplete, float duration, float completedTime, Context context, float capacity, bool paused) {
             mCapacity = capacity;
             mContext = context;
@@ -153,7 +157,7 @@ namespace Game.Event {
         }
 
         public static void WriteDefaultData(Context context) {
-            ProgressProcess.WriteDefaultData(context);
+            Lib.Engine.Event.ProgressProcess.WriteDefaultData(context);
             context[STR_AMOUNT] = 0;
         }
     }

@@ -5,13 +5,13 @@ namespace Game.Maintenance
 	using Lib.Core.Logging;
 	using Lib.Core.Process;
 	using Lib.Core.Utils;
-	using Lib.Core.WebService;
+	using static Lib.Core.WebService;
 	using Lib.Engine.Comms;
 	using MiniJSON;
 	using System;
 	using System.Collections.Generic;
 	using UnityEngine;
-	using Game;
+	using global::Game;
 	using global::Game.Entity;
 	using global::Game.UIControllers;
 	using global::Game.Utils;

@@ -666,7 +666,7 @@ namespace Game.Script
 				return;
 			}
 
-			Visual visual = entity as Visual;
+			Lib.Engine.Entity.Visual visual = entity as Lib.Engine.Entity.Visual;
 			if (visual == null)
 			{
 				log.Error(LogPrefix(), "Entity is not a visual: ", entityPath, ", Type: ", entity.GetType().Name);
@@ -685,7 +685,7 @@ namespace Game.Script
 				return;
 			}
 
-			Visual visual = entity as Visual;
+			Lib.Engine.Entity.Visual visual = entity as Lib.Engine.Entity.Visual;
 			if (visual == null)
 			{
 				log.Error(LogPrefix(), "Entity is not a visual: ", entityPath, ", Type: ", entity.GetType().Name);
@@ -971,7 +971,7 @@ namespace Game.Script
 			mSuspendReason = SuspendReason.LoadingBattleReport;
 			mInstance.SuspendExecution();
 
-			Singleton<DataManager>.Inst.Load(path, Process.Call<object>.Make(OnBattleResultData, dialogName, localPlayerName));
+			Singleton<DataManager>.Inst.Load(path, Lib.Core.Process.Call<object>.Make(OnBattleResultData, dialogName, localPlayerName));
 		}
 
 		private void OnBattleResultData(object data, string dialogName, string localPlayerName)
@@ -998,7 +998,7 @@ namespace Game.Script
 			//This is a little goofy, but loading the battle report this way should guarantee that
 			// the controllers will be registered
 			mInstance.LoadDialog(dialogName, 50, "UIAssets/Prefabs/UI/Dialogs/BattleReportDialog.prefab", null,
-				Process.Call<GameObject>.Make(OnBattleResultDialogLoaded, descr));
+				Lib.Core.Process.Call<GameObject>.Make(OnBattleResultDialogLoaded, descr));
 		}
 
 		private void OnBattleResultDialogLoaded(GameObject go, BattleResultDescr descr)
@@ -1041,19 +1041,19 @@ namespace Game.Script
 			camera.SetZoom(zoomAmount, time, Easing.GetEaseFunc(curve));
 		}
 
-		public void GetArrow(Process.Call<ArrowDialogController> callback, bool hideOnResume)
+		public void GetArrow(Lib.Core.Process.Call<ArrowDialogController> callback, bool hideOnResume)
 		{
 			// The arrow prefab is queued on UI layer 201, and this call is repeated once it has
 			// loaded. By then mArrow is set, so the else branch runs.
 			if (mArrow == null)
 			{
-				Process.Call call = Process.Call.Make<Process.Call<ArrowDialogController>, bool>(
+				Lib.Core.Process.Call call = Lib.Core.Process.Call.Make<Lib.Core.Process.Call<ArrowDialogController>, bool>(
 					GetArrow, callback, hideOnResume);
 
 				Singleton<UIManager>.Inst.QueueDialog(
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
-					Process.Call<GameObject>.Make(OnArrowLoaded, call),
+					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
 					201);
 			}
 			else
@@ -1068,13 +1068,13 @@ namespace Game.Script
 			// load the arrow if its not in memory already
 			if (mArrow == null)
 			{
-				Process.Call call = Process.Call.Make<string, ArrowDialogController.ArrowDir, bool, string>(
+				Lib.Core.Process.Call call = Lib.Core.Process.Call.Make<string, ArrowDialogController.ArrowDir, bool, string>(
 					this.PointArrowAt, path, dir, autoHide, arrowMode);
 
 				Singleton<UIManager>.Inst.QueueDialog(
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
-					Process.Call<GameObject>.Make(OnArrowLoaded, call),
+					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
 					201);
 				return;
 			}
@@ -1122,13 +1122,13 @@ namespace Game.Script
 		{
 			if (mArrow == null)
 			{
-				Process.Call call = Process.Call.Make<Entity, ArrowDialogController.ArrowDir, bool, string>(
+				Lib.Core.Process.Call call = Lib.Core.Process.Call.Make<Entity, ArrowDialogController.ArrowDir, bool, string>(
 					this.PointArrowAtEntity, ent, dir, autoHide, arrowMode);
 
 				Singleton<UIManager>.Inst.QueueDialog(
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
-					Process.Call<GameObject>.Make(OnArrowLoaded, call),
+					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
 					201);
 				return;
 			}
@@ -1158,13 +1158,13 @@ namespace Game.Script
 			// load the arrow if its not in memory already
 			if (mArrow == null)
 			{
-				Process.Call call = Process.Call.Make<Vector2, ArrowDialogController.ArrowDir, bool, string>(
+				Lib.Core.Process.Call call = Lib.Core.Process.Call.Make<Vector2, ArrowDialogController.ArrowDir, bool, string>(
 					this.PointArrowAtGridPos, pos, dir, autoHide, arrowMode);
 
 				Singleton<UIManager>.Inst.QueueDialog(
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
-					Process.Call<GameObject>.Make(OnArrowLoaded, call),
+					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
 					201);
 				return;
 			}
@@ -1181,7 +1181,7 @@ namespace Game.Script
 
 		}
 
-		private void OnArrowLoaded(GameObject arrow, Process.Call callback)
+		private void OnArrowLoaded(GameObject arrow, Lib.Core.Process.Call callback)
 		{
 			// mArrow is assigned before the disposed check, so Dispose and later calls see the
 			// loaded arrow either way.
@@ -1456,7 +1456,7 @@ namespace Game.Script
 
 			log.Info(LogPrefix(), "Starting tutorial timeout: ", timeout);
 			mTutorialTimeoutProcess = new Process();
-			mTutorialTimeoutProcess.Init(Process.Call.Make(OnTutorialBattleConnectTimeout), timeout);
+			mTutorialTimeoutProcess.Init(Lib.Core.Process.Call.Make(OnTutorialBattleConnectTimeout), timeout);
 			Singleton<Scheduler>.Inst.Register(mTutorialTimeoutProcess);
 		}
 
@@ -1500,7 +1500,7 @@ namespace Game.Script
 			else
 			{
 				mInstance.LoadDialog(name, 201, path, null,
-									 Process.Call<GameObject>.Make(OnFollowDialogAtEntityLoaded, entityPath));
+									 Lib.Core.Process.Call<GameObject>.Make(OnFollowDialogAtEntityLoaded, entityPath));
 			}
 		}
 
@@ -1524,7 +1524,7 @@ namespace Game.Script
 			else
 			{
 				mInstance.LoadDialog(name, uiLayerId, path, null,
-									 Process.Call<GameObject>.Make(OnFollowDialogAtEntityLoaded, entityPath));
+									 Lib.Core.Process.Call<GameObject>.Make(OnFollowDialogAtEntityLoaded, entityPath));
 			}
 		}
 
@@ -1582,7 +1582,7 @@ namespace Game.Script
 			}
 
 			mInstance.LoadDialog(name, 201, path, null,
-				Process.Call<GameObject>.Make(
+				Lib.Core.Process.Call<GameObject>.Make(
 					OnLoadPositionTweeenDialog,
 					fromObj,
 					toObj)
@@ -1633,7 +1633,7 @@ namespace Game.Script
 			else
 			{
 				mInstance.LoadDialog(name, 201, path, null,
-					Process.Call<GameObject>.Make(OnFollowDialogAtGridPositionLoaded, xGrid, yGrid));
+					Lib.Core.Process.Call<GameObject>.Make(OnFollowDialogAtGridPositionLoaded, xGrid, yGrid));
 			}
 		}
 
@@ -2699,7 +2699,7 @@ namespace Game.Script
 				200,
 				prefabPath,
 				null,
-				Process.Call<GameObject>.Make((GameObject go) =>
+				Lib.Core.Process.Call<GameObject>.Make((GameObject go) =>
 				{
 					// Check if the script is disposed while loading
 					if (IsDisposed)
@@ -2852,7 +2852,7 @@ namespace Game.Script
 		private void LoadAnimatedPrefab(string name, string path)
 		{
 			mInstance.LoadAnimatedDialog(name, 201, path, null,
-								 Process.Call<GameObject>.Make(OnAnimatedDialogLoaded, name));
+								 Lib.Core.Process.Call<GameObject>.Make(OnAnimatedDialogLoaded, name));
 		}
 
 		private void OnAnimatedDialogLoaded(GameObject dialog, string name)

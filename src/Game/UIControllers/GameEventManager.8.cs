@@ -679,7 +679,7 @@ namespace Game.UIControllers
 		}
 		#endregion
 
-		public void TryLaunchMaintenanceAnnnouncement(bool forceShow)
+		public void TryLaunchMaintenanceAnnnouncement(bool forceShow = false)
 		{
 			LoadingScreen loader = RootView.Inst.LoadingScreen;
 			BaseController controller = RootView.Inst.BaseControl;

@@ -110,8 +110,8 @@ namespace Game.UIControllers
 	            // Both buttons route to OnBulkBuyResourcesPress, which tells them apart by the
 	            // button GameObject's name, so the ids "ok" and "cancel" must stay in step with
 	            // that check.
-	            AddPopupDialog(id:"BULK_BUY_RESOURCES", title:title, message:body, buttons:buttons,
-	                           okAction:Call.Make(OnBulkBuyResourcesPress, id), remove: true, highlight: false);
+	            AddPopupDialog(tag:"BULK_BUY_RESOURCES", title:title, message:body, buttonList:buttons,
+	                           callback:Call<GameObject>.Make(OnBulkBuyResourcesPress, id), dismissable: true, forceInteractableInTutorial: false);
             }
 	    }
 

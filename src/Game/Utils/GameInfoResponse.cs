@@ -4,8 +4,6 @@ namespace Game.Utils
     using Lib.Engine.GameData;
     using MiniJSON;
     using global::Game.Controllers.Base;
-    using Game.Models;
-    using Game.VO;
 
     /// <summary>
     /// Accumulates one player-info response that may arrive in several parts; each Load merges

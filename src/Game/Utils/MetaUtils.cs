@@ -45,7 +45,7 @@ namespace Game.Utils
         /// A map id that is a multiple of 100 is the sector map itself; others are planets within
         /// it.
         /// </summary>
-        public static bool IsSectorMap(int mapId)
+        public static bool IsSectorMap(this int mapId)
         {
             return (mapId % 100) == 0;
         }

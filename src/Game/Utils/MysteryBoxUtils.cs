@@ -24,7 +24,7 @@ namespace Game.Utils
         /// Expects at least 7 columns: name in column 3, an enabled flag in column 4 that must be
         /// exactly "1", and ';'-separated item lists in columns 5 and 6.
         /// </summary>
-        public static MysteryBoxData ToMysteryBoxData(string[] tokens)
+        public static MysteryBoxData ToMysteryBoxData(this string[] tokens)
         {
             if (tokens.Length < 7 || tokens[4] != "1")
             {

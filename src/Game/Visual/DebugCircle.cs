@@ -22,7 +22,7 @@ namespace Game.Visual
         /// A new duration is taken only when the radius changes, so calling this each frame with
         /// the same value does not restart the animation.
         /// </summary>
-        public void SetRadius(float radius, uint animTime)
+        public void SetRadius(float radius, uint animTime = 0)
         {
             if (mTargetRadius != radius)
             {
@@ -31,7 +31,7 @@ namespace Game.Visual
             }
         }
 
-        public void SetPosition(UnityEngine.Vector2 pos, uint targetTime)
+        public void SetPosition(UnityEngine.Vector2 pos, uint targetTime = 0)
         {
             if (mTargetPos.x != pos.x || mTargetPos.y != pos.y)
             {

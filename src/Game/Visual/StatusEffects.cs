@@ -263,7 +263,7 @@ namespace Game.Visual
         /// count and index set each icon's slot, so order in mEffects is left-to-right order on
         /// screen.
         /// </summary>
-        public void RenderFX(float posX, float posY, float posZ)
+        public void RenderFX(float posX, float posY, float posZ = 0f)
         {
             int count = this.mEffects.Count;
             for (int i = 0; i < count; i++)

@@ -1,6 +1,5 @@
 // Stands in for the Unity engine: UnityEngine.Component, a part attached to a GameObject.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -61,10 +60,7 @@ namespace UnityEngine
 		public T GetComponentInChildren<T>(bool includeInactive) { return mGameObject.GetComponentInChildren<T>(includeInactive); }
 		public T[] GetComponentsInChildren<T>() { return mGameObject.GetComponentsInChildren<T>(); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { return mGameObject.GetComponentsInChildren<T>(includeInactive); }
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { mGameObject.GetComponentsInChildren(includeInactive, result); }
 		public T GetComponentInParent<T>() { return mGameObject.GetComponentInParent<T>(); }
-
-		public void SendMessage(string methodName, SendMessageOptions options) { mGameObject.SendMessage(methodName, options); }
 
 		/// <summary>Removes the component from its GameObject (a Transform can't be removed alone).</summary>
 		internal override void DestroyNow()

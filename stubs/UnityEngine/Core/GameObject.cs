@@ -34,14 +34,6 @@ namespace UnityEngine
 			sAll.Add(this);
 		}
 
-		public GameObject(string name, params Type[] components) : this(name)
-		{
-			foreach (Type t in components)
-			{
-				AddComponent(t);
-			}
-		}
-
 		internal static List<GameObject> All { get { return sAll; } }
 
 		internal bool DontDestroy { get; set; }
@@ -200,8 +192,6 @@ namespace UnityEngine
 			return (T)(object)FindInChildren(typeof(T), includeInactive);
 		}
 
-		public Component GetComponentInChildren(Type type) { return FindInChildren(type, false); }
-
 		private Component FindInChildren(Type type, bool includeInactive)
 		{
 			if (!includeInactive && !activeInHierarchy) return null;
@@ -220,20 +210,7 @@ namespace UnityEngine
 		public T[] GetComponentsInChildren<T>(bool includeInactive)
 		{
 			List<T> list = new List<T>();
-			GetComponentsInChildren(includeInactive, list);
-			return list.ToArray();
-		}
-
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-		{
-			result.Clear();
-			CollectInChildren(typeof(T), includeInactive, c => result.Add((T)(object)c));
-		}
-
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-		{
-			List<Component> list = new List<Component>();
-			CollectInChildren(type, includeInactive, list.Add);
+			CollectInChildren(typeof(T), includeInactive, c => list.Add((T)(object)c));
 			return list.ToArray();
 		}
 
@@ -263,13 +240,9 @@ namespace UnityEngine
 
 		// Messages
 
-		public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-
 		public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
 
-		public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
-
-		/// <summary>Calls the named method (any visibility, no or one argument) on every behaviour of this object.</summary>
+		/// <summary>Calls the named method (any visibility, no argument or one that fits value) on every behaviour of this object.</summary>
 		public void SendMessage(string methodName, object value, SendMessageOptions options)
 		{
 			bool received = false;

@@ -153,16 +153,6 @@ namespace UnityEngine
 			EngineLoop.StopCoroutines(this, c => c.MethodName == methodName);
 		}
 
-		public void StopCoroutine(IEnumerator routine)
-		{
-			EngineLoop.StopCoroutines(this, c => c.Routine == routine);
-		}
-
-		public void StopCoroutine(Coroutine routine)
-		{
-			EngineLoop.StopCoroutines(this, c => c == routine);
-		}
-
 		public void StopAllCoroutines()
 		{
 			EngineLoop.StopCoroutines(this, c => true);

@@ -27,7 +27,6 @@ namespace UnityEngine
 	public sealed class Coroutine : YieldInstruction
 	{
 		internal readonly MonoBehaviour Owner;
-		internal readonly IEnumerator Routine;
 		internal readonly string MethodName;
 		private readonly Stack<IEnumerator> mStack = new Stack<IEnumerator>();
 		private object mWait;
@@ -37,7 +36,6 @@ namespace UnityEngine
 		internal Coroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
 		{
 			Owner = owner;
-			Routine = routine;
 			MethodName = methodName;
 			mStack.Push(routine);
 		}

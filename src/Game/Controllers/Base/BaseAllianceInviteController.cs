@@ -8,6 +8,13 @@ namespace Game.Controllers.Base
     public class BaseAllianceInviteController : BaseObjectController
     {
         /// <summary>
+        /// Context key of the inviting player's name.
+        /// </summary>
+        public const string CONTEXT_SOURCE_NAME = "sourceName";
+        public const string POPUP_ID = "Alliance";
+        public const string POPUP_ALIAS = "alliinvite";
+
+        /// <summary>
         /// Static, so handlers stay subscribed across instances and must unsubscribe themselves.
         /// </summary>
         public static event System.Action<BaseAllianceInviteController> OnNewAllianceInvite;

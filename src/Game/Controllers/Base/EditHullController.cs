@@ -6,7 +6,6 @@ using Game.Entity;
 using Game.Utils;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using VCProto;
 
 namespace Game.Controllers.Base
 {

@@ -3,7 +3,6 @@ using Core.Utils;
 using Game.Entity;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using VCProto;
 
 namespace Game.Controllers.Base
 {
@@ -13,6 +12,19 @@ namespace Game.Controllers.Base
 	/// </summary>
 	public class FWRController : BaseObjectController
 	{
+		/// <summary>
+		/// The "state" of a reward day; a collected reward is marked read.
+		/// </summary>
+		public enum State
+		{
+			STATUS_UNKNOWN = -1,
+			STATUS_MISSED = 0,
+			STATUS_READ = 1,
+			STATUS_WAITING_FOR_COLLECTION = 2,
+			STATUS_NEXT = 3,
+			STATUS_FUTURE = 4,
+		}
+
 		#region R&F Game Info
 		private Lib.Engine.Event.ProgressProcess mTimer;
 		

@@ -56,7 +56,7 @@ namespace Game.Controllers.Base
 
 			// look under missions for the highest level which doesn't exceed that
 			int highest = 0;
-			GameDataNode data = Context.Root.Exists(sb.ToString());
+			IContext data = Context.Root.Exists(sb.ToString());
 			if (data is Context)
 			{
 				Context dataMissions = (Context) data;

@@ -1,3 +1,4 @@
+using Lib.Engine.GameData;
 using System.Collections.Generic;
 using Game.Entity;
 using Game.UIControllers;

@@ -3,7 +3,6 @@ namespace Game.Controllers.Base
     using System.Collections.Generic;
     using Lib.AssetServer.Commands;
     using Lib.Services;
-    using Game.UI.Screens;
     using Lib;
     using Lib.Core;
     using Lib.Core.Logging;
@@ -13,8 +12,6 @@ namespace Game.Controllers.Base
     using Lib.Engine.GameData;
     using Lib.UI.Screens;
     using global::Game.Controllers.Interfaces;
-    using Game.Model.Enums;
-    using Game.Services;
 
     /// <summary>
     /// Shows the rate-game prompt at most once per controller: after the first trigger, further

@@ -1,7 +1,5 @@
 namespace Game.Controllers.Base
 {
-    using Game.Model.Enums;
-    using Game.Requests.Slot;
     using Lib.Engine.GameData;
 
     public class ResearchModuleController : ModuleController

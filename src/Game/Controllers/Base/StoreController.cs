@@ -1,3 +1,4 @@
+using Game.Entity;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 

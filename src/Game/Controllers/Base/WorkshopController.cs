@@ -1,6 +1,5 @@
 namespace Game.Controllers.Base
 {
-	using Game.UI.UIComponents;
 	using global::Game.UIControllers.Crafting.Web;
 	using System.Collections.Generic;
 	using Lib.Engine.GameData;

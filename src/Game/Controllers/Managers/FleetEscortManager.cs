@@ -13,6 +13,17 @@ namespace Game.Controllers.Managers
     {
         #region Logger and Statics
         private static Logger log = Log.GetLoggerForClass(typeof(FleetEscortManager));
+        /// <summary>
+        /// A fleet's "escort.state": states 1 and 2 are pending, Target is a formed escort.
+        /// </summary>
+        public enum FleetEscortState
+        {
+            None = 0,
+            PendingRequest = 1,
+            PendingAccept = 2,
+            Target = 3,
+        }
+
         public static string EMPTY_ESCORT_CONTEXT = ">/static.emptyEscortStatus";
         public static string TARGET_ESCORT_CONTEXT = ">/static.escortTargetStatus";
         public static string PENDING_ESCORT_CONTEXT = ">/static.escortPendingStatus";

@@ -9,7 +9,6 @@ using Lib.Engine.Event;
 using Lib.Core.Process;
 using Game.Controllers.Base;
 using Game.Entity;
-using VCProto;
 
 namespace Game.Controllers.Managers {
   /// <summary>

@@ -99,6 +99,18 @@ namespace Game.Controllers.Meta
         public event Action OnFleetStatusUpdate;
         public event Action<string> OnGuardBase;
         public event Action<int> OnEscortStateChange;
+
+        /// <summary>
+        /// The values of EscortState(); Escortable is a fleet in a formed escort group, which
+        /// more escorts may join.
+        /// </summary>
+        public enum EscortStates
+        {
+            None = (int)FleetEscortManager.FleetEscortState.None,
+            PendingRequest = (int)FleetEscortManager.FleetEscortState.PendingRequest,
+            PendingAccept = (int)FleetEscortManager.FleetEscortState.PendingAccept,
+            Escortable = (int)FleetEscortManager.FleetEscortState.Target,
+        }
         public event Action OnPlayFleetSelect;
         public event Action OnPlayFleetDefeated;
         public event Action OnPlayShareCargo;

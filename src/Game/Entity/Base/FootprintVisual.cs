@@ -17,7 +17,7 @@ using Assets.Game.Src.Game.Params;
 
 namespace Game.Entity.Base 
 {
-	public class FootprintVisual : Visual
+	public class FootprintVisual : Lib.Engine.Entity.Visual
 	{
 		private bool mVisible = true;
 		private bool mDropped = false;

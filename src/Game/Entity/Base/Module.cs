@@ -14,7 +14,6 @@ using Lib.Core;
 using Lib.Core.Math;
 using Lib.Core.Utils;
 using UnityEngine;
-using VCProto;
 
 using Lib.Core.Logging;
 using Lib.Core.Process;

@@ -14,7 +14,6 @@ using Lib.Engine.Event;
 using Lib.Engine.Graphics.Display2D;
 using Lib.Engine.Graphics.Display3D;
 using Logging = Lib.Core.Logging;
-using Game.Gameplay;
 using global::Game.Params;
 using UnityEngine;
 

@@ -82,7 +82,7 @@ namespace Game.UIControllers.BattleReportDialog {
             mPointsCallback = callback;
         }
 
-        public void Init(BattleResultDescr br, BattleResultController controller) {
+        public void Init(BattleResultDescr br, BattleResultController controller = null) {
             // Following is stopped with null before the results are shown.
             FleetManager.Inst.FollowFleet(null);
             this.mBattleResult = br;

@@ -1,3 +1,4 @@
+using Game.Controllers.Base;
 using System;
 using Game.Controllers.Managers;
 using Game.Controllers.Trade;

@@ -12,7 +12,7 @@ namespace Lib.Core.Data
     /// <summary>
     /// One pending download, with the callbacks to run when it finishes or fails.
     /// </summary>
-    public class URLRequest : Lib.Engine.SyviTia
+    public class URLRequest : Lib.Core.SyviTia
     {
         public string url;
         public WWW www;

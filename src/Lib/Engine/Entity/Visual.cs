@@ -236,7 +236,7 @@ namespace Lib.Engine.Entity
 				}
 				CreateDisplay3D(url, mVisualParams, Call<GfxDisplay3D>.Make<string>(OnDisplay3DLoaded, url), Skin);
 			}
-			else
+			else if (mVisualParams.StatesParamsDict != null)
 			{
 				mCurrentUrl = label;
 				mVisualParams.CreateInstance(label, Call<GfxDisplay>.Make<string>(OnDisplayLoaded, label));

@@ -114,6 +114,7 @@ namespace Lib.Engine.Event
 				Map(GameAction.ContextMenuPatrol, Press(KeyCode.P)),
 				Map(GameAction.ContextMenuMove, Press(KeyCode.V)),
 				Map(GameAction.CancelAction, Press(KeyCode.S)),
+				Map(GameAction.CancelInstantEquip, Press(KeyCode.Escape)),
 			};
 		}
 
@@ -155,6 +156,8 @@ namespace Lib.Engine.Event
 				Map(GameAction.ShiftSecondaryDragStart, INPUT.KEY_LEFT_SHIFT, INPUT.ACTION_RIGHT_MOUSE_DOWN, INPUT.ACTION_RIGHT_MOUSE_MOVE),
 				Map(GameAction.SecondaryDrag, INPUT.ACTION_RIGHT_MOUSE_MOVE),
 				Map(GameAction.ShiftSecondaryDrag, INPUT.KEY_LEFT_SHIFT, INPUT.ACTION_RIGHT_MOUSE_MOVE),
+				Map(GameAction.InstantEquipItem, INPUT.ACTION_DOUBLE_CLICK),
+				Map(GameAction.CancelShowInfo, INPUT.ACTION_RIGHT_MOUSE_UP),
 			});
 			return CreateScheme(id, maps, "[/s.input_" + selectName + "_click]", "[/s.input_" + targetName + "_click]");
 		}
@@ -185,6 +188,8 @@ namespace Lib.Engine.Event
 				Map(GameAction.SelectDragRect, INPUT.ACTION_TOUCH_SLIDE),
 				Map(GameAction.SelectDragRectUpdate, INPUT.ACTION_TOUCH_SLIDE),
 				Map(GameAction.MoveShips, INPUT.LONG_HOLD_UP),
+				Map(GameAction.InstantEquipItem, INPUT.ACTION_DOUBLE_TAP),
+				Map(GameAction.CancelShowInfo, INPUT.LONG_HOLD_UP),
 			});
 			return CreateScheme(Scheme.Web_Mobile, maps, "[/s.input_tap]", "[/s.input_double_tap]");
 		}

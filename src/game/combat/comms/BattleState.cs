@@ -468,11 +468,8 @@ namespace game.combat.comms
 	[ProtoContract]
 	public class MapMarker
 	{
-		uint? mTargetId;
-		[ProtoMember(1)] public uint targetId { get { return mTargetId ?? 0; } set { mTargetId = value; } }
-		float? mX;
-		[ProtoMember(2)] public float x { get { return mX ?? 0f; } set { mX = value; } }
-		float? mY;
-		[ProtoMember(3)] public float y { get { return mY ?? 0f; } set { mY = value; } }
+		[ProtoMember(1)] public uint? targetId;
+		[ProtoMember(2)] public float? x;
+		[ProtoMember(3)] public float? y;
 	}
 }

@@ -9,7 +9,7 @@ namespace Game.Entity.Combat.CombatUI {
 		/// <summary>
 		/// Unlike the module UI, Init here also takes a context.
 		/// </summary>
-		void Init(Ship.Ship target, GameView gameview, IContext context, string viewport);
+		void Init(Ship target, GameView gameview, IContext context, string viewport);
 		void OnUpdate();
 	}
 }

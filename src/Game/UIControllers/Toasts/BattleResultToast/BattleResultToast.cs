@@ -59,7 +59,7 @@ namespace Game.UIControllers.Toasts.BattleResultToast
         /// The battle result is written into a shared toast context that this object then binds to,
         /// so every field read below comes from that context.
         /// </summary>
-        public void Init(BattleResultDescr br, BattleResultController controller)
+        public void Init(BattleResultDescr br, BattleResultController controller = null)
         {
             mBattleResult = br;            
             mBattleResult.WriteToToastContext(Context.Root.Get(BATTLE_TOAST_CONTEXT));

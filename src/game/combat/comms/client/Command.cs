@@ -4,7 +4,7 @@ using game.combat.comms;
 
 // Client messages to the battle server. BattleSocketConnection sends a Command length-delimited
 // over TCP and a UDPClientMessage bare, one per datagram, both through VCProto. A field left unset
-// is not sent.
+// (null, or zero where it is not nullable) is not sent.
 namespace game.combat.comms.client
 {
 	[ProtoContract]
@@ -70,12 +70,9 @@ namespace game.combat.comms.client
 	[ProtoContract]
 	public class Move
 	{
-		float? mX;
-		[ProtoMember(1)] public float x { get { return mX ?? 0f; } set { mX = value; } }
-		float? mY;
-		[ProtoMember(2)] public float y { get { return mY ?? 0f; } set { mY = value; } }
-		float? mDirection;
-		[ProtoMember(3)] public float direction { get { return mDirection ?? 0f; } set { mDirection = value; } }
+		[ProtoMember(1)] public float? x;
+		[ProtoMember(2)] public float? y;
+		[ProtoMember(3)] public float? direction;
 		[ProtoMember(4)] public bool strafe;
 	}
 
@@ -109,12 +106,9 @@ namespace game.combat.comms.client
 	public class FireActiveAbilitiesWeapon
 	{
 		[ProtoMember(1)] public uint slotInd;
-		float? mPosX;
-		[ProtoMember(2)] public float posX { get { return mPosX ?? 0f; } set { mPosX = value; } }
-		float? mPosY;
-		[ProtoMember(3)] public float posY { get { return mPosY ?? 0f; } set { mPosY = value; } }
-		float? mDirection;
-		[ProtoMember(4)] public float direction { get { return mDirection ?? 0f; } set { mDirection = value; } }
+		[ProtoMember(2)] public float? posX;
+		[ProtoMember(3)] public float? posY;
+		[ProtoMember(4)] public float? direction;
 	}
 
 	[ProtoContract]
@@ -137,8 +131,7 @@ namespace game.combat.comms.client
 	[ProtoContract]
 	public class ResumeScript
 	{
-		int? mId;
-		[ProtoMember(1)] public int id { get { return mId ?? 0; } set { mId = value; } }
+		[ProtoMember(1)] public int? id;
 	}
 
 	[ProtoContract]
