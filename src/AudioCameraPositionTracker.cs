@@ -3,7 +3,6 @@ using Lib.Core.Components;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Graphics;
-using Lib.Core.Extension;
 
 public class AudioCameraPositionTracker : TaldevexBehaviour
 {

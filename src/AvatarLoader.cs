@@ -7,7 +7,7 @@ using Lib.Core.Data;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Core.WebService;
+using static Lib.Core.WebService;
 
 using Game;
 using Game.Comms.Framework;

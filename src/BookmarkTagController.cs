@@ -5,13 +5,6 @@ using Lib.Engine.GameData;
 using Lib.Core;
 using Lib.Engine.ClientSettings;
 using Game.Entity;
-using View2D;
-using Game.Starmap2D;
-using Lib.Audio;
-using Game.UI.Dialog;
-using Game.Util;
-using View.UI.ContextMenu;
-using Game.TransitionalView;
 using Game.Controllers;
 using Game.Controllers.Base;
 

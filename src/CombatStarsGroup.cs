@@ -1,18 +1,14 @@
 using UnityEngine;
 
 
-using game.combat.request;
-using ship_modifiers;
 
 using Lib.Core.Components;
-using Lib.Core.Extensions;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.GameData;
 
 using Game.Controllers.Combat;
-using Game.Controllers.Metadata;
 using Game.Entity;
 
 public class CombatStarsGroup : TaldevexBehaviour

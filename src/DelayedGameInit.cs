@@ -2,12 +2,8 @@ using Lib.Core;
 using Lib.Core.Logging;
 using UnityEngine;
 using Game.Controllers.Base;
-using Game.Models;
 using Lib.Core.Components;
-using Lib.Engine.Avatar.Container;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.Formatting;
-using Lib.Engine.Platform.Unity;
 
 /// <summary>
 /// Waits a number of frames before starting game pre-init. NumFramesWeb and NumFramesEditor are not

@@ -3,9 +3,7 @@ using Game.Controllers.Base;
 using Lib.Core.Components;
 using Game.Utils;
 using Lib.Core.Utils;
-using Game.Encyclopedia;
 using Lib.Engine.Components;
-using Lib.Engine.Database;
 using Lib.Engine.GameData;
 using Game.Entity;
 

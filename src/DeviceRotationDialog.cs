@@ -5,36 +5,21 @@ using Lib.Core.Components;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Core.FSM;
 using Lib.Core.Data;
-using Lib.Core.Data.Result;
 
-using Lib.Engine.Preprocessor;
-using PProcessor = Lib.Engine.Preprocessor.Preprocessor;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 using Lib.Engine.UIManagement;
 using Lib.Engine.Audio;
-using Lib.Engine.GameView;
-using Lib.Engine.Localization;
 
 using VC = VCProto;
-using VCC = VCProto.Catalog;
 
-using UnityAbstracts;
 
-using Game.Workers.Base;
 using Game.Workers.Meta;
-using Game.Workers.Meta.Container;
 using Game.UIControllers.Common;
 
 using Game.Entity;
-using Game.Entity.StateMachine;
-using Game.Entity.Component;
-using Game.Entity.View;
-using Game.Message;
 
-using Ext = VCProto.Extensions;
 
 /// <summary>
 /// Landscape prompt. It calls the callback once and destroys itself when the device is landscape

@@ -1,8 +1,6 @@
 using Lib.Core.Utils;
-using Lib.Core.Path;
 using Lib.Core.Components;
 using Lib.Core.Process;
-using Lib.Engine.GameData.Generic;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 

@@ -5,15 +5,10 @@ using Lib.Core;
 using Lib.Core.Components;
 using Lib.Core.Process;
 
-using Lib.Utility;
 using Lib.Core.Utils;
 using Lib.Core.Components;
-using Lib.Core.Components.Animated;
 using Lib.Core.Data;
-using Lib.Core.Input;
-using Lib.Core.Patterns;
 using Lib.Core.Process;
-using Lib.Core.Process.Loaders;
 using Lib.Core.Utils;
 
 using Game;
@@ -23,7 +18,6 @@ using Game.UIControllers.Common;
 using Lib.Engine.UIManagement;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
-using Lib.Engine.Raid;
 using Lib.Engine.Script;
 using Lib.Engine.Audio;
 using Lib.Engine;

@@ -1,5 +1,4 @@
 using Game.Controllers.Base;
-using Game.Core;
 using Game.Entity;
 using Game.UIControllers;
 using Game.UIControllers.Common.Crafting;

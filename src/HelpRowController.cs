@@ -1,17 +1,14 @@
 using System;
 using UnityEngine;
 using Lib.Core.Utils;
-using Lib.Core.Path;
 using Lib.Core.Components;
 using Lib.Core.Process;
-using Lib.Engine.GameData.Generic;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 
 using Game.Entity;
 using Game.UIControllers.Common.Tab;
 using Game.Utils;
-using Game.UIControllers.ToolTip.InitData;
 
 /// <summary>
 /// A component class for the Mid-section of the Request list

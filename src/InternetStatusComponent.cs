@@ -2,9 +2,6 @@ using UnityEngine;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Core.Services;
-using Lib.Utils;
-using Game.UI.Components;
 using Logger = Lib.Core.Logging.Logger;
 
 /// <summary>

@@ -1,12 +1,10 @@
 using System.Collections.Generic;
-using VC.Proto;
 using System;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using UnityEngine;
-using Game.Controllers.Commissions;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.Common.MultiStateButton;

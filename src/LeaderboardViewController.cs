@@ -8,7 +8,6 @@ using Game;
 using Game.Controllers;
 using Game.Entity;
 using Game.Leaderboard;
-using Game.UI;
 using Game.UIControllers.Common;
 using Lib.Core.Logging;
 

@@ -8,7 +8,6 @@ using Lib.Engine.Components.GUI;
 using Game.Accounts;
 using Game.Utils;
 using Game.Entity;
-using Game.Achievements;
 
 /// <summary>
 /// Sign-in dialog that hides until its layout has been settled and swaps the provider menu for a

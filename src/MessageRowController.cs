@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using Lib.Core.Utils;
 using Lib.Core.Process;
-using Lib.Core.Operation;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;

@@ -2,33 +2,21 @@ using UnityEngine;
 using Lib.Core.Utils;
 using Game;
 using Game.Entity;
-using Lib.Core.Collections;
 using Lib.Engine.Entity;
 using Game.Utils;
-using Lib.Engine.File;
-using Lib.Core.Management;
 using Lib.Core.Math;
 using Game.Controllers;
 using Game.Controllers.Managers;
 using Lib.Engine.GameData;
-using Server;
 using Lib.Engine.Graphics;
 using Lib.Core;
 using System;
 using Lib.Core.Components;
 using Game.Controllers.Meta;
-using Lib.Core.Events;
 using Game.Entity.Meta.MetaUI;
-using Game.Controllers.FLAGSHIP;
-using Game.Controllers.Jumpgun;
-using Game.Scripts;
 using Game.Controllers.Base;
-using Game.Controllers.Missions;
-using Game.Scripts.EventHandling;
 using Lib.Engine.Audio;
 using Game.Controllers.Alliance;
-using Game.QuantumSwarm.ScriptableObjects;
-using Lib.Core.Managers;
 
 /*--------------------------------------------------------------------------*/
 public class MetaWarp

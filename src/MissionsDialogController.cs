@@ -5,12 +5,10 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 
 using Lib.Engine.Audio;
-using Lib.Engine.Loaders;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 
 using Game.Entity;
-using Game.Components;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Workers;

@@ -5,17 +5,13 @@ using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Timers;
 using Lib.Engine.Audio;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Services.Http;
 using Game.UIControllers;
-using Game.UIControllers.Tabs;
-using Game.UIControllers.Common.Fade;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.Workers.Meta;
 

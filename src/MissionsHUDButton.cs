@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Lib.Core.Utils;
-using Lib.Engine.Localization;
 using Lib.Engine.UIManagement;
 using Game.UIControllers;
 using Game.UIControllers.Common.MultiStateButton;
@@ -9,7 +8,6 @@ using Game.UIControllers.HUD;
 using Game.Utils;
 using Game.Workers.Meta;
 using UnityEngine;
-using Game.UIControllers.ClientSideActionManager;
 using Game.Entity.Meta;
 using Game.Controllers.Base;
 using Game.Entity;

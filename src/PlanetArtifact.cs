@@ -2,7 +2,6 @@ using UnityEngine;
 using Game.Utils;
 using Lib.Core.Utils;
 using Game.Entity.Meta;
-using Lib.Engine.Math;
 using Lib.Core.Math;
 using Lib.Core.Components;
 using Lib.Engine.Audio;

@@ -4,10 +4,8 @@ using Lib.Core.Utils;
 using Game.Entity;
 using Game.Utils;
 using Game.Entity.Meta;
-using Lib.Engine.Math;
 using Lib.Core.Math;
 using Lib.Engine.Graphics;
-using Lib.Core.Management;
 
 public class PlanetAsteroid : MetaObject {
 

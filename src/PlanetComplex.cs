@@ -4,10 +4,8 @@ using Game.Entity;
 using Game.Utils;
 using Lib.Engine.Entity;
 using Game.Entity.Meta;
-using Lib.Engine.Math;
 using Lib.Core.Math;
 using Lib.Engine.Graphics;
-using Lib.Core.Management;
 using Lib.Engine.Audio;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Lib.Core.TaldevexAPI;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;

@@ -11,7 +11,6 @@ using Lib.Engine.UIManagement;
 using Game.Controllers.Social;
 using Game.UIControllers;
 using Game.UIControllers.SocialFriends.Components.Requests;
-using Game.Pooling;
 
 /// <summary>
 /// One row in the request table, bound to a SocialFriendship through Data.

@@ -2,7 +2,6 @@ using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.TBar.Components;
-using GameData;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using System;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using Lib.Engine.Components.GUI.Common;
 using Game.Entity;
 using Lib.Engine.Components.GUI;
 using Game.Controllers.Alliance;

@@ -5,13 +5,10 @@ using UnityEngine;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Engine.Input;
 using Lib.Engine.UIManagement;
 
 using Lib.Core.Components;
-using Lib.Core.Interface;
 
-using Game.Messaging;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.UIControllers.Common;
@@ -22,9 +19,6 @@ using Game.UIControllers.ShipFactory.Components;
 using Game.UIControllers.ManageModuleDialog.Components;
 using Game.UIControllers.TBar;
 using Game.UIControllers;
-using Game.UI.Manager;
-using Game.UI;
-using Game.SceneControllers;
 
 public class SimpleSlotGroupManager : TaldevexBehaviour
 {

@@ -9,7 +9,6 @@ using Lib.Core.Logging;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Components;
-using Lib.Core.Input;
 using Lib.Core.Math;
 
 using Lib.Engine.Event;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Attrib;
 using Game;
 using Game.Entity;
 using Game.UIControllers.Common;

@@ -1,13 +1,10 @@
 using UnityEngine;
 
-using Lib.Core.HotfixRegistry;
 
 using Game.Entity;
 using Game.Entity.Meta;
 using Game.Controllers.Meta.Sector;
-using Game.Data.Code;
 
-using VerySimpleGfxSystemForUnity;
 using Lib.Engine.Audio;
 
 public class WarpGate : MetaCelestial

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
-using AOT;
 
 // Delegate to report log via message: message
 [UnmanagedFunctionPointerAttribute(CallingConvention.Cdecl)]

@@ -1,5 +1,4 @@
 using Game.Data;
-using Lib.Core.Debug;
 using Lib.Engine.GameData;
 
 namespace Game

@@ -7,7 +7,6 @@ using Lib.Core.Utils;
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace Game
 {

@@ -36,7 +36,7 @@ using Lib.Core.Logging.Targets;
 using Lib.Core.Process;
 using Lib.Core.Profile;
 using Lib.Core.Utils;
-using Lib.Core.WebService;
+using static Lib.Core.WebService;
 using Lib.Engine.Analytics;
 using Lib.Engine.Audio;
 using Lib.Engine.ClientSettings;

@@ -4,12 +4,8 @@ using System.Diagnostics;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Lib.Core;
-using Lib.Core.IO;
 using Lib.Core.Logging;
-using Lib.Core.Progression;
-using Lib.Core.Resources;
 using Lib.Core.Serialization;
-using Lib.Core.System;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 

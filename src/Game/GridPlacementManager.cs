@@ -6,7 +6,6 @@ using UnityEngine;
 using Lib.Core.Logging;
 using Lib.Core.Math;
 using Lib.Core.Process;
-using Lib.Engine.Ui;
 using Lib.Engine.Params;
 
 using Game.Entity;

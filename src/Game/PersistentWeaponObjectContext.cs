@@ -1,6 +1,5 @@
 using Game.Data;
 using Lib.Core.Data;
-using Lib.Core.Debug;
 using Lib.Engine.GameData;
 
 namespace Game {

@@ -6,7 +6,6 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 
-using Lib.Engine.Controllers;
 using Lib.Engine.Utils;
 using Game.Entity;
 

@@ -29,7 +29,7 @@ public class EventDelegate
 		Set(target, methodName);
 	}
 
-	public void Set(Callback call)
+	private void Set(Callback call)
 	{
 		Clear();
 		if (call == null) return;
@@ -38,7 +38,7 @@ public class EventDelegate
 		mMethodName = call.Method.Name;
 	}
 
-	public void Set(MonoBehaviour target, string methodName)
+	private void Set(MonoBehaviour target, string methodName)
 	{
 		Clear();
 		mTarget = target;

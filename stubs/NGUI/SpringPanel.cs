@@ -6,9 +6,6 @@ public class SpringPanel : MonoBehaviour
 {
 	public delegate void OnFinished();
 
-	/// <summary>The spring whose onFinished is running.</summary>
-	public static SpringPanel current;
-
 	public Vector3 target = Vector3.zero;
 	public float strength = 10f;
 
@@ -39,18 +36,7 @@ public class SpringPanel : MonoBehaviour
 		UIScrollView drag = GetComponent<UIScrollView>();
 		if (drag != null) drag.UpdateScrollbars(false);
 
-		if (arrived && onFinished != null)
-		{
-			current = this;
-			try
-			{
-				onFinished();
-			}
-			finally
-			{
-				current = null;
-			}
-		}
+		if (arrived && onFinished != null) onFinished();
 	}
 
 	/// <summary>Springs go's panel to pos (local position) with the given strength.</summary>

@@ -5,7 +5,7 @@ using UnityEngine;
 public class UIEventTrigger : MonoBehaviour
 {
 	/// <summary>The trigger whose delegates are running.</summary>
-	public static UIEventTrigger current;
+	private static UIEventTrigger current;
 
 	/// <summary>Called when any trigger is clicked.</summary>
 	public static event UIEventListener.VoidDelegate OnAnyTriggerClick;

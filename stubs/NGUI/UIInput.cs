@@ -13,7 +13,7 @@ public class UIInput : MonoBehaviour
 	public delegate char Validator(StringBuilder text, int charIndex, char addedChar);
 
 	/// <summary>The field whose delegates are running.</summary>
-	public static UIInput current;
+	private static UIInput current;
 
 	/// <summary>The field being edited, or null.</summary>
 	public static UIInput selection;
@@ -39,7 +39,7 @@ public class UIInput : MonoBehaviour
 	[SerializeField] private string mValue = string.Empty;
 	[SerializeField] private string mDefaultText = string.Empty;
 
-	public bool isSelected { get { return selection == this; } }
+	private bool isSelected { get { return selection == this; } }
 
 	public string value
 	{

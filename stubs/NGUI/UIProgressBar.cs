@@ -8,7 +8,7 @@ public class UIProgressBar : MonoBehaviour
 	public delegate void OnDragFinished();
 
 	/// <summary>The bar whose onChange delegates are running.</summary>
-	public static UIProgressBar current;
+	private static UIProgressBar current;
 
 	/// <summary>Called when the user lets go of the bar after dragging it.</summary>
 	[System.NonSerialized] public OnDragFinished onDragFinished;

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 public class WebSocket
 {
@@ -30,6 +31,8 @@ public class WebSocket
 	public IEnumerator Connect()
 	{
 		mSocket = new WebSocketSharp.WebSocket(mUrl.ToString());
+		// Failures reach the game through error; the library's own log stays quiet.
+		mSocket.Log.Output = (data, path) => { };
 		mSocket.OnMessage += (sender, e) =>
 		{
 			lock (mMessages) mMessages.Enqueue(e.RawData);
@@ -52,7 +55,19 @@ public class WebSocket
 				mIsConnected = false;
 			}
 		};
-		mSocket.ConnectAsync();
+		WebSocketSharp.WebSocket socket = mSocket;
+		// The connect blocks, so it runs off the frame loop while the coroutine waits.
+		Task.Run(() =>
+		{
+			try
+			{
+				socket.Connect();
+			}
+			catch (Exception e)
+			{
+				lock (mMessages) mError = e.Message;
+			}
+		});
 		while (true)
 		{
 			lock (mMessages)

@@ -418,6 +418,14 @@ namespace Game.Controllers
 			}
 		}
 
+		/// <summary>
+		/// True when there is no live base controller.
+		/// </summary>
+		public static bool operator !(BaseController controller)
+		{
+			return controller == null || controller.IsDisposed;
+		}
+
 		public BaseController(BaseGatewayConnection baseComms = null)
 		{
 			mBaseComms = baseComms;

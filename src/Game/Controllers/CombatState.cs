@@ -9,12 +9,15 @@ namespace Game.Controllers
 		CountDown = 1,
 		Begun = 2,
 		End = 3,
+		Initial = Init,
+		NotBegun = Init,
 	}
 	
 	public enum CombatType
 	{
 		Fleet2Fleet = 0,
 		Fleet2Base = 1,
-		BaseEncounter = 2
+		BaseEncounter = 2,
+		Sandbox = 3
 	}
 }

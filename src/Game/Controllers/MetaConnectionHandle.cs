@@ -1,4 +1,3 @@
-using Game.Comms.MessageOut;
 
 namespace Game.Controllers
 {

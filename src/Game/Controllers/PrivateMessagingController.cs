@@ -1,6 +1,5 @@
 using Game.Controllers.Messaging;
 using Game.Entity;
-using Game.Entity.Components;
 using Game.UIControllers;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;

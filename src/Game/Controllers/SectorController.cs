@@ -5,7 +5,6 @@ using Game.Comms;
 using Lib.Core.Logging;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Job = Game.Controllers.Meta.Planet.Job;
 using Game.Utils;
 using Lib.Engine.UIManagement;
 using Game.Controllers.Meta;

@@ -5,11 +5,7 @@ using System.Diagnostics;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Core.Data;
-using Lib.Engine.Handlers;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.Actions;
-using Lib.Engine.GameLogic.BattleLogic;
-using Lib.Engine.GameLogic.BattleLogic.BattleActionHandlers;
 using Game.Data;
 
 namespace Game.Data

@@ -6,11 +6,7 @@ using System.Diagnostics;
 using Lib.Core;
 using Lib.Core.Data;
 using Lib.Core.Utils;
-using Lib.Engine.Handlers;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.Actions;
-using Lib.Engine.GameLogic.BattleLogic;
-using Lib.Engine.GameLogic.BattleLogic.BattleActionHandlers;
 
 namespace Game.Data
 {

@@ -6,7 +6,6 @@ using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Engine.Locale;
 using Lib.Engine.Utils;
 using Newtonsoft.Json;
 using UnityEngine;

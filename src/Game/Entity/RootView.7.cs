@@ -4,28 +4,21 @@ using System.Collections.Generic;
 
 using Client;
 using Game.UIControllers;
-using Game.Constants;
 using Game.Controllers;
 using Game.Comms.Base;
 using Game.Utils;
 using Game.Entity;
 using Game.Controllers.Base;
-using Game.Services.Logging;
 using Game.UIControllers.Tooltip;
 using Game.Workers.Meta;
-using Game.NUX.Utils;
 using Game.UIControllers.CivilWar;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Engine.Assets;
 using Lib.Engine.GameData;
-using Lib.Engine.UI.Controllers;
 using Lib.Engine.UIManagement;
 using Lib.Engine.Audio;
-using Game.NUX.HUD;
 using Game.UIControllers.PlayerFeed;
-using Game.Analytics;
 using Game.UIControllers.Crafting.Web;
 using Game.UIControllers.Toasts;
 using Game.UIControllers.Toasts.BattleResultToast;
@@ -98,6 +91,10 @@ namespace Game.Entity {
                     }
                 }
             }     
+        }
+
+        public void HandleActionDeniedEvent(string messageType, string instanceTarget) {
+            HandleActionDeniedEvent(messageType, instanceTarget, null);
         }
 
         // Handles response from Server for denied action

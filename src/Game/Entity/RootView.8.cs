@@ -1,34 +1,22 @@
-using Lib.Comms.Concrete;
 using Lib.Core;
-using Lib.Core.Channel;
-using Lib.Core.Global.Serializable;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Core.Worker;
-using Lib.Engine.Controller;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.Process;
 using Lib.Engine.Workers;
 using System;
 using UnityEngine;
 using GameLog = Lib.Core.Logging.Log;
 using Game.Comms.Base;
-using Game.Comms.Meta;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Event;
-using Game.Processes;
-using Game.Spatial.Absolute;
 using Game.UIControllers;
-using Game.Web;
 using Game.Workers.Meta;
 using Game.Workers.ViewSwitch.Base;
 using Game.Workers.ViewSwitch.Default;
-using Game.Workers.ViewSwitch.Meta.Planetface;
 using Game.Workers.ViewSwitch.Meta.Sector;
-using Game.Workers.Mission;
-using VanJacobson;
 using Game.Workers.ViewSwitch.Combat;
 
 namespace Game.Entity
@@ -49,7 +37,8 @@ namespace Game.Entity
             BaseDeCloakPending,
             CombatPending,
             Loading,
-            Undefined = None
+            Undefined = None,
+            NONE = None
         }
 
         public enum TutorialStateType

@@ -3,7 +3,6 @@ using Lib.Engine.Event;
 using Lib.Engine.GameData;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Core.Global.Serializable;
 using UnityEngine;
 
 namespace Game.Event

@@ -3,7 +3,6 @@ using Lib.Core;
 using Lib.Core.Process;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Engine.Ui;
 
 using Game.Entity;
 

@@ -2,7 +2,6 @@ namespace Game.Leaderboard
 {
 	using Lib.Engine.GameData;
 	using Lib.Core;
-	using Lib.Serialization;
 	using global::Game.Controllers;
 	using Controllers.Base;
 

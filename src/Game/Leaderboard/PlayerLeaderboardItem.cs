@@ -2,7 +2,6 @@ namespace Game.Leaderboard
 {
 	using Controllers.Base;
 	using Lib.Engine.GameData;
-	using Lib.Serialization;
 
 	public class PlayerLeaderboardItem : ILeaderboardRow
 	{

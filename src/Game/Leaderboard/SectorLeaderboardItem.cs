@@ -1,6 +1,5 @@
 namespace Game.Leaderboard
 {
-	using Lib.Serialization;
 
 	public class SectorLeaderboardItem : SimpleLeaderboardItem
 	{

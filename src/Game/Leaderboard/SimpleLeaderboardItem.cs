@@ -1,7 +1,6 @@
 namespace Game.Leaderboard
 {
 	using Lib.Engine.GameData;
-	using Lib.Serialization;
 
 	public class SimpleLeaderboardItem : ILeaderboardRow
 	{

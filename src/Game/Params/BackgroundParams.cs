@@ -4,8 +4,6 @@ using UnityEngine;
 using Lib.Core.Data;
 using Lib.Core.Logging;
 using Lib.Core.Math;
-using Lib.Core.Parsing;
-using Lib.Core.Scenegraph;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics;
 using Lib.Engine.Params;

@@ -165,7 +165,8 @@ namespace Game.Params
          {
               Once,
               Loop,
-              PingPong
+              PingPong,
+              Clamp = Once
          }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Lib.Core;
-using Lib.Core.Hash;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Fx;
 using Lib.Engine.Params;

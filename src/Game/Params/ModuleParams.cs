@@ -5,7 +5,6 @@ using UnityEngine;
 
 using Lib.Core.Utils;
 using Lib.Engine.Params;
-using Lib.Engine.Sim;
 
 namespace Game.Params {
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Game.Meta;
 using Lib.Core.Test;
 using Lib.Core.Utils;
 using UnityEngine;

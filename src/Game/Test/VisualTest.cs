@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Lib.Core.Data;
-using Lib.Engine.Data;
 using Lib.Engine.Graphics;
 using Lib.Engine.Entity;
 using Lib.Core.Process;
@@ -11,7 +10,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
-using Lib.Engine.Data.Parameter;
 
 namespace Game.Test
 {

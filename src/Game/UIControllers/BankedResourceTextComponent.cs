@@ -1,5 +1,4 @@
 using Lib.Core.Utils;
-using Lib.Engine.DataManagement;
 using Lib.Engine.UIManagement;
 using Game.Entity.Base;
 using Lib.Engine.Components;

@@ -1,12 +1,10 @@
 using UnityEngine;
 
 using Lib.Core.Utils;
-using Lib.Core.Debugging;
 using Lib.Core.Process;
 using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
-using Lib.Engine.Input;
 using Lib.Engine.Graphics;
 using Lib.Engine.Audio;
 using Lib.Engine.Script;
@@ -17,12 +15,8 @@ using com.belvora.net.proto;
 using Game.Entity;
 using Game.Comms;
 using Game.Comms.Base;
-using Game.Comms.Planet;
-using Game.Comms.Base.Responses;
-using Game.Comms.Recommend;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.Controllers.Combat.Boss.IgnatiaConflict;
 using Game.UIControllers.PlayerFeed;
 
 namespace Game.UIControllers

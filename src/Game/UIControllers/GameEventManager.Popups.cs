@@ -1,18 +1,13 @@
-using Game.Collectables;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Tweening;
 using Lib.Core.Utils;
 using Lib.Engine;
-using Lib.Engine.Actions;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
-using Lib.Pixelate.Base;
 using UnityEngine;
-using DynamicContext = Lib.Engine.GameData.DynamicContext;
 using Logger = Lib.Core.Logging.Logger;
 
 namespace Game.UIControllers

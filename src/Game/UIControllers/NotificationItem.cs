@@ -9,7 +9,6 @@ using Lib.Core.Data;
 using Lib.Engine;
 using Lib.Engine.Audio;
 using Lib.Engine.Script;
-using Lib.Engine.Script.View;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 using Game.UIControllers.PlayerFeed;

@@ -1,10 +1,7 @@
-using Game.Comms.Binary;
 using Game.Entity;
 using Game.UIControllers.Bookmarks;
-using Game.UIControllers.BookmarkDialog;
 using Lib.Core.Components;
 using Lib.Core.Utils;
-using Lib.Engine.Command;
 using Lib.Engine.Components;
 using UnityEngine;
 

@@ -10,9 +10,7 @@ using BaseEncounterHUDInitData = Game.UIControllers.BaseEncounterEvent.BaseEncou
 using Game.UIControllers.TutorialBreadcrumb.InitData;
 using ContextPopupInitData = Game.UIControllers.GenericPopup.ContextPopupInitData;
 using Game.UIControllers.ResearchDialogV2;
-using Game.UIControllers.Common.DialogTransition;
 using Game.UIControllers.ResearchDialogV2.InitData;
-using Game.UIControllers.Common.DialogSlideAnimation;
 using Game.UIControllers.ItemMarket.InitData;
 using GenericPopupInitData = Game.UIControllers.GenericPopup.GenericPopupInitData;
 using ErrorPopupInitData = Game.UIControllers.GenericPopup.ErrorPopupInitData;
@@ -27,7 +25,6 @@ using Game.UIControllers.FWRetention.InitData;
 using Game.UIControllers.BattleReportDialog;
 using Game.UIControllers.BattleReportDialog.InitData;
 using Game.UIControllers.Breadcrumb.InitData;
-using Game.UIControllers.StoreConstruction;
 using Game.UIControllers.Event;
 using Game.UIControllers.Event.InitData;
 using Game.UIControllers.MultiStoreMenu;

@@ -2,7 +2,6 @@ using Lib.Core.Utils;
 using Lib.Core.Logging;
 using System;
 using System.Collections.Generic;
-using Lib.Engine.Behaviours;
 using Lib.Engine.GameData;
 using Game.Controllers.Base;
 using Game.Controllers;
@@ -184,6 +183,15 @@ namespace Game.Utils
             base.Dispose();
         }
 
+
+        /// <summary>
+        /// The cost at path with the current modifiers applied, recomputed from its stored base.
+        /// </summary>
+        public int ModifyCost(Lib.Engine.GameData.Context currentContext, string currency, string category, string subcategory, string path)
+        {
+            int value = ModifyCost(currentContext, currency, category, subcategory, path, -1);
+            return value == -1 ? currentContext.GetValueOrElse<int>(path, -1) : value;
+        }
 
         public int ModifyCost(BaseObjectController controller, string currency, string category, string subcategory, string path, int value)
         {

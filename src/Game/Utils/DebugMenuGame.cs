@@ -1,21 +1,12 @@
 using UnityEngine;
 using Lib.Core.Utils;
-using Lib.Engine.Connections;
 using Lib.Core.Logging;
-using Lib.Core.Crypto;
-using Lib.Core.Networking;
-using Game.Controllers.GameControllers;
 using Game.Controllers;
 using Lib.Core.Serialization;
 using Lib.Engine.GameData;
 using Lib.Core.Process;
-using Lib.Core.Timer;
-using Game.Param;
-using UI;
-using Game.Component;
 using Lib.Core.Components;
 using System.Xml.Serialization;
-using Game.Controllers.CombatControllers;
 using Ionic.Zlib;
 
 namespace Game.Utils

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using Lib.Core.Events;
 using Lib.Core.Logging;
-using Lib.Core.Text;
 using Lib.Core.Worker;
 using Lib.Engine.Components;
-using Lib.Engine.GUI;
 using UnityEngine;
 
 namespace Game.Utils

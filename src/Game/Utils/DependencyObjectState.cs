@@ -1,6 +1,5 @@
 using Lib.Core.Data;
 using Lib.Core.Logging;
-using Lib.Engine.GUI;
 using Lib.Core.Worker;
 
 namespace Game.Utils

@@ -1,14 +1,10 @@
-using Lib.Core.LongTasks;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Core.Networking;
-using Lib.Core.Crypto;
 using UnityEngine;
 using System.Collections.Generic;
 using Lib.Core.Logging;
 using Lib.Core.Serialization;
 using System;
-using Lib.Core.LongTasks.Async.Future;
 using MiniJSON;
 
 namespace Game.Utils

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Game.Entity;
-using Game.Models;
 
 using Lib.Core.Utils;
 using Lib.Engine.GameData;

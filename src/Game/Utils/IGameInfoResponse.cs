@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Lib.Engine.GameData;
 using Lib.Core.Logging;
 using Lib.Engine.Event;
-using Lib.Engine.GUI;
 using UnityEngine;
 
 namespace Game.Utils

@@ -1,7 +1,4 @@
 using Game.Data.GameState;
-using Game.Data.GameActionQueue;
-using Game.Data.SourceTables;
-using Game.Desc.Desc;
 using Lib.Core.Data;
 using Lib.Core.Worker;
 

@@ -1,5 +1,4 @@
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.UpdateTypes;
 
 namespace Game.Utils
 {

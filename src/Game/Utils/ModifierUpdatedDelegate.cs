@@ -1,5 +1,4 @@
 using Game.Data;
-using Game.Desc.Desc;
 using UnityEngine;
 
 namespace Game.Utils

@@ -8,7 +8,6 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 
 using Lib.Engine.GameData;
-using Lib.Engine.Graphics.Renderables;
 using Lib.Engine.Components.GUI;
 
 using Log = Lib.Core.Logging.Log;

@@ -12,7 +12,6 @@ using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics;
-using Lib.Engine.UI;
 
 using JsonValue = System.Object;
 using JsonObject = System.Collections.Generic.Dictionary<string, System.Object>;

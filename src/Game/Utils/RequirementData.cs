@@ -1,4 +1,3 @@
-using Game.Desc;
 using Lib.Core.Logging;
 using Lib.Core.Worker;
 using UnityEngine;

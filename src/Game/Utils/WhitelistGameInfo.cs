@@ -1,5 +1,4 @@
 using Game.Entity;
-using Game.Models;
 
 using Lib.Core.Utils;
 using Lib.Engine.GameData;

@@ -1,6 +1,5 @@
 #if !NGUI
 using System;
-using Attrib;
 using Lib.Core.Process;
 using Lib.Engine.Graphics;
 

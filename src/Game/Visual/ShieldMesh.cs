@@ -9,17 +9,13 @@ using UnityEngine;
 using Lib.Core;
 using Lib.Core.Math;
 using Lib.Core.Data;
-using Lib.Core.Input;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Network;
 
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Fx;
 
-using Game.Definitions;
-using Game.Logic;
 using Game.Entity;
 
 namespace Game.Visual

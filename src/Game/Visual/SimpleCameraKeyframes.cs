@@ -1,5 +1,4 @@
 using Dest.Math;
-using game.view;
 using Game.Entity;
 using Game.Visual;
 using Lib.Core.Math;

@@ -55,6 +55,7 @@ namespace UnityEngine
 		}
 
 		public void SetTrigger(string name) { mValues[name] = true; }
+		public void SetTrigger(int id) { mValues[id.ToString()] = true; }
 		public void SetBool(string name, bool value) { mValues[name] = value; }
 		public void SetFloat(string name, float value) { mValues[name] = value; }
 	}

@@ -85,6 +85,8 @@ namespace UnityEngine
 		public void EnableKeyword(string keyword) { mKeywords.Add(keyword); }
 
 		/// <summary>The shader tag's value (shaders carry no tags here, so the default).</summary>
+		public string GetTag(string tag, bool searchFallbacks) { return GetTag(tag, searchFallbacks, string.Empty); }
+
 		public string GetTag(string tag, bool searchFallbacks, string defaultValue)
 		{
 			string value;

@@ -1,6 +1,5 @@
 using Game.Controllers.Alliance;
 using Game.Entity;
-using Lib.AssetServer.MiniJSON;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Engine;

@@ -61,7 +61,7 @@ namespace Game.Controllers.Base {
         private global::Lib.Engine.Event.Process mPendingRequestList;
         private global::System.Int32 mListRetryCount;
 
-		public override void Init(global::Game.Controllers.Base.BaseController controller, global::System.String context, global::System.Boolean isPlacement)
+		public override void Init(global::Game.Controllers.BaseController controller, global::System.String context, global::System.Boolean isPlacement)
 		{
 			base.Init(controller, context, isPlacement);
             // Progress tracking stays disabled until the platform list has loaded.

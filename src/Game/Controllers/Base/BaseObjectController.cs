@@ -1,6 +1,5 @@
 using System;
 using Game.Comms.Base;
-using Game.Data.Instance;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Engine.GameData;

@@ -9,8 +9,6 @@ using Lib.Core.Utils;
 using Lib.Core;
 using Lib.Engine.ClientSettings;
 using Lib.Engine;
-using View2D;
-using Game.UI;
 using Game.Controllers;
 using Game.Controllers.Managers;
 

@@ -5,7 +5,6 @@ using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Core;
 using Lib.Core.Process;
-using Ui2DCamera;
 using Lib.Engine.Event;
 
 namespace Game.Controllers.Base

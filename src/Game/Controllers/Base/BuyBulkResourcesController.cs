@@ -4,19 +4,9 @@ using Lib.Engine.GameData;
 using Lib.Core;
 using Lib.Engine.ClientSettings;
 using Game.Entity;
-using View2D;
-using Game.Starmap2D;
-using Lib.Audio;
-using Game.View.Base.Mobile;
 using UnityEngine;
-using Game.Entity.Mobile;
-using Game.Util;
-using Game.UI;
-using View.UI.ContextMenu;
-using Game.TransitionalView;
 using Game.Controllers;
 using Lib.Engine;
-using Lib.UI.Target;
 
 namespace Game.Controllers.Base
 {

@@ -1,18 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Lib.Core.Logging;
-using Lib.Core.Tweening;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Game.Entity;
 using Game.Leaderboard;
-using Game.Model;
-using Game.SignalProcessor;
-using Game.UI;
-using Game.UI.Nexus;
-using Game.UI.Narrative;
 using Game.Utils;
 
 namespace Game.Controllers.Base

@@ -1,14 +1,9 @@
 using System;
-using Lib.Core.Tweening;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Game.Audio;
 using Game.Controllers.Interfaces;
-using Game.DestroyCrate;
 using Game.Entity;
-using Game.SignalProcessor;
-using Game.UI;
 using Game.Utils;
 
 namespace Game.Controllers.Base

@@ -1,11 +1,7 @@
 using Lib.Core.Logging;
-using Lib.Core.Tweening;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Game.Entity;
-using Game.Model;
-using Game.SignalProcessor;
-using Game.UI;
 
 namespace Game.Controllers.Base
 {

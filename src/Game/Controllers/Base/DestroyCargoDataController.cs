@@ -1,15 +1,11 @@
-using Foundation.Tasks;
-using Game.Comms.MessageOut;
 using Game.Data;
 using Game.Data.GameState;
 using Game.Entity;
 using Game.Params;
-using Game.UI.Converters;
 using Lib.Core.Data;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Engine.GameData;
-using Lib.Engine.GUI;
 
 namespace Game.Controllers.Base
 {

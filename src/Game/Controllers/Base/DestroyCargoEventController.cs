@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Game.Entity;
-using Game.UI;
 using Game.UIControllers;
 using Lib.Core.Process;
 using Lib.Core.Utils;
@@ -598,6 +597,22 @@ namespace Game.Controllers.Base
 			}
 			Controller.TriggerEventPrizeClaim(this);
 			Controller.BaseComms.ClaimEventPrize(Id, prizeId);
+		}
+
+		/// <summary>
+		/// The steps of converting event points: ask for the refund data first, then claim the
+		/// resources or give them up.
+		/// </summary>
+		public enum ClaimResourcesMode
+		{
+			DO_NOT_CLAIM_RESOURCES = 0,
+			CLAIM_RESOURCES = 1,
+			LOSE_RESOURCES = 2,
+		}
+
+		public void TryClaimResources(ClaimResourcesMode mode)
+		{
+			TryClaimResources((int)mode);
 		}
 
 		public void TryClaimResources(int step = 0)

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Core.Utils;
-using Engine.Utils;
 using Game.Entity;
 using Game.Utils;
 using Lib.Core.Utils;

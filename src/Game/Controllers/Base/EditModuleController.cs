@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Core.Utils;
 using Game.Entity;
 using Game.Utils;
 using Lib.Core.Utils;

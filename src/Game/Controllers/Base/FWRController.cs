@@ -1,5 +1,4 @@
 using System;
-using Core.Utils;
 using Game.Entity;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;

@@ -8,7 +8,6 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Engine.Network;
 using Lib.Engine.UIManagement;
 using UnityEngine;
 

@@ -3,15 +3,10 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Process.Calls;
 using Lib.Core.Utils;
-using Lib.Core.Utils.FileCentric.Csv;
-using Lib.Core.Utils.Formatting;
 using Lib.Engine.Analytics;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.Objects;
-using Lib.Engine.Network;
 
 namespace Game.Controllers.Base
 {

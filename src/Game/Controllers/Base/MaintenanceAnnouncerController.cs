@@ -2,11 +2,9 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Game.Interfaces;
 using Game.UIControllers;
 using Lib.Core.Utils;
 using Game.Entity;
-using Game.Services;
 using Game.Utils;
 
 namespace Game.Controllers.Base

@@ -1,7 +1,6 @@
 using Game.Entity;
 using Lib.Core.Serialization;
 using Lib.Engine.GameData;
-using Game.Interfaces;
 
 namespace Game.Controllers.Base
 {

@@ -1,13 +1,9 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
-using Lib.Core.Events;
 using Lib.Core.Utils;
-using Lib.Core.Pools;
 using Lib.Engine.GameData;
 using Game.Entity;
-using Game.Interfaces;
-using Game.Camera;
 using Game.UIControllers;
 
 

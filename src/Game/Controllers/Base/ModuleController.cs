@@ -1,23 +1,16 @@
 using System;
 using System.Collections.Generic;
-using Common.UI.AlliancePanel;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Process;
-using Lib.Core.Process.Notification;
 using Lib.Core.Utils;
-using Lib.Core.Utils.Encoding;
 using Lib.Core.Logging;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
 using Game.Entity;
-using Game.UIControllers.Sector;
-using Game.UIControllers.Sector.Views.ObjectView;
-using Game.UIControllers.Sector.Views.ObjectView.Events.Module;
 using Game.Controllers;
 using Game.Controllers.Interfaces;
 using Lib.Engine.ClientSettings;
 using UnityEngine;
-using Game.Entity.GameActions.Creators;
 using Game.Controllers.Base.ModuleStates;
 
 namespace Game.Controllers.Base {

@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
 using System.Text;
-using Game.Comm;
 using Game.Entity;
-using Game.Events;
 using Game.UIControllers;
 using Game.UIControllers.PlayerFeed;
-using Game.Util;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Event;

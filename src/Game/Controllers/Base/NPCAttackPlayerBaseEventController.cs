@@ -1,4 +1,3 @@
-using Game.Events;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Event;

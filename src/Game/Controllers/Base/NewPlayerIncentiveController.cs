@@ -183,7 +183,7 @@ namespace Game.Controllers.Base
       { 
         foreach (var modifier in mIncentives)
         {
-          Singleton<Utils.CostModifier>.Inst.OnModifierEnd(modifier.category, modifier.subCategory, modifier.contextPath, modifier.currency);
+          Singleton<global::Game.Utils.CostModifier>.Inst.OnModifierEnd(modifier.category, modifier.subCategory, modifier.contextPath, modifier.currency);
         }
       }
 

@@ -1,7 +1,4 @@
-using Game.Comm;
-using Game.Events;
 using Game.Entity;
-using Game.Util;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 

@@ -10,7 +10,6 @@ using Game.UIControllers;
 using Game.Utils;
 using System;
 using System.Collections.Generic;
-using Game.Controllers.Events;
 using System.Linq;
 
 namespace Game.Controllers.Base

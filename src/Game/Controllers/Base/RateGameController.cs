@@ -1,8 +1,6 @@
 namespace Game.Controllers.Base
 {
     using System.Collections.Generic;
-    using Lib.AssetServer.Commands;
-    using Lib.Services;
     using Lib;
     using Lib.Core;
     using Lib.Core.Logging;
@@ -10,7 +8,6 @@ namespace Game.Controllers.Base
     using Lib.Core.Utils;
     using Lib.Engine.Event;
     using Lib.Engine.GameData;
-    using Lib.UI.Screens;
     using global::Game.Controllers.Interfaces;
 
     /// <summary>

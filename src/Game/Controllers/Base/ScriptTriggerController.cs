@@ -1,8 +1,6 @@
 using Lib.Core;
 using System;
 using System.Linq;
-using UIControllers.ContextMenu;
-using Lib.Core.DebugNotify;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Game.Entity;
@@ -12,10 +10,8 @@ using Lib.Engine.UIManagement;
 using System.Collections.Generic;
 using UnityEngine;
 using Lib.Core.Logging;
-using TaldevexLib;
 using Game.Controllers.Interfaces;
 using Game.UIControllers.ContextMenu;
-using Game.Dialogs;
 using System.Text;
 
 namespace Game.Controllers.Base

@@ -7,7 +7,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.Analytics;
-using Lib.Engine.Asset;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Lib.Engine.Utils;

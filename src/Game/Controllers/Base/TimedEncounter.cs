@@ -5,7 +5,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Event;
 using Lib.Core.Logging;
-using Lib.Core.UnityAdapter;
 namespace Game.Controllers.Base
 {
 	

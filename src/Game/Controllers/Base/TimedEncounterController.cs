@@ -1,16 +1,10 @@
-using Game.Comms.MessageOut;
-using Game.UI.Converters;
 using Lib.Core.Data;
-using Game.Comms.MessageIn;
 using Game.Data;
 using Game.Params;
 using Game.Data.GameState;
-using Foundation.Tasks;
 using Game.Entity;
 using Lib.Core.Process;
 using Lib.Core.Logging;
-using Game.Tables;
-using Lib.Engine.GUI;
 
 namespace Game.Controllers.Base
 {

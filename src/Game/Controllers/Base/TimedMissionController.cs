@@ -3,7 +3,6 @@ using Game.UIControllers;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Event;
-using Lib.Core.UnityAdapter;
 namespace Game.Controllers.Base
 {
 	/// <summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Serial;
-using Lib.Core.UI;
 using Lib.Core.Utils;
 using Lib.Engine.UIManagement;
 using Lib.Engine;
@@ -13,7 +11,6 @@ using Lib.Engine.GameData;
 using Game;
 using Game.Entity;
 using Game.UIControllers;
-using Game.Globalization;
 
 using Game.Controllers.Base;
 using Game.Controllers.Interfaces;
@@ -99,6 +96,10 @@ namespace Game.Controllers.Base {
         /// "&gt;/instances.base.VIP.table.5", and without redirect gives
         /// "/instances.base.VIP.table.5".
         /// </summary>
+        public static string GetVIPLevelPath(string vipLevel) {
+            return GetVIPLevelPath(vipLevel, true);
+        }
+
         public static string GetVIPLevelPath(string vipLevel, bool getRedirectPath) {
             if(string.IsNullOrEmpty(vipLevel)) {
                 return DEFAULT_VIP_RANK;

@@ -5,7 +5,6 @@ using Lib.Engine;
 using Lib.Engine.GameData;
 
 using Game.Utils;
-using Game.Globalization;
 
 using Game.Controllers.Interfaces;
 

@@ -1,9 +1,6 @@
 using Game.UIControllers;
-using Game.UIControllers.Packaging.Lootdrop.Controllers;
-using Game.Utility;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Net.Data.Session;
 using System;
 using Lib.Core.Logging;
 

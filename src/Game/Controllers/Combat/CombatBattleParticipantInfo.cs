@@ -2,9 +2,7 @@ using Game.Controllers.Base;
 using Game.Entity;
 
 using Lib.Core;
-using Lib.Core.Localization;
 using Lib.Core.Utils;
-using Lib.Engine.Component;
 using Lib.Engine.GameData;
 
 using UnityEngine;

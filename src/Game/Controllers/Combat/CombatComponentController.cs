@@ -7,13 +7,10 @@ using Game.Controllers.Interfaces;
 
 using Lib.Core.SoundLookup;
 using Lib.Core.Logging;
-using Lib.Core.Localization;
 using Lib.Core.Utils;
-using Lib.Engine.Component;
 using Lib.Engine.GameData;
 
 using UnityEngine;
-using Game.Controllers.Combat.Effects;
 
 namespace Game.Controllers.Combat
 {

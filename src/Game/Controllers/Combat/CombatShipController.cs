@@ -5,21 +5,14 @@ using UnityEngine;
 
 using game.combat.comms;
 
-using Lib.Core.Alchemy;
-using Lib.Core.Events;
-using Lib.Core.Extensions;
 using Lib.Core.Logging;
 using Lib.Core.Math;
 using Lib.Core.Utils;
 
 using Lib.Engine;
-using Lib.Engine.Assets;
 using Lib.Engine.Audio;
 using Lib.Engine.GameData;
-using Lib.Engine.GameObj;
 
-using Game.Controllers.Combat.Abilities;
-using Game.Controllers.Data;
 using Game.Controllers.Interfaces;
 using Game.Entity;
 

@@ -2,7 +2,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Interfaces;
 using Game.Controllers.Meta;
 using Game.Controllers.Managers;
-using Game.Core;
 using Game.Entity;
 using Game.Entity.Meta;
 using Game.UIControllers;
@@ -18,7 +17,6 @@ using Lib.Engine.GameData;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Game.Controllers.Nps;
 
 namespace Game.Controllers.Fleet
 {

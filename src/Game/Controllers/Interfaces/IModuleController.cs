@@ -1,6 +1,5 @@
 using Game.Data;
 using System.Collections.Generic;
-using Lib.Engine.GUI;
 using UnityEngine;
 
 namespace Game.Controllers.Interfaces

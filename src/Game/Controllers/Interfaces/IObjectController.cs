@@ -1,9 +1,6 @@
 using Lib.Core.Data;
-using Lib.Core.Events;
 using Lib.Engine.GameData;
-using Lib.Engine.GUI;
 
-using Game.Comms.MessageOut;
 using Lib.Core.Process;
 
 namespace Game.Controllers.Interfaces

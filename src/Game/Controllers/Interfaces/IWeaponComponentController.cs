@@ -1,5 +1,4 @@
 using Game.Data;
-using Lib.Engine.GUI;
 using UnityEngine;
 using game.combat.comms;
 

@@ -1,17 +1,11 @@
-using Game.Comms.MessageIn;
-using Game.Comms.MessageOut;
-using Game.Choreography;
 using Game.Controllers.Base;
 using Game.Data;
 using Game.Data.GameState;
-using Game.Data.Support;
 using Game.Descriptor;
 using Game.Entity;
-using Lib.Core.Events;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Engine.GameData;
-using Lib.Engine.GUI;
 using UnityEngine;
 
 namespace Game.Controllers.Managers

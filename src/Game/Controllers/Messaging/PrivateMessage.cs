@@ -5,7 +5,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using System;
-using ServerTypes;
 using System.Text;
 
 namespace Game.Controllers.Messaging

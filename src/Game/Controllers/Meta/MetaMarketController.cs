@@ -3,33 +3,16 @@ using System;
 
 using Lib.Core.Utils;
 using Lib.Core.Process;
-using Lib.Core.Exception;
-using Lib.Core.Exception.Http;
-using Lib.Core.Http;
 using Lib.Core.Logging;
-using Lib.Engine.Asset;
 using Lib.Engine.GameData;
 using Lib.Engine.ClientSettings;
 
 using Game.Utils;
 using Game.Entity;
-using Game.Entity.Http;
-using Lib.Engine.UI;
-using Lib.Net.Http;
-using Lib.Core.Procedure;
 using Lib.Engine.Audio;
-using Lib.Engine.UI.RecoveryManager;
-using Lib.Engine.Server;
-using Game.Net;
 using Game.Comms;
-using Game.Comms.Data;
-using Game.UI;
 using Game.Controllers.Managers;
-using Game.Controllers.Sector;
-using Lib.Engine.Comms.Data;
-using Lib.Core.Gateway;
 using Game.Controllers.Alliance;
-using Lib.Core.Geom;
 using Game.Controllers.Fleet;
 using Lib.Engine.Event;
 

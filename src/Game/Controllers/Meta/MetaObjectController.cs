@@ -4,21 +4,14 @@ using UnityEngine;
 
 using Lib.Core.Utils;
 using Lib.Core.Process;
-using Lib.Core.Geom;
-using Lib.Core.Http;
 using Lib.Core.Logging;
-using Lib.Engine.Asset;
 using Lib.Engine.GameData;
 
 using Game.Entity;
-using Game.Net;
 using Game.Comms;
 using Game.Comms.Sector;
-using Game.UI;
 using Game.Utils;
 using Game.Controllers.Managers;
-using Game.Controllers.Sector;
-using Game.Controllers.PlayerInfo;
 using Game.Controllers.Alliance;
 using Game.Controllers.Social;
 using Lib.Engine.Event;

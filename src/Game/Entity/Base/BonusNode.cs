@@ -1,12 +1,10 @@
 using UnityEngine;
 using Lib.Core.Utils;
-using Lib.Core.Runtime;
 using Lib.Core.Data;
 using Lib.Core.Math;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.Graphics.Fx;
-using Lib.Available.Impl.Amalgamation;
 using Game.Controllers;
 using Lib.Engine.Audio;
 using Lib.Engine.Event;

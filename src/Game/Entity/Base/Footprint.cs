@@ -3,18 +3,13 @@ using System.Collections.Generic;
 
 using Lib.Core.Process;
 using Lib.Core.Data;
-using Lib.Core.Runtime;
 using Lib.Core.Math;
-using Lib.Core.Strings;
 using Lib.Core.Utils;
-using Lib.Core.Raycast;
 using Lib.Core.Logging;
 
 using Lib.Engine.Graphics;
 using Lib.Engine.Entity;
 
-using Game.Ai;
-using Game.Ai.Strings;
 
 namespace Game.Entity.Base
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 
 using Lib.Core.Process;
 using Lib.Core.Data;
-using Lib.Core.Runtime;
 using Lib.Core.Math;
-using Lib.Core.Strings;
 using Lib.Core.Utils;
 
 using Lib.Engine.Graphics;

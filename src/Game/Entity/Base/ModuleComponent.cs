@@ -2,7 +2,6 @@ using UnityEngine;
 
 using Lib.Core.Utils;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Resources;
 using Lib.Engine.Event;
 
 using Game.Params;

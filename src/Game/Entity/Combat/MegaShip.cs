@@ -1,18 +1,13 @@
 #region using
 
 using System.Collections.Generic;
-using Game.Factories;
-using Game.Logic.Managers;
-using Game.Math;
 using Game.Params.Combat;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display3D;
 using Lib.Engine.Graphics.Components;
 using Lib.Engine.Params;
-using Lib.Logic.Logic.Rules;
 using UnityEngine;
-using Debug = Lib.Core.Logging.Debug;
 using Game.Entity.Base;
 
 #endregion

@@ -22,17 +22,14 @@ using Lib.Core.Utils;
 using Lib.Engine.Params;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.Time;
 using Lib.Engine.Entity;
 using Lib.Engine.Audio;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Graphics.Loader;
 using Lib.Engine.Graphics.Debug;
 using Lib.Engine.Graphics.Components;
 using Lib.Engine.Graphics.Fx;
-using Lib.Engine.Graphics.Params;
 
 namespace Game.Entity.Combat {
   public class Ship : BattleObject, ICombatEntity {

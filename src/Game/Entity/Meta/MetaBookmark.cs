@@ -1,6 +1,4 @@
 using Game.Controllers.Base;
-using Game.ServerProxy.Global;
-using Game.View.Hud;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using UnityEngine;

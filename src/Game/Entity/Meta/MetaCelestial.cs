@@ -5,13 +5,11 @@ using UnityEngine;
 namespace Game.Entity.Meta {
 using global::Game.Controllers.Meta;
 using global::Game.Controllers.Meta.Sector;
-using global::Game.Controllers.Meta.World;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Entity;
 using Lib.Engine.Event;
-using Lib.Engine.Graphics.Display2D;
 using Lib.Engine.Graphics.Display3D;
 using Logging = Lib.Core.Logging;
 using global::Game.Params;

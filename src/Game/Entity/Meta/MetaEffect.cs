@@ -5,7 +5,6 @@ using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;
 using Lib.Engine.Graphics;
-using Lib.Engine.Graphics.Display2D;
 using Lib.Engine.Graphics.Fx;
 using UnityEngine;
 

@@ -13,9 +13,7 @@ using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Core.Logging;
 using Lib.Core.Math;
-using Lib.Core.Platform;
 
-using Lib.Resources;
 
 using Lib.Engine.Params;
 using Lib.Engine.Event;

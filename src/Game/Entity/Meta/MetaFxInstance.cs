@@ -1,5 +1,4 @@
 using Game.Descriptor;
-using Lib.Engine.Display.Model;
 namespace Game.Entity.Meta
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using Game.Controllers.Meta;
-using Game.Interface.Meta;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Lib.Engine.Resource;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.Graphics.Fx;

@@ -8,8 +8,6 @@ using Game.Params;
 using Lib.Core.Logging;
 using Lib.Core.Math;
 using Lib.Core.Process;
-using Lib.Core.Render;
-using Lib.Core.Scene;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Graphics;

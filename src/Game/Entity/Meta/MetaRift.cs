@@ -2,7 +2,6 @@ using Game.Controllers;
 using Game.Controllers.Meta;
 using Lib.Core.Math;
 using Lib.Core.Process;
-using Lib.Core.Scene;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using UnityEngine;

@@ -5,13 +5,10 @@ using UnityEngine;
 using Game.Entity.Meta.MetaUI;
 using Lib.Core.Utils;
 using Game.Utils;
-using Lib.Engine.Fsm;
 using Game.Entity;
 using Game.Controllers.Managers;
 using Lib.Engine.Audio;
-using Lib.Core.Collections;
 using Lib.Engine.Graphics;
-using Lib.Core.Management;
 
 
 namespace Game.Entity.Meta

@@ -4,12 +4,11 @@ using UnityEngine;
 
 using Game.Params.UI;
 using Lib.Core;
-using Lib.Core.Hash;
 using Lib.Core.Utils;
 using Lib.Core.Math;
 using Lib.Engine.Params;
 
-namespace Game.Params.UI {
+namespace Game.Params {
 	public class ModuleFireArcsParams : ParamsBase {
 
 		// _____________________________________________________________________

@@ -4,7 +4,6 @@ using UnityEngine;
 
 using Lib.Core;
 using Lib.Core.Logging;
-using Lib.Core.Data.Definitions;
 
 using Lib.Core.Utils;
 

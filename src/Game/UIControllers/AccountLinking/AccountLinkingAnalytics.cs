@@ -1,7 +1,5 @@
 using System;
 using Game.Accounts;
-using Game.Init;
-using Game.Profiler;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Analytics;

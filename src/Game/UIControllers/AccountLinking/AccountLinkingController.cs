@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Game.Comms.Framework;
 using Game.Entity;
 using Game.Platform;
-using Game.Profiler;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;

@@ -13,10 +13,6 @@ using Lib.Core;
 using Game.Event;
 using Game.Entity;
 using Game.Script;
-using Game.Balance;
-using Game.UIControllers.Dialogs;
-using Game.UIControllers.lobby.Inventory;
-using Game.UIControllers.lobby.Shop;
 
 namespace Game.UIControllers.AccountLinking
 {

@@ -4,8 +4,6 @@ using Lib.Core.Process;
 using Lib.Engine.UIManagement;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using Lib.Engine.DataManagement;
-using Lib.Engine.AssetManagement;
 using Game.Comms.Messages;
 using Game.UIControllers.Common;
 using Game.Controllers;

@@ -8,7 +8,6 @@ using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
-using Lib.External.NGUI.Scripts;
 using Game.Utils;
 using UnityEngine;
 using Game.Workers.ViewSwitch.Meta;

@@ -2,7 +2,6 @@ namespace Game.UIControllers.Bookmarks
 {
 	using System;
 	using System.Text;
-	using global::Game.Boot;
 	using global::Game.Controllers.Base;
 	using global::Game.Entity;
 	using global::Game.Utils;

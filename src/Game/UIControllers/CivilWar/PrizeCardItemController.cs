@@ -6,11 +6,7 @@ using Lib.Core.Utils;
 using Lib.Engine.Analytics;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using Game.Database;
-using Game.Database.Query;
 using Game.Entity;
-using Game.EventSystem.CivilWar.Components.PrizeTemplates;
-using Game.Factories;
 using Game.UIControllers.CivilWar.Leaderboard;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.BlueprintPopupDialog.Handheld;
@@ -18,7 +14,6 @@ using Game.UIControllers.Common.ResearchPopupDialog.Handheld;
 using Game.Utils;
 using UnityEngine;
 using Game.Data;
-using Game.EventSystem.NPC.Components;
 
 namespace Game.UIControllers.CivilWar
 {

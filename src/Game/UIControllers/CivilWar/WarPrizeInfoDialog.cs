@@ -8,7 +8,6 @@ using Lib.Engine.Analytics;
 using System.Collections.Generic;
 using Lib.Engine.UIManagement;
 using Lib.Engine.Components;
-using Game.Glue;
 
 namespace Game.UIControllers.CivilWar
 {

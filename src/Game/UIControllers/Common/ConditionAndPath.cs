@@ -1,6 +1,5 @@
 using System;
 using Game.Data.GameState;
-using Lib.Core.Events;
 using Lib.Core.Logging;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;

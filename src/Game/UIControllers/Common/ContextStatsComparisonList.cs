@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Game.Entity;
 using Lib.Core.Utils;
-using Lib.Core.Utils.Coroutines;
 using Lib.Engine;
 using Lib.Engine.GameData;
 using UnityEngine;

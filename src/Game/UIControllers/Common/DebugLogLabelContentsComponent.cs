@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Lib.Core.Cache;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Utils;

@@ -1,6 +1,5 @@
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Utils;
-using Lib.Engine.Adapter;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 

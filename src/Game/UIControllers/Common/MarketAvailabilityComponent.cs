@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Lib.Core.Components;
 using Lib.Core.Utils;
-using Lib.Engine.Adapter.Vault;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Game.UIControllers.Common.ContextComponents;
-using Lib.Engine.Wrap;
 
 namespace Game.UIControllers.Common
 {

@@ -5,7 +5,6 @@ using Lib.Core.Components;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Core.Routing;
 using Lib.Engine.UIManagement;
 using Lib.Engine.Audio;
 using Game.Utils;

@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 
 using UnityEngine;
-using Game.UIControllers.Rewards;
 using Game.Utils;
 using Lib.Core.Utils;
 using Lib.Core.Components;
 using Lib.Engine.UIManagement;
-using Lib.Core.Routing;
-using Lib.Core.Device;
 
 namespace Game.UIControllers.Common
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 
-using Lib.Core.Routing;
 
 namespace Game.UIControllers.Common
 {

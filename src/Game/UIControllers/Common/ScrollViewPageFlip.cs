@@ -1,7 +1,6 @@
 using Lib.Core.Process;
 using Lib.Engine.Components.GUI;
 using Game.Data;
-using Lib.Core.Events;
 using Lib.Core.Logging;
 
 namespace Game.UIControllers.Common

@@ -1,8 +1,6 @@
 using Lib.Core.Components;
 using UnityEngine;
 using Lib.Core.Process;
-using Game.Login;
-using Game.Common;
 using Game.Controllers;
 using Game.UIControllers.Common;
 

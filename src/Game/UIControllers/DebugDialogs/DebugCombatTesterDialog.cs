@@ -7,7 +7,6 @@ using Lib.Core.Logging;
 using Lib.Engine.UIManagement;
 
 using Game.Controllers.Fleet;
-using Game.Controllers.Combat.Tester;
 
 namespace Game.UIControllers.DebugDialogs
 {

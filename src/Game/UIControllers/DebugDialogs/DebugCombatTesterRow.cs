@@ -4,7 +4,6 @@ using UnityEngine;
 using Lib.Core.Utils;
 
 using Game.Controllers.Fleet;
-using Game.Controllers.Combat.Tester;
 
 namespace Game.UIControllers.DebugDialogs
 {

@@ -9,8 +9,6 @@ using Lib.Engine.GameData;
 
 using Game.Controllers.Managers;
 using Game.Controllers.Base;
-using Game.UIControllers.ObjectInfo;
-using Game.Controllers.UI;
 
 namespace Game.UIControllers.DynamicStore
 {

@@ -1,6 +1,5 @@
 using Game.Controllers;
 using Game.UIControllers.Common.ScrollingCardDialog;
-using Game.UIControllers.Common.ObjectMetric;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using UnityEngine;

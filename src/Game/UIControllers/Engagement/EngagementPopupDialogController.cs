@@ -3,7 +3,6 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components.GUI;
-using Lib.Engine.Components.Tween;
 using Lib.Engine.Event;
 using Lib.Engine.UIManagement;
 using UnityEngine;

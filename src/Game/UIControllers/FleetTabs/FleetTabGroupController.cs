@@ -4,26 +4,17 @@ using Game.Controllers.Fleet;
 using Game.Controllers.Meta;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Game.UIControllers.Components.GUI;
 using Game.UIControllers.FleetTabs.Components;
-using Game.UIControllers.Managers;
-using Game.UIControllers.ViewControllers;
 using System.Collections.Generic;
 using UnityEngine;
-using Lib.Core.Collection;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.ClientSettings;
-using Lib.Engine.Components.Controller;
-using Lib.Engine.Components.GridMap;
 using Lib.Engine.Components.GUI;
-using Lib.Engine.Components.View;
-using Lib.Engine.Definition;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Game.Script;
-using Lib.Engine.GameData.ModelAttributes;
 using Object = UnityEngine.Object;
 
 namespace Game.UIControllers.FleetTabs

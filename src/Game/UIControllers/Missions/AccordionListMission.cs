@@ -2,7 +2,6 @@ using UnityEngine;
 using Game.Controllers.Base;
 using Game.Utils;
 using Lib.Core.Utils;
-using Lib.Engine.Transport;
 using Game.Entity;
 using Game.UIControllers.Common.AccordionList;
 using Lib.Engine.Audio;

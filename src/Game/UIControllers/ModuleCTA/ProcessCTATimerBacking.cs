@@ -1,7 +1,6 @@
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Engine.Components;
-using Lib.Engine.Localization;
 using Lib.Engine.UIManagement;
 using Game.Controllers.Base;
 using Game.Entity;

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 
 using Game.Entity;
-using Game.Tutorials.CoBranding;
 using Game.UIControllers.Blueprints;
 using Game.UIControllers.ItemMarket.InitData;
 
@@ -15,7 +14,6 @@ using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
-using Lib.Core.Serial.Client;
 
 using UnityEngine;
 

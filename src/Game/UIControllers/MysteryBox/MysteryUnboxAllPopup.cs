@@ -8,7 +8,6 @@ using Game.Controllers.Base;
 using Game.Entity;
 
 using Lib.Core.Process;
-using Lib.Core.Serial.Client;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Components.GUI;

@@ -5,7 +5,6 @@ using Lib.Core.Components;
 using Lib.Engine.Components;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.AllianceDialog.Components;
-using Game.UIControllers.Viral.Components;
 
 namespace Game.UIControllers.NUX
 {

@@ -14,9 +14,7 @@ using Game.Comms.Framework;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.Utils;
-using Game.UIControllers.Viral.Components;
 using Game.UIControllers.NUX;
-using Game.UIControllers.Dialog;
 
 namespace Game.UIControllers.NUX {
 	

@@ -1,19 +1,15 @@
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Components;
-using Com.Belvora.Service.Buffs.Messages;
 using Lib.Engine.Audio;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Lib.Engine.Components.GUI;
-using Lib.Engine.Script.View;
 using Game.UIControllers.NewPlayerIncentive;
 using Game.UIControllers.Common.Data;
 using com.belvora.net.proto;
-using Game.Entity.Structures;
 using Game.Utils;
-using Lib.Engine.GameData.Actions;
 using UnityEngine;
 
 namespace Game.UIControllers.NewPlayerIncentive

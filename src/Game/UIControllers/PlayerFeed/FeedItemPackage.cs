@@ -2,12 +2,8 @@ using UnityEngine;
 
 using Lib.Core;
 using Lib.Core.Utils;
-using Lib.Engine.Remoting;
 
 using Game.Entity;
-using Game.Locale;
-using Game.ServicesContract;
-using Game.Sector;
 
 namespace Game.UIControllers.PlayerFeed
 {

@@ -1,5 +1,4 @@
 using Lib.Engine.Components;
-using Lib.Engine.Network;
 using Lib.Engine.UIManagement;
 
 namespace Game.UIControllers.PlayerFeed

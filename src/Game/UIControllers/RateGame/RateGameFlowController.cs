@@ -9,7 +9,6 @@ using Game.Comms.Platform;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.CustomerSupport;
-using PlatformPlugin.DHUnion;
 using UnityEngine;
 
 namespace Game.UIControllers.RateGame

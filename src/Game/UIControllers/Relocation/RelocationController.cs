@@ -4,7 +4,6 @@ using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.GameData;
-using Lib.Engine.Model;
 using Lib.Engine.UIManagement;
 using Game.UIControllers.Common.MultiStateButton;
 using UnityEngine;

@@ -15,10 +15,7 @@ using Lib.Engine;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
-using Lib.Protocol.ResourceTree;
 using Game.Controllers.Base;
-using Lib.Protocol.Common;
-using Game.Entity.UiToolTipHelpers;
 using UnityEngine;
 
 namespace Game.UIControllers.ResearchDialogV2

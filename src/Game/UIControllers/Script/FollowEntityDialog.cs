@@ -5,7 +5,6 @@ using Lib.Core;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Math;
-using Lib.Core.Timing;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;

@@ -6,14 +6,12 @@ namespace Game.UIControllers.ShipFactoryDialog
     using Controllers.Base;
     using Common.GetResourcesComponent;
     using TBar.Components;
-    using GameData;
     using Entity;
     using Lib.Core.Utils;
     using Lib.Engine.Components;
     using Lib.Engine.Event;
     using Lib.Engine.GameData;
     using Lib.Engine.UIManagement;
-    using Lib.Engine.Utilities;
     using UnityEngine;
 
     using Lib.Core.Process;

@@ -1,11 +1,9 @@
 using UnityEngine;
 using Game.Entity;
-using Game.Exceptions;
 using Lib.Core.Utils;
 using Lib.Engine.UIManagement;
 using Game.Controllers;
 using Game.Controllers.Social;
-using Game.Pooling;
 using Game.UIControllers.Common.Tab;
 namespace Game.UIControllers.SocialFriends
 {

@@ -1,6 +1,5 @@
 namespace Game.UIControllers.StoreDialog
 {
-    using Engine.UIManagement;
     using global::Game.Controllers.Base;
     using global::Game.Entity;
     using global::Game.UIControllers.Common.Tab;

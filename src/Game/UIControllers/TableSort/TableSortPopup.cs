@@ -9,7 +9,6 @@ using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Game.Descriptor;
 using Game.Entity;
-using Game.UIControllers.BuildFactoryDialog;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.UIControllers.ItemToast;
 using Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;

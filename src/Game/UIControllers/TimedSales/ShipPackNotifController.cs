@@ -1,5 +1,4 @@
 using Game.Controllers.Base;
-using Game.UIControllers.ItemToast;
 using Game.UIControllers.PlayerFeed;
 using Lib.Core.Logging;
 using Lib.Core.Utils;

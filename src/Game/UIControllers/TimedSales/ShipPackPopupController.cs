@@ -4,7 +4,6 @@ using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Lib.Core.Logging;
 using Game.UIControllers.Common;
-using Game.Utility;
 using Game.Controllers.Base;
 using Game.Controllers;
 

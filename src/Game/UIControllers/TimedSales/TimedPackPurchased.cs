@@ -1,4 +1,3 @@
-using Game.UIControllers.ItemToast;
 using Game.UIControllers.PlayerFeed;
 using Lib.Engine.Components;
 

@@ -8,7 +8,6 @@ namespace Game.UIControllers.Toasts
   using Lib.Engine.Audio;
   using Lib.Engine.Components;
   using Lib.Engine.GameData;
-  using Lib.Material;
   using global::Game.UIControllers.FleetFormation.Components;
 
   using UnityEngine;

@@ -1,10 +1,7 @@
-using Core.Process;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.Controllers.ContextMenu;
 using Game.Entity;
 using Game.Entity.Base;
-using Game.UIControllers.ScriptBreadcrumb.InitData;
 using Game.UIControllers.TutorialBreadcrumb.Components;
 using Game.UIControllers.TutorialBreadcrumb.InitData;
 using Game.Utils;

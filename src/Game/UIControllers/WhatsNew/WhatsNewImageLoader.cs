@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using Game.Utils;
-using Lib.Core.WebService;
+using static Lib.Core.WebService;
 using Lib.Core.Utils;
 using Lib.Engine.Analytics;
 using Lib.Core.Logging;

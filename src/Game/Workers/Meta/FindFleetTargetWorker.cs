@@ -1,14 +1,11 @@
 using Game.Controllers.Base;
 using System;
 using Game.Controllers.Managers;
-using Game.Controllers.Trade;
 using Game.Descriptor;
 using Game.Entity;
 using Game.Entity.Combat;
 using Game.Entity.Meta;
-using Game.Entity.Meta.Planet;
 using Game.Controllers;
-using Game.Controllers.Services;
 using Game.Controllers.Fleet;
 using Game.UIControllers;
 using Game.Workers.ViewSwitch.Combat;
@@ -18,7 +15,6 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Worker;
 using Game.Workers.ViewSwitch.Meta.Sector;
-using Game.Entity.Meta.Diplomacy;
 using Lib.Engine.GameData;
 using Game.Utils;
 

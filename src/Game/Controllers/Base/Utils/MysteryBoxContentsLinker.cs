@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.UI;
 using Lib.Core.Utils;
 
 using Lib.Engine;
@@ -14,7 +13,6 @@ using Lib.Engine.UIManagement;
 
 using Game;
 using Game.Entity;
-using Game.Globalization;
 using Game.UIControllers;
 
 using Game.Controllers.Base;

@@ -6,10 +6,8 @@ using Lib.Engine.GameData;
 using Lib.Core.Process;
 using Game.Controllers.Alliance;
 using Game.Controllers.Base;
-using Game.Controllers.Caches.QueryTasks;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Game.Peak.Arm;
 using Game.Utils;
 
 namespace Game.Controllers.Meta.Planet

@@ -9,14 +9,15 @@ namespace Game.Controllers.Meta.Sector
 	/// </summary>
 	public class SectorWarpGateController : MetaObjectController
 	{
+		/// <summary>
+		/// How a fleet passes the gate: a normal gate, an alien gate, or a rift.
+		/// </summary>
 		public enum WarpType
 		{
 			Normal,
 			Alien,
 			Rift,
 		}
-
-		public const string KIND_ALIEN = "AlienWarpGate";
 
 		private int mDestId = -1;
 		private int mStaticDestId = -1;
@@ -32,11 +33,6 @@ namespace Game.Controllers.Meta.Sector
 		public int StaticDestId
 		{
 			get { return mStaticDestId; }
-		}
-
-		public WarpType Type
-		{
-			get { return Kind == KIND_ALIEN ? WarpType.Alien : WarpType.Normal; }
 		}
 
 		protected override void ResponseOnConstAttr(string[] tokens)

@@ -1,13 +1,10 @@
 using UnityEngine;
 using Game.Entity.Meta.MetaUI;
-using Game.UI.Event;
 using Lib.Engine.Event;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;
-using Lib.Engine.Action;
 using Lib.Engine.Graphics;
 using Game.Entity.Base;
-using Lib.Engine.Sim.Data;
 using Game.Utils;
 using Game.Entity.Meta;
 using com.belvora.net.proto;
@@ -17,7 +14,7 @@ namespace Game.Entity.Combat.CombatUI
     /// <summary>
     /// Every CombatActionNode is owned by exactly one Ship.
     /// </summary>
-    public sealed class CombatActionNode : MetaActionNode, IKeyboardEvent, IEvent
+    public sealed class CombatActionNode : MetaActionNode, IKeyboardEvent
     {
         public enum MOVE_STATE
         {

@@ -1,11 +1,8 @@
 using System;
 using com.belvora.net.proto;
-using Game.Comms.MessageOut;
 using Game.Controllers;
 using Game.Data;
-using Game.Entity.Ship;
 using Game.Params;
-using Game.Settings;
 using Game.Utils;
 using Lib;
 using Lib.Core.Math;
@@ -13,8 +10,6 @@ using Lib.Core.Process;
 using Lib.Engine.Entity;
 using UnityEngine;
 using Lib.Engine.GameData;
-using Game.Params.Caps;
-using Game.Entity.Module;
 
 
 namespace Game.Entity.Combat.CombatUI {

@@ -1,13 +1,8 @@
 using System;
 using com.belvora.net.proto;
-using Game.Comms.MessageOut;
 using Game.Controllers;
 using Game.Data;
-using Game.Entity.Module;
-using Game.Entity.Module.Device;
-using Game.Entity.Module.Weapon;
 using Game.Params;
-using Game.Settings;
 using Lib;
 using Lib.Core.Math;
 using Lib.Core.Process;

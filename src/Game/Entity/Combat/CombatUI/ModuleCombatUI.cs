@@ -4,14 +4,12 @@ using System;
 using System.Collections.Generic;
 using Game.Controllers.Combat;
 using Game.Controllers.Interfaces;
-using Game.Entity.CombatUI;
 using Lib.Core.Process;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics.Components;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.Graphics.Display3D;
 using Lib.Engine.Graphics.Fx;
-using Debug = Lib.Core.Logging.Debug;
 using Game.Entity.Base;
 
 #endregion

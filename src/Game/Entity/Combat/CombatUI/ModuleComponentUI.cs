@@ -3,7 +3,6 @@
 using System;
 using Game.Controllers.Combat;
 using Game.Controllers.Interfaces;
-using Game.Entity.CombatUI;
 using Lib.Core.Process;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics.Components;
@@ -11,7 +10,6 @@ using Lib.Engine.Graphics.Display;
 using Lib.Engine.Graphics.Display3D;
 using Lib.Engine.Graphics.Fx;
 using UnityEngine;
-using Debug = Lib.Core.Logging.Debug;
 using Matrix4x4 = UnityEngine.Matrix4x4;
 using Lib.Core.Utils;
 using Game.Entity.Base;

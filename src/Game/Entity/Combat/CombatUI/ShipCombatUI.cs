@@ -2,10 +2,7 @@
 
 using System;
 using System.Collections.Generic;
-using Abilities;
-using Charts;
 using Game.Controllers.Combat;
-using Game.Controllers.Combat.Effects;
 using Game.Entity.Combat.CombatUI;
 using Lib.Core.Process;
 using Lib.Engine.GameData;

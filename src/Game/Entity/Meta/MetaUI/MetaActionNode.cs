@@ -2,19 +2,15 @@ using UnityEngine;
 using Game.Entity;
 using Lib.Core.Utils;
 using Game.Utils;
-using Server;
 using Lib.Engine.Event;
 using Lib.Engine.Entity;
 using Lib.Core.Math;
 using Lib.Engine.Graphics;
 using Lib.Engine.Audio;
-using Game.QuantumSwarm.ScriptableObjects;
 using Lib.Engine.GameData;
-using Lib.Core.Collections;
 using Lib.Core.Components;
 using Game.Controllers.Managers;
 using System;
-using Game.Controllers.Jumpgun;
 
 namespace Game.Entity.Meta.MetaUI
 {

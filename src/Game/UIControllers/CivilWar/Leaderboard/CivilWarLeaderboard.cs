@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Lib.Core;
-using Lib.Core.Config;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Analytics;

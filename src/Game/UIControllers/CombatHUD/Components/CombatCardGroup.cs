@@ -1,11 +1,8 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using Lib.Core.Types;
 using Lib.Core.Components;
 using Lib.Core;
-using Lib.Core.Mathematics;
-using Game.Data.Battle;
 using Game.UIControllers;
 using Game.UIControllers.Common;
 

@@ -1,9 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Lib.Core.Types;
 using Lib.Core.Components;
-using Lib.Core.Mathematics;
-using Game.Data.Battle;
 using Game.UIControllers;
 using Game.UIControllers.Common;
 using System.Text;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Game.Battle;
 using Lib.Core.Components;
 
 namespace Game.UIControllers.CombatHUD.Components

@@ -4,10 +4,7 @@ using Game.UIControllers.Common.MultiStateButton;
 using Lib.Core.Components;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
-using Lib.Shared.Services.DataServices;
-using Lib.Shared.Services.DataServices.DataManagers;
 using UnityEngine;
-using Lib.Shared.Services.DataServices.BaseData;
 using Lib.Engine.Script;
 using Lib.Engine.UIManagement;
 

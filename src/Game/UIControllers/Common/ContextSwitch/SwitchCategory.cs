@@ -5,7 +5,6 @@ using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.Script;
-using Lib.Shared.Services.DataServices;
 using UnityEngine;
 
 namespace Game.UIControllers.Common.ContextSwitch

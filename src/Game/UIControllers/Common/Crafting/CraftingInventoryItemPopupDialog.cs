@@ -6,7 +6,6 @@ using Lib.Core;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Data;
-using Lib.Core.FSM;
 using Lib.Core.Utils;
 
 using Lib.Engine.UIManagement;
@@ -17,19 +16,11 @@ using ContextMap = Lib.Engine.GameData.ContextMap;
 
 using Game.Entity;
 using Game.Controllers.Base;
-using Game.Entity.Component;
-using Game.Message;
-using Game.Workers.Base;
 using Game.Workers.Meta;
-using Game.UIControllers.Artifact.ArtifactCockpit;
-using Game.UIControllers.Common.ContextUI;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.SpawnCoreExtraction;
 using Game.UIControllers.MysteryBox;
 
 using VC = VCProto;
-using VCC = VCProto.Catalog;
-using Ext = VCProto.Extensions;
 
 namespace Game.UIControllers.Common.Crafting
 {

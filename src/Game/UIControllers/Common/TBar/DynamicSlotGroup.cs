@@ -7,7 +7,6 @@ using Game.UIControllers.TBar.Components;
 using Game.UIControllers.ShipFactory.Components;
 
 using Lib.Engine.Components;
-using Lib.Engine.Components.Animation;
 using Lib.Engine.Audio;
 using Lib.Engine.GameData;
 using Lib.Core.Utils;

@@ -3,8 +3,6 @@ using Game.Entity;
 using Game.UIControllers.Common;
 using Game.Workers.Meta;
 using Lib.Core.Utils;
-using Lib.Engine.Assets;
-using Lib.Engine.Commands;
 using Lib.Engine.Graphics;
 using System.Reflection;
 using Lib.Engine.GameData;

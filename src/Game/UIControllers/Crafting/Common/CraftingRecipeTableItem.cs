@@ -1,8 +1,6 @@
-using Lib.Core.TaldevexAPI;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
-using Lib.Engine.Components.GUI.Availability;
 using Lib.Engine.GameData;
 using Game.Entity;
 using Game.UIControllers.Common.MultiStateButton;

@@ -16,9 +16,7 @@ namespace Game.UIControllers.Crafting.Web {
     using Lib.Engine.Components.GUI;
     using Lib.Engine.Components;
     using UnityEngine;
-    using UnityEngine.UI;
     using global::Game.UIControllers.Common.Crafting;
-    using Taldevex;
 
     //-------------------------------------------------------------------------
     /// <summary>

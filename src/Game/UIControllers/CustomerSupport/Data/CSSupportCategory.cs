@@ -1,5 +1,4 @@
 using System;
-using Game.Params.CustomerSupport;
 using UnityEngine;
 
 namespace Game.UIControllers.CustomerSupport.Data

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Lib.Engine.UIManagement.AnimationControl;
 using Lib.Core;
 using Lib.Core.Process;
 using Lib.Core.Logging;

@@ -4,23 +4,15 @@ using Game.Entity;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Model;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using UnityEngine;
 
-using Lib.Core.Platform;
 using Game.Controllers.Base;
-using Game.Tutorial;
 using Lib.Engine.Event;
 using Lib.Engine.UIManagement;
-using Game.Model;
 using Lib.Engine.Audio;
-using Lib.Engine.Event.Event;
 using Lib.Engine.Utils;
-using Lib.Engine.Rest;
-using Game.Alliances;
-using Game.ClanSurvival;
 
 namespace Game.UIControllers.Event.Utils
 {

@@ -9,7 +9,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Interfaces;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Game.UIControllers.Common.Components;
 using Game.UIControllers.Common.Tab;
 using Game.Utils;
 using System;

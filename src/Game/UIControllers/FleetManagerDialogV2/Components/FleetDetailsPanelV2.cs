@@ -17,7 +17,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Interfaces;
 using Game.Controllers.Meta;
 using Game.Controllers.Managers;
-using Game.UIControllers.FleetManagerDialog.InitData;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.SpendConfirmation.InitData;
 

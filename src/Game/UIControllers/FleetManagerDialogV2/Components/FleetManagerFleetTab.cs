@@ -9,7 +9,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Common.ResourceDisplay;
 using Game.UIControllers.FleetFormation.Components;
 using Game.UIControllers.Common.Tab;
 using Game.Controllers.Fleet;

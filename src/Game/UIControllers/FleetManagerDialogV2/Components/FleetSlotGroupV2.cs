@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System;
 using System.Text;
-using Game.Controllers.Data.Binary;
 using Lib.Core.Components;
 using Lib.Core.Process;
 using Lib.Core.Utils;
@@ -10,7 +9,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Interfaces;
 using Game.Controllers.Managers;
 using Game.Utils;
-using Lib.Entity.Components;
 using Lib.Engine.Components;
 using Game.Entity;
 

@@ -6,7 +6,6 @@ using Game.UIControllers.HullSelector;
 using Game.Controllers.Fleet;
 using Game.Utils;
 using Lib.Engine.Components;
-using Lib.Entity.Components;
 using Lib.Engine.UIManagement;
 using Lib.Core.Process;
 using UnityEngine;

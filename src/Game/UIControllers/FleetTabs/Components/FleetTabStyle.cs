@@ -1,6 +1,5 @@
 using UnityEngine;
 using Lib.Core.Components;
-using Game.UIControllers.Common.Dialog;
 
 namespace Game.UIControllers.FleetTabs.Components
 {

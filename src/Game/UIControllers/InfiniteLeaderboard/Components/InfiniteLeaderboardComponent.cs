@@ -11,10 +11,7 @@ using Lib.Core.Components;
 using Game.UIControllers.InfiniteLeaderboard.Components;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Components.GUI.TaldevexTable;
-using Lib.Core.Values;
-using Lib.Engine.GameData.ValueEffect;
 using Game.Event;
-using Lib.Core.Window;
 
 namespace Game.UIControllers.InfiniteLeaderboard.Components
 {

@@ -11,7 +11,6 @@ using Game.UIControllers.Common.SingleI;
 using Game.UIControllers.Common.ScrollingCardDialog;
 using Game.UIControllers.ResearchDialogV2.Components.Handheld;
 using Game.UIControllers.ManageModuleDialog;
-using Game.UIControllers.ManageModuleDialog.Components.Handheld;
 using Game.UIControllers.ShipFactoryDialog.Components.Handheld;
 using Game.Utils;
 using Game.UIControllers.Blueprints.Components.Handheld;

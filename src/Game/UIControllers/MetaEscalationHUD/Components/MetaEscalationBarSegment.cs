@@ -2,7 +2,6 @@ using UnityEngine;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using Lib.Engine.Log;
 
 namespace Game.UIControllers.MetaEscalationHUD.Components
 {

@@ -4,7 +4,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.UIManagement;
-using Lib.Engine.Log;
 
 namespace Game.UIControllers.MetaEscalationHUD.InitData
 {

@@ -10,7 +10,6 @@ using Game.UIControllers.TBar.Components;
 using UIControllers.Breadcrumb;
 using UnityEngine;
 using LibMain = Lib.Engine;
-using MainGame = Game.Engine;
 using Game.UIControllers.TBar;
 
 namespace Game.UIControllers.ResearchDialogV2.Components

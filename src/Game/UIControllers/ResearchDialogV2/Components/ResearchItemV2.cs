@@ -6,7 +6,6 @@ using LibContext = global::Lib.Engine.GameData.Context;
 using Game.UIControllers.ResearchDialogV2;
 using Lib.Engine.Components;
 using Game.Controllers.Base;
-using MainGame = Game.Engine;
 
 namespace Game.UIControllers.ResearchDialogV2.Components
 {

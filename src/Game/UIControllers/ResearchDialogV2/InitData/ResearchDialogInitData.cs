@@ -1,4 +1,3 @@
-using Game.Engine;
 using Lib.Core.Process;
 using Lib.Engine.UIManagement;
 using UnityEngine;

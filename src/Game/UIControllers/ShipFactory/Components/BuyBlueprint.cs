@@ -8,7 +8,6 @@ using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Game.Entity;
 using Game.Controllers.Base;
-using Game.Components;
 using Game.UIControllers.SpendConfirmation;
 
 namespace Game.UIControllers.ShipFactory.Components {

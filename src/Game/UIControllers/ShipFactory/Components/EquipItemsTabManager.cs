@@ -1,11 +1,8 @@
 using Game.UIControllers.TBar;
 using Game.UIControllers.TBar.Components;
-using Game.Utility;
-using My.Shared.Lookup;
 using System;
 using System.Linq;
 using System.Text;
-using UIControllers.TBar.Components;
 using Lib.Core.Utils;
 
 namespace Game.UIControllers.ShipFactory.Components {

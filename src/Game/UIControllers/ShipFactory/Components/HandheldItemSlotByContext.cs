@@ -1,4 +1,3 @@
-using Game.Utility;
 using Game.UIControllers.Common.MultiStateButton;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Lib.AssetLoader;
 using Lib.Core.Components;
 using Lib.Core.Process;
 using Lib.Core.Utils;

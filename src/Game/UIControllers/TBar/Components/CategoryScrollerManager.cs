@@ -6,7 +6,6 @@ using Game.Entity;
 using Lib.Core;
 using Lib.Core.Components;
 using Lib.Core.Utils;
-using Lib.Core.Utils.Events;
 using Lib.Engine;
 using Lib.Engine.GameData;
 using UnityEngine;

@@ -1,12 +1,8 @@
-using Game.Controllers.Messages;
 using Game.Entity;
-using Game.Network;
 using Lib.Core;
 using Lib.Core.Components;
 using Lib.Core.Utils;
-using Lib.Core.Utils.Events;
 using UnityEngine;
-using VCProto.Market.v20130501;
 using Game.Controllers.Base;
 
 namespace Game.UIControllers.TBar.Components

@@ -2,7 +2,6 @@ using Lib.Core.Components;
 using Lib.Engine.Components;
 using Lib.Engine.UIManagement;
 using Game.Controllers.Base;
-using Game.UIControllers.TBar.Models;
 
 
 namespace Game.UIControllers.TBar.Components

@@ -6,7 +6,6 @@ using Lib.Core.Logging;
 using Lib.Core.Math;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Game.Controllers.Commissions;
 using Game.UIControllers.Common;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.Common.MultiStateButton;

@@ -4,7 +4,6 @@ using Lib.Engine;
 using UnityEngine;
 using System.Collections.Generic;
 using Lib.Core.Utils;
-using Game.Wwise;
 using Lib.Engine.UIManagement;
 
 namespace Game.UIControllers.TBar.Components {

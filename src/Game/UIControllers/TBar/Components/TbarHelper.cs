@@ -1,8 +1,6 @@
 using Lib.Core;
 using Lib.Engine.GameData;
 using Lib.Core.Utils;
-using Game.Wwise;
-using Game.Wwise.Vo;
 using System;
 
 namespace Game.UIControllers.TBar.Components {

@@ -2,7 +2,6 @@ using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.DataWatcher;
 using Lib.Engine.UIManagement;
 using Game.Controllers.Base;
 using Game.Descriptor;

@@ -10,7 +10,6 @@ using Game.Entity;
 using Game.Workers.ViewSwitch.Base;
 using UnityEngine;
 using Game.Entity.Base;
-using Game.UIControllers.BaseKit;
 using Game.UIControllers;
 using Game.Utils;
 

@@ -1,3 +1,4 @@
+using Game.Entity;
 using Game.Controllers;
 using Game.Controllers.Meta;
 using Lib.Core.Utils;

@@ -13,7 +13,7 @@ namespace Game.Workers.ViewSwitch.Utils
         /// Runs the worker in parallel with a timer. After the timeout (default 5 seconds), the
         /// default view switch runs.
         /// </summary>
-        public static IWorker CreateDefaultFallback(IWorker worker, float timeout = 5f)
+        public static IWorker CreateDefaultFallback(this IWorker worker, float timeout = 5f)
         {
             return new TerminatingParallelWorker(worker,
                                 new SequentialWorker(

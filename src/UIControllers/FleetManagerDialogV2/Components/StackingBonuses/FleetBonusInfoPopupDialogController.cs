@@ -4,7 +4,6 @@ using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Lib.Core.Utils;
 using UnityEngine;
-using Lib.Engine.Components.ObjectControl;
 using System.Collections.Generic;
 
 namespace UIControllers.FleetManagerDialogV2.Components.StackingBonuses

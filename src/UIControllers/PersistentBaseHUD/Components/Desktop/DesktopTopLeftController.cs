@@ -1,13 +1,9 @@
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Notifications;
-using Game.Notifications.Data;
 using Game.UIControllers;
 using Game.UIControllers.PersistentBaseHUD.Components;
-using Game.Values;
 using Lib.Core;
-using Lib.Core.Notifications;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.GameData;

@@ -1,7 +1,6 @@
 using System;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Comm;
 using Game.UIControllers.AllianceDialog.Components.Join;
 using Game.UIControllers.Common;
 using Lib.Core.Logging;

@@ -5,7 +5,6 @@ using UnityEngine;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
 using Game.Controllers;
-using Game.Controllers.AllianceModalPopups;
 using Game.Comms.Messages;
 using Game.Entity;
 

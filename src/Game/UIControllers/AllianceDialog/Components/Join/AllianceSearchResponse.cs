@@ -4,7 +4,6 @@ using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Core.Logging;
 using Game.Entity;
-using App.Shared.Components.Alliance;
 using Game.Controllers.Base;
 using Game.UIControllers.Common;
 using Game.UIControllers.AllianceDialog.Components.Join;

@@ -3,11 +3,9 @@ using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Game.UI;
 using Game.UIControllers.Common.BlueprintPopupDialog.Mobile;
 using Game.UIControllers.Common.ScrollingCardDialog;
 using Game.UIControllers.ShipFactory;
-using Game.Values;
 
 using Lib.Core.Process;
 using Lib.Core.Utils;
@@ -15,7 +13,6 @@ using Lib.Engine.Audio;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
-using Lib.Engine.CvoGameData;
 
 using UnityEngine;
 

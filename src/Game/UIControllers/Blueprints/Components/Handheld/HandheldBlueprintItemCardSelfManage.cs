@@ -7,10 +7,8 @@ using Game.UIControllers.Common.ResearchPopupDialog.Handheld;
 using Game.UIControllers.ManageModuleDialog;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Engine.Actor;
 using Lib.Engine.Components;
 using Lib.Engine.UIManagement;
-using Lib.Engine.UIManagement.NavigationManager;
 using UnityEngine;
 using GameData = Lib.Engine.GameData;
 

@@ -4,7 +4,6 @@ using System.Text;
 using Game.Controllers.Base;
 using Game.Utils;
 using Game.UIControllers.ShipFactory.Components;
-using Game.UIControllers.ShipFactory.Components.Handheld;
 using Game.UIControllers.FleetFormation.Components;
 using Game.UIControllers.Blueprints.Components.Handheld;
 

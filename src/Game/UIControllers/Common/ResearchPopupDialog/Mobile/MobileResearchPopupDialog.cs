@@ -1,7 +1,6 @@
 using UnityEngine;
 using Lib.Core.Utils;
 using Lib.Engine.UIManagement;
-using Lib.Core.Routing;
 using Game.Controllers.Base;
 using Lib.Engine.GameData;
 using Game.UIControllers.ShipFactory.Components;

@@ -1,10 +1,8 @@
-using Lib.Asset;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Logging;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.ScrollingCardDialog;
 using Game.Utils;

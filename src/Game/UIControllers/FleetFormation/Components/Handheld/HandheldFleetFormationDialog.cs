@@ -1,7 +1,6 @@
 using Lib.Engine.GameData;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Logging;
 using Game.UIControllers.Common.ScrollingCardDialog;
 using Game.Utils;
 using Lib.Core.Utils;

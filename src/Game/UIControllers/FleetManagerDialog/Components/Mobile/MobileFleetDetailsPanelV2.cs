@@ -2,7 +2,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Logging;
 using UnityEngine;
 using Game.Controllers.Managers;
 using Game.UIControllers.FleetManagerDialogV2.Components;

@@ -1,5 +1,4 @@
 using Lib.Core.Data;
-using Lib.Core.Debugging;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
@@ -9,7 +8,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Game.Logging;
 using Game.UIControllers.HullSelector;
 using Game.UIControllers.HullSelector.Components;
 using Game.UIControllers.ShipFactory.Components;

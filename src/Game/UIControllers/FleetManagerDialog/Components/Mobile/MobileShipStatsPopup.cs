@@ -7,7 +7,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Game.Logging;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.HullSelector;
 using Game.UIControllers.HullSelector.Components;

@@ -1,6 +1,5 @@
 using Game.Controllers.Base;
 using Game.UIControllers.Common.ScrollingCardDialog;
-using Game.UIControllers.HullSelector.Components.Common;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;

@@ -7,7 +7,6 @@ using Lib.Core;
 using Lib.Core.Components;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Core.Utils.Ext;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.GameData;
 using System;

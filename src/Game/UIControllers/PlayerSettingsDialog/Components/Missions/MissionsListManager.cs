@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Lib.Engine.GameData;
 using Lib.Core.Utils;
-using Lib.Engine.DataBinding;
 using Lib.Core;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions

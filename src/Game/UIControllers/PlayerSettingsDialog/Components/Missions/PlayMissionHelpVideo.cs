@@ -1,7 +1,6 @@
 using Lib.Core;
 using Lib.Core.Components;
 using Lib.Core.Utils;
-using Lib.Engine.Core;
 using Game.UIControllers.Common.MultiStateButton;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions

@@ -5,18 +5,14 @@ using System.Collections.Generic;
 
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Utility;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Core.Culling;
-using Lib.Core.Components.UIWidgets;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics;
 using Lib.Engine.UIManagement;
-using Lib.Engine.Utility;
 using Game.UIControllers.ResearchDialogV2.InitData;
 using Game.UIControllers.ShipFactoryDialog.InitData;
 using Game.UIControllers.Crafting.Web;

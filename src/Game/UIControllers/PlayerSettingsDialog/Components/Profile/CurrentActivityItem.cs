@@ -3,32 +3,20 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Core.Components;
-using Lib.Core.Components.Collections;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
-using Lib.Engine.Pooling;
 using Lib.Engine.Entity;
 
 using Game.Controllers.Managers;
-using Game.Entity.Initializers.Bases;
-using Game.Entity.Initializers.Dialogs;
 using Game.UIControllers.Common;
 
 using Game.Leaderboard;
 using Game.Utils;
-using Game.UIControllers.Dialogs;
 using Lib.Engine.Audio;
-using Lib.Engine.Scene;
 using Lib.Engine.UIManagement;
 using Game.UIControllers.PlayerSettingsDialog.Components.Profile;
-using Game.Commands.Outgoing;
 using Game.Controllers.Base;
 using Game.UIControllers.PersistentBaseHUD;
-using Game.UIControllers.PersistentBaseHUD.Components.Desktop;
-using Game.UIControllers.ShareStory;
-using Game.Util;
-using Lib.Engine.Platform.TorvaRio;
-using Game.UIControllers.Viral;
 using Game.Accounts;
 using Game.UIControllers.SpendConfirmation.InitData;
 

@@ -10,7 +10,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.GameData;
-using Lib.Engine.Platform.TorvaRio;
 using Lib.Engine.UIManagement;
 using UnityEngine;
 using Lib.Engine.Platform.DHUnion;

@@ -1,5 +1,3 @@
-using Game.Entity.gui.TBar;
-using Game.UIControllers.Base;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.ScrollingCardDialog;
 using Game.UIControllers.TBar.Components;

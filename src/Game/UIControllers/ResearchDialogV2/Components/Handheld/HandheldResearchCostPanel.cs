@@ -1,13 +1,10 @@
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Entity.gui.TBar;
-using Game.UIControllers.Base;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.TBar.Components;
 
 using Lib.Core.Utils;
-using Lib.Engine.Model;
 
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System;
-using Game.UIControllers.ShipFactory.Components.Handheld;
 using UnityEngine;
 
 namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
@@ -7,7 +6,6 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
     using global::Game.Controllers.Base;
     using Common.ScrollingCardDialog;
     using global::Game.UIControllers.ShipFactory.Components;
-    using global::Game.UIControllers.ShipFactory.Components.Handheld.Prefab;
     using global::Game.UIControllers.ManageModuleDialog;
     using Utils;
 

@@ -5,8 +5,6 @@ using Lib.Engine.UIManagement;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.Common;
-using Game.UIControllers.Common.SlotGroup.Handheld;
-using Game.UIControllers.HandheldSlotGroup;
 using Game.UIControllers.ShipFactoryDialog.Components;
 using Game.UIControllers.Common.SingleI;
 using UnityEngine;

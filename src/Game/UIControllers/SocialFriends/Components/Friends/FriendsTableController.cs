@@ -6,9 +6,6 @@ using Lib.Engine.Components.GUI;
 using Lib.Engine.Components.GUI.TaldevexTable;
 using Game.Controllers;
 using Game.Controllers.Social;
-using Game.GameData;
-using Game.Pooling;
-using Game.UIControllers.Profile.Components;
 
 namespace Game.UIControllers.SocialFriends.Components.Friends
 {

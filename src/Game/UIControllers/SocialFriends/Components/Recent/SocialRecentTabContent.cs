@@ -1,7 +1,6 @@
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Game.Controllers;
-using Game.Pooling;
 using Game.UIControllers.Common.Tab;
 
 namespace Game.UIControllers.SocialFriends.Components.Recent

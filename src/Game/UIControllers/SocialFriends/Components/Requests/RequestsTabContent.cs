@@ -1,9 +1,7 @@
 using UnityEngine;
-using Game.Exceptions;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Game.Controllers;
-using Game.Pooling;
 using Game.UIControllers.Common.Tab;
 using Game.UIControllers.SocialFriends.Components.Requests;
 

@@ -1,8 +1,6 @@
 using Game.Comms;
 using Game.Data;
 using Game.Params;
-using Game.Params.Store;
-using Game.Data.Support;
 
 namespace Game.UIControllers.StoreDialog.Components.Events
 {

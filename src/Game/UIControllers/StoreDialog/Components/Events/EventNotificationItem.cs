@@ -2,7 +2,6 @@ using Lib.Engine.UIManagement;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.PlayerFeed;
-using Lib.Engine.Sound;
 
 namespace Game.UIControllers.StoreDialog.Components.Events {
     /// <summary>

@@ -1,6 +1,5 @@
 namespace Game.UIControllers.StoreDialog.Components.Events
 {
-    using Engine.UIManagement;
     using global::Game.Controllers;
     using global::Game.Controllers.Base;
     using global::Game.UIControllers.Common.Tab;

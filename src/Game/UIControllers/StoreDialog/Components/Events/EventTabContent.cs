@@ -1,7 +1,6 @@
 namespace Game.UIControllers.StoreDialog.Components.Events
 {
     #region Using Statements
-    using Engine.UIManagement;
     using global::Game.Controllers;
     using global::Game.Controllers.Base;
     using global::Game.Entity;

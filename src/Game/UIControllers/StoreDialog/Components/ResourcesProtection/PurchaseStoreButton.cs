@@ -1,6 +1,5 @@
 namespace Game.UIControllers.StoreDialog.Components.ResourcesProtection
 {
-    using Engine.UIManagement;
     using global::Game.UIControllers.SpendConfirmation.InitData;
     using global::Game.Controllers.Base;
     using global::Game.Controllers.Managers;
