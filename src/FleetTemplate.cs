@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Engine.Params;
-using Lib.Engine.Params.VisualParams;
+using static Lib.Engine.Params.VisualParams;
 using UnityEngine;
 
 /// <summary>

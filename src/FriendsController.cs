@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Lib.Core;
@@ -350,9 +351,9 @@ public class FriendsController : Game.Controllers.Base.BaseObjectController
 
     private void WriteGameInfo(Game.Utils.IGameInfoResponse responseData, Context con)
     {
-        for (int i = 0; i < responseData.PlayerIds.Length; ++i)
+        for (int i = 0; i < responseData.PlayerIds.Count(); ++i)
         {
-            var id = responseData.PlayerIds[i];
+            var id = responseData.PlayerIds.ElementAt(i);
 
             var playerCon = con.Exists(id) as Context;
             if (playerCon == null)

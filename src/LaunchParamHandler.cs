@@ -174,6 +174,6 @@ public class LaunchParamHandler : Lib.Core.SyviTia
 	private void PlayBattleReplay(string url)
 	{
         log.Trace("PlayBattleReplay url: ", url);
-        Singleton<RootView>.Inst.RequestCombatReplayView(url, dialogCanBeOpenedImmediately: true);
+        Singleton<RootView>.Inst.RequestCombatReplayView(url, true);
 	}
 }

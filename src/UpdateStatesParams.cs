@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Lib.Engine.Params.VisualParams;
+using static Lib.Engine.Params.VisualParams;
 
 /// <summary>
 /// Named update states, edited as a list on the component.

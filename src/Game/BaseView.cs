@@ -37,7 +37,6 @@ using Lib.Engine.Audio;
 using Lib.Engine.Entity;
 using Lib.Engine.Graphics;
 using Lib.Engine.UIManagement;
-using GenericPopupDialogController = Game.UIControllers.GenericPopupDialog.GenericPopupDialogController;
 using Game.UIControllers.FleetManagerDialogV2;
 using Lib.Core;
 using UnityEngine;
@@ -270,7 +269,7 @@ namespace Game
                     log.Info("Creating: ", param_url, ", (", obj.GetType().Name, ")");
                     if(obj is IModuleController) {
                         param_url = GetParamsUrl(param_url);
-                        Singleton<EntityManager>.Inst.LoadParams(param_url, Call<Entity.Entity>.Make(OnRotatedBaseObjectLoaded, param_url, obj), string.Empty);
+                        Singleton<EntityManager>.Inst.LoadParams(param_url, Call<Lib.Engine.Entity.Entity>.Make(OnRotatedBaseObjectLoaded, param_url, obj), string.Empty);
                     }
                 }
                 else
@@ -278,7 +277,7 @@ namespace Game
             }
         }
 
-        private void OnRotatedBaseObjectLoaded(Entity.Entity entity, string url, IGridPositionableController controller) {
+        private void OnRotatedBaseObjectLoaded(Lib.Engine.Entity.Entity entity, string url, IGridPositionableController controller) {
             // The reloaded entity takes the controller's id so the new module stands in for the
             // disposed one; it is then picked up so the player can place it again.
             entity.Id = controller.Id;
@@ -300,12 +299,12 @@ namespace Game
                 string param_url = GetParamsUrl((IGridPositionableController)controller);
                 // The extra callback runs after the grid object is loaded and tells the new module
                 // its upgrade reload is complete.
-                Singleton<EntityManager>.Inst.LoadParams(param_url, Call<Entity.Entity>.Make(OnGridObjectLoaded, param_url, controller, (MultiStageCallback)null,
-                    Call<Entity.Entity>.Make(OnModuleFinishedUpgrading, controller)), string.Empty);
+                Singleton<EntityManager>.Inst.LoadParams(param_url, Call<Lib.Engine.Entity.Entity>.Make(OnGridObjectLoaded, param_url, controller, (MultiStageCallback)null,
+                    Call<Lib.Engine.Entity.Entity>.Make(OnModuleFinishedUpgrading, controller)), string.Empty);
             }
         }
 
-        private void OnModuleFinishedUpgrading(Entity.Entity entity, ModuleController controller)
+        private void OnModuleFinishedUpgrading(Lib.Engine.Entity.Entity entity, ModuleController controller)
         {
             // Either side may have been disposed while the load was in flight; in that case, or if
             // the entity is not a Module, the completion is dropped.
@@ -633,7 +632,7 @@ namespace Game
         }
         
         public override void BookmarkObjectAt(Vector2 location) {
-            Entity.Entity entity = RootEntity.FindAt(location.x, location.y);
+            Lib.Engine.Entity.Entity entity = RootEntity.FindAt(location.x, location.y);
         }
 
         public override void ChatObjectAt(Vector2 location) {

@@ -35,6 +35,7 @@ using Lib.Core.Logging.Interfaces;
 using Lib.Core.Logging.Targets;
 using Lib.Core.Process;
 using Lib.Core.Profile;
+using Lib.Core.Serialization;
 using Lib.Core.Utils;
 using static Lib.Core.WebService;
 using Lib.Engine.Analytics;
@@ -2129,7 +2130,7 @@ namespace Game
 
 			if (Config.Inst.ALLOW_LOGIN_TORVARIO)
 			{
-				mPlatformComms = new TorvaRioPlatformComms();
+				mPlatformComms = new DHUnionPlatformComms();
 				
 				string channelName = AndroidBridge.GetChineseChannelName();
 				if (!string.IsNullOrEmpty(channelName))

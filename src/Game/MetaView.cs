@@ -2150,7 +2150,7 @@ namespace Game
             {
                 AddWarpEffect(controller);
 
-                SectorWarpGateController.WarpType type = controller.Type;
+                SectorWarpGateController.WarpType type = (SectorWarpGateController.WarpType)controller.Type;
                 if (type == SectorWarpGateController.WarpType.Rift)
                 {
                     Vector2 convertedPos = controller.Pos;

@@ -556,7 +556,7 @@ namespace Game.Accounts
             }
             else
             {
-                Singleton<Game>.Inst.LoadingScreen.Disable();
+                Game.Inst.LoadingScreen.Disable();
                 if(Singleton<UserFacingErrorMessage>.Inst.ShowMessage("accountlink_loginfail", false))
                 {
                     Singleton<UserFacingErrorMessage>.Inst.ShowButton("pre_accept", new EventDelegate(OnLoginFailedDialogClosed));
@@ -572,7 +572,7 @@ namespace Game.Accounts
 
         void ShowLoginFailedDialogBecauseOfGameCenterFailure()
         {
-            Singleton<Game>.Inst.LoadingScreen.Disable();
+            Game.Inst.LoadingScreen.Disable();
             if (Singleton<UserFacingErrorMessage>.Inst.ShowMessage("pre_error_gamecenter_bad_state_customer_service", false))
             {
                 Singleton<UserFacingErrorMessage>.Inst.ShowButton("pre_accept", new EventDelegate(OnLoginFailedDialogClosed));

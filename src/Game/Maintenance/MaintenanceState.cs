@@ -104,7 +104,7 @@ namespace Game.Maintenance
 				Inst.mInMaintenanceMode = false;
 				if (Inst.mMaintenanceScreen != null)
 				{
-					Destroy(Inst.mMaintenanceScreen);
+					UnityEngine.Object.Destroy(Inst.mMaintenanceScreen);
 					Inst.mMaintenanceScreen = null;
 				}
 			}
@@ -425,7 +425,7 @@ namespace Game.Maintenance
 		{
 			mInMaintenanceMode = true;
 			UnityEngine.Object screen = Resources.Load("UIAssets/Prefabs/MaintenanceScreen", typeof(GameObject));
-			mMaintenanceScreen = (GameObject) Instantiate(screen, Vector3.zero, Quaternion.identity);
+			mMaintenanceScreen = (GameObject) UnityEngine.Object.Instantiate(screen, Vector3.zero, Quaternion.identity);
 			mMaintenanceScreen.transform.parent = Game.Inst.UIRoot.transform;
 			mMaintenanceScreen.transform.localScale = Vector3.one;
 

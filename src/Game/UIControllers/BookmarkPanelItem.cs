@@ -1,6 +1,7 @@
 namespace Game.UIControllers {
 	using System;
 	using com.belvora.net.proto;
+	using Action = System.Action;
 	using global::Game.Controllers;
 	using global::Game.Controllers.Base;
 	using global::Game.Entity;

@@ -1107,8 +1107,6 @@ namespace Game.UIControllers
                   if(showInFeed)
                   {
                     string feedDesc = String.Empty;
-                    // A negative status casts to an enum value not matched below, leaving feedDesc
-                    // empty and skipping the entry.
                     switch((DH.Controllers.Friends.NicknameFriendsController.RelationshipStatus)relationshipStatus)
                     {
                       case DH.Controllers.Friends.NicknameFriendsController.RelationshipStatus.Friends:

@@ -414,7 +414,7 @@ namespace Game.UIControllers
         public void QueryRelocate() {
             if (Lib.Core.Utils.Singleton<RootView>.Inst.CurrentViewType != RootView.ViewType.Base) {
                 if (BaseInCombat) {
-                    GameEventManager.AddPopupDialog ("buap", "/dialog.messagebox.buap", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+                    AddPopupDialog ("buap", "/dialog.messagebox.buap", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
                 }
                 else {
                     SpawnConfirmBaseReturnDialog(Call.Make(QueryRelocate));
@@ -532,7 +532,7 @@ namespace Game.UIControllers
 
             // The empty callback means pressing OK only dismisses the popup. The blocker has
             // already been closed above.
-            GameEventManager.AddPriorityErrorPopupDialog("relocateinitfail",
+            AddPriorityErrorPopupDialog("relocateinitfail",
                                                        "[/s.relocation_fail_title]",
                                                         errorMsg,
                                                        buttons,
@@ -598,7 +598,7 @@ namespace Game.UIControllers
             // The device back button acts as Cancel, which closes the blocker.
             buttons[1].isBackButtonDefault = true;
 
-            GameEventManager.AddPopupDialog("relocateconfirm",
+            AddPopupDialog("relocateconfirm",
                                                        "[/s.relocation_confirm_title]",
                                                         errorMessage,
                                                        buttons,

@@ -269,7 +269,7 @@ namespace Game.UIControllers
 				layer, priority);
 		}
 
-		public void LoadMysteryBoxInfo(string mysteryBoxId, string lootTablePath, int layer = 50, int priority = 0)
+		public void LoadMysteryBoxInfo(string mysteryBoxId, string lootTablePath = "", int layer = 50, int priority = 0)
 		{
 			if (string.IsNullOrEmpty(mysteryBoxId))
 			{

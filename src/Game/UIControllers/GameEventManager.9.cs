@@ -500,9 +500,9 @@ namespace Game.UIControllers {
 			}
 			string type = c.GetValueOrElse("type", string.Empty);
 			Singleton<RootView>.Inst.LocateMissionFleet(
-				rank: c.GetValueOrElse("rank", 0),
-				starMapId: type,
-				fleetTemplate: "PP:" + type,
+				c.GetValueOrElse("rank", 0),
+				type,
+				"PP:" + type,
 				locationType: Workers.Meta.FindFleetTargetWorker.FleetLocationType.FleetTemplate
 			);
 		}

@@ -19,7 +19,7 @@ namespace Game.Utils
         /// camera, then to the UI camera's world space; any missing view, object or camera aborts
         /// with a log.
         /// </summary>
-        public static void AttachToWorldPosition(GameObject obj, Vector2 entityPos)
+        public static void AttachToWorldPosition(this GameObject obj, Vector2 entityPos)
         {
             if (Singleton<RootView>.Inst.CurrentView == null)
             {

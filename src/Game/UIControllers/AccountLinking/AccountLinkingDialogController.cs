@@ -20,6 +20,7 @@ using Game.Entity;
 using Game.Platform;
 using Game.Comms.Framework;
 using Game.Controllers.Base;
+using Action = System.Action;
 
 namespace Game.UIControllers.AccountLinking
 {

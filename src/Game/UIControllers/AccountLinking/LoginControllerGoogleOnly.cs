@@ -9,6 +9,7 @@ using Game.Entity;
 using MiniJSON;
 using UnityEngine;
 using com.belvora.net.proto;
+using Action = System.Action;
 
 namespace Game.UIControllers.AccountLinking
 {

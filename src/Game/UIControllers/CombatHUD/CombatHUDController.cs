@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using com.belvora.net.proto;
 using Lib.Engine.GameData;
 using UnityEngine;
+using Action = System.Action;
 
 namespace Game.UIControllers.CombatHUD
 {

@@ -97,12 +97,12 @@ namespace Lib.Core.Math
 			return new Vector2(v.x * c - v.y * s, v.x * s + v.y * c);
 		}
 
-		public static Vector3 ToVector3(Vector2 v)
+		public static Vector3 ToVector3(this Vector2 v)
 		{
 			return new Vector3(v.x, v.y, 0.0f);
 		}
 
-		public static Vector2 ToVector2(Vector3 v)
+		public static Vector2 ToVector2(this Vector3 v)
 		{
 			return new Vector2(v.x, v.y);
 		}

@@ -17,10 +17,15 @@ namespace Lib.Core.Math
 			return new Rect(rect.center.x - width * 0.5f, rect.center.y - height * 0.5f, width, height);
 		}
 
+		public static Vector2 GetCenter(this Rect rect)
+		{
+			return rect.center;
+		}
+
 		/// <summary>
 		/// True when the point lies inside the rect or on its edge.
 		/// </summary>
-		public static bool IsInside(Rect rect, Vector2 point)
+		public static bool IsInside(this Rect rect, Vector2 point)
 		{
 			return point.x >= rect.xMin && point.x <= rect.xMax && point.y >= rect.yMin && point.y <= rect.yMax;
 		}

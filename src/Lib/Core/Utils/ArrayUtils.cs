@@ -26,7 +26,7 @@ namespace Lib.Core.Utils
         /// <returns>The arrays.</returns>
         /// <param name="array1">Array1.</param>
         /// <param name="array2">Array2.</param>
-        public static T[] Join<T>(T[] array1, T[] array2)
+        public static T[] Join<T>(T[] array1, params T[] array2)
         {
             // When one array is empty the other is returned itself, not a copy, so writes to the
             // result can change the caller's array.

@@ -135,6 +135,28 @@ namespace Lib.Core.Utils
             return string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args);
         }
 
+        private static readonly Dictionary<int, string> sIntStrings = new Dictionary<int, string>();
+
+        /// <summary>
+        /// value.ToString(), kept after the first call so that labels set again and again don't
+        /// allocate a new string each time.
+        /// </summary>
+        public static string ToStringCached(this int value)
+        {
+            string text;
+            if (!sIntStrings.TryGetValue(value, out text))
+            {
+                text = value.ToString();
+                sIntStrings[value] = text;
+            }
+            return text;
+        }
+
+        public static bool IsNullOrEmpty(this string text)
+        {
+            return string.IsNullOrEmpty(text);
+        }
+
         /// <summary>
         /// Commas are taken out so that grouped numbers still parse. 11, 12 and 13 (and 111 and so
         /// on) take "th" against the last-digit rule. Text that does not parse is returned
@@ -491,7 +513,7 @@ namespace Lib.Core.Utils
         /// Shows the largest unit and the next one down, cutting off the rest: 90061 gives "1d 1h",
         /// 3725 gives "1h 02m".
         /// </summary>
-        public static string FormatTimeTwoHighestUnitsStr(float value)
+        public static string FormatTimeTwoHighestUnitsStr(this float value)
         {
             if (value == -1)
             {

@@ -62,7 +62,7 @@ namespace Lib.Engine.Event
 		/// <summary>
 		/// completed is the fraction of the duration that has already passed.
 		/// </summary>
-		public virtual void Init(Call onComplete, float duration, float completed)
+		public virtual void Init(Call onComplete, float duration, float completed = 0f)
 		{
 			mOnComplete = onComplete;
 			Reset(duration, completed, false);

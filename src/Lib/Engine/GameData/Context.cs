@@ -239,6 +239,15 @@ namespace Lib.Engine.GameData
 		}
 
 		/// <summary>
+		/// Whether a read of the key finds a node here, its "_inherits" included; a dotted key walks
+		/// the path.
+		/// </summary>
+		public bool ContainsKey(string key)
+		{
+			return !string.IsNullOrEmpty(key) && GetDataNode(key) != null;
+		}
+
+		/// <summary>
 		/// A null or empty key returns this context itself rather than null.
 		/// </summary>
 		public override IContext Exists(string key)

@@ -140,7 +140,7 @@ namespace Lib.Engine.Graphics
         /// atFront inserts the viewport at index 0 so it renders first, and it also gets the lowest
         /// command range in Render.
         /// </summary>
-        public GfxViewport CreateViewport(string name, int cullingLayer, float depthNear, float depthFar, Material viewportMaterial, bool atFront, int refreshFrequency)
+        public GfxViewport CreateViewport(string name, int cullingLayer, float depthNear, float depthFar, Material viewportMaterial, bool atFront, int refreshFrequency = 1)
         {
             GfxViewport vp = new GfxViewport(this, name, cullingLayer, depthNear, depthFar, viewportMaterial, refreshFrequency);
             vp.Visible = DefaultVisible;

@@ -273,7 +273,7 @@ namespace Game.UIControllers.Common.ContextComponents
                 if (String.IsNullOrEmpty(contextBinding))
                     return;
 
-                string[] stats = Singleton<RootView>.Inst.GetStats(contextBinding);
+                IEnumerable<string> stats = Singleton<RootView>.Inst.GetStats(contextBinding);
 
                 foreach (var line in stats)
                 {

@@ -802,6 +802,22 @@ public virtual void UpdateState(bool forceState)
         }
         #endregion
 
+        #region Input Actions
+        /// <summary>
+        /// The input actions an item tests for, as the control schemes raise them.
+        /// </summary>
+        public enum Action
+        {
+            SelectItem = (int)InputManager.GameInputAction.Select,
+            DoubleClick = (int)InputManager.GameInputAction.DoubleTapFleetTab,
+            PickUpItem = (int)InputManager.GameInputAction.PickUpModule,
+            ItemDrag = (int)InputManager.GameInputAction.DragModule,
+            InstantEquipItem = (int)InputManager.GameInputAction.InstantEquipItem,
+            CancelShowInfo = (int)InputManager.GameInputAction.CancelShowInfo,
+            CancelInstantEquip = (int)InputManager.GameInputAction.CancelInstantEquip
+        }
+        #endregion
+
         #region Input Helpers
         private bool IsInstantEquip(int action)
         {

@@ -436,6 +436,15 @@ namespace Lib.Engine.Components.GUI
 			mPrevEnd = -1;
 		}
 
+		/// <summary>
+		/// The form the dialogs name: clearData is clearBuffer, and the visuals go back to the pool
+		/// at once either way, as removeImmediately asks.
+		/// </summary>
+		public void Clear(bool clearData = true, bool removeImmediately = true)
+		{
+			Clear(clearData);
+		}
+
 		public void ClearFlaggedItems()
 		{
 			mFlaggedItems.Clear();
@@ -993,6 +1002,20 @@ namespace Lib.Engine.Components.GUI
 			}
 			Reposition();
 			CheckForSelectedItem();
+		}
+
+		/// <summary>
+		/// recalculateSize works the item dimensions and the content size out again, for rows whose
+		/// size changed with the data.
+		/// </summary>
+		public void OnDataUpdated(bool attemptToRetainPosition = true, bool recalculateSize = false)
+		{
+			if (recalculateSize)
+			{
+				lastCount = -1;
+				RefreshDisplayedItems();
+			}
+			OnDataUpdated(attemptToRetainPosition);
 		}
 
 		private void CheckForSelectedItem()

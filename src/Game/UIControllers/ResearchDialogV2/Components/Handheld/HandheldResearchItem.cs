@@ -111,7 +111,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
             }
 
             // Check if RES_ or BLU_ exists, else proceed with just the path.
-            if (Context.Root.Exists(mResearchContext) == false)
+            if (Context.Root.Exists(mResearchContext) == null)
             {
                 mResearchContext = path;
             }
