@@ -12,7 +12,6 @@ using static Lib.Core.WebService;
 using Game;
 using Game.Comms.Framework;
 using Game.Entity;
-using Game.Foundation;
 
 using Random = UnityEngine.Random;
 using Facebook.Unity;

@@ -8,8 +8,6 @@ using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
 using Game.Entity;
 using Game.Entity.Combat;
-using Ships;
-using Lib.ToRefactor.Engine.IsoEngineViews;
 
 /// <summary>
 /// Bars and badges above one combat unit. Shapes load asynchronously, so every member checks for

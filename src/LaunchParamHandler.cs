@@ -1,12 +1,6 @@
 using System.Collections.Generic;
 using Game.Entity;
-using Game.Input;
-using Game.Meta;
-using Game.Util;
 using Game.Comms.Platform.Implementation;
-using Game.MetaActions;
-using Game.Util.AnalyticsV2.Data;
-using Game.Views;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Utils;
@@ -14,12 +8,10 @@ using Lib.Core.Logging;
 using Lib.Core.Components;
 using Lib.Engine.Analytics;
 using Lib.Engine.Event;
-using VCProto;
 using Game.Controllers.Base;
 using Lib.Engine.UIManagement;
 using Game.UIControllers.ItemMarket.InitData;
 using Lib.Core;
-using Game.GameDialog;
 using UnityEngine;
 
 public class LaunchParamHandler : Lib.Core.SyviTia 

@@ -16,17 +16,9 @@ using UnityEngine;
 using Component=UnityEngine.Component;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.Entity.Transitions;
-using Game.Meta;
-using Game.ScriptedActions.Supporting;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.GameUIView.Components.PlayerMenu;
-using NetComLib.Interfaces;
 using com.belvora.net.proto;
-using Game.Quests;
 using Lib.Core.Components;
-using Lib.Core.Networking.Proto;
-using Lib.Core.Utils.Exceptions;
 
 /// <summary>
 /// LeaderboardController.

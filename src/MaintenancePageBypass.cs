@@ -1,10 +1,9 @@
-using Game.Util;
 using Lib.Core.Components;
 using Lib.Core.Utils;
 using Lib.Engine.Event;
 using UnityEngine;
 
-public class MaintenancePageBypass : TaldevexBehaviour, IKeyboardEvent
+public class MaintenancePageBypass : TaldevexBehaviour, IKeyboardEvent, IEvent
 {
     private Game.Game.SimpleDelayedCallback mCallback;
     private Vector2[] mPoints;

@@ -4,7 +4,6 @@ using UnityEngine;
 
 using Lib.Core.Utils;
 using Lib.Engine.Params;
-using Lib.Engine.Sim;
 
 [Serializable]
 public class FxPlacementParams {

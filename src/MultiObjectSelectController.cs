@@ -18,7 +18,7 @@ using Game.Controllers;
 /// <summary>
 /// Menu with one button per overlapping map object; a click selects that object and hides the menu.
 /// </summary>
-public class MultiObjectSelectController : DialogController, IKeyboardEvent
+public class MultiObjectSelectController : DialogController, IKeyboardEvent, IEvent
 {
     [SerializeField]
     private UIGrid mButtonGrid;

@@ -10,7 +10,7 @@ using Game.Visual;
 using Game.UIControllers.Tooltip;
 using Game.Utils;
 
-public class RadarTexture : TaldevexBehaviour, IKeyboardEvent
+public class RadarTexture : TaldevexBehaviour, IKeyboardEvent, IEvent
 {
     public GameObject CameraFrameDisplay; // connected in the Unity editor
 

@@ -1,11 +1,9 @@
 using Game;
 using Game.Controllers;
 using Game.Controllers.Managers;
-using Game.Controllers.Session;
 using Game.Entity;
 using com.belvora.net.proto;
 using Game.Params;
-using Game.UI;
 using Lib.Core.Components;
 using Lib.Core.Math;
 using Lib.Core.Utils;
@@ -16,7 +14,7 @@ using Lib.Engine.UIManagement;
 using System;
 using UnityEngine;
 
-public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent
+public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
 {
     public static float UltraZoomMaxMultiplier = 1.0f;
 

@@ -4,7 +4,6 @@ using Game.Entity;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.View.Widgets;
 using UnityEngine;
 
 namespace Game {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 
 using Lib.Core.Data;
-using Lib.Core.Events;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;

@@ -13,7 +13,6 @@ using Lib.Core;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Engine.Debug;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
 using Newtonsoft.Json;

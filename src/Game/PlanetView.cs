@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Assertions;
-using VCProto;
 
 using Lib.Core.Data;
 using Lib.Core.Logging;
-using Lib.Core.Render;
-using Lib.Core.Strings;
 using Lib.Core.Utils;
 using Lib.Core.Worker;
 using Lib.Engine.Entity;
@@ -19,7 +15,6 @@ using Lib.Core.Process;
 
 using Game;
 using Game.Utils;
-using Game.Cheats;
 
 using Game.Params;
 using Game.Entity;
@@ -30,17 +25,8 @@ using Game.Workers.Meta;
 using Game.Controllers.Meta;
 using Game.Controllers.Meta.Planet;
 using Game.Controllers.Meta.Sector;
-using Game.Network;
-using Game.Constants;
-using Game.Network.Messages.Meta.Mohawk;
-using Lib.Core.Data.Network;
 using Lib.Core.Math;
-using Game.Utils.Algorithms;
-using Game.Workers.Asteroids;
-using Game.Network.Utils;
-using Lib.Engine.Entity.Sound;
 using System.Collections;
-using Game.Controllers.Meta.Asteroid;
 
 // The below makes this complex easier to work with.
 //

@@ -9,27 +9,18 @@ using Lib.Engine.Comms;
 using Lib.Engine.Graphics;
 using Lib.Engine.UIManagement;
 using Lib.Core.Process;
-using Game.Enums;
-using Lib.Engine.UIManagement.FTUEs;
-using Game.GameData;
 using Lib.Core.Utils;
-using Game.Screens;
 using Lib.Engine.GameData;
 using Game.Workers.Meta;
 using Game.Utils;
 using Lib.Core.Data;
 using Game.Params;
-using Lib.Engine.Graphics.Vis;
 using Lib.Engine;
 using Game.Entity;
-using Game.Worlds;
-using Game.Controls;
 using System;
 using Game.UIControllers;
-using Game.UIControllers.Hardware;
 using Game.Visual;
 using Lib.Engine.Entity;
-using Game.Monetization.BundleDialog;
 using Game.UIControllers.BaseEncounterEvent;
 
 namespace Game
@@ -128,7 +119,7 @@ namespace Game
 				// The solarsystem-1 viewport moves from the game render action to the background
 				// planet render action, so sector objects draw through the tilted planet camera.
 				mGameRenderAction.RemoveViewport(mViewportSolarSystemNeg1);
-				mViewportSolarSystemNeg1 = mBackgroundPlanetRenderAction.CreateViewport("solarsystem-1", VisInitializationBounds.FilterBits.Sector);
+				mViewportSolarSystemNeg1 = mBackgroundPlanetRenderAction.CreateViewport("solarsystem-1", (int)CullingLayer.GfxSolarSystem);
 
 				Material orbitMat = new Material(Gfx.Inst.GetMaterialTemplate("MaterialTemplates/ShapeArcSkinnedPlanetOrbitShadow"));
 				DebugUtils.Assert(orbitMat != null, "orbitMat is null");

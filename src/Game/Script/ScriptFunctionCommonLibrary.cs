@@ -45,7 +45,7 @@ namespace Game.Script
 	using Entity = Lib.Engine.Entity.Entity;
 
 	/// <summary>ScriptLibrary for misc functions.</summary>
-	public sealed class ScriptFunctionCommonLibrary : ScriptFunctionLibrary, IKeyboardEvent
+	public sealed class ScriptFunctionCommonLibrary : ScriptFunctionLibrary, IKeyboardEvent, IEvent
 	{
 		#region Types
 

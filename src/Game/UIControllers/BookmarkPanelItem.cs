@@ -10,7 +10,6 @@ namespace Game.UIControllers {
 	using Lib.Core.Components;
 	using Lib.Core.Data;
 	using Lib.Core.Logging;
-	using Lib.Core.Objects;
 	using Lib.Core.Process;
 	using Lib.Core.Utils;
 	using Lib.Engine.Components;

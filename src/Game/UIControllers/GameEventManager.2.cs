@@ -4,17 +4,9 @@ using System;
 using UnityEngine;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Game.Controllers.Fleet.States;
-using DH.Controllers.Alliance;
-using DH.Controllers.Battle.Controllers;
 using Game.Controllers.Base;
-using Game.Controllers.Tasks;
-using Game.Dialogs.Alliance;
-using Game.Dialogs.Battle;
-using Game.Dialogs.Main;
 using Game.UIControllers.Crafting;
 using Game.UIControllers.Crafting.Web;
-using VoidCommand;
 
 namespace Game.UIControllers
 {

@@ -6,25 +6,11 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using UnityEngine;
-using VCProto;
 using System;
-using MicroServiceIntegration.SerializerDataContracts;
 using Game.Controllers.Base;
-using Game.UIControllers.MechBoxFrame;
-using Game.UIControllers.GemPopup;
-using Lib.Engine.InputModule;
 using Lib.Engine.UIManagement;
 using Game.UIControllers.Crafting.Web;
-using Lib.Core.Controller;
 using Game.Controllers;
-using Game.UIControllers.Viral;
-using Game.UIControllers.Social;
-using Game.UIControllers.Boosts;
-using Game.UIControllers.Events.ProductionEvents;
-using Lib.Engine.Prelaunch;
-using Game.UIControllers.Tutorial;
-using Game.UIControllers.Fleets;
-using Lib.Core.Utils.EventSourcing;
 
 namespace Game.UIControllers
 {

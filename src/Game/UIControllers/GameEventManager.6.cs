@@ -1,19 +1,11 @@
 using Game.Comms.Base;
 using Game.Comms.Framework;
 using Game.Controllers;
-using Game.Controllers.Alliances;
-using Game.Controllers.Alliances.Sentences;
 using Game.Controllers.Base;
-using Game.Controllers.Helpers;
-using Game.Controllers.Iap;
-using Game.Controllers.LiveOps;
-using Game.Controllers.Mail;
 using Game.Entity;
 using Game.UIControllers.AccountLinking;
-using Game.UIControllers.Mail;
 using Game.UIControllers.PlayerFeed;
 using Game.UIControllers.Relocation;
-using Game.UIControllers.Rewards;
 using Game.UIControllers.SpendConfirmation.InitData;
 using Game.Utils;
 using Lib.Core.Process;
@@ -27,7 +19,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using VCProto;
 
 namespace Game.UIControllers
 {

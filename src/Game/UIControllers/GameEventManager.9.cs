@@ -5,7 +5,6 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
-using Lib.Engine.NetMessages;
 using Lib.Engine.UIManagement;
 
 using Game.Entity;
@@ -18,7 +17,6 @@ using Lib.Engine.Analytics;
 using Game.UIControllers.PlayerFeed;
 
 using Game.UIControllers.ItemMarket;
-using Game.UIControllers.CrossPromo;
 using Game.UIControllers.ItemMarket.InitData;
 
 namespace Game.UIControllers {

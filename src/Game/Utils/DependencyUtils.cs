@@ -184,7 +184,9 @@ namespace Game.Utils
         Researched,
         UndiscoveredBlueprint,
         UnfinishedBlueprint,
-        CompletedBlueprint
+        CompletedBlueprint,
+        // The "cb" (can build) value of an item that can be built now.
+        Unlocked = 1
     };
 
     public class DependencyData

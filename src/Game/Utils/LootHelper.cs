@@ -71,7 +71,7 @@ namespace Game.Utils
             return false;
         }
 
-        public static List<string> GetLootItems(List<string> lootTables, bool sorted)
+        public static List<string> GetLootItems(List<string> lootTables, bool sorted = false)
         {
             List<string> result = new List<string>();
             for (int i = 0; i < lootTables.Count; ++i)

@@ -1,7 +1,6 @@
 #if !NGUI
 using System;
 using System.Collections.Generic;
-using Attrib;
 using Dest.Math;
 using Game.Params;
 using Lib.Core.Process;

@@ -8,7 +8,6 @@ using Lib.Core.Math;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.Graphics.Fx;
-using Lib.Math;
 
 namespace Game.Visual
 {

@@ -5,13 +5,8 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Core.Math;
-using Lib.Core.Input;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Scene;
-using Lib.Math;
-using Game.Definitions;
-using Game.Logic;
 using Game.Entity;
 
 namespace Game.Visual
@@ -39,7 +34,7 @@ namespace Game.Visual
 				mMaterial = new Material(Singleton<Gfx>.Inst.GetMaterialTemplate("MaterialTemplates/Postprocessing"));
 				CommonView.SetupRenderAction(maskCameraName, out mCameraMask, out mRenderActionMask);
 
-				mRenderActionMask.CreateViewport("postmask", (int)EnvLayer.Default, 0, 0, null, false, settings.ViewportRefreshHigh);
+				mRenderActionMask.CreateViewport("postmask", (int)CommonView.CullingLayer.GfxPostprocessMask, 0, 0, null, false, settings.ViewportRefreshHigh);
 			}
 		}
 

@@ -6,11 +6,8 @@ using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Scene;
-using Lib.Math;
 
 using Game.Entity;
-using Game.Definitions;
 
 namespace Game.Visual
 {
@@ -42,7 +39,7 @@ namespace Game.Visual
 
 			CommonView.SetupRenderAction("_RadarCamera", out mRadarCamera, out mRadarRenderAction);
 
-            mViewport = mRadarRenderAction.CreateViewport("radarships", (int)EnvLayer.SpaceDust, 0, 0, null, false, settings.ViewportRefreshMedium);
+            mViewport = mRadarRenderAction.CreateViewport("radarships", (int)CommonView.CullingLayer.GfxRadar, 0, 0, null, false, settings.ViewportRefreshMedium);
 		}
 
 		public Camera RadarCamera

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Lib.Core.Process;
 using Lib.Engine.Graphics;
-using Game.Background;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 
@@ -29,7 +28,7 @@ namespace Game.Visual
 		{
             const int RENDER_ACTION_LAYER = 30;
             CommonView.SetupRenderAction("_VolumeShadowCamera", out mCamera, out mRenderAction);
-            mRenderAction.CreateViewport("volumeshadowadd", GfxLayerId.Background_Flickering, 0, 0, null, false, RENDER_ACTION_LAYER);
+            mRenderAction.CreateViewport("volumeshadowadd", (int)CommonView.CullingLayer.GfxVolumeShadow, 0, 0, null, false, RENDER_ACTION_LAYER);
             mGameCamera = gameCamera;
 		}
 

@@ -120,6 +120,11 @@ namespace Game.Controllers.Base
 			return context.TryGetValue("type.tag", out tag) && IsTagPersistentComponent(tag);
 		}
 
+		public static bool IsPersistentComponent(IContext context)
+		{
+			return IsPersistentComponent(context as Context);
+		}
+
 		/// <summary>
 		/// Whether the player owns at least one component of the context's type.
 		/// </summary>

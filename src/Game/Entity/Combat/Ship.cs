@@ -254,7 +254,7 @@ namespace Game.Entity.Combat {
         Singleton<DataManager>.Inst.Load("UIAssets/Prefabs/ShipUI/CombatActionNode.prefab", OnActionNodeLoad);
         Singleton<GameFactory>.Inst.CreateShape("lineshipmovement", "shipsbot", Call<GfxShape>.Make(OnShipMoveLineLoad));
         // The player's own ship is selected as soon as it is created.
-        mCombatView.SelectShip(this, true, doReselect: false, match_asobjectcontroller: false); //select player ship by default
+        mCombatView.SelectShip(this, true, false, false); //select player ship by default
       }
 
       mShipUI = new CombatEntityUI();
@@ -1500,7 +1500,7 @@ namespace Game.Entity.Combat {
             mCurrentDisplay3D.Visible = false;
           }
           Singleton<InputManager>.Inst.UnlockMe(this);
-          mCombatView.SelectShip(this, false, doReselect: false, match_asobjectcontroller: false);
+          mCombatView.SelectShip(this, false, false, false);
           mCombatView.ShipEscaped(this);
           mHasEscaped = true;
 
@@ -2315,7 +2315,7 @@ namespace Game.Entity.Combat {
       CombatView combatView = Singleton<RootView>.Inst.CurrentView as CombatView;
       if (combatView != null) {
         combatView.UnselectAllShips(false, this);
-        combatView.SelectShip(this, true, doReselect: true, match_asobjectcontroller: false); //called only in player's own ships
+        combatView.SelectShip(this, true, true, false); //called only in player's own ships
       }
 
       return true;
@@ -2345,7 +2345,7 @@ namespace Game.Entity.Combat {
 
       CombatView combatView = Singleton<RootView>.Inst.CurrentView as CombatView;
       if (combatView != null) {
-        combatView.SelectShip(this, true, doReselect: true, match_asobjectcontroller: false); //called only in player's own ships
+        combatView.SelectShip(this, true, true, false); //called only in player's own ships
       }
 
       return true;
@@ -2359,7 +2359,7 @@ namespace Game.Entity.Combat {
 
       CombatView combatView = Singleton<RootView>.Inst.CurrentView as CombatView;
       if (combatView != null) {
-        combatView.SelectShip(this, !combatView.IsShipSelected(this), doReselect: true, match_asobjectcontroller: false);
+        combatView.SelectShip(this, !combatView.IsShipSelected(this), true, false);
       }
 
       return true;

@@ -1,9 +1,7 @@
 using Game.Controllers;
 using Game.Entity;
-using Game.Graphics;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.MainMenu;
 using Lib.Core.Components;
 using Lib.Core.Utils;
 using Lib.Engine.Components;

@@ -6,13 +6,11 @@ namespace Game.UIControllers.ContextMenu
     using System.Text.RegularExpressions;
     using global::Game.Controllers;
     using global::Game.Controllers.Base;
-    using global::Game.Controllers.Common;
     using global::Game.Controllers.Fleet;
     using global::Game.Controllers.Managers;
     using global::Game.Controllers.Meta;
     using global::Game.Controllers.Meta.Planet;
     using global::Game.Controllers.Meta.Sector;
-    using global::Game.Controllers.Module;
     using global::Game.Entity;
     using global::Game.Params.UI;
     using global::Game.UIControllers.Common.MultiStateButton;

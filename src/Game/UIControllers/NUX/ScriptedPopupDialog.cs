@@ -10,8 +10,6 @@ using UnityEngine;
 using Game.Comms.Base;
 using Game.UIControllers.Common;
 using Game.Entity;
-using Game.UIControllers.Viral.Components;
-using Game.UIControllers.Dialog;
 
 namespace Game.UIControllers.NUX {
 

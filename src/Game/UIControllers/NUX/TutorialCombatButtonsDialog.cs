@@ -11,7 +11,6 @@ using Game.Utils;
 
 using Game.Comms.Base;
 using Game.UIControllers.NUX;
-using Game.UIControllers.Dialog;
 using Lib.Engine.Audio;
 
 namespace Game.UIControllers.NUX {
@@ -20,7 +19,7 @@ namespace Game.UIControllers.NUX {
 	/// Combat HUD buttons whose actions are enabled or disabled by context flags during the
 	/// tutorial.
 	/// </summary>
-	public sealed class TutorialCombatButtonsDialog : DialogController, IKeyboardEvent {
+	public sealed class TutorialCombatButtonsDialog : DialogController, IKeyboardEvent, IEvent {
 		
 		private static Logger log = Log.GetLoggerForClass(typeof(TutorialCombatButtonsDialog));
 		

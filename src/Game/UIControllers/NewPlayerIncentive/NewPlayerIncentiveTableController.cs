@@ -1,20 +1,12 @@
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Components;
-using com.belvora.buff;
-using Com.Belvora.Service.Buffs.Messages;
 using Game.Data;
-using Game.Data.ServerItems;
 using Game.Utils;
-using Game.Managers;
 using Lib.Core.Data;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.Actions;
-using Lib.Engine.GameData.Context;
-using Lib.Engine.Localization;
-using Lib.Engine.Script.View;
 using com.belvora.net.proto;
 using UnityEngine;
 

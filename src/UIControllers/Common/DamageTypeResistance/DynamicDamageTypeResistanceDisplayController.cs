@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using Lib.Core.Cache;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Utils;

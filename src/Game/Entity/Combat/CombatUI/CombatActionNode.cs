@@ -14,7 +14,7 @@ namespace Game.Entity.Combat.CombatUI
     /// <summary>
     /// Every CombatActionNode is owned by exactly one Ship.
     /// </summary>
-    public sealed class CombatActionNode : MetaActionNode, IKeyboardEvent
+    public sealed class CombatActionNode : MetaActionNode, IKeyboardEvent, IEvent
     {
         public enum MOVE_STATE
         {

@@ -23,7 +23,7 @@ namespace Game.UIControllers.ChatDialog.Components
     /// <summary>
     /// Handles the context menu (list of options) for hyperlinks in the chat window.
     /// </summary>
-	public sealed class ChatHyperlinkContextMenuController : Lib.Core.Components.TaldevexBehaviour, IKeyboardEvent
+	public sealed class ChatHyperlinkContextMenuController : Lib.Core.Components.TaldevexBehaviour, IKeyboardEvent, IEvent
 	{
         /// <summary>
         /// True only once the params asset has loaded in Awake; ShowContext and

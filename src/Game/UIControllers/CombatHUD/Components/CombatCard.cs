@@ -12,7 +12,7 @@ namespace Game.UIControllers.CombatHUD.Components
     /// event, and a hold lets a draggable card be dragged into a group with another card or back
     /// out of one.
     /// </summary>
-    public class CombatCard : TaldevexBehaviour, IKeyboardEvent
+    public class CombatCard : TaldevexBehaviour, IKeyboardEvent, IEvent
     {
         /// <summary>
         /// Input action codes compared against the action value passed to OnInputChanged.

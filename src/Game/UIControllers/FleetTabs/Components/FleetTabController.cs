@@ -8,7 +8,6 @@ using Lib.Engine;
 using Lib.Engine.Components;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics;
-using Lib.Engine.Input;
 using Lib.Engine.Script;
 using Game.Entity;
 using Game.Controllers.Fleet;
@@ -21,7 +20,7 @@ namespace Game.UIControllers.FleetTabs.Components
     /// One fleet tab. It handles selection and locate input, swaps its style to match the fleet's
     /// state, and animates opening and closing.
     /// </summary>
-    public class FleetTabController : TaldevexBehaviour, IKeyboardEvent
+    public class FleetTabController : TaldevexBehaviour, IKeyboardEvent, IEvent
     {
 		public event Action<FleetTabController> FleetTabSelected;
 		public event Action TweenFinished;		

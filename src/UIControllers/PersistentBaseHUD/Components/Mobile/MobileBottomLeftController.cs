@@ -19,7 +19,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Mobile
 	/// Mobile radial build menu. A press opens it, and a swipe from startPos picks one of three
 	/// sub-buttons by angle. The pick runs when the close tween finishes.
 	/// </summary>
-	public class MobileBottomLeftController : DesktopBottomLeftController, IKeyboardEvent
+	public class MobileBottomLeftController : DesktopBottomLeftController, IKeyboardEvent, IEvent
 	{
 		[SerializeField]	UIPlayTween	PlayTween;
 		[SerializeField]	Collider	ButtonCollider;

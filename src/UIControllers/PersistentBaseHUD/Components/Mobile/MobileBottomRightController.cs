@@ -17,7 +17,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Mobile
 	/// Mobile radial view menu anchored at the bottom right. A swipe picks the Sector, Planet or
 	/// Base view. It also acts as a script continue trigger for tutorials.
 	/// </summary>
-	public class MobileBottomRightController : DesktopBottomRightController, IScriptContinueTrigger, IKeyboardEvent
+	public class MobileBottomRightController : DesktopBottomRightController, IScriptContinueTrigger, IKeyboardEvent, IEvent
 	{
 		[SerializeField]	UIPlayTween PlayTween	= null;
 		[SerializeField]	Collider	ButtonCollider	= null;

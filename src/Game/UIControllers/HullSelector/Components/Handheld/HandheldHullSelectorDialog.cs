@@ -7,12 +7,8 @@ using Lib.Engine.GameData;
 using System.Collections.Generic;
 using Game.UIControllers.Common.Tab;
 using Lib.Engine.ClientSettings;
-using Lib.Engine.SaveLoad;
 using Game.Utils;
-using Lib.Engine.Networking;
-using VCProto;
 using Lib.Engine.Components;
-using Game.UIControllers.HullSelector.Components.Common;
 
 namespace Game.UIControllers.HullSelector.Components.Handheld
 {

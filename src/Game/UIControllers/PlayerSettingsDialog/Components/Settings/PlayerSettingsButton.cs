@@ -11,7 +11,6 @@ using Lib.Engine.UIManagement;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using VCProto;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 {

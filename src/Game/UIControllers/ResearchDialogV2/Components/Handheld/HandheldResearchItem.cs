@@ -4,8 +4,6 @@ using Game.UIControllers.Common.BlueprintPopupDialog.Handheld;
 using Game.UIControllers.Common.ResearchPopupDialog.Handheld;
 using Game.UIControllers.ManageModuleDialog;
 using Game.UIControllers.ShipFactory.Components;
-using Game.UIControllers.ShipFactory.Components.Handheld;
-using Game.UIControllers.ShipFactory.Components.Handheld.Prefab;
 using Game.Utils;
 using Lib.Core.Components;
 using Lib.Core.Process;

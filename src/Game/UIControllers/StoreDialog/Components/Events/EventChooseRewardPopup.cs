@@ -3,16 +3,13 @@ using Game.Utils;
 using UnityEngine;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Engine.Animation;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
-using Lib.Engine.Sound;
 using Lib.Core.Logging;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.Event.Utils;
-using Game.UIControllers.FrameWork;
 
 namespace Game.UIControllers.StoreDialog.Components.Events
 {

@@ -1,0 +1,125 @@
+// Stands in for the Unity player: the game's main scene. Unity loads it from the scene file; here the
+// same objects are made with the game's own classes, their serialized fields are set the way the
+// scene loader sets them, and then they are activated (Awake, OnEnable; Start comes with the first
+// frame). Missing art stays blank: no textures or atlases are assigned.
+using System;
+using System.Reflection;
+using Game.UIControllers;
+using UnityEngine;
+
+namespace Player
+{
+	public static class MainScene
+	{
+		/// <summary>Unity's built-in "UI" layer, which the UI camera draws.</summary>
+		private const int UI_LAYER = 5;
+
+		/// <summary>The UI layers that GameEventManager.InitUIManager asks for, each a panel under the UI root.</summary>
+		private static readonly string[] sUILayerNames =
+		{
+			"DebugTools", "UnclosableSystemDialogs", "SystemDialogs", "PriorityWarningSubDialogs",
+			"PriorityWarningDialogs", "WarningDialogs", "UnboxDialogs", "PrimarySubDialogs", "PrimaryDialogs",
+			"SceneHide", "Scene", "ContextMenus", "Tooltips", "HUDFleetTabs", "HUDChat", "EventHUD", "HUD",
+			"TutorialSkip", "Tutorial", "Toasts"
+		};
+
+		/// <summary>Builds the scene's objects and activates them; returns the object holding Game.Game.</summary>
+		public static GameObject Load()
+		{
+			// NGUI's root, with its event camera (UICamera.mainCamera) and a panel for each UI layer.
+			GameObject uiRoot = NewObject("UI Root", null, UI_LAYER);
+			uiRoot.AddComponent<UIRoot>();
+
+			GameObject cameraObject = NewObject("Camera", uiRoot, UI_LAYER);
+			Camera camera = cameraObject.AddComponent<Camera>();
+			camera.orthographic = true;
+			camera.orthographicSize = 1f;
+			camera.nearClipPlane = -10f;
+			camera.farClipPlane = 10f;
+			camera.clearFlags = CameraClearFlags.Depth;
+			camera.cullingMask = 1 << UI_LAYER;
+			cameraObject.AddComponent<UICamera>();
+
+			Game.UILayerPanelData[] layers = new Game.UILayerPanelData[sUILayerNames.Length];
+			for (int i = 0; i < sUILayerNames.Length; i++)
+			{
+				GameObject layerObject = NewObject(sUILayerNames[i], uiRoot, UI_LAYER);
+				UIPanel panel = layerObject.AddComponent<UIPanel>();
+				panel.depth = i;
+				layers[i] = new Game.UILayerPanelData();
+				SetSerialized(layers[i], "_Name", sUILayerNames[i]);
+				SetSerialized(layers[i], "_Panel", panel);
+			}
+
+			// The loading screen: its tip text and its progress bar (whose x scale is the progress).
+			GameObject loadingObject = NewObject("LoadingScreen", uiRoot, UI_LAYER);
+			loadingObject.AddComponent<UIPanel>().depth = sUILayerNames.Length;
+			LoadingScreen loadingScreen = loadingObject.AddComponent<LoadingScreen>();
+			GameObject loadingText = NewObject("LoadingText", loadingObject, UI_LAYER);
+			loadingText.AddComponent<UILabel>();
+			loadingScreen.LoadingText = loadingText.AddComponent<UILocalize>();
+			GameObject loadingBar = NewObject("LoadingBar", loadingObject, UI_LAYER);
+			GameObject progress = NewObject("Progress", loadingBar, UI_LAYER);
+			progress.transform.localScale = new Vector3(0f, 1f, 1f);
+			SetSerialized(loadingScreen, "mLoadingBarProgress", progress);
+
+			GameObject entityRoot = NewObject("EntityGameObjectRoot", null, 0);
+			GameObject disposePool = NewObject("DisposeObjectPool", null, 0);
+
+			// The game itself, and the behaviour that starts it some frames later.
+			GameObject gameObject = NewObject("Game", null, 0);
+			Game.Game game = gameObject.AddComponent<Game.Game>();
+			game.UIRoot = uiRoot;
+			game.UILayers = layers;
+			game.EntityGameObjectRoot = entityRoot;
+			game.LoadingScreen = loadingScreen;
+			game.HideOnDebugConsole = new GameObject[0];
+			SetSerialized(game, "DisposeObjectPool", disposePool.transform);
+			gameObject.AddComponent<DelayedGameInit>();
+
+			// The scene is complete: Awake and OnEnable run as each root becomes active.
+			foreach (GameObject root in new[] { uiRoot, entityRoot, disposePool, gameObject })
+			{
+				root.SetActive(true);
+			}
+			return gameObject;
+		}
+
+		/// <summary>A new object; roots start inactive so that nothing wakes before the scene is complete.</summary>
+		private static GameObject NewObject(string name, GameObject parent, int layer)
+		{
+			GameObject go = new GameObject(name);
+			go.layer = layer;
+			if (parent == null)
+			{
+				go.SetActive(false);
+			}
+			else
+			{
+				go.transform.SetParent(parent.transform, false);
+			}
+			return go;
+		}
+
+		/// <summary>Sets a field as the scene loader does, which fills only the fields Unity serializes: public or [SerializeField].</summary>
+		private static void SetSerialized(object target, string fieldName, object value)
+		{
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+			for (Type t = target.GetType(); t != null; t = t.BaseType)
+			{
+				FieldInfo field = t.GetField(fieldName, flags);
+				if (field == null)
+				{
+					continue;
+				}
+				if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true))
+				{
+					throw new InvalidOperationException(t.Name + "." + fieldName + " is not a serialized field");
+				}
+				field.SetValue(target, value);
+				return;
+			}
+			throw new MissingFieldException(target.GetType().Name, fieldName);
+		}
+	}
+}
