@@ -23,8 +23,8 @@ namespace Player
 			"TutorialSkip", "Tutorial", "Toasts"
 		};
 
-		/// <summary>Builds the scene's objects and activates them; returns the object holding Game.Game.</summary>
-		public static GameObject Load()
+		/// <summary>Builds the scene's objects and activates them; returns the behaviour that starts the game.</summary>
+		public static DelayedGameInit Load()
 		{
 			// NGUI's root, with its event camera (UICamera.mainCamera) and a panel for each UI layer.
 			GameObject uiRoot = NewObject("UI Root", null, UI_LAYER);
@@ -63,6 +63,25 @@ namespace Player
 			progress.transform.localScale = new Vector3(0f, 1f, 1f);
 			SetSerialized(loadingScreen, "mLoadingBarProgress", progress);
 
+			// Scene components that publish themselves in Awake: the audio options (with the audio
+			// engine's channel holder and, under it, the music's), and the receiver of the native side's
+			// messages.
+			GameObject audio = NewObject("Audio", null, 0);
+			audio.AddComponent<AudioSettings>();
+			audio.AddComponent<Lib.Engine.Audio.AudioEngineGameObject>();
+			NewObject("MusicGameObject", audio, 0).AddComponent<Lib.Engine.Audio.AudioEngineGameObject>();
+			GameObject clientManager = NewObject("GameClientManager", null, 0);
+			clientManager.AddComponent<GameClientManager>();
+
+			// Objects the game finds by name: its web requests and on-screen debug text, the parent of
+			// the effect pool, and the attribution SDK's object (turned on by the game itself).
+			GameObject services = NewObject("Services", null, 0);
+			services.AddComponent<Lib.Core.WebService>();
+			services.AddComponent<Lib.Core.Utils.DebugText>();
+			GameObject debugging = NewObject("Debugging", null, 0);
+			GameObject kochava = NewObject("_Kochava Analytics", null, 0);
+			kochava.AddComponent<Kochava>().enabled = false;
+
 			GameObject entityRoot = NewObject("EntityGameObjectRoot", null, 0);
 			GameObject disposePool = NewObject("DisposeObjectPool", null, 0);
 
@@ -75,14 +94,14 @@ namespace Player
 			game.LoadingScreen = loadingScreen;
 			game.HideOnDebugConsole = new GameObject[0];
 			SetSerialized(game, "DisposeObjectPool", disposePool.transform);
-			gameObject.AddComponent<DelayedGameInit>();
+			DelayedGameInit delayedInit = gameObject.AddComponent<DelayedGameInit>();
 
 			// The scene is complete: Awake and OnEnable run as each root becomes active.
-			foreach (GameObject root in new[] { uiRoot, entityRoot, disposePool, gameObject })
+			foreach (GameObject root in new[] { uiRoot, audio, clientManager, services, debugging, kochava, entityRoot, disposePool, gameObject })
 			{
 				root.SetActive(true);
 			}
-			return gameObject;
+			return delayedInit;
 		}
 
 		/// <summary>A new object; roots start inactive so that nothing wakes before the scene is complete.</summary>

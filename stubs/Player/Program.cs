@@ -45,8 +45,9 @@ namespace Player
 				Application.Quit();
 			};
 
-			MainScene.Load();
+			DelayedGameInit delayedInit = MainScene.Load();
 			Debug.Log("[Player] main scene loaded");
+			bool preInitStarted = false;
 
 			Stopwatch clock = Stopwatch.StartNew();
 			int frame = 0;
@@ -55,6 +56,12 @@ namespace Player
 				double frameStart = clock.Elapsed.TotalSeconds;
 				EngineLoop.RunFrame();
 				frame++;
+				// DelayedGameInit removes itself once it has called Game.StartPreInit.
+				if (!preInitStarted && delayedInit == null)
+				{
+					preInitStarted = true;
+					Debug.Log("[Player] DelayedGameInit called Game.StartPreInit in frame " + frame);
+				}
 
 				int frameRate = Application.targetFrameRate > 0 ? Application.targetFrameRate : DEFAULT_FRAME_RATE;
 				double wait = 1.0 / frameRate - (clock.Elapsed.TotalSeconds - frameStart);

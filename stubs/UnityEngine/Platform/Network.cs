@@ -20,7 +20,8 @@ namespace UnityEngine
 					using (System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping())
 					{
 						PingReply reply = ping.Send(address, 4000);
-						if (reply.Status == IPStatus.Success) mTime = (int)reply.RoundtripTime;
+						// An answer within a millisecond (this machine) counts as 1 ms: 0 or less reads as none.
+						if (reply.Status == IPStatus.Success) mTime = (int)System.Math.Max(1L, reply.RoundtripTime);
 					}
 				}
 				catch (System.Exception)
