@@ -286,6 +286,9 @@ public class ParallelSocketConnector : Game.Entity.Base.BaseObject
 			return;
 		}
 
+		// Every connector reports again, so failures from the earlier round are not counted twice.
+		mFailedConnectorCount = 0;
+
 		for (int i = 0; i < mActiveConnectors.Length; i++)
 		{
 			mActiveConnectors[i].Continue();

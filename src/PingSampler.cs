@@ -154,7 +154,8 @@ public class PingSampler : Singleton<PingSampler>
         {
             log.Trace("Trigger RootName");
             mRootNameServerICMP = new InternetConnectionTest();
-            mRootNameServerICMP.Init();
+            // The reference ping goes to the internet-check address of the settings, as the start's check does.
+            mRootNameServerICMP.Init(Game.Config.Inst.INTERNET_CHECK_ADDRESS);
 
             if (mOnTriggerCallback != null)
             {

@@ -63,7 +63,7 @@ namespace Game
 			List<FeedItemPackage> result = new List<FeedItemPackage>();
 			foreach (FeedItemPackage package in mPackages)
 			{
-				if (mFilters.Count == 0 || mFilters.Contains(package.FeedType))
+				if (mFilters.Count == 0 || Array.Exists(package.FeedType.Split(','), mFilters.Contains))
 				{
 					result.Add(package);
 				}
@@ -84,13 +84,20 @@ namespace Game
 			return mFilters.Count > 0;
 		}
 
+		/// <summary>
+		/// An entry may be filed under several types at once ("Base,Official"); it passes a filter
+		/// that holds any of them.
+		/// </summary>
 		public void AddFilter(string feedType)
 		{
-			if (!mFilters.Contains(feedType))
+			foreach (string type in feedType.Split(','))
 			{
-				mFilters.Add(feedType);
-				RequireUpdate();
+				if (!mFilters.Contains(type))
+				{
+					mFilters.Add(type);
+				}
 			}
+			RequireUpdate();
 		}
 
 		public void ClearFilters()

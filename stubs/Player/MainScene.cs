@@ -40,6 +40,13 @@ namespace Player
 			camera.cullingMask = 1 << UI_LAYER;
 			cameraObject.AddComponent<UICamera>();
 
+			// The world camera (Camera.main), which Gfx.Render reads every frame once the game is drawn.
+			GameObject mainCamera = NewObject("Main Camera", null, 0);
+			mainCamera.tag = "MainCamera";
+			Camera worldCamera = mainCamera.AddComponent<Camera>();
+			worldCamera.orthographic = true;
+			worldCamera.cullingMask = ~(1 << UI_LAYER);
+
 			Game.UILayerPanelData[] layers = new Game.UILayerPanelData[sUILayerNames.Length];
 			for (int i = 0; i < sUILayerNames.Length; i++)
 			{
@@ -97,7 +104,7 @@ namespace Player
 			DelayedGameInit delayedInit = gameObject.AddComponent<DelayedGameInit>();
 
 			// The scene is complete: Awake and OnEnable run as each root becomes active.
-			foreach (GameObject root in new[] { uiRoot, audio, clientManager, services, debugging, kochava, entityRoot, disposePool, gameObject })
+			foreach (GameObject root in new[] { uiRoot, mainCamera, audio, clientManager, services, debugging, kochava, entityRoot, disposePool, gameObject })
 			{
 				root.SetActive(true);
 			}

@@ -31,6 +31,8 @@ public class WebSocket
 	public IEnumerator Connect()
 	{
 		mSocket = new WebSocketSharp.WebSocket(mUrl.ToString());
+		// Let the system pick the TLS version: the library's default (SSL 3 / TLS 1.0) finds no cipher here.
+		mSocket.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.None;
 		// Failures reach the game through error; the library's own log stays quiet.
 		mSocket.Log.Output = (data, path) => { };
 		mSocket.OnMessage += (sender, e) =>

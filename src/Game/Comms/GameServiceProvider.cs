@@ -367,6 +367,7 @@ namespace Game.Comms
         private void OnConnectedEvent()
         {
             log.Info("OnConnectedEvent");
+            PingSampler.Inst.GatewayIp = ServerIP;
             if (OnConnectionChanged != null) OnConnectionChanged(true);
         }
 

@@ -140,9 +140,10 @@ namespace Game.Comms.Combat
 		{
             log.Info("OnDisconnect");
 
+            bool silentReconnect = CheckIfShouldSilentReconnect();
             mDiscoveryPingReceived = false;
 
-            if (CheckIfShouldSilentReconnect())
+            if (silentReconnect)
             {
                 SilentReconnect();
             }

@@ -1217,7 +1217,7 @@ namespace Lib.Core.Utils
             string hex = BitConverter.ToString(bytes);
             // Removes the dashes that BitConverter puts between bytes, so the result is 32
             // upper-case hex digits.
-            return new string(hex.Except("-").ToArray());
+            return hex.Replace("-", string.Empty);
         }
 
         /// <summary>

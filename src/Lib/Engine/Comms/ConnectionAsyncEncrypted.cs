@@ -107,10 +107,11 @@ namespace Lib.Engine.Comms
 
                 StartTimer(TimerType.Authentication, mSocketTimeout);
 
-                // Authenticate as client
+                // Authenticate as client. None lets the OS choose the protocol: TLS 1.0 alone finds no
+                // ciphers on current systems, so no handshake could succeed.
                 mSslStream.BeginAuthenticateAsClient(mHostName
                                                     , clientCertificates: null
-                                                    , enabledSslProtocols: SslProtocols.Tls
+                                                    , enabledSslProtocols: SslProtocols.None
                                                     , checkCertificateRevocation: false
                                                     , asyncCallback: new AsyncCallback(OnSSLAuthenticateComplete)
                                                     , asyncState: null);

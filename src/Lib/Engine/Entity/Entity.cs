@@ -341,8 +341,9 @@ namespace Lib.Engine.Entity
 		#region Hit testing
 
 		/// <summary>
-		/// The front-most entity at the point: children are tested from the last to the first, then
-		/// this entity itself. Hidden entities and those without events are passed over.
+		/// The front-most entity at the point: children are tested from the first (the front-most,
+		/// where a script's input lock is put) to the last, then this entity itself. Hidden entities
+		/// and those without events are passed over.
 		/// </summary>
 		public virtual Entity FindAt(float x, float y)
 		{
@@ -350,7 +351,7 @@ namespace Lib.Engine.Entity
 			{
 				return null;
 			}
-			for (int i = mChildren.Count - 1; i >= 0; --i)
+			for (int i = 0; i < mChildren.Count; ++i)
 			{
 				Entity found = mChildren[i].FindAt(x, y);
 				if (found != null)

@@ -314,7 +314,7 @@ namespace Lib.Engine.GameData
 
 		public T Get<T>(string key, Func<T> newNode) where T : Context
 		{
-			return Get(key, () => newNode()) as T;
+			return WriteLookupGetData(key, () => newNode()) as T;
 		}
 
 		/// <summary>

@@ -1,6 +1,6 @@
 using Lib.Engine.Utils;
 
-namespace Game.Tests.Lib.Engine;
+namespace Game.Tests.LibEngine;
 
 public class EncodeTests
 {

@@ -1,0 +1,55 @@
+using Lib.Core.Utils;
+
+namespace Game.Tests.LibCore;
+
+public class UtilsTests
+{
+	[Fact]
+	public void TimeTextShowsTheUnitsTheUiAsksFor()
+	{
+		Assert.Equal("1d 1h 01m 01s", StringUtil.FormatTime(90061));
+		Assert.Equal("1m 05s", StringUtil.FormatTime(65));
+		Assert.Equal("45s", StringUtil.FormatTime(45));
+		Assert.Equal("1h 00m 00s", StringUtil.ProcessTextFormat("3599.2", "t"));
+		Assert.Equal("1h", StringUtil.ProcessTextFormat("7199", "r"));
+		Assert.Equal("1d 1h", StringUtil.ProcessTextFormat("90061", "c"));
+		Assert.Equal("1h 02m 05s", StringUtil.ProcessTextFormat("3725", "v"));
+		Assert.Equal("1d", StringUtil.ProcessTextFormat("86399.5", "h"));
+		Assert.Equal("0:05", StringUtil.FormatCombatTimer(5, new System.Text.StringBuilder()));
+	}
+
+	[Fact]
+	public void TextFormatCodesChainLeftToRight()
+	{
+		Assert.Equal("12.3K", StringUtil.ProcessTextFormat("12345", "K"));
+		Assert.Equal("12.4K", StringUtil.ProcessTextFormat("12345", "M"));
+		Assert.Equal("1,250", StringUtil.ProcessTextFormat("1245", "+(5),"));
+		Assert.Equal("150", StringUtil.ProcessTextFormat("400", "<150,200>+(-50)"));
+		Assert.Equal("down", StringUtil.ProcessTextFormat("-3", "s(up,same,down)"));
+		Assert.Equal("same", StringUtil.ProcessTextFormat("0", "s(up,same,down)"));
+		Assert.Equal("75", StringUtil.ProcessTextFormat("0.25", "P"));
+		Assert.Equal("13", StringUtil.ProcessTextFormat("0.123", "p"));
+		Assert.Equal("SHIP ONE", StringUtil.ProcessTextFormat("ship_one", "R_ U"));
+		Assert.Equal("IV", StringUtil.ProcessTextFormat("4", "L"));
+		Assert.Equal("12th 23rd", StringUtil.ProcessTextFormat("12", "o") + " " + StringUtil.ProcessTextFormat("23", "o"));
+		Assert.Equal("abc", StringUtil.ProcessTextFormat("abcdef", "-3"));
+	}
+
+	[Fact]
+	public void Md5TextIsTheFullHexDigest()
+	{
+		Assert.Equal("900150983CD24FB0D6963F7D28E17F72", StringUtil.ToMd5String("abc"));
+		Assert.NotEqual(StringUtil.ToMd5String("at Game.Update()"), StringUtil.ToMd5String("at Game.LateUpdate()"));
+	}
+
+	[Fact]
+	public void UtcClockCountsFromTheUnixEpoch()
+	{
+		long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+		Assert.InRange(OSTime.GetUTCTime(), now - 1, now + 1);
+		Assert.InRange(OSTime.GetUTCTimeMilli() / 1000, now - 1, now + 1);
+		Assert.InRange((long)(OSTime.GetTicks() / 1000), now - 1, now + 1);
+		Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), OSTime.UnixTimeStampToDateTime(1577934245).ToUniversalTime());
+		Assert.Equal("09:05", OSTime.LocalTimeInHoursAndMinutes(new DateTime(2020, 1, 1, 9, 5, 0)));
+	}
+}

@@ -1,0 +1,138 @@
+using Lib.Engine.Components;
+using Lib.Engine.GameData;
+using UnityEngine;
+
+namespace Game.Tests.LibEngine;
+
+public class ContextTests
+{
+	private class Recorder : IBindable
+	{
+		public int Updates;
+		public int Rebinds;
+		public void UpdateBind() { Updates++; }
+		public void RecreateBinds() { Rebinds++; }
+	}
+
+	[Fact]
+	public void TreeResolvesPathsInheritsAndProcessesTemplates()
+	{
+		Context.Init();
+		Context root = Context.Root;
+		root["ships.base.hp"] = 10;
+		root["ships.base.name"] = "Hull";
+		root["ships.mine._inherits"] = ">/ships.base";
+		root["ships.mine.hp"] = 7;
+		Context mine = root.Get("ships.mine");
+
+		Assert.Equal(7, root.GetValueOrElse("ships.mine.hp", 0));
+		Assert.Equal("Hull", root.GetValueOrElse("ships.mine.name", ""));
+		Assert.Equal(10, mine.GetValueOrElse("/ships.base.hp", 0));
+		Assert.Equal("Hull has 7", mine.Process("[name] has [hp]"));
+		Assert.Equal("Hull", mine.Process("[name@/ships.base]"));
+
+		bool hasError = false;
+		Assert.Equal("a   b", mine.Process("a [missing] b", ref hasError));
+		Assert.True(hasError);
+		root.ClearData("ships.mine.hp");
+		Assert.Equal(10, mine.GetValueOrElse("hp", 0));
+
+		ContextList list = root.Get<ContextList>("lists.a", () => new ContextList("a"));
+		Assert.Same(list, root.Get<ContextList>("lists.a", () => new ContextList("b")));
+		list["NEW"] = "x";
+		list["NEW"] = "y";
+		Assert.Equal(2, root.GetValueOrElse("lists.a.count", 0));
+		Assert.Equal("y", root.GetValueOrElse("lists.a.1", ""));
+	}
+
+	[Fact]
+	public void BindsFireOnRealChangesAndRebindWhenRedirectMoves()
+	{
+		Context.Init();
+		Context root = Context.Root;
+		root["a.hp"] = 1;
+		root["b.hp"] = 50;
+		root["view._inherits"] = ">/a";
+		Recorder r = new Recorder();
+		IBind[] binds = null;
+		Context.SetContextBinds(ref binds, r, root, "view", "[hp]");
+		Assert.NotNull(binds);
+
+		root["a.hp"] = 1;
+		Assert.Equal(0, r.Updates);
+		root["a.hp"] = 2;
+		Assert.Equal(1, r.Updates);
+
+		root["view._inherits"] = ">/b";
+		Assert.Equal(1, r.Rebinds);
+
+		Context.RemoveContextBinds(ref binds, r);
+		root["a.hp"] = 3;
+		Assert.Equal(1, r.Updates);
+		Assert.Null(binds);
+	}
+
+	private class Scheme
+	{
+		public string name = "fb";
+		public bool touch = true;
+		public string missing = null;
+		public Scheme inner;
+	}
+
+	[Fact]
+	public void SwitchingBetweenValueAndRedirectRebindsViewsAndReflectedWritesFlatten()
+	{
+		Context.Init();
+		Context root = Context.Root;
+		root["ships.a.name"] = "A";
+		root["ui.target"] = "none";
+		Recorder r = new Recorder();
+		IBind[] binds = null;
+		Context.SetContextBinds(ref binds, r, root, "ui", "[target]");
+
+		root["ui.target"] = ">/ships.a";
+		Assert.Equal(1, r.Rebinds);
+		Assert.Equal("A", root.GetValueOrElse("ui.target.name", ""));
+		Context.SetContextBinds(ref binds, r, root, "ui", "[target.name]");
+		root["ships.a.name"] = "B";
+		Assert.Equal(1, r.Updates);
+		root["ui.target"] = "none";
+		Assert.Equal(2, r.Rebinds);
+		Assert.Equal("none", root.GetValueOrElse("ui.target", ""));
+		Assert.Equal(7, root.ProcessOrElse("[ships.a.name]", 7));
+
+		Context scheme = root.Get("input");
+		scheme.WriteTypeReflected(new Scheme { inner = new Scheme { touch = false } });
+		Assert.Equal("fb", scheme.GetValueOrElse("name", ""));
+		Assert.Equal(1, scheme.GetValueOrElse("touch", -1));
+		Assert.Equal(0, scheme.GetValueOrElse("inner.touch", -1));
+		Assert.False(scheme.ContainsKey("missing"));
+	}
+
+	[Fact]
+	public void LabelComponentShowsBoundTextAndFollowsChanges()
+	{
+		Context.Init();
+		Context.Root["hud.fleet.name"] = "Alpha";
+		Context.Root["hud.fleet.hp"] = 3;
+
+		GameObject panel = new GameObject("panel");
+		panel.AddComponent<ContextPathComponent>().Path = "hud.fleet";
+		GameObject labelObject = new GameObject("label");
+		labelObject.transform.SetParent(panel.transform, false);
+		UILabel label = labelObject.AddComponent<UILabel>();
+		ContextLabelComponent bound = labelObject.AddComponent<ContextLabelComponent>();
+		bound.SetText("[name]: [hp]");
+		bound.SetDynamicBind(true);
+		Assert.Equal("Alpha: 3", label.text);
+
+		Context.Root["hud.fleet.hp"] = 2;
+		Assert.Equal("Alpha: 2", label.text);
+
+		UnityEngine.Object.Destroy(panel);
+		EngineLoop.RunFrame(0.016f);
+		Context.Root["hud.fleet.hp"] = 1;
+		Assert.Equal("Alpha: 2", label.text);
+	}
+}
