@@ -14,10 +14,11 @@ static class ModelWorld
 {
     public static void StartModel()
     {
-        Context.Init();
         Singleton<Scheduler>.RecreateSingleton();
         Singleton<CostModifier>.RecreateSingleton();
+        // The last test's objects are disposed before the tree is renewed, so they write into the old one.
         Singleton<RootView>.RecreateSingleton();
+        Context.Init();
         RootView.Inst.Init(null, null, null, null, null, null, new GameState(), null);
         // RootView.OnDataReady without the requests it sends (no gateway here).
         RootView.Inst.BaseControl.OnDataReady();
