@@ -126,12 +126,6 @@ public class EventDelegate
 		return added;
 	}
 
-	public static void Add(List<EventDelegate> list, EventDelegate ev)
-	{
-		if (list == null || ev == null) return;
-		if (!list.Contains(ev)) list.Add(ev);
-	}
-
 	public static bool Remove(List<EventDelegate> list, Callback callback)
 	{
 		if (list == null) return false;
@@ -144,10 +138,5 @@ public class EventDelegate
 			}
 		}
 		return false;
-	}
-
-	public static bool Remove(List<EventDelegate> list, EventDelegate ev)
-	{
-		return list != null && list.Remove(ev);
 	}
 }

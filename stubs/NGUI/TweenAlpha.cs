@@ -47,7 +47,4 @@ public class TweenAlpha : UITweener
 	}
 
 	public override void SetStartToCurrentValue() { from = value; }
-	public override void SetEndToCurrentValue() { to = value; }
-	public override void SetCurrentValueToStart() { value = from; }
-	public override void SetCurrentValueToEnd() { value = to; }
 }

@@ -31,9 +31,4 @@ public class TweenColor : UITweener
 	{
 		value = Color.Lerp(from, to, factor);
 	}
-
-	public override void SetStartToCurrentValue() { from = value; }
-	public override void SetEndToCurrentValue() { to = value; }
-	public override void SetCurrentValueToStart() { value = from; }
-	public override void SetCurrentValueToEnd() { value = to; }
 }

@@ -29,7 +29,5 @@ public class TweenHeight : UITweener
 	}
 
 	public override void SetStartToCurrentValue() { from = value; }
-	public override void SetEndToCurrentValue() { to = value; }
-	public override void SetCurrentValueToStart() { value = from; }
 	public override void SetCurrentValueToEnd() { value = to; }
 }

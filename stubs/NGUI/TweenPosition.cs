@@ -26,6 +26,4 @@ public class TweenPosition : UITweener
 
 	public override void SetStartToCurrentValue() { from = value; }
 	public override void SetEndToCurrentValue() { to = value; }
-	public override void SetCurrentValueToStart() { value = from; }
-	public override void SetCurrentValueToEnd() { value = to; }
 }

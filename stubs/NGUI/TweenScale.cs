@@ -18,9 +18,4 @@ public class TweenScale : UITweener
 	{
 		value = from * (1f - factor) + to * factor;
 	}
-
-	public override void SetStartToCurrentValue() { from = value; }
-	public override void SetEndToCurrentValue() { to = value; }
-	public override void SetCurrentValueToStart() { value = from; }
-	public override void SetCurrentValueToEnd() { value = to; }
 }

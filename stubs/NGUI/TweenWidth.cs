@@ -27,9 +27,4 @@ public class TweenWidth : UITweener
 	{
 		value = Mathf.RoundToInt(from * (1f - factor) + to * factor);
 	}
-
-	public override void SetStartToCurrentValue() { from = value; }
-	public override void SetEndToCurrentValue() { to = value; }
-	public override void SetCurrentValueToStart() { value = from; }
-	public override void SetCurrentValueToEnd() { value = to; }
 }

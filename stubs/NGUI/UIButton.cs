@@ -35,7 +35,7 @@ public class UIButton : UIButtonColor
 	/// <summary>Shows the enabled or disabled colour.</summary>
 	public void UpdateColor(bool shouldBeEnabled, bool immediate)
 	{
-		SetState(shouldBeEnabled ? (mIsHovered ? State.Hover : State.Normal) : State.Disabled, immediate);
+		SetState(shouldBeEnabled ? State.Normal : State.Disabled, immediate);
 	}
 
 	void OnClick()

@@ -1,5 +1,5 @@
 // Stands in for NGUI: UIButtonColor, which colours a target widget after the button's state
-// (normal, hovered, pressed, disabled).
+// (normal or disabled). No input device is read, so nothing hovers or presses it.
 using UnityEngine;
 
 public class UIButtonColor : MonoBehaviour
@@ -7,8 +7,6 @@ public class UIButtonColor : MonoBehaviour
 	public enum State
 	{
 		Normal,
-		Hover,
-		Pressed,
 		Disabled,
 	}
 
@@ -21,8 +19,6 @@ public class UIButtonColor : MonoBehaviour
 	[SerializeField] protected bool mDefaultColorSet;
 
 	protected State mState = State.Normal;
-	protected bool mIsHovered;
-	protected bool mIsPressed;
 
 	/// <summary>The colour of the normal state; by default the target widget's colour.</summary>
 	public Color defaultColor
@@ -45,12 +41,6 @@ public class UIButtonColor : MonoBehaviour
 		}
 	}
 
-	public State state
-	{
-		get { return mState; }
-		set { SetState(value, false); }
-	}
-
 	protected UIWidget TargetWidget
 	{
 		get
@@ -70,12 +60,7 @@ public class UIButtonColor : MonoBehaviour
 	{
 		Color c = defaultColor;
 		mState = newState;
-		switch (newState)
-		{
-			case State.Hover: c = hover; break;
-			case State.Pressed: c = pressed; break;
-			case State.Disabled: c = disabledColor; break;
-		}
+		if (newState == State.Disabled) c = disabledColor;
 		ApplyColor(c);
 	}
 
@@ -83,19 +68,5 @@ public class UIButtonColor : MonoBehaviour
 	{
 		UIWidget w = TargetWidget;
 		if (w != null) w.color = c;
-	}
-
-	protected virtual void OnHover(bool isOver)
-	{
-		if (!isEnabled) return;
-		mIsHovered = isOver;
-		SetState(mIsPressed ? State.Pressed : isOver ? State.Hover : State.Normal, false);
-	}
-
-	protected virtual void OnPress(bool isPressed)
-	{
-		if (!isEnabled) return;
-		mIsPressed = isPressed;
-		SetState(isPressed ? State.Pressed : mIsHovered ? State.Hover : State.Normal, false);
 	}
 }

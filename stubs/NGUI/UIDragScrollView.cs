@@ -1,4 +1,5 @@
-// Stands in for NGUI: UIDragScrollView, which hands presses and drags on its object to a scroll view.
+// Stands in for NGUI: UIDragScrollView, which links its object to the scroll view that dragging it moves.
+// No input device is read, so nothing drags it.
 using UnityEngine;
 
 public class UIDragScrollView : MonoBehaviour
@@ -8,15 +9,5 @@ public class UIDragScrollView : MonoBehaviour
 	void Start()
 	{
 		if (scrollView == null) scrollView = NGUITools.FindInParents<UIScrollView>(gameObject);
-	}
-
-	void OnPress(bool pressed)
-	{
-		if (scrollView != null && enabled) scrollView.Press(pressed);
-	}
-
-	void OnDrag(Vector2 delta)
-	{
-		if (scrollView != null && enabled) scrollView.Drag(delta);
 	}
 }

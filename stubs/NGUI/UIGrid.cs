@@ -1,23 +1,15 @@
-// Stands in for NGUI: UIGrid, which places its children in cells of a fixed size, row after row
-// (or column after column).
+// Stands in for NGUI: UIGrid, which places its children in cells of a fixed size, row after row.
 using System.Collections.Generic;
 using UnityEngine;
 
 public class UIGrid : MonoBehaviour
 {
-	public enum Arrangement
-	{
-		Horizontal,
-		Vertical,
-	}
-
 	public delegate void OnReposition();
 
 	/// <summary>Called after the children have been placed.</summary>
 	[System.NonSerialized] public OnReposition onReposition;
 
-	public Arrangement arrangement = Arrangement.Horizontal;
-	/// <summary>Cells per row (or column); 0 for one endless line.</summary>
+	/// <summary>Cells per row; 0 for one endless row.</summary>
 	public int maxPerLine = 0;
 	public float cellWidth = 200f;
 	public float cellHeight = 200f;
@@ -64,9 +56,7 @@ public class UIGrid : MonoBehaviour
 		foreach (Transform child in GetChildList())
 		{
 			float depth = child.localPosition.z;
-			child.localPosition = arrangement == Arrangement.Horizontal
-				? new Vector3(cellWidth * x, -cellHeight * y, depth)
-				: new Vector3(cellWidth * y, -cellHeight * x, depth);
+			child.localPosition = new Vector3(cellWidth * x, -cellHeight * y, depth);
 			if (++x >= maxPerLine && maxPerLine > 0)
 			{
 				x = 0;

@@ -69,10 +69,4 @@ public class UIProgressBar : MonoBehaviour
 		if (mFullWidth < 0) mFullWidth = foregroundWidget.width;
 		foregroundWidget.width = Mathf.RoundToInt(mFullWidth * value);
 	}
-
-	/// <summary>Ends a drag of the bar: the listeners hear of it.</summary>
-	protected virtual void OnPress(bool isPressed)
-	{
-		if (!isPressed && onDragFinished != null) onDragFinished();
-	}
 }

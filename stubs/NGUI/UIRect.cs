@@ -52,7 +52,6 @@ public abstract class UIRect : MonoBehaviour
 	{
 		OnEnable,
 		OnUpdate,
-		OnStart,
 	}
 
 	public AnchorPoint leftAnchor = new AnchorPoint();

@@ -5,29 +5,15 @@ using UnityEngine;
 
 public class UIRoot : MonoBehaviour
 {
-	public enum Scaling
-	{
-		PixelPerfect,
-		FixedSize,
-	}
-
 	/// <summary>Every enabled root.</summary>
 	public static List<UIRoot> list = new List<UIRoot>();
 
-	public Scaling scalingStyle = Scaling.FixedSize;
-
-	/// <summary>The height the screen has in units when the size is fixed.</summary>
+	/// <summary>The height the screen has in units.</summary>
 	public int manualHeight = 720;
-	public int minimumHeight = 320;
-	public int maximumHeight = 1536;
 
 	public int activeHeight
 	{
-		get
-		{
-			if (scalingStyle == Scaling.FixedSize) return Mathf.Max(2, manualHeight);
-			return Mathf.Clamp(Mathf.Max(2, Screen.height), minimumHeight, maximumHeight);
-		}
+		get { return Mathf.Max(2, manualHeight); }
 	}
 
 	/// <summary>Units per screen pixel.</summary>

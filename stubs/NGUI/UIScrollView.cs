@@ -31,8 +31,6 @@ public class UIScrollView : MonoBehaviour
 	[System.NonSerialized] public Vector3 currentMomentum = Vector3.zero;
 
 	private UIPanel mPanel;
-	private bool mPressed;
-	private bool mDragStarted;
 	private bool mIgnoreCallbacks;
 
 	public UIPanel panel
@@ -55,12 +53,6 @@ public class UIScrollView : MonoBehaviour
 	public bool canMoveVertically
 	{
 		get { return movement == Movement.Vertical || movement == Movement.Unrestricted || (movement == Movement.Custom && customMovement.y != 0f); }
-	}
-
-	/// <summary>True when the content is wider than the view.</summary>
-	public bool shouldMoveHorizontally
-	{
-		get { return panel != null && bounds.size.x > panel.finalClipRegion.z - 2f * panel.clipSoftness.x; }
 	}
 
 	/// <summary>True when the content is taller than the view.</summary>
@@ -191,44 +183,9 @@ public class UIScrollView : MonoBehaviour
 		SetDragAmount(x, y, false);
 	}
 
-	/// <summary>A press on the content starts (or a release ends) a drag.</summary>
-	public void Press(bool pressed)
-	{
-		if (!enabled) return;
-		if (pressed)
-		{
-			mPressed = true;
-			mDragStarted = false;
-			currentMomentum = Vector3.zero;
-			DisableSpring();
-			return;
-		}
-		bool wasDragging = mPressed && mDragStarted;
-		mPressed = false;
-		mDragStarted = false;
-		if (restrictWithinPanel) RestrictWithinBounds(false);
-		if (wasDragging && onDragFinished != null) onDragFinished();
-	}
-
-	/// <summary>Drags the content by a screen delta while pressed.</summary>
-	public void Drag(Vector2 delta)
-	{
-		if (!enabled || !mPressed) return;
-		if (!mDragStarted)
-		{
-			mDragStarted = true;
-			if (onDragStarted != null) onDragStarted();
-		}
-		float adjust = UIRoot.GetPixelSizeAdjustment(gameObject);
-		Vector3 offset = new Vector3(canMoveHorizontally ? delta.x * adjust : 0f, canMoveVertically ? delta.y * adjust : 0f, 0f);
-		if (movement == Movement.Custom) offset = new Vector3(offset.x * customMovement.x, offset.y * customMovement.y, 0f);
-		currentMomentum = Vector3.Lerp(currentMomentum, offset * (momentumAmount * 0.01f), 0.67f);
-		MoveRelative(offset);
-	}
-
 	void LateUpdate()
 	{
-		if (mPressed || currentMomentum.sqrMagnitude < 0.0001f) return;
+		if (currentMomentum.sqrMagnitude < 0.0001f) return;
 		float delta = Time.unscaledDeltaTime;
 		MoveRelative(currentMomentum * NGUIMath.SpringLerp(9f, delta));
 		currentMomentum = Vector3.Lerp(currentMomentum, Vector3.zero, NGUIMath.SpringLerp(9f, delta));

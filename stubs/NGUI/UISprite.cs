@@ -7,10 +7,7 @@ public class UISprite : UIWidget
 	public enum Type
 	{
 		Simple,
-		Sliced,
-		Tiled,
 		Filled,
-		Advanced,
 	}
 
 	[SerializeField] private UIAtlas mAtlas;

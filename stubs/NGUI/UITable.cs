@@ -5,12 +5,6 @@ using UnityEngine;
 
 public class UITable : MonoBehaviour
 {
-	public enum Direction
-	{
-		Down,
-		Up,
-	}
-
 	public delegate void OnReposition();
 
 	/// <summary>Called after the children have been placed.</summary>
@@ -18,7 +12,6 @@ public class UITable : MonoBehaviour
 
 	/// <summary>Children per row; 0 for a single row.</summary>
 	public int columns = 0;
-	public Direction direction = Direction.Down;
 	public bool sorted = false;
 	/// <summary>The order of a sorted table (by name).</summary>
 	public bool sortAscending = true;
@@ -106,7 +99,7 @@ public class UITable : MonoBehaviour
 				Bounds b = bounds[i];
 				Vector3 pos = mChildren[i].localPosition;
 				pos.x = x + padding.x - b.min.x;
-				pos.y = direction == Direction.Down ? -(y + padding.y + b.max.y) : y + padding.y - b.min.y;
+				pos.y = -(y + padding.y + b.max.y);
 				mChildren[i].localPosition = pos;
 				x += colWidth[c] + padding.x * 2f;
 			}

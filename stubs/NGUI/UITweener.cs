@@ -189,7 +189,6 @@ public abstract class UITweener : MonoBehaviour
 
 	public virtual void SetStartToCurrentValue() { }
 	public virtual void SetEndToCurrentValue() { }
-	public virtual void SetCurrentValueToStart() { }
 	public virtual void SetCurrentValueToEnd() { }
 
 	/// <summary>Gets go's tween of type T (adding one if needed) and starts it afresh, once forward, over duration.</summary>

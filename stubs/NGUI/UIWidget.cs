@@ -12,7 +12,6 @@ public class UIWidget : UIRect
 		Left,
 		Center,
 		Right,
-		BottomLeft,
 		Bottom,
 		BottomRight,
 	}

@@ -9,9 +9,6 @@ namespace UnityEngine
 {
 	public enum AnimatorControllerParameterType
 	{
-		Float = 1,
-		Int = 3,
-		Bool = 4,
 		Trigger = 9
 	}
 
@@ -78,18 +75,6 @@ namespace UnityEngine
 	[Serializable]
 	public struct Keyframe
 	{
-		public Keyframe(float time, float value) : this(time, value, 0f, 0f)
-		{
-		}
-
-		public Keyframe(float time, float value, float inTangent, float outTangent)
-		{
-			this.time = time;
-			this.value = value;
-			this.inTangent = inTangent;
-			this.outTangent = outTangent;
-		}
-
 		public float time { get; set; }
 		public float value { get; set; }
 		public float inTangent { get; set; }

@@ -1,13 +1,11 @@
-// Stands in for the Unity engine: audio. Nothing is played; an AudioSource keeps its settings and
-// counts as playing for the length of its clip, an AudioClip knows its length (read from a WAV header).
+// Stands in for the Unity engine: audio. Nothing is played; an AudioSource keeps its settings, an
+// AudioClip knows its length (read from a WAV header).
 using System;
 
 namespace UnityEngine
 {
 	public enum AudioDataLoadState
 	{
-		Unloaded = 0,
-		Loading = 1,
 		Loaded = 2,
 		Failed = 3
 	}
@@ -50,8 +48,6 @@ namespace UnityEngine
 
 	public sealed class AudioSource : Behaviour
 	{
-		private float mStartTime = -1f;
-
 		public AudioClip clip { get; set; }
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
@@ -64,26 +60,13 @@ namespace UnityEngine
 		public bool playOnAwake { get; set; } = true;
 		public AudioRolloffMode rolloffMode { get; set; }
 
+		/// <summary>Nothing is played here.</summary>
 		public void Play()
 		{
-			mStartTime = clip != null ? Time.time : -1f;
 		}
 
 		public void Stop()
 		{
-			mStartTime = -1f;
-		}
-
-		/// <summary>True from Play until Stop, or until the clip's length (at this pitch) has passed.</summary>
-		public bool isPlaying
-		{
-			get
-			{
-				if (mStartTime < 0f || clip == null) return false;
-				if (loop) return true;
-				float speed = Math.Abs(pitch) < 0.0001f ? 0.0001f : Math.Abs(pitch);
-				return Time.time - mStartTime < clip.length / speed;
-			}
 		}
 	}
 }

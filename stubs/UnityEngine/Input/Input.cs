@@ -38,9 +38,7 @@ namespace UnityEngine
 		Portrait = 1,
 		PortraitUpsideDown = 2,
 		LandscapeLeft = 3,
-		LandscapeRight = 4,
-		FaceUp = 5,
-		FaceDown = 6
+		LandscapeRight = 4
 	}
 
 	public struct Touch
@@ -77,8 +75,6 @@ namespace UnityEngine
 
 	public enum EventType
 	{
-		MouseDown = 0,
-		MouseUp = 1,
 		KeyDown = 4,
 		KeyUp = 5,
 		Repaint = 7,

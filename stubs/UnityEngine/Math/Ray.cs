@@ -23,16 +23,7 @@ namespace UnityEngine
 		private Vector3 mNormal;
 		private float mDistance;
 
-		public Plane(Vector3 inNormal, Vector3 inPoint)
-		{
-			mNormal = inNormal.normalized;
-			mDistance = -Vector3.Dot(mNormal, inPoint);
-		}
-
 		public Plane(Vector3 inNormal, float d) { mNormal = inNormal.normalized; mDistance = d; }
-
-		public Vector3 normal { get { return mNormal; } set { mNormal = value; } }
-		public float distance { get { return mDistance; } set { mDistance = value; } }
 
 		/// <summary>Distance along the ray to the plane; false when the ray is parallel or points away.</summary>
 		public bool Raycast(Ray ray, out float enter)

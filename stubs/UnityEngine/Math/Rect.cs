@@ -20,8 +20,6 @@ namespace UnityEngine
 		public float width { get { return mWidth; } set { mWidth = value; } }
 		public float height { get { return mHeight; } set { mHeight = value; } }
 
-		public Vector2 position { get { return new Vector2(mX, mY); } set { mX = value.x; mY = value.y; } }
-		public Vector2 size { get { return new Vector2(mWidth, mHeight); } set { mWidth = value.x; mHeight = value.y; } }
 		public Vector2 center
 		{
 			get { return new Vector2(mX + mWidth / 2f, mY + mHeight / 2f); }
@@ -52,9 +50,6 @@ namespace UnityEngine
 		{
 			return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 		}
-
-		public static bool operator ==(Rect lhs, Rect rhs) { return lhs.Equals(rhs); }
-		public static bool operator !=(Rect lhs, Rect rhs) { return !lhs.Equals(rhs); }
 
 		public override bool Equals(object other) { return other is Rect && Equals((Rect)other); }
 		public bool Equals(Rect other) { return mX == other.mX && mY == other.mY && mWidth == other.mWidth && mHeight == other.mHeight; }

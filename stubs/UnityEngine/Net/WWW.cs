@@ -30,10 +30,6 @@ namespace UnityEngine
 		{
 		}
 
-		public WWW(string url, byte[] postData) : this(url, postData, null)
-		{
-		}
-
 		/// <summary>POSTs postData with the given headers, or GETs when postData is null.</summary>
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
 		{

@@ -25,11 +25,6 @@ namespace UnityEngine
 			Add(fieldName, Encoding.UTF8.GetBytes(value ?? string.Empty), null, "text/plain; charset=\"utf-8\"");
 		}
 
-		public void AddField(string fieldName, int i)
-		{
-			AddField(fieldName, i.ToString());
-		}
-
 		public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
 		{
 			mContainsFiles = true;

@@ -36,8 +36,6 @@ namespace UnityEngine
 	public struct RaycastHit
 	{
 		public Collider collider { get; set; }
-		public Vector3 point { get; set; }
-		public float distance { get; set; }
 	}
 
 	/// <summary>A contact, handed to OnCollisionEnter; with no physics simulation none is ever made.</summary>

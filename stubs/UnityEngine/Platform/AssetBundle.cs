@@ -67,15 +67,11 @@ namespace UnityEngine
 			return new Hash128();
 		}
 
-		public bool isValid { get { return mHigh != 0 || mLow != 0; } }
-
 		public override string ToString() { return mHigh.ToString("x16") + mLow.ToString("x16"); }
 
 		public bool Equals(Hash128 other) { return mHigh == other.mHigh && mLow == other.mLow; }
 		public override bool Equals(object obj) { return obj is Hash128 && Equals((Hash128)obj); }
 		public override int GetHashCode() { return mHigh.GetHashCode() ^ mLow.GetHashCode(); }
-		public static bool operator ==(Hash128 a, Hash128 b) { return a.Equals(b); }
-		public static bool operator !=(Hash128 a, Hash128 b) { return !a.Equals(b); }
 	}
 
 	public sealed class Caching

@@ -31,11 +31,7 @@ namespace UnityEngine.SocialPlatforms
 {
 	public enum UserState
 	{
-		Online = 0,
-		OnlineAndAway = 1,
-		OnlineAndBusy = 2,
-		Offline = 3,
-		Playing = 4
+		Offline = 3
 	}
 
 	public interface IUserProfile

@@ -8,16 +8,11 @@ namespace UnityEngine
 	public enum CameraClearFlags
 	{
 		Skybox = 1,
-		Color = 2,
-		SolidColor = 2,
-		Depth = 3,
-		Nothing = 4
+		Depth = 3
 	}
 
 	public enum TransparencySortMode
 	{
-		Default = 0,
-		Perspective = 1,
 		Orthographic = 2
 	}
 

@@ -62,7 +62,6 @@ namespace UnityEngine
 
 	public enum LightType
 	{
-		Spot = 0,
 		Directional = 1,
 		Point = 2
 	}
@@ -72,7 +71,6 @@ namespace UnityEngine
 		public LightType type { get; set; } = LightType.Point;
 		public Color color { get; set; } = Color.white;
 		public float intensity { get; set; } = 1f;
-		public float range { get; set; } = 10f;
 		public int cullingMask { get; set; } = -1;
 	}
 

@@ -6,10 +6,7 @@ namespace UnityEngine
 {
 	public enum SkinQuality
 	{
-		Auto = 0,
-		Bone1 = 1,
-		Bones2 = 2,
-		Bones4 = 4
+		Bone1 = 1
 	}
 
 	public class Renderer : Component
@@ -17,13 +14,9 @@ namespace UnityEngine
 		private Material[] mSharedMaterials = new Material[0];
 		private bool mInstanced;
 
-		public bool enabled { get; set; } = true;
-
 		public bool receiveShadows { get; set; } = true;
 
 		public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-
-		public bool isVisible { get { return false; } }
 
 		public Material sharedMaterial
 		{
@@ -82,12 +75,6 @@ namespace UnityEngine
 	{
 		private Mesh mMesh;
 		private bool mInstanced;
-
-		public Mesh sharedMesh
-		{
-			get { return mMesh; }
-			set { mMesh = value; mInstanced = false; }
-		}
 
 		/// <summary>This filter's own copy of its mesh, made on first use like Unity does.</summary>
 		public Mesh mesh
@@ -191,52 +178,23 @@ namespace UnityEngine.Rendering
 	public enum ShadowCastingMode
 	{
 		Off = 0,
-		On = 1,
-		TwoSided = 2,
-		ShadowsOnly = 3
+		On = 1
 	}
 
 	public enum BlendMode
 	{
-		Zero = 0,
-		One = 1,
-		DstColor = 2,
-		SrcColor = 3,
-		OneMinusDstColor = 4,
 		SrcAlpha = 5,
-		OneMinusSrcColor = 6,
-		DstAlpha = 7,
-		OneMinusDstAlpha = 8,
-		SrcAlphaSaturate = 9,
 		OneMinusSrcAlpha = 10
-	}
-
-	public enum BlendOp
-	{
-		Add = 0,
-		Subtract = 1,
-		ReverseSubtract = 2,
-		Min = 3,
-		Max = 4
 	}
 
 	public enum CompareFunction
 	{
-		Disabled = 0,
-		Never = 1,
-		Less = 2,
-		Equal = 3,
 		LessEqual = 4,
-		Greater = 5,
-		NotEqual = 6,
-		GreaterEqual = 7,
 		Always = 8
 	}
 
 	public enum CullMode
 	{
-		Off = 0,
-		Front = 1,
-		Back = 2
+		Off = 0
 	}
 }

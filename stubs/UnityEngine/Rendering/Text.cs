@@ -7,9 +7,7 @@ namespace UnityEngine
 	public enum FontStyle
 	{
 		Normal = 0,
-		Bold = 1,
-		Italic = 2,
-		BoldAndItalic = 3
+		Bold = 1
 	}
 
 	public struct CharacterInfo
@@ -91,7 +89,5 @@ namespace UnityEngine
 	{
 		public string text { get; set; } = string.Empty;
 		public Color color { get; set; } = Color.white;
-		public Font font { get; set; }
-		public int fontSize { get; set; }
 	}
 }

@@ -8,19 +8,14 @@ namespace UnityEngine
 {
 	public enum TextureFormat
 	{
-		Alpha8 = 1,
-		ARGB4444 = 2,
 		RGB24 = 3,
-		RGBA32 = 4,
-		ARGB32 = 5,
-		RGB565 = 7
+		RGBA32 = 4
 	}
 
 	public enum FilterMode
 	{
 		Point = 0,
-		Bilinear = 1,
-		Trilinear = 2
+		Bilinear = 1
 	}
 
 	public class Texture : Object
@@ -133,8 +128,6 @@ namespace UnityEngine
 			for (int i = 0; i < result.Length; i++) result[i] = level[i];
 			return result;
 		}
-
-		public void SetPixels(Color[] colors) { SetPixels(colors, 0); }
 
 		public void SetPixels(Color[] colors, int miplevel)
 		{
@@ -285,9 +278,6 @@ namespace UnityEngine
 
 	public enum RenderTextureFormat
 	{
-		ARGB32 = 0,
-		Depth = 1,
-		ARGBHalf = 2,
 		Default = 7
 	}
 
@@ -311,11 +301,6 @@ namespace UnityEngine
 		/// <summary>The texture that rendering would go to (null: the screen).</summary>
 		public static RenderTexture active { get; set; }
 
-		public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
-		{
-			return new RenderTexture(width, height, depthBuffer);
-		}
-
 		public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
 		{
 			return new RenderTexture(width, height, depthBuffer, format);
@@ -330,14 +315,8 @@ namespace UnityEngine
 
 		public bool isPowerOfTwo { get; set; }
 
-		private bool mCreated;
-
-		/// <summary>Creates the GPU surface in Unity; here it only marks the texture as created.</summary>
-		public bool Create()
-		{
-			mCreated = true;
-			return true;
-		}
+		// Nothing is drawn, so a texture exists as soon as it is made; Release loses it.
+		private bool mCreated = true;
 
 		public bool IsCreated() { return mCreated; }
 

@@ -8,12 +8,10 @@ namespace UnityEngine
 	{
 		private static readonly double sStartupOffset = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds;
 		private static readonly Stopwatch sSinceStartup = Stopwatch.StartNew();
-		private static float sTimeScale = 1f;
-
-		/// <summary>Game time at the start of this frame, in seconds (scaled by timeScale).</summary>
+		/// <summary>Game time at the start of this frame, in seconds.</summary>
 		public static float time { get; private set; }
 
-		/// <summary>Seconds the last frame took (scaled by timeScale).</summary>
+		/// <summary>Seconds the last frame took.</summary>
 		public static float deltaTime { get; private set; }
 
 		public static float unscaledDeltaTime { get; private set; }
@@ -23,17 +21,11 @@ namespace UnityEngine
 
 		public static int frameCount { get; private set; }
 
-		public static float timeScale
-		{
-			get { return sTimeScale; }
-			set { sTimeScale = value < 0f ? 0f : value; }
-		}
-
 		internal static void BeginFrame(float realDelta)
 		{
 			frameCount++;
 			unscaledDeltaTime = realDelta;
-			deltaTime = realDelta * sTimeScale;
+			deltaTime = realDelta;
 			time += deltaTime;
 		}
 	}
