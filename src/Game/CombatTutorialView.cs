@@ -6,65 +6,17 @@ namespace Game
 	/// </summary>
 	public class CombatTutorialView : CombatView
 	{
-		private bool mMovementDisabled;
-		private bool mRotateDisabled;
-		private bool mGroupSelectionDisabled;
-		private bool mDragSelectDisabled;
-		private bool mHideShipSelectionUI;
-		private bool mSelectAllDisabled;
-		private bool mCombatNodeDragDisabled;
-		private bool mClearPrimaryTagetDisabled;
-
 		public CombatTutorialView(CombatInitParams initParams) : base(initParams)
 		{
 		}
 
-		public override bool MovementDisabled
-		{
-			get { return mMovementDisabled; }
-			set { mMovementDisabled = value; }
-		}
-
-		public override bool RotateDisabled
-		{
-			get { return mRotateDisabled; }
-			set { mRotateDisabled = value; }
-		}
-
-		public override bool GroupSelectionDisabled
-		{
-			get { return mGroupSelectionDisabled; }
-			set { mGroupSelectionDisabled = value; }
-		}
-
-		public override bool DragSelectDisabled
-		{
-			get { return mDragSelectDisabled; }
-			set { mDragSelectDisabled = value; }
-		}
-
-		public override bool HideShipSelectionUI
-		{
-			get { return mHideShipSelectionUI; }
-			set { mHideShipSelectionUI = value; }
-		}
-
-		public override bool SelectAllDisabled
-		{
-			get { return mSelectAllDisabled; }
-			set { mSelectAllDisabled = value; }
-		}
-
-		public override bool CombatNodeDragDisabled
-		{
-			get { return mCombatNodeDragDisabled; }
-			set { mCombatNodeDragDisabled = value; }
-		}
-
-		public override bool ClearPrimaryTagetDisabled
-		{
-			get { return mClearPrimaryTagetDisabled; }
-			set { mClearPrimaryTagetDisabled = value; }
-		}
+		public override bool MovementDisabled { get; set; }
+		public override bool RotateDisabled { get; set; }
+		public override bool GroupSelectionDisabled { get; set; }
+		public override bool DragSelectDisabled { get; set; }
+		public override bool HideShipSelectionUI { get; set; }
+		public override bool SelectAllDisabled { get; set; }
+		public override bool CombatNodeDragDisabled { get; set; }
+		public override bool ClearPrimaryTagetDisabled { get; set; }
 	}
 }
