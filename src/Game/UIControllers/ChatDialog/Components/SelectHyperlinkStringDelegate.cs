@@ -1,10 +1,7 @@
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Engine.GameData;
-using Lib.Engine.GUI;
-using Game.Comms.MessageOut;
 using Game.Data.GameState;
-using Game.Data.Support;
 
 namespace Game.UIControllers.ChatDialog.Components
 {
