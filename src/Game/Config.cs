@@ -145,19 +145,7 @@ namespace Game
 
 		private static int[] ParsePorts(string ports)
 		{
-			List<int> result = new List<int>();
-			if (!string.IsNullOrEmpty(ports))
-			{
-				foreach (string part in ports.Split(',', ';', ' '))
-				{
-					int port;
-					if (int.TryParse(part.Trim(), out port))
-					{
-						result.Add(port);
-					}
-				}
-			}
-			return result.ToArray();
+			return string.IsNullOrEmpty(ports) ? new int[0] : StringUtil.StringToIntArray(ports);
 		}
 
 		public static string GetBuildVariant()
