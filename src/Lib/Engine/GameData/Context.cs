@@ -459,10 +459,6 @@ namespace Lib.Engine.GameData
 		}
 
 		/// <summary>
-		/// Mirrors the template walk in Process, but only registers binds and never builds text. A
-		/// parentContext of null means Root.
-		/// </summary>
-		/// <summary>
 		/// Adds the binds of value for bind to binds, starting at the top recursion level.
 		/// </summary>
 		public static void SetContextBindsInternal(IBindable bind, Context parentContext, string contextPath, string value, List<IBind> binds)
@@ -470,6 +466,10 @@ namespace Lib.Engine.GameData
 			SetContextBindsInternal(bind, parentContext, contextPath, value, binds, 0);
 		}
 
+		/// <summary>
+		/// Mirrors the template walk in Process, but only registers binds and never builds text. A
+		/// parentContext of null means Root.
+		/// </summary>
 		protected static void SetContextBindsInternal(IBindable bind, Context parentContext, string contextPath, string value, List<IBind> binds, int recurseDepth)
 		{
 			if (recurseDepth > PROCESS_RECURSE_MAX)
