@@ -721,10 +721,11 @@ namespace Game.UIControllers
 
         /// <summary>
         /// A popup that blocks input cannot be dismissed by clicking beside it; the prefab is
-        /// always loaded through the data manager.
+        /// always loaded through the data manager. Named arguments reach it; positional
+        /// (..., callback, true, false) calls keep the overload above, as loadFromResource is nullable.
         /// </summary>
         public void AddPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback,
-			bool blockInputOnPopup, bool loadFromResource)
+			bool blockInputOnPopup, bool? loadFromResource)
 		{
 			AddPopupDialog(tag, title, message, buttonList, callback, !blockInputOnPopup);
 		}

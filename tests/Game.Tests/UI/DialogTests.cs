@@ -98,7 +98,7 @@ public class DialogTests : UITest
             new ButtonSetup(ButtonType.GenBlue, GenericPopupDialogController.LABEL_YES, GenericPopupDialogController.ID_YES),
             new ButtonSetup(ButtonType.GenBlue, GenericPopupDialogController.LABEL_NO, GenericPopupDialogController.ID_NO, string.Empty, true)
         };
-        GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Really?", buttons, Answer(), true);
+        GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Really?", buttons, Answer(), true, false); // the first commit's form
         GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Again?", buttons, Answer(), true);
 
         GenericPopupDialogController popup = Assert.Single(Open()); // one per tag
