@@ -93,9 +93,11 @@ public class FxPlacementParams {
 	}
 }
 
+#if false // repeats FxCollectionParams, which src/FxCollectionParams.cs builds
 public class FxCollectionParams : MonoBehaviour {
 	public FxPlacementParams[] FxPlacements;
 }
+#endif
 
 public class MetaObjectParams : VisualParams {
 
