@@ -12,8 +12,8 @@ namespace Game.UIControllers.ChatDialog.Data
 	}
 	
 	/// <summary>
-	/// The flag values are powers of two, so Private and Announcement can be combined. No member
-	/// stands for zero.
+	/// The flag values are powers of two, so Private and Announcement can be combined; None is
+	/// neither.
 	/// </summary>
 	[System.Flags]
 	public enum ChatMessageAttribute
