@@ -28,11 +28,6 @@ namespace Game
 			get { return Singleton<WebView>.Inst; }
 		}
 
-		public bool IsActive
-		{
-			get { return mActive; }
-		}
-
 		/// <summary>
 		/// Opens the page; onLoaded runs once it has arrived, onClosed when the view is closed.
 		/// </summary>

@@ -10,14 +10,8 @@ namespace Game.UIControllers
 	/// </summary>
 	public class VIPIncentivesDialogController : DialogController
 	{
-		public bool SpawnedByCoinStoreDialog { get; private set; }
-		public bool SpawnedByCommerceModuleConstruct { get; private set; }
-
 		public void Init(bool spawnedByCoinStoreDialog, bool spawnedByCommerceModuleConstruct)
 		{
-			SpawnedByCoinStoreDialog = spawnedByCoinStoreDialog;
-			SpawnedByCommerceModuleConstruct = spawnedByCommerceModuleConstruct;
-
 			Context context = Context.Root.Get("dialog.vipIncentives");
 			context["fromCoinStore"] = spawnedByCoinStoreDialog ? 1 : 0;
 			context["fromCommerceModule"] = spawnedByCommerceModuleConstruct ? 1 : 0;

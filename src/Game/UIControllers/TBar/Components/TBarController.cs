@@ -14,18 +14,10 @@ namespace Game.UIControllers.TBar.Components
 		[SerializeField]
 		private SlotScrollerManager m_SlotScroller;
 
-		private ManageModuleController mOwner;
-
 		public event Item.ItemClicked OnOccupiedSlotClicked;
-
-		public ManageModuleController Owner
-		{
-			get { return mOwner; }
-		}
 
 		public void Init(ManageModuleController owner)
 		{
-			mOwner = owner;
 			Init();
 
 			Item.OnItemClicked -= HandleOnItemClicked;
@@ -36,7 +28,6 @@ namespace Game.UIControllers.TBar.Components
 		{
 			Item.OnItemClicked -= HandleOnItemClicked;
 			OnOccupiedSlotClicked = null;
-			mOwner = null;
 			base.OnTaldevexDestroy();
 		}
 
