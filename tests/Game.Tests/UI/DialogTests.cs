@@ -1,8 +1,6 @@
 using Game.UIControllers;
 using Game.UIControllers.Common;
-using Game.UIControllers.Common.MultiStateButton;
 using Lib.Core.Process;
-using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using UnityEngine;
@@ -22,29 +20,7 @@ public class DialogTests : UITest
     public DialogTests()
     {
         UIScene.Build();
-        GameObject popup = UIScene.NewPrefab("GenericPopupDialog");
-        popup.AddComponent<UIPanel>();
-        var controller = popup.AddComponent<GenericPopupDialogController>();
-        GameObject buttons = UIScene.Child(popup, "Buttons");
-        buttons.AddComponent<UITable>();
-        buttons.AddComponent<UIAnchor>();
-        buttons.AddComponent<UIStretch>();
-        controller.ButtonContainer = buttons;
-        controller.HeaderLabel = UIScene.Child(popup, "Header").AddComponent<UILabel>();
-        GameObject content = UIScene.Child(popup, "Content");
-        content.AddComponent<UILabel>();
-        controller.ContentLabel = content.AddComponent<ContextLabelComponent>();
-        UIScene.Register("UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", popup);
-
-        GameObject button = UIScene.NewPrefab("GenericBlueButton");
-        var simple = button.AddComponent<SimpleButton>();
-        GameObject label = UIScene.Child(button, "Label");
-        label.AddComponent<UILabel>();
-        simple.LabelComponent = label.AddComponent<ContextLabelComponent>();
-        simple.PathComponent = button.AddComponent<ContextPathComponent>();
-        simple.Button = UIScene.Child(button, "Button").AddComponent<MultiStateButton>();
-        UIScene.Set(simple.Button, "StateObjects", new MultiStateButton.StateObject[0]);
-        UIScene.Register("UIAssets/Prefabs/GenericComponents/GenericBlueButton.prefab", button);
+        UIScene.Popups();
 
         Context.Root["s.ok"] = "ok";
         Context.Root["s.yes"] = "yes";
@@ -54,12 +30,6 @@ public class DialogTests : UITest
     private Call<GameObject> Answer()
     {
         return Call<GameObject>.Make(go => mPressed.Add(go.name));
-    }
-
-    private static GenericPopupDialogController[] Open()
-    {
-        UIScene.Frames(3);
-        return GameEventManager.Inst.GetUILayer("WarningDialogs").GetComponentsInChildren<GenericPopupDialogController>();
     }
 
     private static string Label(SimpleButton button)
@@ -78,7 +48,7 @@ public class DialogTests : UITest
 
         GameEventManager.Inst.AddPopupDialog("buac", "/dialog.messagebox.buac", Answer());
 
-        GenericPopupDialogController popup = Assert.Single(Open());
+        GenericPopupDialogController popup = Assert.Single(UIScene.Open());
         Assert.Equal("In combat", popup.HeaderLabel.text);
         Assert.Equal("Your base is under attack", popup.ContentLabel.GetComponent<UILabel>().text);
         SimpleButton ok = Assert.Single(popup.GetComponentsInChildren<SimpleButton>());
@@ -86,7 +56,7 @@ public class DialogTests : UITest
 
         UIEventListener.Get(ok.Button.gameObject).onClick(ok.Button.gameObject);
         Assert.Equal(new[] { "ok" }, mPressed);
-        Assert.Empty(Open());
+        Assert.Empty(UIScene.Open());
         Assert.Null(UIManager.Inst.GetDialogPackageWithTag("GenericPopup_buac"));
     }
 
@@ -101,18 +71,18 @@ public class DialogTests : UITest
         GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Really?", buttons, Answer(), true, false); // the first commit's form
         GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Again?", buttons, Answer(), true);
 
-        GenericPopupDialogController popup = Assert.Single(Open()); // one per tag
+        GenericPopupDialogController popup = Assert.Single(UIScene.Open()); // one per tag
         Assert.Equal(new[] { "YES", "NO" }, popup.GetComponentsInChildren<SimpleButton>().Select(Label));
 
         UIManager.Inst.CloseCurrentVisibleFullscreenDialog();
         Assert.Equal(new[] { "no" }, mPressed);
-        Assert.Empty(Open());
+        Assert.Empty(UIScene.Open());
 
         // Not dismissable: the back button leaves it open.
         GameEventManager.Inst.AddPopupDialog("stay", "Wait", "Loading", buttons, Answer());
-        Assert.Single(Open());
+        Assert.Single(UIScene.Open());
         UIManager.Inst.CloseCurrentVisibleFullscreenDialog();
-        Assert.Single(Open());
+        Assert.Single(UIScene.Open());
         Assert.Equal(new[] { "no" }, mPressed);
     }
 }
