@@ -24,13 +24,13 @@ public class RateGameTests : UITest
         Game.Inst.LoadingScreen.Disable();
 
         Scheduler.Inst.Update(0.1f); // too soon after the loading screen and the last battle
-        Assert.Empty(UIScene.Open("PrimaryDialogs"));
+        Assert.Empty(UIScene.Open());
         UIScene.Later(31f);
         Scheduler.Inst.Update(0.1f);
         Assert.Equal("c 70 r,R1", s.Read<GPBaseMessage>(GPActions.GP_SEND_BASE_MESSAGE).msg);
 
-        UIScene.Press(Assert.Single(UIScene.Open("PrimaryDialogs")), "nothanks");
+        UIScene.Press(Assert.Single(UIScene.Open()), "nothanks");
         Assert.Equal("c 70 c", s.Read<GPBaseMessage>(GPActions.GP_SEND_BASE_MESSAGE).msg);
-        Assert.Empty(UIScene.Open("PrimaryDialogs"));
+        Assert.Empty(UIScene.Open());
     }
 }
