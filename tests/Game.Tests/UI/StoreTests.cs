@@ -6,6 +6,7 @@ using Game.Tests.Comms;
 using Game.UIControllers;
 using Game.UIControllers.CoinStore;
 using Game.UIControllers.Common;
+using Game.UIControllers.StoreDialog.Components.ResourcesProtection;
 using Game.UIControllers.TimedSales;
 using Lib.Engine.Components;
 using Lib.Core.Utils;
@@ -120,5 +121,39 @@ public class StoreTests : UITest
         UIScene.Frames(2);
         Assert.True(sale.IsPurchased);
         Assert.Null(UIManager.Inst.GetDialogPackageWithTag("ShipPackPopup"));
+    }
+
+    /// <summary>
+    /// The store's resources tab asks for the store; once the server has sent it, an item's buy
+    /// button (its coin price under the spend-warning threshold) purchases it.
+    /// </summary>
+    [Fact]
+    public void ResourcesTabLoadsTheStoreAndItsButtonBuysAnItem()
+    {
+        using var s = new GatewaySession();
+        UIScene.BuildRoot(s);
+        Context.Root["objects.Store.tag"] = "Store";
+        Context.Root["objects.Ore500.resource"] = "Ore";
+        UIScene.Base("t,95,Store");
+        Context item = Context.Root.Get("instances.base.95.obj.Ore500");
+        item["id"] = 3;
+        item["cost"] = -50;
+
+        GameObject tab = UIScene.Child(GameEventManager.Inst.GetUILayer("PrimaryDialogs"), "ResourcesTab");
+        var content = tab.AddComponent<ResourcesTabContent>();
+        content.mContextPath = tab.AddComponent<ContextPathComponent>();
+        content.mContent = UIScene.Child(tab, "Content");
+        content.mLoadingSprite = UIScene.Child(tab, "Loading");
+        var button = UIScene.Child(content.mContent, "Ore500").AddComponent<PurchaseStoreButton>();
+        button.mContextPath = button.gameObject.AddComponent<ContextPathComponent>();
+        button.mContextPath.Path = "/instances.base.95.obj.Ore500";
+        UIScene.Frames(1); // the tab starts
+        Assert.Equal("s", BaseRequest(s));
+
+        UIScene.Base("v,95,s");
+        Assert.Equal(">!/objects.Ore", item.GetRawValue("resourceType"));
+
+        button.OnPurchaseClick();
+        Assert.Equal("c 95 p,3", BaseRequest(s));
     }
 }
