@@ -20,19 +20,6 @@ namespace Game.Tests.UI;
 /// </summary>
 public class ItemMarketTests : UITest
 {
-    /// <summary>A dynamic table over a clipping panel, with its row prefab.</summary>
-    private static DynamicTaldevexTableComponent Table(GameObject parent, GameObject row)
-    {
-        GameObject panel = UIScene.Child(parent, "Panel");
-        panel.AddComponent<UIScrollView>();
-        GameObject go = UIScene.Child(panel, "Table");
-        go.AddComponent<UIWidget>();
-        var table = go.AddComponent<DynamicTaldevexTableComponent>();
-        UIScene.Set(table, "m_Panel", panel.AddComponent<UIPanel>());
-        UIScene.Set(table, "m_TableItemPrefab", row);
-        return table;
-    }
-
     [Fact]
     public void MarketListsACategoryAndConfirmsAPackPastTheLimit()
     {
@@ -50,7 +37,7 @@ public class ItemMarketTests : UITest
         row.AddComponent<ItemMarketDialogItemController>();
         GameObject market = UIScene.NewPrefab("ItemMarket");
         var dialog = market.AddComponent<ItemMarketDialogController>();
-        UIScene.Set(dialog, "m_ItemTable", Table(market, row));
+        UIScene.Set(dialog, "m_ItemTable", UIScene.Table(market, row));
         UIScene.Set(dialog, "m_LoadingElements", UIScene.Child(market, "Loading"));
         GameObject back = UIScene.Child(market, "Back");
         UIScene.Set(back.AddComponent<MultiStateButton>(), "StateObjects", new MultiStateButton.StateObject[0]);
@@ -58,7 +45,7 @@ public class ItemMarketTests : UITest
         UIScene.Register("GameAssets/UI/Prefabs/Desktop/ItemMarketV2/ItemMarket-Dialog.prefab", market);
 
         GameObject confirm = UIScene.NewPrefab("Confirm");
-        UIScene.Set(confirm.AddComponent<ItemMarketConfirmationPopup>(), "m_Table", Table(confirm, row));
+        UIScene.Set(confirm.AddComponent<ItemMarketConfirmationPopup>(), "m_Table", UIScene.Table(confirm, row));
         UIScene.Register("UIAssets/Prefabs/ItemMarket/ItemMarketPurchaseConfirmation.prefab", confirm);
 
         UIManager.Inst.QueueDialog(new ItemMarketInitData { MarketLink = "ships", ShowProprietor = false });
