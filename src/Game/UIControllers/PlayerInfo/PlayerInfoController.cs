@@ -435,12 +435,15 @@ namespace Game.UIControllers.PlayerInfo
             // conversation is a hint that the conversation list may be full.
             if (PrivateConversation.MakeId(mPlayerId) == id)
             {
+                // The call holds the player's id, not this popup, which Close disposes before the
+                // messaging dialog loads; a call on a disposed target is dropped.
+                string playerId = mPlayerInfoContext["playerId"].ToString();
                 Close();
                 Singleton<UIManager>.Inst.QueueDialog("Messaging", "GameAssets/UI/Prefabs/Desktop/Messaging/Messaging.prefab",
                                         Call<UnityEngine.GameObject>.Make((UnityEngine.GameObject g) =>
                                             {
                                                 MessagingDialogController mdc = g.GetComponent<MessagingDialogController>();
-                                                mdc.Init(mPlayerInfoContext["playerId"].ToString());
+                                                mdc.Init(playerId);
                                             }),
                                         50,
                                         1);
