@@ -1,8 +1,12 @@
 using com.belvora.net.proto;
+using Game.Controllers;
+using Game.Controllers.Managers;
+using Game.Entity;
 using Game.Tests.Comms;
 using Game.UIControllers;
 using Game.UIControllers.Bookmarks;
 using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.ContextMenu;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
@@ -10,8 +14,13 @@ using UnityEngine;
 
 namespace Game.Tests.UI;
 
-/// <summary>The bookmarks dialog lists the player's bookmarks; a row's delete button removes one at the server.</summary>
-public class BookmarkTests : UITest
+/// <summary>
+/// The sector map's bookmarks and warp: the bookmarks dialog lists the player's bookmarks and a
+/// row's delete button removes one at the server; on the home planet's map, the context menu's
+/// warp sends the selected fleet, still docked, out of the base with a warp order to the menu's
+/// point.
+/// </summary>
+public class SectorMapTests : UITest
 {
     [Fact]
     public void BookmarksDialogListsBookmarksAndDeletesOne()
@@ -50,5 +59,31 @@ public class BookmarkTests : UITest
         Assert.Equal("c 61 r", s.Read<GPBaseMessage>(GPActions.GP_SEND_BASE_MESSAGE).msg);
         UIScene.Frames(2);
         Assert.Equal("/instances.base.62", Assert.Single(Rows()).Data);
+    }
+
+
+    [Fact]
+    public void WarpOnTheHomePlanetLaunchesTheSelectedFleetWithAWarpOrder()
+    {
+        using var s = new GatewaySession();
+        UIScene.BuildRoot(s);
+        Context.Root["objects.Fleet.tag"] = "Fleet";
+        Context.Root["objects.Scout.tag"] = "Hull";
+        UIScene.Base("t,20,Fleet");
+        UIScene.Base("t,21,Scout");
+        UIScene.Base("e,20,0,21");
+        UIScene.Base("f,20,mass,50"); // the fleet's weight, within what the repair yard takes,
+        Context.Root["objects.RY.tag"] = "RepairYard";
+        UIScene.Base("t,30,RY");
+        UIScene.Base("i,30,maxFleetMass,100");
+        UIScene.Base("i,20,launch,1"); // and the server's leave to launch
+        UIScene.Base("mid,1001,10,10,100,100,Earth;x");
+        FleetManager.Inst.SelectFleet("20"); // the fleet tab selects it
+
+        MetaConnectionHandle map = RootView.Inst.ConnectMeta(1001, MetaConnectionType.Spectator);
+        var view = new PlanetView(map, null, default); // the planet's map view, as it stands over the map's controller
+        UIScene.Set(view, "mController", map.Controller);
+        view.OnContextMenuClick(null, ContextMenuController.ContextButton.Warp);
+        Assert.Equal("ry lf,20,w,0,0", UIScene.Sent(s, "ry "));
     }
 }
