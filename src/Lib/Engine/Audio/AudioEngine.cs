@@ -172,15 +172,15 @@ namespace Lib.Engine.Audio
             cc.MinimumEventRepeatTime = 0.05f;
         }
 
-        /// <summary>
-        /// Always returns a SoundInitParams; IsValid stays false when the library is not loaded,
-        /// the bank or event is missing, or the picked event is named "SILENT", so Play ignores it.
-        /// </summary>
         public SoundInitParams GetSoundFromBankName(string bankName)
         {
             return GetSoundFromBankName(bankName, (IAudioPropertyProvider)null);
         }
 
+        /// <summary>
+        /// Always returns a SoundInitParams; IsValid stays false when the library is not loaded,
+        /// the bank or event is missing, or the picked event is named "SILENT", so Play ignores it.
+        /// </summary>
         public SoundInitParams GetSoundFromBankName(string bankName, IAudioPropertyProvider iapp)
         {
             SoundInitParams sip = new SoundInitParams();
