@@ -140,7 +140,6 @@ namespace Lib.Engine.Event
 			SelectBegin = 4,
 			SelectEnd = 5,
 			Select = 6,
-			SecAltSec = 7,
 			GoBack = 8,
 			AltSelect = 9,
 			CtrlSelect = 10,
