@@ -22,7 +22,7 @@ namespace Lib.Engine.Entity
 	/// <summary>
 	/// A node of the entity tree that the EntityManager's root holds. Each entity has a position
 	/// relative to its parent, an area around its hot spot, options, a depth, and optionally the
-	/// path of the context it shows. The tree is hit tested from the front (the last child) to the
+	/// path of the context it shows. The tree is hit tested from the front (the first child) to the
 	/// back, and updated once a frame from the layers that Gfx holds.
 	///
 	/// @see Root, Layer, Visual
