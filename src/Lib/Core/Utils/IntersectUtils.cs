@@ -551,13 +551,18 @@ namespace Lib.Core.Utils
             if( !CircleIntersectArc( targetx, targety, targetRad, arc ) )
                 return 2.0f;
 
-            bool snapped = arc.cosa > -0.999f && arc.dirx * fireDir.x + arc.diry * fireDir.y < arc.cosa;
-            float fireCos = FixFireDir( arc, ref fireDir );
+            float fireCos = FixFireDir( arc, fireDir );
             if( fireCos < -1.5f )
                 return 2.0f;
 
-            if( snapped )
+            if( arc.cosa > -0.999f && arc.dirx * fireDir.x + arc.diry * fireDir.y < arc.cosa )
             {
+                // Same choice as FixFireDir: the edge closer in angle.
+                float l1 = arc.leftEdgeX * fireDir.x + arc.leftEdgeY * fireDir.y;
+                float l2 = arc.rightEdgeX * fireDir.x + arc.rightEdgeY * fireDir.y;
+                fireDir.x = l1 > l2 ? arc.leftEdgeX : arc.rightEdgeX;
+                fireDir.y = l1 > l2 ? arc.leftEdgeY : arc.rightEdgeY;
+
                 // The edge ray from min to max range (plus the owner's size) must reach the target.
                 float startx = arc.x + fireDir.x * arc.minRange;
                 float starty = arc.y + fireDir.y * arc.minRange;
@@ -570,9 +575,10 @@ namespace Lib.Core.Utils
 
         /// <summary>
         /// Cosine between arc.dir and fireDir. A direction outside the cone is first snapped to the
-        /// nearer edge, and -2 is returned if even that edge falls outside. fireDir is left snapped.
+        /// nearer edge, and -2 is returned if even that edge falls outside. The snapped vector is a
+        /// local copy; only the cosine is returned.
         /// </summary>
-        static float FixFireDir( Game.Utils.FireArc fireArc, ref Vector2 fireDir )
+        static float FixFireDir( Game.Utils.FireArc fireArc, Vector2 fireDir )
         {
             float fireCos = fireArc.dirx * fireDir.x + fireArc.diry * fireDir.y;
             // A cosa at or below -0.999 admits every direction, so no snapping is done.
