@@ -9,12 +9,6 @@ public struct Line3
 {
     public Vector3 Center;
     public Vector3 Direction;
-
-    public Line3(Vector3 center, Vector3 direction)
-    {
-        Center = center;
-        Direction = direction;
-    }
 }
 
 /// <summary>
@@ -25,13 +19,6 @@ public struct Circle3
     public Vector3 Center;
     public Vector3 Normal;
     public float Radius;
-
-    public Circle3(Vector3 center, Vector3 normal, float radius)
-    {
-        Center = center;
-        Normal = normal;
-        Radius = radius;
-    }
 }
 
 /// <summary>
@@ -46,11 +33,6 @@ public struct Sphere3
     {
         Center = center;
         Radius = radius;
-    }
-
-    public bool Contains(Vector3 point)
-    {
-        return (point - Center).sqrMagnitude <= Radius * Radius;
     }
 }
 }

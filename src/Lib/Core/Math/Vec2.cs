@@ -38,11 +38,6 @@ namespace Lib.Core.Math
 			return new Vector2(X, Y);
 		}
 
-		public static Vec2 operator +(Vec2 a, Vec2 b)
-		{
-			return new Vec2(a.X + b.X, a.Y + b.Y);
-		}
-
 		public static Vec2 operator -(Vec2 a, Vec2 b)
 		{
 			return new Vec2(a.X - b.X, a.Y - b.Y);

@@ -69,11 +69,6 @@ namespace Lib.Core.Process
             return new DelegateCall(f, () => f(a, b, c, d));
         }
 
-        public static Call Make<A,B,C,D,E>(Delegate<A,B,C,D,E> f, A a, B b, C c, D d, E e)
-        {
-            return new DelegateCall(f, () => f(a, b, c, d, e));
-        }
-
         public static Call Make<A,B,C,D,E,F>(Delegate<A,B,C,D,E,F> f, A a, B b, C c, D d, E e, F g)
         {
             return new DelegateCall(f, () => f(a, b, c, d, e, g));

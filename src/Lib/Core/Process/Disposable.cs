@@ -42,11 +42,6 @@ namespace Lib.Core.Process
             return !IsNullOrDisposed(obj);
         }
 
-        public static bool IsAlive(TaldevexBehaviour obj)
-        {
-            return !IsNullOrDisposed(obj);
-        }
-
         /// <summary>
         /// Disposes obj if it is set and clears the reference, so a second call does nothing.
         /// </summary>
@@ -164,11 +159,6 @@ namespace Lib.Core.Process
         }
 
         public static bool IsAlive(this Disposable obj)
-        {
-            return Disposable.IsAlive(obj);
-        }
-
-        public static bool IsAlive(this TaldevexBehaviour obj)
         {
             return Disposable.IsAlive(obj);
         }
