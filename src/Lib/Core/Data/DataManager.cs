@@ -1828,10 +1828,8 @@ namespace Lib.Core.Data
             }
 
             request.www = null;
-            // Both assignments write request.isManifest; the second overwrites the first, so only
-            // the preload file name ends up with isManifest set here.
             request.isManifest = url == BUNDLE_MANIFEST_FILE || url == BundleManifest.ManifestFileName;
-            request.isManifest = url == PRELOAD_BUNDLE_FILE;
+            request.isPreloadBundle = url == PRELOAD_BUNDLE_FILE;
             request.crc = crc;
             request.hash = hash;
             request.useHash = useHash;
