@@ -542,10 +542,6 @@ namespace Game.Entity {
         }
 
         /// <summary>
-        /// Enumerates the stats with the given name on every object in the entire context tree.
-        /// Useful in debugging to see what sources are contributing to the stat in question.
-        /// </summary>
-        /// <summary>
         /// The objects of type T held by every live controller: the base, the alliance, the
         /// friends list, the battle, the current view's controller and each open map.
         /// </summary>
@@ -567,6 +563,10 @@ namespace Game.Entity {
             }
         }
 
+        /// <summary>
+        /// Enumerates the stats with the given name on every object in the entire context tree.
+        /// Useful in debugging to see what sources are contributing to the stat in question.
+        /// </summary>
         public IEnumerable<string> GetStats(string statName) {
             // Lazy: each controller type is scanned only as the caller enumerates, and results are
             // listed as "<context path>.<stat name>".
