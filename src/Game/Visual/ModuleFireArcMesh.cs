@@ -5,7 +5,6 @@ using Lib.Engine.Graphics;
 using Lib.Engine.Params;
 using UnityEngine;
 using Lib.Core.Logging;
-using Game.Params.UI;
 
 namespace Game.Visual
 {
