@@ -43,11 +43,7 @@ namespace Game.Controllers
 			get { return mReplayStream != null ? mReplayStream.ReplayId : string.Empty; }
 		}
 
-		public bool IsPaused { get { return mPaused; } }
-
 		public bool IsFinished { get { return mFinished; } }
-
-		public float Speed { get { return mSpeed; } }
 
 		public override void Dispose()
 		{

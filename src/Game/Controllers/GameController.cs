@@ -22,14 +22,6 @@ namespace Game.Controllers
 		/// </summary>
 		public sealed class ObjectList<T> : List<T>
 		{
-			public ObjectList()
-			{
-			}
-
-			public ObjectList(IEnumerable<T> items) : base(items)
-			{
-			}
-
 			/// <summary>
 			/// The count, under the name arrays use.
 			/// </summary>
@@ -269,11 +261,6 @@ namespace Game.Controllers
 				return null;
 			}
 			return obj as T;
-		}
-
-		public T FindObj<T>(int id) where T : class
-		{
-			return FindObj<T>(id.ToString());
 		}
 
 		public T FindObj<T>(Predicate<T> match) where T : class

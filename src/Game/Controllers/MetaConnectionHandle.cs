@@ -34,16 +34,6 @@ namespace Game.Controllers
 			mOnDisposed = onDisposed;
 		}
 
-		public int MapId
-		{
-			get { return mMapId; }
-		}
-
-		public MetaConnectionType ConnectionType
-		{
-			get { return mConnectionType; }
-		}
-
 		/// <summary>
 		/// The map's controller; null once the handle is disposed.
 		/// </summary>

@@ -20,18 +20,13 @@ namespace Game.Controllers.Base
 		private static readonly Logger log = Log.GetLoggerForClass(typeof(BaseQueueAgent));
 
 		public const string CTA_UPGRADE = "upgrade";
-		public const string QUEUE_BUILD = "build";
-		public const string QUEUE_REPAIR = "repair";
-		public const string QUEUE_CRAFT = "craft";
-		public const string QUEUE_EDIT = "edit";
-		public const string QUEUE_SHIP_CONSTRUCTION = "shipconstruction";
 		public const string QUEUE_RESEARCH_PREFIX = "research_";
 		public const string NONE = "none";
 
 		private static readonly string[] QUEUES = new string[]
 		{
-			QUEUE_BUILD, QUEUE_RESEARCH_PREFIX + "TAL", QUEUE_RESEARCH_PREFIX + "NAL", QUEUE_RESEARCH_PREFIX + "WEL",
-			QUEUE_SHIP_CONSTRUCTION, QUEUE_REPAIR, QUEUE_CRAFT, QUEUE_EDIT
+			BaseController.BUILD_QUEUE_BUILD, BaseController.BUILD_QUEUE_RESEARCH_TAL, BaseController.BUILD_QUEUE_RESEARCH_NAL, BaseController.BUILD_QUEUE_RESEARCH_WEL,
+			BaseController.BUILD_QUEUE_SHIP_CONSTRUCTION, BaseController.BUILD_QUEUE_REPAIR, BaseController.BUILD_QUEUE_CRAFTING, BaseController.BUILD_QUEUE_EDIT
 		};
 
 		private BaseController mBase;
@@ -131,7 +126,7 @@ namespace Game.Controllers.Base
 			}
 			if (queue == CTA_UPGRADE)
 			{
-				ModuleController building = mBase.GetCurrentBuildingModule(QUEUE_BUILD);
+				ModuleController building = mBase.GetCurrentBuildingModule(BaseController.BUILD_QUEUE_BUILD);
 				return building != null && building.GetCurrentStateTag() == CTA_UPGRADE ? building : null;
 			}
 			ModuleController module = mBase.GetCurrentBuildingModule(queue);
@@ -168,15 +163,15 @@ namespace Game.Controllers.Base
 		{
 			switch (queue)
 			{
-				case QUEUE_BUILD:
+				case BaseController.BUILD_QUEUE_BUILD:
 				case CTA_UPGRADE:
 					return GetFirstModuleWithTag(BaseController.TAG_OUTPOST) != null;
-				case QUEUE_CRAFT:
+				case BaseController.BUILD_QUEUE_CRAFTING:
 					return GetFirstModuleWithTag(BaseController.TAG_WORKSHOP) != null;
-				case QUEUE_SHIP_CONSTRUCTION:
-				case QUEUE_EDIT:
+				case BaseController.BUILD_QUEUE_SHIP_CONSTRUCTION:
+				case BaseController.BUILD_QUEUE_EDIT:
 					return GetFirstModuleWithTag(BaseController.TAG_SHIPFACTORY) != null;
-				case QUEUE_REPAIR:
+				case BaseController.BUILD_QUEUE_REPAIR:
 					return GetFirstModuleWithTag(BaseController.TAG_REPAIRYARD) != null;
 				default:
 					return queue.StartsWith(QUEUE_RESEARCH_PREFIX)
@@ -189,7 +184,7 @@ namespace Game.Controllers.Base
 		/// </summary>
 		public bool IsShipRepairQueue(string path)
 		{
-			return !string.IsNullOrEmpty(path) && (path == QUEUE_REPAIR || path.EndsWith("." + QUEUE_REPAIR));
+			return !string.IsNullOrEmpty(path) && (path == BaseController.BUILD_QUEUE_REPAIR || path.EndsWith("." + BaseController.BUILD_QUEUE_REPAIR));
 		}
 
 		/// <summary>

@@ -53,7 +53,6 @@ namespace Game.Controllers.Base
 		/// </summary>
 		public event Action<string> OnShipUpgraded;
 		public event Action<EquipedComponent> OnNewComponentEquiped;
-		public event Action<EquipedComponent, EquipedComponent> OnEquipmentChange;
 		public event Action<string> OnEquipDenied;
 
 		public bool IsShield { get { return false; } }
@@ -103,11 +102,6 @@ namespace Game.Controllers.Base
 		public bool IsAvailableShip
 		{
 			get { return !mIsHull && !mIsConstructing && !IsDisposed; }
-		}
-
-		public bool IsHull
-		{
-			get { return mIsHull; }
 		}
 
 		/// <summary>
@@ -413,18 +407,6 @@ namespace Game.Controllers.Base
 			return mComponentTally;
 		}
 
-		public IComponentController GetComponentInSlot(string slotId)
-		{
-			for (int i = 0; i < mEquipedComponents.Count; ++i)
-			{
-				if (mEquipedComponents[i].SlotId == slotId)
-				{
-					return mEquipedComponents[i].Component;
-				}
-			}
-			return null;
-		}
-
 		/// <summary>
 		/// Fits the component into the slot, replacing what was there.
 		/// </summary>
@@ -437,10 +419,6 @@ namespace Game.Controllers.Base
 			if (index >= 0)
 			{
 				EquipedComponent old = mEquipedComponents[index];
-				if (OnEquipmentChange != null)
-				{
-					OnEquipmentChange(old, equipped);
-				}
 				if (old.Component != null && old.Component != component)
 				{
 					old.Component.OnUnequippedFrom(this, slotId);

@@ -18,11 +18,6 @@ namespace Game.Controllers.Base
 
 		private ProgressProcess mSuspendProcess;
 
-		public bool IsSuspended
-		{
-			get { return mSuspendProcess != null; }
-		}
-
 		public override void Init(BaseController controller, string context, bool isPlacement)
 		{
 			base.Init(controller, context, isPlacement);

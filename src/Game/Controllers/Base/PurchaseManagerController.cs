@@ -26,9 +26,7 @@ namespace Game.Controllers.Base
 		/// </summary>
 		public static class NotificationType
 		{
-			public const NOTIF_TYPE None = NOTIF_TYPE.NONE;
 			public const NOTIF_TYPE Closable = NOTIF_TYPE.CLOSABLE;
-			public const NOTIF_TYPE Persistent = NOTIF_TYPE.PERSISTENT;
 		}
 
 		public const string PROPERTY_NOTIF_TYPE = "notifType";

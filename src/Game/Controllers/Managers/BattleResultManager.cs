@@ -27,16 +27,10 @@ namespace Game.Controllers.Managers
 		private Dictionary<string, PendingReport> mPendingReports = new Dictionary<string, PendingReport>();
 		private int mNextRequestId;
 
-		/// <summary>
-		/// Raised when a result's core data arrives or a result is added or removed.
-		/// </summary>
-		public event Action OnBattleResultsChanged;
-
 		public override void Dispose()
 		{
 			mResults.Clear();
 			mPendingReports.Clear();
-			OnBattleResultsChanged = null;
 			base.Dispose();
 		}
 
@@ -45,7 +39,6 @@ namespace Game.Controllers.Managers
 			if (controller != null && !mResults.Contains(controller))
 			{
 				mResults.Add(controller);
-				BattleResultDataChanged();
 			}
 		}
 
@@ -68,16 +61,15 @@ namespace Game.Controllers.Managers
 				{
 					mPendingReports.Remove(dropped[i]);
 				}
-				BattleResultDataChanged();
 			}
 		}
 
+		/// <summary>
+		/// Nothing here listens for a result's change: the rivalry questions read the results when
+		/// they are asked.
+		/// </summary>
 		public void BattleResultDataChanged()
 		{
-			if (OnBattleResultsChanged != null)
-			{
-				OnBattleResultsChanged();
-			}
 		}
 
 		/// <summary>

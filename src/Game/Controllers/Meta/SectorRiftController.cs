@@ -17,11 +17,6 @@ namespace Game.Controllers.Meta
 		public event Action OnSpawnEnd;
 		public event Action OnSpawn;
 
-		public bool IsSpawning
-		{
-			get { return mSpawning; }
-		}
-
 		public override void Dispose()
 		{
 			OnSpawnStart = null;
