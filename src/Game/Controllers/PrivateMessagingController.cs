@@ -91,9 +91,8 @@ namespace Game.Controllers
         {
             get
             {
-                // Compares the conversation count with mMessagesLimit, not mConvoLimit, and only
-                // equality counts as full.
-                return mMessagesLimit == Conversations.Count;
+                // Only equality counts as full.
+                return mConvoLimit == Conversations.Count;
             }
         }
 

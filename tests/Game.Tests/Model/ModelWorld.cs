@@ -1,3 +1,4 @@
+using Game.Comms.Base;
 using Game.Entity;
 using Game.Utils;
 using Lib.Core.Utils;
@@ -12,14 +13,14 @@ namespace Game.Tests.Model;
 /// </summary>
 static class ModelWorld
 {
-    public static void StartModel()
+    public static void StartModel(BaseGatewayConnection baseComms = null)
     {
         Singleton<Scheduler>.RecreateSingleton();
         Singleton<CostModifier>.RecreateSingleton();
         // The last test's objects are disposed before the tree is renewed, so they write into the old one.
         Singleton<RootView>.RecreateSingleton();
         Context.Init();
-        RootView.Inst.Init(null, null, null, null, null, null, new GameState(), null);
+        RootView.Inst.Init(null, null, null, null, baseComms, null, new GameState(), null);
         // RootView.OnDataReady without the requests it sends (no gateway here).
         RootView.Inst.BaseControl.OnDataReady();
         RootView.Inst.AllianceControl.Init();
