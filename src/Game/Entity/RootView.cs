@@ -915,10 +915,10 @@ namespace Game.Entity
 		/// </summary>
 		public void OnCommonViewReady()
 		{
-			// Only a requested Base view is handled here. For combat, meta or other view types it
+			// Only a current Base view is handled here. For combat, meta or other view types it
 			// returns without touching the first-load flag, so the one-time setup below waits for
 			// the first base view.
-			if (mRequestedViewType != ViewType.Base) return;
+			if (mCurrentViewType != ViewType.Base) return;
 
 			// This block runs once per session, on the first base view. Timed sales are checked
 			// only when the tutorial is inactive. Notifications and the what's-new feed are built
@@ -945,7 +945,7 @@ namespace Game.Entity
 			}
 			
 			// Set after the one-time block so it cannot run twice. It is only reached when the
-			// requested view is Base.
+			// current view is Base.
 			mFirstCommonViewLoaded = true;
 		}
 
