@@ -1,5 +1,6 @@
 // Stands in for the Unity engine: UnityEngine.WWW, a real HTTP request (HttpClient) that runs in
 // the background; a coroutine can yield it and goes on once it is done. file:// URLs read local files.
+// A download that is a zip archive holds an asset bundle (see AssetBundle).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +22,8 @@ namespace UnityEngine
 		private long mExpected = -1;
 		private long mReceived;
 		private bool mDisposed;
+		private AssetBundle mBundle;
+		private bool mBundleRead;
 
 		public WWW(string url) : this(url, (byte[])null, null)
 		{
@@ -155,8 +158,20 @@ namespace UnityEngine
 		/// <summary>A blank placeholder texture of the downloaded image's size; nothing is drawn.</summary>
 		public Texture2D textureNonReadable { get { return mDone ? Texture2D.Placeholder(mBytes) : null; } }
 
-		/// <summary>Engine asset bundles can't be read here, so a download never holds one.</summary>
-		public AssetBundle assetBundle { get { return null; } }
+		/// <summary>The bundle that the download holds as a zip archive (read once), or null if it holds none.</summary>
+		public AssetBundle assetBundle
+		{
+			get
+			{
+				if (!mDone) return null;
+				if (!mBundleRead)
+				{
+					mBundle = AssetBundle.FromBytes(mBytes, Path.GetFileName(new Uri(mUrl).AbsolutePath));
+					mBundleRead = true;
+				}
+				return mBundle;
+			}
+		}
 
 		public void Dispose()
 		{

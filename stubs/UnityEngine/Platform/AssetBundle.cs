@@ -1,35 +1,76 @@
-// Stands in for the Unity engine: asset bundles and their download cache. Bundles are the engine's
-// own binary format, which isn't read here: no file or download yields one. Caching remembers which
-// URL versions LoadFromCacheOrDownload fetched.
+// Stands in for the Unity engine: asset bundles and their download cache. The engine's own bundle
+// format isn't read here; a bundle is a zip archive whose entries are its assets, in entry order.
+// An entry with a texture or sound extension that Resources knows loads as that placeholder, any
+// other as a TextAsset of its bytes; each is named after its file name without extension. Bytes or
+// a file that aren't a zip give no bundle, as the engine gives none for what isn't a bundle.
+// Caching remembers which URL versions LoadFromCacheOrDownload fetched.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 
 namespace UnityEngine
 {
 	public class AssetBundle : Object
 	{
-		private readonly Dictionary<string, Object> mAssets = new Dictionary<string, Object>();
+		// The entries' full names, lower-cased, and their assets, in entry order.
+		private readonly List<string> mNames = new List<string>();
+		private readonly List<Object> mAssets = new List<Object>();
 
 		private AssetBundle()
 		{
 		}
 
-		/// <summary>Null: engine bundle files can't be read here.</summary>
+		/// <summary>The bundle in the zip file at path, or null if there is none.</summary>
 		public static AssetBundle LoadFromFile(string path)
 		{
-			Debug.LogWarning("AssetBundle.LoadFromFile: engine bundles can't be read here: " + path);
-			return null;
+			if (!File.Exists(path))
+			{
+				Debug.LogError("AssetBundle.LoadFromFile: no such file: " + path);
+				return null;
+			}
+			return FromBytes(File.ReadAllBytes(path), Path.GetFileName(path));
 		}
 
-		public string[] GetAllAssetNames() { return new List<string>(mAssets.Keys).ToArray(); }
+		/// <summary>The bundle that the bytes hold as a zip archive, or null if they aren't one.</summary>
+		internal static AssetBundle FromBytes(byte[] bytes, string name)
+		{
+			AssetBundle bundle = new AssetBundle();
+			bundle.name = name;
+			try
+			{
+				using (ZipArchive zip = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read))
+				{
+					foreach (ZipArchiveEntry entry in zip.Entries)
+					{
+						if (entry.Name.Length == 0) continue;
+						MemoryStream data = new MemoryStream();
+						using (Stream stream = entry.Open()) stream.CopyTo(data);
+						Object asset = Resources.Placeholder(Path.GetExtension(entry.Name), data.ToArray()) ?? new TextAsset(data.ToArray());
+						asset.name = Path.GetFileNameWithoutExtension(entry.Name);
+						bundle.mNames.Add(entry.FullName.ToLowerInvariant());
+						bundle.mAssets.Add(asset);
+					}
+				}
+			}
+			catch (InvalidDataException)
+			{
+				return null;
+			}
+			return bundle;
+		}
 
-		public Object[] LoadAllAssets() { return new List<Object>(mAssets.Values).ToArray(); }
+		public string[] GetAllAssetNames() { return mNames.ToArray(); }
 
+		public Object[] LoadAllAssets() { return mAssets.ToArray(); }
+
+		/// <summary>The asset whose full name, or else whose file name without extension, is name (ignoring case).</summary>
 		public Object LoadAsset(string name)
 		{
-			Object asset;
-			return mAssets.TryGetValue(name, out asset) ? asset : null;
+			int index = mNames.FindIndex(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+			if (index < 0) index = mNames.FindIndex(n => string.Equals(Path.GetFileNameWithoutExtension(n), name, StringComparison.OrdinalIgnoreCase));
+			return index >= 0 ? mAssets[index] : null;
 		}
 
 		public T LoadAsset<T>(string name) where T : Object { return LoadAsset(name) as T; }
@@ -38,8 +79,9 @@ namespace UnityEngine
 		{
 			if (unloadAllLoadedObjects)
 			{
-				foreach (Object asset in mAssets.Values) DestroyImmediate(asset);
+				foreach (Object asset in mAssets) DestroyImmediate(asset);
 			}
+			mNames.Clear();
 			mAssets.Clear();
 		}
 	}

@@ -38,15 +38,25 @@ namespace UnityEngine
 				case ".txt": case ".json": case ".bytes": case ".xml": case ".csv": case ".html": case ".htm": case ".yaml": case ".fnt":
 					asset = new TextAsset(File.ReadAllBytes(file));
 					break;
-				case ".png": case ".jpg": case ".jpeg": case ".tga": case ".gif": case ".psd": case ".bmp":
-					asset = Texture2D.Placeholder(File.ReadAllBytes(file));
-					break;
-				case ".wav": case ".ogg": case ".mp3":
-					asset = AudioClip.FromFile(File.ReadAllBytes(file));
+				default:
+					asset = Placeholder(Path.GetExtension(file), File.ReadAllBytes(file));
 					break;
 			}
 			if (asset != null) asset.name = name;
 			return asset;
+		}
+
+		/// <summary>A blank texture or a sound for an image or sound file's extension; null for any other.</summary>
+		internal static Object Placeholder(string extension, byte[] bytes)
+		{
+			switch (extension.ToLowerInvariant())
+			{
+				case ".png": case ".jpg": case ".jpeg": case ".tga": case ".gif": case ".psd": case ".bmp":
+					return Texture2D.Placeholder(bytes);
+				case ".wav": case ".ogg": case ".mp3":
+					return AudioClip.FromFile(bytes);
+			}
+			return null;
 		}
 
 		/// <summary>Finds root/path.* (any extension), matching names without regard to case.</summary>
