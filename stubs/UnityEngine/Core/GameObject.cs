@@ -20,6 +20,7 @@ namespace UnityEngine
 		private readonly List<Component> mComponents = new List<Component>();
 		private readonly Transform mTransform;
 		private bool mActiveSelf = true;
+		private bool mIsAsset;
 
 		public GameObject() : this("New Game Object")
 		{
@@ -32,6 +33,15 @@ namespace UnityEngine
 			mComponents.Add(mTransform);
 			tag = "Untagged";
 			sAll.Add(this);
+		}
+
+		/// <summary>A prefab asset: outside the scene and never active in the hierarchy, so its behaviours don't wake; Instantiate makes scene copies.</summary>
+		internal static GameObject NewAsset(string name)
+		{
+			GameObject go = new GameObject(name);
+			sAll.Remove(go);
+			go.mIsAsset = true;
+			return go;
 		}
 
 		internal static List<GameObject> All { get { return sAll; } }
@@ -60,7 +70,7 @@ namespace UnityEngine
 		{
 			get
 			{
-				if (!mActiveSelf || IsDestroyed) return false;
+				if (!mActiveSelf || mIsAsset || IsDestroyed) return false;
 				Transform parent = mTransform.parent;
 				return parent == null || parent.gameObject.activeInHierarchy;
 			}

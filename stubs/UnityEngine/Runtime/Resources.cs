@@ -1,6 +1,8 @@
 // Stands in for the Unity engine: UnityEngine.Resources, loading from a folder of this machine
 // (EngineLoop.ResourcesPath). Text files become TextAssets; images and sounds become blank
-// placeholders; prefabs, scenes and other engine assets don't exist here, so those loads return null.
+// placeholders; a .prefab file names a settings component and its fields (see PrefabFile) and becomes
+// a prefab holding it. The engine's own prefabs (views, models), scenes and other engine assets don't
+// exist here, so those loads return null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +39,9 @@ namespace UnityEngine
 			{
 				case ".txt": case ".json": case ".bytes": case ".xml": case ".csv": case ".html": case ".htm": case ".yaml": case ".fnt":
 					asset = new TextAsset(File.ReadAllBytes(file));
+					break;
+				case ".prefab":
+					asset = PrefabFile.Load(file);
 					break;
 				default:
 					asset = Placeholder(Path.GetExtension(file), File.ReadAllBytes(file));
