@@ -1,5 +1,6 @@
 // Stands in for the Unity engine: UnityEngine.GameObject, a node of the scene hierarchy holding
-// components; activation runs Awake/OnEnable/OnDisable on its behaviours like Unity.
+// components; activation runs Awake/OnEnable/OnDisable on its behaviours like Unity. A prefab asset
+// that Resources loads stays outside the scene and never wakes.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
