@@ -1,5 +1,6 @@
 // Stands in for the Unity engine: UnityEngine.GameObject, a node of the scene hierarchy holding
-// components; activation runs Awake/OnEnable/OnDisable on its behaviours like Unity.
+// components; activation runs Awake/OnEnable/OnDisable on its behaviours like Unity. A prefab asset
+// that Resources loads stays outside the scene and never wakes.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -20,6 +21,7 @@ namespace UnityEngine
 		private readonly List<Component> mComponents = new List<Component>();
 		private readonly Transform mTransform;
 		private bool mActiveSelf = true;
+		private bool mIsAsset;
 
 		public GameObject() : this("New Game Object")
 		{
@@ -32,6 +34,15 @@ namespace UnityEngine
 			mComponents.Add(mTransform);
 			tag = "Untagged";
 			sAll.Add(this);
+		}
+
+		/// <summary>A prefab asset: outside the scene and never active in the hierarchy, so its behaviours don't wake; Instantiate makes scene copies.</summary>
+		internal static GameObject NewAsset(string name)
+		{
+			GameObject go = new GameObject(name);
+			sAll.Remove(go);
+			go.mIsAsset = true;
+			return go;
 		}
 
 		internal static List<GameObject> All { get { return sAll; } }
@@ -60,7 +71,7 @@ namespace UnityEngine
 		{
 			get
 			{
-				if (!mActiveSelf || IsDestroyed) return false;
+				if (!mActiveSelf || mIsAsset || IsDestroyed) return false;
 				Transform parent = mTransform.parent;
 				return parent == null || parent.gameObject.activeInHierarchy;
 			}
