@@ -69,11 +69,11 @@ public class ProcessTests
 	{
 		var done = new List<string>();
 		MultiStageCallback a, b;
-		using (var root = MultiStageCallback.Create<string>("MainGameInit", done.Add, "ready"))
+		using (var root = MultiStageCallback.Create<string>("ProcessTestInit", done.Add, "ready"))
 		{
 			a = root.CreateChildCall("OnFxManagerLoaded");
 			b = root.CreateChildCall("OnGameStateLoaded");
-			Assert.Contains(MultiStageCallback.GetDebugInfo(), i => i.RootCallName == "MainGameInit" && i.Children.Length == 3);
+			Assert.Contains(MultiStageCallback.GetDebugInfo(), i => i.RootCallName == "ProcessTestInit" && i.Children.Length == 3);
 		}
 		a.Dispose();
 		Assert.Empty(done);
@@ -83,7 +83,7 @@ public class ProcessTests
 		grandChild.Dispose();
 		grandChild.Dispose();
 		Assert.Equal(new[] { "ready" }, done);
-		Assert.DoesNotContain(MultiStageCallback.GetDebugInfo(), i => i.RootCallName == "MainGameInit");
+		Assert.DoesNotContain(MultiStageCallback.GetDebugInfo(), i => i.RootCallName == "ProcessTestInit");
 	}
 
 	[Fact]
