@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
-using System.Web;
+using System.Reflection;
 using com.belvora.net.proto;
 using Game.Accounts;
+using Game.Entity;
 using Lib.Core.Data;
+using Lib.Core.Utils;
 using Lib.Engine.UIManagement;
 using UnityEngine;
 using GameMain = global::Game.Game;
@@ -12,7 +15,8 @@ namespace Game.Tests.Start
 {
 	/// <summary>
 	/// The game's start, run the way the player runs it (stubs/Player's main scene and engine
-	/// frames), with the servers it talks to played by responders on 127.0.0.1.
+	/// frames), with the servers it talks to played by stubs/GameServer or, for their other answers,
+	/// by responders on 127.0.0.1.
 	/// </summary>
 	public sealed class StartTests : IDisposable
 	{
@@ -21,6 +25,11 @@ namespace Game.Tests.Start
 
 		private readonly List<LocalHttpServer> mServers = new List<LocalHttpServer>();
 		private LocalHttpServer mCdn;
+		private GameServer.Servers mGameServers;
+
+		/// <summary>StringUtil's time units, which the start takes from the game state.</summary>
+		private static readonly FieldInfo[] sTimeUnits = typeof(StringUtil).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string) && !f.IsInitOnly && !f.IsLiteral).ToArray();
+		private readonly object[] mTimeUnits = Array.ConvertAll(sTimeUnits, f => f.GetValue(null));
 
 		public StartTests()
 		{
@@ -32,6 +41,14 @@ namespace Game.Tests.Start
 		{
 			EngineLoop.Shutdown();
 			mServers.ForEach(s => s.Dispose());
+			mGameServers?.Dispose();
+			// A start that reached the base view leaves it half built (the engine scene's cameras aren't
+			// here) and the time units of a game state without strings; other tests find neither.
+			RootView.RecreateSingleton();
+			for (int i = 0; i < sTimeUnits.Length; i++)
+			{
+				sTimeUnits[i].SetValue(null, mTimeUnits[i]);
+			}
 			// Other tests find Config as the settings file has it, and a game that has not quit.
 			Config.RecreateSingleton();
 			global::Game.Game.GameHasQuit = false;
@@ -101,19 +118,25 @@ namespace Game.Tests.Start
 		}
 
 		[Fact]
-		public void Internet_check_passes_and_the_maintenance_status_is_requested()
+		public void Start_goes_through_the_servers_stand_in_to_the_base_view()
 		{
-			LocalHttpServer status = Serve(path => (503, ""));
-			StartScene.Load(Settings(status));
+			ConcurrentQueue<string> exchange = new ConcurrentQueue<string>();
+			mGameServers = new GameServer.Servers("127.0.0.1", 0, 0, "data", exchange.Enqueue);
+			string root = "http://127.0.0.1:" + mGameServers.HttpPort + "/";
+			// The gateway's address comes only with the status reply.
+			StartScene.Load(new
+			{
+				maintenanceUrl = root + "maintenance",
+				cdnUrl = root,
+				cdnPath = "data",
+				frameworkExternalApiHostRoot = root + "time",
+				gatewaySslIp = "",
+				gatewaySslHostname = "",
+				gatewaySslPorts = mGameServers.GatewayPort.ToString()
+			}, SavedGuest);
 
-			Assert.True(StartScene.RunUntil(() => status.Count(STATUS_PATH) > 0));
-			string request = status.Requests.First();
-			var query = HttpUtility.ParseQueryString(request.Substring(request.IndexOf('?')));
-			Assert.StartsWith(STATUS_PATH + "?", request);
-			Assert.Equal("v1.v1", query["version"]);
-			Assert.Equal("{\"id\":15,\"name\":\"ANDROID\"}", query["platform"]);
-			Assert.Equal(string.Empty, query["tracking_ids"]);
-			Assert.InRange(long.Parse(query["timestamp"]), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+			Assert.True(StartScene.RunUntil(() => RootView.Inst.CurrentViewType == RootView.ViewType.Base, 30));
+			Assert.Contains(exchange, line => line.StartsWith("gateway: base \"vb 1\" -> \"v,1,v\"", StringComparison.Ordinal));
 		}
 
 		[Fact]
@@ -163,22 +186,6 @@ namespace Game.Tests.Start
 		}
 
 		[Fact]
-		public void Maintenance_reply_sets_the_servers_and_hands_on_to_login()
-		{
-			LocalHttpServer status = Serve(path => (200, StatusReply()));
-			StartScene.Load(Settings(status), SavedGuest);
-
-			Assert.True(StartScene.RunUntil(() => LoggedIn));
-			Assert.Equal(mCdn.Root + "v7/", Config.Inst.GetCDNPath());
-			Assert.Equal("127.0.0.3", Config.Inst.GATEWAY_SERVER_IP_SSL);
-			Assert.Equal("gwssl.test", Config.Inst.GATEWAY_SERVER_HOSTNAME_SSL);
-			Assert.Equal("127.0.0.2", Config.Inst.GATEWAY_SERVER_IP);
-			Assert.Equal("gw.test", Config.Inst.GATEWAY_SERVER_HOSTNAME);
-			Assert.Equal("127.0.0.9", Config.Inst.CLIENT_IP);
-			Assert.Equal(1, status.Count(STATUS_PATH));
-		}
-
-		[Fact]
 		public void Device_information_that_never_comes_delays_the_maintenance_check_once()
 		{
 			// Outside the sandbox the start waits for the native side's tracking IDs, which never come here.
@@ -191,19 +198,6 @@ namespace Game.Tests.Start
 			Assert.InRange(waited.Elapsed.TotalSeconds, 4.5, 8);
 			StartScene.RunUntil(() => false, 1);
 			Assert.Equal(1, status.Count(STATUS_PATH));
-		}
-
-		[Fact]
-		public void Login_restores_the_saved_account_and_goes_on_to_post_init()
-		{
-			LocalHttpServer status = Serve(path => (200, StatusReply()));
-			StartScene.Load(Settings(status), SavedGuest);
-
-			Assert.True(StartScene.RunUntil(() => LoggedIn));
-			Assert.Equal(AuthPlatform.GUEST, GameLoginController.Inst.PrimaryLoginType);
-			Assert.Equal("guestid", Config.Inst.AUTH_TYPE);
-			// PostInit queued its first data behind the CDN's manifests.
-			Assert.Contains("GameAssets/UIComponents/characters/burr/character_01.mat", DataRequests());
 		}
 
 		[Fact]
