@@ -23,6 +23,16 @@ namespace Player
 			"TutorialSkip", "Tutorial", "Toasts"
 		};
 
+		/// <summary>
+		/// The world's cameras, which the views look up by name (CommonView.SetupRenderAction, Postprocess),
+		/// each with a render action named after it (the game asks Gfx for "Game" and "Debug").
+		/// </summary>
+		private static readonly string[] sWorldCameraNames =
+		{
+			"BackgroundPlanetCamera", "BackgroundCamera", "GameCamera", "_UiFxCamera", "_BackUiFxCamera", "HudCamera",
+			"ForegroundCamera", "DebugCamera", "_ShieldBuildingCamera", "_ShieldShipCamera", "_PostprocessMaskCamera"
+		};
+
 		/// <summary>Builds the scene's objects and activates them; returns the behaviour that starts the game.</summary>
 		public static DelayedGameInit Load()
 		{
@@ -46,6 +56,21 @@ namespace Player
 			Camera worldCamera = mainCamera.AddComponent<Camera>();
 			worldCamera.orthographic = true;
 			worldCamera.cullingMask = ~(1 << UI_LAYER);
+
+			// The world's cameras, under the object that Gfx hides and that holds the render actions'
+			// debug objects. The views set the backgrounds' field of view; the others are orthographic
+			// (ScrollCamera sizes the game camera; the others copy its size or take screen points).
+			GameObject renderActions = NewObject("RenderActions", null, 0);
+			foreach (string name in sWorldCameraNames)
+			{
+				GameObject worldCameraObject = NewObject(name, renderActions, 0);
+				worldCameraObject.AddComponent<Camera>().orthographic = !name.StartsWith("Background", StringComparison.Ordinal);
+				worldCameraObject.AddComponent<Lib.Engine.Graphics.GfxRenderAction>().Name = name.Trim('_').Replace("Camera", "");
+				if (name == "GameCamera")
+				{
+					worldCameraObject.AddComponent<ScrollCamera>();
+				}
+			}
 
 			Game.UILayerPanelData[] layers = new Game.UILayerPanelData[sUILayerNames.Length];
 			for (int i = 0; i < sUILayerNames.Length; i++)
@@ -104,7 +129,7 @@ namespace Player
 			DelayedGameInit delayedInit = gameObject.AddComponent<DelayedGameInit>();
 
 			// The scene is complete: Awake and OnEnable run as each root becomes active.
-			foreach (GameObject root in new[] { uiRoot, mainCamera, audio, clientManager, services, debugging, kochava, entityRoot, disposePool, gameObject })
+			foreach (GameObject root in new[] { uiRoot, mainCamera, renderActions, audio, clientManager, services, debugging, kochava, entityRoot, disposePool, gameObject })
 			{
 				root.SetActive(true);
 			}
