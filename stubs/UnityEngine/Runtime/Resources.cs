@@ -1,5 +1,5 @@
 // Stands in for the Unity engine: UnityEngine.Resources, loading from a folder of this machine
-// (EngineLoop.ResourcesPath). Text files become TextAssets; images and sounds become blank
+// (EngineLoop.ResourcesPath). Text files become TextAssets; images, sounds and materials become blank
 // placeholders; a .prefab file names a settings component and its fields (see PrefabFile) and becomes
 // a prefab holding it. The engine's own prefabs (views, models), scenes and other engine assets don't
 // exist here, so those loads return null.
@@ -51,7 +51,7 @@ namespace UnityEngine
 			return asset;
 		}
 
-		/// <summary>A blank texture or a sound for an image or sound file's extension; null for any other.</summary>
+		/// <summary>A blank texture, sound or material (with a shader that draws nothing) for an image, sound or material file's extension; null for any other.</summary>
 		internal static Object Placeholder(string extension, byte[] bytes)
 		{
 			switch (extension.ToLowerInvariant())
@@ -60,6 +60,8 @@ namespace UnityEngine
 					return Texture2D.Placeholder(bytes);
 				case ".wav": case ".ogg": case ".mp3":
 					return AudioClip.FromFile(bytes);
+				case ".mat":
+					return new Material(Shader.Find("Blank"));
 			}
 			return null;
 		}
