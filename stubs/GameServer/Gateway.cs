@@ -154,8 +154,8 @@ namespace GameServer
 				}
 				else if (message.StartsWith("vb ", StringComparison.Ordinal))
 				{
-					// The base view may be shown.
-					replies = new[] { "v," + playerId + ",v" };
+					// The base view may be shown; a new player's base has no objects, so all its data is sent.
+					replies = new[] { "v," + playerId + ",v", "hs" };
 				}
 				else
 				{

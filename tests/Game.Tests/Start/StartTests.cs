@@ -42,8 +42,8 @@ namespace Game.Tests.Start
 			EngineLoop.Shutdown();
 			mServers.ForEach(s => s.Dispose());
 			mGameServers?.Dispose();
-			// A start that reached the base view leaves it half built (the engine scene's cameras aren't
-			// here) and the time units of a game state without strings; other tests find neither.
+			// A start that reached the base view leaves it behind, and the time units of a game state
+			// without strings; other tests find neither.
 			RootView.RecreateSingleton();
 			for (int i = 0; i < sTimeUnits.Length; i++)
 			{
@@ -136,7 +136,9 @@ namespace Game.Tests.Start
 			}, SavedGuest);
 
 			Assert.True(StartScene.RunUntil(() => RootView.Inst.CurrentViewType == RootView.ViewType.Base, 30));
-			Assert.Contains(exchange, line => line.StartsWith("gateway: base \"vb 1\" -> \"v,1,v\"", StringComparison.Ordinal));
+			Assert.Contains(exchange, line => line.StartsWith("gateway: base \"vb 1\" -> \"v,1,v\", \"hs\"", StringComparison.Ordinal));
+			// The base's data is all there: the view finishes loading and the loading screen goes.
+			Assert.True(StartScene.RunUntil(() => !LoadingScreenShown, 30));
 		}
 
 		[Fact]
