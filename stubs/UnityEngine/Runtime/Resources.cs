@@ -1,6 +1,8 @@
 // Stands in for the Unity engine: UnityEngine.Resources, loading from a folder of this machine
-// (EngineLoop.ResourcesPath). Text files become TextAssets; images and sounds become blank
-// placeholders; prefabs, scenes and other engine assets don't exist here, so those loads return null.
+// (EngineLoop.ResourcesPath). Text files become TextAssets; images, sounds and materials become blank
+// placeholders; a .prefab file names a settings component and its fields (see PrefabFile) and becomes
+// a prefab holding it. The engine's own prefabs (views, models), scenes and other engine assets don't
+// exist here, so those loads return null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,15 +40,30 @@ namespace UnityEngine
 				case ".txt": case ".json": case ".bytes": case ".xml": case ".csv": case ".html": case ".htm": case ".yaml": case ".fnt":
 					asset = new TextAsset(File.ReadAllBytes(file));
 					break;
-				case ".png": case ".jpg": case ".jpeg": case ".tga": case ".gif": case ".psd": case ".bmp":
-					asset = Texture2D.Placeholder(File.ReadAllBytes(file));
+				case ".prefab":
+					asset = PrefabFile.Load(file);
 					break;
-				case ".wav": case ".ogg": case ".mp3":
-					asset = AudioClip.FromFile(File.ReadAllBytes(file));
+				default:
+					asset = Placeholder(Path.GetExtension(file), File.ReadAllBytes(file));
 					break;
 			}
 			if (asset != null) asset.name = name;
 			return asset;
+		}
+
+		/// <summary>A blank texture, sound or material (with a shader that draws nothing) for an image, sound or material file's extension; null for any other.</summary>
+		internal static Object Placeholder(string extension, byte[] bytes)
+		{
+			switch (extension.ToLowerInvariant())
+			{
+				case ".png": case ".jpg": case ".jpeg": case ".tga": case ".gif": case ".psd": case ".bmp":
+					return Texture2D.Placeholder(bytes);
+				case ".wav": case ".ogg": case ".mp3":
+					return AudioClip.FromFile(bytes);
+				case ".mat":
+					return new Material(Shader.Find("Blank"));
+			}
+			return null;
 		}
 
 		/// <summary>Finds root/path.* (any extension), matching names without regard to case.</summary>
