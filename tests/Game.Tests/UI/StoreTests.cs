@@ -8,7 +8,9 @@ using Game.UIControllers.CoinStore;
 using Game.UIControllers.Common;
 using Game.UIControllers.StoreDialog.Components.ResourcesProtection;
 using Game.UIControllers.TimedSales;
+using global::UIControllers.PersistentBaseHUD.Components.Desktop;
 using Lib.Engine.Components;
+using Lib.Engine.Components.GUI;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
@@ -155,5 +157,48 @@ public class StoreTests : UITest
 
         button.OnPurchaseClick();
         Assert.Equal("c 95 p,3", BaseRequest(s));
+    }
+
+    /// <summary>
+    /// The store menu, from the HUD's amber button, asks for the store and lists the store's pages
+    /// once the server has sent it; the coin page asks the server to open the coin store.
+    /// </summary>
+    [Fact]
+    public void StoreMenuListsThePagesAndItsCoinPageOpensTheCoinStore()
+    {
+        using var s = new GatewaySession();
+        UIScene.BuildRoot(s);
+        Context.Root["objects.Store.tag"] = "Store";
+        UIScene.Base("t,95,Store");
+        Context coins = Context.Root.Get("dialog.storePages.Coins"); // the game data's store pages
+        coins["visualType"] = "COINS";
+        coins["prefab"] = "coins.prefab";
+        coins["dialogOpenOverride"] = "BuyCoins";
+        var pages = (ContextList)Context.Root.Get("dialog.StoreMenu.storePages", () => new ContextList());
+        pages.Get("NEW")["type"] = "Coins";
+
+        // The store menu's classes are the game's own (internal), so the prefab names them by type.
+        System.Type Internal(string name) => typeof(RootView).Assembly.GetType("Game.UIControllers.MultiStoreMenu." + name);
+        GameObject row = UIScene.NewPrefab("StorePage");
+        row.AddComponent<UIWidget>();
+        var item = row.AddComponent(Internal("StorePageItem"));
+        UIScene.Set(item, "mPathComponent", row.AddComponent<ContextPathComponent>());
+        UIScene.Set(item, "m_ThemePathComponent", UIScene.Child(row, "Theme").AddComponent<ContextPathComponent>());
+        GameObject menu = UIScene.NewPrefab("StoreMenu");
+        var dialog = menu.AddComponent(Internal("StoreMenuDialogController"));
+        UIScene.Set(dialog, "m_StoreTable", UIScene.Table(menu, row));
+        UIScene.Set(dialog, "m_PathComponent", menu.AddComponent<ContextPathComponent>());
+        UIScene.Set(dialog, "m_MarketEnabledBindComponent", UIScene.Child(menu, "MarketBind").AddComponent(Internal("StoreMenuItemMarketEnabledBindComponent")));
+        UIScene.Register("GameAssets/UI/Prefabs/Desktop/StoreMenu/Web-StoreMenuDialog.prefab", menu);
+
+        new GameObject("HUD").AddComponent<DesktopTopLeftController>().OnBloodAmberPress();
+        UIScene.Frames(3);
+        Assert.Equal("s", UIScene.Sent(s, "s"));
+        UIScene.Base("v,95,s");
+        Assert.Equal(1, Context.Root["dialog.StoreMenu.isValid"]);
+
+        var shown = UIManager.Inst.GetDialogPackageWithTag("StoreMenu").Dialog.GetComponentsInChildren<DynamicTaldevexTableItem>();
+        Internal("StorePageItem").GetMethod("OnStorePageClick").Invoke(Assert.Single(shown), null);
+        Assert.Equal("cs", UIScene.Sent(s, "cs"));
     }
 }
