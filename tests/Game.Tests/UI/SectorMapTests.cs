@@ -18,7 +18,7 @@ namespace Game.Tests.UI;
 /// The sector map's bookmarks and warp: the bookmarks dialog lists the player's bookmarks and a
 /// row's delete button removes one at the server; on the home planet's map, the context menu's
 /// warp sends the selected fleet, still docked, out of the base with a warp order to the menu's
-/// point.
+/// point, and once the map's server puts it on the map warping, the selected fleet is warping.
 /// </summary>
 public class SectorMapTests : UITest
 {
@@ -85,5 +85,11 @@ public class SectorMapTests : UITest
         UIScene.Set(view, "mController", map.Controller);
         view.OnContextMenuClick(null, ContextMenuController.ContextButton.Warp);
         Assert.Equal("ry lf,20,w,0,0", UIScene.Sent(s, "ry "));
+
+        // The map's answer: its size, then the launched fleet (the signed-in player's fleet 20) warping out.
+        Config.Inst.SetPlayerId("42");
+        foreach (string msg in new[] { "s,1000,500", "t,7,Fleet", "ac,7,42,20,0,1001,p", "wo,7,1001,0,2000,0,x,0,0", "end,7" })
+            Game.Inst.DispatchMeta(msg, msg.Split(','), 1001);
+        Assert.Equal("warp", FleetManager.Inst.CurrentSelectedFleet.CurrentContext["activity.type"]);
     }
 }
