@@ -3,7 +3,6 @@ using Game.UIControllers;
 using Game.UIControllers.PlayerFeed;
 using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Lib.Engine.Components;
-using Lib.Engine.Components.GUI;
 using Lib.Engine.GameData;
 using UnityEngine;
 
@@ -25,12 +24,6 @@ public class FeedTests : UITest
         GameObject tab = UIScene.Child(GameEventManager.Inst.GetUILayer("PrimaryDialogs"), "Feed");
         tab.SetActive(false);
         var feed = tab.AddComponent<PlayerFeedController>();
-        GameObject table = UIScene.Child(tab, "Table");
-        table.AddComponent<UIWidget>();
-        var rows = table.AddComponent<DynamicTaldevexTableComponent>();
-        UIScene.Set(rows, "m_Panel", tab.AddComponent<UIPanel>());
-        tab.AddComponent<UIScrollView>();
-        UIScene.Set(feed, "m_ItemTable", rows);
         GameObject row = UIScene.NewPrefab("FeedItem");
         UIWidget size = row.AddComponent<UIWidget>();
         size.width = 300;
@@ -42,7 +35,8 @@ public class FeedTests : UITest
         item.mTimeStamp.AddComponent<UILabel>();
         item.mFilterButton = UIScene.Child(row, "Filter");
         UIScene.Set(item, "mPathComponent", row.AddComponent<ContextPathComponent>());
-        UIScene.Set(rows, "m_TableItemPrefab", row);
+        var rows = UIScene.Table(tab, row);
+        UIScene.Set(feed, "m_ItemTable", rows);
         UIScene.Set(feed, "mScrollbar", UIScene.Child(tab, "Scrollbar").AddComponent<UIScrollBar>());
         tab.SetActive(true);
         UIScene.Frames(1);
