@@ -1,7 +1,8 @@
 // Stands in for the game's CDN, which can't be had here: the bundles that the client's DataManager
 // asks for at the start, in the Unity stand-in's bundle form (a zip whose entries are the bundle's
-// assets). They are the two manifests, an empty preload bundle, the config pack with the client
-// settings' config (none known), and the game-state pack of a new player, one entry per language.
+// assets). They are the two manifests, an empty preload bundle, the config pack with the configs
+// that the start loads from it (the client settings, none known; the profanity filters, no patterns),
+// and the game-state pack of a new player, one entry per language.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +19,14 @@ namespace GameServer
 	{
 		/// <summary>The config that ClientSettingsManager loads from the config pack (Game.PostInit).</summary>
 		private const string CLIENT_SETTINGS_CONFIG = "config/load/SavedSettingsCfg.txt";
+		/// <summary>The config that ProfanityFilter loads from the config pack (Game.PreInit).</summary>
+		private const string PROFANITY_CONFIG = "config/load/ProfanityCfg.txt";
+		/// <summary>
+		/// Each filter that ProfanityFilter.OnProfanityDataLoaded sets up, with no patterns of its own,
+		/// so every filter is set.
+		/// </summary>
+		private const string PROFANITY_FILTERS = "{\"Filters\":[],\"BadAllianceBaseNameFilter\":[],\"BadBaseFleetName\":[],\"CharacterInputFilter\":[]," +
+		                                         "\"BadAllianceName\":[],\"AllianceNameInputFilter\":[],\"BadAllianceTag\":[],\"AllianceTagInputFilter\":[],\"AllianceDescInputFilter\":[]}";
 		private const string CONFIG_PACK = "config";
 		private const string OLD_MANIFEST = "manifest.unity3d";
 		private const string PRELOAD_BUNDLE = "preload.unity3d";
@@ -38,7 +47,8 @@ namespace GameServer
 			Add(manifest, PRELOAD_BUNDLE, Bundle(), PRELOAD_BUNDLE);
 
 			string configPack = names.GetDescriptorPackUrl(CONFIG_PACK);
-			Add(manifest, CONFIG_BUNDLE, Bundle((configPack, DescriptorPack(CLIENT_SETTINGS_CONFIG, Encoding.UTF8.GetBytes("[]")))), configPack);
+			byte[] configs = DescriptorPack((CLIENT_SETTINGS_CONFIG, Encoding.UTF8.GetBytes("[]")), (PROFANITY_CONFIG, Encoding.UTF8.GetBytes(PROFANITY_FILTERS)));
+			Add(manifest, CONFIG_BUNDLE, Bundle((configPack, configs)), configPack);
 
 			List<(string, byte[])> gameStates = new List<(string, byte[])>();
 			byte[] gameState = NewGameState();
@@ -99,10 +109,10 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// A descriptor pack of one file as DataManager reads it: magic, version, the index of
+		/// A descriptor pack of the files as DataManager reads it: magic, version, the index of
 		/// urls and offsets, then at each offset an error flag and the file's bytes (Reader's form).
 		/// </summary>
-		private static byte[] DescriptorPack(string url, byte[] file)
+		private static byte[] DescriptorPack(params (string url, byte[] file)[] files)
 		{
 			using (MemoryStream output = new MemoryStream())
 			{
@@ -110,12 +120,20 @@ namespace GameServer
 				{
 					writer.Write(DataManager.PACK_HEADER_MAGIC);
 					writer.Write(DataManager.PACK_VERSION_NUMBER);
-					writer.Write(1);
-					writer.Write(url);
-					writer.Write(0);
-					writer.Write(false);
-					writer.Write(file.Length);
-					writer.Write(file);
+					writer.Write(files.Length);
+					int offset = 0;
+					foreach ((string url, byte[] file) in files)
+					{
+						writer.Write(url);
+						writer.Write(offset);
+						offset += sizeof(bool) + sizeof(int) + file.Length;
+					}
+					foreach ((string url, byte[] file) in files)
+					{
+						writer.Write(false);
+						writer.Write(file.Length);
+						writer.Write(file);
+					}
 				}
 				return output.ToArray();
 			}
