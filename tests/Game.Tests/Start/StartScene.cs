@@ -41,6 +41,7 @@ namespace Game.Tests.Start
 			Lib.Engine.GameData.ExpressionManager.RecreateSingleton();
 			Lib.Core.Process.ThreadManager.RecreateSingleton();
 			global::Game.Utils.DeviceInformation.RecreateSingleton();
+			global::Game.Utils.ProfanityFilter.RecreateSingleton();
 			global::Game.Maintenance.MaintenanceState.Cancel();
 			Config.Inst.InitServerConfigData(JObject.FromObject(settings).ToString());
 			// The host program's scene (stubs/Player).
