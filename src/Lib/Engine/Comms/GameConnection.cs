@@ -423,7 +423,8 @@ namespace Lib.Engine.Comms
 			}
 
 			mRootNameServerReachabilityTest = new InternetConnectionTest();
-			mRootNameServerReachabilityTest.Init();
+			// The reference ping goes to the internet-check address of the settings, as the start's check does.
+			mRootNameServerReachabilityTest.Init( Config.Inst.INTERNET_CHECK_ADDRESS );
 
 			if( mServerReachabilityTest != null )
 			{
