@@ -2,8 +2,8 @@
 // connections with a self-signed certificate made at start (a sandbox build skips the certificate
 // check, ConnectionAsyncEncrypted.ValidateServerCertificate), reads and writes the gateway's
 // length-delimited Action frames with the game's own protocol classes, and answers what the start
-// asks: PING, AUTHENTICATE as a new player, the game-play ping, and the base session (connect,
-// then the base view). Anything else is printed and let be.
+// asks: PING, AUTHENTICATE as a new player, the game-play ping, the base session (connect, then
+// the base view) and the framework's getSettings. Anything else is printed and let be.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using com.belvora.net.proto;
 using Lib.Core.Utils;
+using Newtonsoft.Json.Linq;
 using ProtoAction = com.belvora.net.proto.Action;
 
 namespace GameServer
@@ -165,6 +166,23 @@ namespace GameServer
 				foreach (string reply in replies)
 				{
 					Send(model, stream, ActionHandler.GATEWAY_GAME_PLAY, (int)GPActions.GP_RECEIVE_BASE_MESSAGE, ProtoBufferUtils.Encode(model, new GPBaseResponse { msg = reply }));
+				}
+			}
+			else if (action.handler == ActionHandler.GATEWAY_GAME_PLAY && action.actionId == (int)GPActions.GP_SEND_FRAMEWORK_MESSAGE)
+			{
+				GPFrameworkApiMessage message = ProtoBufferUtils.Decode<GPFrameworkApiMessage>(model, action.payload);
+				if (message.endpointId == "getSettings")
+				{
+					// A new player's settings: no email, and no notification settings chosen yet.
+					string settings = new JObject { { "settings", new JObject() } }.ToString(Newtonsoft.Json.Formatting.None);
+					mPrint("gateway: framework getSettings [" + message.correlationId + "] -> " + settings);
+					GPFrameworkApiResponse response = new GPFrameworkApiResponse { correlationId = message.correlationId, success = true, data = settings };
+					Send(model, stream, ActionHandler.GATEWAY_GAME_PLAY, (int)GPActions.GP_RECEIVE_FRAMEWORK_MESSAGE, ProtoBufferUtils.Encode(model, response));
+				}
+				else
+				{
+					// The keep-alive ("-1") expects no answer.
+					mPrint("gateway: framework " + message.endpointId + " [" + message.correlationId + "]");
 				}
 			}
 			else
