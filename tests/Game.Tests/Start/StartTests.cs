@@ -137,6 +137,8 @@ namespace Game.Tests.Start
 
 			Assert.True(StartScene.RunUntil(() => RootView.Inst.CurrentViewType == RootView.ViewType.Base, 30));
 			Assert.Contains(exchange, line => line.StartsWith("gateway: base \"vb 1\" -> \"v,1,v\", \"hs\"", StringComparison.Ordinal));
+			// The framework's answer to getSettings, sent before the base view request, has come.
+			Assert.NotNull(RootView.Inst.FrameworkPlayerSettings);
 			// The config pack's profanity settings have come: the chat's filter is set up.
 			Assert.Equal("hello", global::Game.Utils.ProfanityFilter.Inst.FilterMessage("hello"));
 			// The base's data is all there: the view finishes loading and the loading screen goes.
