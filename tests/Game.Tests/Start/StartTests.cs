@@ -271,7 +271,10 @@ namespace Game.Tests.Start
 			LocalHttpServer status = Serve(path => (200, StatusReply(cdnVersion: "")));
 			StartScene.Load(Settings(status), SavedGuest);
 
-			Assert.True(StartScene.RunUntil(() => LoggedIn && !LoadingScreenShown));
+			// The two manifests are fetched side by side: the first to fail for good ends the start,
+			// while the other may still be on its last retry.
+			Assert.True(StartScene.RunUntil(() => LoggedIn && !LoadingScreenShown && mCdn.Count("/data_manifest.unity3d") >= 4 && mCdn.Count("/data_manifest_new.unity3d") >= 4));
+			StartScene.RunUntil(() => false, 0.5);
 			// One try and three retries each.
 			Assert.Equal(4, mCdn.Count("/data_manifest.unity3d"));
 			Assert.Equal(4, mCdn.Count("/data_manifest_new.unity3d"));
