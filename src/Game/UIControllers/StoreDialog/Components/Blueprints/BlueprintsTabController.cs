@@ -127,8 +127,8 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
                                     blueprint.BlueprintFinished = true;
                                 }
 
-                                // Both branches show the switch, and only the discovered flag
-                                // differs between owned and unowned blueprints.
+                                // Owned blueprints show the switch; unowned ones show the
+                                // undiscovered overlay instead.
                                 if (controller != null)
                                 {
                                     blueprint.SwitchButton.SetActive(true);
@@ -137,8 +137,8 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
                                 }
                                 else
                                 {
-                                    blueprint.SwitchButton.SetActive(true);
-                                    blueprint.Undiscovered.SetActive(false);
+                                    blueprint.SwitchButton.SetActive(false);
+                                    blueprint.Undiscovered.SetActive(true);
                                 }
                             }
                         }
@@ -319,8 +319,8 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
             {
                 foreach (BlueprintController controller in mBaseController.FindAllObjectsOf<BlueprintController>())
                 {
-                    // Controllers are not added to mBlueprintControllers, so these subscriptions
-                    // are not removed on destroy.
+                    // Controllers are added to mBlueprintControllers, so these subscriptions
+                    // are removed on destroy.
                     if (!mBlueprintControllers.Contains(controller) && blueprint == controller.TypeId)
                     {
                         switchObj.Selected.ButtonEnabled = true;
@@ -329,6 +329,7 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
                         switchObj.BlueprintDiscovered = true;
                         controller.OnNumberOfPiecesChanged += BlueprintDataChanged;
                         controller.OnBlueprintComplete += BlueprintComplete;
+                        mBlueprintControllers.Add(controller);
                     }
                 }
             }
