@@ -49,6 +49,17 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 
         protected override void HandleOnPrizesLoaded()
         {
+            if (mPrizeRows != null)
+            {
+                for (int i = 0; i < mPrizeRows.Count; i++)
+                {
+                    if (mPrizeRows[i] != null)
+                    {
+                        NGUITools.Destroy(mPrizeRows[i].gameObject);
+                    }
+                }
+            }
+
             // Depth is read once before any rows are added, so every new row is lifted by the same
             // offset above what the table already held.
             int depth = NGUITools.CalculateNextDepth(ItemTable.gameObject);
@@ -82,6 +93,8 @@ namespace Game.UIControllers.StoreDialog.Components.Events
             // The table is repositioned in Update rather than here, because the new rows have not
             // yet been laid out this frame.
             mTableReposition = true;
+            mFrameCount = 0;
+            this.enabled = true;
 
             // The base call shows the prize container and hides the loading container, so it runs
             // only after the rows exist.
@@ -101,7 +114,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
             if (mTableReposition)
             {
                 // Waits one extra frame after the rows are added, then repositions once and
-                // disables Update, so it never repositions again.
+                // disables Update, so it does not reposition again until new rows are loaded.
                 if (mFrameCount > 0)
                 {
                     ItemTable.repositionNow = true;
