@@ -47,10 +47,10 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 
         public void SetContextPath(string contextPath)
         {
-            // SetTimer reads the end time using the path that is current at this point, so it sees
-            // the previous path, not the new contextPath.
-            SetTimer();
             mContextPathComponent.Path = contextPath;
+            // SetTimer reads the end time using the path that is current at this point, so it sees
+            // the new contextPath.
+            SetTimer();
             if(mDispatch != null)
             {
                 // Removing the handler before adding it keeps exactly one subscription across
@@ -92,6 +92,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 
         protected override void OnTaldevexDestroy()
         {                        
+            Singleton<Scheduler>.Inst.SafeUnregisterAndDispose(ref mTimer);
             base.OnTaldevexDestroy();
         }
         #endregion             
