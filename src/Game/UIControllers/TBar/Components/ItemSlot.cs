@@ -418,7 +418,7 @@ namespace Game.UIControllers.TBar.Components
             }
             for (int i = 0; i < AssignedSlotGroup.EquippedWeaponCategories.Count; i++)
             {
-                if (AssignedSlotGroup.EquippedWeaponCategories[i] == boostCategory || AssignedSlotGroup.EquippedWeaponTypes[i].Contains(boostCategory))
+                if (AssignedSlotGroup.EquippedWeaponCategories[i] == boostCategory || boostCategory.Contains(AssignedSlotGroup.EquippedWeaponTypes[i]))
                 {
                     return true;
                 }
