@@ -590,6 +590,7 @@ namespace Game.UIControllers.TableSort
                 }
             }
 
+            if (mSortCategory.CustomSort == null)
             copy.Sort((x, y) =>
             {
                 foreach (SortRule rule in mSortCategory.SortRules)
@@ -841,7 +842,7 @@ namespace Game.UIControllers.TableSort
 
                 if (ctx1 == null)
                 {
-                    return -1;
+                    return ctx2 == null ? 0 : -1;
                 }
                 else if (ctx2 == null)
                 {
