@@ -61,6 +61,11 @@ namespace Game.UIControllers.TimedSales
 
             RegisterToTimedSaleController();
 
+            if (TimedController == null)
+            {
+                return;
+            }
+
             Context currentContext = TimedController.CurrentContext;
             Context itemContext = ItemContext;
 
@@ -68,9 +73,12 @@ namespace Game.UIControllers.TimedSales
             string iconSprite = string.Empty;
             string rootPath = string.Empty;
 
-            icon = itemContext.GetValueOrElse("iconAtlas", string.Empty);
-            iconSprite = itemContext.GetValueOrElse("iconSprite", string.Empty);
-            rootPath = itemContext.GetValueOrElse("rootPath", string.Empty);
+            if (itemContext != null)
+            {
+                icon = itemContext.GetValueOrElse("iconAtlas", string.Empty);
+                iconSprite = itemContext.GetValueOrElse("iconSprite", string.Empty);
+                rootPath = itemContext.GetValueOrElse("rootPath", string.Empty);
+            }
             
             // The icon keys are copied onto the sale context itself so bindings on that context
             // can show the lead ship's icon.
