@@ -18,7 +18,7 @@ namespace Game.UIControllers.Toasts
 
         protected override void PerformActionOnDispose()
         {
-            string commModId = GetCommerceModuleId();
+            string commModId = Singleton<RootView>.Inst.BaseControl != null ? GetCommerceModuleId() : string.Empty;
 
             // If the player is in the base view, the module is not in view via the ToastStack Update method; mimic the behavior here
             if (Singleton<RootView>.Inst.CurrentViewType == RootView.ViewType.Base && Singleton<RootView>.Inst.BaseControl != null)
