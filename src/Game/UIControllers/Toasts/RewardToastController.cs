@@ -180,6 +180,12 @@ namespace Game.UIControllers.Toasts
       // the chain twice.
       reward.OnFinished -= this.OnToastRewardFinished;
 
+      // Only the reward currently animating advances the chain.
+      if (this.mCurrentRewardAnimation < 0 || this.mRewards[this.mCurrentRewardAnimation] != reward)
+      {
+        return;
+      }
+
       this.mCurrentRewardAnimation++;
       // Rewards play one after another, each starting when the previous one finishes.
       if (this.mCurrentRewardAnimation < this.mRewards.Count)
