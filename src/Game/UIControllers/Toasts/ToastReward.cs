@@ -209,7 +209,10 @@ namespace Game.UIControllers.Toasts
     {
       // The texture replaces the sprite and formation map, so calling this after InitFormationMap
       // hides the map.
-      this.mFormationMap.gameObject.SetActive(false);
+      if (this.mFormationMap != null)
+      {
+        this.mFormationMap.gameObject.SetActive(false);
+      }
       this.mSprite.gameObject.SetActive(false);
       this.mTexture.gameObject.SetActive(true);
 
