@@ -30,6 +30,7 @@ namespace Game.UIControllers.UpgradeModuleDialog.Components
             if (mController != null)
             {
                 mController.OnDisposing -= HandleOnDisposing;
+                Singleton<CostModifier>.Inst.OnModifierUpdated -= HandleOnModifiersUpdated;
             }
             
             mModuleId = controller.Id;
