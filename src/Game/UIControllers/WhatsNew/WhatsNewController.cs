@@ -678,7 +678,7 @@ namespace Game.UIControllers.WhatsNew
 		private void OnWNImageLoaded(WhatsNewImageLoaderResponse resp, string noteId) {
 			// "0" is treated as no note being shown, so a late image response does not refresh the
 			// view.
-			if (mDescId == "0") {
+			if (mDescId == "0" || noteId != mDescId) {
 				return;
 			}
 			
