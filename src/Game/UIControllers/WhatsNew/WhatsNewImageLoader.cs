@@ -252,7 +252,10 @@ namespace Game.UIControllers.WhatsNew
 
                     for (var i = 0; i < pending.Count; i++)
                     {
-                        pending[i].Process(response);
+                        if (pending[i] != null)
+                        {
+                            pending[i].Process(response);
+                        }
                     }
 
                     // Entries are set to null rather than removed, so ContainsKey stays true; a
