@@ -230,9 +230,8 @@ namespace Game.Utils
                     {
                         log.Remote("CRITICAL.CostModifier.ModifyCost", "COSTMOD : Value is -1, no previous costmod stored in baseCost");
                     }
-                    // The multiplier is read only from the "NONE" subcategory; the subcategory
-                    // argument is not used here.
-                    float value_multiplier = catExists.GetValueOrElse<float>(EMPTY_SUB_CATEGORY + "." + "value" + "." + currency, 0f);
+                    // The multiplier is read from the given subcategory, or "NONE" when it is empty.
+                    float value_multiplier = catExists.GetValueOrElse<float>((string.IsNullOrEmpty(subcategory) ? EMPTY_SUB_CATEGORY : subcategory) + "." + "value" + "." + currency, 0f);
                     if(value_multiplier>0)
                     {
                         // The unmodified cost is saved under baseCost so a later -1 call or
@@ -373,7 +372,7 @@ namespace Game.Utils
             Context bestModifierContext = Context.Root.Get(bestModifierPath);
             string category = bestModifierContext.GetValueOrElse("cat", string.Empty);
             string currency = bestModifierContext.GetValueOrElse("currency", string.Empty);
-            string subCategory = bestModifierContext.GetValueOrElse("subCat", EMPTY_SUB_CATEGORY);
+            string subCategory = bestModifierContext.GetNonEmptyStringOrElse("subCat", EMPTY_SUB_CATEGORY);
 
             ContextMapWithDefault categoryContext = mModifierContext.Exists(category) as ContextMapWithDefault;
 

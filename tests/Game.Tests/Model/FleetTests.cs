@@ -38,5 +38,10 @@ public class FleetTests
         CostModifier.Inst.OnModifierEnd("repairfleet", "", "promo.mods.0", "time");
         Assert.Equal(1200, fleet.CurrentContext["repair.cost.Time.cost"]);
         Assert.Equal(20, fleet.CurrentContext["repair.cost.Coins.cost"]);
+
+        // The same offer again with an empty subCat, as the server may send it.
+        mod["subCat"] = "";
+        CostModifier.Inst.AddActivityModifier("p", "repairfleet", "", "time", 0.5f, "promo.mods.0", "PeakSpend");
+        Assert.Equal(600, fleet.CurrentContext["repair.cost.Time.cost"]);
     }
 }
