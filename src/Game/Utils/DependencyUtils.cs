@@ -138,7 +138,7 @@ namespace Game.Utils
         }
 
         /// <summary>
-        /// Only the first dependsOn entry is checked; it is dereferenced without a null check.
+        /// Only the first dependsOn entry is checked; if it cannot be found, Default is returned.
         /// </summary>
         public static DependencyObjectState GetBlueprintState(string typeContext)
         {
@@ -154,7 +154,7 @@ namespace Game.Utils
             if (dependsOn.Length > 0)
             {
                 Context requirementContext = ContextUtils.GetObjectContextFromStr(dependsOn[0]);
-                if (requirementContext.GetValueOrElse("tag", string.Empty) == "Blueprint")
+                if (requirementContext != null && requirementContext.GetValueOrElse("tag", string.Empty) == "Blueprint")
                 {
                     int curPieces = requirementContext.GetValueOrElse("instance.curPieces", 0);
                     int totalPieces = requirementContext.GetValueOrElse("pieces", 0);

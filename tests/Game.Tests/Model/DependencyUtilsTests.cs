@@ -19,6 +19,9 @@ public class DependencyUtilsTests
         Assert.Equal("researchItem", laser.RequirementsData[1].Details);
         Assert.False(laser.CanBuild);
         Assert.Equal(DependencyObjectState.UnfinishedBlueprint, DependencyUtils.GetBlueprintState("LaserMk2"));
+        // A first requirement that is not in the data gives the default state.
+        Type("Cannon", "Component", ("dependsOn", "Gone,BpLaser"));
+        Assert.Equal(DependencyObjectState.Default, DependencyUtils.GetBlueprintState("Cannon"));
 
         // Research of the item itself: its own prerequisites are listed instead.
         Type("Hull2", "Hull", ("dependsOn", "ResHull2"), ("cb", 1));
