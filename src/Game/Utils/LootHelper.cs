@@ -32,7 +32,7 @@ namespace Game.Utils
                     Context item = o as Context;
                     // The item's own blueprintVersion wins over its type's; missing both means 0,
                     // always supported.
-                    int itemBPVersion = item.GetValueOrElse("blueprintVersion", item.GetValueOrElse("type.blueprintVersion", 0));
+                    int itemBPVersion = item == null ? 0 : item.GetValueOrElse("blueprintVersion", item.GetValueOrElse("type.blueprintVersion", 0));
                     // An item shows only when the loot version is inside its min-max range
                     // (missing max means no upper bound) and the client supports its blueprint
                     // version.
@@ -47,12 +47,15 @@ namespace Game.Utils
 
         public static bool CanDisplayLootItem(Context c)
         {
+            if (c == null)
+                return false;
+
             int lootVersion = Singleton<RootView>.Inst.GameFeatures.GetVersion("loot");
             int blueprintVersion = Singleton<RootView>.Inst.GetFeatureVersion("blueprint_version");
             int itemBPVersion = c.GetValueOrElse("blueprintVersion", c.GetValueOrElse("type.blueprintVersion", 0));
-            // Mission items never show; this reads "category" on the item itself, while the list
-            // builder reads "type.category".
-            return c.GetValueOrElse("category", string.Empty) != "mission" // Filter out mission items
+            // Mission items never show; this reads "category" on the item itself, then
+            // "type.category" as the list builder does.
+            return c.GetValueOrElse("category", c.GetValueOrElse("type.category", string.Empty)) != "mission" // Filter out mission items
                 && c.GetValueOrElse("minVersion", 0) <= lootVersion && c.GetValueOrElse("maxVersion", int.MaxValue) >= lootVersion
                 && blueprintVersion >= itemBPVersion;
         }
@@ -102,7 +105,7 @@ namespace Game.Utils
                         ContextList innerLootItems = possibleBlueprintConstants.Exists("items") as ContextList;
                         if (innerLootItems != null)
                         {
-                            string innerKey = key;
+                            string innerKey = lootTableId + "." + key + ".type";
                             result.AddRange(GetListOfLootTableItems(innerLootItems, lootTable, innerKey, lootVersion));
                         }
                         else
@@ -149,33 +152,28 @@ namespace Game.Utils
                     Context item = pair.Value as Context;
                     if (item != null && item.GetValueOrElse("type.category", string.Empty) != "mission") // Filter out mission items
                     {
-                        int itemMinVersion, itemMaxVersion, itemBPVersion;
-                        // An item needs both min and max, on itself or its type; without both it
-                        // is never listed.
-                        if (item.TryGetValue("minVersion", out itemMinVersion) || item.TryGetValue("type.minVersion", out itemMinVersion))
+                        // Min and max are read on the item or its type; a missing min counts as 0
+                        // and a missing max as no upper bound.
+                        int itemMinVersion = item.GetValueOrElse("minVersion", item.GetValueOrElse("type.minVersion", 0));
+                        int itemMaxVersion = item.GetValueOrElse("maxVersion", item.GetValueOrElse("type.maxVersion", int.MaxValue));
+                        int itemBPVersion = item.GetValueOrElse("blueprintVersion", item.GetValueOrElse("type.blueprintVersion", 0));
+                        if (itemMinVersion <= lootVersion && itemMaxVersion >= lootVersion && blueprintVersion >= itemBPVersion)
                         {
-                            if (item.TryGetValue("maxVersion", out itemMaxVersion) || item.TryGetValue("type.maxVersion", out itemMaxVersion))
+                            string lootItemType = item.GetValueOrElse("type.type", string.Empty);
+                            // A nested loot table is expanded into its own items instead
+                            // of being listed as one path.
+                            if (lootContext.GetValueOrElse("type.tag", string.Empty) == "LootTable")
                             {
-                                itemBPVersion = item.GetValueOrElse("blueprintVersion", item.GetValueOrElse("type.blueprintVersion", 0));
-                                if (itemMinVersion <= lootVersion && itemMaxVersion >= lootVersion && blueprintVersion >= itemBPVersion)
-                                {
-                                    string lootItemType = item.GetValueOrElse("type.type", string.Empty);
-                                    // A nested loot table is expanded into its own items instead
-                                    // of being listed as one path.
-                                    if (lootContext.GetValueOrElse("type.tag", string.Empty) == "LootTable")
-                                    {
-                                        builder.Append(".").Append(pair.Key);
-                                        // The nested table is looked up by the item's type name,
-                                        // so a table that leads back to itself would recurse
-                                        // without end.
-                                        result.AddRange(GetLootItems(lootItemType));
-                                    }
-                                    else
-                                    {
-                                        builder.Append(".").Append(pair.Key);
-                                        result.Add(builder.ToString());
-                                    }
-                                }
+                                builder.Append(".").Append(pair.Key);
+                                // The nested table is looked up by the item's type name,
+                                // so a table that leads back to itself would recurse
+                                // without end.
+                                result.AddRange(GetLootItems(lootItemType));
+                            }
+                            else
+                            {
+                                builder.Append(".").Append(pair.Key);
+                                result.Add(builder.ToString());
                             }
                         }
                     }
@@ -302,8 +300,9 @@ namespace Game.Utils
                         item.mTier = 0;
                     }
 
-                    // When min or max is absent, the field keeps the struct default 0, so a
-                    // missing max means 0 unlike the no-tier case below.
+                    // When min is absent, the field keeps the struct default 0; a missing max
+                    // means no upper bound, as in the no-tier case below.
+                    item.mMaximumVersion = int.MaxValue;
                     if (itemDetails.Length > 2 && !int.TryParse(itemDetails[2], out item.mMinimumVersion))
                     {
                         log.Error("Failed parse on minVersion value from LootTableOverrides. Value of ", itemDetails[2], " cannot be converted to an integer for item ", itemDetails[0], ".");

@@ -1,6 +1,7 @@
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.Utils;
 using Lib.Engine.GameData;
 using static Game.Tests.Model.ModelWorld;
 
@@ -61,5 +62,17 @@ public class BaseControllerTests
         Assert.Equal(3, distance);
         Assert.False(bc.DispatchBase("zz,60".Split(',')));
         Assert.False(bc.DispatchBase("a,999,build,0,10,0".Split(',')));
+
+        // A loot table override that gives a tier but no version range; the table's own item has
+        // no range either. Both stay listed for the current loot version.
+        Type("GF", "GameFeatures");
+        Type("Gem", "Component");
+        Type("Laser", "Component");
+        Base("t,55,GF");
+        Prop("55", "loot", 2);
+        Context table = Context.Root.Get("lootTables.T");
+        table.Get("items", () => new ContextList("items")).Get("NEW")["type"] = ">!/objects.Gem";
+        Base("v,-1,lto,T,ModifyExisting,0,Laser:2,");
+        Assert.Equal(new[] { "lootTables.T.items.0", "lootTables.T.items.1" }, LootHelper.GetLootItems("T"));
     }
 }
