@@ -225,7 +225,7 @@ namespace Game.Utils
                 int i = 0;
                 List<Vector2> results = new List<Vector2>();
                 // Matches are non-overlapping: after a match scanning resumes past its end.
-                while (i < sTrim.Length - MIN_DICT_WORD_LEN + 1)
+                while (i < str.Length - MIN_DICT_WORD_LEN + 1)
                 {
                     Vector2 result = FindAllMatches(i, i, str, mDict, mDict);
                     if (result != NEGATIVE_SEARCH)
