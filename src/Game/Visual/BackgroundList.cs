@@ -107,6 +107,10 @@ namespace Game.Visual
         private void OnAtlasLoaded(AtlasFrameParams descr, string atlasName, int index,
                                    GfxViewport viewportBackground)
         {
+            if (Backgrounds == null)
+            {
+                return;
+            }
             GfxAtlasBase atlasBase = new GfxAtlasBase(descr, atlasName);
             GfxTextureAtlas atlas = Gfx.Inst.GetTextureAtlas(atlasName, atlasBase);
 
