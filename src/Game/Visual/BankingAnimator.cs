@@ -120,6 +120,8 @@ namespace Game.Visual
                 {
                     Gfx.Inst.FxManager.DisposeFxObjectInternalId(instance.FxId);
                     instance.FxId = 0;
+                    mInstances.RemoveAt(i);
+                    --i;
                 }
             }
         }
