@@ -195,8 +195,7 @@ namespace Game.Visual
             // An inner cap is drawn only for a positive, hard minimum range, giving three sections
             // instead of two.
             int minRangesectionCount = mMinRange > 0 && mMinRangeHard ? 1 : 0;
-            const int maxRangesectionCount = 1;
-            int sectionCount = minSections + maxRangesectionCount + minRangesectionCount;
+            int sectionCount = minSections + minRangesectionCount;
             int vertices = ((int)sNumSegments + 1) * 2 * sectionCount;
             int indices = (int)sNumSegments * 2 * sectionCount;
 
