@@ -137,8 +137,8 @@ namespace Game.Visual
                     }
                 }                
 
-                // Lookups may return null. A null flag on a flagship would throw when its position
-                // is set below.
+                // Lookups may return null. A null flag on a flagship is skipped when positions are
+                // set below.
                 Lib.Engine.Graphics.Fx.FxObject pipEffect = mFxManager.GetFxObjectInternalId(mPipEffectID);
                 FxObject flagEffect = null;
                 if (mIsFlagship )
@@ -196,7 +196,7 @@ namespace Game.Visual
                     pipEffect.PosX = ((viewportPoint.x * 2f) - 1f) * Camera.main.aspect;
                     pipEffect.PosY = -(viewportPoint.y * 2f - 1f);
 
-                    if (mIsFlagship)
+                    if (mIsFlagship && flagEffect != null)
                     {
                         flagEffect.PosX = ((viewportPoint.x * 2f) - 1f) * Camera.main.aspect;
                         flagEffect.PosY = -(viewportPoint.y * 2f - 1f);
