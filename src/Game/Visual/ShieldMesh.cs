@@ -140,7 +140,7 @@ namespace Game.Visual
                             {
                                 // Only the red vertex channel is kept, and it becomes the
                                 // per-vertex alpha. A mesh without colors gets an empty array, and
-                                // the rebuild would then index out of range.
+                                // the rebuild then uses the shield type's color alpha.
                                 smd.Alphas[i] = mf.mesh.colors32[i].r;
                             }
                             mShieldMeshes.Add(smd);
@@ -269,7 +269,7 @@ namespace Game.Visual
 							// after a 100-vertex mesh references vertices 100 onward.
 							int newIndex = numVerts + jj;
 							mVertices[newIndex] = inst.Matrix.MultiplyPoint3x4(smd.Positions[jj]);
-							mColors[newIndex] = new Color32(color.r, color.g, color.b, smd.Alphas[jj]);
+							mColors[newIndex] = new Color32(color.r, color.g, color.b, jj < smd.Alphas.Length ? smd.Alphas[jj] : color.a);
 							// The U coordinate is remapped per shield type to select its region of
 							// the texture atlas, while V is kept as it is.
 							mUvs[newIndex] = new Vector2(inst.ShieldTypeParams.UVOffsetU + inst.ShieldTypeParams.UVScaleU*smd.UVs[jj].x, smd.UVs[jj].y);
