@@ -232,7 +232,13 @@ namespace Game.Visual
                     }
                     else
                     {
-                        modifier2.UpdateTime(percent);
+                        foreach (FxInstance mEffect in this.mEffects)
+                        {
+                            if (mEffect.modifier == modifier)
+                            {
+                                mEffect.UpdateTime(percent);
+                            }
+                        }
                     }
                 }
                 else
