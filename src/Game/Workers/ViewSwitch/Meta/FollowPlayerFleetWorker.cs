@@ -33,11 +33,11 @@ namespace Game.Workers.ViewSwitch.Meta
             
             if (ownFleet != null)
             {
-                // A current view that is not a meta view makes view null, and reading view.MapId
-                // below would then throw.
+                // A current view that is not a meta view makes view null, and the worker then
+                // keeps waiting.
                 MetaView view = Singleton<RootView>.Inst.CurrentView as MetaView;
                 
-                if (ownFleet.MetaFleet != null && ownFleet.MetaFleet.MapId == view.MapId)
+                if (view != null && ownFleet.MetaFleet != null && ownFleet.MetaFleet.MapId == view.MapId)
                 {
                     // A docked fleet is followed through its black market, and only when that
                     // market is also being followed.
