@@ -14,12 +14,14 @@ namespace Game.Workers.ViewSwitch.Meta
         }
 
         /// <summary>
-        /// Scrolls to the first controller of type T once the map has loaded. The current view must
-        /// be a meta view, because view is read without a null check.
+        /// Scrolls to the first controller of type T once the map has loaded. Keeps running until
+        /// the current view is a meta view.
         /// </summary>
         public override WorkResult DoWork()
         {
             MetaView view = Singleton<RootView>.Inst.CurrentView as MetaView;
+            if (view == null)
+                return WorkResult.Running;
             MetaController controller = view.GetMetaController;
             
             if (controller != null && controller.InitialDataLoaded && controller.BoundsSet)
