@@ -279,6 +279,10 @@ public sealed class GameClientManager : TaldevexBehaviour
     /// </summary>
     void RequestImmersionUpdate ()
     {
+        if (Application.platform != RuntimePlatform.Android) {
+            return;
+        }
+
         AndroidJavaClass jo = new AndroidJavaClass ("com.belvora.android.vegaconflict.VCAndroidStaticInterface");
 
         jo.CallStatic ("UnityRequestImmersionUpdate");

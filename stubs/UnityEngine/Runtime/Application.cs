@@ -11,6 +11,7 @@ namespace UnityEngine
 	{
 		OSXPlayer = 1,
 		WindowsPlayer = 2,
+		Android = 11,
 		LinuxPlayer = 13
 	}
 
