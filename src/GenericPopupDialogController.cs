@@ -235,7 +235,7 @@ public class GenericPopupDialogController
         {
             for (int i = 0; i < mButtons.Length; i++)
             {
-                if ((mButtons[i].Button != null) && (mButtons[i].Button.gameObject != null))
+                if ((mButtons[i] != null) && (mButtons[i].Button != null) && (mButtons[i].Button.gameObject != null))
                 {
                     UIEventListener.Get(mButtons[i].Button.gameObject).onClick -= CloseDialogCallback;
                 }
@@ -443,6 +443,12 @@ public class GenericPopupDialogController
         mCurrentNumButtons = 0;
         mNumButtons = buttonIds.Count;
         mButtons = new SimpleButton[mNumButtons];
+
+        // With no buttons, OnButtonLoaded never fires, so the popup is revealed here.
+        if (mNumButtons == 0)
+        {
+            UpdatePositionAndDisplay();
+        }
 
         for (int i=0; i<buttonIds.Count; ++i) {
             // The speedup button gets the Instant style; all other buttons use GenBlue.

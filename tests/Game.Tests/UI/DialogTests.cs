@@ -1,7 +1,9 @@
 using Game.UIControllers;
 using Game.UIControllers.Common;
 using Lib.Core.Process;
+using Lib.Core.Utils;
 using Lib.Engine.GameData;
+using Lib.Engine.Script;
 using Lib.Engine.UIManagement;
 using UnityEngine;
 using ButtonSetup = GenericPopupDialogController.ButtonSetup;
@@ -58,6 +60,39 @@ public class DialogTests : UITest
         Assert.Equal(new[] { "ok" }, mPressed);
         Assert.Empty(UIScene.Open());
         Assert.Null(UIManager.Inst.GetDialogPackageWithTag("GenericPopup_buac"));
+    }
+
+    [Fact]
+    public void ContextPopupWithoutButtonsIsShown()
+    {
+        Context box = Context.Root.Get("dialog.messagebox.wait");
+        box["title"] = "Please wait";
+        box["message"] = "Connecting";
+
+        GameEventManager.Inst.AddPopupDialog("wait", "/dialog.messagebox.wait", Answer());
+
+        GenericPopupDialogController popup = Assert.Single(UIScene.Open());
+        Assert.Empty(popup.GetComponentsInChildren<SimpleButton>());
+        Assert.Equal(1f, popup.GetComponent<UIPanel>().alpha);
+    }
+
+    [Fact]
+    public void PopupClosedWhileAButtonStillLoadsLetsTheTutorialGoOn()
+    {
+        Singleton<ScriptManager>.RecreateSingleton(); // no tutorial pause left from before
+        Context box = Context.Root.Get("dialog.messagebox.spd");
+        box["title"] = "Speed up";
+        box["message"] = "Finish now?";
+        box["ok"] = 1;
+        box["speedup"] = 1; // its gold button's prefab is not loaded yet
+
+        GameEventManager.Inst.AddPopupDialog("spd", "/dialog.messagebox.spd", Answer());
+        Assert.Single(UIScene.Open());
+        Assert.True(ScriptManager.Inst.IsPaused);
+
+        UIManager.Inst.CloseDialogWithTag("GenericPopup_spd");
+        Assert.Empty(UIScene.Open());
+        Assert.False(ScriptManager.Inst.IsPaused);
     }
 
     [Fact]
