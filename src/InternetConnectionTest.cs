@@ -43,7 +43,7 @@ public class InternetConnectionTest : SyviTia {
 		UnityEngine.Random.seed = newSeed;
 		
 		// Picks servers at random without repeats until three pings are started or the list runs
-		// out; an address whose Ping throws is left in the list and may be picked again.
+		// out; an address whose Ping throws is dropped from the list and not picked again.
 		while(mInternetPingTests.Count > 0) {
 
 			//Pick an IP address from the list at random
@@ -63,6 +63,7 @@ public class InternetConnectionTest : SyviTia {
 				}
 			} catch (Exception e) {
 				log.Remote("PING FAILED", "Caught exception on Ping(ip) - ", e);
+				mInternetPingTests.RemoveAt(targetIPAddressIndex);
 			}
 		}
 		 
