@@ -484,7 +484,10 @@ public class ItemScrollerManager : TaldevexBehaviour
         itemToDispose.OnDisposing -= OnItemDisposing;
         itemToDispose.OnRefresh -= OnItemRefresh;
         
-        mItems.Remove(itemToDispose);
+        if (mItems != null)
+        {
+            mItems.Remove(itemToDispose);
+        }
         
         mLayoutGrid.repositionNow = true;
 
