@@ -64,6 +64,10 @@ public class Lasso : Lib.Core.Process.Disposable
 
         mPoints = null;
         mLassoClosed = true;
+        if (mLines != null)
+        {
+            DestroyLines();
+        }
         mLines = null;
         mLineTemplate = null;
     }
