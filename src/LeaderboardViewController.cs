@@ -435,15 +435,15 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
             for (int i = 0; i < numRows; i++)
             {
                 int row = data.GetRank(i);
-                // Only ranks within the pinned range are copied. The cache is indexed by response
-                // position, which matches the rank only when the response starts at rank 1.
+                // Only ranks within the pinned range are copied. The cache is indexed by rank, so
+                // each row lands in its own top slot whatever the response starts at.
                 if (row <= NumTopRows)
                 {
                     LeaderBoardRow leaderBoardRow = CreateLeaderBoardRow(data, i);
                     log.Info("Updating top context ", row - 1);
                     leaderBoardRow.WriteToContext(mTopContext.Get((row - 1).ToString()));
-                    DebugUtils.Assert(i < mTopRowResponses.Length, "UpdateLocalAndTopThreePlayers: i is greater than the top row responses");
-                    mTopRowResponses[i] = leaderBoardRow;
+                    DebugUtils.Assert(row - 1 < mTopRowResponses.Length, "UpdateLocalAndTopThreePlayers: i is greater than the top row responses");
+                    mTopRowResponses[row - 1] = leaderBoardRow;
                 }
             }
         }
@@ -657,11 +657,13 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
     {
         if (IsPlanetView || IsSectorView)
         {
-            // An empty normal planet or sector response leaves the pending request and loading
-            // state untouched, so no further window request starts from SetPageTop.
+            // An empty normal planet or sector response is not cached; the pending request and
+            // loading state are cleared so a later SetPageTop can request the window again.
             if (data.NumRows == 0 && !IsTargetList)
             {
                 log.Remote("ERROR.LeaderBoardDialog.onFullLeaderBoardData", "No data returned for leader board query: ", data.OriginalQuery);
+                mProcessingUpdateQuery = null;
+                SetLoadingStatus(false);
                 return;
             }
         }
