@@ -99,6 +99,10 @@ namespace Lib.Core.Comms
             {
                 // Nothing to do here
             }
+            catch (ObjectDisposedException)
+            {
+                // Socket was closed by the caller after a timeout; nothing to do here
+            }
 
             Finish();
         }
