@@ -11,7 +11,7 @@ namespace Lib.Core.Data
     /// </summary>
     public class BundleManifest : Singleton<BundleManifest>
     {
-        private static Logger log = Log.GetLoggerForClass(typeof(BundleManifest));
+        private static Lib.Core.Logging.Logger log = Log.GetLoggerForClass(typeof(BundleManifest));
         private static bool sDebug = true;
 
         public static string ManifestFileNameNoExt = "manifest_new";
