@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using Lib.Core;
 using Lib.Core.Data;
@@ -49,6 +50,18 @@ public class DataTests
 	}
 
 	private static string Text(object bytes) { return Encoding.UTF8.GetString((byte[])bytes); }
+
+	/// <summary>An asset bundle as the Unity stand-in reads one: a zip holding the asset.</summary>
+	private static byte[] Bundle(string name, byte[] asset)
+	{
+		var ms = new MemoryStream();
+		using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
+		using (var entry = zip.CreateEntry(name).Open())
+		{
+			entry.Write(asset);
+		}
+		return ms.ToArray();
+	}
 
 	[Fact]
 	public void DataManagerServesTextDescriptorsFromTheirBinaryPack()
@@ -201,6 +214,39 @@ public class DataTests
 		Assert.Equal(4, http.HitsOf("/missing/data_manifest.unity3d"));
 		Assert.Equal(4, http.HitsOf("/missing/data_manifest_new.unity3d"));
 		Assert.Equal(new[] { "manifest.unity3d", "manifest_new.unity3d" }, failed.OrderBy(u => u, StringComparer.Ordinal));
+	}
+
+	[Fact]
+	public void CdnStartNeedsNoPreloadEntryAndAFailedBundleAnswersEveryWaitingLoad()
+	{
+		// The old manifest puts two images in one bundle that the CDN lacks; no manifest lists the preload bundle.
+		byte[] records = new Bytes().RawString("missing_b.unity3d").Raw(new byte[8]).Int(0).Int(2).RawString("img/b.png").RawString("img/c.png").ToArray();
+		byte[] empty = Bundle("assets/manifest.bytes", new byte[0]);
+		using var http = new LocalHttp(string.Empty);
+		http.Bodies["/data_manifest.unity3d"] = Bundle("manifest.bytes", records);
+		http.Bodies["/data_manifest_new.unity3d"] = empty;
+		http.Bodies["/data_preload.unity3d"] = empty;
+		DataManager.RecreateSingleton();
+		var dm = DataManager.Inst;
+		var got = new List<string>();
+		void Load(string url) => dm.Load(url, Call<object>.Make(o => got.Add("loaded")), Call<object>.Make(o => got.Add((string)o)));
+		try
+		{
+			dm.Init(http.BaseUrl + "data/");
+			Load("img/b.png");
+			Load("img/c.png");
+			Assert.True(Wait.Until(() => got.Count == 2, dm.Update));
+			// The next load of the failed bundle downloads it again.
+			Load("img/b.png");
+			Assert.True(Wait.Until(() => got.Count == 3, dm.Update));
+		}
+		finally
+		{
+			DataManager.RecreateSingleton();
+		}
+		Assert.Equal(new[] { "img/b.png", "img/c.png", "img/b.png" }, got);
+		Assert.Equal(1, http.HitsOf("/data_preload.unity3d"));
+		Assert.Equal(8, http.HitsOf("/data_missing_b.unity3d"));
 	}
 
 	[Fact]

@@ -69,12 +69,13 @@ public sealed class RecordingTarget : ILogTarget, IDisposable
 
 /// <summary>
 /// A small HTTP server on 127.0.0.1 that answers 404 for paths that hold "missing" and the body
-/// otherwise, and counts the requests by path.
+/// otherwise (the path's own in Bodies, if it has one), and counts the requests by path.
 /// </summary>
 public sealed class LocalHttp : IDisposable
 {
 	private readonly HttpListener mListener = new HttpListener();
 	private readonly byte[] mBody;
+	public readonly Dictionary<string, byte[]> Bodies = new Dictionary<string, byte[]>();
 	public readonly Dictionary<string, int> Hits = new Dictionary<string, int>();
 	public readonly string BaseUrl;
 
@@ -102,7 +103,8 @@ public sealed class LocalHttp : IDisposable
 			catch (Exception) { return; }
 			lock (Hits) Hits[context.Request.Url.AbsolutePath] = HitsOf(context.Request.Url.AbsolutePath) + 1;
 			context.Response.StatusCode = context.Request.Url.AbsolutePath.Contains("missing") ? 404 : 200;
-			context.Response.OutputStream.Write(mBody, 0, mBody.Length);
+			byte[] body = Bodies.TryGetValue(context.Request.Url.AbsolutePath, out byte[] own) ? own : mBody;
+			context.Response.OutputStream.Write(body, 0, body.Length);
 			context.Response.Close();
 		}
 	}

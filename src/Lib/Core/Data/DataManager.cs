@@ -333,9 +333,8 @@ namespace Lib.Core.Data
         {
             mPendingRequests = new List<URLRequest>();
             mRequests = new List<URLRequest>();
-            // mDescriptorPacks becomes null, so the next text load that uses packs throws until
-            // something assigns a new dictionary.
-            mDescriptorPacks = null;
+            // mDescriptorPacks starts empty, so the next text load that uses packs reloads them.
+            mDescriptorPacks = new Dictionary<string, BinaryDescriptorPack>();
 
             // Clear cache
             mAssetCacheWeak.Clear();
@@ -966,12 +965,18 @@ namespace Lib.Core.Data
         }
 
         /// <summary>
-        /// The bundle's status stays DOWNLOAD_STARTED and its pendingRequests are not cleared, so
-        /// the asset requests queued on it stay there.
+        /// Every asset request queued on the bundle gets its error callbacks, and the bundle's
+        /// status returns to NONE so that a later request can start the download again.
         /// </summary>
         public void OnBundleDownloadError(object obj, URLRequest request, AssetBundleInfo bundleInfo)
         {
-            ProcessPendingErrorCallbacks( request );
+            URLRequest[] failedRequests = bundleInfo.pendingRequests.ToArray();
+            bundleInfo.pendingRequests.Clear();
+            bundleInfo.status = AssetBundleDownloadStatus.NONE;
+            for (int i = 0; i < failedRequests.Length; i++)
+            {
+                ProcessPendingErrorCallbacks( failedRequests[i] );
+            }
         }
 
         public void OnBundleDownloaded(object www, URLRequest request, AssetBundleInfo bundleInfo)
@@ -1293,8 +1298,8 @@ namespace Lib.Core.Data
                 bundleInfo.pendingRequests.Add(request);
                 // Only the first asset request for a bundle starts the download. Later requests
                 // just join bundleInfo.pendingRequests and are served together when
-                // OnBundleDownloaded fires. The status never returns to NONE on error, so a failed
-                // bundle is not requested again through this path.
+                // OnBundleDownloaded fires. The status returns to NONE on error, so a failed
+                // bundle can be requested again through this path.
                 if ( bundleInfo.status != AssetBundleDownloadStatus.DOWNLOAD_STARTED )
                 {
                     bundleInfo.status = AssetBundleDownloadStatus.DOWNLOAD_STARTED;
@@ -1921,13 +1926,20 @@ namespace Lib.Core.Data
             request.isPreloadBundle = url == PRELOAD_BUNDLE_FILE;
             if ( request.isPreloadBundle )
             {
-                // The indexer throws KeyNotFoundException if FindPreloadBundleInfo did not
-                // register the preload entry. This happens when the manifests held no url
-                // containing the preload file name.
-                var preloadManifest = mUrlToAssetBundleInfo[request.url];
-                request.hash = preloadManifest.hash;
-                request.useHash = preloadManifest.useHash;
-                request.crc = preloadManifest.crc;
+                // If FindPreloadBundleInfo did not register the preload entry, because the
+                // manifests held no url containing the preload file name, the bundle is loaded
+                // without a hash or crc.
+                AssetBundleInfo preloadManifest;
+                if (mUrlToAssetBundleInfo.TryGetValue(request.url, out preloadManifest))
+                {
+                    request.hash = preloadManifest.hash;
+                    request.useHash = preloadManifest.useHash;
+                    request.crc = preloadManifest.crc;
+                }
+                else
+                {
+                    log.Warn("No manifest entry for preload bundle: ", request.url);
+                }
                 log.Info( "preload bundle request hash: ", request.hash, " crc: ", request.crc, " resource type: ", request.resourceType );
             }
             
