@@ -172,7 +172,7 @@ namespace Lib.Core.Logging
 			/// </summary>
 			internal void ClearAllTargets()
 			{
-				mTargets.Clear();
+				lock (mStringBufferThreadLock) { mTargets.Clear(); }
 			}
 
 			/// <summary>
@@ -181,7 +181,7 @@ namespace Lib.Core.Logging
 			/// <param name="target">target to add to log implementation</param>
 			internal void AddTarget(ILogTarget target)
 			{
-				mTargets.Add(target);
+				lock (mStringBufferThreadLock) { mTargets.Add(target); }
 			}
 
 			/// <summary>
@@ -190,6 +190,8 @@ namespace Lib.Core.Logging
 			/// <param name="target">target to add to the log implementation</param>
 			internal void AddUniqueTarget<T>(T target) where T : class, ILogTarget
 			{
+				lock (mStringBufferThreadLock)
+				{
 				// The index goes back one after each removal so the element that shifts into slot
 				// i is still checked; without it, two adjacent old targets would leave one behind.
 				for (int i = 0; i < mTargets.Count; ++i)
@@ -213,6 +215,7 @@ namespace Lib.Core.Logging
 
 				// the old targets are gone, so the new one must be uniquie
 				mTargets.Add(target);
+				}
 			}
 
 			/// <summary>
@@ -221,7 +224,7 @@ namespace Lib.Core.Logging
 			/// <param name="target">target to remove from singleton log</param>
 			internal void RemoveTarget(ILogTarget target)
 			{
-				mTargets.Remove(target);
+				lock (mStringBufferThreadLock) { mTargets.Remove(target); }
 			}
 
 		    /// <summary>
@@ -449,13 +452,15 @@ namespace Lib.Core.Logging
 			/// </summary>
 			public void RemoteGameError(string key, string text, string stack = null)
 			{
+				ILogTarget[] targets;
+				lock (mStringBufferThreadLock) { targets = mTargets.ToArray(); }
 				// for each log target, run log
-				for (int i = mTargets.Count, j = 0; j < i; ++j)
+				for (int i = targets.Length, j = 0; j < i; ++j)
 				{
-					if (mTargets[j] is Lib.Core.Logging.Targets.HockeyAppLogTarget)
+					if (targets[j] is Lib.Core.Logging.Targets.HockeyAppLogTarget)
 					{
 						// found the remote log access
-						var target = mTargets[j] as Lib.Core.Logging.Targets.HockeyAppLogTarget;
+						var target = targets[j] as Lib.Core.Logging.Targets.HockeyAppLogTarget;
 						target.RemoteGameError(key, text, stack);
 					}
 				}
