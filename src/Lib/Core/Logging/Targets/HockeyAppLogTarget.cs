@@ -94,6 +94,7 @@ namespace Lib.Core.Logging.Targets
 			BugReport bug = BugReport.Create(key);
 			bug.Message = text;
 			bug.Stack = stack;
+			bug.CaptureStackIfMissing(1);
 
 			ThreadManager tm = Singleton<ThreadManager>.Inst;
 			// Report building happens on the calling thread, but the upload is queued onto the
