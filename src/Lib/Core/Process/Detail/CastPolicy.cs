@@ -3,6 +3,7 @@ namespace Lib.Core.Process.Detail
 
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using UnityEngine;
     using Core;
     using Core.Math;
@@ -231,12 +232,12 @@ namespace Lib.Core.Process.Detail
         }
 
         /// <summary>
-        /// float.Parse follows the current culture, so a decimal comma or point may parse
-        /// differently across machines.
+        /// float.Parse uses the invariant culture, so a decimal point parses the same on every
+        /// machine.
         /// </summary>
         public override object Invoke(string val)
         {
-            return float.Parse(val);
+            return float.Parse(val, CultureInfo.InvariantCulture);
         }
     }
 
@@ -299,7 +300,7 @@ namespace Lib.Core.Process.Detail
             // extra parts are ignored.
             DebugUtils.Assert( vals.Length == 2, "Expected x,y: ", val );
             
-            return new Vector2( float.Parse(vals[0]), float.Parse(vals[1]) );
+            return new Vector2( float.Parse(vals[0], CultureInfo.InvariantCulture), float.Parse(vals[1], CultureInfo.InvariantCulture) );
         }
     }
 
