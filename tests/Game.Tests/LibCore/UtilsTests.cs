@@ -1,4 +1,6 @@
+using Game.Utils;
 using Lib.Core.Utils;
+using UnityEngine;
 
 namespace Game.Tests.LibCore;
 
@@ -40,6 +42,28 @@ public class UtilsTests
 	{
 		Assert.Equal("900150983CD24FB0D6963F7D28E17F72", StringUtil.ToMd5String("abc"));
 		Assert.NotEqual(StringUtil.ToMd5String("at Game.Update()"), StringUtil.ToMd5String("at Game.LateUpdate()"));
+	}
+
+	[Fact]
+	public void ShotsAreClippedToBoxesAndFireArcs()
+	{
+		// A shot down and to the right crosses the box from t 0.25 to 0.75; a short one stops before it.
+		Assert.True(IntersectUtils.LineAABBIntersect(-2, 2, 4, -4, 0, 0, 1, 1, out Vector2 t));
+		Assert.Equal(new Vector2(0.25f, 0.75f), t);
+		Assert.False(IntersectUtils.LineAABBIntersect(-2, 2, 0.5f, -0.5f, 0, 0, 1, 1));
+
+		// A 90 degree arc facing +x, from range 2 to 10 (as FireArc.Init sets the edges).
+		float e = Mathf.Sqrt(0.5f);
+		var arc = new FireArc { cosa = e, dirx = 1, leftEdgeX = e, leftEdgeY = -e, rightEdgeX = e, rightEdgeY = e, minRange = 2, maxRange = 10 };
+		// Shots from inside leave it across the right and the left edge at y = +-5, that is at t 0.6.
+		Assert.True(IntersectUtils.LineIntersectArc(5, -1, 0, 10, arc, out Vector2 up));
+		Assert.True(IntersectUtils.LineIntersectArc(5, 1, 0, -10, arc, out Vector2 down));
+		Assert.Equal((0f, 0.6f), (up.x, MathF.Round(up.y, 3)));
+		Assert.Equal((0f, 0.6f), (down.x, MathF.Round(down.y, 3)));
+
+		// A target wider than the inner range reaches the ring; a smaller one inside it does not.
+		Assert.True(IntersectUtils.CircleIntersectArc(0.5f, 0, 3, arc));
+		Assert.False(IntersectUtils.CircleIntersectArc(0.5f, 0, 1, arc));
 	}
 
 	[Fact]

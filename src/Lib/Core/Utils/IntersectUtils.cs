@@ -204,12 +204,12 @@ namespace Lib.Core.Utils
                 return false;
             }
 
-            // Intersection 1 => dx>=0, (dx+ex)>=0, dy>=0, (dy+ey)>=0
-            // Intersection 2 => dx<0, (dx+ex)<0, dy<0, (dy+ey)<0
-            bool i1 = dispx >= 0 && (dispx + x) >= xNegEdge && dispy >= 0 && (dispy + y) >= yNegEdge;
-            if( i1 || (dispx < 0 && (dispx + x) < xPosEdge && dispy < 0 && (dispy + y) < yPosEdge) )
+            // Per axis: d>=0 needs (d+e) at or past the negative edge,
+            // d<0 needs (d+e) short of the positive edge.
+            bool i1 = dispx >= 0 ? (dispx + x) >= xNegEdge : (dispx + x) < xPosEdge;
+            if( i1 && (dispy >= 0 ? (dispy + y) >= yNegEdge : (dispy + y) < yPosEdge) )
             {
-                // is intersection 1 or 2
+                // end reaches the box on both axes
             }
             else
             {
@@ -405,7 +405,7 @@ namespace Lib.Core.Utils
                         if( IsLeftSide( edgedx, edgedy, x - edgex, y - edgey ) )
                             outt.x = Mathf.Max( outt.x, ot.x );
                         else
-                            outt.y = Mathf.Min( outt.y, ot.y );
+                            outt.y = Mathf.Min( outt.y, ot.x );
                     }
                 }
                 // right edge
@@ -421,7 +421,7 @@ namespace Lib.Core.Utils
                         if( !IsLeftSide( edgedx, edgedy, x - edgex, y - edgey ) )
                             outt.x = Mathf.Max( outt.x, ot.x );
                         else
-                            outt.y = Mathf.Min( outt.y, ot.y );
+                            outt.y = Mathf.Min( outt.y, ot.x );
 
                     }
                 }
@@ -473,7 +473,7 @@ namespace Lib.Core.Utils
                 return false;
             }
 
-            if( targetRad < arc.maxRange && circleRadius < (arc.minRange - targetRad) * (arc.minRange - targetRad) )
+            if( targetRad < arc.minRange && circleRadius < (arc.minRange - targetRad) * (arc.minRange - targetRad) )
             {
                 return false;
             }
