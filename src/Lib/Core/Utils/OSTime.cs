@@ -4,7 +4,7 @@ namespace Lib.Core.Utils
 
     public static class OSTime
     {
-        static readonly System.DateTime StartOfEpoch = new System.DateTime( 1970, 1, 1 ).ToUniversalTime();
+        static readonly System.DateTime StartOfEpoch = new System.DateTime( 1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc );
 
         public static ulong GetTicks()
         {
