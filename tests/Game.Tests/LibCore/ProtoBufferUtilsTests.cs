@@ -76,6 +76,10 @@ public class ProtoBufferUtilsTests
 		var datagram = new MemoryStream(zipped.Length);
 		datagram.Write(zipped);
 		Assert.Equal(9, ProtoBufferUtils.DecodeMessage<BattleState>(sModel, datagram, true).frameNum);
+		// An uncompressed one in a stream with spare capacity past it.
+		var roomy = new MemoryStream(plain.Length + 64);
+		roomy.Write(plain);
+		Assert.Equal(2u, ProtoBufferUtils.DecodeMessage<BattleState>(sModel, roomy, true).version);
 
 		var incomplete = new MemoryStream(new byte[] { 0x80, 0x80 }, 0, 2, false, true);
 		Assert.Null(ProtoBufferUtils.DecodeDelimited<BattleState>(sModel, ref incomplete));

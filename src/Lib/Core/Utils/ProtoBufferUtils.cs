@@ -60,14 +60,14 @@ namespace Lib.Core.Utils
                 // first byte of payload is whether or not it was compressed
                 if( data[ 0 ] == 1 )
                 {
-                    byte[] compressed = new byte[ data.Length - 1 ];
+                    byte[] compressed = new byte[ (int)stream.Length - 1 ];
                     Array.Copy( data, 1, compressed, 0, compressed.Length );
                     dataStream = new MemoryStream( ZlibStream.UncompressBuffer( compressed ) );
                 }
                 else
                 {
                     // Wraps the existing buffer without copying.
-                    dataStream = new MemoryStream( data, 1, data.Length - 1 );
+                    dataStream = new MemoryStream( data, 1, (int)stream.Length - 1 );
                 }
             }
             else
