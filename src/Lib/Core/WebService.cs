@@ -157,8 +157,8 @@ namespace Lib.Core
             var headers = new Dictionary<string, string>();
             headers.Add("Content-Type", "application/json");
 
-            // ASCII encoding turns any non-ASCII character in the JSON into '?'.
-            byte[] pData = System.Text.Encoding.ASCII.GetBytes(textData.ToCharArray());
+            // UTF-8 encoding keeps any non-ASCII character in the JSON intact.
+            byte[] pData = System.Text.Encoding.UTF8.GetBytes(textData.ToCharArray());
             WWW www = new WWW(url, pData, headers);
             StartCoroutine(WaitForRequest(www, "POST"));
             return www;
