@@ -695,12 +695,19 @@ namespace Lib.Engine.Audio
         #region Mute Test
         /// <summary>
         /// Returns false when the sound must not play: global mute, or the mute flag of its
-        /// category's group. Needs BankObject and its CategoryObject to be set.
+        /// category's group. A sound without a bank never plays; one without a category obeys
+        /// only the global mute.
         /// </summary>
         public bool MuteTest(SoundInitParams sip)
         {
             if (AudioSettings.Inst.Mute == true)
                 return false;
+
+            if (sip.BankObject == null)
+                return false;
+
+            if (sip.BankObject.CategoryObject == null)
+                return true;
 
             if (sip.BankObject.CategoryObject.MuteGroup == CategoryMuteGroup.Music)
             {
