@@ -134,6 +134,11 @@ namespace Lib.Engine.Audio
             {
                 mCurrentSoundObject = null;
             }
+            else
+            {
+                mLoadingSound = false;
+                mRemovePendingSound = false;
+            }
         }
 
         public bool IsVoicePlaying()
