@@ -167,9 +167,9 @@ namespace Lib.Engine.Comms
                 lock (mLock)
                 {
                     log.Info("Registering repeating data ID: ", data.mId);
-                    if (mRepeatingData == null)
+                    if (mRepeatingData == null || mThisThread == null)
                     {
-                        mRepeatingData = new List<WeakReference>(1);
+                        if (mRepeatingData == null) { mRepeatingData = new List<WeakReference>(1); }
                         mRepeatingData.Add(new WeakReference(data));
                         DebugUtils.Assert(mThisThread == null, "Thread is not null but repeating data doesn't exist");
                         if (mThisThread == null)
@@ -276,6 +276,10 @@ namespace Lib.Engine.Comms
                 catch (Exception e)
                 {
                     log.Remote("CRITICAL.RepeatingDataThread.Update", "Exception processing repeating data (this may result in unexpected disconnections). Exception: ", e);
+                    lock (mLock)
+                    {
+                        mThisThread = null;
+                    }
                 }
             }
         }
