@@ -128,7 +128,16 @@ namespace Lib.Engine.Comms
                 mSocket.NoDelay = true;
 
                 mSocket.Blocking = true;
-                mSocket.Connect(endPoint);
+                IAsyncResult connectResult = mSocket.BeginConnect(endPoint, null, null);
+                if (!connectResult.AsyncWaitHandle.WaitOne(connectTimeoutMillis > 0 ? connectTimeoutMillis : System.Threading.Timeout.Infinite))
+                {
+                    log.Warn(mLogTag, " Connect timed out after ", connectTimeoutMillis, "ms");
+                    mHasTimedOut = true;
+                    mSocket.Close();
+                    mSocket = null;
+                    return false;
+                }
+                mSocket.EndConnect(connectResult);
                 mSocket.Blocking = false;
 
                 Receive();
