@@ -83,4 +83,23 @@ public class ConnectionTests
 			Assert.False(disconnected);
 		}
 	}
+
+	[Fact]
+	public void DisconnectAllClosesEveryFallbackConnection()
+	{
+		TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+		server.Start();
+		int port = ((IPEndPoint)server.LocalEndpoint).Port;
+		ConnectionFallback[] connections = { new ConnectionFallback(), new ConnectionFallback() };
+		foreach (ConnectionFallback connection in connections)
+		{
+			connection.Connect("localhost", "127.0.0.1", port, WAIT_MS);
+			Assert.True(connection.IsConnected);
+		}
+
+		// Each Dispose takes its connection off the manager's list while the list is walked.
+		ConnectionFallbackManager.Inst.DisconnectAll();
+		Assert.All(connections, c => Assert.False(c.IsConnected));
+		server.Stop();
+	}
 }

@@ -30,10 +30,12 @@ namespace Lib.Engine.Comms
 
         public void DisconnectAll()
         {
-        	for (int i = 0; i < mOpenConnections.Count; i++)
+            IPollingConnection[] connections = mOpenConnections.ToArray();
+        	for (int i = 0; i < connections.Length; i++)
             {
-                mOpenConnections[i].Dispose();
+                connections[i].Dispose();
             }
+            mOpenConnections.Clear();
         }
     }
 }
