@@ -317,6 +317,7 @@ namespace Lib.Engine.Comms
 				log.Info( ConnectionType, " PingServer - Initial Discovery Test ", mConnection.SocketIdentifier );
 
 				mWaitingForInitialPing = true;
+				mDiscoveryPingReceived = false;
 				Game.Game.Inst.LoadingScreen.ItemFinishedLoading( 1.0f );
 			}
 			else if( pingType == PingType.INVESTIGATE )
