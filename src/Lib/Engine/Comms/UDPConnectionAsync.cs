@@ -136,11 +136,11 @@ namespace Lib.Engine.Comms
                                        .Append("]").ToString();
 
             IPAddress ip;
-            // When the parse fails no socket is made and no event is raised, so the caller sees
-            // neither Connected nor ConnectFailed.
+            // When the parse fails no socket is made and ConnectFailed is raised.
             if (!IPAddress.TryParse(hostIP, out ip))
             {
                 log.Error(mLogTag, " Cannot Parse host into IPAddress object: ", mHostIP);
+                if (ConnectFailed != null) ConnectFailed(this);
                 return;
             }
 
@@ -160,16 +160,19 @@ namespace Lib.Engine.Comms
                 return;
             }
             log.Info(mLogTag, " OnConnectComplete. IsComplete: ", ar.IsCompleted, " | Connected: ", mSocket.Connected);
-            // EndConnect is called only on this path. On failure Errored is raised, not
-            // ConnectFailed.
+            // EndConnect is called only on this path. On failure Errored and ConnectFailed are
+            // raised.
             if (ar.IsCompleted && mSocket.Connected)
             {
                 mSocket.EndConnect(ar);
                 FinaliseComplete();
             }
-            else if (Errored != null)
+            else
             {
-                Errored(new Exception("UDP connection failed " + mHostIP + ":" + mPort));
+                if (Errored != null)
+                    Errored(new Exception("UDP connection failed " + mHostIP + ":" + mPort));
+                if (ConnectFailed != null)
+                    ConnectFailed(this);
             }
         }
         protected void FinaliseComplete()
@@ -355,7 +358,7 @@ namespace Lib.Engine.Comms
                             Array.Copy(mPackets, minToRemove, mPackets, 0, maxKeepPackets - minToRemove);
                             seqInd = maxKeepPackets - 1;
                             mMinSeqNum = seqNum - seqInd;
-                            minToKeep = minToRemove;
+                            minToKeep = maxKeepPackets - minToRemove;
                         }
                         else
                         {
@@ -600,6 +603,7 @@ namespace Lib.Engine.Comms
             catch (Exception ex)
             {
                 log.Error(mLogTag, " ConnectionAsync::OnSend Exception - ", ex.Message);
+                this.IsSending = false;
 
                 if (Errored != null)
                     Errored(ex);
