@@ -90,7 +90,7 @@ namespace Lib.Engine.Components {
 				mLastAtlasPath = atlas;
 				TargetSprite.enabled = false;
 				
-				// The path is passed along with the load, but OnAtlasLoaded does not compare it to
+				// The path is passed along with the load, and OnAtlasLoaded compares it to
 				// mLastAtlasPath. Loads that overlap can finish out of order.
 				Singleton<DataManager>.Inst.Load<Context, string>(atlas, OnAtlasLoaded, context, atlas);
 			}
@@ -114,6 +114,12 @@ namespace Lib.Engine.Components {
 		{
 			// The load callback can arrive after this component has been destroyed.
 			if(IsDestroyed())
+			{
+				return;
+			}
+			
+			// An older load that finishes late is ignored.
+			if(atlasPath != mLastAtlasPath)
 			{
 				return;
 			}
