@@ -179,8 +179,8 @@ namespace Lib.Engine.Components
 			mBarValues = new Dictionary<Resource, BarTarget>();
 			for( int i = 0; i < ResourceBars.Length; ++i )
 			{
-				// A resource type missing from the context adds no entry to mBarValues, and the
-				// later lookups by resource type will then throw.
+				// A resource type missing from the context gets an empty entry in mBarValues, so
+				// its bar stays at zero width.
 				Context resource = resourcesContext.Exists( ResourceBars[ i ].resourceType.ToString() ) as Context;
 				
 				if( resource != null )
@@ -196,6 +196,11 @@ namespace Lib.Engine.Components
 					{
 						Debug.Log( "couldn't find resource context for " + ResourceBars[ i ].resourceType );
 					}
+				}
+
+				if( !mBarValues.ContainsKey( ResourceBars[ i ].resourceType ) )
+				{
+					mBarValues.Add( ResourceBars[ i ].resourceType, new BarTarget() );
 				}
 			}
 		}
@@ -264,7 +269,7 @@ namespace Lib.Engine.Components
 			// Width is the value's share of the scaled maximum. For example 250 of 1000 on a
 			// 400-wide backing bar gives 100.
 			barSprite.width = Mathf.FloorToInt( ( value / mPreviousMax ) * BackingBarWidth() );
-			Vector3 loc = barSprite.transform.position;
+			Vector3 loc = barSprite.transform.localPosition;
 			loc.x = xPosition;
 			barSprite.transform.localPosition = loc;
 
