@@ -176,8 +176,14 @@ namespace Lib.Engine.Components
 			this.mBarForegroundSprite.width = (int)( ( this.mPreviousCurrent / this.mPreviousMax ) *
 			                                        this.mBarBackgroundSprite.width );
 
-			NGUITools.SetActive( this.mPositiveSprite.gameObject, false );
-			NGUITools.SetActive( this.mNegativeSprite.gameObject, false );
+			if( this.mPositiveSprite != null )
+			{
+				NGUITools.SetActive( this.mPositiveSprite.gameObject, false );
+			}
+			if( this.mNegativeSprite != null )
+			{
+				NGUITools.SetActive( this.mNegativeSprite.gameObject, false );
+			}
 		}
 
 		protected virtual void SetDisplayText( float value )
