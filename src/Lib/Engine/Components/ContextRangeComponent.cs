@@ -49,9 +49,9 @@ namespace Lib.Engine.Components
 			if (NormalizeValue)
 			{
 				SetupOptionalBindFloat(builder, MinValueContext, out MinValueContext, out mMinValue, 0f);
-				// The max fallback is 0 here, so an unbound literal max defaults the same as min
-				// and trips the assert.
-				SetupOptionalBindFloat(builder, MaxValueContext, out MaxValueContext, out mMaxValue, 0f);
+				// The max fallback is 1 here, so an unbound literal max defaults to the
+				// default 0 to 1 range.
+				SetupOptionalBindFloat(builder, MaxValueContext, out MaxValueContext, out mMaxValue, 1f);
 			}
 
 			return builder;
