@@ -302,7 +302,7 @@ namespace Lib.Engine.Components
 
             // This is the string that is the entire length of the label - works out what char
             // groups we need to prepend
-            var builder = new StringBuilder(mFullMsgLength, mFullMsgLength);
+            var builder = new StringBuilder(mFullMsgLength, Math.Max(1, mFullMsgLength));
             int count = mMessageFormatGroups.Count;
             for(int i = 0; i < count; ++i)
             {
