@@ -41,18 +41,19 @@ namespace Lib.Engine.Components.GUI
 
 		/// <summary>
 		/// Takes the first pooled row that matches the type or has the default type. A default row
-		/// can therefore be reused for typed data even when a typed prefab exists.
+		/// is only reused for typed data when no typed prefab exists for that type.
 		/// </summary>
 		private DynamicTaldevexTableItem FindTableItemInPoolStack(string type)
 		{
 			DynamicTaldevexTableItem tableItem = null;
+			bool usesDefaultPrefab = GetVisualGameObject(type) == m_TableItemPrefab;
 			// Find tableItem in our pool to return
 			for (var i = 0; i < mPoolStack.Count; i++)
 			{
 				// The list is left as soon as a row is removed, so the shifted indices are never
 				// read.
 				if (mPoolStack[i].GetDataType() == type ||
-				    mPoolStack[i].GetDataType() == DynamicTaldevexTableItem.DEFAULT_TYPE)
+				    (usesDefaultPrefab && mPoolStack[i].GetDataType() == DynamicTaldevexTableItem.DEFAULT_TYPE))
 				{
 					tableItem = mPoolStack[i];
 					mPoolStack.RemoveAt(i);
