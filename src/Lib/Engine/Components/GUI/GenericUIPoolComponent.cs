@@ -54,7 +54,8 @@ namespace Lib.Engine.Components.GUI
 
 		public void ReturnToPool(GameObject obj)
 		{
-			// The object stays active. It is reparented only when a pool root is set.
+			// The object is deactivated. It is reparented only when a pool root is set.
+			obj.SetActive(false);
 			mObjectPool.Push(obj);
             if (m_PoolRoot != null)
             {
