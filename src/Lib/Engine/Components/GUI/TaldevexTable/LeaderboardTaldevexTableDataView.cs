@@ -62,8 +62,11 @@ namespace Lib.Engine.Components.GUI.TaldevexTable
 		public override void Dispose()
 		{
 			// Both handlers are removed, matching the two subscriptions made in Init.
-			Table.ScrollView.verticalScrollBar.onDragFinished -= HandleOnDragFinished;
-			Table.ScrollView.onDragFinished -= HandleOnDragFinished;
+			if (Table.ScrollView != null)
+			{
+				Table.ScrollView.verticalScrollBar.onDragFinished -= HandleOnDragFinished;
+				Table.ScrollView.onDragFinished -= HandleOnDragFinished;
+			}
 
 			base.Dispose();
 		}
