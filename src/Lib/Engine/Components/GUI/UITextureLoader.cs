@@ -196,10 +196,7 @@ namespace Lib.Engine.Components.GUI
                 }
                 else if (mTexture != null)
                 {
-                    mLoadedPath = string.Empty;
-                    mTexture.mainTexture = null;
-                    mTexture.material = null;
-                    mTexture.enabled = false;
+                    ClearTexture();
                 }
             }
             // Otherwise use the full path
@@ -327,6 +324,12 @@ namespace Lib.Engine.Components.GUI
         public void ClearTexture()
         {
             mLoadedPath = string.Empty;
+            if (mCurrentRequest != null)
+            {
+                Core.Data.ThrottledDataLoader.Inst.CancelRequest(mCurrentRequest);
+                mCurrentRequest = null;
+            }
+            Loading = false;
             mTexture.mainTexture = null;
             mTexture.material = null;
             mTexture.enabled = false;
