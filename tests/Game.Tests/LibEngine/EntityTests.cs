@@ -61,4 +61,14 @@ public class EntityTests
 		Assert.Same(ship, root.FindAt(7f, 5f));
 		Singleton<ScriptManager>.RecreateSingleton();
 	}
+
+	[Fact]
+	public void AnUnregisteredEntityTypeGivesNoEntity()
+	{
+		Context.Init();
+		Singleton<EntityManager>.RecreateSingleton();
+		EntityManager.Inst.Init();
+		Assert.Null(EntityManager.Inst.CreateEntity("NoSuchEntity", null));
+		Assert.Null(EntityManager.Inst.CreateBlankEntity("x", "NoSuchEntity"));
+	}
 }

@@ -100,14 +100,17 @@ namespace Lib.Engine.Entity
         {
             // Passes null params, so the entity's Construct must accept null.
             Entity entity = EntityManager.Inst.CreateEntity(str, null);
-            entity.Id = id;
+            if (entity != null)
+            {
+                entity.Id = id;
+            }
             return entity;
         }
 
         private Entity CreateEntityForClass(string name)
         {
-            // Returns null for an unknown type name after logging, and CreateEntity then calls
-            // Construct on that null result.
+            // Returns null for an unknown type name after logging, and CreateEntity then returns
+            // null as well.
             if ( ! mTypes.ContainsKey(name) )
             {
                 log.Error("entity type [", name, "] not defined");
@@ -119,7 +122,10 @@ namespace Lib.Engine.Entity
         public Entity CreateEntity(string name, EntityParams p)
         {
             Entity ret = CreateEntityForClass(name);
-            ret.Construct(p);
+            if (ret != null)
+            {
+                ret.Construct(p);
+            }
             return ret;
         }
 
