@@ -1356,6 +1356,7 @@ namespace Lib.Engine.Event
 			{
 				AddKeyToList(INPUT.ACTION_RIGHT_MOUSE_UP);
 				mInputChanged = true;
+				mBlockUntilRelease = false;
 			}
 		}
 		#endregion
