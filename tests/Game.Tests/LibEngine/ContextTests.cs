@@ -10,7 +10,8 @@ public class ContextTests
 	{
 		public int Updates;
 		public int Rebinds;
-		public void UpdateBind() { Updates++; }
+		public Action OnUpdate;
+		public void UpdateBind() { Updates++; OnUpdate?.Invoke(); }
 		public void RecreateBinds() { Rebinds++; }
 	}
 
@@ -134,5 +135,23 @@ public class ContextTests
 		EngineLoop.RunFrame(0.016f);
 		Context.Root["hud.fleet.hp"] = 1;
 		Assert.Equal("Alpha: 2", label.text);
+	}
+
+	[Fact]
+	public void ViewsBoundWhileANoticeRunsAndListsThatGrowStayCurrent()
+	{
+		Context.Init();
+		Context root = Context.Root;
+		root["fleet.hp"] = 1;
+		Recorder joiner = new Recorder(), other = new Recorder(), late = new Recorder();
+		IBind[] joinerBinds = null, otherBinds = null, lateBinds = null;
+		Context.SetContextBinds(ref joinerBinds, joiner, root, "fleet", "[hp]");
+		Context.SetContextBinds(ref otherBinds, other, root, "fleet", "[hp]");
+		// The first view binds another one to the same value while it is being told of a change.
+		joiner.OnUpdate = () => { if (lateBinds == null) Context.SetContextBinds(ref lateBinds, late, root, "fleet", "[hp]"); };
+		root["fleet.hp"] = 2;
+		Assert.Equal(1, other.Updates);
+		root["fleet.hp"] = 3;
+		Assert.Equal(1, late.Updates);
 	}
 }

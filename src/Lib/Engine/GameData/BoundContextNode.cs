@@ -33,6 +33,10 @@ namespace Lib.Engine.GameData
             // A repeated add is ignored, which keeps ActiveBinds from counting it twice.
             if(!mBindings.Contains(b)) {
                 ContextNode.ActiveBinds++;
+                if(mUpdatingBind) {
+                    mBindings = new List<IBindable>(mBindings);
+                    mUpdatingBind = false;
+                }
                 mBindings.Add(b);
             }
            
