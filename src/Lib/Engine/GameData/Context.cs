@@ -741,7 +741,9 @@ namespace Lib.Engine.GameData
 							{
 								contextString += value.Substring(forcedDefaultStart, Mathf.Max(contextClose - forcedDefaultStart, 0) + 1);
 							}
-							string processedString = Process(parentContext, contextString, recurseDepth+1, ref hasError);
+							bool subHasError = false;
+							string processedString = Process(parentContext, contextString, recurseDepth+1, ref subHasError);
+							hasError = hasError || subHasError;
 							result.Append(processedString);
 						}
 						else
