@@ -153,5 +153,12 @@ public class ContextTests
 		Assert.Equal(1, other.Updates);
 		root["fleet.hp"] = 3;
 		Assert.Equal(1, late.Updates);
+
+		ContextList ships = root.Get<ContextList>("fleet.ships", () => new ContextList("ships"));
+		Recorder shipsView = new Recorder();
+		IBind[] shipsBinds = null;
+		Context.SetContextBinds(ref shipsBinds, shipsView, root, "fleet", "[ships.count]");
+		ships["NEW"] = "Scout";
+		Assert.Equal(1, shipsView.Rebinds);
 	}
 }

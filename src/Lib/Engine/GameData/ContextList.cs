@@ -182,6 +182,7 @@ namespace Lib.Engine.GameData
                 }
 
                 mData.Add(node);
+                TriggerRebind();
             }
             else
             {
