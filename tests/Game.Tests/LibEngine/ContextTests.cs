@@ -160,5 +160,12 @@ public class ContextTests
 		Context.SetContextBinds(ref shipsBinds, shipsView, root, "fleet", "[ships.count]");
 		ships["NEW"] = "Scout";
 		Assert.Equal(1, shipsView.Rebinds);
+
+		// A typed list takes a position equal to its length, and turns one past it away.
+		ContextStaticIntList ids = root.Get<ContextStaticIntList>("fleet.ids", () => new ContextStaticIntList("ids"));
+		ids["0"] = 4;
+		ids["5"] = 9;
+		Assert.Equal(1, ids.ListCount);
+		Assert.Equal(4, root.GetValueOrElse("fleet.ids.0", 0));
 	}
 }

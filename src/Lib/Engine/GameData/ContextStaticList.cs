@@ -167,17 +167,20 @@ namespace Lib.Engine.GameData
             }
             else if (key.StartsWith(mPrefix))
             {
-                // A key whose number part doesn't parse throws here. A position past the end fails
-                // in the list indexer, because only a negative position or one equal to the count
-                // appends.
+                // A key whose number part doesn't parse throws here. A negative position or one
+                // equal to the count appends; one past the end is rejected, as in ContextList.
                 int index = int.Parse(key.Substring(mPrefix.Length)) - mIndexStart;
                 if (index < 0 || index == mData.Count)
                 {
                     mData.Add(data);
                 }
-                else
+                else if (index < mData.Count)
                 {
                     mData[index] = data;
+                }
+                else
+                {
+                    log.Error("Failed to insert at index ", key, ", Current length: ", mData.Count);
                 }
             }
             else
