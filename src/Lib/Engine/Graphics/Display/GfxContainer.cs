@@ -102,7 +102,7 @@ namespace Lib.Engine.Graphics.Display
 
                     // create cachename here
                     string cacheName = null;
-                    if ( cacheTimelines ) {
+                    if ( cacheTimelines && element != null ) {
                         // need to add a number at the end of the name to make it unique
                         // since the anim timeline doesnt know that its in a container
                         string url = element.Url;
@@ -306,6 +306,7 @@ namespace Lib.Engine.Graphics.Display
             }
             set {
                 float depth = value;
+                mDepth = depth;
                 base.Depth = depth;
                 for (int i = 0; i < mElements.Count; ++i) {
                     mElements[i].ParentDepth = depth;
