@@ -450,7 +450,7 @@ namespace Lib.Engine.Graphics.Display
         private void UpdateUVs()
         {
             MinU = mFrame.Umin + UOffset * (mFrame.Umax - mFrame.Umin);
-            MaxU = mFrame.Umax * UScale;
+            MaxU = MinU + (mFrame.Umax - mFrame.Umin) * UScale;
             // Steps down to the current frame's band, then applies the offset within one frame
             // height.
             MinV = mFrame.Vmin + mFrameHeight * mCurrentFrame + VOffset * mFrameHeight;
