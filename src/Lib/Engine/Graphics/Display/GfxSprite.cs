@@ -268,6 +268,11 @@ namespace Lib.Engine.Graphics.Display
                         mDepth = 0.9f - (0.9f - parentDepth - 0.0001f);
                     }
 
+                    if (mSpriteAtlasInstance != null)
+                    {
+                        mSpriteAtlasInstance.Sorted = false;
+                    }
+
                     UpdateDebugName();
                 }
             }
