@@ -178,8 +178,8 @@ namespace Lib.Engine.Graphics.Display
             float height = Area.y;
             if ((Alignment & TextOptions.AlignBottomVertical) != 0)
             {
-                // Bottom alignment starts at the bottom edge and does not subtract text height.
-                height += Area.height;
+                // Bottom alignment places the text so it ends at the bottom edge.
+                height += Area.height - ((float)Height * scale);
             }
             else if ((Alignment & TextOptions.AlignCenterVertical) != 0)
             {
