@@ -125,6 +125,7 @@ namespace Lib.Engine.Graphics.Fx
         public void Dispose(FxManager fxm)
         {
             Flags |= Flag.Dead;
+            StopFlyingSound();
             if (mPath != null)
             {
                 FxManager.FreeHermite2ds.Free(mPath);
@@ -180,7 +181,7 @@ namespace Lib.Engine.Graphics.Fx
             ParentInternalId = 0;
             mNextEventToProcessIndex = 0;
             Flags = p == null ? Flag.None : p.Flags;
-            mFlyingSound = null;
+            StopFlyingSound();
         }
 
         public void RestartTrail()
@@ -643,6 +644,10 @@ namespace Lib.Engine.Graphics.Fx
 
                         UnityParticleSystem.Init(ep, this);
                     }
+                }
+                else if (ep.Time < SequencerTime)
+                {
+                    mNextEventToProcessIndex = i + 1;
                 }
                 else
                 {
