@@ -202,11 +202,11 @@ namespace Lib.Engine.Graphics.Fx
                             dir_x = fxo.DirX;
                             dir_y = fxo.DirY;
 
-                            // The offset's x and y slots are swapped here (ptp_y takes Offset.y,
-                            // ptp_x takes Offset.x), and the keyframe Pos uses the same crossed
+                            // The offset's x and y slots are swapped here (ptp_y takes Offset.x,
+                            // ptp_x takes Offset.y), and the keyframe Pos uses the same crossed
                             // layout below.
-                            ptp_y = parameters.Offset.y;
-                            ptp_x = parameters.Offset.x;
+                            ptp_y = parameters.Offset.x;
+                            ptp_x = parameters.Offset.y;
                             ptp_z = 0f;
                             ptp_y += sprite.OffsetY;
                             ptp_x += sprite.OffsetX;
