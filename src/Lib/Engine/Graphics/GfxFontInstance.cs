@@ -47,7 +47,10 @@ namespace Lib.Engine.Graphics
 			this.mAtlasTextureCache = this.mFont.Descr.Texture;
 			material.mainTexture = this.mAtlasTextureCache;
 			// _UVOffsets is a quarter of a texel, for example 0.25/1024 for a 1024-wide atlas.
-			material.SetVector("_UVOffsets", new Vector4(0.25f / (float)((Texture)this.mFont.Descr.Texture).width, 0.25f / (float)((Texture)this.mFont.Descr.Texture).height));
+			if (this.mAtlasTextureCache != null)
+			{
+				material.SetVector("_UVOffsets", new Vector4(0.25f / (float)((Texture)this.mFont.Descr.Texture).width, 0.25f / (float)((Texture)this.mFont.Descr.Texture).height));
+			}
 			Gfx.SetMaterialAlphaBlendMode(material, alphaBlendMode);
 			this.Primitive.Material = material;
 			this.UseColors = true;
@@ -258,7 +261,10 @@ namespace Lib.Engine.Graphics
 				this.Primitive.Material.mainTexture = texture;
 				this.mAtlasTextureCache = texture;
 				this.OnTextureUpdate();
-				this.Primitive.Material.SetVector("_UVOffsets", new Vector4(0.25f / (float)texture.width, 0.25f / (float)texture.height));
+				if (texture != null)
+				{
+					this.Primitive.Material.SetVector("_UVOffsets", new Vector4(0.25f / (float)texture.width, 0.25f / (float)texture.height));
+				}
 			}
 		}
 	}
