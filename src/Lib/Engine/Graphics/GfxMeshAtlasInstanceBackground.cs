@@ -310,9 +310,9 @@ namespace Lib.Engine.Graphics
 				float x = offsetX + (v1.x * (lminRadius + Random.value * rd)) * distanceDiv * (Random.value >= 0.5f ? 1 : -1);
 				float y = offsetY + (v1.y * (lminRadius + Random.value * rd)) * distanceDiv * (Random.value >= 0.5f ? 1 : -1);
 				
-				// Unity's int Range excludes the upper bound, so the last element is never picked;
-				// with a single element this is Range(0,0), which returns 0.
-				int element = Random.Range(0, numElements - 1);
+				// Unity's int Range excludes the upper bound, so this picks any element index;
+				// with a single element this is Range(0,1), which returns 0.
+				int element = Random.Range(0, numElements);
 				
 				Lib.Engine.Params.SpriteInfoParams atlasInfo = atlasInfos[element];
 				ElementParams elementInfo = layer.Elements[element];
