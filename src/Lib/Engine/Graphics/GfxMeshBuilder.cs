@@ -179,8 +179,8 @@ namespace Lib.Engine.Graphics
 									mColors[vii] = vmd.mColors[vi];
 								}
 								mUvs  [vii] = vmd.UVs[vi];
-								mNormals[vii] = vmd.mNormals[vi];
-								mTangents[vii] = vmd.mTangents[vi];
+								if (vmd.mNormals.Length > 0) { mNormals[vii] = vmd.mNormals[vi]; }
+								if (vmd.mTangents.Length > 0) { mTangents[vii] = vmd.mTangents[vi]; }
 							}
 							int numTris = vmd.NumTris*3 ;
 							for (int i = 0; i < numTris; i++) {
