@@ -89,6 +89,8 @@ namespace Lib.Engine.Graphics
 		{
 			base.Dispose();
 			Material = null;
+			if (Mesh != null) Object.Destroy(Mesh);
+			Mesh = null;
 			Object.Destroy(mGameObject);
 			mGameObject = null;
 		}
