@@ -501,15 +501,15 @@ namespace Lib.Engine.Graphics
             // example, a 1500-pixel-tall screen ends at 0.8.
             if (IsAnyTabletPlatform())
             {
-                if (Screen.height >= 1200)
+                if (ScreenHeight >= 1200)
                 {
                     ScreenResolutionMultiplier = .9f;
                 }
-                if (Screen.height >= 1400)
+                if (ScreenHeight >= 1400)
                 {
                     ScreenResolutionMultiplier = .8f;
                 }
-                if (Screen.height >= 1600)
+                if (ScreenHeight >= 1600)
                 {
                     ScreenResolutionMultiplier = .7f;
                 }
@@ -548,8 +548,8 @@ namespace Lib.Engine.Graphics
                 // Diagonal in inches; for example, 2048 x 1536 at 264 dpi gives about 7.76 x 5.82,
                 // or 9.7, which rounds to 10. When the DPI is 0 or unknown, the area stays 0 and
                 // the device is classed as a phone.
-                float paddedScreenWidth = (float)Screen.width / ScreenDPI;
-                float paddedScreenHeight = (float)Screen.height / ScreenDPI;
+                float paddedScreenWidth = (float)ScreenWidth / ScreenDPI;
+                float paddedScreenHeight = (float)ScreenHeight / ScreenDPI;
                 mScreenArea = Mathf.RoundToInt(
                     Mathf.Sqrt(
                         Mathf.Pow(paddedScreenWidth, 2) +
