@@ -28,8 +28,8 @@ namespace Lib.Engine.Params
         /// </summary>
         private void AddRangeClone(List<FxGroupParams> src)
         {
-            // add clones to GroupList
-            for (int i=0; i < src.Count; i++)
+            // add clones to GroupList; a null list adds nothing
+            for (int i=0; src != null && i < src.Count; i++)
             {
                 GroupList.Add(src[i].Clone());
             }
