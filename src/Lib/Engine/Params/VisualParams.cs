@@ -181,7 +181,8 @@ namespace Lib.Engine.Params
                         }
                     }
 
-                    MeshStatesDict.Add(MeshStates[i].State, mesh);
+                    if (!MeshStatesDict.ContainsKey(MeshStates[i].State))
+                        MeshStatesDict.Add(MeshStates[i].State, mesh);
                 }
             }
 
