@@ -98,4 +98,27 @@ public class ScriptTests
 			EngineScene.Destroy(game);
 		}
 	}
+
+	[Fact]
+	public void ATimeoutQueuedToRunOnResumeGuardsTheNextSuspension()
+	{
+		Context.Init();
+		Singleton<ScriptManager>.RecreateSingleton();
+		ScriptServer server = new ScriptServer();
+		ScriptManager scripts = ScriptManager.Inst;
+		scripts.Init(server);
+		scripts.Dispatch(new[] { "nsc", "1" });
+
+		scripts.Dispatch(Command("1", "r1", "callOnResume", "setNextCallTimeoutOrCall", "0.5", "setContextInt", "s.timedOut", "1"));
+		scripts.Dispatch(Command("1", "r2", "sleep", "0.1"));
+		scripts.Update(0.2f);
+		Assert.Equal("resume 1 r2", server.Calls.Last());
+
+		scripts.Dispatch(Command("1", "r3", "sleep", "100"));
+		scripts.Update(0.3f);
+		scripts.Update(0.3f);
+		Assert.Equal(1, Context.Root.GetValueOrElse("s.timedOut", 0));
+		Assert.Equal("resume 1 r3", server.Calls.Last());
+		Singleton<ScriptManager>.RecreateSingleton();
+	}
 }

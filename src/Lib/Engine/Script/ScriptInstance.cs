@@ -408,15 +408,15 @@ namespace Lib.Engine.Script
                 mLibraries[index].OnResumeServer();
             }
 
-            // Queued resume calls run only after the server has been told to resume. They may load
-            // a dialog or otherwise suspend again, which sets a new state.
-            ProcessResumeCalls();
-
-            // We may queue up other tasks like loading dialog and resuming server from bye in post process
-            // so we can't assume we are in a waiting state
+            // We may queue up other tasks like loading dialog and resuming server from bye in post process,
+            // so the waiting state and timeout are reset before they run and not after
             mState = ExecutionState.WaitingForServer;
             mTimeout = -1f;
             mTimeoutCall = null;
+
+            // Queued resume calls run only after the server has been told to resume. They may load
+            // a dialog or otherwise suspend again, which sets a new state.
+            ProcessResumeCalls();
         }
 
         public void LoadDialog(string name, int layer, string path, string context=null,
@@ -859,12 +859,12 @@ namespace Lib.Engine.Script
             }
             else if (cmd == "setNextCallTimeoutOrCall" && args.Length >= 2)
             {
-                float time = float.Parse (args[0]);
+                float time = float.Parse (args[0], System.Globalization.CultureInfo.InvariantCulture);
                 string command = args[1];
                 string[] callArgs = new string[args.Length - 2];
                 // args[0] is the timeout in seconds and args[1] the command;
                 // "setNextCallTimeoutOrCall 5 foo bar" gives 5f, "foo" and ["bar"]. float.Parse
-                // uses the current culture and throws on text it cannot read.
+                // uses the invariant culture and throws on text it cannot read.
                 for (int i = 0; i < args.Length - 2; i++)
                 {
                     callArgs[i] = args[i + 2];
