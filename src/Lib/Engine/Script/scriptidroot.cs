@@ -37,6 +37,7 @@ namespace Lib.Engine.Script {
                 else {
                     RemoveObject();
                     GenerateName();
+                    AddToRegistry();
                 }
                 if(OnNameChanged != null) OnNameChanged();
             }
