@@ -134,9 +134,11 @@ public class MetaObjectParams : VisualParams {
 					FxPlacements = fxCollection.FxPlacements;
 				}
 				else {
-					// Inherited placements are appended after the local ones, and the appended
-					// ones are not passed through Init.
+					// Inherited placements are appended after the local ones, and the joined
+					// array is passed through Init again.
 					FxPlacements = ArrayUtils.Join(FxPlacements, fxCollection.FxPlacements);
+					for (int i=0; i<FxPlacements.Length; ++i)
+						FxPlacements[i].Init();
 				}
 			}
 			
