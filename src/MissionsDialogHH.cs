@@ -479,10 +479,35 @@ public class MissionsDialogHH : DialogController
 			}
 		}
 		
-		// Kept until the last removal finishes. If nothing is removed, OnTabRemoved never runs and
-		// these are not added yet.
+		// Kept until the last removal finishes. If nothing is removed, OnTabRemoved never runs, so
+		// these are added right away below.
 		mToAdd = activeList;
         mTimersToAdd = timerContextList;
+
+		if (mForRemoval.Count == 0)
+		{
+			AddItemsNotListed(activeList, false);
+			AddItemsNotListed(timerContextList, true);
+			SortList(mListActiveItems);
+			SelectDefaultItem();
+			mToAdd      = null;
+			mTimersToAdd = null;
+			Lib.Engine.GameData.Context.Root["hud.missionsinlist"] = mNumMissionsInList;
+		}
+	}
+
+	private void AddItemsNotListed(string[] contexts, bool isTimer)
+	{
+		for (int i = 0; i < contexts.Length; i++)
+		{
+			string[] dataPath = contexts[i].Split(new char[]{'.'});
+			string id = dataPath[dataPath.Length - 1];
+			if (mListActiveItems.ContainsKey(id) == false)
+			{
+				AddListItem(isTimer, contexts[i], id).Sheen = true;
+				mNumMissionsInList++;
+			}
+		}
 	}
 
 	private void OnTabRemoved(MissionHHItemController item)
@@ -514,18 +539,7 @@ public class MissionsDialogHH : DialogController
 			{
 	            if (mToAdd != null)
 	            {
-	                for (int i = 0; i < mToAdd.Length; i++)
-	                {
-	                    string[] dataPath = mToAdd[i].Split(new char[]{'.'});
-
-	                    string id = dataPath[dataPath.Length - 1];
-
-	                    if (mListActiveItems.ContainsKey(id) == false)
-	                    {
-	                        AddListItem(false, mToAdd[i], id).Sheen = true;
-	                        mNumMissionsInList++;
-	                    }
-	                }
+	                AddItemsNotListed(mToAdd, false);
 	            }
 	            else
 	            {
@@ -534,18 +548,7 @@ public class MissionsDialogHH : DialogController
 	            
 	            if (mTimersToAdd != null)
 	            {
-	                for (int i = 0; i < mTimersToAdd.Length; i++)
-	                {
-	                    string[] dataPath = mTimersToAdd[i].Split(new char[]{'.'});
-
-	                    string id = dataPath[dataPath.Length - 1];
-
-	                    if (mListActiveItems.ContainsKey(id) == false)
-	                    {
-	                        AddListItem(true, mTimersToAdd[i], id).Sheen = true;
-	                        mNumMissionsInList++;
-	                    }
-	                }
+	                AddItemsNotListed(mTimersToAdd, true);
 	            }
 	            else
 	            {
@@ -835,6 +838,11 @@ public class MissionsDialogHH : DialogController
 		// Looks up mListActiveItems even on the replay page, so replay ids that are missing from
 		// it are ignored here.
 		if (mListActiveItems.ContainsKey(id) == false)
+		{
+			return;
+		}
+		
+		if ((mPage == ID_REPLAY) && (mListReplayableItems.ContainsKey(id) == false))
 		{
 			return;
 		}
