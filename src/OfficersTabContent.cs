@@ -59,6 +59,7 @@ internal class OfficersTabContent : TabContent
 
         // Also called again each time the tab opens, which is why the tab-close branch
         // unsubscribes this handler.
+        Singleton<RootView>.Inst.AllianceControl.OnRankChanged -= OnRankChanged;
         Singleton<RootView>.Inst.AllianceControl.OnRankChanged += OnRankChanged;
     }
 
