@@ -278,9 +278,8 @@ public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
             if (view != null)
             {
                 Vector3 hitPoint = Vector3.zero;
-                // Screen y is flipped here before converting, unlike the capture in SetState,
-                // which passes it unflipped.
-                RootView.Inst.CurrentView.ScreenToGamePos(mZoomPointScreenPosition.x, Screen.height - mZoomPointScreenPosition.y, GetComponent<Camera>(), out hitPoint.x, out hitPoint.y);
+                // Screen y is passed unflipped here, the same as the capture in SetState.
+                RootView.Inst.CurrentView.ScreenToGamePos(mZoomPointScreenPosition.x, mZoomPointScreenPosition.y, GetComponent<Camera>(), out hitPoint.x, out hitPoint.y);
                 Vector2 current = new Vector2(), check = new Vector2();
 
                 view.GameToScrollPos(mLockedWorldPoint, ref current);
