@@ -116,6 +116,11 @@ public class SimpleSlotGroupManager : TaldevexBehaviour
             // Slot widgets get depths above everything currently in the dialog, so they draw on
             // top of it.
             mSlotGroup.Init(itemScroller, NGUITools.CalculateNextDepth(mDialog.gameObject));
+            HullSlotGroup.OnGroupAnimationFinished -= OnSlotAnimFinished;
+            if (mSlotGroup is HullSlotGroup)
+            {
+                HullSlotGroup.OnGroupAnimationFinished += OnSlotAnimFinished;
+            }
             mSlotGroup.ActiveGroup = true;
             mSlotGroup.EnableSlots(true);
 
@@ -166,6 +171,11 @@ public class SimpleSlotGroupManager : TaldevexBehaviour
             // The depth must be set before InitSlots, which creates the slot widgets.
             mSlotGroup.NextAvailDepth = NGUITools.CalculateNextDepth(mDialog.gameObject);
             mSlotGroup.InitSlots();
+            HullSlotGroup.OnGroupAnimationFinished -= OnSlotAnimFinished;
+            if (mSlotGroup is HullSlotGroup)
+            {
+                HullSlotGroup.OnGroupAnimationFinished += OnSlotAnimFinished;
+            }
 
             if (mUpdateHullMessage != null)
             {
@@ -430,6 +440,7 @@ public class SimpleSlotGroupManager : TaldevexBehaviour
             {
                 AddItemToSlot(mPickedUpSlot, it);           
             }
+            mPickedUpSlot = null;
             return;
         }
         else
