@@ -227,7 +227,7 @@ namespace UIControllers.CivilWar
 
             // State comes from "isActive", which is -2 when missing. State 2 always opens the
             // board. State 1 opens it only when the context sets "lbEarlyView" to 1.
-            if (state == 2 || (state == 1 && mCivilWarController.CurrentContext.GetValueOrElse("lbEarlyView", 0) == 1))
+            if (mCivilWarController != null && (state == 2 || (state == 1 && mCivilWarController.CurrentContext.GetValueOrElse("lbEarlyView", 0) == 1)))
             {
                 // Ranks are refreshed only in state 2, since early views have no final ranks to
                 // refresh.
