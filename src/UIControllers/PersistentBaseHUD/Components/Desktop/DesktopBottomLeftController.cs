@@ -247,10 +247,14 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 				mStoreButton.ButtonEnabled = true;
 
 				// The ship factory button is not re-enabled directly; its state comes from
-				// ConnectShipFactory, or from the current link's next state change.
+				// ConnectShipFactory, or from the current link's menu state.
 				if (mShipFactoryController == null)
 				{
 					ConnectShipFactory();
+				}
+				else
+				{
+					HandleShipFactoryStateChange();
 				}
 
 				if (mCraftingButton != null)
