@@ -82,6 +82,12 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 			{
 				mPlayerInfoController.OnBaseProperty += OnPlayerInfoChanged;
 				mPlayerInfoController.OnDisposing += HandleOnPlayerInfoDisposing;
+
+				int isProtected = 0;
+				if (mPlayerInfoController.CurrentContext.Exists("protection") != null && mPlayerInfoController.CurrentContext.TryGetValue("protection", out isProtected))
+				{
+					UpdatePlayerProtection (isProtected);
+				}
 			}
 
 			// Tooltip strings are resolved once here, so a later language change does not reach
