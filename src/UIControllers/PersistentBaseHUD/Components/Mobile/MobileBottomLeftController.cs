@@ -273,7 +273,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Mobile
 				
 				// The angle is measured clockwise from straight up. For example, a touch at (100,
 				// 173) gives about 30 degrees, so floor(30/30) selects 1. Angles past 90 degrees
-				// give 3 or more, which HighlightSubChild ignores.
+				// give 3 or more, which HighlightSubChild treats as no selection.
 				float angle = (float) (Math.PI / 2 - Math.Atan2((touch.y), (touch.x)));
 			
 				int selected = Mathf.FloorToInt(angle / THIRD_PI);
@@ -284,14 +284,16 @@ namespace UIControllers.PersistentBaseHUD.Components.Mobile
 		
 		void HighlightSubChild(int value)
 		{
+			if(value < -1 || value > 2)
+				value = -1;
+
 			if(value == mLastSelectedSubChild)
 				return;
 			
 			if(mLastSelectedSubChild != -1 && mLastSelectedSubChild != value)
 				SubChildren[mLastSelectedSubChild].OnHover(false);
 			
-			// Only -1 to 2 are kept. Other values clear the old hover but leave the index as it
-			// was.
+			// Only -1 to 2 are kept. Other values were already mapped to -1 above.
 			if(value >= -1 && value <= 2)
 			{
 				mLastSelectedSubChild = value;
