@@ -9,7 +9,7 @@ public class WidgetAlphaAnimation : TaldevexBehaviour {
     private UIWidget mWidget;
 
 	/// <summary>
-	/// Not applied to the widget in the shown code.
+	/// Applied to the widget colour every frame.
 	/// </summary>
 	public float alpha = 1f;
 	
@@ -21,6 +21,8 @@ public class WidgetAlphaAnimation : TaldevexBehaviour {
     /// Reassigning the colour each frame, including in edit mode, forces the widget to refresh.
     /// </summary>
     void Update () {			
-    	mWidget.color = mWidget.color;
+    	Color c = mWidget.color;
+    	c.a = alpha;
+    	mWidget.color = c;
     }	
 }
