@@ -167,22 +167,19 @@ namespace Lib.Engine.Comms
                 lock (mLock)
                 {
                     log.Info("Registering repeating data ID: ", data.mId);
-                    if (mRepeatingData == null || mThisThread == null)
+                    if (mRepeatingData == null)
                     {
-                        if (mRepeatingData == null) { mRepeatingData = new List<WeakReference>(1); }
-                        mRepeatingData.Add(new WeakReference(data));
+                        mRepeatingData = new List<WeakReference>(1);
                         DebugUtils.Assert(mThisThread == null, "Thread is not null but repeating data doesn't exist");
-                        if (mThisThread == null)
-                        {
-                            log.Info("Creating new thread");
-                            mThisThread = new Thread(Update);
-                            mThisThread.Priority = System.Threading.ThreadPriority.Highest;
-                            mThisThread.Start();
-                        }
                     }
-                    else
+                    mRepeatingData.Add(new WeakReference(data));
+                    // The thread is also started again after an exception has ended it.
+                    if (mThisThread == null)
                     {
-                        mRepeatingData.Add(new WeakReference(data));
+                        log.Info("Creating new thread");
+                        mThisThread = new Thread(Update);
+                        mThisThread.Priority = System.Threading.ThreadPriority.Highest;
+                        mThisThread.Start();
                     }
                 }
             }
