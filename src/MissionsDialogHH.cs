@@ -486,14 +486,51 @@ public class MissionsDialogHH : DialogController
 
 		if (mForRemoval.Count == 0)
 		{
-			AddItemsNotListed(activeList, false);
-			AddItemsNotListed(timerContextList, true);
-			SortList(mListActiveItems);
-			SelectDefaultItem();
-			mToAdd      = null;
-			mTimersToAdd = null;
+			AddPendingItems();
 			Lib.Engine.GameData.Context.Root["hud.missionsinlist"] = mNumMissionsInList;
 		}
+	}
+
+	/// <summary>
+	/// Adds the stored items that are not listed yet, then sorts the list and selects the
+	/// default item.
+	/// </summary>
+	private void AddPendingItems()
+	{
+		if (mToAdd != null)
+		{
+			AddItemsNotListed(mToAdd, false);
+		}
+		else
+		{
+			log.Warn("mToAdd is null");
+		}
+
+		if (mTimersToAdd != null)
+		{
+			AddItemsNotListed(mTimersToAdd, true);
+		}
+		else
+		{
+			log.Warn("mTimersToAdd is null");
+		}
+
+		if (mListActiveItems != null)
+		{
+			SortList(mListActiveItems);
+		}
+		else
+		{
+			log.Warn("Attempting to sort a null item list");
+		}
+
+		// Ensure we have a default mission to select, either one to open to or the first one
+		// in the list
+		SelectDefaultItem();
+
+		// Cleared so a later removal callback cannot add the same batch twice.
+		mToAdd      = null;
+		mTimersToAdd = null;
 	}
 
 	private void AddItemsNotListed(string[] contexts, bool isTimer)
@@ -537,40 +574,7 @@ public class MissionsDialogHH : DialogController
 			// Adds only the keys not already present. New items get Sheen to mark them.
 			if (mForRemoval.Count == 0)
 			{
-	            if (mToAdd != null)
-	            {
-	                AddItemsNotListed(mToAdd, false);
-	            }
-	            else
-	            {
-	                log.Warn("mToAdd is null");
-	            }
-	            
-	            if (mTimersToAdd != null)
-	            {
-	                AddItemsNotListed(mTimersToAdd, true);
-	            }
-	            else
-	            {
-	                log.Warn("mTimersToAdd is null");
-	            }
-	            
-				if (mListActiveItems != null)
-	            {
-	                SortList(mListActiveItems);
-	            }
-	            else
-	            {
-	                log.Warn("Attempting to sort a null item list");
-	            }
-
-				// Ensure we have a default mission to select, either one to open to or the first one
-				// in the list
-				SelectDefaultItem();
-				
-				// Cleared so a later removal callback cannot add the same batch twice.
-				mToAdd      = null;
-				mTimersToAdd = null;
+				AddPendingItems();
 			}
 		}
 		
