@@ -116,11 +116,7 @@ public class SimpleSlotGroupManager : TaldevexBehaviour
             // Slot widgets get depths above everything currently in the dialog, so they draw on
             // top of it.
             mSlotGroup.Init(itemScroller, NGUITools.CalculateNextDepth(mDialog.gameObject));
-            HullSlotGroup.OnGroupAnimationFinished -= OnSlotAnimFinished;
-            if (mSlotGroup is HullSlotGroup)
-            {
-                HullSlotGroup.OnGroupAnimationFinished += OnSlotAnimFinished;
-            }
+            ListenForHullAnimation();
             mSlotGroup.ActiveGroup = true;
             mSlotGroup.EnableSlots(true);
 
@@ -171,11 +167,7 @@ public class SimpleSlotGroupManager : TaldevexBehaviour
             // The depth must be set before InitSlots, which creates the slot widgets.
             mSlotGroup.NextAvailDepth = NGUITools.CalculateNextDepth(mDialog.gameObject);
             mSlotGroup.InitSlots();
-            HullSlotGroup.OnGroupAnimationFinished -= OnSlotAnimFinished;
-            if (mSlotGroup is HullSlotGroup)
-            {
-                HullSlotGroup.OnGroupAnimationFinished += OnSlotAnimFinished;
-            }
+            ListenForHullAnimation();
 
             if (mUpdateHullMessage != null)
             {
@@ -299,6 +291,19 @@ public class SimpleSlotGroupManager : TaldevexBehaviour
             {
                 OnPreLayoutViewChange(((HullSlotGroup)mSlotGroup).IsAnimated());
             }
+        }
+    }
+
+    /// <summary>
+    /// Listens for the group animation only while the current slot group is a hull group, and
+    /// never twice.
+    /// </summary>
+    private void ListenForHullAnimation()
+    {
+        HullSlotGroup.OnGroupAnimationFinished -= OnSlotAnimFinished;
+        if (mSlotGroup is HullSlotGroup)
+        {
+            HullSlotGroup.OnGroupAnimationFinished += OnSlotAnimFinished;
         }
     }
 
