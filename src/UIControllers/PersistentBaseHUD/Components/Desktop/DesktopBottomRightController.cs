@@ -82,12 +82,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 			{
 				mPlayerInfoController.OnBaseProperty += OnPlayerInfoChanged;
 				mPlayerInfoController.OnDisposing += HandleOnPlayerInfoDisposing;
-
-				int isProtected = 0;
-				if (mPlayerInfoController.CurrentContext.Exists("protection") != null && mPlayerInfoController.CurrentContext.TryGetValue("protection", out isProtected))
-				{
-					UpdatePlayerProtection (isProtected);
-				}
+				ReadPlayerProtection();
 			}
 
 			// Tooltip strings are resolved once here, so a later language change does not reach
@@ -375,14 +370,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 				mPlayerInfoController = obj as BasePlayerInfoController;
 				mPlayerInfoController.OnBaseProperty += OnPlayerInfoChanged;
 				mPlayerInfoController.OnDisposing += HandleOnPlayerInfoDisposing;
-				
-				int isProtected = 0;
-				// Protection is read once on attach, because property events sent before
-				// subscribing were missed.
-				if (mPlayerInfoController.CurrentContext.Exists("protection") != null && mPlayerInfoController.CurrentContext.TryGetValue("protection", out isProtected))
-				{
-					UpdatePlayerProtection (isProtected);
-				}
+				ReadPlayerProtection();
 			}
 		}
 		
@@ -393,6 +381,19 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 			// Clearing the field lets HandleOnNewBaseObject attach the next player info
 			// controller.
 			mPlayerInfoController = null;
+		}
+
+		/// <summary>
+		/// Protection is read once on attach, because property events sent before subscribing were
+		/// missed.
+		/// </summary>
+		private void ReadPlayerProtection()
+		{
+			int isProtected = 0;
+			if (mPlayerInfoController.CurrentContext.Exists("protection") != null && mPlayerInfoController.CurrentContext.TryGetValue("protection", out isProtected))
+			{
+				UpdatePlayerProtection (isProtected);
+			}
 		}
 
 		private void UpdatePlayerProtection(int protectionValue)
