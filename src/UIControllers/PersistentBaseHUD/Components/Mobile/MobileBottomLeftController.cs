@@ -293,16 +293,12 @@ namespace UIControllers.PersistentBaseHUD.Components.Mobile
 			if(mLastSelectedSubChild != -1 && mLastSelectedSubChild != value)
 				SubChildren[mLastSelectedSubChild].OnHover(false);
 			
-			// Only -1 to 2 are kept. Other values were already mapped to -1 above.
-			if(value >= -1 && value <= 2)
-			{
-				mLastSelectedSubChild = value;
-				
-				if(value == -1)
-					return;
-				
-				SubChildren[mLastSelectedSubChild].OnHover(true);
-			}
+			mLastSelectedSubChild = value;
+			
+			if(value == -1)
+				return;
+			
+			SubChildren[mLastSelectedSubChild].OnHover(true);
 		}
 	}
 }
