@@ -292,7 +292,7 @@ public class AllianceSearchController : ContextComponent, IScrollViewPageFlipCon
         }
 
         // Perform query/insert depending on suitability of the last response
-        if (mLastResponse == null || topIndex < mLastResponse.Index || (rowEnd > mLastResponse.NumRows && (rowStart + rowEnd) < mLastResponse.TotalNumRows)) {
+        if (mLastResponse == null || topIndex < mLastResponse.Index || (rowEnd > mLastResponse.NumRows && (rowStart + mLastResponse.NumRows) < mLastResponse.TotalNumRows)) {
             // We need to perform a new 'Full' search, either because we have no results, we have only side-ways results or we have only half the required results
 
             for (int i = 0; i < NumRowsPerPage; i++) {
