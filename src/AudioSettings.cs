@@ -81,8 +81,8 @@ public class AudioSettings : TaldevexBehaviour
                 bool musicOn;
                 if (ClientSettingsManager.Inst.TryGetSetting("interface.music", out musicOn))
                 {
-                    // The stored setting value is passed to the mute flag as is.
-                    MuteMusic = musicOn;
+                    // The stored setting means music on, so the mute flag takes its opposite.
+                    MuteMusic = !musicOn;
                 }
 
                 break;
@@ -91,7 +91,7 @@ public class AudioSettings : TaldevexBehaviour
                 bool soundOn;
                 if (ClientSettingsManager.Inst.TryGetSetting("interface.sound", out soundOn))
                 {
-                    MuteSound = soundOn;
+                    MuteSound = !soundOn;
                 }
 
                 break;
