@@ -293,7 +293,10 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
 
             if (mute == false)
             {
-                this.PlayAmbience();
+                if (!mMuteSound)
+                {
+                    this.PlayAmbience();
+                }
             }
             else
             {
@@ -317,7 +320,10 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
 
             if (mute == false)
             {
-                this.PlayAmbience();
+                if (!mMuteGlobal)
+                {
+                    this.PlayAmbience();
+                }
             }
             else
             {
@@ -628,6 +634,8 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
         // OnAmbienceDisposed to clear.
         this.mSoundInitParams_Ambience = null;
 
+        bool hadOneShot = this.mAmbientOneShot != null || this.mSoundInitParams_AmbientOneShot != null;
+
         if (this.mAmbientOneShot != null)
         {
             if (immediate)
@@ -656,7 +664,10 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
 
         // This blocks the next OnOneShotFinished from replaying a one-shot that was just stopped.
         // That callback then resets the flag.
-        this.mDontRetriggerOneShot = true;
+        if (hadOneShot)
+        {
+            this.mDontRetriggerOneShot = true;
+        }
     }
 
     public void OnAmbiencePlayed(SoundObject so)
@@ -822,7 +833,10 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
         // A forced stop and replay swaps tracks right away. Clearing the dirty flag avoids a
         // second replay on the next Update.
         MusicManager.Inst.StopAll();
-        PlayCurrentMusic();
+        if (!mMuteGlobal && !mMuteMusic)
+        {
+            PlayCurrentMusic();
+        }
         mMusicStateDirty = false;
     }
 }
