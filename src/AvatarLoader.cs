@@ -283,13 +283,12 @@ public class AvatarLoader : Singleton<AvatarLoader> {
 		// Retry or fail
 		if (mFailed[wwwr.id] < MAX_DOWNLOAD_ATTEMPTS) {
 			log.Info ("Failed to download avatar for ", wwwr.id, " | user - ", Config.Inst.USER_ID_INT);
-			// The local user's avatar is retried through the platform lookup. Other ids go back to
-			// cloud storage with a null callback, which only joins the pending list when one is
-			// already there.
+			// The local user's avatar is retried through the platform lookup. Other ids load the
+			// same URL again, and the waiting callbacks stay pending for it.
 			if(wwwr.id == Config.Inst.USER_AVATAR_ID_INT)
 				GetNativeDeviceAccountImage();	
 			else
-				GetAvatarImage(wwwr.id, null);
+				Services.Inst.WebService.Load(wwwr.id, wwwr.www.url, this.OnWWWFinishedBase64Encoded, this.OnImageFailed);
 		}
 		else {
 			// Drop the waiting callbacks without calling them; requesters never hear of the
@@ -306,7 +305,7 @@ public class AvatarLoader : Singleton<AvatarLoader> {
 			// Flips the sign of the stored refresh time instead of resetting it.
 			LastAvatarRefreshTime = -LastAvatarRefreshTime;
 
-			int id = Config.Inst.USER_ID_INT;
+			int id = Config.Inst.USER_AVATAR_ID_INT;
 			if (!string.IsNullOrEmpty(b64)) {
 				log.Info("GetNativeDeviceAccountImage in callback. bytes: ", b64.Length);
 				// The 2x2 size is only a starting size for the decoded texture.
