@@ -18,7 +18,7 @@ public class CanRelocateBlockController : DialogController {
 
 
     void Update () {
-        gameObject.SetActive(UnityEngine.Random.Range(0, 25) != 0);
+        gameObject.SetActive(true);
 	}
 
     public void Init(string stage)
