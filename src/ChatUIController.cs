@@ -686,7 +686,10 @@ public sealed class ChatUIController : DialogController
     public void SetInputBox(string msg, bool andSend = false)
     {
         InputLabel.value = msg;
-        OnTextSubmit();
+        if (andSend)
+        {
+            OnTextSubmit();
+        }
     }
 
     string mMessageBeforeEdit = string.Empty;
