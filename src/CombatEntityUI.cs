@@ -83,12 +83,13 @@ public class CombatEntityUI : Disposable {
 	}
 
 	/// <summary>
-	/// Resets the loaded flag and hides everything; the bars only draw after OnLoadHealthBar sets
-	/// mIsLoaded. Shapes that already exist are kept rather than requested again.
+	/// Keeps the loaded flag only when the needed shapes already exist and hides everything;
+	/// otherwise the bars draw after OnLoadHealthBar sets mIsLoaded. Shapes that already exist
+	/// are kept rather than requested again.
 	/// </summary>
 	public void Init(bool showShield = true)
 	{
-		mIsLoaded = false;
+		mIsLoaded = mHealthBar != null && (mShieldBar != null || !showShield);
 		Visible = false;
 		mShowShield = showShield;
 		if(mHealthBar == null)
@@ -113,6 +114,7 @@ public class CombatEntityUI : Disposable {
 	{
 		if(shape != null)
 		{
+			SafeDispose(ref mMarkShape);
 			mMarkShape = shape;
 			mMarkShape.Visible = false;
 		}
@@ -159,6 +161,7 @@ public class CombatEntityUI : Disposable {
 	}
 	
 	bool mIsLoaded;
+	bool mCastBarActive;
 	bool mGroupLabelLoaded = false;
 	float mHeight;
 	Vector3 mPos;
@@ -396,6 +399,7 @@ public class CombatEntityUI : Disposable {
 
 	public void ActivateCastBar(bool activate = true)
 	{
+		mCastBarActive = activate;
 		if(activate)
 		{
 			if(mCastBar == null)
@@ -422,7 +426,7 @@ public class CombatEntityUI : Disposable {
 		{
 			mCastBar = shape;
 			mCastBar.SetColorIgnoreAlpha(Color.white);
-			mCastBar.Visible = true;
+			mCastBar.Visible = mCastBarActive;
 		}
 	}
 }
