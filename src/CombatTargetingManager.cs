@@ -139,6 +139,11 @@ public class CombatTargetingManager : SyviTia
             }
 
             mTargets.Remove(id);
+
+            if (t.display != null)
+            {
+                ValidateAllTargetsHaveMarker();
+            }
         }
         else
         {
