@@ -183,7 +183,12 @@ public class ConnectionWebSocket : SyviTia, IConnection, IPollingConnection {
 	public int Send(byte[] buffer, int start, int count) {
 
 		try {
-			mSocket.Send(buffer);		
+			byte[] payload = buffer;
+			if (start != 0 || count != buffer.Length) {
+				payload = new byte[count];
+				Array.Copy(buffer, start, payload, 0, count);
+			}
+			mSocket.Send(payload);		
 		} catch (Exception e) {
 			log.Error(mLogTag, " Exception Caught in Send. Closing Connection e: ", e);
 			Dispose();
@@ -208,6 +213,10 @@ public class ConnectionWebSocket : SyviTia, IConnection, IPollingConnection {
 		}
 
 		UpdateRepeatingData();
+
+		if (mSocket == null) {
+			return;
+		}
 
 		byte[] msg = mSocket.Recv();
 
