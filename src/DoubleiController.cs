@@ -194,7 +194,9 @@ public class DoubleiController : TaldevexBehaviour {
 			mStatsList.SetController(slotGroupController);
 		}
 		
-		mStatsListPath.Path = slotGroupController.FullContextStr;
+		if (slotGroupController != null) {
+			mStatsListPath.Path = slotGroupController.FullContextStr;
+		}
 	}
 	
 	public void UpdateSlotGroupController(BaseObjectController slotGroupController) {
@@ -478,7 +480,7 @@ public class DoubleiController : TaldevexBehaviour {
 		// A selected slot is replaced only if it belongs to a different tab than the current one,
 		// or if an empty slot is explicitly requested.
 		if (CurrentSelectedItemSlot != null) {
-			if (TBarHelper.TabGroupFromSlotType(CurrentSelectedItemSlot.Type) != mTabManager.CurrentCategory || forceFindEmpty) {
+			if (mCurrentSelectedItem != null && (TBarHelper.TabGroupFromSlotType(CurrentSelectedItemSlot.Type) != mTabManager.CurrentCategory || forceFindEmpty)) {
 				CurrentSelectedItemSlot = mSlotGroupManager.SlotGroup.GetNextAvailableSlot(mCurrentSelectedItem.mAcceptableDropSlots);
 			}
 		} else if (mCurrentSelectedItem != null) {
@@ -581,7 +583,7 @@ public class DoubleiController : TaldevexBehaviour {
 			Singleton<AudioEngine>.Inst.Play(Singleton<AudioEngine>.Inst.GetSoundFromBankName("uiitemplace"));
 			// Moves the highlight on to the next slot that fits the same item, so repeated instant
 			// equips fill successive slots.
-			HighlightNextValidSlot(false);
+			HighlightNextValidSlot(true);
 		}
 	}
 	
