@@ -4,6 +4,7 @@ using Lib.Core.Utils;
 using Game;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 public class FBAppEvents
 {
@@ -161,7 +162,7 @@ public class FBAppEvents
         data["userid"] = userid;
         data["value_string"] = amount;
         float value_float;
-        if ( float.TryParse( amount, out value_float ) == false )
+        if ( float.TryParse( amount, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value_float ) == false )
         {
             // Amounts that cannot be parsed are logged as 0, and the raw text is kept in
             // value_string.
