@@ -887,6 +887,15 @@ namespace Game.Accounts{
 		public void Login(AuthPlatform network, LoginResultCallback callback)
 		{
 			log.Info("Login: ", network, "\n", Environment.StackTrace);
+			if (LoginInProcess)
+			{
+				log.Info("Login already in process, reporting busy: ", network);
+				if (callback != null)
+				{
+					callback(GetLoginData(network), LoginResult.Busy);
+				}
+				return;
+			}
 			mLoginCompleteCallback = callback;
 			
 			if (ShouldProceedWithLogin(network))
