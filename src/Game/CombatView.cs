@@ -1073,6 +1073,9 @@ namespace Game
             {
                 foreach (List<Module> moduleGroup2 in moduleGroups)
                 {
+                    if (moduleGroup1 == moduleGroup2)
+                        continue;
+
                     ConnectModuleGroups(moduleGroup1, moduleGroup2, modulePositionAccumulator);
                 }
             }
