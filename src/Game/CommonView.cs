@@ -1340,6 +1340,9 @@ namespace Game
 		{
 			if (hudMeshParam != null) {
 				HudMesh hudMesh = HudMesh.Create(hudMeshParam);
+				if (hudMesh == null) {
+					return;
+				}
 				mHudMeshes.Add(hudMesh);
 
 				if(hudMesh != null && hudMesh.Root != null) {
