@@ -667,8 +667,10 @@ namespace Game.Comms.Combat
                     log.Trace("OnUDPDataReceived: Frame " + battleState.frameNum);
                 }
                 // This locks the current UDPVars instance, the same lock the ping thread and
-                // DisposeUDPConnection take. If mUDPVars has already been cleared by a dispose,
-                // this throws.
+                // DisposeUDPConnection take. The field lock is taken first, and a cleared or
+                // replaced instance is skipped.
+                lock (mUDPVarsLock)
+                if (mUDPVars != null && mUDPVars.mUDPConnection == sender)
                 lock (mUDPVars)
                 {
                     var now = OSTime.GetUTCTimeMilli();
