@@ -33,6 +33,9 @@ namespace Game.Controllers.Alliance
         Privacy mAlliancePrivacy = Privacy.UNKNOWN;
         public Privacy AlliancePrivacy { get { return mAlliancePrivacy; } }
 
+        ProgressProcess mVoteTimer;
+        ProgressProcess mKickTimer;
+
         public override void Init (AllianceController controller, string context)
         {
             base.Init(controller, context);
@@ -60,6 +63,9 @@ namespace Game.Controllers.Alliance
             else if(name == "lastVote")
             {
                 int lastVote = (int)value;
+                // A new lastVote replaces the countdowns of the earlier one.
+                SafeUnRegisterProcess(ref mVoteTimer);
+                SafeUnRegisterProcess(ref mKickTimer);
                 // A lastVote of 0 means no vote is running, so the leader-vote state is reset to
                 // NONE.
                 if (lastVote != 0)
@@ -85,7 +91,7 @@ namespace Game.Controllers.Alliance
                     if (remainingTime > 1) // <= 1 should optimize the expected lag when the alliance votes
                     {
                         Controller.LeaderVoteActive = AllianceController.KICKING_LEADER_STATUS.VOTING;
-                        StartTimer(remainingTime, CurrentContext.Get(CONTEXT_VOTE_TIME), Lib.Core.Process.Call.Make<long>(OnCompleteVoteCountdown, 0L));
+                        mVoteTimer = StartTimer(remainingTime, CurrentContext.Get(CONTEXT_VOTE_TIME), Lib.Core.Process.Call.Make<long>(OnCompleteVoteCountdown, 0L));
                         Controller.RefreshMembersUIContext();
                         Controller.OnLeaderVoteUpdate();
                     }
@@ -146,7 +152,7 @@ namespace Game.Controllers.Alliance
             if (remTime > 1)
             {
                 Controller.LeaderVoteActive = AllianceController.KICKING_LEADER_STATUS.KICKING;
-                StartTimer(remTime, CurrentContext.Get(CONTEXT_KICK_TIME), Lib.Core.Process.Call.Make(OnCompleteKickCountdown));
+                mKickTimer = StartTimer(remTime, CurrentContext.Get(CONTEXT_KICK_TIME), Lib.Core.Process.Call.Make(OnCompleteKickCountdown));
                 Controller.OnLeaderVoteUpdate();
             }
             else
