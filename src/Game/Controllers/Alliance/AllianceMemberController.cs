@@ -113,11 +113,11 @@ namespace Game.Controllers.Alliance
             {
                 //in the same rank, culled members go last, then
                 //the less medals, the less relevance
-                if (this.mCulled == 1)
+                if (this.mCulled == 1 && other.mCulled != 1)
                 {
                     return 1;
                 }
-                else if (other.mCulled == 1)
+                else if (other.mCulled == 1 && this.mCulled != 1)
                 {
                     return -1;
                 }
@@ -471,7 +471,7 @@ namespace Game.Controllers.Alliance
                 int votedChoice = -1;
                 // The vote buttons stay open when no vote runs or the viewer has not voted;
                 // otherwise the chosen option is marked with 2.
-                if(Controller.LeaderVoteActive == AllianceController.KICKING_LEADER_STATUS.NONE || (player.CurrentContext.TryGetValue("vote", out votedChoice) && votedChoice == -1))
+                if(Controller.LeaderVoteActive == AllianceController.KICKING_LEADER_STATUS.NONE || !player.CurrentContext.TryGetValue("vote", out votedChoice) || votedChoice == -1)
                 {//The user hasn't selected what he wants to do yet
                     UIContext["VoteYes"] = 1;
                     UIContext["VoteNo"] = 1;
