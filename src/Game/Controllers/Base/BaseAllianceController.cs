@@ -257,9 +257,9 @@ namespace Game.Controllers.Base
                         long joinTime =  System.Convert.ToInt64(value as string);
                         long currentTime = Lib.Core.Utils.OSTime.GetUTCTimeMilli();
                         long diff = currentTime - joinTime;
-                        // The config value is in minutes-typed key but multiplied as seconds to
-                        // milliseconds; e.g. 60 gives 60000 ms.
-                        long leaveSpan = System.Convert.ToInt64(leaveTime) * 1000;
+                        // The config value is in minutes and is converted to milliseconds; e.g. 1
+                        // gives 60000 ms.
+                        long leaveSpan = System.Convert.ToInt64(leaveTime) * 60 * 1000;
 
                         // A timer runs only while the join is younger than the span; example: span
                         // 60000, diff 15000 gives a 45 second timer.
