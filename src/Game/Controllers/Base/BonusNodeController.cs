@@ -50,7 +50,7 @@ namespace Game.Controllers.Base
                 case "a":
                     // Token 4 is the duration and token 3 the completed fraction; the order
                     // differs from the token order.
-                    ResponseOnInstanceActivity(tokens[2], float.Parse(tokens[4]), float.Parse(tokens[3]), tokens[5] == "1");
+                    ResponseOnInstanceActivity(tokens[2], float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), tokens[5] == "1");
                     return true;
             }
             return base.Dispatch(tokens);
