@@ -202,9 +202,9 @@ namespace Game.Controllers.Base
                         // tokens. Everything from index 5 on is joined back with commas to rebuild
                         // it.
                         string jsonData = string.Join(",", tokens, 5, tokens.Length - 5);
-                        // This parse uses the current culture, so a time written with a different
-                        // decimal separator can fail or be misread.
-                        float remTime = float.Parse(tokens[4]);
+                        // The server writes the time with a dot as decimal separator, so it is
+                        // parsed with the invariant culture.
+                        float remTime = float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture);
                         ResponseOnOffer(tokens[3], remTime, jsonData);
                         return true;
                     }
