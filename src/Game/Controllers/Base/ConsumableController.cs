@@ -193,8 +193,8 @@ namespace Game.Controllers.Base
             if (IsMaterial == false)
             {
                 var hud = Context.Root.Get("hud");
-                // Subtracts exactly 1, not the last displayed count.
-                hud["numInventoryItems"] = hud.GetValueOrElse("numInventoryItems", 0) - 1;
+                // Subtracts the last displayed count.
+                hud["numInventoryItems"] = hud.GetValueOrElse("numInventoryItems", 0) - mPrevCount;
             }
 
             base.Dispose();
