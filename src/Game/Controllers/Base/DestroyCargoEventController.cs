@@ -544,9 +544,9 @@ namespace Game.Controllers.Base
 
 		public void TryClaimPrize(int groupId, string prizeId)
 		{
-			// When BaseComms is null the claim path is still taken even if CanClaim failed;
-			// ClaimEventPrize then uses BaseComms.
-			if (!CanClaim(groupId, prizeId) && Controller.BaseComms != null)
+			// The claim path is taken only when CanClaim passes and BaseComms is set, as
+			// ClaimEventPrize uses BaseComms.
+			if (!CanClaim(groupId, prizeId) || Controller.BaseComms == null)
 			{
 				log.Error("TryClaimPrize: Unable to claim prize. Group: ", groupId, ", Prize: ", prizeId);
 			}
