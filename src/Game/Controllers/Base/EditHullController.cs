@@ -293,9 +293,12 @@ namespace Game.Controllers.Base
 			if (!string.IsNullOrEmpty(controllerID) && Singleton<RootView>.Inst.BaseControl != null)
 			{
 				BaseShipController otherController = Singleton<RootView>.Inst.BaseControl.FindObj(controllerID) as BaseShipController;
-				// If the found object is not a BaseShipController, this cast gives null and the
-				// call throws.
-				mStartingEquipmentTally = otherController.CreateEquipmentTally();
+				// If the object is missing or not a BaseShipController, this cast gives null and the
+				// starting tally is left empty.
+				if (otherController != null)
+					mStartingEquipmentTally = otherController.CreateEquipmentTally();
+				else
+					mStartingEquipmentTally = new Dictionary<string, int>();
 			}
 		}
 
