@@ -298,7 +298,7 @@ namespace Game.Controllers.Base
 			if (equipmentId != "EmptyModuleComponent")
 			{
 				mCurrentEquipmentTally = CreateEquipmentTally();
-				if (mStartingEquipmentTally.ContainsKey(equipmentId))
+				if (mStartingEquipmentTally != null && mStartingEquipmentTally.ContainsKey(equipmentId))
 				{
 					int currentEquippedTotal = 0;
 					if (!mCurrentEquipmentTally.TryGetValue(equipmentId, out currentEquippedTotal))
