@@ -195,7 +195,7 @@ namespace Game.Controllers.Base
 				string tag = string.Empty;
 
 				// read out the values
-				if (missionContext.TryGetValue("type.moduleShowTarget", out type) || missionContext.TryGetValue("type.moduleShowTag", out tag))
+				if (missionContext.TryGetValue("type.moduleShowTarget", out type) | missionContext.TryGetValue("type.moduleShowTag", out tag))
 				{
 					// is the context condition?
 					if (!string.IsNullOrEmpty(type) || !string.IsNullOrEmpty(tag))
