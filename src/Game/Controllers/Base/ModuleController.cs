@@ -589,6 +589,8 @@ namespace Game.Controllers.Base {
 				mEquipedComponents.Add(newEquipedComponent);
 			}
 
+			mComponentDictionaryDirty = true;
+
 			//Update Inventory Id
 			mSlotContext[slotId] = ">/" + component.FullContextStr;
 
