@@ -11,6 +11,7 @@ using Game.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 namespace Game.Controllers.Base
 {
@@ -256,9 +257,9 @@ namespace Game.Controllers.Base
                     break;
                 case EVENT_ACTIVITY_TIMER_DATA:
                     {
-                        // The timer fields are parsed with the current culture's float format and
+                        // The timer fields are parsed with the invariant culture's float format and
                         // throw on malformed input.
-                        ResponseOnActivityTimerData(tokens[3], float.Parse(tokens[4]), float.Parse(tokens[5]), float.Parse(tokens[6]), float.Parse(tokens[7]));
+                        ResponseOnActivityTimerData(tokens[3], float.Parse(tokens[4], CultureInfo.InvariantCulture), float.Parse(tokens[5], CultureInfo.InvariantCulture), float.Parse(tokens[6], CultureInfo.InvariantCulture), float.Parse(tokens[7], CultureInfo.InvariantCulture));
                     }
                     break;
                 case EVENT_FLEET_TEMPL:
@@ -1558,11 +1559,11 @@ namespace Game.Controllers.Base
                 }
                 else
                 {
-                    // Hidden branch: the stored countdowns are relative to the moment the activity
+                    // Hidden branch: the stored start countdown is relative to the moment the activity
                     // is shown, not to now. Example: toStart 100, toEnd 400, dispOffset 30 gives
-                    // toDisplay 70, so "toStart" becomes 30 and "toEnd" becomes 400 - 100 - 70 =
-                    // 230.
-                    CurrentContext["toEnd"] = toEnd - toStart - toDisplay;
+                    // toDisplay 70, so "toStart" becomes 30 and "toEnd" becomes 400 - 100 =
+                    // 300.
+                    CurrentContext["toEnd"] = toEnd - toStart;
                     CurrentContext["toStart"] = toStart - toDisplay;
                     CurrentContext["toDisplay"] = toDisplay;
                     SetActiveState(STATE_HIDDEN);
@@ -1602,9 +1603,9 @@ namespace Game.Controllers.Base
                 CurrentContext["toStore"] = toStore - (finalQueryDelay > 0 ? finalQueryDelay : toEnd);
                 CurrentContext["toEnd"] = toEnd - toStart;
                 // The hidden phase consumes toDisplay, so the start countdown stored here is only
-                // what remains after display. When toDisplay is zero or below this stores more
-                // than the time still left to start.
-                CurrentContext["toStart"] = toStart - toDisplay;
+                // what remains after display. When toDisplay is zero or below the event is
+                // already shown, so the full time still left to start is stored.
+                CurrentContext["toStart"] = toDisplay > 0f ? toStart - toDisplay : toStart;
                 CurrentContext["toDisplay"] = toDisplay;
                 mImminentNotificationOffset = notifOffset;
 
@@ -1674,7 +1675,7 @@ namespace Game.Controllers.Base
             private void UpdateItemActivityLink(Lib.Engine.GameData.Context itemTypeContext, string targetLookupString)
             {
                 //any item types that are in our path AND are configured to count towards peak play we'll register onto, FleetTypes are not configured to count to peakplay
-                if (itemTypeContext.GetValueOrElse("inPeakPlayCount", -1) != -1)
+                if (itemTypeContext != null && itemTypeContext.GetValueOrElse("inPeakPlayCount", -1) != -1)
                 {
                     var activityTargetLinkList = itemTypeContext.Get("inPeakPlayList", () =>
                         {
@@ -1829,9 +1830,10 @@ namespace Game.Controllers.Base
                                             // Only admin-panel boxes are requested, and each box
                                             // id only once, but every fleet that uses the box gets
                                             // linked when its contents arrive.
-                                            if (isDefault == 1 && !string.IsNullOrEmpty(mysteryBoxId) && !targetsToRequest.Contains(mysteryBoxId))
+                                            if (isDefault == 1 && !string.IsNullOrEmpty(mysteryBoxId))
                                             {
-                                                targetsToRequest.Add(mysteryBoxId);
+                                                if (!targetsToRequest.Contains(mysteryBoxId))
+                                                    targetsToRequest.Add(mysteryBoxId);
 
                                                 List<string> pendingIds;// List of fleets that we need to update when we get a response from the query for box contents
                                                 if (!mPendingQueryBoxToFleetLookup.TryGetValue(mysteryBoxId, out pendingIds))
