@@ -863,7 +863,9 @@ namespace Game.Controllers.Base
 
 		private bool SpecialCond_WS1(ObjectController targetObject)
 		{
-			// Assumes BaseControl exists; this check has no null guard, unlike DA1.
+			// Without a base view there are no mystery boxes to inspect.
+			if (RootView.Inst.BaseControl == null)
+				return false;
 			IEnumerable<MysteryBoxController> mysteryBoxControllers = RootView.Inst.BaseControl.FindAllObjectsOf<MysteryBoxController>();
 			foreach (MysteryBoxController control in mysteryBoxControllers)
 			{
