@@ -130,9 +130,8 @@ namespace Game.Controllers.Base
 		{
 			get
 			{
-				// Needs both the event countdown finished and no query delay set; mHasQueryDelay
-				// is only ever set true here, so an encounter that got a query delay stays
-				// incomplete.
+				// Needs both the event countdown finished and no query delay pending; mHasQueryDelay
+				// is cleared when the query delay timer completes.
 				return !mHasQueryDelay && EventCompleted;
 			}
 		}
@@ -383,6 +382,11 @@ namespace Game.Controllers.Base
 			mShopCloseTimer = StartTimer(shopCloseTimer, CurrentContext.Get(CONTEXT_SHOP_CLOSE_TIMER),
 				Call.Make(OnCompleteShopCountdown));
 
+			if (ShopClosed)
+			{
+				return;
+			}
+
 			mEventTimer = StartTimer(eventTimer, CurrentContext.Get(CONTEXT_EVENT_TIMER),
 				Call.Make((bool playSound) => OnCompleteEventCountdown(playSound), eventTimer != 0));
 
@@ -566,6 +570,7 @@ namespace Game.Controllers.Base
 		protected virtual void OnQueryDelayTimerComplete(bool playSound)
 		{
 			mEventQueryDelayTimer = null;
+			mHasQueryDelay = false;
 			if(OnQueryDelayTimer != null)
 			{
 				OnQueryDelayTimer(this, playSound);
