@@ -359,7 +359,9 @@ namespace Game.Controllers.Combat
                 // Unhooks the old turret before the new one hooks in, so charging state ends on
                 // the new component's value.
                 OnComponentUnEquipped(oldComponent.Component);
+                (oldComponent.Component as CombatComponentController).OnMessageForView -= OnMessageForViewRecieved;
                 mEquipedComponents[index] = equippedComponent;
+                (equippedComponent.Component as CombatComponentController).OnMessageForView += OnMessageForViewRecieved;
             }
             else
             {
