@@ -1017,9 +1017,9 @@ namespace Game.Controllers.Fleet
                 return "docked";
             }
 
-            // Only negative health counts as destroyed here, so the checks below still apply to
+            // Only health of zero or below counts as destroyed here, so the checks below still apply to
             // damaged fleets.
-            if (health < 0f)
+            if (health <= 0f)
             {
                 return "destroyed";
             }
