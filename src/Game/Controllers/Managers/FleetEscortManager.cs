@@ -105,11 +105,11 @@ namespace Game.Controllers.Managers
                     return;
                 }
 
-                var state = contextRoot.GetValueOrElse("escorts." + identifier + ".state", 0);
+                var state = contextRoot.GetValueOrElse(v + ".escorts." + identifier + ".state", 0);
                 if (state != 0)
                 {
                     log.Info("Linking Proxy Fleet ", p.Id, " to Escort Group ", v, " as Escort");
-                    p.CurrentContext["escortGroup"] = ">/" + "escorts." + identifier;
+                    p.CurrentContext["escortGroup"] = ">/" + "escorts." + v;
                     p.CurrentContext["escort"] = ">/" + "escorts." + v + ".escorts." + identifier;
                     return;
                 }
