@@ -778,7 +778,7 @@ namespace Game.Controllers.Managers
                             HasPendingEscort = true;
                             return true;
                         }
-                        ProcessPendingEscort(targetFleet);
+                        ProcessPendingEscort(targetFleet.MetaFleet);
                     }                    
                     return true;
 
