@@ -184,6 +184,7 @@ namespace Game.Controllers.Messaging
             if (mLang == "_1")
             {
                 mBody = mContext.Process(MSG_START_CONVO);
+                mContext["text"] = StringUtil.SanitiseUserStringForDisplay(mBody, true);
             }
 		}
 
