@@ -202,7 +202,7 @@ namespace Game.Controllers.Meta
 			{
 				// Absolute spawn moment in real time since startup: a 3 s wait created at t=100
 				// gives 103.
-				get { return TimeToSpawn + CreationTime;}
+				get { return TimeToSpawn * 0.001f + CreationTime;}
 			}
 		}
 		
@@ -225,7 +225,8 @@ namespace Game.Controllers.Meta
 						if(pendingActivity.ActivityId == activityId && pendingActivity.SpawnTime < realTimeSinceStartUp)
 						{
 							mPendingActivities.RemoveAt(i);
-							OnNewActivity(pendingActivity.ActivityId, pendingActivity.SpawnTime, pendingActivity.FleetTemplateId, pendingActivity.Level);
+							mCurrentQueuedFleets--;
+							OnNewActivity(pendingActivity.ActivityId, Math.Max(0.0f, (pendingActivity.SpawnTime - realTimeSinceStartUp) * 1000.0f), pendingActivity.FleetTemplateId, pendingActivity.Level);
 							break;
 						}
 					}
