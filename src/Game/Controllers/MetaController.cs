@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using System.Text;
+using System.Globalization;
 
 namespace Game.Controllers
 {
@@ -477,7 +478,7 @@ namespace Game.Controllers
                         }
                     case "wi":
                         {
-                            ResponseOnWarpIn(new Vector2(int.Parse(tokens[1]), int.Parse(tokens[2])), tokens[3], float.Parse(tokens[4]), int.Parse(tokens[5]), tokens[6]);
+                            ResponseOnWarpIn(new Vector2(int.Parse(tokens[1]), int.Parse(tokens[2])), tokens[3], float.Parse(tokens[4], CultureInfo.InvariantCulture), int.Parse(tokens[5]), tokens[6]);
                             return true;
                         }
                     case "wic":
