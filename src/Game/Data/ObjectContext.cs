@@ -251,8 +251,8 @@ namespace Game.Data
                 return Context.Root.GetRawValue(key);
             }
 
-            // Only the first segment of a dotted key is resolved here. The child gets split[1]
-            // alone, so "a.b.c" asks the child for "b", not "b.c".
+            // Only the first segment of a dotted key is resolved here. The child gets the whole
+            // remainder after the first '.', so "a.b.c" asks the child for "b.c".
             if (key.IndexOf('.') >= 0)
             {
                 var split = key.Split('.');
@@ -268,7 +268,7 @@ namespace Game.Data
                     }
 
                     // get sub property value!
-                    return contextNodeValue.GetRawValue(split[1]);
+                    return contextNodeValue.GetRawValue(key.Substring(key.IndexOf('.') + 1));
                 }
                 return null;
             }
