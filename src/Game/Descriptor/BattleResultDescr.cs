@@ -914,7 +914,7 @@ namespace Game.Descriptor
                 context["fleetTemplate"] = FleetIdentifier;
 
                 WriteCargoData(context);
-                context["health"] = health;
+                WriteHealthData(context);
             }
 
             /// <summary>
@@ -981,13 +981,13 @@ namespace Game.Descriptor
                 }
                 else
                 {
-                    if (ships.Length > 0)
+                    if (ships != null && ships.Length > 0)
                     {
                         context["health"] = CalculateShipTotalHealth();
                     }
                     else
                     {
-                        context["health"] = CalculateModuleTotalHealth();
+                        context["health"] = modules != null ? CalculateModuleTotalHealth() : health;
                     }
                 }
             }
