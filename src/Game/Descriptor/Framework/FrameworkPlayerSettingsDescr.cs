@@ -51,7 +51,9 @@ namespace Game.Descriptor.Framework {
 			mJsonData = data;
 			// A missing or non-object "settings" entry passes null here, which trips the assert in
 			// the notification settings constructor.
-			mNotificationSettings = new FrameworkPlayerNotifySettingsDescr(data["settings"] as Dictionary<string, object>);
+			object settings;
+			data.TryGetValue("settings", out settings);
+			mNotificationSettings = new FrameworkPlayerNotifySettingsDescr(settings as Dictionary<string, object>);
 		}
 
 		/// <summary>
@@ -171,6 +173,8 @@ namespace Game.Descriptor.Framework {
 					return ((string)val).Equals("true", StringComparison.OrdinalIgnoreCase);
 				} else if (val is int) {
 					return ((int)val) == 1;
+				} else if (val is long) {
+					return ((long)val) == 1;
 				} else if (val is double) {
 					// Numbers are truncated before comparing, so 1.9 reads as true and 0.99 as
 					// false.
