@@ -29,6 +29,7 @@ namespace Game.Entity.Base
 		
 		public override void Dispose ()
 		{
+			mDropped = true;
 			DisposeAllEffects (mEffects);
 			base.Dispose ();
 		}
