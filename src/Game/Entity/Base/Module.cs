@@ -2155,8 +2155,8 @@ namespace Game.Entity.Base
 			}
 
 			// The four inner corner centres of the rounded box are tested. The projection of
-			// whichever corner lies closest to the edge line wins, but each one is compared
-			// against the first corner's distance, not the running best.
+			// whichever corner lies closest to the edge line wins, each one being compared
+			// against the running best.
 			float px = center.x - ( sizeHalf.x - RADIUS );
 			float py = center.y - ( sizeHalf.y - RADIUS );
 			float area = Mathf.Abs( -diry * ( px - edge0x ) + dirx * ( py - edge0y ) );
@@ -2166,6 +2166,7 @@ namespace Game.Entity.Base
 			py = center.y - ( sizeHalf.y - RADIUS );
 			float narea = Mathf.Abs( -diry * ( px - edge0x ) + dirx * ( py - edge0y ) );
 			if ( narea < area ) {
+				area = narea;
 				p = dirx * ( px - edge0x ) + diry * ( py - edge0y );
 			}
 
@@ -2174,6 +2175,7 @@ namespace Game.Entity.Base
 			narea = Mathf.Abs( -diry * ( px - edge0x ) + dirx * ( py - edge0y ) );
 			if( narea < area )
 			{
+				area = narea;
 				p = dirx * ( px - edge0x ) + diry * ( py - edge0y );
 			}
 
@@ -2182,6 +2184,7 @@ namespace Game.Entity.Base
 			narea = Mathf.Abs( -diry * ( px - edge0x ) + dirx * ( py - edge0y ) );
 			if( narea < area )
 			{
+				area = narea;
 				p = dirx * ( px - edge0x ) + diry * ( py - edge0y );
 			}
 
@@ -3163,7 +3166,7 @@ namespace Game.Entity.Base
 								CurrentContext.TryGetValue( "/objects." + componentType + ".delayBeforeFire", out delay ) )
 							{
 								// The delay is read in seconds and applied in milliseconds.
-								sca.Sip.DelayIncrease = ( int.Parse( delay ) * 1000 );
+								sca.Sip.DelayIncrease = ( int )( float.Parse( delay ) * 1000 );
 							}
 						}
 						else
