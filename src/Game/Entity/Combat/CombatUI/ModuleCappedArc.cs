@@ -53,7 +53,7 @@ namespace Game.Entity.Combat.CombatUI
 			// and set again afterwards.
 			bool hasBeenVisible = mVisible;
 			
-			if (mMesh == null || minRange != mMinRange || maxRange != mMaxRange)
+			if (mMesh == null || (!mIsRingArc && minRange != mMinRange) || maxRange != mMaxRange)
 			{
 				// mMinRangeHard will be true if the min range shouldn't be adjusted
 				mModuleSize = moduleSize;
@@ -76,9 +76,8 @@ namespace Game.Entity.Combat.CombatUI
 						mMinRange = 0.0f;
 				}
 				
-				// The mMinRange/mMaxRange values compared above are the ones set here, so a ring
-				// arc's inner edge that was moved here still differs from the caller's minRange on
-				// later calls.
+				// The mMinRange/mMaxRange values compared above are the ones set here; a ring
+				// arc's inner edge follows maxRange, so the caller's minRange is not compared for it.
 				CreateMesh();
 				SetVisible(hasBeenVisible);
 			}
@@ -136,6 +135,14 @@ namespace Game.Entity.Combat.CombatUI
 		{
 			GfxAtlasBase atlasBase = new GfxAtlasBase(descr, atlasName);
 			GfxTextureAtlas atlas = Gfx.Inst.GetTextureAtlas(atlasName, atlasBase);
+			
+			if (mMaxRange <= 0.0f || mParams == null)
+				return;
+			if (mMesh != null)
+			{
+				mMesh.mViewport.RemoveMeshAtlasInstance(mMesh);
+				mMesh.Dispose();
+			}
 			
 			mMesh = new Visual.ModuleFireArcMesh(mParams, atlas, mViewportName);
 			
