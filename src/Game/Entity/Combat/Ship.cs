@@ -1066,6 +1066,7 @@ namespace Game.Entity.Combat {
         if (!string.IsNullOrEmpty(ShipController.ShipSpawnEffect)) {
           mSpawnEffectId = Singleton<Gfx>.Inst.FxManager.CreateFxObjectInternal(spawnEffect, Pos.x, Pos.y, FxObject.Flag.None);
           mSpawnEffectPlaying = true;
+          mTimeWhenSpawnEffectRemoved = float.MaxValue;
         }
       }
     }
@@ -1263,6 +1264,7 @@ namespace Game.Entity.Combat {
 
     public void TriggerMeshGlow(float glowIntensity, float duration) {
       mMaterialGlowActive = true;
+      mMaterialGlowFadingOut = false;
       mMaterialGlowTimeLeft = duration;
       // A glow intensity of about zero still keeps the glow active for the given duration, but it
       // stays at zero.
@@ -1290,8 +1292,9 @@ namespace Game.Entity.Combat {
         if (mMaterialGlowTimeLeft <= 0) {
           // When time runs out the glow turns into a fade-out: the delta is set to bring the
           // current intensity to zero over MeshFlowFadeOutTime. With no fade time, or a paused dt,
-          // it stops at once.
-          if (dt > 0 && mShipParams.Warmup.MeshFlowFadeOutTime > 0) {
+          // or once the fade-out has ended, it stops.
+          if (dt > 0 && mShipParams.Warmup.MeshFlowFadeOutTime > 0 && !mMaterialGlowFadingOut) {
+            mMaterialGlowFadingOut = true;
             mMaterialGlowIntensityDelta = -mMaterialGlowIntensity / mShipParams.Warmup.MeshFlowFadeOutTime;
             mMaterialGlowTimeLeft = mShipParams.Warmup.MeshFlowFadeOutTime;
             if (mCurrentDisplay3D != null && mCurrentDisplay3D.HasAnimationTriggers) {
@@ -1299,6 +1302,7 @@ namespace Game.Entity.Combat {
             }
           } else {
             mMaterialGlowActive = false;
+            mMaterialGlowFadingOut = false;
             mMaterialGlowIntensity = 0;
           }
 
@@ -1324,9 +1328,8 @@ namespace Game.Entity.Combat {
       
       AnimationState state = AnimationState.Deactive;
 
-      // Spawn effects from a parent ship carry their own end time; before this,
-      // mTimeWhenSpawnEffectRemoved is 0, so an effect with no set time is disposed on the first
-      // animation update.
+      // Spawn effects from a parent ship carry their own end time; a server spawn effect has no
+      // end time here and is disposed when spawning completes.
       if (mSpawnEffectPlaying && TimeManager.GetRealTimeSinceStartup() >= mTimeWhenSpawnEffectRemoved) {
         Singleton<Gfx>.Inst.FxManager.DisposeFxObjectInternalId(mSpawnEffectId);
         mSpawnEffectPlaying = false;
@@ -1980,9 +1983,8 @@ namespace Game.Entity.Combat {
         string delay;
         if (component.CurrentContext.TryGetValue("type", out componentType) &&
             CurrentContext.TryGetValue(StringUtil.EmptyStringBuilder.Append("/objects.").Append(componentType).Append(".delayBeforeFire").ToString(), out delay)) {
-          // delayBeforeFire is read in seconds and turned into milliseconds here; int.Parse throws
-          // if the value is not a whole number.
-          audio.Sip.DelayIncrease = int.Parse(delay) * 1000;
+          // delayBeforeFire is read in seconds and turned into whole milliseconds here.
+          audio.Sip.DelayIncrease = (int)(float.Parse(delay) * 1000);
         }
       } else {
         audio.Sip = Singleton<AudioEngine>.Inst.GetSoundFromBankName("weaponwarmup", component);
@@ -2138,9 +2140,8 @@ namespace Game.Entity.Combat {
           mActionNode.PrimarySelected = mIsPrimarySelected;
         }
 
-        // Primary-selection fx is only shown when mSelectPrimaryVisible starts true, which happens
-        // only on tablet platforms. The ship drops out of this once the fx has been removed.
-        if (mSelectPrimaryVisible) {
+        // Primary-selection fx is only shown on tablet platforms.
+        if (Gfx.Inst.QualitySettings.IsAnyTabletPlatform()) {
           if (mIsPrimarySelected) {
             CreateFxGroup("select_primary");
             mSelectPrimaryVisible = true;
@@ -2196,6 +2197,7 @@ namespace Game.Entity.Combat {
     private bool mHighlightShaderTransitioning;
     private bool mUsingHighlightShader;
     private bool mMaterialGlowActive;
+    private bool mMaterialGlowFadingOut;
     private float mMaterialGlowTimeLeft;
     private float mMaterialGlowIntensity;
     private float mMaterialGlowIntensityDelta;
