@@ -30,7 +30,9 @@ namespace Game.Entity
         {
             if (mController != null)
             {
-                Singleton<RootView>.Inst.CurrentView.RemoveControllerToEntityMapping(mController, this);
+                var cv = Singleton<RootView>.Inst.CurrentView;
+                if (cv != null)
+                    cv.RemoveControllerToEntityMapping(mController, this);
                 ClearControllerEvents();
                 mController = null;
             }
