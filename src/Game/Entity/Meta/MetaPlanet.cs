@@ -112,6 +112,12 @@ namespace Game.Entity.Meta
 			}
 
 			ClearOrbit();
+
+			if(mVolumeShadowFxId != 0)
+			{
+				Singleton<Gfx>.Inst.FxManager.DisposeFxObjectInternalId(mVolumeShadowFxId);
+				mVolumeShadowFxId = 0;
+			}
 		}
 
 		protected override void RegisterForControllerEvents()
