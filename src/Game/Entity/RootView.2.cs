@@ -35,6 +35,7 @@ using AudioEngine = Lib.Engine.Audio.AudioEngine;
 using Guid = System.Guid;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace Game.Entity {
 	public partial class RootView : Singleton<RootView> {
@@ -601,7 +602,7 @@ namespace Game.Entity {
 				SetHomePlanet(msgTokens[1], msgTokens[2], msgTokens[3], msgTokens[4], msgTokens[5], msgTokens[6]);
 				break;
 			case "lb":
-				ResponseOnBaseLocationRequested(int.Parse(msgTokens[1]), float.Parse(msgTokens[2]), float.Parse(msgTokens[3]));
+				ResponseOnBaseLocationRequested(int.Parse(msgTokens[1]), float.Parse(msgTokens[2], CultureInfo.InvariantCulture), float.Parse(msgTokens[3], CultureInfo.InvariantCulture));
 				return;
 			case "lg":
 				ResponseOnBattleLootGained(msgTokens[1], msgTokens[2], int.Parse(msgTokens[3]), msgTokens[4]);
