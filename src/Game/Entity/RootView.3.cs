@@ -322,7 +322,9 @@ namespace Game.Entity {
                         bool enable = true;
                         // The warning is shown by default. It is suppressed only when the client
                         // setting exists and is false.
-                        Singleton<ClientSettingsManager>.Inst.TryGetSetting(CLIENT_BANK_ALL_CAP_WARNING_ENABLE, out enable);
+                        if (!Singleton<ClientSettingsManager>.Inst.TryGetSetting(CLIENT_BANK_ALL_CAP_WARNING_ENABLE, out enable)) {
+                            enable = true;
+                        }
                         if (enable == false) {
                             return true;
                         }
