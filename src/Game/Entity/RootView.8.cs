@@ -342,13 +342,13 @@ namespace Game.Entity
         }
 
         /// <summary>
-        /// The token order is "FleetId", mapId, type. The guard needs more than three tokens, even
-        /// though only indexes 1 and 2 are read.
+        /// The token order is "FleetId", mapId, type. The guard needs at least three tokens, since
+        /// indexes 1 and 2 are read.
         /// </summary>
         private void FocusOnFoundFleet(string[] tokens)
         {
             // "FleetId", mapId, type
-            if (3 < tokens.Length)
+            if (3 <= tokens.Length)
             {
                 // The timeout is cancelled before anything else, so the failure popup can't also
                 // fire after a successful response.
