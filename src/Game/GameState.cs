@@ -2702,10 +2702,10 @@ namespace Game
                             break;
                     }
                 }
-                // Only the property key itself is passed as the tag, so the TAG_WEAPON case in
-                // ProcessTagProperty is never reached from here.
+                // The tag value is passed, so ProcessTagProperty can add tagged objects such as
+                // weapons to their lists.
                 if (prop.Key == "tag") {
-                    ProcessTagProperty(prop.Key, obj, modifiers);
+                    ProcessTagProperty(prop.Value.ToString().Trim(), obj, modifiers);
                 }
                 ParseProperty(context, key, prop.Key, prop.Value.ToString().Trim(), obj, modifiers);
             }
@@ -3026,9 +3026,8 @@ namespace Game
 
         private void GenerateTypePropertyData(Context context, string rootKey, string propValue, Dictionary<string, object> data,
             KeyValuePair<string, string>[] fields, Dictionary<string, Func<object, object>> modifiers) {
-            // Always loads the hull field set, whatever `fields` is passed, so weapons and modules
-            // also get hull-named paths.
-            LoadAdditonalFieldsToContext(context, rootKey, propValue, HULL_DATA_PROPERTIES);
+            // Loads the field set passed in for this object's type.
+            LoadAdditonalFieldsToContext(context, rootKey, propValue, fields);
 
             if (data.ContainsKey("level")) {
                 context[LEVELICON_KEY] = "ui/common/levelnums/level" + data["level"] + ".txt";                
@@ -3955,8 +3954,8 @@ namespace Game
         {
             Context objContext = Context.Root.Get("objects");
             string coinScalarString;
-            if (!objContext.TryGetValue("Store.coinScalar", out coinScalarString)
-                && double.TryParse(coinScalarString, out mCoinScalar))
+            if (!(objContext.TryGetValue("Store.coinScalar", out coinScalarString)
+                && double.TryParse(coinScalarString, out mCoinScalar)))
             {
                 log.Error("Coin scalar not specified");
             }
