@@ -734,13 +734,13 @@ namespace Game
             {
                 if (secondPos.x < firstPos.x) //"second" is to the left of first
                 {
-                    return (second.GridSize.y > 1) ? -1 : 1;
+                    return (first.GridSize.y > 1) ? -1 : 1;
                 }
                 if (secondPos.x == firstPos.x)
                 {
                     return 0;
                 }
-                return (first.GridSize.y > 1) ? 1 : -1;
+                return (second.GridSize.y > 1) ? 1 : -1;
             }
             return -1;
         }
