@@ -5,7 +5,7 @@ namespace Game.Leaderboard
 		public SimpleAllianceLeaderboardItem() { }
 
 		/// <summary>
-		/// The name field is "id:tag:name". With only two parts, data[2] is out of range.
+		/// The name field is "id:tag:name". With only two parts, the name is empty.
 		/// </summary>
 		protected override void ProcessName(string name)
 		{
@@ -17,7 +17,8 @@ namespace Game.Leaderboard
 			{
 				mAllianceId = data[0];
 				mAllianceTag = data[1];
-				mName = mAllianceTag != "0" ? "&#91;" + mAllianceTag + "&#93;" + data[2] : data[2];
+				var allianceName = data.Length > 2 ? data[2] : string.Empty;
+				mName = mAllianceTag != "0" ? "&#91;" + mAllianceTag + "&#93;" + allianceName : allianceName;
 			}
 
 			// With fewer than two parts the Id becomes "0".
