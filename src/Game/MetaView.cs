@@ -1255,7 +1255,7 @@ namespace Game
                     
                     if (dist < maxDist)
                     {
-                        dict.Add(dist, planet);
+                        dict[dist] = planet;
                     }
                 }
             }
@@ -2215,6 +2215,13 @@ namespace Game
         /// </summary>
         private void OnEffectLoaded(Lib.Engine.Entity.Entity entity, string type, Vector2 pos, string owner = "", float progress = -1f, float duration = -1f, bool isPerspective = false)
         {
+            // The view may have been disposed while the prefab was loading. The loaded entity is
+            // then released instead of attached.
+            if (mEffects == null)
+            {
+                Disposable.SafeDispose(ref entity);
+                return;
+            }
             MetaEffect effect = entity as MetaEffect;
             effect.OwnerInstanceId = owner;
             effect.SetPerspective(isPerspective);
