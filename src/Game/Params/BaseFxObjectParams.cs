@@ -255,7 +255,15 @@ namespace Game.Params
         /// </summary>
         public void Reset()
         {
-            Flags = Flags & ~Flag.FlagsToClearOnReset;
+            if (SpriteAtlasInstance != null)
+            {
+                if ((Flags & Flag.RandomScale) != 0)
+                    ScaleRange += ScaleRangeStart;
+                if ((Flags & Flag.RandomRotation) != 0)
+                    RotationRange = RotationRangeHalf * Mathf.Rad2Deg;
+                OffsetRange = OffsetRangeHalf;
+            }
+            Flags = Flags & ~(Flag.FlagsToClearOnReset | Flag.RandomOffset | Flag.RandomRotation);
             SpriteAtlasInstance = null;
             Viewport = null;
             SpriteAtlasInstance1 = null;
