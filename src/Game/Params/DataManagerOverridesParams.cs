@@ -122,16 +122,16 @@ namespace Game.Params
                     } 
                     else
                     {
-                        // iOS (default) (use Android Tablet, then Android, then Tablet, then Handheld)
-                        if (!string.IsNullOrEmpty(item.AndroidTablet))
+                        // iOS (default) (use iOS Tablet, then iOS, then Tablet, then Handheld)
+                        if (!string.IsNullOrEmpty(item.IOSTablet))
                         {
-                            // use android tablet
-                            overrideItemAction(item.Original, item.AndroidTablet);
+                            // use ios tablet
+                            overrideItemAction(item.Original, item.IOSTablet);
                         }
-                        else if (!string.IsNullOrEmpty(item.Android))
+                        else if (!string.IsNullOrEmpty(item.IOS))
                         {
-                            // use android
-                            overrideItemAction(item.Original, item.Android);
+                            // use ios
+                            overrideItemAction(item.Original, item.IOS);
                         }
                         else if (!string.IsNullOrEmpty(item.Tablet))
                         {
