@@ -299,7 +299,7 @@ namespace Game.Script
 			this.Register<PropertyType, string, string, string>("setBaseInstanceProperty", 
 				SetBaseInstanceProperty);
 			this.Register("clearAllBattleNotifications", ClearAllBattleNotifications);
-			this.Register("clearAllSectorActivityNotifications", ClearAllBattleNotifications);
+			this.Register("clearAllSectorActivityNotifications", ClearAllSectorActivityNotifications);
 			this.Register<string>("disableNotificationType", DisableNotificationType);
 			this.Register<string>("reEnableNotificationType", ReEnableNotificationType);
 
@@ -826,9 +826,8 @@ namespace Game.Script
 
 			if (Singleton<RootView>.Inst.BaseControl != null)
 			{
-				// This tests for null, not for empty. A mission id set to "" still takes the
-				// mission branch here, even though ScriptCancelId treated it as absent.
-				if (mMissionTriggerCancelID != null)
+				// An empty mission id is treated as absent, matching ScriptCancelId.
+				if (!String.IsNullOrEmpty(mMissionTriggerCancelID))
 				{
 					MissionsController missionsController = Singleton<RootView>.Inst.BaseControl.FindFirstObj<MissionsController>();
 					if (missionsController != null)
@@ -1315,7 +1314,7 @@ namespace Game.Script
 				// The footprint is centred on its grid cells, using the building size as its
 				// extent.
 				footprint.Pos = view.Iso.cartGridToIsoCellCenter(pos, size.x, size.y);
-				footprint.SetColor(Color.green);
+				footprint.SetColor(color);
 			}
 		}
 
@@ -1598,10 +1597,10 @@ namespace Game.Script
 				return;
 			}
 
-			// The world positions are converted into the tween's local space, because
+			// The world positions are converted into the space of the tween's parent, because
 			// TweenPosition animates local position.
-			tween.from = tween.transform.worldToLocalMatrix * fromObj.transform.position;
-			tween.to = tween.transform.worldToLocalMatrix * toObj.transform.position;
+			tween.from = tween.transform.parent.InverseTransformPoint(fromObj.transform.position);
+			tween.to = tween.transform.parent.InverseTransformPoint(toObj.transform.position);
 			tween.ResetToBeginning();
 			tween.PlayForward();
 
@@ -1712,6 +1711,7 @@ namespace Game.Script
 			}
 
 			AnimatedDialogController ctrl = mScriptDialogs[scriptID];
+			mScriptDialogs.Remove(scriptID);
 
 			UnityEngine.Object.Destroy(ctrl.gameObject);
 		}
@@ -2447,6 +2447,7 @@ namespace Game.Script
 		{
 			// The script passes an int. SwipeDirection starts at 1, so 1 is Left and 4 is Down.
 			mSwipeDir = (SwipeDirection)swipeDir;
+			mDidSwipe = false;
 
 			mInstance.SuspendExecution();
 			mSuspendReason = SuspendReason.WaitForSwipeInDirection;
