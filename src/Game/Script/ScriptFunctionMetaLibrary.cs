@@ -309,6 +309,11 @@ namespace Game.Script
             Disposable.SafeDispose(ref mSecondaryMetaHandle);
             mSecondaryMetaHandle = Singleton<RootView>.Inst.ConnectMeta(MetaUtils.GetSectorMap(mMetaHandle.Controller.MapId),
                 MetaConnectionType.FleetExtended);
+            if (mSecondaryMetaHandle == null || mSecondaryMetaHandle.Controller == null)
+            {
+                log.Error(LogPrefix(), "Secondary meta connection not yet established");
+                return;
+            }
 
             // The id is built as "<secondaryMapId>:<primaryMapId>".
             string fleetId = StringUtil.EmptyStringBuilder.Append(mSecondaryMetaHandle.Controller.MapId).Append(":").Append(mMetaHandle.Controller.MapId).ToString();
