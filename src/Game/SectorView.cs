@@ -682,7 +682,9 @@ namespace Game
 						}
 					}
 					
-					// If no warp gate exists, widget stays null and the calls below fail.
+					// If no warp gate exists, widget stays null and there is nothing to select.
+					if(widget == null)
+						return;
 					MetaObject entity = GetEntityFromController(widget) as MetaObject;
 					
 					if(!Singleton<RootView>.Inst.ContextMenu.IsCurrentContextTarget(widget))
