@@ -378,13 +378,13 @@ namespace Game.UIControllers.AccountLinking
             // Only these three codes lead to a logout call. Any other value is just cleared.
             switch (mPlatform)
             {
-                case "fbg":
+                case "FBID":
                     Singleton<UserAccountManager>.Inst.LogoutOfAccountType(AuthPlatform.FBID);
                     break;
-                case "kxp":
+                case "KXID":
                     Singleton<UserAccountManager>.Inst.LogoutOfAccountType(AuthPlatform.KXID);
                     break;
-                case "gpl":
+                case "GPID":
 					Singleton<UserAccountManager>.Inst.LogoutOfAccountType(AuthPlatform.GPID);
 					break;
             }
