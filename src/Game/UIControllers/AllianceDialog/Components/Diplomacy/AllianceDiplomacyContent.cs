@@ -609,7 +609,9 @@ namespace Game.UIControllers.AllianceDialog.Components.Diplomacy {
             bool hasPlayers = false;
             IEnumerable<AllianceRelationsController> alliances = Singleton<RootView>.Inst.AllianceControl.FindAllObjectsOf<AllianceRelationsController>();
             foreach (AllianceRelationsController rel in alliances) {
-                AddRow(rel);
+                if (!mDiplomacy.Exists(relation => relation.Controller == rel) && !mFriendDiplomacy.Exists(relation => relation.Controller == rel)) {
+                    AddRow(rel);
+                }
                 hasPlayers = true;
             }
 
