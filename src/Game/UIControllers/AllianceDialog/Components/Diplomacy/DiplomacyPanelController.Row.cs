@@ -199,7 +199,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Diplomacy
             {
                 if (rel.Target != AllianceRelationsController.INVALID_TARGET)
                 {
-                    SetStance(rel.Stance);
+                    if (rel.Target == mAllianceId) SetStance(rel.Stance);
                     if (mRank != null && !mRank.HasPermission(AllianceRankController.Permissions.CHANGE_STANCE))
                     {
                         SetMemberRadioButtons();
@@ -209,8 +209,8 @@ namespace Game.UIControllers.AllianceDialog.Components.Diplomacy
                         EnableRadioButtons();
                     }
                 }
-                // The stance is stored for any valid relation, but the visible selection only
-                // changes when the relation is for this row's alliance.
+                // The stance is stored and the visible selection changes only when the relation is
+                // for this row's alliance.
                 if (rel.Target == mAllianceId)
                 {
                     SetRadioButton(rel.Stance);
