@@ -361,7 +361,11 @@ namespace Game.UIControllers.AllianceDialog.Components.Diplomacy
                         // A click on the radio list may already have selected war. This puts the
                         // selection back on the current stance and clears war, so the list doesn't
                         // show a stance the limit refused.
-                        m_LeaderRadioButtonList.GetButtonById((int)mStance).Button.Selected = true;
+                        RadioButton current = m_LeaderRadioButtonList.GetButtonById((int)mStance);
+                        if (current != null)
+                        {
+                            current.Button.Selected = true;
+                        }
                         m_LeaderRadioButtonList.GetButtonById((int)AllianceRelationsController.Stances.AT_WAR).Button.Selected = false;
                     }
                 }
@@ -423,7 +427,11 @@ namespace Game.UIControllers.AllianceDialog.Components.Diplomacy
                     ShowAtClassLimitWarning("[/s.alliance_diplomacy_relations_limit_warning_text]", false);
                     if (m_LeaderRadioButtonList != null)
                     {
-                        m_LeaderRadioButtonList.GetButtonById((int)mStance).Button.Selected = true;
+                        RadioButton current = m_LeaderRadioButtonList.GetButtonById((int)mStance);
+                        if (current != null)
+                        {
+                            current.Button.Selected = true;
+                        }
                         m_LeaderRadioButtonList.GetButtonById((int)AllianceRelationsController.Stances.ON_ALERT).Button.Selected = false;
                     }
                 }
