@@ -90,7 +90,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Management
 
 			// Allowed to edit rank
 			if (c.CurrentContext.GetValueOrElse("UI.Promote", -1) == 1 ||
-				c.CurrentContext.GetValueOrElse(".UI.Demote", -1) == 1)
+				c.CurrentContext.GetValueOrElse("UI.Demote", -1) == 1)
 			{
 				m_RankRadioButtonList.SetAllRadioButtonsEnabled(true);
 			}
