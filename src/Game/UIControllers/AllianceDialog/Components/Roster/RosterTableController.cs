@@ -96,6 +96,8 @@ namespace Game.UIControllers.AllianceDialog.Components.Roster
             if (created == false && tab == "create")
             {
                 Table.Clear(clearData: true);
+                mRequestHeaderRow = null;
+                mVoteHeaderRow = null;
                 Initialized = false;
             }
         }
@@ -124,9 +126,9 @@ namespace Game.UIControllers.AllianceDialog.Components.Roster
         public void NewRequestAdded(AllianceRequestController c)
         {
             AllianceMemberController member = RootView.Inst.AllianceControl.FindUserMember();
-            // New requests are shown only to members whose rank has the IGNORE_INVITE_REQUEST
+            // New requests are shown only to members whose rank has the INVITE
             // permission. The header is added first and is idempotent.
-            if (member.FindRank().HasPermission(AllianceRankController.Permissions.IGNORE_INVITE_REQUEST))
+            if (member.FindRank().HasPermission(AllianceRankController.Permissions.INVITE))
             {
                 AddRequestHeader();
                 Table.AddItem(c);
