@@ -106,6 +106,7 @@ namespace Game.UIControllers.Blueprints.DynamicBlueprintsDialog
 
             UpdateCurrentFilter(mCurrentTab);
             AddCustomFilters();
+            mJustLaunched = true;
             UpdateTaldevexTable();
         }
 
