@@ -129,7 +129,7 @@ namespace Game.UIControllers {
 				
 				BookmarkPanelItem panel = go.GetComponent<BookmarkPanelItem>();
 				panel.Init(bookmark, index, Call.Make<BookmarkPanelItem>(RemoveBookmark, panel));
-				mItems.Add(panel);
+				mItems.Insert(0, panel);
 				
 				// Shifts the whole row hierarchy so its root widget depth ends up equal to
 				// mDepthModifier. If the prefab root is at 5 and the modifier is 20, every widget
