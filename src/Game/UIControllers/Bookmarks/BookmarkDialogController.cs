@@ -193,9 +193,12 @@ namespace Game.UIControllers.Bookmarks
 				}
 
 				// fill whitelist
-				foreach (string whitelistMember in mFriendsCont.Whitelist)
+				if (mFriendsCont != null)
 				{
-					mWhiteList.Add(whitelistMember);
+					foreach (string whitelistMember in mFriendsCont.Whitelist)
+					{
+						mWhiteList.Add(whitelistMember);
+					}
 				}
 			}
 
