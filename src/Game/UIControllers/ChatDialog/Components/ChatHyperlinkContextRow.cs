@@ -109,7 +109,7 @@ namespace Game.UIControllers.ChatDialog.Components
                 {
                     // A query that is already answered is shown at once; otherwise the row stays
                     // in its loading state until OnReady fires.
-                    UpdateDisplayText();
+                    HandleQueryCommand_OnReady();
                 }
                 else
                 {
