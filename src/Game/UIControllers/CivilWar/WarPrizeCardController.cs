@@ -29,7 +29,7 @@ namespace Game.UIControllers.CivilWar
         #region PRIZE TEXT THEME
         private const string DEFAULT_PRIZE_TEXT_THEME = "CIV_PRIZE_THEME_DEFAULT";
         private const string PRIZE_TEXT_THEME_ROOT_PATH = "dialog.civilWarPrizeTextTheme";
-        private const string PRIZE_TEXT_THEME_DEFAULT_REDIRECT = ">!/dialog.civilWarPrizeTheme.CIV_PRIZE_THEME_DEFAULT";
+        private const string PRIZE_TEXT_THEME_DEFAULT_REDIRECT = ">!/dialog.civilWarPrizeTextTheme.CIV_PRIZE_THEME_DEFAULT";
         #endregion
 
         [SerializeField]
