@@ -128,12 +128,16 @@ namespace Game.UIControllers.CivilWar
         }
 
         /// <summary>
-        /// This claims using the ids parsed in Init. The event lookup has no null or disposed guard
-        /// here.
+        /// This claims using the ids parsed in Init. Nothing happens if the event lookup returns
+        /// null or a disposed controller.
         /// </summary>
         public void OnClaimButtonPressed()
         {
             CivilWarController civWar = Singleton<RootView>.Inst.GetCivilWarById(mCivilWarId);
+            if (Disposable.IsNullOrDisposed(civWar))
+            {
+                return;
+            }
 
             Singleton<AnalyticsService>.Inst.LogUI("claim_prize", 
                 civWar.GetAnalyticsDesc(
