@@ -311,8 +311,12 @@ namespace Game.UIControllers.CivilWar
         public void OnClaimButtonPressed()
         {
             // This uses the ids stored by the last selection. If no war matches mCivilWarId,
-            // currentEvent is null and the next line throws.
+            // currentEvent is null and nothing is claimed.
             CivilWarController currentEvent = Singleton<RootView>.Inst.GetCivilWarById(mCivilWarId);
+            if (currentEvent == null)
+            {
+                return;
+            }
 
             Singleton<AnalyticsService>.Inst.LogUI("claim_prize", currentEvent.GetAnalyticsDesc(
                 new KeyValuePair<string, object>("ui_set", ANALYTIC_DIALOG_NAME),
