@@ -284,7 +284,7 @@ namespace Game.UIControllers.CombatHUD.Components
             set
             {
                 mGroup = value;
-                mGroupLabel.text = (mGroup+1).ToString();
+                mGroupLabel.text = ((int)mGroup+1).ToString();
                 if(mCombatCardManager != null)
                 {
                     mCombatCardManager.OnGroupChanged();
