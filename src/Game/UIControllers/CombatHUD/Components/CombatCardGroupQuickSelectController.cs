@@ -48,7 +48,7 @@ namespace Game.UIControllers.CombatHUD.Components
             {
                 int index = m_CardManager.GetCardIndexBySlotOrder((CombatCardManager.CARD_ORDER)i);
                 int group = (int)cards[index].Group;
-                if (lastGroup == group && (groups.Count == 0 || groups[groups.Count - 1] != group))
+                if (cards[index].Group != CombatCardGroupManager.GROUPS.NONE && lastGroup == group && (groups.Count == 0 || groups[groups.Count - 1] != group))
                 {
                     groups.Add(group);
                 }
