@@ -1058,18 +1058,18 @@ namespace Game.UIControllers.CombatHUD.Components
         public void ShiftShipSelection(int dir)
         {
             CombatCardGroupManager.GROUPS group = mPreviousSelectionsGroup;
-            // Steps through orders, wrapping between SIXTH and FIRST, until it reaches a different
-            // group; it gives up after one step per card.
+            // Steps through orders, wrapping between the last used order and FIRST, until it reaches
+            // a different group; it gives up after one step per card.
             for (int i = 0; (group == mPreviousSelectionsGroup || group == CombatCardGroupManager.GROUPS.NONE) && i < mCombatCards.Count; ++i)
             {
                 mCurrentSelected = (CARD_ORDER)((int)mCurrentSelected + dir);
-                if ((int)mCurrentSelected > (int)CARD_ORDER.SIXTH)
+                if ((int)mCurrentSelected > mMaxSlotIndex)
                 {
                     mCurrentSelected = CARD_ORDER.FIRST;
                 }
                 else if ((int)mCurrentSelected < (int)CARD_ORDER.FIRST)
                 {
-                    mCurrentSelected = CARD_ORDER.SIXTH;
+                    mCurrentSelected = (CARD_ORDER)mMaxSlotIndex;
                 }
                 int index = GetCardIndexBySlotOrder(mCurrentSelected);
                 if (index != -1 && index < mCombatCards.Count)
