@@ -212,6 +212,9 @@ namespace Game.UIControllers.Common.AccordionList
 			for (int i= toRemove.Count-1; i >=0; i--) {
 				AccordionListItem listItem = mListItems[ toRemove[i]];
 				mListItems.Remove (toRemove [i]);
+				if (mSelectedItems != null) {
+					mSelectedItems.Remove (toRemove [i]);
+				}
 				NGUITools.Destroy (listItem.gameObject);
 			}
 
@@ -356,9 +359,9 @@ namespace Game.UIControllers.Common.AccordionList
 		protected void CloseCurrentSelected ()
 		{
 			if (mSingleSelection) {
-				// Assumes the key is still present, unlike SelectItem, which checks ContainsKey
-				// first.
-				if (!string.IsNullOrEmpty (mSelectedItemKey) && mListItems[mSelectedItemKey].IsOpen) {
+				// Checks the key is still present, as SelectItem does, since ReloadList may have
+				// removed it.
+				if (!string.IsNullOrEmpty (mSelectedItemKey) && mListItems.ContainsKey (mSelectedItemKey) && mListItems[mSelectedItemKey].IsOpen) {
 					mListItems[mSelectedItemKey].OpenDetails();
 					mSelectedItemKey = string.Empty;
 				}
