@@ -73,13 +73,14 @@ namespace Game.UIControllers.Common.Animation
 
 		public void StopAnimation()
 		{
+			Scheduler.Inst.SafeUnregisterAndDispose( ref mAnimationSchedule);
 			DisableAnimation();
 		}
 
 		void DisableAnimation()
 		{
-			// Clearing the schedule allows the next PlayAnimation call. StopAnimation does not
-			// unregister the pending call, so it can still fire later.
+			// Clearing the schedule allows the next PlayAnimation call. StopAnimation unregisters
+			// the pending call first, so it cannot fire later.
 			mAnimationSchedule = null;
 			if (m_Animation != null)
 			{
