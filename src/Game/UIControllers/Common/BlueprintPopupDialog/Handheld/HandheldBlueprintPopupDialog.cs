@@ -194,7 +194,12 @@ namespace Game.UIControllers.Common.BlueprintPopupDialog.Handheld
         {
             GameObject prefab = obj as GameObject;
 
-            // Assumes the loaded object is a prefab. A failed load passes null into AddChild.
+            // A failed load leaves the dialog without a paper doll.
+            if (prefab == null)
+            {
+                return;
+            }
+
             GameObject newItem = NGUITools.AddChild(m_PaperDollContainer.gameObject, prefab);
             NGUITools.AdjustDepth(newItem, m_PaperDollContainer.GetComponent<UIWidget>().depth);
             mCurrentPaperDoll = newItem;
@@ -254,7 +259,7 @@ namespace Game.UIControllers.Common.BlueprintPopupDialog.Handheld
 
         public void OnUpgradeClick()
         {
-            string prefabType = Context.Root.Get(mItemContext).GetValueOrElse("type.completedItem.type", string.Empty);
+            string prefabType = Context.Root.Get(mItemContext).GetValueOrElse(mBlueprintController != null ? "type.completedItem.type" : "completedItem.type", string.Empty);
 
             if (!string.IsNullOrEmpty(prefabType))
             {
