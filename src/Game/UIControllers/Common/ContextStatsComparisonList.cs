@@ -517,7 +517,7 @@ namespace Game.UIControllers.Common
 					if (m_ShowArrowComparison)
 					{
 						statData.ShowArrow = true;
-						statData.ArrowDir = 1;
+						statData.ArrowDir = delta < 0 ? -1 : 1;
 					}
 					
 					if (m_ShowTextComparison)
