@@ -217,11 +217,16 @@ namespace Game.UIControllers.Common.ContextSwitch
 
         /// <summary>
         /// Handler for SwitchGroup.OnSwitchClickedInCategory: deselects the previous category, then
-        /// selects the new one with switch index s. An unknown category id throws
-        /// KeyNotFoundException.
+        /// selects the new one with switch index s. A category id this manager does not hold is
+        /// ignored.
         /// </summary>
         public virtual void SelectCategory(int s, string selectedCategory)
         {
+            if (mSwitchCategories == null || selectedCategory == null || !mSwitchCategories.ContainsKey(selectedCategory))
+            {
+                return;
+            }
+
             if (!string.IsNullOrEmpty(mSelectedCategoryId))
             {
                 if (mSwitchCategories[mSelectedCategoryId].Selected)
