@@ -267,6 +267,7 @@ namespace Game.UIControllers.Common.ContextSwitch
                 if (shouldClear)
                 {
                     mSwitches.Clear();
+                    mSelectedTabIndex = -1;
                 }
             }
         }
@@ -662,7 +663,7 @@ namespace Game.UIControllers.Common.ContextSwitch
                 }
                 SelectSwitch(mDefaultIndex, mLevel, c);
             }
-            else if (!string.IsNullOrEmpty(mStartTab))
+            else if (mSwitches != null && !string.IsNullOrEmpty(mStartTab))
             {
                 SelectSwitchByString(mStartTab);
             }
@@ -776,6 +777,10 @@ namespace Game.UIControllers.Common.ContextSwitch
             if (mSwitches == null || mSwitches.Count == 0)
             {
                 Init();
+                if (mSwitches.Count == 0)
+                {
+                    return;
+                }
             }
 
             // Make sure we're getting the click for this collection, not some other group
