@@ -349,7 +349,7 @@ namespace Game.UIControllers.Common.Crafting
 			{
 				// The instance context exists only when Init was given an instance path. A missing
 				// Id yields "-1".
-				var mbc = RootView.Inst.BaseControl.FindObj<MysteryBoxController>(mInstanceContext.GetValueOrElse("Id", -1).ToString());
+				var mbc = mInstanceContext == null ? null : RootView.Inst.BaseControl.FindObj<MysteryBoxController>(mInstanceContext.GetValueOrElse("Id", -1).ToString());
 				if(mbc != null)
 				{
 					GameEventManager.Inst.SpawnMysteryUnboxingPopup(mbc, "workshop");
