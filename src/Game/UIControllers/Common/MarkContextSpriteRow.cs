@@ -20,6 +20,10 @@ namespace Game.UIControllers.Common
         [SerializeField]
         private TaldevexTableComponent m_Table;
 
+        private List<GameObject> m_SpawnedSprites = new List<GameObject>();
+        private Vector3 m_BasePosition;
+        private bool m_HasBasePosition;
+
         public MarkContextSpriteRow()
         {
 
@@ -31,8 +35,8 @@ namespace Game.UIControllers.Common
         }
 
         /// <summary>
-        /// Sprites are added to the table on every update and old ones are never removed here, so
-        /// the row grows each time the bind fires.
+        /// Sprites from the previous update are removed before new ones are added to the table,
+        /// so the row is rebuilt each time the bind fires.
         /// </summary>
         protected override void UpdateValue(Lib.Engine.GameData.Context context)
         {
@@ -40,6 +44,15 @@ namespace Game.UIControllers.Common
             {
                 return;
             }
+
+            foreach (GameObject oldSprite in m_SpawnedSprites)
+            {
+                if (oldSprite != null)
+                {
+                    NGUITools.Destroy(oldSprite);
+                }
+            }
+            m_SpawnedSprites.Clear();
 
             //First determine the hull type, preferring the core hull reference
             string hullType = string.Empty;
@@ -73,6 +86,7 @@ namespace Game.UIControllers.Common
                     //Show the required objects, with 20% alpha if the level is lower, 100% if equal or more
                     GameObject tmpGameObject;
                     tmpGameObject = NGUITools.AddChild(m_Table.gameObject, m_SpritePrefab);
+                    m_SpawnedSprites.Add(tmpGameObject);
                     spriteCount++;
                     ContextPathComponent contextPath = tmpGameObject.GetComponent<ContextPathComponent>();
                     if (contextPath != null)
@@ -94,6 +108,7 @@ namespace Game.UIControllers.Common
                             if (currentResearchLevel >= upgradeRequirement)
                             {
                                 tmpGameObject = NGUITools.AddChild(m_Table.gameObject, m_SpritePrefab);
+                                m_SpawnedSprites.Add(tmpGameObject);
                                 spriteCount++;
                                 contextPath = tmpGameObject.GetComponent<ContextPathComponent>();
                                 if (contextPath != null)
@@ -120,10 +135,15 @@ namespace Game.UIControllers.Common
             {
                 //Attempt to center
                 int spriteTotalWidth = m_SpriteWidthWidget.width * spriteCount;
-                // This shift adds to the current position and is not reset, so every update moves
-                // the row again. Integer division drops half a pixel; for example, parent width
-                // 101 with 3 sprites of width 30 gives an offset of 5.
-                transform.localPosition += new Vector3((parentWidget.width - spriteTotalWidth) / 2, 0, 0);
+                // This shift is applied to the position recorded on the first update, so repeated
+                // updates do not move the row further. Integer division drops half a pixel; for
+                // example, parent width 101 with 3 sprites of width 30 gives an offset of 5.
+                if (!m_HasBasePosition)
+                {
+                    m_BasePosition = transform.localPosition;
+                    m_HasBasePosition = true;
+                }
+                transform.localPosition = m_BasePosition + new Vector3((parentWidget.width - spriteTotalWidth) / 2, 0, 0);
             }
             //Ensure correct positions and layout
             m_Table.FullReposition();
