@@ -75,8 +75,8 @@ namespace Game.UIControllers.Common
                 }
                 else
                 {
-                    // The key is logged and left out of the cache, so the lookup in
-                    // UpdateStatsListVariation then throws for it.
+                    // The key is logged and left out of the cache, so
+                    // UpdateStatsListVariation then skips it.
                     Debug.LogError(mModifiableValues[i] + " is not set, or not an int");
                 }
             }
@@ -96,9 +96,9 @@ namespace Game.UIControllers.Common
                 StringBuilder builder = StringUtil.EmptyStringBuilder;
                 string currentValueString = mModifiableValues[i];
                 float tmpFloat;
-                if (mController.CurrentContext.TryGetValue(currentValueString, out tmpFloat))
+                float cachValue;
+                if (mController.CurrentContext.TryGetValue(currentValueString, out tmpFloat) && mCachedValues.TryGetValue(currentValueString, out cachValue))
                 {
-                    float cachValue = mCachedValues[currentValueString];
                     if (tmpFloat != cachValue)
                     {
                         // The percentage is taken against the cached baseline and is always
