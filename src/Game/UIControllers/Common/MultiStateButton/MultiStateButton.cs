@@ -495,9 +495,10 @@ namespace Game.UIControllers.Common.MultiStateButton
                 return;
             }
 
+            Boolean disabledState = mButtonState == BUTTON_STATE_DISABLED || mButtonState == BUTTON_STATE_SELECT_DISABLED;
             if (isSwitch && selectButt)
             {
-                if (EnableSelectedDisabale && mButtonState == BUTTON_STATE_DISABLED)
+                if (EnableSelectedDisabale && disabledState)
                 {
                     mButtonState = BUTTON_STATE_SELECT_DISABLED;
                 }
@@ -509,7 +510,7 @@ namespace Game.UIControllers.Common.MultiStateButton
             }
             else
             {
-                mButtonState = BUTTON_STATE_NORMAL;
+                mButtonState = disabledState ? BUTTON_STATE_DISABLED : BUTTON_STATE_NORMAL;
             }
 
             UpdateVisualState();
