@@ -30,6 +30,7 @@ namespace Game.UIControllers.Common
 
         private GameObject mCurrentPaperDoll;
         private HullSlotGroup mLoadingGroup;
+        private BaseShipController mPendingShip;
 
         protected BaseShipController mBaseShipController;
 
@@ -53,6 +54,8 @@ namespace Game.UIControllers.Common
                 Destroy( mCurrentPaperDoll );
                 mCurrentPaperDoll = null;
             }
+            mPendingShip = null;
+            EnableLoadingIcon(false);
 
             string nType;
             // A load happens only when the selected item has a non-empty type and resolves to a
@@ -63,6 +66,7 @@ namespace Game.UIControllers.Common
                 if (mBaseShipController != null)
                 {
                     EnableLoadingIcon(true);
+                    mPendingShip = mBaseShipController;
 
                     // The prefab path is built from the type string, so each hull type needs a
                     // matching prefab under this folder.
@@ -74,6 +78,15 @@ namespace Game.UIControllers.Common
 
         protected virtual void OnPaperDollLoaded(object obj, BaseShipController baseShipController)
         {
+            if (baseShipController != mPendingShip)
+            {
+                return;
+            }
+            if (mCurrentPaperDoll != null)
+            {
+                Destroy( mCurrentPaperDoll );
+                mCurrentPaperDoll = null;
+            }
             GameObject loadedGO = obj as GameObject;
             DebugUtils.Assert(obj != null, "OnHullLoaded: obj is null");
             // The prefab is added under the container and its depths are raised to the container's
