@@ -66,8 +66,8 @@ namespace Game.UIControllers.Common
             }
         }
         /// <summary>
-        /// Preset buttons get the index of their slot in the inspector array. A null slot is
-        /// skipped but still uses up an index, so later Ids can run past the list positions.
+        /// Preset buttons get the index of their position in the button list. A null slot is
+        /// skipped and does not use up an index.
         /// </summary>
         protected virtual void Awake()
         {
@@ -79,7 +79,7 @@ namespace Game.UIControllers.Common
                 {
                     if(PresetRadioButtons[i] != null)
                     {
-                        PresetRadioButtons[i].Init(i);
+                        PresetRadioButtons[i].Init(mButtons.Count);
                         mButtons.Add(PresetRadioButtons[i]);
                     }
                 }
@@ -160,8 +160,8 @@ namespace Game.UIControllers.Common
                 
             }
             // This fires even when id was out of range, using the previous selection; with nothing
-            // selected, mSelected is -1 and the indexer throws.
-            if(OnItemSelected != null)
+            // selected, mSelected is -1 and no event is raised.
+            if(OnItemSelected != null && mSelected != -1)
                 OnItemSelected(mButtons[this.mSelected].Identifier);
         }
 
@@ -224,7 +224,7 @@ namespace Game.UIControllers.Common
                 {
                     if (PresetRadioButtons[i] != null)
                     {
-                        PresetRadioButtons[i].Init(i);
+                        PresetRadioButtons[i].Init(mButtons.Count);
                         mButtons.Add(PresetRadioButtons[i]);
                     }
                 }
