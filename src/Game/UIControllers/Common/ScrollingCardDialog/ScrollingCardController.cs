@@ -116,7 +116,7 @@ namespace Game.UIControllers.Common.ScrollingCardDialog
         public bool IsVisibleInPanel()
         {
             // The bounds are only recomputed when the card's world position has changed; otherwise
-            // the cached answer is returned, including the first call after Init.
+            // the cached answer is returned. The first call after Init always recomputes.
             if (mPrevWorldPosition != transform.position)
             {
                 mPrevWorldPosition = transform.position;
@@ -141,7 +141,7 @@ namespace Game.UIControllers.Common.ScrollingCardDialog
             mContextPath = contextPath;
             this.gameObject.SetContext(mContextPath);
             RegisterControllerEvents();
-            mPrevWorldPosition = transform.position;
+            mPrevWorldPosition = new Vector3(float.NaN, float.NaN, float.NaN);
         }
 
         public virtual void Init(int index, ObjectController controller)
