@@ -424,7 +424,7 @@ namespace Game.UIControllers.Common.ScrollingCardDialog
 			}
 			else //if not just add card immediately
 			{
-				card = AddCard(controller);
+				card = AddCard(controller, mCustomPrefab);
 				// Without placeholders, cards fade in with the same stagger as FadeItemsIn, based
 				// on the index. For example, index 0 waits 0.1s and index 4 waits 0.3s.
 				card.FadeIn(FADE_DELAY * (index + 2));
