@@ -239,7 +239,7 @@ namespace Game.UIControllers.Common.SingleI
 
 					// Equips only into an empty slot. An occupied slot keeps its item and only
 					// gets the scroller selection and button refresh.
-					if (mCurrentSelectedItemSlot.Occupied == null)
+					if (mCurrentSelectedItemSlot != null && mCurrentSelectedItemSlot.Occupied == null)
 					{
 						AddItemToSlot(item);
 					}
@@ -313,6 +313,9 @@ namespace Game.UIControllers.Common.SingleI
 		public void Init(BaseObjectController controller)
 		{
 			// subscribe to slot group events
+			mSlotGroupManager.OnSlotGroupSet -= HandleOnSlotGroupSet;
+			mSlotGroupManager.OnLayoutViewChanged -= HandleOnLayoutViewChanged;
+			mSlotGroupManager.OnPreLayoutViewChange -= HandleOnLayoutViewChange;
 			mSlotGroupManager.OnSlotGroupSet += HandleOnSlotGroupSet;
 			mSlotGroupManager.OnLayoutViewChanged += HandleOnLayoutViewChanged;
 			mSlotGroupManager.OnPreLayoutViewChange += HandleOnLayoutViewChange;
@@ -819,7 +822,7 @@ namespace Game.UIControllers.Common.SingleI
 					equipCategory = null;
 				}
 
-				mItemSelectorDialog.Init(mDialogType, mCurrentSelectedItemSlot.Type.ToString(), equipCategory, equipOnSelect, mController, mParentDialog);
+				mItemSelectorDialog.Init(mDialogType, mCurrentSelectedItemSlot != null ? mCurrentSelectedItemSlot.Type.ToString() : null, equipCategory, equipOnSelect, mController, mParentDialog);
 
 				if (mCurrentSelectedItemSlot != null && mCurrentSelectedItemSlot.Occupied != null && mCurrentSelectedItemSlot.Occupied.mContextPath != null )
 				{
