@@ -324,6 +324,7 @@ namespace Game.UIControllers.Common
                 }
 				
 				// Rows are only materialised after trimming, so counts and shading are final here.
+				statsCreated = mStatDataItems.Count;
 				AddAllStatItemsToGameObject();
 
 		        // Rows left over from a longer previous list are destroyed from the end back.
