@@ -101,7 +101,7 @@ namespace Game.UIControllers.Common.Tab
 
 				mTabContent.SetActive( selected );
             }
-			else if ( mContentPrefab != null )
+			else if ( selected && mContentPrefab != null )
 			{
                 if (!string.IsNullOrEmpty(mScriptTriggerKey) && Singleton<RootView>.Inst.BaseControl != null && Singleton<RootView>.Inst.BaseControl.ScriptTriggerSystem != null)
                 {
@@ -157,10 +157,11 @@ namespace Game.UIControllers.Common.Tab
                     }
                     else
                     {
+                         int k = 0;
                          for (int j=0; j<mLabel.Length; ++j)
                         {
                             if(mLabel[j] != null)
-                            mLabel[j].color = mLabelDefaultColour[j];
+                            mLabel[j].color = mLabelDefaultColour[k++];
                         } 
                     
                     }
