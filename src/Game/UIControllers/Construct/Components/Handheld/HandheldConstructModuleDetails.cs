@@ -161,7 +161,7 @@ namespace Game.UIControllers.Construct.Components.Handheld
 
             // Any positive coin cost asks for confirmation first, and the build is sent only from
             // OnConfirmInstantConstructModule.
-            int costCoins = Context.Root.Get(mItemContext.Path).GetValueOrElse("cost.Coins", 0);
+            int costCoins = Context.Root.Get(mItemContext.FullContextPath).GetValueOrElse("cost.Coins", 0);
             if (costCoins > 0)
             {
                 Singleton<UIManager>.Inst.QueueDialog(new SpendConfirmInitData(costCoins, Call.Make(OnConfirmInstantConstructModule),
