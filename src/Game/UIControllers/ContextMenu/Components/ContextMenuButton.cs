@@ -123,15 +123,26 @@ namespace Game.UIControllers.ContextMenu.Components
 
             // Disabled buttons are dimmed to 20% alpha and their click sound is turned off, so a
             // tap gives no audio.
+            if (this.mSoundScript == null)
+            {
+                this.mSoundScript = this.GetComponent<UISoundScript>();
+            }
+
             if (value == true)
             {
                 this.GetComponent<UIWidget>().alpha = 1.0f;
-                this.mSoundScript.enabled = true;
+                if (this.mSoundScript != null)
+                {
+                    this.mSoundScript.enabled = true;
+                }
             }
             else
             {
                 this.GetComponent<UIWidget>().alpha = 0.2f;
-                this.mSoundScript.enabled = false;
+                if (this.mSoundScript != null)
+                {
+                    this.mSoundScript.enabled = false;
+                }
             }
         }
 
