@@ -30,7 +30,7 @@ namespace Game.UIControllers.ContextMenu.Components
 		
 		/// <summary>
 		/// Cap on entries from the items list and on whether the blueprint entry is tried; the old
-		/// keyed format is not checked against it, so m_Items must hold enough slots for that case.
+		/// keyed format is not checked against it and stops once every slot in m_Items is used.
 		/// </summary>
 		int mMaxItems = 4;
 		
@@ -105,6 +105,10 @@ namespace Game.UIControllers.ContextMenu.Components
 						// is skipped before using a slot.
 						if (tag == "LootTable" && !global::Game.Utils.LootHelper.TableHasValidItem(type)) {
 							continue;
+						}
+
+						if (numLootItemsDisplayed >= m_Items.Length) {
+							break;
 						}
 
 						// Nested tables use the larger blueprint size so they stand out from plain
