@@ -819,7 +819,7 @@ namespace Game.UIControllers.ContextMenu
         public void SetController(ObjectController controller)
         {
             // Selecting the same controller a second time acts as a toggle and closes the menu.
-            if (this.CurrentSelectedController != controller)
+            if (controller != null && this.CurrentSelectedController != controller)
             {
                 this.CurrentSelectedController = controller;
                 this.UpdateContextMenu();
@@ -1527,8 +1527,8 @@ namespace Game.UIControllers.ContextMenu
             btn.SetUpdateStates(states);
 
             bool breadcrumbState = false;
-            ScriptTriggerController missionsystem = RootView.Inst.BaseControl.ScriptTriggerSystem;
-            string scriptCode = missionsystem.GetContextMenuBreadcrumbScriptCode(this.CurrentSelectedController, buttonType.ToString());
+            ScriptTriggerController missionsystem = RootView.Inst.BaseControl != null ? RootView.Inst.BaseControl.ScriptTriggerSystem : null;
+            string scriptCode = missionsystem != null ? missionsystem.GetContextMenuBreadcrumbScriptCode(this.CurrentSelectedController, buttonType.ToString()) : null;
             // The breadcrumb is on only when a mission script code exists and its tech and visual
             // dependencies are complete, or when the queue recommendation matches this button. An
             // invalid tutorial code turns it off again.
