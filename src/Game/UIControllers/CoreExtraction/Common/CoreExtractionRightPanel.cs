@@ -27,6 +27,7 @@ namespace Game.UIControllers.CoreExtraction.Common
 
 		private GameObject mCurrentPaperDoll;
 		private HullSlotGroup mLoadingGroup;
+		private BaseShipController mRequestedShip;
 
 		public override void OnItemSelected(object newObject, string path)
 		{
@@ -48,6 +49,8 @@ namespace Game.UIControllers.CoreExtraction.Common
 				GameObject.Destroy(mCurrentPaperDoll);
 				mCurrentPaperDoll = null;
 			}
+			mRequestedShip = null;
+			EnableLoadingIcon(false);
 
 			string hullType;
 			if (Context.Root.TryGetValue(Path + ".type.type", out hullType))
@@ -58,6 +61,7 @@ namespace Game.UIControllers.CoreExtraction.Common
 					BaseShipController ship = Singleton<RootView>.Inst.BaseControl.FindObj<BaseShipController>(Context.Root.GetValueOrElse(Path + ".Id", -1).ToString());
 					if (ship != null)
 					{
+						mRequestedShip = ship;
 						EnableLoadingIcon(true);
 
 						// The loading icon stays on until OnPaperDollLoaded runs; loading is
@@ -70,9 +74,17 @@ namespace Game.UIControllers.CoreExtraction.Common
 
 		private void OnPaperDollLoaded(object obj, BaseShipController baseShipController)
 		{
+			if (baseShipController != mRequestedShip)
+			{
+				return;
+			}
 			GameObject prefab = obj as GameObject;
 
 			DebugUtils.Assert(obj != null, "OnHullLoaded: obj is null");
+			if (mCurrentPaperDoll != null)
+			{
+				GameObject.Destroy(mCurrentPaperDoll);
+			}
 			// Adding the child before AdjustDepth puts the doll's widgets at the container's
 			// depth.
 			GameObject paperDollObject = NGUITools.AddChild(m_PaperDollContainer.gameObject, prefab);
