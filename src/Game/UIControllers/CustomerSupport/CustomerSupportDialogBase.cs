@@ -135,7 +135,7 @@ public abstract class CustomerSupportDialogBase : DialogController
         };
         
         var json = JSONUtils.Serialize(data, false);
-        var headers = new Dictionary<string, string>() { {"Content-Type", "app/json"} };
+        var headers = new Dictionary<string, string>() { {"Content-Type", "application/json"} };
 
         // Update drives the pending request, so the component has to be enabled before the request
         // is stored.
