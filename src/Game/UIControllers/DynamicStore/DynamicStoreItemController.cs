@@ -100,7 +100,7 @@ namespace Game.UIControllers.DynamicStore
                 }
                 else if (i > BONUS_DISPLAY_LIMIT)
                 {
-                    return;
+                    break;
                 }
                 i++;
             }
