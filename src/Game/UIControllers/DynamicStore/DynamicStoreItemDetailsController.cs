@@ -56,8 +56,8 @@ namespace Game.UIControllers.DynamicStore
         {
             if(mContextPath != null)
             {
-                // Uses the raw Path here, while Init resolves FullContextPath.
-                Context current = Context.Root.Get(mContextPath.Path);
+                // Resolves FullContextPath, as Init does.
+                Context current = Context.Root.Get(mContextPath.FullContextPath);
                 Context type = current.Get("type");
                 string itemType = type.GetValueOrElse("type", string.Empty);
                 string infoType = type.GetValueOrElse("tag", string.Empty);
