@@ -35,6 +35,7 @@ namespace Game.UIControllers.Event.Utils
             UnregisterFromControllerEvents ( );
             // Any popup still open is closed, so its callback cannot act after disposal.
             ClearConvertResourcePopup();
+            mController = null;
             base.Dispose ();
         }
 
@@ -157,7 +158,7 @@ namespace Game.UIControllers.Event.Utils
         {
             mConvertResourcesPopup = null;
             // Losing resources needs an explicit "yes", matched without regard to case.
-            if ( obj.name.Equals ( "yes", System.StringComparison.OrdinalIgnoreCase ) )
+            if ( obj.name.Equals ( "yes", System.StringComparison.OrdinalIgnoreCase ) && mController != null )
             {
                 mController.TryClaimResources ( DestroyCargoEventController.ClaimResourcesMode.LOSE_RESOURCES );
             }
