@@ -63,9 +63,10 @@ namespace Game.UIControllers.EventChooseFaction
             // Faction ids are stored as one semicolon-separated string, for example "a;b" giving
             // two entries; an empty segment yields a path with no faction and is skipped if it
             // does not exist.
-            mFactionList = factionsRaw.Split(';');
+            string[] rawFactions = factionsRaw.Split(';');
+            mFactionList = new string[m_FactionContexts.Length];
             int buttonCount = 0;
-            foreach (string faction in mFactionList)
+            foreach (string faction in rawFactions)
             {
                 string outputFactionPath = pathBuilder.Append(faction).ToStringAndReset(pathIntialLen);
                 if (Context.Root.Exists(outputFactionPath) == null)
@@ -87,6 +88,7 @@ namespace Game.UIControllers.EventChooseFaction
                 // Buttons are filled in order of the valid factions, so a skipped faction shifts
                 // later ones into lower slots.
                 m_FactionContexts[buttonCount].Path = outputFactionPath;
+                mFactionList[buttonCount] = faction;
                 ++buttonCount;
             }
 
@@ -161,8 +163,7 @@ namespace Game.UIControllers.EventChooseFaction
                 return;
             }
 
-            // The index is into the raw split list, not the filled button slots, so it only
-            // matches a button when no faction was skipped.
+            // The index is into the filled button slots, so it matches the faction each button shows.
             if (index < mFactionList.Length && index >= 0)
             {
                 mController.SelectFactionID(mFactionList[index]);
