@@ -493,10 +493,11 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                 return;
             }
 
-            ShipItemV2 occupied = mSlots[slotId].Occupied;
+            FleetSlotV2 slot = GetSlotById(slotId);
+            ShipItemV2 occupied = slot != null ? slot.Occupied : null;
             if (occupied != null)
             {
-                mSlots[slotId].Occupied = null;
+                slot.Occupied = null;
                 NGUITools.Destroy(occupied.gameObject);
             }
         }
