@@ -85,6 +85,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                     if (mClicked)
                     {
                         SpawnPopup();
+                        mClicked = false;
                     }
                 }
                 else
