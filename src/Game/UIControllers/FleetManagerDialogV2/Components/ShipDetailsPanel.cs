@@ -284,9 +284,9 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
             if ( mBaseShipController != null && mBaseShipController == mCurrentController )
             {
                 mRegistered = true;
-                // This only unsubscribes OnRepaired; SetContext adds the handler again when it
-                // runs.
+                // Remove before add so OnRepaired is never subscribed twice.
                 mBaseShipController.OnRepaired -= OnShipRepaired;
+                mBaseShipController.OnRepaired += OnShipRepaired;
 
                 UpdatePanel();
             }
