@@ -151,8 +151,11 @@ namespace Game.UIControllers.FleetManagerDialogV2
                 mShipFactoryCont = Singleton<RootView>.Inst.BaseControl.GetMainBaseObject("ShipFactory") as ModuleController;
             }
 
-            // Throws if there is still no ShipFactory module after the second lookup.
-            mShipFactoryCont.OnContextMenuStateChange += OnShipFactoryStateChange;
+            // Skipped if there is still no ShipFactory module after the second lookup.
+            if (mShipFactoryCont != null)
+            {
+                mShipFactoryCont.OnContextMenuStateChange += OnShipFactoryStateChange;
+            }
         }
 
         private void OnShipFactoryStateChange()
