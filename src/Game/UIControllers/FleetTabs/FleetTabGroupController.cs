@@ -523,10 +523,11 @@ namespace Game.UIControllers.FleetTabs
             if (ButtonOffsetAnchor == null)
                 return;
 
-            // Maps the tween's current x to 0..1 by dividing by the span between from and to,
-            // clamped so an overshoot or a drag past the ends cannot push the button beyond its
-            // end positions. Example: from 0, to 200, value 50 gives t = 0.25.
-            float t = Mathf.Clamp((MinimiseTween.value.x / (MinimiseTween.to.x - MinimiseTween.from.x)), 0f, 1f);
+            // Maps the tween's current x to 0..1 by dividing its distance from the start by the
+            // span between from and to, clamped so an overshoot or a drag past the ends cannot
+            // push the button beyond its end positions. Example: from 100, to 300, value 150
+            // gives t = 0.25.
+            float t = Mathf.Clamp(((MinimiseTween.value.x - MinimiseTween.from.x) / (MinimiseTween.to.x - MinimiseTween.from.x)), 0f, 1f);
             float startPos = 0f;
             float endPos = 0f;
             float offset = 0f;
@@ -548,10 +549,13 @@ namespace Game.UIControllers.FleetTabs
                     {
                         endPos = 0f;
                         startPos = ButtonOpenPosition;
-                        // The Full branch is reached by playing the tween in reverse or toward
-                        // zero, so t is flipped to keep the button moving from the open offset
-                        // toward 0 as the tray slides back.
-                        t = 1 - t;
+                        // The Full branch is reached by playing the tween in reverse, where t
+                        // falls as the tray slides back and is flipped, or forward toward zero
+                        // after a drag, where t already rises.
+                        if (MinimiseTween.direction == AnimationOrTween.Direction.Reverse)
+                        {
+                            t = 1 - t;
+                        }
                         break;
                     }
             }
