@@ -141,8 +141,9 @@ namespace Game.UIControllers
 		private void GenerateFriendsList(string planetIdList)
         {
 			// An empty list means no friend is on an eligible planet; only the generic warning is
-			// shown and mPlayerReloc is left untouched here.
+			// shown and any pending relocation is abandoned.
 			if (planetIdList == string.Empty) {
+				mPlayerReloc = null;
 				SpawnNoFriendsWarningDialog("[/s.no_friends_added]", "[/s.no_friends_added_details]");
 				return;
 			}
