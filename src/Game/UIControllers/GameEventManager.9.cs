@@ -293,6 +293,10 @@ namespace Game.UIControllers {
 				"/" + contextPath,
 				false
 			);
+			if (item == null) {
+				log.Error("Failed to instantiate an item market offer notification: ", id);
+				return;
+			}
 			item.OnClose -= this.ResponseOnItemMarketNotificationClosed;
 			item.OnClose += this.ResponseOnItemMarketNotificationClosed;
 			mItemMarketOfferNotifications.Add(id, item);
