@@ -29,8 +29,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
 		public override void Init(int index, string contextPath)
 		{
 			base.Init(index, contextPath);
-            // The card id is the context path, and UpdateContent reuses it as the type for
-            // counting.
+            // The card id is the context path.
             mCardId = contextPath;
             string type;
             if (mController.CurrentContext.TryGetValue<string>("type.type", out type))
@@ -63,9 +62,8 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
             HandheldHullSelectorDialog dialog = mParentDialogController as HandheldHullSelectorDialog;
             if (mShipsAvailable != null && dialog != null)
             {
-                // The count is looked up by card id rather than mHullType, so it only matches when
-                // the two are equal.
-                int count = dialog.ShipsAvailableType(mCardId);
+                // The count is looked up by mHullType.
+                int count = dialog.ShipsAvailableType(mHullType);
                 mShipsAvailable.text = Context.Root.Process(StringUtil.EmptyStringBuilder.Append(count.ToString()).Append(" [/s.unity_common_ships]").ToString());
             }
         }
