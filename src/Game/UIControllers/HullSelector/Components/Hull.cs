@@ -244,8 +244,10 @@ namespace Game.UIControllers.HullSelector.Components
             if (!string.IsNullOrEmpty(fleet))
             {
                 float health;
-                // fleetId is never assigned in this method and stays empty, so this test fails and
-                // the else branch always runs.
+                // The fleet value is a path whose last segment is the fleet id.
+                string[] split = fleet.Split('.');
+                fleetId = split[split.Length - 1];
+                // Ships whose fleet is the empty hull base object take the else branch.
                 if (!string.IsNullOrEmpty(fleetId) && !string.IsNullOrEmpty(mEmptyHullId) && fleetId != mEmptyHullId)
                     {
                         proxyFleet = Singleton<global::Game.Controllers.Managers.FleetManager>.Inst.GetFleetFromBaseId(fleetId);
