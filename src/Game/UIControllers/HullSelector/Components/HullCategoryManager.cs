@@ -292,10 +292,10 @@ namespace Game.UIControllers.HullSelector.Components {
 				ContextPathComponent contextPath = mShipDetails.GetComponent<ContextPathComponent>();
 				// A hull from the recent list also has a copy in its normal category, and both
 				// copies are reloaded.
-				if (!string.IsNullOrEmpty(catId) && catId == "Recent Hulls") {
+				if (mRecentBuild != null || (!string.IsNullOrEmpty(catId) && catId == "Recent Hulls")) {
 					Hull recentHull = GetSwitch("Recent Hulls", id) as Hull;
 					if (recentHull != null) {
-						ReloadSwitch(id, catId, controller, contextPath, recentHull);
+						ReloadSwitch(id, "Recent Hulls", controller, contextPath, recentHull);
 					}
 				}
 				string uiCat = mCurrentBuild.Category;
