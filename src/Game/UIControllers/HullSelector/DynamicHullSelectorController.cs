@@ -130,6 +130,7 @@ namespace Game.UIControllers.HullSelector
 				// depend on SetLoadingVisibility turning it back on.
 				if (mInitCountdown <= 0) {
 					DelayedInit();
+					mInitialised = true;
 					enabled = false;
 				} else {
 					mInitCountdown--;
@@ -194,10 +195,11 @@ namespace Game.UIControllers.HullSelector
 		/// </summary>
 		private void InitShipList() {
 			BaseController baseController = RootView.Inst.BaseControl;
-			// Close does not return from here, so a null base controller still goes on to the loop
-			// below.
+			// Close does not return from here, so the method returns after it when there is no
+			// base controller.
 			if (baseController == null) {
 				Close();
+				return;
 			}
 			mShipList = new List<string>();
 			foreach (BaseShipController controller in baseController.FindAllObjectsOf<BaseShipController>()) {
