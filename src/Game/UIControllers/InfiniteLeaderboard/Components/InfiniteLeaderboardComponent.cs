@@ -261,13 +261,13 @@ namespace Game.UIControllers.InfiniteLeaderboard.Components
 			mLeaderboardView.RefreshCounts();
 			mLeaderboardView.TotalItems = mTotalNumRows;
 
+			UpdateLocalAndTopThreePlayers(data);
+
 			// The top rows are requested separately unless this response already starts at rank 1.
 			if (data.NumRows == 0 || data.GetRank(0) != 1)
 			{
-				RequestTopThreeRows();
+				mTopRowsUpdateQuery = RequestTopThreeRows();
 			}
-
-			UpdateLocalAndTopThreePlayers(data);
 
 			// Targets boards, and boards where the user was not found, start paging from the top.
 			if ((mLeaderboardType == LeaderboardType.Targets) || (mUserData == null))
