@@ -162,8 +162,8 @@ namespace Game.UIControllers.InfiniteLeaderboard.Components
 
 								if (!string.IsNullOrEmpty(playerId))
 								{
-									// Targets rows pass the player id to the alliance popup.
-									Singleton<GameEventManager>.Inst.AddAllianceInfoPopup(playerId, Lib.Core.Process.Call<string>.Make(RemoveInvite), null, false);
+									// Targets rows open the player info popup.
+									Singleton<GameEventManager>.Inst.SpawnPlayerInfoPopup(playerId, null, string.Empty);
 								}
 							}
 							break;
