@@ -30,6 +30,7 @@ namespace Game.UIControllers.InfiniteLeaderboard
         {
             m_TopLeaderboardContainer.SetActive(false);
             m_TargetLeaderboardContainer.SetActive(false);
+            mCurrentLeaderboardSection = string.Empty;
 
             // determine the map
             int mapId = Singleton<RootView>.Inst.HomePlanet;
