@@ -51,7 +51,8 @@ namespace Game.UIControllers.ItemMarket
       Dictionary<string, ItemMarketController.PurchaseAtMaxError> typeToMax = new Dictionary<string, ItemMarketController.PurchaseAtMaxError>(atMaxErrors.Count);   
       foreach(ItemMarketController.PurchaseAtMaxError error in atMaxErrors)
       {
-        string type = error.TypeContext.GetValueOrElse("type", string.Empty);
+        // TypeContext is the content entry, so its type's "type" field is the key.
+        string type = error.TypeContext.GetValueOrElse("type.type", string.Empty);
         // Keyed by type name. A later error for the same type replaces an earlier one.
         typeToMax[type] = error;
       }
@@ -70,9 +71,9 @@ namespace Game.UIControllers.ItemMarket
         newDataIndex++;
 
         targetContext["type"] = ">!/objects." + typeName;
-        // The callers already multiply by quantity, so this multiplies a second time. For example,
-        // quantity 2 and base 5 is passed in as 10 and stored as 20.
-        targetContext["quantity"] = qty * quantity;
+        // The callers already multiply by quantity, so the value is stored as passed. For example,
+        // quantity 2 and base 5 is passed in and stored as 10.
+        targetContext["quantity"] = qty;
       };
 
       originalContents.ForEachListValue((index, data) =>
@@ -81,9 +82,9 @@ namespace Game.UIControllers.ItemMarket
         Context typeContext = item.Exists("type") as Context;
         if (typeContext != null)
         {
-          // The lookup key is read from the item's "type" path, while the errors are keyed by the
-          // type context's "type" field.
-          string type = item.GetValueOrElse("type", string.Empty);
+          // The lookup key is read from the type context's "type" field, matching how the errors
+          // are keyed.
+          string type = typeContext.GetValueOrElse("type", string.Empty);
 
           //If we are atMax, just use the error value. Otherwise add the generic quantity in.
           ItemMarketController.PurchaseAtMaxError maxError;
