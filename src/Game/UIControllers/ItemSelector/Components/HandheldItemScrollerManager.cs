@@ -101,8 +101,7 @@ namespace Game.UIControllers.ItemSelector.Components
                 NGUITools.SetActive(mInfoButton.gameObject, false);
                 return;
             }
-            // When none of these conditions holds, the button keeps whatever visibility it already
-            // had.
+            // When none of these conditions holds, the button is hidden.
             if ((listSlot.ItemResearchState == ShipFactory.Components.ItemSlotTypeByContext.ResearchState.NotResearchable &&
                 !listSlot.ResearchUnavailable())
                 || listSlot.HasInstance() || listSlot.IsPersistentComponent())
@@ -123,6 +122,10 @@ namespace Game.UIControllers.ItemSelector.Components
                 {
                     NGUITools.SetActive(mInfoButton.gameObject, false);
                 }
+            }
+            else
+            {
+                NGUITools.SetActive(mInfoButton.gameObject, false);
             }
         }
         public void SetInfoButton(bool active)
