@@ -311,6 +311,7 @@ public class LoadingScreen : TaldevexBehaviour
 
         if ( !mUnderScriptControl || isScriptCommand )
         {
+            mViewType = RootView.ViewType.None;
             mCounter = 0f;
             gameObject.SetActive( false );
             DisableLoadingBar( true );
