@@ -83,15 +83,15 @@ namespace Game.UIControllers.MessagingDialog.Components
             {
                 //Lets sort them all up
                 RootView.Inst.PrivateMessaging.Conversations.Sort();
-            }
 
-            // Add the conversations to the list
-            foreach (PrivateConversation conversation in RootView.Inst.PrivateMessaging.Conversations)
-            {
-                // Each conversation's time is refreshed as it is added so its shown age is
-                // current.
-                ItemTable.AddItem(conversation);
-                conversation.UpdateTime();
+                // Add the conversations to the list
+                foreach (PrivateConversation conversation in RootView.Inst.PrivateMessaging.Conversations)
+                {
+                    // Each conversation's time is refreshed as it is added so its shown age is
+                    // current.
+                    ItemTable.AddItem(conversation);
+                    conversation.UpdateTime();
+                }
             }
 
             //Spit things out
@@ -188,7 +188,7 @@ namespace Game.UIControllers.MessagingDialog.Components
                     return;
                 }
             }
-            else if (ItemTable.Data != null && ItemTable.Data.Count > 0)
+            if (ItemTable.Data != null && ItemTable.Data.Count > 0)
             {
                 // After sorting, index 0 is the top of the list, so it is the one picked.
                 PrivateConversation topConvo = ItemTable.Data[0] as PrivateConversation;
