@@ -45,6 +45,12 @@ namespace Game.UIControllers.ModuleCTA
             {
                 mModuleController = mModule.Controller as ModuleController;
             }
+            else
+            {
+                log.Warn("Module controller is not a ModuleController for timer backing");
+                this.Close();
+                return;
+            }
 
             // Example: a FullContextStr of "base.mod7" gives "/base.mod7.activeProcess".
             var aBindString =
