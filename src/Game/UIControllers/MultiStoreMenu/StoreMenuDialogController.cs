@@ -40,6 +40,7 @@ namespace Game.UIControllers.MultiStoreMenu
         private Context mDialogContext;
         private StoreMenuInitData mInitData;
         private bool mWaitingForStoreReady;
+        private bool mOpenTargetHandled;
 
         #endregion // Fields
 
@@ -74,6 +75,7 @@ namespace Game.UIControllers.MultiStoreMenu
             }
 
             mInitData = data;
+            mOpenTargetHandled = false;
             // RegisterEvents unregisters first, so calling InitDialog twice does not attach the
             // handlers twice.
             RegisterEvents();
@@ -266,11 +268,12 @@ namespace Game.UIControllers.MultiStoreMenu
                     m_StoreTable.JumpToItem(indexOf, DynamicTaldevexTableComponent.Alignment.CENTRE);
                 }
             }
-            else if (!string.IsNullOrEmpty(mInitData.OpenTarget))
+            else if (!mOpenTargetHandled && !string.IsNullOrEmpty(mInitData.OpenTarget))
             {
                 int indexOf = storePageContextPaths.FindIndex(item => item.Type.Equals(mInitData.OpenTarget));
                 if (indexOf >= 0)
                 {
+                    mOpenTargetHandled = true;
                     StorePageItemSelected(storePageContextPaths[indexOf]);
                 }
             }
