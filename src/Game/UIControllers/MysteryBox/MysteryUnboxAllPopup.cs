@@ -212,7 +212,7 @@ namespace Game.UIControllers.MysteryBox
 
                 Context itemContext = mListContext.Get("NEW");
                 // The ">!" prefix is written as is; its meaning belongs to the Context layer.
-                itemContext["type"] = ">!/objects." + typeAndQuantity[0];
+                itemContext["type"] = ">!" + typeAndQuantity[0];
                 itemContext["quantity"] = typeAndQuantity[1];
                 resultCount++;
             }
