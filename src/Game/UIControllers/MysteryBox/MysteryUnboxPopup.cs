@@ -460,6 +460,7 @@ namespace Game.UIControllers.MysteryBox
 
 			// If nothing advances the reveal, the next item follows after m_AnimationTimeout
 			// seconds, 5 by default.
+			Singleton<Scheduler>.Inst.SafeUnregisterAndDispose(ref mNextItemWaitSchedule);
 			mNextItemWaitSchedule = new ScheduledCall(Call.Make(OnNextItemTimeout), m_AnimationTimeout);
 			Singleton<Scheduler>.Inst.Register(mNextItemWaitSchedule);
 		}
