@@ -112,7 +112,7 @@ namespace Game.UIControllers.NUX {
 			// Names below the minimum length never reach the server; the timer is cleared so a
 			// pending check is dropped.
 			if(mCurrentControl.currentName().Length >= Singleton<ProfanityFilter>.Inst.MinNameChar) {
-				mNameCheckTimer = mCheckDelay;
+				mNameCheckTimer = Mathf.Max(mCheckDelay, float.Epsilon);
 				mCurrentControl.NameFeedback.SetProcessing();
 			} else {
 				mNameCheckTimer = 0;
