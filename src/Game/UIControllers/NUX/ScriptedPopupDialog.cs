@@ -73,8 +73,12 @@ namespace Game.UIControllers.NUX {
 					label = button[0];
 					action = button[1];
 					if(button.Length > 2) {
-						// Enum.Parse throws on a type name not in ButtonType.
-						type = (ButtonType)Enum.Parse(typeof(ButtonType), button[2]);
+						// A type name not in ButtonType (any casing) keeps the default style.
+						try {
+							type = (ButtonType)Enum.Parse(typeof(ButtonType), button[2], true);
+						} catch(ArgumentException) {
+							type = ButtonType.GenBlue;
+						}
 					}
 					if(button.Length > 3) {
 						sound = button[3];
