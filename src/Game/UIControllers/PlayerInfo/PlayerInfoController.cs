@@ -112,6 +112,7 @@ namespace Game.UIControllers.PlayerInfo
             mPlayerInfoContext["friend_removed"] = 0;
             mPlayerInfoContext["friend_accepted"] = 0;
             mPlayerInfoContext["feed_player_list_full"] = 0;
+            mPlayerInfoContext["friend_full"] = 0;
             mPlayerInfoContext["enemy_added"] = 0;
             mPlayerInfoContext["enemy_removed"] = 0;
             mPlayerInfoContext["whitelist_added"] = 0;
@@ -228,6 +229,11 @@ namespace Game.UIControllers.PlayerInfo
                 mPlayerInfoContext["playerVIP"] = pathVIP;
                 mPlayerInfoContext["playerVIPRank"] = data.playerVIPRank;
             }
+            else
+            {
+                mPlayerInfoContext["playerVIP"] = VIPIncentivesController.DEFAULT_VIP_RANK;
+                mPlayerInfoContext["playerVIPRank"] = string.Empty;
+            }
 
             mPlayerInfoContext["playerLevel"] = data.playerLevel;
             mPlayerInfoContext["playerRatingScore"] = data.playerRatingScore;
@@ -298,7 +304,7 @@ namespace Game.UIControllers.PlayerInfo
             string playerVIPRank = c.GetValueOrElse("vip", string.Empty);
             if (!string.IsNullOrEmpty(playerVIPRank))
             {
-                mPlayerInfoContext["playerVIP"] = playerVIPRank;
+                mPlayerInfoContext["playerVIP"] = VIPIncentivesController.GetVIPLevelPath(playerVIPRank, true);
                 mPlayerInfoContext["playerVIPRank"] = playerVIPRank;
             }
 
@@ -583,6 +589,7 @@ namespace Game.UIControllers.PlayerInfo
             if (!Singleton<RootView>.Inst.GameFeatures.IsEnabled("social_friends"))
             {
                 this.OnWhitelistClick();
+                return;
             }
 
             // A missing or inactive friendship sends a new request built from the values currently
