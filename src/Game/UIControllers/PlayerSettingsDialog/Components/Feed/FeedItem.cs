@@ -141,8 +141,13 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Feed {
 				var ctx = Context.Root.Get(mData.ContextString);
 				string id = string.Empty;
 				ctx.TryGetValue("Id", out id);
+				if (id == null) {
+					return;
+				}
 				var lastestReport = Singleton<RootView>.Inst.BaseControl != null ? Singleton<RootView>.Inst.BaseControl.FindObj<BattleResultController>(id.ToString()) : null;
-				lastestReport.RequestBattleReport(Call<BattleResultResponse>.Make(OnBattleResultLoaded));
+				if (lastestReport != null) {
+					lastestReport.RequestBattleReport(Call<BattleResultResponse>.Make(OnBattleResultLoaded));
+				}
 			} else if (mData.FeedType == "EventPrizeWon") {
 				// Exists does not create the context, so an unknown path simply does nothing.
 				var ctx = Context.Root.Exists(mData.ContextString) as Context;
