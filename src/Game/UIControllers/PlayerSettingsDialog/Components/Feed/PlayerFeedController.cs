@@ -198,15 +198,20 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Feed
                                                               new Delegate<object, FeedItemPackage>(OnFeedItemLoaded),
                                                               item);
             mPendingIds.Add(item.Id);
+            mCurrentItemCount++;
         }
 
         private void OnFeedItemLoaded(object obj, FeedItemPackage item)
         {
+            // Looked up when the load finishes, so it picks up any slot change made while
+            // loading.
+            int index;
+            if (!mPendingSlots.TryGetValue(item.Id, out index))
+            {
+                return;
+            }
             if (obj is GameObject)
             {
-                // Looked up when the load finishes, so it picks up any slot change made while
-                // loading.
-                int index = mPendingSlots[item.Id];
                 GameObject gObj = obj as GameObject;
                 var newObj = NGUITools.AddChild(mFeedRoot.gameObject, gObj);
 
