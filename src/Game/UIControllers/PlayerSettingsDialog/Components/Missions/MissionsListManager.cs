@@ -132,10 +132,10 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions
                         }
                     }
 
-                    // Key is bucket, display order, "0000_", id: bucket 4, order 12, id X gives
-                    // "4120000_X". Comparison is on strings, so order 12 sorts before order 2.
+                    // Key is bucket, display order zero-padded to ten digits, "0000_", id. Padding
+                    // keeps string comparison in numeric order, so order 2 sorts before order 12.
                     nameBuilder.Append(orderIndex);
-                    nameBuilder.Append(displayOrder);
+                    nameBuilder.Append(displayOrder.ToString("D10"));
                     nameBuilder.Append("0000_");
                     nameBuilder.Append(missionId);
 
