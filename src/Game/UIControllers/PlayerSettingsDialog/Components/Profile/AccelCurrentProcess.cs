@@ -26,7 +26,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 
         public void OnClick()
         {
-            // Controller may be null; the free path checks it except for fleet repair.
+            // Controller may be null; the free path checks it.
             ModuleController controller = RootView.Inst.BaseControl.GetCurrentBuildingModule(mContextPath.Path);
 
             int currentItemInstaCost = Context.Root.GetValueOrElse(
@@ -59,7 +59,10 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
                     {
                         if(contype == "repairfleet")
                         {
-                            RootView.Inst.BaseComms.AccelProcess(controller.Id, "repairfleet");
+                            if (null != controller)
+                            {
+                                RootView.Inst.BaseComms.AccelProcess(controller.Id, "repairfleet");
+                            }
                             return;
                         }
                     }
