@@ -164,14 +164,18 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 							{
 								mSubscribedModules = new List<ModuleController>();
 							}	
-							// Only the first branch subscribes the module. A ship repair queue
-							// shown while its yard is damaged is not added to mSubscribedModules,
-							// so GenerateActiveQueueList may add it again on a later rebuild.
+							// Both active branches subscribe the module, so that
+							// GenerateActiveQueueList does not add it again on a later rebuild.
 							mSubscribedModules.Add(module);
 						}
 						else if (module.IsPowered && mBaseAgent.IsShipRepairQueue(path) && mBaseAgent.AllowRepairShipIfRepairYardDamaged())
 						{
 							CreateCurrentActivity(path, module);
+							if (null == mSubscribedModules)
+							{
+								mSubscribedModules = new List<ModuleController>();
+							}
+							mSubscribedModules.Add(module);
 						}
 						else
 						{						
