@@ -106,9 +106,9 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
               ++num;
           }
         }
-        // All switches on means num equals length; an empty mSettings (length 0) also meets this
+        // All switches off means num is zero; an empty mSettings (length 0) also meets this
         // and runs SwitchAllNotifications.
-        if (num == length && (Object) this.mTurnOffAllNotifications != (Object) null)
+        if (num == 0 && (Object) this.mTurnOffAllNotifications != (Object) null)
         {
           this.mTurnOffAllNotifications.Selected = true;
           // Since Selected is true, SwitchAllNotifications sets each switch to off and disabled.
