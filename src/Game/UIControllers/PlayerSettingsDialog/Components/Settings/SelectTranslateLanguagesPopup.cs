@@ -58,7 +58,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     private void SetupIndividualRow(string lang, string display)
     {
       GameObject gameObject = Object.Instantiate<GameObject>(this.ControlPrefab);
-      gameObject.transform.SetParent(this.m_ContentTable.transform);
+      gameObject.transform.SetParent(this.m_ContentTable.transform, false);
       ToggleSwitch component = gameObject.GetComponent<ToggleSwitch>();
       // Each toggle change is stored right away through OnToggleOption; there is no separate save
       // step.
