@@ -47,9 +47,9 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsetting
         {
             if (!String.IsNullOrEmpty(mBoolSettingName))
             {
-                // Using the checkbox state as the default means an unset setting compares equal,
-                // so it is not written until it differs from the stored value.
-                if ( Singleton<ClientSettingsManager>.Inst.GetSettingOrElse(mBoolSettingName, m_Checkbox.Selected) != m_Checkbox.Selected) //setting has changed
+                // An unset setting reads as false, matching Init, so it is written whenever
+                // the checkbox state differs from the stored value.
+                if ( Singleton<ClientSettingsManager>.Inst.GetSettingOrElse(mBoolSettingName, false) != m_Checkbox.Selected) //setting has changed
                 {
                     Singleton<ClientSettingsManager>.Inst.SetSetting(mBoolSettingName, m_Checkbox.Selected);
                 }
