@@ -144,7 +144,7 @@ namespace Game.UIControllers.RecycleModuleDialog
                         recycleTxt = "[/s.recycledialog_storage_full]";
 
                         //Remove storage amount to check if we are over on void
-                        totalLostVoid = voidAmount - maxVoidAmount + refundedVoid;
+                        totalLostVoid = voidAmount - maxVoidAmount;
                     }
                     else
                     {
