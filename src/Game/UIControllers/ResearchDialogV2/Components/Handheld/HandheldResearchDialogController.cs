@@ -426,18 +426,18 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 					continue;
 				}
 
-				// Only entries with a positive "cb" value count as researchable now. Entries
-				// filtered out above by platform or tech version never reach this check.
-				int cb;
-				if (c.TryGetValue("cb", out cb) && cb > 0)
-				{
-					mResearchableTechnology.Add(path);
-				}
-
 				string depends;
 				if (c.TryGetValue("dependsOn", out depends) && depends.Contains("Unobtainium"))
 				{
 					continue;
+				}
+
+				// Only entries with a positive "cb" value count as researchable now. Entries
+				// filtered out above by platform, tech version or dependency never reach this check.
+				int cb;
+				if (c.TryGetValue("cb", out cb) && cb > 0)
+				{
+					mResearchableTechnology.Add(path);
 				}
 			}
 		}
@@ -633,6 +633,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 
 			string type;
 			c.TryGetValue("researchItem.filter", out type);
+			type = type ?? string.Empty;
 			if (type.Contains("Hull"))
 			{
 				return TBarHelper.CATEGORY_FILTERS.Hull;
