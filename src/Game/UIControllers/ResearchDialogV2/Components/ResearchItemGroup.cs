@@ -157,16 +157,17 @@ namespace Game.UIControllers.ResearchDialogV2.Components
 
             this.SelectDefaultSwitch();
 
+            ModuleController lab = this.mLab != null ? this.mLab : this.mResDialog.Lab;
             if (this.mNoAvail != null)
             {
-                // Filter assumes mLab is set, which happens only once a row has been created
-                // through SetUpSwitch.
-                this.mNoAvail.SetActive((mVisibleCount == 0) && (this.mLab.IsMaxLevel == false));
+                // mLab is set only once a row has been created through SetUpSwitch; otherwise the
+                // dialog's lab is read directly.
+                this.mNoAvail.SetActive((mVisibleCount == 0) && (lab.IsMaxLevel == false));
             }
 
             if (this.mNoAvailMax != null)
             {
-                this.mNoAvailMax.SetActive((mVisibleCount == 0) && (this.mLab.IsMaxLevel == true));
+                this.mNoAvailMax.SetActive((mVisibleCount == 0) && (lab.IsMaxLevel == true));
             }
 
             return true;
