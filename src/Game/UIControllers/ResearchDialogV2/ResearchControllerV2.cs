@@ -222,11 +222,20 @@ namespace Game.UIControllers.ResearchDialogV2
             if (c.TryGetValue("researchTabCategory", out tabCategoryOverride))
             {
                 // Enum.Parse throws on a name that is not in CATEGORY_FILTERS, so an unknown
-                // override is not skipped here.
-                var tabFilter = (TBarHelper.CATEGORY_FILTERS)Enum.Parse(typeof (TBarHelper.CATEGORY_FILTERS), tabCategoryOverride);
-                if (Enum.IsDefined(typeof(TBarHelper.CATEGORY_FILTERS), tabFilter))
+                // override is skipped here and the rules below decide.
+                try
                 {
-                    return tabFilter;
+                    var tabFilter = (TBarHelper.CATEGORY_FILTERS)Enum.Parse(typeof (TBarHelper.CATEGORY_FILTERS), tabCategoryOverride);
+                    if (Enum.IsDefined(typeof(TBarHelper.CATEGORY_FILTERS), tabFilter))
+                    {
+                        return tabFilter;
+                    }
+                }
+                catch (ArgumentException)
+                {
+                }
+                catch (OverflowException)
+                {
                 }
             }
 
