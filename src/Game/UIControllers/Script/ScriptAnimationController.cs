@@ -122,6 +122,8 @@ namespace Game.UIControllers.Script {
 				return;
 			}			
 			
+			UIEventListener.Get(mWaitingOnClick[sc.ScriptID]).onClick -= OnButtonClick;
+			mWaitingOnClick.Remove(sc.ScriptID);
 			PlayAnimation();
 		}
 
