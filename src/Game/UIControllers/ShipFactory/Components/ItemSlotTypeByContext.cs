@@ -206,6 +206,13 @@ namespace Game.UIControllers.ShipFactory.Components
         void InitSlotTypeByContext(string context)
         {
             mRawContext = context;
+            mIsBlueprint = false;
+
+            if (mCurrentBlueprintController != null)
+            {
+                mCurrentBlueprintController.OnBlueprintComplete -= OnBlueprintComplete;
+                mCurrentBlueprintController = null;
+            }
             // The context path must hold at least one dot; the id is the segment after the first
             // dot, for example "objects.ABC001" gives "ABC001".
             mId = context.Split('.')[1];
