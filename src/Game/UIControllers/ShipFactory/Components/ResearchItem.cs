@@ -44,8 +44,8 @@ namespace Game.UIControllers.ShipFactory.Components
 		private string mModuleType = string.Empty;
 		private bool mIsResearching;
 		/// <summary>
-		/// Created with the item and disposed when it unregisters, so a reused item keeps the same
-		/// instance.
+		/// Created with the item and replaced with a fresh instance when it unregisters, so a
+		/// reused item never uses a disposed one.
 		/// </summary>
 		private ResearchCostModifier mResearchCostModifier = new ResearchCostModifier();
 
@@ -116,9 +116,11 @@ namespace Game.UIControllers.ShipFactory.Components
 						moduleController.OnResearchComplete -= HandleOnResearchComplete;
 					}
 				}
+				mResLabs = null;
 			}
 
 			mResearchCostModifier.Dispose();
+			mResearchCostModifier = new ResearchCostModifier();
 			// Runs base cleanup here, so OnTaldevexDestroy reaches the base through this method.
 			base.OnTaldevexDestroy();
 		}
