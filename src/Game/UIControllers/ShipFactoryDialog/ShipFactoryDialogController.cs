@@ -449,6 +449,7 @@ namespace Game.UIControllers.ShipFactoryDialog
             // if there is pending jobs, they should still finish, but there is no longer 
             // a dialog controller or edit hull that it can be hooked up to
             UnregisterFromBaseController();
+            UnregisterFromRootView();
             base.OnTaldevexDestroy();
         }
 
