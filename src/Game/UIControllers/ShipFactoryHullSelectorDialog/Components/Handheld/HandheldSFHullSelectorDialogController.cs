@@ -437,13 +437,15 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 		protected override void HandleOnCardSelected(ScrollingCardController obj)
 		{
 			base.HandleOnCardSelected(obj);
-			// Reset before the hull section is built, so the category scroll offset does not carry
-			// over.
-			mScrollView.ResetPosition();
 			HandheldSFHullCategoryCard handheldSFHullCategoryCard = obj as HandheldSFHullCategoryCard;
-			// Assumes every selectable card in the category section is a
-			// HandheldSFHullCategoryCard.
-			InitialiseHullSection(handheldSFHullCategoryCard.CardId);
+			// Only a HandheldSFHullCategoryCard opens a hull section.
+			if (handheldSFHullCategoryCard != null)
+			{
+				// Reset before the hull section is built, so the category scroll offset does not
+				// carry over.
+				mScrollView.ResetPosition();
+				InitialiseHullSection(handheldSFHullCategoryCard.CardId);
+			}
 		}
 
 		private void HandleOnNewBlueprint(string name)
