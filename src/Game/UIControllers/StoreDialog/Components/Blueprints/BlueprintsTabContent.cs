@@ -171,9 +171,10 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
                     {
                         listItem.mMenuItemButton.ButtonEnabled = true;
                         (listItem as BlueprintAccordionListItem).Controller = controller;
-                        // Newly found controllers are not added to mBlueprintControllers, so the
-                        // destroy handler never unsubscribes them.
+                        // Newly found controllers are added to mBlueprintControllers, so the
+                        // destroy handler unsubscribes them.
                         controller.OnNumberOfPiecesChanged += BlueprintDataChanged;
+                        mBlueprintControllers.Add(controller);
                     }
                 }
             }
