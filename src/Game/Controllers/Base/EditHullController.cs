@@ -307,9 +307,7 @@ namespace Game.Controllers.Base
 			if (equipmentId != "EmptyHullComponent")
 			{
 				mCurrentEquipmentTally = CreateEquipmentTally();
-				// This throws if the starting tally was never computed, that is, before the
-				// "rh"/"eh" event or when no source id exists.
-				if (mStartingEquipmentTally.ContainsKey(equipmentId))
+				if (mStartingEquipmentTally != null && mStartingEquipmentTally.ContainsKey(equipmentId))
 				{
 					int currentEquippedTotal = 0;
 					if (!mCurrentEquipmentTally.TryGetValue(equipmentId, out currentEquippedTotal))
