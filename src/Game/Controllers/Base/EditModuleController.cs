@@ -288,7 +288,8 @@ namespace Game.Controllers.Base
 			if (!string.IsNullOrEmpty(controllerID) && Singleton<RootView>.Inst.BaseControl != null)
 			{
 				ModuleController otherController = Singleton<RootView>.Inst.BaseControl.FindObj(controllerID) as ModuleController;
-				mStartingEquipmentTally = otherController.CreateEquipmentTally();
+				if (otherController != null)
+					mStartingEquipmentTally = otherController.CreateEquipmentTally();
 			}
 		}
 
