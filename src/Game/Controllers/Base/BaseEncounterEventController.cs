@@ -103,7 +103,7 @@ namespace Game.Controllers.Base
                     if (!Disposable.IsNullOrDisposed(Controller) && tokens.Length > 3)
                     {
                         float lockTime = 0f;
-                        if (float.TryParse(tokens[3], out lockTime))
+                        if (float.TryParse(tokens[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out lockTime))
                         {
                             // The incoming value is multiplied by 60, so 2.5 is stored as 150; the
                             // code treats it as minutes turned into seconds.
