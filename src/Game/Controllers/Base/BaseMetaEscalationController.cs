@@ -128,14 +128,14 @@ namespace Game.Controllers.Base
 
         private void ResponseOnPhaseTrigger(Context phaseContext, string[] clientPacket)
         {
-            phaseContext["displayAtTimeRemaining"] = float.Parse(clientPacket[0]);
+            phaseContext["displayAtTimeRemaining"] = float.Parse(clientPacket[0], System.Globalization.CultureInfo.InvariantCulture);
             phaseContext["rageReq"] = int.Parse(clientPacket[1]);
         }
 
 
         private void ResponseOnPhaseRage(Context phaseContext, string[] clientPacket)
         {
-            phaseContext["displayAtTimeRemaining"] = float.Parse(clientPacket[0]);
+            phaseContext["displayAtTimeRemaining"] = float.Parse(clientPacket[0], System.Globalization.CultureInfo.InvariantCulture);
             int numWaves = int.Parse(clientPacket[1]);
             int reqRage = int.Parse(clientPacket[2]);
             phaseContext["numWaves"] = numWaves;
