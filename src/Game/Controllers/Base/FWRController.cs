@@ -91,11 +91,11 @@ namespace Game.Controllers.Base
 				this.Dispose();
 				return true;
 			case "fwr":
-				// float.Parse uses the current culture, and a malformed token throws.
-				this.ResponseOnOpenDialog(float.Parse(tokens[3]), tokens[4] == "1");
+				// A malformed token throws.
+				this.ResponseOnOpenDialog(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), tokens[4] == "1");
 				return true;
 			case "fwrt":
-				this.ResponseOnTimer(float.Parse(tokens[3]));
+				this.ResponseOnTimer(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 				return true;
 			case "fwrd":
 				this.ResponseOnDispose();
