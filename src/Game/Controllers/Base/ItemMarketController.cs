@@ -178,7 +178,7 @@ namespace Game.Controllers.Base
 				case EVENT_INVENTORY_TIMES:			// Data about timing of inventory
 					// Times are seconds remaining, not absolute times. A value of zero or less
 					// means that phase has already passed.
-					ResponseOnInventoryTimes(tokens[3], float.Parse(tokens[4]), float.Parse(tokens[5]));
+					ResponseOnInventoryTimes(tokens[3], float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[5], System.Globalization.CultureInfo.InvariantCulture));
 					return true;
 				case EVENT_PURCHASE_SUCCESS:
 					ResponseOnPurchaseCompleted(true, tokens[3], tokens[4], tokens[5]);
@@ -190,7 +190,7 @@ namespace Game.Controllers.Base
 					ResponseOnOfferInfo(tokens[3], tokens[4], tokens[5]);
 					return true;
 				case EVENT_OFFER_TIMES:
-					ResponseOnOfferTimes(tokens[3], float.Parse(tokens[4]));
+					ResponseOnOfferTimes(tokens[3], float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture));
 					return true;
 				case EVENT_DELETE_OFFER_INFO:
 					DeleteOfferData(tokens[3]);
