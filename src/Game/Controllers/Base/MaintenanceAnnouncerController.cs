@@ -161,7 +161,7 @@ namespace Game.Controllers.Base
 				case EVENT_MAINTENANCE_TIMES:
 					// Expects tokens 3 to 5 as announce, combat and disconnect seconds remaining;
 					// a missing or non-numeric token throws here.
-					ResponseOnTimes(float.Parse(tokens[3]), float.Parse(tokens[4]), float.Parse(tokens[5]));
+					ResponseOnTimes(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[5], System.Globalization.CultureInfo.InvariantCulture));
 					return true;
 				default:
 					return base.DispatchEvent(tokens);
