@@ -215,13 +215,13 @@ namespace Game.Controllers.Base {
 				// Token layout for "a" is: name at index 2, completed at index 3, duration at
 				// index 4, and paused ("1") at index 5. The parse order here swaps indexes 3 and 4
 				// to match the parameter order.
-				case "a": ResponseOnInstanceActivity(tokens[2], float.Parse(tokens[4]), float.Parse(tokens[3]), tokens[5] == "1"); return true;
+				case "a": ResponseOnInstanceActivity(tokens[2], float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), tokens[5] == "1"); return true;
 				case "ac": ResponseOnInstanceActivityCancelled(tokens[2]); return true;
 				case "aa": ResponseOnInstanceActivityAccelerated(tokens[2]); return true;
 				case "h": ResponseOnInstanceActivityHelp(tokens[2], int.Parse(tokens[3]), int.Parse(tokens[4])); return true;
 				case "e": ResponseOnInstancePropertyEquip(tokens[2], tokens[3]); return true;
 				// For "rf", index 2 is the duration and index 3 is the completed amount.
-				case "rf": ResponseOnInstanceRefund(float.Parse(tokens[2]), float.Parse(tokens[3])); return true;
+				case "rf": ResponseOnInstanceRefund(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture)); return true;
 				// Every case returns true to end processing. Unknown codes fall through to the
 				// base class.
 				case "v": ResponseOnEvent(tokens); return true;
