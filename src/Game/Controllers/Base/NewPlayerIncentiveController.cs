@@ -152,7 +152,7 @@ namespace Game.Controllers.Base
       var activityTimer = CurrentContext.GetValueOrElse("inc.timer", "0.0");
       // The timer value is read as milliseconds. For example, "90000" becomes a 90-second timer. A
       // non-numeric value throws here.
-      var timeInSec = double.Parse(activityTimer);
+      var timeInSec = double.Parse(activityTimer, System.Globalization.CultureInfo.InvariantCulture);
       SetActivityTimer((float)(timeInSec / 1000.0));
       Singleton<GameEventManager>.Inst.CreateNewPLayerIncentiveNotification(COST_MODIFIER_TYPE, FullContextStr);
     }
