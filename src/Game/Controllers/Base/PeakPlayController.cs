@@ -367,7 +367,7 @@ namespace Game.Controllers.Base
                         var newLootEntry = lootContext.Get(lootDataSplit[0]);
                         newLootEntry["type"] = ">!/objects." + lootDataSplit[0];
                         float highLightValue;
-                        if (!float.TryParse(lootDataSplit[1], out highLightValue))
+                        if (!float.TryParse(lootDataSplit[1], NumberStyles.Float, CultureInfo.InvariantCulture, out highLightValue))
                         {
                             highLightValue = 0f;
                         }
@@ -389,7 +389,7 @@ namespace Game.Controllers.Base
                             var newLootEntry = lootContext.Get(lootDataSplit[0]);
                             newLootEntry["type"] = ">!/lootTables." + lootDataSplit[0];
                             float highLightValue;
-                            if (!float.TryParse(lootDataSplit[1], out highLightValue))
+                            if (!float.TryParse(lootDataSplit[1], NumberStyles.Float, CultureInfo.InvariantCulture, out highLightValue))
                             {
                                 highLightValue = 0f;
                             }
