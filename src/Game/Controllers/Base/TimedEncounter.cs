@@ -247,7 +247,7 @@ namespace Game.Controllers.Base
 				case EVENT_LOCK_RELOCATE_TIMER:
 				{
 					float time = 0;
-					if (float.TryParse(tokens[3], out time))
+					if (float.TryParse(tokens[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out time))
 					{
 						ResponseOnLockRelocateTimer(time);
 					}
@@ -262,7 +262,7 @@ namespace Game.Controllers.Base
 				case EVENT_LOCK_ALLIANCE_TIMER:
 				{
 					float time = 0;
-					if (float.TryParse(tokens[3], out time))
+					if (float.TryParse(tokens[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out time))
 					{
 						ResponseOnLockAllianceTimer(time);
 					}
@@ -285,31 +285,31 @@ namespace Game.Controllers.Base
 					float announceTimer = 0;
 					float notifTimer = 0;
 
-					if (!float.TryParse(tokens[6], out shopCloseTimer))
+					if (!float.TryParse(tokens[6], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out shopCloseTimer))
 					{
 						log.Error("Dispatch Prize Event Timers -> shop close timer parse failed: ", tokens[6]);
 						log.Remote("ERROR.TimedEncounter.DispatchEvent", "Dispatch Prize Event Timers -> shop close timer parse failed.");
 						return true;
 					}
-					if (!float.TryParse(tokens[5], out eventTimer))
+					if (!float.TryParse(tokens[5], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out eventTimer))
 					{
 						log.Error("Dispatch Prize Event Timers -> event timer parse failed: ", tokens[5]);
 						log.Remote("ERROR.TimedEncounter.DispatchEvent", "Dispatch Prize Event Timers -> event timer parse failed.");
 						return true;
 					}
-					if (!float.TryParse(tokens[3], out eventStartTimer))
+					if (!float.TryParse(tokens[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out eventStartTimer))
 					{
 						log.Error("Dispatch Prize Event Timers -> event start timer parse failed: ", tokens[3]);
 						log.Remote("ERROR.TimedEncounter.DispatchEvent", "Dispatch Prize Event Timers -> event start timer parse failed.");
 						return true;
 					}
-					if (!float.TryParse(tokens[7], out announceTimer))
+					if (!float.TryParse(tokens[7], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out announceTimer))
 					{
 						log.Error("Dispatch Prize Event Timers -> announce timer parse failed: ", tokens[7]);
 						log.Remote("ERROR.TimedEncounter.DispatchEvent", "Dispatch Prize Event Timers -> announce timer parse failed.");
 						return true;
 					}
-					if (!float.TryParse(tokens[8], out notifTimer))
+					if (!float.TryParse(tokens[8], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out notifTimer))
 					{
 						log.Error("Dispatch Prize Event Timers -> notif display timer parse failed: ", tokens[8]);
 						log.Remote("ERROR.TimedEncounter.DispatchEvent", "Dispatch Prize Event Timers -> notif display timer parse failed.");
