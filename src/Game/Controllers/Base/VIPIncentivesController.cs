@@ -428,7 +428,7 @@ namespace Game.Controllers.Base {
                 case "a":
                     // Tokens 3 and 4 are the progress fraction and duration. float.Parse throws on
                     // bad or missing input.
-                    AddNotification(float.Parse(tokens[3]), float.Parse(tokens[4]));
+                    AddNotification(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 default:
                     return base.Dispatch(tokens);
