@@ -714,8 +714,8 @@ namespace Game.Controllers
 					                  instanceId,
 					                  ", of kind \"", kind,
 					                  "\". Rotation string: ", gridSizeStr);
-					gridController.GridSize = new Vector2(float.Parse(splitRot[0]),
-					                                  float.Parse(splitRot[1]));
+					gridController.GridSize = new Vector2(float.Parse(splitRot[0], System.Globalization.CultureInfo.InvariantCulture),
+					                                  float.Parse(splitRot[1], System.Globalization.CultureInfo.InvariantCulture));
 				}
 			}
 
