@@ -789,8 +789,8 @@ namespace Game.Controllers {
             "Grid size of current rot(", gridRot, ")_is invalid. gridSizes[rot]: ", sizesPerRot[ gridRot ],
             ", FullString: ", gridSize
           );
-          // float.Parse throws on a part that is not numeric. It uses the current culture.
-          gridser.GridSize = new Vector2( float.Parse( rowCol[ 0 ] ), float.Parse( rowCol[ 1 ] ) );
+          // float.Parse throws on a part that is not numeric.
+          gridser.GridSize = new Vector2( float.Parse( rowCol[ 0 ], System.Globalization.CultureInfo.InvariantCulture ), float.Parse( rowCol[ 1 ], System.Globalization.CultureInfo.InvariantCulture ) );
         }
       }
 
