@@ -110,8 +110,8 @@ namespace Game.Controllers.Meta {
                     this.ResponseOnPhase(
                         tokens[2], 
                         tokens[3], 
-                        float.Parse(tokens[4]),
-                        float.Parse(tokens[5]),
+                        float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture),
+                        float.Parse(tokens[5], System.Globalization.CultureInfo.InvariantCulture),
                         GetOptionalArg(tokens, 6, 0),
                         GetOptionalArg(tokens, 7, 0),
                         GetOptionalArg(tokens, 8, -1),
