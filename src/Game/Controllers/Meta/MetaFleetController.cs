@@ -576,28 +576,28 @@ namespace Game.Controllers.Meta
             switch (tokens[0])
             {
                 case "i":
-                    ResponseOnFleetIdle(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4]));
+                    ResponseOnFleetIdle(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "p":
-                    ResponseOnFleetMoved(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4]));
+                    ResponseOnFleetMoved(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "m":
-                    ResponseOnInstanceMove(int.Parse(tokens[2]), int.Parse(tokens[3]), int.Parse(tokens[4]), int.Parse(tokens[5]), float.Parse(tokens[6]), float.Parse(tokens[7]), float.Parse(tokens[8]));
+                    ResponseOnInstanceMove(int.Parse(tokens[2]), int.Parse(tokens[3]), int.Parse(tokens[4]), int.Parse(tokens[5]), float.Parse(tokens[6], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[7], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[8], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "mi":
-                    ResponseOnInstanceIntercept(tokens[2], int.Parse(tokens[3]), int.Parse(tokens[4]), int.Parse(tokens[5]), int.Parse(tokens[6]), int.Parse(tokens[7]), float.Parse(tokens[8]), float.Parse(tokens[9]), float.Parse(tokens[10]));
+                    ResponseOnInstanceIntercept(tokens[2], int.Parse(tokens[3]), int.Parse(tokens[4]), int.Parse(tokens[5]), int.Parse(tokens[6]), int.Parse(tokens[7]), float.Parse(tokens[8], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[9], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[10], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "wo":
-                    ResponseOnInstanceWarpOut(int.Parse(tokens[2]), float.Parse(tokens[3]), float.Parse(tokens[4]), float.Parse(tokens[5]), tokens[6], int.Parse(tokens[7]), int.Parse(tokens[8]) != 0);
+                    ResponseOnInstanceWarpOut(int.Parse(tokens[2]), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[5], System.Globalization.CultureInfo.InvariantCulture), tokens[6], int.Parse(tokens[7]), int.Parse(tokens[8]) != 0);
                     return true;
                 case "ww":
-                    ResponseOnInstanceWarpWait(float.Parse(tokens[4]));
+                    ResponseOnInstanceWarpWait(float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "wc":
-                    ResponseOnInstanceWarpCooldown(float.Parse(tokens[2]), float.Parse(tokens[3]));
+                    ResponseOnInstanceWarpCooldown(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "jc":
-                    ResponseOnInstanceJumpCooldown(float.Parse(tokens[2]), float.Parse(tokens[3]));
+                    ResponseOnInstanceJumpCooldown(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "an":
                     string[] targetAllianceArr = tokens[6].Split(':');
@@ -1032,11 +1032,11 @@ namespace Game.Controllers.Meta
         protected override void ResponseOnVarAttr(string[] tokens)
         {
             base.ResponseOnVarAttr(tokens);
-            Health = float.Parse(tokens[2]);
+            Health = float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture);
             Score = int.Parse(tokens[5]);
             mCargo = int.Parse(tokens[3]);
             mCapacity = int.Parse(tokens[4]);
-            float allianceFlagshipHealth = float.Parse(tokens[6]);
+            float allianceFlagshipHealth = float.Parse(tokens[6], System.Globalization.CultureInfo.InvariantCulture);
 
             if (OnCargoCapacityChanged != null)
             {
