@@ -71,7 +71,7 @@ namespace Game.Controllers.Meta {
 			case "bm": // black market, p message type
 				// Token 1 is skipped, so the fields read are x, y, speed, remaining time and start
 				// time at indexes 2 to 6; a short or non-numeric message throws from Parse.
-				OnBlackMarketInit(int.Parse(tokens[2]), int.Parse(tokens[3]), int.Parse(tokens[4]), float.Parse(tokens[5]), float.Parse(tokens[6]));
+				OnBlackMarketInit(int.Parse(tokens[2]), int.Parse(tokens[3]), int.Parse(tokens[4]), float.Parse(tokens[5], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[6], System.Globalization.CultureInfo.InvariantCulture));
 				return true;
 			}
 
