@@ -365,7 +365,7 @@ namespace Game.Controllers.Meta {
 				return true;
 			case "bj": // battle join message
 				// Tokens 6 and 7 are not read; token 8 holds the leader flag.
-				ResponseOnBattleCreated(tokens[2], tokens[3], float.Parse(tokens[4]), int.Parse(tokens[5]), int.Parse(tokens[8]));
+				ResponseOnBattleCreated(tokens[2], tokens[3], float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), int.Parse(tokens[5]), int.Parse(tokens[8]));
 				return true;
 			case "bc": // battle cancel message
 				ResponseOnBattleCancelled(tokens[2]);
