@@ -112,7 +112,7 @@ namespace Game.Controllers.Meta
 				if(activityInfo.Length == 4)
 				{
 					float timeToSpawn;
-					if(float.TryParse(activityInfo[1], out timeToSpawn))
+					if(float.TryParse(activityInfo[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out timeToSpawn))
 					{
 						if(timeToSpawn > 0)
 						{
