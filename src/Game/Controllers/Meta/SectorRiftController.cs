@@ -29,7 +29,7 @@ namespace Game.Controllers.Meta
 		{
 			if (tokens.Length >= 4)
 			{
-				Pos = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
+				Pos = new Vector2(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 			}
 		}
 
