@@ -534,7 +534,7 @@ namespace Game.Controllers
             // A size message resets the whole map, including battles, warps and idle fleets,
             // before the new bounds apply.
             Clear();
-            float size = float.Parse(tokens[1]);
+            float size = float.Parse(tokens[1], CultureInfo.InvariantCulture);
             // The map is square, from (0,0) to (size,size).
             Bounds = new Rect(0, 0, size, size);
             InvokeOnMetaSizeChanged();
