@@ -81,16 +81,15 @@ namespace Game.Controllers
 
         /// <summary>
         /// Expects tokens[1] and tokens[2] as longitude and latitude units per radian, plus an
-        /// optional background in tokens[3], where "none" means no background. Parsing uses the
-        /// current culture.
+        /// optional background in tokens[3], where "none" means no background.
         /// </summary>
         protected override void ResponseOnMetaSize(string[] tokens)
         {
             // Existing objects are cleared before the new bounds replace the old ones.
             Clear();
 
-            float lonUnitsPerRadian = float.Parse(tokens[1]);
-            float latUnitsPerRadian = float.Parse(tokens[2]);
+            float lonUnitsPerRadian = float.Parse(tokens[1], System.Globalization.CultureInfo.InvariantCulture);
+            float latUnitsPerRadian = float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture);
 
             // Latitude runs from -lat up to 0; x spans 0 to lon, the wrap width used above.
             Bounds = new Rect(0, -latUnitsPerRadian, lonUnitsPerRadian, latUnitsPerRadian);
