@@ -1,3 +1,4 @@
+using System.Globalization;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
@@ -74,5 +75,34 @@ public class BaseControllerTests
         table.Get("items", () => new ContextList("items")).Get("NEW")["type"] = ">!/objects.Gem";
         Base("v,-1,lto,T,ModifyExisting,0,Laser:2,");
         Assert.Equal(new[] { "lootTables.T.items.0", "lootTables.T.items.1" }, LootHelper.GetLootItems("T"));
+    }
+
+    [Fact]
+    public void ServerDecimalsReadTheSameUnderACommaLocale()
+    {
+        StartModel();
+        Type("LabA", "Module", ("name", "Lab A"));
+        Type("Rock", "BonusNode", ("power", 100));
+        Base("t,101,LabA");
+        Base("t,102,Rock");
+        var bc = RootView.Inst.BaseControl;
+
+        var culture = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Base("a,101,upgrade,0.5,100,0");
+            Assert.Equal(50f, (float)bc.FindObj<ModuleController>("101").CurrentContext["upgrade.rem"]);
+            // A negative duration holds the node at the completed fraction.
+            Base("a,102,update,0.25,-1,0");
+            Assert.Equal(75, Context.Root["instances.base.102.curPow"]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
