@@ -34,4 +34,33 @@ public class TimedEncounterTests
         Assert.True(ev.IsDisposed);
         Assert.Null(bc.FindObj("50"));
     }
+
+    [Fact]
+    public void QueryDelayCompletesAndAShopAlreadyClosedStartsNoTimers()
+    {
+        StartModel();
+        Type("Invasion", "BaseEncounterEvent");
+        Base("t,50,Invasion");
+        Base("t,51,Invasion");
+        var bc = RootView.Inst.BaseControl;
+        var ev = bc.FindObj<BaseEncounterEventController>("50");
+        var closed = bc.FindObj<BaseEncounterEventController>("51");
+        var started = new List<TimedEncounter>();
+        bc.OnEventStarted += (e, b) => started.Add(e);
+
+        // The results are queried 50 s after the event's end.
+        Prop("50", "finalQueryDelay", 450f);
+        Base("v,50,et,100,x,400,500,0,50");
+        Tick(420f);
+        Assert.True(ev.EventCompleted);
+        Assert.False(ev.IsQueryDelayComplete);
+        Tick(31f);
+        Assert.True(ev.IsQueryDelayComplete);
+
+        // A shop close time of 0 ends the encounter at once; its later countdowns never run.
+        Base("v,51,et,100,x,400,0,0,50");
+        Assert.True(closed.IsDisposed);
+        Tick(101f);
+        Assert.DoesNotContain(closed, started);
+    }
 }
