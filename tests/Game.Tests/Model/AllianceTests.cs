@@ -71,4 +71,17 @@ public class AllianceTests
         Tick(101f);
         Assert.Equal(AllianceController.KICKING_LEADER_STATUS.NONE, alliance.LeaderVoteActive);
     }
+
+    [Fact]
+    public void JoiningStartsALeaveCountdownOfTheConfiguredMinutes()
+    {
+        StartModel();
+        Type("BaseAlliance", "BaseAlliance", ("joinDurationMin", "1"));
+        Base("t,5,BaseAlliance");
+
+        // Joined 15 s ago with a one-minute wait: about 45 s are left.
+        Prop("5", "joinTime", (OSTime.GetUTCTimeMilli() - 15000).ToString());
+        Tick(40f);
+        Assert.InRange(Context.Root.GetValueOrElse("instances.base.BaseAlliance.leaveTimer.rem", 0f), 4f, 5f);
+    }
 }
