@@ -94,4 +94,21 @@ public class ModuleControllerTests
         Base("v,101,uc,LabZ");
         Assert.Equal("Lab A", lab.CurrentContext["type.name"]);
     }
+
+    [Fact]
+    public void EquipmentTallyFollowsEachEquip()
+    {
+        var lab = NewModule();
+        Type("Gem", "Component");
+        Type("Laser", "Component");
+        Base("t,201,Gem");
+        Base("t,202,Laser");
+
+        Base("e,101,s0,201");
+        Assert.Equal(new Dictionary<string, int> { ["Gem"] = 1 }, lab.CreateEquipmentTally());
+        // Replacing the slot's component and filling another both show in the next tally.
+        Base("e,101,s0,202");
+        Base("e,101,s1,201");
+        Assert.Equal(new Dictionary<string, int> { ["Laser"] = 1, ["Gem"] = 1 }, lab.CreateEquipmentTally());
+    }
 }
