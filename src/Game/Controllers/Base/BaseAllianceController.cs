@@ -248,6 +248,7 @@ namespace Game.Controllers.Base
                     }
 					break;
                 case JOIN_TYPE_CONTEXT_KEY:
+                    ClearTimers();
                     string leaveTime;
                     // Without this config value no leave timer is started.
                     if(Lib.Engine.GameData.Context.Root.TryGetValue("objects.BaseAlliance.joinDurationMin", out leaveTime))
@@ -265,8 +266,7 @@ namespace Game.Controllers.Base
                         // 60000, diff 15000 gives a 45 second timer.
                         if(leaveSpan != 0 && joinTime != 0 && leaveSpan > diff)
                         {
-                            // Integer division drops the part under a second; an earlier timer in
-                            // mLeaveTimer is not unregistered first.
+                            // Integer division drops the part under a second.
                             mLeaveTimer = StartTimer((leaveSpan - diff)/1000, this.CurrentContext.Get(CONTEXT_LEAVE_TIME), Lib.Core.Process.Call.Make(OnCompleteLeaveCountdown) );
                         }
                     }
