@@ -95,9 +95,7 @@ namespace Game.Entity
                 mHomePlanetTypeContext = Context.Root.Get("objects." + homePlanetInfo.Substring(0, typeInit));
             }
 
-            // float.Parse uses the current culture, so a comma-decimal locale reads "1.5"
-            // differently or throws.
-            mPlanetViewBaseCoordinates = new Vector2(float.Parse(x), float.Parse(y));
+            mPlanetViewBaseCoordinates = new Vector2(float.Parse(x, System.Globalization.CultureInfo.InvariantCulture), float.Parse(y, System.Globalization.CultureInfo.InvariantCulture));
 
             int planetWidth = int.Parse(homePlanetWidth);
             int planetHeight = int.Parse(homePlanetHeight);
