@@ -26,4 +26,18 @@ public class BattleResultDescrTests
         Assert.True(report.HasAI);
         Assert.Equal("raid1", report.GetAITemplate);
     }
+
+    [Fact]
+    public void HealthOfMinusOneIsAveragedOverShipsOrModules()
+    {
+        Context.Init();
+        Config.Inst.SetPlayerId("1001");
+        const string json = "{\"v\":8,\"players\":["
+            + "{\"playerName\":\"Me\",\"id\":1001,\"side\":0,\"health\":-1,\"ships\":[{\"i\":\"s1\",\"h\":40},{\"i\":\"s2\",\"h\":60}]},"
+            + "{\"playerName\":\"Foe\",\"id\":2002,\"side\":1,\"health\":-1,\"base\":[{\"i\":\"m1\",\"h\":20},{\"i\":\"m2\",\"h\":80},{\"i\":\"m3\",\"h\":50}]}]}";
+
+        BattleResultDescr.LoadFromJSON(json, "b2").WriteToContext("battle", Context.Root.Get("battle"), null);
+        Assert.Equal(50, Context.Root.GetValueOrElse("battle.playerTeam.players.0.health", 0));
+        Assert.Equal(50, Context.Root.GetValueOrElse("battle.enemyTeam.players.0.health", 0));
+    }
 }
