@@ -369,8 +369,11 @@ namespace Game.UIControllers.Bookmarks
 				case 3:
 					m_Table.NoItemString = "[/s.whitelist_explain]";
 					ShowList(mWhiteList, false);
-					m_PathComp.Path = mFriendsCont.FullContextStr + ".whitelist";
-					mFriendsCont.RequestGameInfo();
+					if (mFriendsCont != null)
+					{
+						m_PathComp.Path = mFriendsCont.FullContextStr + ".whitelist";
+						mFriendsCont.RequestGameInfo();
+					}
 					break;
 			}
 		}
