@@ -1,0 +1,54 @@
+using System.Text;
+using Game.Tests.LibCore;
+using Lib.Core.Data;
+using Lib.Engine.GameData;
+
+namespace Game.Tests.UI;
+
+/// <summary>
+/// A game data file as the start loads it through GameState: its objects land under "objects.",
+/// weapons join the weapon list, and costs get their instant coin price.
+/// </summary>
+public class GameDataTests
+{
+    /// <summary>A descriptor pack: magic, version, url index with data offsets, then the entries.</summary>
+    private static byte[] Pack(string url, string text)
+    {
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        var index = new Bytes().Int(DataManager.PACK_HEADER_MAGIC).Int(DataManager.PACK_VERSION_NUMBER).Int(1).RawString(url).Int(0);
+        return index.ToArray().Concat(new Bytes().Bool(false).Int(bytes.Length).Raw(bytes).ToArray()).ToArray();
+    }
+
+    [Fact]
+    public void GameDataListsWeaponsAndScalesInstantCosts()
+    {
+        bool wait = Config.Inst.WAIT_FOR_CDN_PATH;
+        using var res = new TempResources();
+        Config.Inst.InitServerConfigData("{\"waitForCdnPath\":false}");
+        DataManager.RecreateSingleton();
+        DataManager.Inst.Init("data/");
+        Context.Init();
+        res.Write("data/descriptors/gamedata/gamedata_.bytes", Pack("gamedata/objects.txt", "{\"root\":{\"objects\":[" +
+            "{\"type\":\"Time\",\"initialDivisor\":\"60\",\"powerTerm\":\"2\",\"finalDivisor\":\"10\",\"discountAmount\":0}," +
+            "{\"type\":\"Store\",\"coinScalar\":\"2\"}," +
+            "{\"type\":\"Laser\",\"tag\":\"Weapon\",\"descriptor\":\"weapons/laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}"));
+        try
+        {
+            var gameState = new GameState();
+            gameState.LoadData("gamedata/objects.txt", null);
+            DataManager.Inst.Update();
+            gameState.SetupPostABStaticData();
+
+            Assert.Equal("objects.Laser", Context.Root["objects.weaponList.all.list"]);
+            // 600 s: (600 / 60)^2 / 10 = 10 coins, times the store's scalar of 2.
+            Assert.Equal(20, Context.Root["objects.Laser.cost.Coins"]);
+        }
+        finally
+        {
+            GameState.Reset();
+            Context.Init();
+            Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (wait ? "true" : "false") + "}");
+            DataManager.RecreateSingleton();
+        }
+    }
+}
