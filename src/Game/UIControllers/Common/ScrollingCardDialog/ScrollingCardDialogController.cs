@@ -453,7 +453,7 @@ namespace Game.UIControllers.Common.ScrollingCardDialog
 			}
 			else //if not just add card immediately
 			{
-				card = AddCard(instance);
+				card = AddCard(instance, mCustomPrefab);
 				card.FadeIn(FADE_DELAY * (index + 2));
 			}
 
