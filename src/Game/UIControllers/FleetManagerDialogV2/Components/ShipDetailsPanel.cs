@@ -206,14 +206,22 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
             string shipType;
             if ( shipcont.CurrentContext.TryGetValue( "type.type", out shipType ) )
             {
-                // The layout loads asynchronously. OnHullLoaded gets the ship passed here, but
-                // builds from mBaseShipController, which may have changed in the meantime.
+                // The layout loads asynchronously. OnHullLoaded gets the ship passed here and
+                // drops the layout if another ship has been selected in the meantime.
                 DataManager.Inst.Load<BaseShipController>( "GameAssets/UI/Prefabs/Shared/HullLayouts/Flipped/" + shipType + ".prefab", OnHullLoaded, shipcont );
             }
         }
 
         protected virtual void OnHullLoaded( System.Object obj, BaseShipController ship )
         {
+            if ( ship != mBaseShipController )
+            {
+                return;
+            }
+            if( null != mCurrentPaperDoll )
+            {
+                NGUITools.Destroy( mCurrentPaperDoll );
+            }
             var prefab = obj as GameObject;
             DebugUtils.Assert(obj != null, "OnHullLoaded: obj is null");
             
