@@ -623,9 +623,8 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 			string tabType;
 			if (c.TryGetValue("researchTabCategory", out tabType))
 			{
-				var temp = (TBarHelper.CATEGORY_FILTERS)System.Enum.Parse(typeof (TBarHelper.CATEGORY_FILTERS),
-					tabType);
-				if (System.Enum.IsDefined(typeof (TBarHelper.CATEGORY_FILTERS), temp))
+				TBarHelper.CATEGORY_FILTERS temp;
+				if (System.Enum.TryParse(tabType, out temp) && System.Enum.IsDefined(typeof (TBarHelper.CATEGORY_FILTERS), temp))
 				{
 					return temp;
 				}
