@@ -241,8 +241,7 @@ namespace Game.UIControllers.ResearchDialogV2
 
             string category;
             c.TryGetValue("researchItem.filter", out category);
-            // Assumes researchItem.filter is present; if TryGetValue leaves category null,
-            // Contains throws.
+            category = category ?? string.Empty;
             if(category.Contains("Hull"))
             {
                 return TBarHelper.CATEGORY_FILTERS.Hull;
