@@ -39,7 +39,7 @@ public class PlayerInfoTests : UITest, IDisposable
         Singleton<Config>.RecreateSingleton();
     }
 
-    private PlayerInfoController Open()
+    private PlayerInfoController Open(string moreProfile = "")
     {
         GameObject popup = UIScene.NewPrefab("PlayerInfoPopup");
         var controller = popup.AddComponent<PlayerInfoController>();
@@ -51,7 +51,7 @@ public class PlayerInfoTests : UITest, IDisposable
         UIScene.Frames(3);
         var shown = (PlayerInfoController)UIManager.Inst.GetDialogPackageWithTag("PlayerInfo").Dialog;
         Assert.Equal("iq 77 player", UIScene.Sent(s, "iq "));
-        RootView.Inst.DispatchBProxy("77 rsp player {\"playerName\":\"Bob\",\"allianceId\":\"9\",\"allianceTag\":\"W\",\"playerLevel\":3}");
+        RootView.Inst.DispatchBProxy("77 rsp player {\"playerName\":\"Bob\",\"allianceId\":\"9\",\"allianceTag\":\"W\",\"playerLevel\":3" + moreProfile + "}");
         Assert.Equal(("Bob", true), ((string)mInfo["name"], UIScene.Get<GameObject>(shown, "mInfoSection").activeSelf));
         return shown;
     }
@@ -63,6 +63,15 @@ public class PlayerInfoTests : UITest, IDisposable
         Assert.Equal("friend base 0/0 reqv 77 Bob  9 3 0", UIScene.Sent(s, "friend "));
         Game.Inst.DispatchSocialFriends("x 42/77 info f;42:1:0:Me:|T|N:5:0:0:0;77:0:0:Bob:|W|Wolves:3:0:0:0;0;0;0");
         Assert.Equal((1, 1), ((int)mInfo["friendship"], (int)mInfo["friend_added"]));
+    }
+
+    [Fact]
+    public void FriendshipRequestCarriesNoVIPRankLeftByThePlayerShownBefore()
+    {
+        Open(",\"playerVIPRank\":\"V2\"").Close();
+        UIScene.Frames(3);
+        Open().OnFriendshipClick();
+        Assert.Equal("friend base 0/0 reqv 77 Bob  9 3 0", UIScene.Sent(s, "friend "));
     }
 
     [Fact]
