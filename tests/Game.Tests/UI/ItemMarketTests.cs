@@ -72,4 +72,33 @@ public class ItemMarketTests : UITest
         UIScene.Base("v,85,pps,0,ships,1");
         Assert.True(bought);
     }
+
+    [Fact]
+    public void ConfirmingTwoPacksListsEachContentOnceForBoth()
+    {
+        using var s = new GatewaySession();
+        UIScene.BuildRoot(s);
+        Context.Root["objects.Mkt.tag"] = "ItemMarket";
+        Context.Root["objects.Ship.type"] = "Ship";
+        Context.Root["objects.Ship.cur"] = 4;
+        Context.Root["objects.Ship.max"] = 5;
+        Context.Root["objects.Gun.type"] = "Gun";
+        Context.Root["objects.Gun.max"] = 100;
+        UIScene.Base("t,85,Mkt");
+        GameObject row = UIScene.NewPrefab("Row");
+        row.AddComponent<UIWidget>();
+        row.AddComponent<ContextPathComponent>();
+        row.AddComponent<ItemMarketDialogItemController>();
+        GameObject confirm = UIScene.NewPrefab("Confirm");
+        UIScene.Set(confirm.AddComponent<ItemMarketConfirmationPopup>(), "m_Table", UIScene.Table(confirm, row));
+        UIScene.Register("UIAssets/Prefabs/ItemMarket/ItemMarketPurchaseConfirmation.prefab", confirm);
+        UIScene.Base("s,85,cat.ships.key,ships");
+        UIScene.Base("s,85,cat.ships.itms.0.id,P1");
+        UIScene.Base("v,85,ict,cat.ships.itms.0,Ship:3;Gun:5");
+        UIScene.Base("v,85,eil,ships,1");
+
+        GameEventManager.Inst.PurchaseItemFromMarket("ships", "0", 2);
+        UIScene.Frames(3);
+        Assert.Equal((1, 10), ((int)Context.Root["dialog.itemMarketConfirmPopup.items.0.quantity"], (int)Context.Root["dialog.itemMarketConfirmPopup.items.1.quantity"]));
+    }
 }
