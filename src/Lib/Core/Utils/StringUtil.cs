@@ -1059,7 +1059,7 @@ namespace Lib.Core.Utils
                         float val1 = float.Parse(text);
                         // The operand is the text between "+(" and the first ')', so a second ')'
                         // later in the format ends this operand early.
-                        float val2 = float.Parse(format.Substring(2, indexAdd - 2));
+                        float val2 = float.Parse(format.Substring(2, indexAdd - 2), System.Globalization.CultureInfo.InvariantCulture);
                         text = (val1 + val2).ToString();
                         // Cuts format down to ")...", so the shared Substring(1) below resumes
                         // just after the bracket; for example "+(5)," adds 5 and then runs ','.
@@ -1076,11 +1076,11 @@ namespace Lib.Core.Utils
                         // it at 150; "<,200>" gives the maximum, so the value is at least 200.
                         if (indexRangeSeparator == -1) // Min
                         {
-                            text = Mathf.Min(float.Parse(range), float.Parse(text)).ToString();
+                            text = Mathf.Min(float.Parse(range, System.Globalization.CultureInfo.InvariantCulture), float.Parse(text)).ToString();
                         }
                         else if (indexRangeSeparator == 0) // Max
                         {
-                            text = Mathf.Max(float.Parse(range.Substring(1)), float.Parse(text)).ToString();
+                            text = Mathf.Max(float.Parse(range.Substring(1), System.Globalization.CultureInfo.InvariantCulture), float.Parse(text)).ToString();
                         }
                         else // MinMax                       
                         {
@@ -1091,7 +1091,7 @@ namespace Lib.Core.Utils
 
                             if(strings.Length == 2)
                             {
-                                text = Mathf.Clamp(float.Parse(text), float.Parse(strings[0]), float.Parse(strings[1])).ToString();
+                                text = Mathf.Clamp(float.Parse(text), float.Parse(strings[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(strings[1], System.Globalization.CultureInfo.InvariantCulture)).ToString();
                             }
                         }
                         
