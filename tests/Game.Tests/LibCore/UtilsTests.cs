@@ -38,6 +38,25 @@ public class UtilsTests
 	}
 
 	[Fact]
+	public void FormatOperandsReadTheSameUnderACommaLocale()
+	{
+		var culture = System.Globalization.CultureInfo.CurrentCulture;
+		var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+		comma.NumberFormat.NumberDecimalSeparator = ",";
+		comma.NumberFormat.NumberGroupSeparator = ".";
+		System.Globalization.CultureInfo.CurrentCulture = comma;
+		try
+		{
+			Assert.Equal("1,5", StringUtil.ProcessTextFormat("1", "+(0.5)"));
+			Assert.Equal("2,5", StringUtil.ProcessTextFormat("4", "<0.5,2.5>"));
+		}
+		finally
+		{
+			System.Globalization.CultureInfo.CurrentCulture = culture;
+		}
+	}
+
+	[Fact]
 	public void Md5TextIsTheFullHexDigest()
 	{
 		Assert.Equal("900150983CD24FB0D6963F7D28E17F72", StringUtil.ToMd5String("abc"));
