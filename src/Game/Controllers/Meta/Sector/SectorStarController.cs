@@ -30,10 +30,10 @@ namespace Game.Controllers.Meta.Sector
 			{
 				return;
 			}
-			Pos = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
+			Pos = new Vector2(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 			if (tokens.Length >= 7)
 			{
-				mColor = new Vector3(float.Parse(tokens[4]), float.Parse(tokens[5]), float.Parse(tokens[6]));
+				mColor = new Vector3(float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[5], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[6], System.Globalization.CultureInfo.InvariantCulture));
 			}
 			mStarPositioned = true;
 			if (OnStarPositioned != null)
