@@ -39,7 +39,7 @@ namespace Game.Controllers.Meta.Sector
 		{
 			if (tokens.Length >= 4)
 			{
-				Pos = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
+				Pos = new Vector2(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 			}
 			if (tokens.Length >= 5)
 			{
