@@ -83,9 +83,9 @@ namespace Game.Controllers.Meta.Sector
 			CurrentContext["isPlayerPlanet"] = IsPlayerPlanet ? 1 : 0;
 			if (tokens.Length >= 7)
 			{
-				mOrbitPoint = new Vector2(float.Parse(tokens[3]), float.Parse(tokens[4]));
-				mOrbitRadius = float.Parse(tokens[5]);
-				mDegreesPerSecond = float.Parse(tokens[6]) / 3600f;
+				mOrbitPoint = new Vector2(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture));
+				mOrbitRadius = float.Parse(tokens[5], System.Globalization.CultureInfo.InvariantCulture);
+				mDegreesPerSecond = float.Parse(tokens[6], System.Globalization.CultureInfo.InvariantCulture) / 3600f;
 				mOrbitSet = true;
 				UpdateOrbitPosition();
 				if (OnOrbitSet != null)
@@ -99,7 +99,7 @@ namespace Game.Controllers.Meta.Sector
 		{
 			if (tokens.Length > 2)
 			{
-				SetOrbitAngle(float.Parse(tokens[2]));
+				SetOrbitAngle(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture));
 			}
 		}
 
