@@ -65,7 +65,7 @@ namespace Game.Controllers.Meta.Planet
 			{
 				case "hl":
 					// Health and repair time in milliseconds.
-					ResponseOnInstanceHealth (float.Parse(tokens[2]), float.Parse(tokens[3]));
+					ResponseOnInstanceHealth (float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 					return true;
 				case "aa":
 					var split = tokens[2].Split(':');
@@ -117,7 +117,7 @@ namespace Game.Controllers.Meta.Planet
 
 		protected override void ResponseOnConstAttr(string[] tokens)
 		{
-			Pos = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
+			Pos = new Vector2(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 			PlayerId = tokens[4];
 			if(IsOwnedByLocalPlayer)
 			{
