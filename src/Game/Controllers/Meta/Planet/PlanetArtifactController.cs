@@ -15,7 +15,7 @@ namespace Game.Controllers.Meta.Planet
 			if (tokens.Length > 2) 
 			{
 				// Milliseconds to seconds.
-				SetTimer (float.Parse(tokens[2]) * 0.001f, 0f, "timer", 0);
+				SetTimer (float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture) * 0.001f, 0f, "timer", 0);
 			}
 		}		
 	}
