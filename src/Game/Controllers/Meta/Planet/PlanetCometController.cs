@@ -41,10 +41,10 @@ namespace Game.Controllers.Meta.Planet
 			switch (tokens [0]) 
 			{
 				case "o":
-					InitOrbit (float.Parse (tokens [2]), float.Parse (tokens [3]), float.Parse (tokens [4]), float.Parse (tokens [5]), float.Parse (tokens [6]), float.Parse (tokens [7]));
+					InitOrbit (float.Parse (tokens [2], System.Globalization.CultureInfo.InvariantCulture), float.Parse (tokens [3], System.Globalization.CultureInfo.InvariantCulture), float.Parse (tokens [4], System.Globalization.CultureInfo.InvariantCulture), float.Parse (tokens [5], System.Globalization.CultureInfo.InvariantCulture), float.Parse (tokens [6], System.Globalization.CultureInfo.InvariantCulture), float.Parse (tokens [7], System.Globalization.CultureInfo.InvariantCulture));
 					return true;
 				case "a":
-					InitCurrentAngle (float.Parse (tokens [2]));
+					InitCurrentAngle (float.Parse (tokens [2], System.Globalization.CultureInfo.InvariantCulture));
 					return true;
 				default:
 					return base.Dispatch (tokens);
