@@ -20,7 +20,7 @@ namespace Game.Controllers.Meta.Planet
 
 			PlanetType = visualSplit[0];
 			PlanetColor = ColorUtils.HexToVec3(visualSplit[1]);
-			StarDistance = float.Parse (visualSplit [2]);
+			StarDistance = float.Parse (visualSplit [2], System.Globalization.CultureInfo.InvariantCulture);
 			StarType = visualSplit[3];
 			StarColor = ColorUtils.HexToVec3(visualSplit[4]);
 		}
