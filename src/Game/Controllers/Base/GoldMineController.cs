@@ -43,7 +43,7 @@ namespace Game.Controllers.Base
             switch (tokens[0])
             {
                 case "gma":
-                    ResponseOnInstanceActivity(tokens[2], Int32.Parse(tokens[4]), Single.Parse(tokens[3]), tokens[5] == "1");
+                    ResponseOnInstanceActivity(tokens[2], Int32.Parse(tokens[4]), Single.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), tokens[5] == "1");
                     return true;
                 default:
                     return base.Dispatch(tokens);
