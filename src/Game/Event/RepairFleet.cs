@@ -87,7 +87,7 @@ namespace Game.Event {
                 if (repairs != string.Empty) {
                     var timeEntries = repairs.Split(ArrayUtils.SingletonColon);
                     foreach (var entry in timeEntries) {
-                        var time = float.Parse(entry);
+                        var time = float.Parse(entry, System.Globalization.CultureInfo.InvariantCulture);
                         time *= repairMod;
 
                         mInfo[mIndex].Time = time + prevTime;
