@@ -3166,7 +3166,7 @@ namespace Game.Entity.Base
 								CurrentContext.TryGetValue( "/objects." + componentType + ".delayBeforeFire", out delay ) )
 							{
 								// The delay is read in seconds and applied in milliseconds.
-								sca.Sip.DelayIncrease = ( int )( float.Parse( delay ) * 1000 );
+								sca.Sip.DelayIncrease = ( int )( float.Parse( delay, System.Globalization.CultureInfo.InvariantCulture ) * 1000 );
 							}
 						}
 						else
@@ -3267,7 +3267,7 @@ namespace Game.Entity.Base
 					Context.Root.TryGetValue( "objects." + componentType + ".delayAfterFire", out delay );
 				}
 
-				float fdelay = float.Parse( delay );
+				float fdelay = float.Parse( delay, System.Globalization.CultureInfo.InvariantCulture );
 				int delayint = ( ( int )( fdelay ) ) * 1000;
 
 				return delayint;
