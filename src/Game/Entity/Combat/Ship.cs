@@ -1824,10 +1824,10 @@ namespace Game.Entity.Combat {
       weaponContext.TryGetValue("aoeSize", out aoeSizeText);
       // float.Parse throws when aoeSize is missing or not a number, so every weapon reached here
       // needs an aoeSize entry.
-      float aoeSize = float.Parse(aoeSizeText);
+      float aoeSize = float.Parse(aoeSizeText, System.Globalization.CultureInfo.InvariantCulture);
 
       if (!string.IsNullOrEmpty(weaponDelay)) {
-        float delay = float.Parse(weaponDelay);
+        float delay = float.Parse(weaponDelay, System.Globalization.CultureInfo.InvariantCulture);
         TriggerMeshGlow(mShipParams.Warmup.MeshGlowIntensity, delayBeforeFire);
         // The warmup fx is created only when the given delay is more than half of the weapon's
         // configured delayBeforeFire; aoeSize is scaled by 0.05 for the fx.
@@ -1984,7 +1984,7 @@ namespace Game.Entity.Combat {
         if (component.CurrentContext.TryGetValue("type", out componentType) &&
             CurrentContext.TryGetValue(StringUtil.EmptyStringBuilder.Append("/objects.").Append(componentType).Append(".delayBeforeFire").ToString(), out delay)) {
           // delayBeforeFire is read in seconds and turned into whole milliseconds here.
-          audio.Sip.DelayIncrease = (int)(float.Parse(delay) * 1000);
+          audio.Sip.DelayIncrease = (int)(float.Parse(delay, System.Globalization.CultureInfo.InvariantCulture) * 1000);
         }
       } else {
         audio.Sip = Singleton<AudioEngine>.Inst.GetSoundFromBankName("weaponwarmup", component);
