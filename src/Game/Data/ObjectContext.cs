@@ -669,9 +669,7 @@ namespace Game.Data
 
                 if (index >= 0)
                 {
-                    // String settings are parsed with float.TryParse, which follows the current
-                    // culture, so the decimal separator depends on the running machine.
-                    return float.TryParse(mStringValues[mStringIndex + index], out value);
+                    return float.TryParse(mStringValues[mStringIndex + index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
                 }
             }
 
@@ -752,7 +750,7 @@ namespace Game.Data
                 if (index >= 0)
                 {
                     float temp;
-                    if (float.TryParse(mStringValues[mStringIndex + index], out temp))
+                    if (float.TryParse(mStringValues[mStringIndex + index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp))
                     {
                         // Values are parsed as float and then truncated toward zero. For example,
                         // "3.9" gives 3 and "-3.9" gives -3.
