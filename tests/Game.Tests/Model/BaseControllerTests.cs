@@ -85,6 +85,8 @@ public class BaseControllerTests
         Type("Rock", "BonusNode", ("power", 100));
         Base("t,101,LabA");
         Base("t,102,Rock");
+        Type("Mine", "GoldMine");
+        Base("t,103,Mine");
         var bc = RootView.Inst.BaseControl;
 
         var culture = CultureInfo.CurrentCulture;
@@ -99,6 +101,8 @@ public class BaseControllerTests
             // A negative duration holds the node at the completed fraction.
             Base("a,102,update,0.25,-1,0");
             Assert.Equal(75, Context.Root["instances.base.102.curPow"]);
+            Base("gma,103,upgrade,0.5,100,0");
+            Assert.Equal(50f, bc.FindObj<GoldMineController>("103").CurrentContext["upgrade.rem"]);
         }
         finally
         {
