@@ -104,13 +104,13 @@ namespace Lib.Engine.GameData
         public ValueStringContextNode(string k, string v) : base(k, v) {}
         
         public override bool TryGetValue(string key, out float value) {
-            return float.TryParse(mValue, out value);
+            return float.TryParse(mValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
         public override bool TryGetValue(string key, out int value) {
             // Parses as float and then truncates, so "2.5" reads as 2; a failed parse gives 0 and
             // false.
             float temp;
-            if (float.TryParse(mValue, out temp))
+            if (float.TryParse(mValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp))
             {
                 value = (int)temp;
                 return true;
