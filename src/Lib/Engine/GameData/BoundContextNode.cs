@@ -164,11 +164,11 @@ namespace Lib.Engine.GameData
         public BoundStringContextNode(string k, string v) : base(k, v) { }
         
         public override bool TryGetValue(string key, out float value) {
-            return float.TryParse(mValue, out value);
+            return float.TryParse(mValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
         public override bool TryGetValue(string key, out int value) {
             float temp;
-            if (float.TryParse(mValue,out temp))
+            if (float.TryParse(mValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp))
             {
                 value = (int)temp;
                 return true;
