@@ -49,8 +49,8 @@ namespace Lib.Engine.GameData
 
         protected override bool TryGetKeyAsFloat(int idx, out float value)
         {
-            // A false return leaves value at 0; the parse follows the current culture.
-            return float.TryParse(mData[idx], out value);
+            // A false return leaves value at 0.
+            return float.TryParse(mData[idx], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
 
         protected override bool TryGetKeyAsInt(int idx, out int value)
