@@ -269,7 +269,7 @@ namespace Lib.Engine.Components
 			{
 				// A value that parses as a float is treated as a constant and adds nothing to the
 				// bind string.
-				if (float.TryParse(contextString, out nonContextValue))
+				if (float.TryParse(contextString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out nonContextValue))
 				{
 					trimmedContextString = null;
 				}
