@@ -1,3 +1,4 @@
+using System.Globalization;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using UnityEngine;
@@ -167,5 +168,34 @@ public class ContextTests
 		ids["5"] = 9;
 		Assert.Equal(1, ids.ListCount);
 		Assert.Equal(4, root.GetValueOrElse("fleet.ids.0", 0));
+	}
+
+	[Fact]
+	public void DataDecimalsReadTheSameUnderACommaLocale()
+	{
+		Context.Init();
+		Context root = Context.Root;
+		root["stats.speed"] = "2.5";
+		ContextStaticStringList rows = root.Get<ContextStaticStringList>("stats.rows", () => new ContextStaticStringList("rows", "row", 1));
+		rows["NEW"] = "0.75";
+
+		var culture = CultureInfo.CurrentCulture;
+		var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+		comma.NumberFormat.NumberDecimalSeparator = ",";
+		comma.NumberFormat.NumberGroupSeparator = ".";
+		CultureInfo.CurrentCulture = comma;
+		try
+		{
+			Assert.Equal(2.5f, root.GetValueOrElse("stats.speed", 0f));
+			Assert.Equal(0.75f, root.GetValueOrElse("stats.rows.row1", 0f));
+			// A bound view turns the value node into a bound one, which reads the same.
+			IBind[] binds = null;
+			Context.SetContextBinds(ref binds, new Recorder(), root, "stats", "[speed]");
+			Assert.Equal(2, root.GetValueOrElse("stats.speed", 0));
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 }
