@@ -1646,7 +1646,7 @@ namespace Game
                                         case "MultiplyAndRound":
                                             if (args.ContainsKey("arg1")) {
                                                 float mult = 0;
-                                                if (float.TryParse(args["arg1"], out mult)) {
+                                                if (float.TryParse(args["arg1"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mult)) {
                                                     // Add throws if two entries share the same type.
                                                     modifiers.Add(type, ABTestDataModifier_MultiplyAndRound(mult));
                                                 } else {
@@ -1658,7 +1658,7 @@ namespace Game
                                         case "Multiply":
                                             if (args.ContainsKey("arg1")) {
                                                 float mult = 0;
-                                                if (float.TryParse(args["arg1"], out mult)) {
+                                                if (float.TryParse(args["arg1"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mult)) {
                                                     modifiers.Add(type, ABTestDataModifier_Multiply(mult));
                                                 } else {
                                                     log.Error("Failed parsing modifier: ", type, ". Arg was not a valid float: ", args["arg1"]);
@@ -2724,7 +2724,7 @@ namespace Game
                     amount = modifiers[amount].Invoke(costContext.GetValueOrElse(id, 0)).ToString();
                 }
                 try {
-                    costContext[id] = (T) Convert.ChangeType(amount, typeof(T));
+                    costContext[id] = (T) Convert.ChangeType(amount, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
                 } catch (FormatException) {
                     throw new Exception(string.Format("Failed parsing \"{0}\" for key {1} in object {2}", amount, id, rootKey));
                 }
@@ -2912,7 +2912,7 @@ namespace Game
                         }
                     } else if (Array.IndexOf(mFloatKeysDictionary, prop) >= 0) {
                         float value = 0;
-                        if (!float.TryParse(propValue, out value)) {
+                        if (!float.TryParse(propValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)) {
                             string errorString = string.Format("Failed to parse float key value. Key=\"{0}\", Property=\"{1}\", Property Value=\"{2}\"", key, prop, propValue);
                             log.Error(errorString);
                         } else {
@@ -3096,8 +3096,8 @@ namespace Game
                             object oVal = overrideData[key];
                             object bVal = baseData[key];
                             // float.Parse throws on any non-numeric value in either entry.
-                            float oD = oVal == null ? 0f : float.Parse(oVal.ToString());
-                            float bD = bVal == null ? 0f : float.Parse(bVal.ToString());
+                            float oD = oVal == null ? 0f : float.Parse(oVal.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                            float bD = bVal == null ? 0f : float.Parse(bVal.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                             string diff = (oD - bD).ToString("0.00");
                             overrideData[key + "_diffBase"] = Mathf.Abs(float.Parse(diff));
                         }
@@ -3130,7 +3130,7 @@ namespace Game
                     varValue = modifiers[varValue].Invoke(globalVarContainer.GetValueOrElse(varKey, 0)).ToString();
                 }
                 float numValue = 0;
-                if (float.TryParse(varValue, out numValue)) {
+                if (float.TryParse(varValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out numValue)) {
                     globalVarContainer[varKey] = numValue;
                 } else {
                     globalVarContainer[varKey] = numValue;
@@ -3955,7 +3955,7 @@ namespace Game
             Context objContext = Context.Root.Get("objects");
             string coinScalarString;
             if (!(objContext.TryGetValue("Store.coinScalar", out coinScalarString)
-                && double.TryParse(coinScalarString, out mCoinScalar)))
+                && double.TryParse(coinScalarString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCoinScalar)))
             {
                 log.Error("Coin scalar not specified");
             }
@@ -4060,9 +4060,9 @@ namespace Game
             string powerLoop; 
             string finalLoopDivisor;
 
-            bool parsed = timeContext.TryGetValue("initialDivisor", out initLoopDivisor) && double.TryParse(initLoopDivisor, out mCostInitialDivisor);
-            parsed = timeContext.TryGetValue("powerTerm", out powerLoop) && double.TryParse(powerLoop, out mCostPowerTerm) && parsed;
-            parsed = timeContext.TryGetValue("finalDivisor", out finalLoopDivisor) && double.TryParse(finalLoopDivisor, out mCostFinalDivisor) && parsed;
+            bool parsed = timeContext.TryGetValue("initialDivisor", out initLoopDivisor) && double.TryParse(initLoopDivisor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCostInitialDivisor);
+            parsed = timeContext.TryGetValue("powerTerm", out powerLoop) && double.TryParse(powerLoop, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCostPowerTerm) && parsed;
+            parsed = timeContext.TryGetValue("finalDivisor", out finalLoopDivisor) && double.TryParse(finalLoopDivisor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCostFinalDivisor) && parsed;
             // discountAmount is read as an int straight from the context.
             parsed = timeContext.TryGetValue("discountAmount", out mCostDiscountAmount) && parsed;
             if (!parsed) { 
