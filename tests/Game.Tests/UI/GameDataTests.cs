@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Game.Tests.LibCore;
 using Lib.Core.Data;
@@ -45,6 +46,44 @@ public class GameDataTests
         }
         finally
         {
+            GameState.Reset();
+            Context.Init();
+            Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (wait ? "true" : "false") + "}");
+            DataManager.RecreateSingleton();
+        }
+    }
+
+    [Fact]
+    public void DataDecimalsReadTheSameUnderACommaLocale()
+    {
+        bool wait = Config.Inst.WAIT_FOR_CDN_PATH;
+        var culture = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        using var res = new TempResources();
+        Config.Inst.InitServerConfigData("{\"waitForCdnPath\":false}");
+        DataManager.RecreateSingleton();
+        DataManager.Inst.Init("data/");
+        Context.Init();
+        res.Write("data/descriptors/gamedata/gamedata_.bytes", Pack("gamedata/objects.txt", "{\"root\":{\"objects\":[" +
+            "{\"type\":\"Time\",\"initialDivisor\":\"60\",\"powerTerm\":\"2\",\"finalDivisor\":\"10\",\"discountAmount\":0}," +
+            "{\"type\":\"Store\",\"coinScalar\":\"2.5\"}," +
+            "{\"type\":\"Laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}"));
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            var gameState = new GameState();
+            gameState.LoadData("gamedata/objects.txt", null);
+            DataManager.Inst.Update();
+            gameState.SetupPostABStaticData();
+
+            // 10 coins times the store's scalar of 2.5, not of 25.
+            Assert.Equal(25, Context.Root["objects.Laser.cost.Coins"]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
             GameState.Reset();
             Context.Init();
             Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (wait ? "true" : "false") + "}");
