@@ -1310,7 +1310,7 @@ namespace Game
 							break;
 
 						case "f":
-							ResponseOnBaseSetInstanceProperty( tokens[ 1 ], tokens[ 2 ], float.Parse( tokens[ 3 ] ) );
+							ResponseOnBaseSetInstanceProperty( tokens[ 1 ], tokens[ 2 ], float.Parse( tokens[ 3 ], System.Globalization.CultureInfo.InvariantCulture ) );
 							break;
 
 						case "b":
