@@ -364,7 +364,7 @@ namespace Game {
                 string m = string.Empty;
                 if (global::Game.Data.ObjectContext.mRoot.TryGetValue(path, out m)) {
                     float value2 = 0;
-                    if (float.TryParse(m, out value2)) {
+                    if (float.TryParse(m, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2)) {
                         if (value2 < 1.0f) {
                             var k = (int)UnityEngine.Mathf.CeilToInt(value2 * value);
                             return k;
