@@ -428,14 +428,14 @@ namespace Game.UIControllers.WhatsNew
 			date = c.GetValueOrElse("announce_date", DateTime.Today.ToShortDateString());
 			// announce_date is read as a Unix timestamp; a non-numeric value makes double.Parse
 			// throw. A missing key falls back to "0", and the local date string set above stays.
-			double announceTimestamp = double.Parse(c.GetValueOrElse("announce_date", "0"));
+			double announceTimestamp = double.Parse(c.GetValueOrElse("announce_date", "0"), System.Globalization.CultureInfo.InvariantCulture);
 			if(announceTimestamp != 0d) {
 				System.DateTime AnnounceDateTime = OSTime.UnixTimeStampToDateTime(announceTimestamp).ToLocalTime();
 				date = AnnounceDateTime.ToShortDateString();
 			}
 			
 			// Event Timestamp - If available
-			double eventTimestamp = double.Parse(c.GetValueOrElse("event_time", "0"));
+			double eventTimestamp = double.Parse(c.GetValueOrElse("event_time", "0"), System.Globalization.CultureInfo.InvariantCulture);
 			if (eventTimestamp != 0d) {
 				var eventDateTime = OSTime.UnixTimeStampToDateTime(eventTimestamp).ToLocalTime();
 				int hours = eventDateTime.Hour;
