@@ -235,8 +235,8 @@ namespace Game.UIControllers.HullSelector.Components {
 		/// <param name="s">S.</param>
 		/// <param name="selectedCategory">Selected category.</param>
 		public override void SelectCategory(int s, string selectedCategory) {
-			// The first selection replaces the "select a ship" prompt with the details panel.
-			if (mSelectShip.activeSelf) {
+			// The first selection of a held category replaces the "select a ship" prompt with the details panel.
+			if (mSelectShip.activeSelf && mSwitchCategories != null && selectedCategory != null && mSwitchCategories.ContainsKey(selectedCategory)) {
 				mSelectShip.SetActive(false);
 				mDetails.SetActive(true);
 			}
