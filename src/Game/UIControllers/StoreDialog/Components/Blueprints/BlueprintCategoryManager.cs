@@ -13,8 +13,8 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
 
         public override void SelectCategory(int s, string selectedCategory)
         {
-            // The first category pick swaps the "select a blueprint" prompt for the details view.
-            if (mSelectBlueprint.activeSelf)
+            // The first pick of a held category swaps the "select a blueprint" prompt for the details view.
+            if (mSelectBlueprint.activeSelf && mSwitchCategories != null && selectedCategory != null && mSwitchCategories.ContainsKey(selectedCategory))
             {
                 mSelectBlueprint.SetActive(false);
                 mDetails.SetActive(true);
