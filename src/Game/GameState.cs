@@ -1719,7 +1719,7 @@ namespace Game
                 } else if (value is int) {
                     return Mathf.RoundToInt((int) value * mult);
                 } else { 
-                    return Mathf.Round(float.Parse(value.ToString()) * mult).ToString(); 
+                    return Mathf.Round(float.Parse(value.ToString(), System.Globalization.CultureInfo.InvariantCulture) * mult).ToString(System.Globalization.CultureInfo.InvariantCulture); 
                 }
             };
         }
@@ -1734,7 +1734,7 @@ namespace Game
                 } else if (value is int) {
                     return Mathf.RoundToInt((int) value * mult);
                 } else {
-                    return (float.Parse(value.ToString()) * mult).ToString();
+                    return (float.Parse(value.ToString(), System.Globalization.CultureInfo.InvariantCulture) * mult).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
             };
         }
@@ -2721,7 +2721,7 @@ namespace Game
 
                 Context costContext = context.Get(type, newNodeFunction);
                 if (modifiers != null && modifiers.ContainsKey(amount)) {
-                    amount = modifiers[amount].Invoke(costContext.GetValueOrElse(id, 0)).ToString();
+                    amount = Convert.ToString(modifiers[amount].Invoke(costContext.GetValueOrElse(id, 0)), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 try {
                     costContext[id] = (T) Convert.ChangeType(amount, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
@@ -2842,7 +2842,7 @@ namespace Game
         private void ParseProperty(Context context, string key, string prop, string propValue, Dictionary<string, object> data, Dictionary<string, Func<object, object>> modifiers) {
             if (modifiers != null && modifiers.ContainsKey(propValue)) {
                 //May need extra handling for different types but string/int/float cast should happen automatically
-                propValue = modifiers[propValue].Invoke(context.GetValueOrElse(prop, propValue)).ToString();
+                propValue = Convert.ToString(modifiers[propValue].Invoke(context.GetValueOrElse(prop, propValue)), System.Globalization.CultureInfo.InvariantCulture);
             }
 
             switch (prop) {
@@ -3127,7 +3127,7 @@ namespace Game
 
                 string varValue = currentData["value"].ToString();
                 if (modifiers != null && modifiers.ContainsKey(varValue)) {
-                    varValue = modifiers[varValue].Invoke(globalVarContainer.GetValueOrElse(varKey, 0)).ToString();
+                    varValue = Convert.ToString(modifiers[varValue].Invoke(globalVarContainer.GetValueOrElse(varKey, 0)), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 float numValue = 0;
                 if (float.TryParse(varValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out numValue)) {

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using Game.Tests.LibCore;
 using Lib.Core.Data;
+using Lib.Core.Process;
 using Lib.Engine.GameData;
 
 namespace Game.Tests.UI;
@@ -70,16 +71,22 @@ public class GameDataTests
             "{\"type\":\"Time\",\"initialDivisor\":\"60\",\"powerTerm\":\"2\",\"finalDivisor\":\"10\",\"discountAmount\":0}," +
             "{\"type\":\"Store\",\"coinScalar\":\"2.5\"}," +
             "{\"type\":\"Laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}"));
+        res.Write("data/descriptors/list/list_.bytes", Pack("list/objects.txt", "{\"testData\":{\"T\":{\"Ops\":\"ops/t.txt\",\"B\":\"ab/t.txt\"}}}"));
+        res.Write("data/descriptors/ops/ops_.bytes", Pack("ops/t.txt", "{\"objects\":[{\"type\":\"triple\",\"command\":\"Multiply\",\"arg1\":\"3\"}]}"));
+        res.Write("data/descriptors/ab/ab_.bytes", Pack("ab/t.txt", "{\"root\":{\"objects\":[{\"type\":\"Store\",\"coinScalar\":\"triple\"}]}}"));
         CultureInfo.CurrentCulture = comma;
         try
         {
             var gameState = new GameState();
             gameState.LoadData("gamedata/objects.txt", null);
+            gameState.LoadObjectList("list/objects.txt", null, "test");
+            DataManager.Inst.Update();
+            gameState.LoadABTestOverrides(new Dictionary<string, string> { { "T", "B" } }, MultiStageCallback.Create("AB", () => { }));
             DataManager.Inst.Update();
             gameState.SetupPostABStaticData();
 
-            // 10 coins times the store's scalar of 2.5, not of 25.
-            Assert.Equal(25, Context.Root["objects.Laser.cost.Coins"]);
+            // 10 coins times the store's scalar of 2.5, which the A/B test triples to 7.5, not to 75.
+            Assert.Equal(75, Context.Root["objects.Laser.cost.Coins"]);
         }
         finally
         {
