@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -125,4 +126,20 @@ public static class Wait
 		}
 		return done();
 	}
+}
+
+/// <summary>A locale that writes decimals with a comma, for the length of a test.</summary>
+public sealed class CommaLocale : IDisposable
+{
+	private readonly CultureInfo mCulture = CultureInfo.CurrentCulture;
+
+	public CommaLocale()
+	{
+		var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+		comma.NumberFormat.NumberDecimalSeparator = ",";
+		comma.NumberFormat.NumberGroupSeparator = ".";
+		CultureInfo.CurrentCulture = comma;
+	}
+
+	public void Dispose() { CultureInfo.CurrentCulture = mCulture; }
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Lib.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Process;
@@ -194,19 +193,10 @@ public class ProcessTests
 		Assert.Equal(new Vector2(1.5f, 2f), Function.Make((Vector2 v) => v).Invoke(new[] { "1.5,2" }));
 
 		// The same script text on a machine whose locale writes decimals with a comma.
-		var culture = CultureInfo.CurrentCulture;
-		var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-		comma.NumberFormat.NumberDecimalSeparator = ",";
-		comma.NumberFormat.NumberGroupSeparator = ".";
-		CultureInfo.CurrentCulture = comma;
-		try
+		using (new CommaLocale())
 		{
 			Assert.Equal(1.5f, Function.Make((float scale) => scale).Invoke(new[] { "1.5" }));
 			Assert.Equal(new Vector2(1.5f, 2f), Function.Make((Vector2 v) => v).Invoke(new[] { "1.5,2" }));
-		}
-		finally
-		{
-			CultureInfo.CurrentCulture = culture;
 		}
 
 		// A bad or missing argument throws before the action runs.

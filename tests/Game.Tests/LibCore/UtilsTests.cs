@@ -40,19 +40,10 @@ public class UtilsTests
 	[Fact]
 	public void FormatOperandsReadTheSameUnderACommaLocale()
 	{
-		var culture = System.Globalization.CultureInfo.CurrentCulture;
-		var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
-		comma.NumberFormat.NumberDecimalSeparator = ",";
-		comma.NumberFormat.NumberGroupSeparator = ".";
-		System.Globalization.CultureInfo.CurrentCulture = comma;
-		try
+		using (new CommaLocale())
 		{
 			Assert.Equal("1,5", StringUtil.ProcessTextFormat("1", "+(0.5)"));
 			Assert.Equal("2,5", StringUtil.ProcessTextFormat("4", "<0.5,2.5>"));
-		}
-		finally
-		{
-			System.Globalization.CultureInfo.CurrentCulture = culture;
 		}
 	}
 

@@ -1,4 +1,4 @@
-using System.Globalization;
+using Game.Tests.LibCore;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using UnityEngine;
@@ -179,12 +179,7 @@ public class ContextTests
 		ContextStaticStringList rows = root.Get<ContextStaticStringList>("stats.rows", () => new ContextStaticStringList("rows", "row", 1));
 		rows["NEW"] = "0.75";
 
-		var culture = CultureInfo.CurrentCulture;
-		var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-		comma.NumberFormat.NumberDecimalSeparator = ",";
-		comma.NumberFormat.NumberGroupSeparator = ".";
-		CultureInfo.CurrentCulture = comma;
-		try
+		using (new CommaLocale())
 		{
 			Assert.Equal(2.5f, root.GetValueOrElse("stats.speed", 0f));
 			Assert.Equal(0.75f, root.GetValueOrElse("stats.rows.row1", 0f));
@@ -192,10 +187,6 @@ public class ContextTests
 			IBind[] binds = null;
 			Context.SetContextBinds(ref binds, new Recorder(), root, "stats", "[speed]");
 			Assert.Equal(2, root.GetValueOrElse("stats.speed", 0));
-		}
-		finally
-		{
-			CultureInfo.CurrentCulture = culture;
 		}
 	}
 }

@@ -1,9 +1,10 @@
-using System.Globalization;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.Tests.LibCore;
 using Game.Utils;
 using Lib.Engine.GameData;
+using UnityEngine;
 using static Game.Tests.Model.ModelWorld;
 
 namespace Game.Tests.Model;
@@ -89,12 +90,7 @@ public class BaseControllerTests
         Base("t,103,Mine");
         var bc = RootView.Inst.BaseControl;
 
-        var culture = CultureInfo.CurrentCulture;
-        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        comma.NumberFormat.NumberDecimalSeparator = ",";
-        comma.NumberFormat.NumberGroupSeparator = ".";
-        CultureInfo.CurrentCulture = comma;
-        try
+        using (new CommaLocale())
         {
             Base("a,101,upgrade,0.5,100,0");
             Assert.Equal(50f, (float)bc.FindObj<ModuleController>("101").CurrentContext["upgrade.rem"]);
@@ -103,10 +99,8 @@ public class BaseControllerTests
             Assert.Equal(75, Context.Root["instances.base.102.curPow"]);
             Base("gma,103,upgrade,0.5,100,0");
             Assert.Equal(50f, bc.FindObj<GoldMineController>("103").CurrentContext["upgrade.rem"]);
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
+            Base("mid,0,12.5,7.25,100,100,Earth;x");
+            Assert.Equal(new Vector2(12.5f, 7.25f), RootView.Inst.PlanetViewBaseCoordinates);
         }
     }
 }

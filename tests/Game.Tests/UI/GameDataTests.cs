@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using Game.Tests.LibCore;
 using Lib.Core.Data;
@@ -58,10 +57,6 @@ public class GameDataTests
     public void DataDecimalsReadTheSameUnderACommaLocale()
     {
         bool wait = Config.Inst.WAIT_FOR_CDN_PATH;
-        var culture = CultureInfo.CurrentCulture;
-        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        comma.NumberFormat.NumberDecimalSeparator = ",";
-        comma.NumberFormat.NumberGroupSeparator = ".";
         using var res = new TempResources();
         Config.Inst.InitServerConfigData("{\"waitForCdnPath\":false}");
         DataManager.RecreateSingleton();
@@ -74,7 +69,7 @@ public class GameDataTests
         res.Write("data/descriptors/list/list_.bytes", Pack("list/objects.txt", "{\"testData\":{\"T\":{\"Ops\":\"ops/t.txt\",\"B\":\"ab/t.txt\"}}}"));
         res.Write("data/descriptors/ops/ops_.bytes", Pack("ops/t.txt", "{\"objects\":[{\"type\":\"triple\",\"command\":\"Multiply\",\"arg1\":\"3\"}]}"));
         res.Write("data/descriptors/ab/ab_.bytes", Pack("ab/t.txt", "{\"root\":{\"objects\":[{\"type\":\"Store\",\"coinScalar\":\"triple\"}]}}"));
-        CultureInfo.CurrentCulture = comma;
+        using var comma = new CommaLocale();
         try
         {
             var gameState = new GameState();
@@ -90,7 +85,6 @@ public class GameDataTests
         }
         finally
         {
-            CultureInfo.CurrentCulture = culture;
             GameState.Reset();
             Context.Init();
             Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (wait ? "true" : "false") + "}");
