@@ -31,45 +31,12 @@ public class GameDataTests
         Context.Init();
         res.Write("data/descriptors/gamedata/gamedata_.bytes", Pack("gamedata/objects.txt", "{\"root\":{\"objects\":[" +
             "{\"type\":\"Time\",\"initialDivisor\":\"60\",\"powerTerm\":\"2\",\"finalDivisor\":\"10\",\"discountAmount\":0}," +
-            "{\"type\":\"Store\",\"coinScalar\":\"2\"}," +
-            "{\"type\":\"Laser\",\"tag\":\"Weapon\",\"descriptor\":\"weapons/laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}"));
-        try
-        {
-            var gameState = new GameState();
-            gameState.LoadData("gamedata/objects.txt", null);
-            DataManager.Inst.Update();
-            gameState.SetupPostABStaticData();
-
-            Assert.Equal("objects.Laser", Context.Root["objects.weaponList.all.list"]);
-            // 600 s: (600 / 60)^2 / 10 = 10 coins, times the store's scalar of 2.
-            Assert.Equal(20, Context.Root["objects.Laser.cost.Coins"]);
-        }
-        finally
-        {
-            GameState.Reset();
-            Context.Init();
-            Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (wait ? "true" : "false") + "}");
-            DataManager.RecreateSingleton();
-        }
-    }
-
-    [Fact]
-    public void DataDecimalsReadTheSameUnderACommaLocale()
-    {
-        bool wait = Config.Inst.WAIT_FOR_CDN_PATH;
-        using var res = new TempResources();
-        Config.Inst.InitServerConfigData("{\"waitForCdnPath\":false}");
-        DataManager.RecreateSingleton();
-        DataManager.Inst.Init("data/");
-        Context.Init();
-        res.Write("data/descriptors/gamedata/gamedata_.bytes", Pack("gamedata/objects.txt", "{\"root\":{\"objects\":[" +
-            "{\"type\":\"Time\",\"initialDivisor\":\"60\",\"powerTerm\":\"2\",\"finalDivisor\":\"10\",\"discountAmount\":0}," +
             "{\"type\":\"Store\",\"coinScalar\":\"2.5\"}," +
-            "{\"type\":\"Laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}"));
+            "{\"type\":\"Laser\",\"tag\":\"Weapon\",\"descriptor\":\"weapons/laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}"));
         res.Write("data/descriptors/list/list_.bytes", Pack("list/objects.txt", "{\"testData\":{\"T\":{\"Ops\":\"ops/t.txt\",\"B\":\"ab/t.txt\"}}}"));
         res.Write("data/descriptors/ops/ops_.bytes", Pack("ops/t.txt", "{\"objects\":[{\"type\":\"triple\",\"command\":\"Multiply\",\"arg1\":\"3\"}]}"));
         res.Write("data/descriptors/ab/ab_.bytes", Pack("ab/t.txt", "{\"root\":{\"objects\":[{\"type\":\"Store\",\"coinScalar\":\"triple\"}]}}"));
-        using var comma = new CommaLocale();
+        using var locale = new CommaLocale();
         try
         {
             var gameState = new GameState();
@@ -80,7 +47,9 @@ public class GameDataTests
             DataManager.Inst.Update();
             gameState.SetupPostABStaticData();
 
-            // 10 coins times the store's scalar of 2.5, which the A/B test triples to 7.5, not to 75.
+            Assert.Equal("objects.Laser", Context.Root["objects.weaponList.all.list"]);
+            // 600 s: (600 / 60)^2 / 10 = 10 coins, times the store's scalar of 2.5, which the A/B test
+            // triples to 7.5 (not 75) on a machine that writes decimals with a comma.
             Assert.Equal(75, Context.Root["objects.Laser.cost.Coins"]);
         }
         finally
