@@ -1646,7 +1646,7 @@ namespace Game
                                         case "MultiplyAndRound":
                                             if (args.ContainsKey("arg1")) {
                                                 float mult = 0;
-                                                if (float.TryParse(args["arg1"], out mult)) {
+                                                if (float.TryParse(args["arg1"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mult)) {
                                                     // Add throws if two entries share the same type.
                                                     modifiers.Add(type, ABTestDataModifier_MultiplyAndRound(mult));
                                                 } else {
@@ -1658,7 +1658,7 @@ namespace Game
                                         case "Multiply":
                                             if (args.ContainsKey("arg1")) {
                                                 float mult = 0;
-                                                if (float.TryParse(args["arg1"], out mult)) {
+                                                if (float.TryParse(args["arg1"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mult)) {
                                                     modifiers.Add(type, ABTestDataModifier_Multiply(mult));
                                                 } else {
                                                     log.Error("Failed parsing modifier: ", type, ". Arg was not a valid float: ", args["arg1"]);
@@ -1719,7 +1719,7 @@ namespace Game
                 } else if (value is int) {
                     return Mathf.RoundToInt((int) value * mult);
                 } else { 
-                    return Mathf.Round(float.Parse(value.ToString()) * mult).ToString(); 
+                    return Mathf.Round(float.Parse(value.ToString(), System.Globalization.CultureInfo.InvariantCulture) * mult).ToString(System.Globalization.CultureInfo.InvariantCulture); 
                 }
             };
         }
@@ -1734,7 +1734,7 @@ namespace Game
                 } else if (value is int) {
                     return Mathf.RoundToInt((int) value * mult);
                 } else {
-                    return (float.Parse(value.ToString()) * mult).ToString();
+                    return (float.Parse(value.ToString(), System.Globalization.CultureInfo.InvariantCulture) * mult).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
             };
         }
@@ -2702,10 +2702,10 @@ namespace Game
                             break;
                     }
                 }
-                // Only the property key itself is passed as the tag, so the TAG_WEAPON case in
-                // ProcessTagProperty is never reached from here.
+                // The tag value is passed, so ProcessTagProperty can add tagged objects such as
+                // weapons to their lists.
                 if (prop.Key == "tag") {
-                    ProcessTagProperty(prop.Key, obj, modifiers);
+                    ProcessTagProperty(prop.Value.ToString().Trim(), obj, modifiers);
                 }
                 ParseProperty(context, key, prop.Key, prop.Value.ToString().Trim(), obj, modifiers);
             }
@@ -2721,10 +2721,10 @@ namespace Game
 
                 Context costContext = context.Get(type, newNodeFunction);
                 if (modifiers != null && modifiers.ContainsKey(amount)) {
-                    amount = modifiers[amount].Invoke(costContext.GetValueOrElse(id, 0)).ToString();
+                    amount = Convert.ToString(modifiers[amount].Invoke(costContext.GetValueOrElse(id, 0)), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 try {
-                    costContext[id] = (T) Convert.ChangeType(amount, typeof(T));
+                    costContext[id] = (T) Convert.ChangeType(amount, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
                 } catch (FormatException) {
                     throw new Exception(string.Format("Failed parsing \"{0}\" for key {1} in object {2}", amount, id, rootKey));
                 }
@@ -2842,7 +2842,7 @@ namespace Game
         private void ParseProperty(Context context, string key, string prop, string propValue, Dictionary<string, object> data, Dictionary<string, Func<object, object>> modifiers) {
             if (modifiers != null && modifiers.ContainsKey(propValue)) {
                 //May need extra handling for different types but string/int/float cast should happen automatically
-                propValue = modifiers[propValue].Invoke(context.GetValueOrElse(prop, propValue)).ToString();
+                propValue = Convert.ToString(modifiers[propValue].Invoke(context.GetValueOrElse(prop, propValue)), System.Globalization.CultureInfo.InvariantCulture);
             }
 
             switch (prop) {
@@ -2912,7 +2912,7 @@ namespace Game
                         }
                     } else if (Array.IndexOf(mFloatKeysDictionary, prop) >= 0) {
                         float value = 0;
-                        if (!float.TryParse(propValue, out value)) {
+                        if (!float.TryParse(propValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)) {
                             string errorString = string.Format("Failed to parse float key value. Key=\"{0}\", Property=\"{1}\", Property Value=\"{2}\"", key, prop, propValue);
                             log.Error(errorString);
                         } else {
@@ -3026,9 +3026,8 @@ namespace Game
 
         private void GenerateTypePropertyData(Context context, string rootKey, string propValue, Dictionary<string, object> data,
             KeyValuePair<string, string>[] fields, Dictionary<string, Func<object, object>> modifiers) {
-            // Always loads the hull field set, whatever `fields` is passed, so weapons and modules
-            // also get hull-named paths.
-            LoadAdditonalFieldsToContext(context, rootKey, propValue, HULL_DATA_PROPERTIES);
+            // Loads the field set passed in for this object's type.
+            LoadAdditonalFieldsToContext(context, rootKey, propValue, fields);
 
             if (data.ContainsKey("level")) {
                 context[LEVELICON_KEY] = "ui/common/levelnums/level" + data["level"] + ".txt";                
@@ -3097,8 +3096,8 @@ namespace Game
                             object oVal = overrideData[key];
                             object bVal = baseData[key];
                             // float.Parse throws on any non-numeric value in either entry.
-                            float oD = oVal == null ? 0f : float.Parse(oVal.ToString());
-                            float bD = bVal == null ? 0f : float.Parse(bVal.ToString());
+                            float oD = oVal == null ? 0f : float.Parse(oVal.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                            float bD = bVal == null ? 0f : float.Parse(bVal.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                             string diff = (oD - bD).ToString("0.00");
                             overrideData[key + "_diffBase"] = Mathf.Abs(float.Parse(diff));
                         }
@@ -3128,10 +3127,10 @@ namespace Game
 
                 string varValue = currentData["value"].ToString();
                 if (modifiers != null && modifiers.ContainsKey(varValue)) {
-                    varValue = modifiers[varValue].Invoke(globalVarContainer.GetValueOrElse(varKey, 0)).ToString();
+                    varValue = Convert.ToString(modifiers[varValue].Invoke(globalVarContainer.GetValueOrElse(varKey, 0)), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 float numValue = 0;
-                if (float.TryParse(varValue, out numValue)) {
+                if (float.TryParse(varValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out numValue)) {
                     globalVarContainer[varKey] = numValue;
                 } else {
                     globalVarContainer[varKey] = numValue;
@@ -3955,8 +3954,8 @@ namespace Game
         {
             Context objContext = Context.Root.Get("objects");
             string coinScalarString;
-            if (!objContext.TryGetValue("Store.coinScalar", out coinScalarString)
-                && double.TryParse(coinScalarString, out mCoinScalar))
+            if (!(objContext.TryGetValue("Store.coinScalar", out coinScalarString)
+                && double.TryParse(coinScalarString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCoinScalar)))
             {
                 log.Error("Coin scalar not specified");
             }
@@ -4061,9 +4060,9 @@ namespace Game
             string powerLoop; 
             string finalLoopDivisor;
 
-            bool parsed = timeContext.TryGetValue("initialDivisor", out initLoopDivisor) && double.TryParse(initLoopDivisor, out mCostInitialDivisor);
-            parsed = timeContext.TryGetValue("powerTerm", out powerLoop) && double.TryParse(powerLoop, out mCostPowerTerm) && parsed;
-            parsed = timeContext.TryGetValue("finalDivisor", out finalLoopDivisor) && double.TryParse(finalLoopDivisor, out mCostFinalDivisor) && parsed;
+            bool parsed = timeContext.TryGetValue("initialDivisor", out initLoopDivisor) && double.TryParse(initLoopDivisor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCostInitialDivisor);
+            parsed = timeContext.TryGetValue("powerTerm", out powerLoop) && double.TryParse(powerLoop, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCostPowerTerm) && parsed;
+            parsed = timeContext.TryGetValue("finalDivisor", out finalLoopDivisor) && double.TryParse(finalLoopDivisor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mCostFinalDivisor) && parsed;
             // discountAmount is read as an int straight from the context.
             parsed = timeContext.TryGetValue("discountAmount", out mCostDiscountAmount) && parsed;
             if (!parsed) { 

@@ -251,8 +251,8 @@ namespace Game.Data
                 return Context.Root.GetRawValue(key);
             }
 
-            // Only the first segment of a dotted key is resolved here. The child gets split[1]
-            // alone, so "a.b.c" asks the child for "b", not "b.c".
+            // Only the first segment of a dotted key is resolved here. The child gets the whole
+            // remainder after the first '.', so "a.b.c" asks the child for "b.c".
             if (key.IndexOf('.') >= 0)
             {
                 var split = key.Split('.');
@@ -268,7 +268,7 @@ namespace Game.Data
                     }
 
                     // get sub property value!
-                    return contextNodeValue.GetRawValue(split[1]);
+                    return contextNodeValue.GetRawValue(key.Substring(key.IndexOf('.') + 1));
                 }
                 return null;
             }
@@ -669,9 +669,7 @@ namespace Game.Data
 
                 if (index >= 0)
                 {
-                    // String settings are parsed with float.TryParse, which follows the current
-                    // culture, so the decimal separator depends on the running machine.
-                    return float.TryParse(mStringValues[mStringIndex + index], out value);
+                    return float.TryParse(mStringValues[mStringIndex + index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
                 }
             }
 
@@ -752,7 +750,7 @@ namespace Game.Data
                 if (index >= 0)
                 {
                     float temp;
-                    if (float.TryParse(mStringValues[mStringIndex + index], out temp))
+                    if (float.TryParse(mStringValues[mStringIndex + index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp))
                     {
                         // Values are parsed as float and then truncated toward zero. For example,
                         // "3.9" gives 3 and "-3.9" gives -3.

@@ -38,6 +38,16 @@ public class UtilsTests
 	}
 
 	[Fact]
+	public void FormatOperandsReadTheSameUnderACommaLocale()
+	{
+		using (new CommaLocale())
+		{
+			Assert.Equal("1,5", StringUtil.ProcessTextFormat("1", "+(0.5)"));
+			Assert.Equal("2,5", StringUtil.ProcessTextFormat("4", "<0.5,2.5>"));
+		}
+	}
+
+	[Fact]
 	public void Md5TextIsTheFullHexDigest()
 	{
 		Assert.Equal("900150983CD24FB0D6963F7D28E17F72", StringUtil.ToMd5String("abc"));

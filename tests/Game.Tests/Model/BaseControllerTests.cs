@@ -1,8 +1,10 @@
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.Tests.LibCore;
 using Game.Utils;
 using Lib.Engine.GameData;
+using UnityEngine;
 using static Game.Tests.Model.ModelWorld;
 
 namespace Game.Tests.Model;
@@ -74,5 +76,31 @@ public class BaseControllerTests
         table.Get("items", () => new ContextList("items")).Get("NEW")["type"] = ">!/objects.Gem";
         Base("v,-1,lto,T,ModifyExisting,0,Laser:2,");
         Assert.Equal(new[] { "lootTables.T.items.0", "lootTables.T.items.1" }, LootHelper.GetLootItems("T"));
+    }
+
+    [Fact]
+    public void ServerDecimalsReadTheSameUnderACommaLocale()
+    {
+        StartModel();
+        Type("LabA", "Module", ("name", "Lab A"));
+        Type("Rock", "BonusNode", ("power", 100));
+        Base("t,101,LabA");
+        Base("t,102,Rock");
+        Type("Mine", "GoldMine");
+        Base("t,103,Mine");
+        var bc = RootView.Inst.BaseControl;
+
+        using (new CommaLocale())
+        {
+            Base("a,101,upgrade,0.5,100,0");
+            Assert.Equal(50f, (float)bc.FindObj<ModuleController>("101").CurrentContext["upgrade.rem"]);
+            // A negative duration holds the node at the completed fraction.
+            Base("a,102,update,0.25,-1,0");
+            Assert.Equal(75, Context.Root["instances.base.102.curPow"]);
+            Base("gma,103,upgrade,0.5,100,0");
+            Assert.Equal(50f, bc.FindObj<GoldMineController>("103").CurrentContext["upgrade.rem"]);
+            Base("mid,0,12.5,7.25,100,100,Earth;x");
+            Assert.Equal(new Vector2(12.5f, 7.25f), RootView.Inst.PlanetViewBaseCoordinates);
+        }
     }
 }

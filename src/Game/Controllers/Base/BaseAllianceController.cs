@@ -248,6 +248,7 @@ namespace Game.Controllers.Base
                     }
 					break;
                 case JOIN_TYPE_CONTEXT_KEY:
+                    ClearTimers();
                     string leaveTime;
                     // Without this config value no leave timer is started.
                     if(Lib.Engine.GameData.Context.Root.TryGetValue("objects.BaseAlliance.joinDurationMin", out leaveTime))
@@ -257,16 +258,15 @@ namespace Game.Controllers.Base
                         long joinTime =  System.Convert.ToInt64(value as string);
                         long currentTime = Lib.Core.Utils.OSTime.GetUTCTimeMilli();
                         long diff = currentTime - joinTime;
-                        // The config value is in minutes-typed key but multiplied as seconds to
-                        // milliseconds; e.g. 60 gives 60000 ms.
-                        long leaveSpan = System.Convert.ToInt64(leaveTime) * 1000;
+                        // The config value is in minutes and is converted to milliseconds; e.g. 1
+                        // gives 60000 ms.
+                        long leaveSpan = System.Convert.ToInt64(leaveTime) * 60 * 1000;
 
                         // A timer runs only while the join is younger than the span; example: span
                         // 60000, diff 15000 gives a 45 second timer.
                         if(leaveSpan != 0 && joinTime != 0 && leaveSpan > diff)
                         {
-                            // Integer division drops the part under a second; an earlier timer in
-                            // mLeaveTimer is not unregistered first.
+                            // Integer division drops the part under a second.
                             mLeaveTimer = StartTimer((leaveSpan - diff)/1000, this.CurrentContext.Get(CONTEXT_LEAVE_TIME), Lib.Core.Process.Call.Make(OnCompleteLeaveCountdown) );
                         }
                     }

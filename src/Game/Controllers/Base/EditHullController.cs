@@ -293,9 +293,12 @@ namespace Game.Controllers.Base
 			if (!string.IsNullOrEmpty(controllerID) && Singleton<RootView>.Inst.BaseControl != null)
 			{
 				BaseShipController otherController = Singleton<RootView>.Inst.BaseControl.FindObj(controllerID) as BaseShipController;
-				// If the found object is not a BaseShipController, this cast gives null and the
-				// call throws.
-				mStartingEquipmentTally = otherController.CreateEquipmentTally();
+				// If the object is missing or not a BaseShipController, this cast gives null and the
+				// starting tally is left empty.
+				if (otherController != null)
+					mStartingEquipmentTally = otherController.CreateEquipmentTally();
+				else
+					mStartingEquipmentTally = new Dictionary<string, int>();
 			}
 		}
 
@@ -304,9 +307,7 @@ namespace Game.Controllers.Base
 			if (equipmentId != "EmptyHullComponent")
 			{
 				mCurrentEquipmentTally = CreateEquipmentTally();
-				// This throws if the starting tally was never computed, that is, before the
-				// "rh"/"eh" event or when no source id exists.
-				if (mStartingEquipmentTally.ContainsKey(equipmentId))
+				if (mStartingEquipmentTally != null && mStartingEquipmentTally.ContainsKey(equipmentId))
 				{
 					int currentEquippedTotal = 0;
 					if (!mCurrentEquipmentTally.TryGetValue(equipmentId, out currentEquippedTotal))

@@ -288,7 +288,8 @@ namespace Game.Controllers.Base
 			if (!string.IsNullOrEmpty(controllerID) && Singleton<RootView>.Inst.BaseControl != null)
 			{
 				ModuleController otherController = Singleton<RootView>.Inst.BaseControl.FindObj(controllerID) as ModuleController;
-				mStartingEquipmentTally = otherController.CreateEquipmentTally();
+				if (otherController != null)
+					mStartingEquipmentTally = otherController.CreateEquipmentTally();
 			}
 		}
 
@@ -298,7 +299,7 @@ namespace Game.Controllers.Base
 			if (equipmentId != "EmptyModuleComponent")
 			{
 				mCurrentEquipmentTally = CreateEquipmentTally();
-				if (mStartingEquipmentTally.ContainsKey(equipmentId))
+				if (mStartingEquipmentTally != null && mStartingEquipmentTally.ContainsKey(equipmentId))
 				{
 					int currentEquippedTotal = 0;
 					if (!mCurrentEquipmentTally.TryGetValue(equipmentId, out currentEquippedTotal))

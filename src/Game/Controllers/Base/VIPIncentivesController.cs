@@ -428,7 +428,7 @@ namespace Game.Controllers.Base {
                 case "a":
                     // Tokens 3 and 4 are the progress fraction and duration. float.Parse throws on
                     // bad or missing input.
-                    AddNotification(float.Parse(tokens[3]), float.Parse(tokens[4]));
+                    AddNotification(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 default:
                     return base.Dispatch(tokens);
@@ -492,6 +492,10 @@ namespace Game.Controllers.Base {
         
         private void SetActivityTimer(float completed, float duration) {
             Context eventTimer = CurrentContext.Get("timer");
+            if(mCurrentTimer != null && !mCurrentTimer.IsDisposed) {
+                Singleton<Scheduler>.Inst.Unregister(mCurrentTimer);
+                mCurrentTimer.Dispose();
+            }
             
             ProgressProcess currentTimer = new ProgressProcess();
             currentTimer.Init(

@@ -193,9 +193,12 @@ namespace Game.UIControllers.Bookmarks
 				}
 
 				// fill whitelist
-				foreach (string whitelistMember in mFriendsCont.Whitelist)
+				if (mFriendsCont != null)
 				{
-					mWhiteList.Add(whitelistMember);
+					foreach (string whitelistMember in mFriendsCont.Whitelist)
+					{
+						mWhiteList.Add(whitelistMember);
+					}
 				}
 			}
 
@@ -366,8 +369,11 @@ namespace Game.UIControllers.Bookmarks
 				case 3:
 					m_Table.NoItemString = "[/s.whitelist_explain]";
 					ShowList(mWhiteList, false);
-					m_PathComp.Path = mFriendsCont.FullContextStr + ".whitelist";
-					mFriendsCont.RequestGameInfo();
+					if (mFriendsCont != null)
+					{
+						m_PathComp.Path = mFriendsCont.FullContextStr + ".whitelist";
+						mFriendsCont.RequestGameInfo();
+					}
 					break;
 			}
 		}

@@ -426,18 +426,18 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 					continue;
 				}
 
-				// Only entries with a positive "cb" value count as researchable now. Entries
-				// filtered out above by platform or tech version never reach this check.
-				int cb;
-				if (c.TryGetValue("cb", out cb) && cb > 0)
-				{
-					mResearchableTechnology.Add(path);
-				}
-
 				string depends;
 				if (c.TryGetValue("dependsOn", out depends) && depends.Contains("Unobtainium"))
 				{
 					continue;
+				}
+
+				// Only entries with a positive "cb" value count as researchable now. Entries
+				// filtered out above by platform, tech version or dependency never reach this check.
+				int cb;
+				if (c.TryGetValue("cb", out cb) && cb > 0)
+				{
+					mResearchableTechnology.Add(path);
 				}
 			}
 		}
@@ -623,9 +623,8 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 			string tabType;
 			if (c.TryGetValue("researchTabCategory", out tabType))
 			{
-				var temp = (TBarHelper.CATEGORY_FILTERS)System.Enum.Parse(typeof (TBarHelper.CATEGORY_FILTERS),
-					tabType);
-				if (System.Enum.IsDefined(typeof (TBarHelper.CATEGORY_FILTERS), temp))
+				TBarHelper.CATEGORY_FILTERS temp;
+				if (System.Enum.TryParse(tabType, out temp) && System.Enum.IsDefined(typeof (TBarHelper.CATEGORY_FILTERS), temp))
 				{
 					return temp;
 				}
@@ -633,6 +632,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 
 			string type;
 			c.TryGetValue("researchItem.filter", out type);
+			type = type ?? string.Empty;
 			if (type.Contains("Hull"))
 			{
 				return TBarHelper.CATEGORY_FILTERS.Hull;
