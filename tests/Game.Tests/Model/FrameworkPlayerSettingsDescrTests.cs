@@ -5,18 +5,13 @@ namespace Game.Tests.Model;
 public class FrameworkPlayerSettingsDescrTests
 {
     [Fact]
-    public void NotificationSettingsStoredAsWholeNumbersReadAsTheirState()
+    public void SettingsReadWholeNumberNotificationsAndLoadWithoutANotificationEntry()
     {
         var settings = FrameworkPlayerSettingsDescr.CreateFromJSON("{\"email\":\"me@example.org\",\"settings\":{\"combat\":0,\"building\":1}}");
         Assert.False(settings.NotificationSettings.Combat);
         Assert.True(settings.NotificationSettings.Building);
         Assert.Equal("me@example.org", settings.Email);
-    }
 
-    [Fact]
-    public void SettingsWithoutANotificationEntryStillLoad()
-    {
-        var settings = FrameworkPlayerSettingsDescr.CreateFromJSON("{\"email\":\"me@example.org\"}");
-        Assert.Equal("me@example.org", settings.Email);
+        Assert.Equal("me@example.org", FrameworkPlayerSettingsDescr.CreateFromJSON("{\"email\":\"me@example.org\"}").Email);
     }
 }
