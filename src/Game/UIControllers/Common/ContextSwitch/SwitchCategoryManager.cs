@@ -222,7 +222,7 @@ namespace Game.UIControllers.Common.ContextSwitch
         /// </summary>
         public virtual void SelectCategory(int s, string selectedCategory)
         {
-            if (mSwitchCategories == null || selectedCategory == null || !mSwitchCategories.ContainsKey(selectedCategory))
+            if (!HoldsCategory(selectedCategory))
             {
                 return;
             }
@@ -237,6 +237,14 @@ namespace Game.UIControllers.Common.ContextSwitch
 
             mSelectedCategoryId = selectedCategory;
             mSwitchCategories[mSelectedCategoryId].SelectCategory(true, s);
+        }
+
+        /// <summary>
+        /// True when categoryId is not null and this manager already holds a category by that id.
+        /// </summary>
+        protected bool HoldsCategory(string categoryId)
+        {
+            return mSwitchCategories != null && categoryId != null && mSwitchCategories.ContainsKey(categoryId);
         }
 
         public virtual SwitchCategory GetCategory(string categoryName)

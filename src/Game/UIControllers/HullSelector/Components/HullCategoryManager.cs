@@ -235,8 +235,9 @@ namespace Game.UIControllers.HullSelector.Components {
 		/// <param name="s">S.</param>
 		/// <param name="selectedCategory">Selected category.</param>
 		public override void SelectCategory(int s, string selectedCategory) {
-			// The first selection of a held category replaces the "select a ship" prompt with the details panel.
-			if (mSelectShip.activeSelf && mSwitchCategories != null && selectedCategory != null && mSwitchCategories.ContainsKey(selectedCategory)) {
+			// The first selection of a held category replaces the "select a ship" prompt with the
+			// details panel.
+			if (mSelectShip.activeSelf && HoldsCategory(selectedCategory)) {
 				mSelectShip.SetActive(false);
 				mDetails.SetActive(true);
 			}

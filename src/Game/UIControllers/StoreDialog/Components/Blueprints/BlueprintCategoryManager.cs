@@ -13,8 +13,9 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
 
         public override void SelectCategory(int s, string selectedCategory)
         {
-            // The first pick of a held category swaps the "select a blueprint" prompt for the details view.
-            if (mSelectBlueprint.activeSelf && mSwitchCategories != null && selectedCategory != null && mSwitchCategories.ContainsKey(selectedCategory))
+            // The first pick of a held category swaps the "select a blueprint" prompt for the
+            // details view.
+            if (mSelectBlueprint.activeSelf && HoldsCategory(selectedCategory))
             {
                 mSelectBlueprint.SetActive(false);
                 mDetails.SetActive(true);
