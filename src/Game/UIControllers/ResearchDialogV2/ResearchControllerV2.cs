@@ -221,21 +221,13 @@ namespace Game.UIControllers.ResearchDialogV2
             string tabCategoryOverride;
             if (c.TryGetValue("researchTabCategory", out tabCategoryOverride))
             {
-                // Enum.Parse throws on a name that is not in CATEGORY_FILTERS, so an unknown
-                // override is skipped here and the rules below decide.
-                try
+                // TryParse fails on a name that is not in CATEGORY_FILTERS and IsDefined on a
+                // number outside it, so an unknown override is skipped and the rules below decide.
+                TBarHelper.CATEGORY_FILTERS tabFilter;
+                if (Enum.TryParse(tabCategoryOverride, out tabFilter)
+                    && Enum.IsDefined(typeof(TBarHelper.CATEGORY_FILTERS), tabFilter))
                 {
-                    var tabFilter = (TBarHelper.CATEGORY_FILTERS)Enum.Parse(typeof (TBarHelper.CATEGORY_FILTERS), tabCategoryOverride);
-                    if (Enum.IsDefined(typeof(TBarHelper.CATEGORY_FILTERS), tabFilter))
-                    {
-                        return tabFilter;
-                    }
-                }
-                catch (ArgumentException)
-                {
-                }
-                catch (OverflowException)
-                {
+                    return tabFilter;
                 }
             }
 
