@@ -293,7 +293,7 @@ namespace Lib.Engine.Graphics
             Platform platform = Platform.TabletLow;
             // High tier needs both dense and tall screens; for example, 264 dpi at 1536 pixels
             // tall qualifies, while 264 dpi at 768 pixels does not.
-            if (ScreenDPI > 250.0f && Screen.height > 1000)
+            if (ScreenDPI > 250.0f && ScreenHeight > 1000)
             {
                 platform = Platform.TabletHigh;
             }
