@@ -161,6 +161,10 @@ public class ContextTests
 		Context.SetContextBinds(ref shipsBinds, shipsView, root, "fleet", "[ships.count]");
 		ships["NEW"] = "Scout";
 		Assert.Equal(1, shipsView.Rebinds);
+		// A position equal to the length appends too, and rebinds the same way.
+		Context.SetContextBinds(ref shipsBinds, shipsView, root, "fleet", "[ships.count]");
+		ships["1"] = "Frigate";
+		Assert.Equal(2, shipsView.Rebinds);
 
 		// A typed list takes a position equal to its length, and turns one past it away.
 		ContextStaticIntList ids = root.Get<ContextStaticIntList>("fleet.ids", () => new ContextStaticIntList("ids"));

@@ -192,6 +192,7 @@ namespace Lib.Engine.GameData
                 if (index < 0 || index == mData.Count)
                 {
                     mData.Add(node);
+                    TriggerRebind();
                 }
                 else if (index < mData.Count)
                 {
