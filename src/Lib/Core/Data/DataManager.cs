@@ -479,10 +479,7 @@ namespace Lib.Core.Data
 
         public void RemoveDescriptorPack(string name)
         {
-            if (mDescriptorPacks != null)
-            {
-                mDescriptorPacks.Remove(name);
-            }
+            mDescriptorPacks.Remove(name);
         }
 
         public string GetDescriptorPackUrl(string packName)
