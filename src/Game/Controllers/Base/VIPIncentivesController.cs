@@ -492,10 +492,7 @@ namespace Game.Controllers.Base {
         
         private void SetActivityTimer(float completed, float duration) {
             Context eventTimer = CurrentContext.Get("timer");
-            if(mCurrentTimer != null && !mCurrentTimer.IsDisposed) {
-                Singleton<Scheduler>.Inst.Unregister(mCurrentTimer);
-                mCurrentTimer.Dispose();
-            }
+            SafeUnRegisterProcess(ref mCurrentTimer);
             
             ProgressProcess currentTimer = new ProgressProcess();
             currentTimer.Init(
