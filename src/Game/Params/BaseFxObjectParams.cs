@@ -148,7 +148,7 @@ namespace Game.Params
             /// Reset clears only the flags that InitSpriteAtlasInstance derives again; the loop
             /// flags stay set.
             /// </summary>
-            FlagsToClearOnReset = ShieldEffect | RandomLifeTime | RandomScale
+            FlagsToClearOnReset = ShieldEffect | RandomLifeTime | RandomScale | RandomOffset | RandomRotation
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ namespace Game.Params
                     RotationRange = RotationRangeHalf * Mathf.Rad2Deg;
                 OffsetRange = OffsetRangeHalf;
             }
-            Flags = Flags & ~(Flag.FlagsToClearOnReset | Flag.RandomOffset | Flag.RandomRotation);
+            Flags = Flags & ~Flag.FlagsToClearOnReset;
             SpriteAtlasInstance = null;
             Viewport = null;
             SpriteAtlasInstance1 = null;
