@@ -322,9 +322,7 @@ namespace Game.Entity {
                         bool enable = true;
                         // The warning is shown by default. It is suppressed only when the client
                         // setting exists and is false.
-                        if (!Singleton<ClientSettingsManager>.Inst.TryGetSetting(CLIENT_BANK_ALL_CAP_WARNING_ENABLE, out enable)) {
-                            enable = true;
-                        }
+                        enable = Singleton<ClientSettingsManager>.Inst.GetSettingOrElse(CLIENT_BANK_ALL_CAP_WARNING_ENABLE, enable);
                         if (enable == false) {
                             return true;
                         }
