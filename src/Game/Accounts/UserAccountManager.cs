@@ -909,11 +909,7 @@ namespace Game.Accounts{
 		{
 			LoginData data = GetLoginData(network);
 			log.Info("ShouldProceedWithLogin network: ", network, " state: ", data.loginState);
-			if (LoginInProcess)
-			{
-				OnLoginComplete(network, LoginResult.Busy);
-			}
-			else if (data.loginState == LoginState.LoggedIn)
+			if (data.loginState == LoginState.LoggedIn)
 			{
 				long secSinceLogin = OSTime.GetUTCTime() - data.lastLoginTime;
 				if(secSinceLogin > LOGIN_TIMEOUT || secSinceLogin < 0 || (network == AuthPlatform.GOOGLE && secSinceLogin >= GOOGLE_LOGIN_TIMEOUT) || Game.Inst.IsTokenReconnect)
