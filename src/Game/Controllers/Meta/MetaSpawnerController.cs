@@ -226,7 +226,8 @@ namespace Game.Controllers.Meta
 						{
 							mPendingActivities.RemoveAt(i);
 							mCurrentQueuedFleets--;
-							OnNewActivity(pendingActivity.ActivityId, Math.Max(0.0f, (pendingActivity.SpawnTime - realTimeSinceStartUp) * 1000.0f), pendingActivity.FleetTemplateId, pendingActivity.Level);
+							// Its spawn time has passed, so it spawns at once.
+							OnNewActivity(pendingActivity.ActivityId, 0f, pendingActivity.FleetTemplateId, pendingActivity.Level);
 							break;
 						}
 					}
