@@ -255,7 +255,7 @@ namespace Game.Data
             // remainder after the first '.', so "a.b.c" asks the child for "b.c".
             if (key.IndexOf('.') >= 0)
             {
-                var split = key.Split('.');
+                var split = key.Split(new[] { '.' }, 2);
 
                 var index = System.Array.IndexOf(ContextKeys, split[0]);
                 if (index >= 0)
@@ -268,7 +268,7 @@ namespace Game.Data
                     }
 
                     // get sub property value!
-                    return contextNodeValue.GetRawValue(key.Substring(key.IndexOf('.') + 1));
+                    return contextNodeValue.GetRawValue(split[1]);
                 }
                 return null;
             }
