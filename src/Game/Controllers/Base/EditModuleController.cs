@@ -260,8 +260,8 @@ namespace Game.Controllers.Base
 		
 		protected override void ResponseOnEdit()
 		{
-			// The starting tally must exist before any CanEquipItem call, or the dictionary access
-			// throws.
+			// The starting tally is taken before OnEdit fires, so CanEquipItem lets the module
+			// re-equip what it already held. Without a tally only the base check applies.
 			CalculateEquipmentTallies();
 			base.ResponseOnEdit();
 		}
