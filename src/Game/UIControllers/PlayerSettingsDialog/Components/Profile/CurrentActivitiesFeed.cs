@@ -157,24 +157,15 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 							
 							CreateEmptyQueue(path);
 						}
-						else if ( module.IsPowered && !mBaseAgent.IsDamagedOrRepairing(module) )
+						else if ( module.IsPowered && (!mBaseAgent.IsDamagedOrRepairing(module) || (mBaseAgent.IsShipRepairQueue(path) && mBaseAgent.AllowRepairShipIfRepairYardDamaged())) )
 						{
 							CreateCurrentActivity(path, module);
 							if (null == mSubscribedModules)
 							{
 								mSubscribedModules = new List<ModuleController>();
 							}	
-							// Both active branches subscribe the module, so that
-							// GenerateActiveQueueList does not add it again on a later rebuild.
-							mSubscribedModules.Add(module);
-						}
-						else if (module.IsPowered && mBaseAgent.IsShipRepairQueue(path) && mBaseAgent.AllowRepairShipIfRepairYardDamaged())
-						{
-							CreateCurrentActivity(path, module);
-							if (null == mSubscribedModules)
-							{
-								mSubscribedModules = new List<ModuleController>();
-							}
+							// A ship repair queue shown while its yard is damaged is subscribed too,
+							// so GenerateActiveQueueList does not add it again on a later rebuild.
 							mSubscribedModules.Add(module);
 						}
 						else
