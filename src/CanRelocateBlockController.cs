@@ -18,7 +18,6 @@ public class CanRelocateBlockController : DialogController {
 
 
     void Update () {
-        gameObject.SetActive(true);
 	}
 
     public void Init(string stage)
