@@ -133,16 +133,11 @@ public class CombatTargetingManager : SyviTia
 
         if (t.count < 1)
         {
-            if (t.display != null)
-            {
-                ReturnToPool(t.display);
-            }
-
             mTargets.Remove(id);
 
             if (t.display != null)
             {
-                ValidateAllTargetsHaveMarker();
+                AddToFreeMarkers(t.display);
             }
         }
         else
