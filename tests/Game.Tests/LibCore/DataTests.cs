@@ -12,43 +12,6 @@ namespace Game.Tests.LibCore;
 
 public class DataTests
 {
-	/// <summary>
-	/// A DataManager on a local base path (no CDN to wait for) that reads Resources from a temp folder.
-	/// </summary>
-	private sealed class LocalData : IDisposable
-	{
-		public readonly TempResources Res = new TempResources();
-		private readonly bool mWait = Config.Inst.WAIT_FOR_CDN_PATH;
-
-		public LocalData()
-		{
-			Config.Inst.InitServerConfigData("{\"waitForCdnPath\":false}");
-			DataManager.RecreateSingleton();
-			DataManager.Inst.Init("data/");
-		}
-
-		public void Dispose()
-		{
-			Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (mWait ? "true" : "false") + "}");
-			DataManager.RecreateSingleton();
-			Res.Dispose();
-		}
-	}
-
-	/// <summary>A descriptor pack: magic, version, url index with data offsets, then the entries.</summary>
-	private static byte[] Pack(params (string url, string text)[] entries)
-	{
-		var index = new Bytes().Int(DataManager.PACK_HEADER_MAGIC).Int(DataManager.PACK_VERSION_NUMBER).Int(entries.Length);
-		var data = new Bytes();
-		foreach (var (url, text) in entries)
-		{
-			byte[] bytes = Encoding.UTF8.GetBytes(text);
-			index.RawString(url).Int((int)data.Length);
-			data.Bool(false).Int(bytes.Length).Raw(bytes);
-		}
-		return index.ToArray().Concat(data.ToArray()).ToArray();
-	}
-
 	private static string Text(object bytes) { return Encoding.UTF8.GetString((byte[])bytes); }
 
 	/// <summary>An asset bundle as the Unity stand-in reads one: a zip holding the asset.</summary>
@@ -67,7 +30,7 @@ public class DataTests
 	public void DataManagerServesTextDescriptorsFromTheirBinaryPack()
 	{
 		using var data = new LocalData();
-		data.Res.Write("data/descriptors/ships/ships_.bytes", Pack(("ships/hull.txt", "{\"hp\":5}"), ("ships/wing.txt", "w")));
+		data.Res.Write("data/descriptors/ships/ships_.bytes", LocalData.Pack(("ships/hull.txt", "{\"hp\":5}"), ("ships/wing.txt", "w")));
 		var got = new List<string>();
 		var dm = DataManager.Inst;
 		dm.Load("ships/hull.txt", Call<object>.Make(o => got.Add("a:" + Text(o))));
@@ -86,7 +49,7 @@ public class DataTests
 	public void DataManagerNamesUiPacksByFolderAndAppliesOverrides()
 	{
 		using var data = new LocalData();
-		data.Res.Write("data/descriptors/ui_layout/ui_layout_.bytes", Pack(("ui/layout/shop_b.txt", "B"), ("ui/layout/shop_b.txt", "dup"), ("ui/layout/other.txt", "O")));
+		data.Res.Write("data/descriptors/ui_layout/ui_layout_.bytes", LocalData.Pack(("ui/layout/shop_b.txt", "B"), ("ui/layout/shop_b.txt", "dup"), ("ui/layout/other.txt", "O")));
 		var got = new List<string>();
 		var errors = new List<string>();
 		var dm = DataManager.Inst;

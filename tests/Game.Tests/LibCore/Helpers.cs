@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Lib.Core.Data;
 using Lib.Core.Logging;
 using UnityEngine;
 
@@ -46,6 +47,43 @@ public sealed class TempResources : IDisposable
 	{
 		EngineLoop.ResourcesPath = null;
 		Directory.Delete(Root, true);
+	}
+}
+
+/// <summary>
+/// A DataManager on a local base path (no CDN to wait for) that reads Resources from a temp folder.
+/// </summary>
+public sealed class LocalData : IDisposable
+{
+	public readonly TempResources Res = new TempResources();
+	private readonly bool mWait = Config.Inst.WAIT_FOR_CDN_PATH;
+
+	public LocalData()
+	{
+		Config.Inst.InitServerConfigData("{\"waitForCdnPath\":false}");
+		DataManager.RecreateSingleton();
+		DataManager.Inst.Init("data/");
+	}
+
+	/// <summary>A descriptor pack: magic, version, url index with data offsets, then the entries.</summary>
+	public static byte[] Pack(params (string url, string text)[] entries)
+	{
+		var index = new Bytes().Int(DataManager.PACK_HEADER_MAGIC).Int(DataManager.PACK_VERSION_NUMBER).Int(entries.Length);
+		var data = new Bytes();
+		foreach (var (url, text) in entries)
+		{
+			byte[] bytes = Encoding.UTF8.GetBytes(text);
+			index.RawString(url).Int((int)data.Length);
+			data.Bool(false).Int(bytes.Length).Raw(bytes);
+		}
+		return index.ToArray().Concat(data.ToArray()).ToArray();
+	}
+
+	public void Dispose()
+	{
+		Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (mWait ? "true" : "false") + "}");
+		DataManager.RecreateSingleton();
+		Res.Dispose();
 	}
 }
 

@@ -1,4 +1,3 @@
-using System.Text;
 using Game.Tests.LibCore;
 using Lib.Core.Data;
 using Lib.Core.Process;
@@ -12,30 +11,18 @@ namespace Game.Tests.UI;
 /// </summary>
 public class GameDataTests
 {
-    /// <summary>A descriptor pack: magic, version, url index with data offsets, then the entries.</summary>
-    private static byte[] Pack(string url, string text)
-    {
-        byte[] bytes = Encoding.UTF8.GetBytes(text);
-        var index = new Bytes().Int(DataManager.PACK_HEADER_MAGIC).Int(DataManager.PACK_VERSION_NUMBER).Int(1).RawString(url).Int(0);
-        return index.ToArray().Concat(new Bytes().Bool(false).Int(bytes.Length).Raw(bytes).ToArray()).ToArray();
-    }
-
     [Fact]
     public void GameDataListsWeaponsAndScalesInstantCosts()
     {
-        bool wait = Config.Inst.WAIT_FOR_CDN_PATH;
-        using var res = new TempResources();
-        Config.Inst.InitServerConfigData("{\"waitForCdnPath\":false}");
-        DataManager.RecreateSingleton();
-        DataManager.Inst.Init("data/");
+        using var data = new LocalData();
         Context.Init();
-        res.Write("data/descriptors/gamedata/gamedata_.bytes", Pack("gamedata/objects.txt", "{\"root\":{\"objects\":[" +
+        data.Res.Write("data/descriptors/gamedata/gamedata_.bytes", LocalData.Pack(("gamedata/objects.txt", "{\"root\":{\"objects\":[" +
             "{\"type\":\"Time\",\"initialDivisor\":\"60\",\"powerTerm\":\"2\",\"finalDivisor\":\"10\",\"discountAmount\":0}," +
             "{\"type\":\"Store\",\"coinScalar\":\"2.5\"}," +
-            "{\"type\":\"Laser\",\"tag\":\"Weapon\",\"descriptor\":\"weapons/laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}"));
-        res.Write("data/descriptors/list/list_.bytes", Pack("list/objects.txt", "{\"testData\":{\"T\":{\"Ops\":\"ops/t.txt\",\"B\":\"ab/t.txt\"}}}"));
-        res.Write("data/descriptors/ops/ops_.bytes", Pack("ops/t.txt", "{\"objects\":[{\"type\":\"triple\",\"command\":\"Multiply\",\"arg1\":\"3\"}]}"));
-        res.Write("data/descriptors/ab/ab_.bytes", Pack("ab/t.txt", "{\"root\":{\"objects\":[{\"type\":\"Store\",\"coinScalar\":\"triple\"}]}}"));
+            "{\"type\":\"Laser\",\"tag\":\"Weapon\",\"descriptor\":\"weapons/laser\",\"cost\":{\"item\":[{\"@id\":\"Time\",\"@amount\":\"600\"}]}}]}}")));
+        data.Res.Write("data/descriptors/list/list_.bytes", LocalData.Pack(("list/objects.txt", "{\"testData\":{\"T\":{\"Ops\":\"ops/t.txt\",\"B\":\"ab/t.txt\"}}}")));
+        data.Res.Write("data/descriptors/ops/ops_.bytes", LocalData.Pack(("ops/t.txt", "{\"objects\":[{\"type\":\"triple\",\"command\":\"Multiply\",\"arg1\":\"3\"}]}")));
+        data.Res.Write("data/descriptors/ab/ab_.bytes", LocalData.Pack(("ab/t.txt", "{\"root\":{\"objects\":[{\"type\":\"Store\",\"coinScalar\":\"triple\"}]}}")));
         using var locale = new CommaLocale();
         try
         {
@@ -56,8 +43,6 @@ public class GameDataTests
         {
             GameState.Reset();
             Context.Init();
-            Config.Inst.InitServerConfigData("{\"waitForCdnPath\":" + (wait ? "true" : "false") + "}");
-            DataManager.RecreateSingleton();
         }
     }
 }
