@@ -16,7 +16,7 @@ public static class NGUITools
 	/// <summary>A copy of prefab placed under parent at its origin, on the parent's layer.</summary>
 	public static GameObject AddChild(this GameObject parent, GameObject prefab)
 	{
-		GameObject go = Object.Instantiate(prefab) as GameObject;
+		GameObject go = Object.Instantiate(prefab);
 		Attach(go, parent);
 		return go;
 	}
