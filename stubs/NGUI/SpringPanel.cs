@@ -33,8 +33,8 @@ public class SpringPanel : MonoBehaviour
 			co.y -= offset.y;
 			panel.clipOffset = co;
 		}
-		UIScrollView drag = GetComponent<UIScrollView>();
-		if (drag != null) drag.UpdateScrollbars(false);
+		UIScrollView scrollView = GetComponent<UIScrollView>();
+		if (scrollView != null) scrollView.UpdateScrollbars(false);
 
 		if (arrived && onFinished != null) onFinished();
 	}
