@@ -173,7 +173,6 @@ public class UIPanel : UIRect
 		if (topAnchor.target != null) tt = AnchorValue(topAnchor, parent, false);
 
 		// The region is kept in the panel's own space, where the offset already applies.
-		Vector4 region = new Vector4((lt + rt) * 0.5f - pos.x - mClipOffset.x, (bt + tt) * 0.5f - pos.y - mClipOffset.y, Mathf.Max(rt - lt, 2f), Mathf.Max(tt - bt, 2f));
-		baseClipRegion = region;
+		baseClipRegion = new Vector4((lt + rt) * 0.5f - pos.x - mClipOffset.x, (bt + tt) * 0.5f - pos.y - mClipOffset.y, Mathf.Max(rt - lt, 2f), Mathf.Max(tt - bt, 2f));
 	}
 }
