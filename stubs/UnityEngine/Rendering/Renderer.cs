@@ -45,7 +45,7 @@ namespace UnityEngine
 				{
 					for (int i = 0; i < mSharedMaterials.Length; i++)
 					{
-						if (mSharedMaterials[i] != null) mSharedMaterials[i] = (Material)Instantiate(mSharedMaterials[i]);
+						if (mSharedMaterials[i] != null) mSharedMaterials[i] = Instantiate(mSharedMaterials[i]);
 					}
 					mInstanced = true;
 				}
@@ -88,7 +88,7 @@ namespace UnityEngine
 				}
 				else if (!mInstanced)
 				{
-					mMesh = (Mesh)Instantiate(mMesh);
+					mMesh = Instantiate(mMesh);
 					mInstanced = true;
 				}
 				return mMesh;
