@@ -178,16 +178,16 @@ namespace Game.Comms.Platform.Implementation
         {
             if (response.Successful)
             {
-                OfferPricingResponse o = JSONUtils.DeserialiseStr<OfferPricingResponse>(response.Data);
-                o.responseId = responseId;
-                callback.Process(o);
+                OfferPricingResponse pricingResponse = JSONUtils.DeserialiseStr<OfferPricingResponse>(response.Data);
+                pricingResponse.responseId = responseId;
+                callback.Process(pricingResponse);
             }
             else
             {
                 // A failed framework call still produces a result, so the callback is always
                 // invoked exactly once per response.
-                OfferPricingResponse o = new OfferPricingResponse { Result = OfferResult.Fail, ErrorMessage = "[/s.pricing_failed]", responseId = responseId };
-                callback.Process(o);
+                OfferPricingResponse failedResponse = new OfferPricingResponse { Result = OfferResult.Fail, ErrorMessage = "[/s.pricing_failed]", responseId = responseId };
+                callback.Process(failedResponse);
             }
         }
 
