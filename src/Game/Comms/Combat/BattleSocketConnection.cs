@@ -461,7 +461,7 @@ namespace Game.Comms.Combat
 		{
 			long updateTimeDelta = (mLastUpdateTime > 0) ? OSTime.GetUTCTimeMilli() - mLastUpdateTime : 0;
 			log.Info("PingServerInternal. States ", NumQueuedStates, " last update ", updateTimeDelta);
-			SendPingCommand ((uint)0);
+			SendPingCommand (0);
 		}
 
 		private void SendPingCommand(uint id)
@@ -829,7 +829,7 @@ namespace Game.Comms.Combat
 
 					        msg = new combat::UDPClientMessage();
                             msg.ping = new combat::UDPPing();
-					        msg.ping.pingNum = (uint)v.mUDPPingNum;
+					        msg.ping.pingNum = v.mUDPPingNum;
                             msg.ping.lastFrameNum = v.mUDPStats.lastFrame;
                             msg.ping.skipped = (uint)v.mUDPStats.skipped;
                             msg.ping.outOfOrder = (uint)v.mUDPStats.outOfOrder;
