@@ -49,7 +49,7 @@ namespace Game.Comms.Combat
             /// </summary>
             public const int none = int.MaxValue;
 
-            public int lastFrame = int.MaxValue;
+            public int lastFrame = none;
             public int skipped = 0;
             public int outOfOrder = 0;
             public long lastFrameTime = 0;
