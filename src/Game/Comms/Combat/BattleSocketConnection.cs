@@ -254,9 +254,8 @@ namespace Game.Comms.Combat
             msg.connect.enablePvEReplay = CombatReplayController.sDebugPvEReplay;
             msg.connect.testBattleSide = testBattleSide;
 
-            int udp_mode = RootView.Inst.BaseControl != null && RootView.Inst.BaseControl.GameFeatures != null
+            msg.connect.udp_mode = RootView.Inst.BaseControl != null && RootView.Inst.BaseControl.GameFeatures != null
                 ? RootView.Inst.BaseControl.GameFeatures.GetState("udp_mode") : 0;
-            msg.connect.udp_mode = udp_mode;
 
             SendCommand(msg);
         }
@@ -277,8 +276,7 @@ namespace Game.Comms.Combat
             msg.connect.devicePlatform = (uint)RootView.Inst.PlatformComms.PlatformType;
             msg.connect.enablePvEReplay = CombatReplayController.sDebugPvEReplay;
 
-            int udp_mode = 0; // disable UDP for PvE
-            msg.connect.udp_mode = udp_mode;
+            msg.connect.udp_mode = 0; // disable UDP for PvE
 
             SendCommand(msg);
         }
