@@ -18,7 +18,7 @@ namespace Lib.Core.Utils
         {
             if (obj == null)
             {
-                ThrowError("Assertion failed: Variable is null ", varName, null);
+                ReportFailure("Assertion failed: Variable is null ", varName, null);
             }
         }
 
@@ -26,7 +26,7 @@ namespace Lib.Core.Utils
         {
             if (!expression)
             {
-                ThrowError("Assertion failed: ", message, null);
+                ReportFailure("Assertion failed: ", message, null);
             }
         }
 
@@ -34,20 +34,20 @@ namespace Lib.Core.Utils
         {
             if (!expression)
             {
-                ThrowError("Assertion failed: ", message, rest);
+                ReportFailure("Assertion failed: ", message, rest);
             }
         }
 
         public static void Break(object message, params object[] rest)
         {
-            ThrowError("DebugBreak: ", message, rest);
+            ReportFailure("DebugBreak: ", message, rest);
         }
 
         /// <summary>
-        /// Despite its name this only builds the message and sends it to the remote log. Only the
-        /// first 3 failures of the session are sent, so a repeated assert cannot flood the log.
+        /// Builds the message and sends it to the remote log; it never throws. Only the first 3
+        /// failures of the session are sent, so a repeated assert cannot flood the log.
         /// </summary>
-        private static void ThrowError(string initialMessage, object message, object[] rest)
+        private static void ReportFailure(string initialMessage, object message, object[] rest)
         {
             StringBuilder builder = new StringBuilder(initialMessage);
             builder.Append(message);
