@@ -63,13 +63,13 @@ namespace Lib.Core.Utils
             }
 
             long timeSum = 0;
-            int num = UnityEngine.Mathf.Min(mNumSamplesToStore, mNumSamplesReceived);
-            for (int i = 0; i < num; i++)
+            int storedSampleCount = UnityEngine.Mathf.Min(mNumSamplesToStore, mNumSamplesReceived);
+            for (int i = 0; i < storedSampleCount; i++)
             {
                 timeSum += mSamples[i];
             }
 
-            long avg = timeSum / num;
+            long avg = timeSum / storedSampleCount;
             return avg;
         }
 
