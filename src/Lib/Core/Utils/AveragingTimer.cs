@@ -69,8 +69,7 @@ namespace Lib.Core.Utils
                 timeSum += mSamples[i];
             }
 
-            long avg = timeSum / storedSampleCount;
-            return avg;
+            return timeSum / storedSampleCount;
         }
 
         public long GetMostRecentSample()
