@@ -233,13 +233,13 @@ namespace Lib.Core.Utils
 					combatConnectionDetails = RootView.Inst.BattleComms.ConnectionDetails;
 				}
 
-				string playerName = string.Empty;
+				string playerLevelText = string.Empty;
 				// The level is stored as text under "game_user_level". It stays empty when there
 				// is no player info yet.
 				if (RootView.Inst.BaseControl != null  &&  RootView.Inst.BaseControl.PlayerInfo != null)
 				{
 					int playerLevel = RootView.Inst.BaseControl.PlayerInfo.PlayerLevel;
-					playerName = playerLevel.ToString();
+					playerLevelText = playerLevel.ToString();
 				}
 
 				Dictionary<string, object> rtn = new Dictionary<string, object>()
@@ -247,7 +247,7 @@ namespace Lib.Core.Utils
 					{ "client_ip",						Config.Inst.CLIENT_IP },
 					{ "game_user_id",					Config.Inst.IsUserIdLastKnown() ? Config.Inst.USERID_OrLastKnown : Config.Inst.USER_ID },
 					{ "game_user_id_type",				Config.Inst.IsUserIdLastKnown() ? "Last" : "Logged" },
-					{ "game_user_level",				playerName },
+					{ "game_user_level",				playerLevelText },
 					{ "social_network",					Config.Inst.SOCIAL_NETWORK.ToString() },
 					{ "client_sessionGUID",				CLIENT_SESSION_GUID },
 					{ "tutorialState",					RootView.Inst.TutorialState },
