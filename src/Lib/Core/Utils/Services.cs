@@ -242,7 +242,7 @@ namespace Lib.Core.Utils
 					playerLevelText = playerLevel.ToString();
 				}
 
-				Dictionary<string, object> rtn = new Dictionary<string, object>()
+				Dictionary<string, object> finishedDictionary = new Dictionary<string, object>()
 				{
 					{ "client_ip",						Config.Inst.CLIENT_IP },
 					{ "game_user_id",					Config.Inst.IsUserIdLastKnown() ? Config.Inst.USERID_OrLastKnown : Config.Inst.USER_ID },
@@ -273,7 +273,6 @@ namespace Lib.Core.Utils
 
 				// Platform IDs are added last, and only when they hold a real value, so absent IDs
 				// leave no key at all.
-				var finishedDictionary = rtn;
 
 				// Add platform IDs which aren't set to Dictionary and
 				// don't expect or parse null or "unsupported" values.
