@@ -217,7 +217,7 @@ namespace Lib.Core.Utils
 		{
 			get
 			{
-				TimeSpan clientUpTimeSpan = TimeSpan.FromSeconds( (double)(TimeManager.GetTimeSeconds()) );
+				TimeSpan clientUpTimeSpan = TimeSpan.FromSeconds( TimeManager.GetTimeSeconds() );
 
 				string clientUpTimeStr = clientUpTimeSpan.ToString();
 
