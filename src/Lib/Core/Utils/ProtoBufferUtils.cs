@@ -73,8 +73,7 @@ namespace Lib.Core.Utils
             else
                 dataStream = stream;
 
-            T obj = model.Deserialize( new ProtoReader( dataStream, model, null ), null, typeof( T ) ) as T;
-            return obj;
+            return model.Deserialize( new ProtoReader( dataStream, model, null ), null, typeof( T ) ) as T;
         }
 
         struct Header
