@@ -195,7 +195,7 @@ namespace Lib.Core.Utils
 			{
 				// Averages over the window since the last fifth-second flag. For example, 12
 				// frames in 0.24 s gives 50 FPS.
-				mFps = (float)mFramesSinceFpsUpdate / (float)mTimeSinceFpsUpdate;
+				mFps = mFramesSinceFpsUpdate / mTimeSinceFpsUpdate;
 				mFramesSinceFpsUpdate = 0;
 				mTimeSinceFpsUpdate = 0;
 			}
