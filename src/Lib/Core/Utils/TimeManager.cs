@@ -151,9 +151,7 @@ namespace Lib.Core.Utils
         {
             // Whole seconds since the Unix epoch; the fraction is truncated by the long cast.
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            long currentEpochTime = (long)(DateTime.UtcNow - epoch).TotalSeconds;
-            
-            return currentEpochTime;
+            return (long)(DateTime.UtcNow - epoch).TotalSeconds;
         }
 		/// <summary>
 		/// Default Update() call.
