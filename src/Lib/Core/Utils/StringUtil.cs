@@ -875,12 +875,12 @@ namespace Lib.Core.Utils
                 return n.ToString();
 
             StringBuilder sb = EmptyStringBuilder.Append(n);
-            int m = 0;
+            int firstDigitIndex = 0;
             if (sb[0] == '-')
-                m = 1;
+                firstDigitIndex = 1;
 
             int insertIndex = -1;
-            for (int i = sb.Length - 3; i > m; i-=3)
+            for (int i = sb.Length - 3; i > firstDigitIndex; i-=3)
             {
                 sb.Insert(i, Singleton<Config>.Inst.CURRENT_CULTURE.NumberFormat.CurrencyDecimalSeparator);
                 insertIndex = i;
@@ -1056,11 +1056,11 @@ namespace Lib.Core.Utils
                     case '+': // Format Maths Addition +(123)
                         DebugUtils.Assert(format[1] == '(' && format.Contains(")"), "Invalid Format String.  Operation must be wrapped in Brackets: ", format);
                         int indexAdd = format.IndexOf(')');
-                        float val1 = float.Parse(text);
+                        float textValue = float.Parse(text);
                         // The operand is the text between "+(" and the first ')', so a second ')'
                         // later in the format ends this operand early.
-                        float val2 = float.Parse(format.Substring(2, indexAdd - 2), System.Globalization.CultureInfo.InvariantCulture);
-                        text = (val1 + val2).ToString();
+                        float addend = float.Parse(format.Substring(2, indexAdd - 2), System.Globalization.CultureInfo.InvariantCulture);
+                        text = (textValue + addend).ToString();
                         // Cuts format down to ")...", so the shared Substring(1) below resumes
                         // just after the bracket; for example "+(5)," adds 5 and then runs ','.
                         format = format.Substring(indexAdd);
