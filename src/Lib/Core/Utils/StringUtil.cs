@@ -742,8 +742,7 @@ namespace Lib.Core.Utils
             float number;
             if (float.TryParse(text, out number))
             {
-                int valuedInt = (int)number;
-                return FormatPercentageStrInt(valuedInt);
+                return FormatPercentageStrInt((int)number);
             }
 
             return text;
