@@ -233,7 +233,7 @@ namespace Lib.Core.Utils
             if (float.TryParse(text, out number))
             {
                 // Truncates to two decimals toward zero: 100 × 0.0016666667 gives 0.16.
-                return (Math.Truncate((double)(number * conversionFactor * 100f)) / 100.0).ToString();
+                return (Math.Truncate(number * conversionFactor * 100f) / 100.0).ToString();
             }
 
             return text;
