@@ -206,8 +206,8 @@ namespace Lib.Core.Utils
 
             // Per axis: d>=0 needs (d+e) at or past the negative edge,
             // d<0 needs (d+e) short of the positive edge.
-            bool i1 = dispx >= 0 ? (dispx + x) >= xNegEdge : (dispx + x) < xPosEdge;
-            if( i1 && (dispy >= 0 ? (dispy + y) >= yNegEdge : (dispy + y) < yPosEdge) )
+            bool xEndReachesBox = dispx >= 0 ? (dispx + x) >= xNegEdge : (dispx + x) < xPosEdge;
+            if( xEndReachesBox && (dispy >= 0 ? (dispy + y) >= yNegEdge : (dispy + y) < yPosEdge) )
             {
                 // end reaches the box on both axes
             }
@@ -444,11 +444,11 @@ namespace Lib.Core.Utils
             float det = (ldisp2x * ldisp1y - ldisp2y * ldisp1x);
             if( Mathf.Abs( det ) > 0.001f )
             {
-                float oldStarX = l2x - l1x;
-                float oldStarY = l2y - l1y;
+                float startOffsetX = l2x - l1x;
+                float startOffsetY = l2y - l1y;
                 float rdet = 1.0f / det;
-                outt.x = (ldisp2x * oldStarY - ldisp2y * oldStarX) * rdet;
-                outt.y = (ldisp1x * oldStarY - ldisp1y * oldStarX) * rdet;
+                outt.x = (ldisp2x * startOffsetY - ldisp2y * startOffsetX) * rdet;
+                outt.y = (ldisp1x * startOffsetY - ldisp1y * startOffsetX) * rdet;
                 return true;
             }
             outt = Vector2.zero;
@@ -466,14 +466,14 @@ namespace Lib.Core.Utils
 
             float x, y, ex, ey, ret;
             // This is a squared distance, so it is compared against squared radii.
-            float circleRadius = (targetx - arc.x) * (targetx - arc.x) + (targety - arc.y) * (targety - arc.y);
+            float centreDistSq = (targetx - arc.x) * (targetx - arc.x) + (targety - arc.y) * (targety - arc.y);
 
-            if( circleRadius > (arc.maxRange + targetRad) * (arc.maxRange + targetRad) )
+            if( centreDistSq > (arc.maxRange + targetRad) * (arc.maxRange + targetRad) )
             {
                 return false;
             }
 
-            if( targetRad < arc.minRange && circleRadius < (arc.minRange - targetRad) * (arc.minRange - targetRad) )
+            if( targetRad < arc.minRange && centreDistSq < (arc.minRange - targetRad) * (arc.minRange - targetRad) )
             {
                 return false;
             }
@@ -671,21 +671,21 @@ namespace Lib.Core.Utils
             edgex /= mag;
             edgey /= mag;
             // Starts at 1 so that points past the second end clamp to it.
-            float perpDist = 1.0f;
+            float fraction = 1.0f;
             float edge1ox = x - edge1x;
             float edge1oy = y - edge1y;
             float parDist = edgex * edge1ox + edgey * edge1oy;
             if( parDist < 0.0f )       // pt is infront of first point of edge
             {
-                perpDist = 0.0f;
+                fraction = 0.0f;
             }
             else
             {
                 if( parDist < mag )        // pt is infront of second point of edge
-                    perpDist = parDist / mag;
+                    fraction = parDist / mag;
             }
 
-            return perpDist;
+            return fraction;
         }
     }
 }
