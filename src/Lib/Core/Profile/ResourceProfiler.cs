@@ -130,9 +130,9 @@ namespace Lib.Core.Profile
 
             totalSizeMB = totalSize / (1024f * 1024f);
 
-            resourceDetails.Sort(delegate (ResourceDetails emp1, ResourceDetails emp2)
+            resourceDetails.Sort(delegate (ResourceDetails left, ResourceDetails right)
             {
-                return emp1.memSizeByte.CompareTo(emp2.memSizeByte);
+                return left.memSizeByte.CompareTo(right.memSizeByte);
             });
 
             return resourceDetails;
