@@ -74,17 +74,17 @@ namespace Lib.Core.Data
         private static void ProcessLine(string line, System.Collections.Generic.Dictionary<string, DataManager.AssetBundleInfo> assetToBundleInfoDict)
         {
             // Lines with fewer than four comma-separated fields, such as blank lines, are skipped.
-            var entray = line.Split(',');
-            if (entray != null && entray.Length >= 4)
+            var fields = line.Split(',');
+            if (fields != null && fields.Length >= 4)
             {
                 var info = new DataManager.AssetBundleInfo();
                 // Keys are lower-cased, so lookups must lower-case the asset name too.
-                var key = entray[0].ToLower();
-                info.url = entray[1];
-                info.urlWithPrefix = entray[2];
+                var key = fields[0].ToLower();
+                info.url = fields[1];
+                info.urlWithPrefix = fields[2];
                 // The hash field carries a leading space in the sample lines; Hash128.Parse
                 // receives it as is.
-                info.hash = Hash128.Parse(entray[3]);
+                info.hash = Hash128.Parse(fields[3]);
                 info.useHash = true;
 
                 // A repeated asset name overwrites the earlier entry, so the last line wins.
