@@ -12,8 +12,7 @@ namespace Lib.Core.Data
         {
             // Input is milliseconds; one millisecond is 10000 ticks, so 1000 gives 1970-01-01
             // 00:00:01 UTC.
-            DateTime dateTime = new DateTime(javaScriptTicks * 10000L + InitialJavaScriptDateTicks, DateTimeKind.Utc);
-            return dateTime;
+            return new DateTime(javaScriptTicks * 10000L + InitialJavaScriptDateTicks, DateTimeKind.Utc);
         }
     }
 }
