@@ -174,8 +174,7 @@ namespace Lib.Core.Data
             }
             if (underscoreIndex >= 0)
             {
-                string mipUrl = directory + "/" + PRIORITY_SORT_KEY_MIP + "/" + fileName.Substring(0, underscoreIndex) + "_2" + fileName.Substring(underscoreIndex);
-                return mipUrl;
+                return directory + "/" + PRIORITY_SORT_KEY_MIP + "/" + fileName.Substring(0, underscoreIndex) + "_2" + fileName.Substring(underscoreIndex);
             }
             else
             {
@@ -186,8 +185,7 @@ namespace Lib.Core.Data
         public string GetMidLevelTextureUrl(string url)
         {
             // For example "tex/ship.png" becomes "tex/lodmedium/ship_lodmedium.png".
-            string midLevelUrl = Path.GetDirectoryName(url) + "/" + MID_LEVEL_TEXTURE_DIR + "/" + Path.GetFileNameWithoutExtension(url) + "_lodmedium" + Path.GetExtension(url);
-            return midLevelUrl;
+            return Path.GetDirectoryName(url) + "/" + MID_LEVEL_TEXTURE_DIR + "/" + Path.GetFileNameWithoutExtension(url) + "_lodmedium" + Path.GetExtension(url);
         }
 
         public bool LoadMidLevelTextures
@@ -208,8 +206,7 @@ namespace Lib.Core.Data
                 log.Info("Android texture format:", mAndroidTextureFormat);
             }
 
-            string platform = "apk_" + mAndroidTextureFormat;
-            return platform;
+            return "apk_" + mAndroidTextureFormat;
         }
 
         public string CalcAndroidCompressionFormat()
@@ -490,8 +487,7 @@ namespace Lib.Core.Data
             if (mHttpRequests || Config.Inst.WAIT_FOR_CDN_PATH)
                 platform = GetPlatformToken();
             
-            string descriptorPackUrl = "descriptors/" + packName + "/" + packName + "_" + platform + DataManager.PACK_EXTENSION;
-            return descriptorPackUrl;
+            return "descriptors/" + packName + "/" + packName + "_" + platform + DataManager.PACK_EXTENSION;
         }
 
         private void LoadDescriptorPack(string filename, URLRequest urlRequest)
