@@ -376,7 +376,7 @@ namespace Lib.Core.Data
         // this should be called within PendingRequest, because we need to do extra saftey checks here
         private bool ProcessDescriptorPack(BinaryDescriptorPack pack, URLRequest urlRequest)
         {
-            pack.LastAccessedTime = (float)TimeManager.GetTimeSeconds();
+            pack.LastAccessedTime = TimeManager.GetTimeSeconds();
 
             string descriptorResourceUrl = urlRequest.url;
 
