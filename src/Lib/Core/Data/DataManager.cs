@@ -1735,13 +1735,13 @@ namespace Lib.Core.Data
 
         private int SumWWW(List<URLRequest> list)
         {
-            int num = 0;
+            int activeCount = 0;
             int count = list.Count;
             for (int i = 0; i < count; i++)
             {
-                if (list[i].www != null) ++num;
+                if (list[i].www != null) ++activeCount;
             }
-            return num;
+            return activeCount;
         }
 
         private void CalcRequestPriority(URLRequest request)
