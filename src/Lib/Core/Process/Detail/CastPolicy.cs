@@ -124,8 +124,7 @@ namespace Lib.Core.Process.Detail
         public override object Invoke(string[] args)
         {
             // A value-type result is boxed here when it is returned as object.
-            R r = mFunc();
-            return r;
+            return mFunc();
         }
     }
 
@@ -144,8 +143,7 @@ namespace Lib.Core.Process.Detail
         public override object Invoke(string[] args)
         {
             var a = Arg<A>(0,args);
-            R r = mFunc(a);
-            return r;
+            return mFunc(a);
         }
     }
 
@@ -163,8 +161,7 @@ namespace Lib.Core.Process.Detail
             var a = Arg<A>(0,args);
             var b = Arg<B>(1,args);
 
-            R r = mFunc(a,b);
-            return r;
+            return mFunc(a,b);
         }
     }
 
@@ -183,8 +180,7 @@ namespace Lib.Core.Process.Detail
             var b = Arg<B>(1,args);
             var c = Arg<C>(2,args);
 
-            R r = mFunc(a,b,c);
-            return r;
+            return mFunc(a,b,c);
         }
     }
 
