@@ -324,11 +324,11 @@ namespace Lib.Core.Logging.Targets
 
 			// Reads element 0 before the length test; Split always returns at least one element,
 			// so this does not throw.
-			int icell_truth = stackLines[0].IndexOf(" at ");
+			int atIndex = stackLines[0].IndexOf(" at ");
 
 			// When the first line already starts with " at " near its start, as Mono traces do,
 			// lines are joined without adding another "  at ".
-			if (stackLines.Length > 0 && (icell_truth >= 0 && icell_truth < 5)) { delimiter = "\n"; }
+			if (stackLines.Length > 0 && (atIndex >= 0 && atIndex < 5)) { delimiter = "\n"; }
 
 			foreach (string line in stackLines) 
 			{
