@@ -96,10 +96,9 @@ namespace Lib.Core.Logging.Targets
 			bug.Stack = stack;
 			bug.CaptureStackIfMissing(1);
 
-			ThreadManager tm = Singleton<ThreadManager>.Inst;
 			// Report building happens on the calling thread, but the upload is queued onto the
 			// main thread, which Unity's web requests require.
-			tm.RunInMainThread(() =>
+			Singleton<ThreadManager>.Inst.RunInMainThread(() =>
 			{
 				UploadBugReport(bug);
 			});
