@@ -295,16 +295,16 @@ namespace Lib.Core
             var sb = StringUtil.EmptyStringBuilder;
             sb.Append(baseurl);
             var first = true;
-            foreach (KeyValuePair<string, string> pp in p)
+            foreach (KeyValuePair<string, string> param in p)
             {
                 if (first)
                 {
                     first = false;
-                    sb.Append("?").Append(pp.Key).Append("=").Append(pp.Value);
+                    sb.Append("?").Append(param.Key).Append("=").Append(param.Value);
                 }
                 else
                 {
-                    sb.Append("&").Append(pp.Key).Append("=").Append(pp.Value);
+                    sb.Append("&").Append(param.Key).Append("=").Append(param.Value);
                 }
             }
 
