@@ -140,8 +140,7 @@ namespace Lib.Core.Logging.Targets
 			if(string.IsNullOrEmpty(Stack)) 
 			{
 				// create from here
-				System.Diagnostics.StackTrace ST = new System.Diagnostics.StackTrace(skipTopLevels, true); // include trace file info
-				Stack = ST.ToString();
+				Stack = new System.Diagnostics.StackTrace(skipTopLevels, true).ToString(); // include trace file info
 			}
 		}
 	}
