@@ -1757,25 +1757,25 @@ namespace Lib.Core.Data
                 }
             }
 
-            int extensionIndex;
+            int groupIndex;
             string url = request.url;
             if (url.Contains(PRIORITY_SORT_KEY_DESCRIPTORS))
             {
-                extensionIndex = 0;
+                groupIndex = 0;
             }
             else if (url.Contains(PRIORITY_SORT_KEY_MIP))
             {
-                extensionIndex = 1;
+                groupIndex = 1;
             }
             else
             {
-                extensionIndex = 2;
+                groupIndex = 2;
             }
 
             // Priority is the group times 10 (the 9 keys plus the no-match slot) plus the key
             // index, and lower sorts first. Descriptors fall in 0–9, mips in 10–19, everything
             // else in 20–29. For example a url containing "mips" and "Planets" gets 1*10+2 = 12.
-            request.priority = (extensionIndex * (SortPriority.Length + 1)) + fileSortIndex;
+            request.priority = (groupIndex * (SortPriority.Length + 1)) + fileSortIndex;
         }
 
         public void LogPendingRequests()
