@@ -73,19 +73,19 @@ namespace Game.Visual
                 {
                     // The row is centered on posX: three icons 20 wide start at posX - 30, and
                     // each slot adds 20 plus a 2 unit gap.
-                    float num = DimensionX * count;
-                    float num2 = posX - num / 2f + index * DimensionX + index * 2;
-                    float num3 = OSTime.GetUTCTimeMilli() - startTime;
+                    float rowWidth = DimensionX * count;
+                    float slotX = posX - rowWidth / 2f + index * DimensionX + index * 2;
+                    float elapsedMs = OSTime.GetUTCTimeMilli() - startTime;
                     // For the first second an icon drops from 70 units higher, flashes brighter,
                     // and slides from the unit center to its slot. The slide ignores OffsetX, so
                     // it snaps by OffsetX when the second ends.
-                    if (num3 < 1000f)
+                    if (elapsedMs < 1000f)
                     {
-                        float num4 = num3 / 1000f;
-                        visualFXById.Intensity = Mathf.Lerp(startIntencity * 5f, startIntencity, num4);
-                        float num5 = Mathf.Lerp(starty, 0f, num4);
-                        visualFXById.PosY = posY - DimensionY - num5 - OffsetY;
-                        float posX2 = Mathf.Lerp(posX, num2, num4);
+                        float progress = elapsedMs / 1000f;
+                        visualFXById.Intensity = Mathf.Lerp(startIntencity * 5f, startIntencity, progress);
+                        float dropOffset = Mathf.Lerp(starty, 0f, progress);
+                        visualFXById.PosY = posY - DimensionY - dropOffset - OffsetY;
+                        float posX2 = Mathf.Lerp(posX, slotX, progress);
                         visualFXById.PosX = posX2;
 
                         if (posZ != -1f)
@@ -96,7 +96,7 @@ namespace Game.Visual
                     else
                     {
                         visualFXById.PosY = posY - DimensionY - OffsetY;
-                        visualFXById.PosX = num2 - OffsetX;
+                        visualFXById.PosX = slotX - OffsetX;
                         if (posZ != -1f)
                         {
                             visualFXById.PosZ = posZ;
@@ -179,9 +179,9 @@ namespace Game.Visual
 
         private bool IsActive(string modifier)
         {
-            foreach (FxInstance mEffect in this.mEffects)
+            foreach (FxInstance effect in this.mEffects)
             {
-                if (mEffect.modifier == modifier)
+                if (effect.modifier == modifier)
                 {
                     return true;
                 }
@@ -191,11 +191,11 @@ namespace Game.Visual
 
         private FxInstance GetModifier(string modifier)
         {
-            foreach (FxInstance mEffect in this.mEffects)
+            foreach (FxInstance effect in this.mEffects)
             {
-                if (mEffect.modifier == modifier)
+                if (effect.modifier == modifier)
                 {
-                    return mEffect;
+                    return effect;
                 }
             }
             return null;
@@ -212,31 +212,31 @@ namespace Game.Visual
                 FxManager fxmanager = Gfx.Inst.FxManager;
                 if (percent != 0f)
                 {
-                    FxInstance modifier2 = GetModifier(modifier);
+                    FxInstance existing = GetModifier(modifier);
                     // Creates an instance for every placement matching the modifier, so one
                     // modifier can add several icons. Created ids of 0 are skipped.
-                    if (modifier2 == null)
+                    if (existing == null)
                     {
                         FxPlacementDescr[] array = mStatusFxPlacements;
                         foreach (FxPlacementDescr fxPlacementDescr in array)
                         {
                             if (fxPlacementDescr.ActionState == modifier)
                             {
-                                uint num = fxmanager.CreateFxObjectInternal(fxPlacementDescr.Fx, fxPlacementDescr.OffsetX, fxPlacementDescr.OffsetY);
-                                if (num != 0)
+                                uint fxId = fxmanager.CreateFxObjectInternal(fxPlacementDescr.Fx, fxPlacementDescr.OffsetX, fxPlacementDescr.OffsetY);
+                                if (fxId != 0)
                                 {
-                                    mEffects.Add(new FxInstance(num, modifier, fxPlacementDescr.DimensionX, fxPlacementDescr.DimensionY, fxPlacementDescr.OffsetX, fxPlacementDescr.OffsetY));
+                                    mEffects.Add(new FxInstance(fxId, modifier, fxPlacementDescr.DimensionX, fxPlacementDescr.DimensionY, fxPlacementDescr.OffsetX, fxPlacementDescr.OffsetY));
                                 }
                             }
                         }
                     }
                     else
                     {
-                        foreach (FxInstance mEffect in this.mEffects)
+                        foreach (FxInstance effect in this.mEffects)
                         {
-                            if (mEffect.modifier == modifier)
+                            if (effect.modifier == modifier)
                             {
-                                mEffect.UpdateTime(percent);
+                                effect.UpdateTime(percent);
                             }
                         }
                     }
@@ -248,19 +248,19 @@ namespace Game.Visual
                         return;
                     }
                     // Builds a new list instead of removing during the foreach, which would throw.
-                    List<FxInstance> list = new List<FxInstance>();
-                    foreach (FxInstance mEffect in this.mEffects)
+                    List<FxInstance> remaining = new List<FxInstance>();
+                    foreach (FxInstance effect in this.mEffects)
                     {
-                        if (mEffect.modifier == modifier)
+                        if (effect.modifier == modifier)
                         {
-                            fxmanager.DisposeFxObjectInternalId(mEffect.Id);
+                            fxmanager.DisposeFxObjectInternalId(effect.Id);
                         }
                         else
                         {
-                            list.Add(mEffect);
+                            remaining.Add(effect);
                         }
                     }
-                    this.mEffects = list;
+                    this.mEffects = remaining;
                 }
             }
         }
