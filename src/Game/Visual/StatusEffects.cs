@@ -85,8 +85,7 @@ namespace Game.Visual
                         visualFXById.Intensity = Mathf.Lerp(startIntencity * 5f, startIntencity, progress);
                         float dropOffset = Mathf.Lerp(starty, 0f, progress);
                         visualFXById.PosY = posY - DimensionY - dropOffset - OffsetY;
-                        float posX2 = Mathf.Lerp(posX, slotX, progress);
-                        visualFXById.PosX = posX2;
+                        visualFXById.PosX = Mathf.Lerp(posX, slotX, progress);
 
                         if (posZ != -1f)
                         {
@@ -217,8 +216,7 @@ namespace Game.Visual
                     // modifier can add several icons. Created ids of 0 are skipped.
                     if (existing == null)
                     {
-                        FxPlacementDescr[] array = mStatusFxPlacements;
-                        foreach (FxPlacementDescr fxPlacementDescr in array)
+                        foreach (FxPlacementDescr fxPlacementDescr in mStatusFxPlacements)
                         {
                             if (fxPlacementDescr.ActionState == modifier)
                             {
