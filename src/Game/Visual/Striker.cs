@@ -57,23 +57,23 @@ namespace Game.Visual
             mController = controller;
             mOwner = owner;
             Context context = Context.Root.Get("objects." + mController.StrikerType);
-            string text = null;
-            context.TryGetValue("visual", out text);
+            string visualPath = null;
+            context.TryGetValue("visual", out visualPath);
             // Logged but still used: a null or empty visual path is passed to fx creation.
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(visualPath))
             {
                 log.Error("Striker type has no descriptor: ", mController.StrikerType);
             }
 
             if (Hack)
             {
-                text = "fxsystem/striker/alien_drone_01";
+                visualPath = "fxsystem/striker/alien_drone_01";
                 showFuelBar = false;
             }
 
             // Seeds the last position so the first Update computes no heading jump.
             Position = controller.Position;
-            mFxId = Gfx.Inst.FxManager.CreateFxObjectInternal(text, controller.Position.x, controller.Position.y);
+            mFxId = Gfx.Inst.FxManager.CreateFxObjectInternal(visualPath, controller.Position.x, controller.Position.y);
 
             if (showFuelBar)
             {
@@ -129,12 +129,12 @@ namespace Game.Visual
             if (gang != null)
             {
                 GangProjectile projectileParams = gang.GetProjectileParams();
-                bool flag = !string.IsNullOrEmpty(projectileParams.FxDeath);
+                bool hasDeathFx = !string.IsNullOrEmpty(projectileParams.FxDeath);
                 int count = gang.Count;
                 for (int i = index; i < count; i++)
                 {
                     FxGang.Member member = gang.GetMember(i);
-                    if (explode && flag && intensity <= 0.001f && member.Intensity > 0.001f)
+                    if (explode && hasDeathFx && intensity <= 0.001f && member.Intensity > 0.001f)
                     {
                         Gfx.Inst.FxManager.CreateFxObjectInternal(projectileParams.FxDeath, member.Position.x, member.Position.y);
                         // After the parent has died its own death sound covers these, so no
@@ -155,12 +155,12 @@ namespace Game.Visual
         /// </summary>
         public int FirstDeadMemberIndex(FxGang gang)
         {
-            int num = Mathf.Clamp(Mathf.CeilToInt(Controller.Health * gang.Count), 0, gang.Count);
-            if (num == 0)
+            int firstDeadIndex = Mathf.Clamp(Mathf.CeilToInt(Controller.Health * gang.Count), 0, gang.Count);
+            if (firstDeadIndex == 0)
             {
-                num = gang.VisibleMembersOnDead;
+                firstDeadIndex = gang.VisibleMembersOnDead;
             }
-            return num;
+            return firstDeadIndex;
         }
 
         private void UpdateMembersOnHealthChange(FxGang gang)
@@ -171,9 +171,9 @@ namespace Game.Visual
 
         private void UpdateVisibilityFromHealth(FxGang gang)
         {
-            int num = FirstDeadMemberIndex(gang);
+            int firstDeadIndex = FirstDeadMemberIndex(gang);
             // Squadron shows only while at least one member is alive.
-            Visibility = ((num <= 0) ? 0 : 1);
+            Visibility = ((firstDeadIndex <= 0) ? 0 : 1);
         }
 
         private bool firstTime = true;
@@ -344,8 +344,8 @@ namespace Game.Visual
                                             flags = FxObject.Flag.TargetShip;
                                         }
                                         Vector2 serverPos = combatEntity.GetServerPos();
-                                        Vector2 vector2 = gameView.Iso.serverToIsoCoords(serverPos);
-                                        FxObject fxObject = gang.FireProjectiles(new Vector3(vector2.x, vector2.y, 0f), flags, dt);
+                                        Vector2 isoPos = gameView.Iso.serverToIsoCoords(serverPos);
+                                        FxObject fxObject = gang.FireProjectiles(new Vector3(isoPos.x, isoPos.y, 0f), flags, dt);
 
                                         if (fxObject != null)
                                         {
@@ -354,9 +354,9 @@ namespace Game.Visual
                                             if (!mSetupImpactSound)
                                             {
                                                 Context context = Context.Root.Get("objects." + mController.StrikerType);
-                                                string text = context["type"] as string;
-                                                string text2 = context["soundLookup"] as string;
-                                                Gfx.Inst.FxManager.AttachHitAudioEvent(fxObject.Params, text, text2);
+                                                string audioType = context["type"] as string;
+                                                string soundLookup = context["soundLookup"] as string;
+                                                Gfx.Inst.FxManager.AttachHitAudioEvent(fxObject.Params, audioType, soundLookup);
                                                 mSetupImpactSound = true;
                                             }
                                             TriggerWeaponSound();
