@@ -69,26 +69,26 @@ namespace Game.Visual
             if (mSpline.Valid)
             {
                 Vector2 p1 = DebugPoint(mSpline.EvalPositionParametrized(0f));
-                float num = 1f / (float)NumParametricPoints;
-                float num2 = 0f;
+                float step = 1f / (float)NumParametricPoints;
+                float fraction = 0f;
                 // Walks the normalized parameter 0..1 and scales it by the total length, as the
                 // arc-length evaluation takes a distance, not a fraction.
-                while (num2 <= 1f)
+                while (fraction <= 1f)
                 {
-                    Vector2 vector = DebugPoint(mSpline.EvalPositionParametrized(num2 * mSplinePositionLength));
-                    ra.Debug.AddLine2D(p1.x, p1.y, vector.x, vector.y, Color32Utils.Green);
-                    p1 = vector;
-                    num2 += num;
+                    Vector2 p2 = DebugPoint(mSpline.EvalPositionParametrized(fraction * mSplinePositionLength));
+                    ra.Debug.AddLine2D(p1.x, p1.y, p2.x, p2.y, Color32Utils.Green);
+                    p1 = p2;
+                    fraction += step;
                 }
             }
 
             for (int i = 0; i < mSpline.VertexCount; i++)
             {
                 Vector3 vertex = mSpline.GetVertex(i);
-                Vector2 vector2 = DebugPoint(vertex);
+                Vector2 point = DebugPoint(vertex);
                 Color32 col = (IsKeyframeSelected && SelectedKeyframeIndex == i) ? Color32Utils.White : Color32Utils.Green;
                 // Marker radius grows with zoom: zoom 0.5 gives 15 + 15 = 30.
-                ra.Debug.AddCircle(vector2.x, vector2.y, 15f + 30f * vertex.z, 4, col);
+                ra.Debug.AddCircle(point.x, point.y, 15f + 30f * vertex.z, 4, col);
             }
         }
         /// <summary>
@@ -248,13 +248,13 @@ namespace Game.Visual
 
                     if (CurrentMode == Mode.Record && ra != null)
                     {
-                        Vector2 vector = DebugPoint(pos);
+                        Vector2 point = DebugPoint(pos);
                         // Current sample marker; radius uses 20 per zoom unit, unlike the 30 used
                         // for keyframe markers.
-                        ra.Debug.AddCircle(vector.x, vector.y, 15f + 20f * pos.z, 20, Color32Utils.Red);
-                        float num = 20f;
-                        ra.Debug.AddLine2D(vector - Vector2.left * num, vector + Vector2.left * num, Color32Utils.Grey);
-                        ra.Debug.AddLine2D(vector - Vector2.up * num, vector + Vector2.up * num, Color32Utils.Grey);
+                        ra.Debug.AddCircle(point.x, point.y, 15f + 20f * pos.z, 20, Color32Utils.Red);
+                        float crossHalfSize = 20f;
+                        ra.Debug.AddLine2D(point - Vector2.left * crossHalfSize, point + Vector2.left * crossHalfSize, Color32Utils.Grey);
+                        ra.Debug.AddLine2D(point - Vector2.up * crossHalfSize, point + Vector2.up * crossHalfSize, Color32Utils.Grey);
                     }
                 }
                 if (CurrentMode == Mode.Record && ra != null)
