@@ -21,9 +21,9 @@ namespace Game.Utils
                 string type = instanceContext.GetValueOrElse("type.tag", string.Empty);
                 if (type == "Blueprint")
                 {
-                    int num = instanceContext.GetValueOrElse("type.instance.curPieces", 0);
-                    int num2 = instanceContext.GetValueOrElse("type.pieces", 0);
-                    return num >= num2;
+                    int curPieces = instanceContext.GetValueOrElse("type.instance.curPieces", 0);
+                    int pieces = instanceContext.GetValueOrElse("type.pieces", 0);
+                    return curPieces >= pieces;
                 }
                 if (type == "Resource")
                 {
@@ -33,10 +33,10 @@ namespace Game.Utils
                 {
                     return instanceContext.GetValueOrElse("type.consumableInstance.count", 0) >= instanceContext.GetValueOrElse("type.softCap", 0);
                 }
-                int num3 = instanceContext.GetValueOrElse("quantity", 0);
+                int quantity = instanceContext.GetValueOrElse("quantity", 0);
                 // Strictly greater: reaching the max exactly still counts as room, unlike the >=
                 // checks above.
-                return instanceContext.GetValueOrElse("completedItem.cur", 0) + num3 > instanceContext.GetValueOrElse("completedItem.max", 0);
+                return instanceContext.GetValueOrElse("completedItem.cur", 0) + quantity > instanceContext.GetValueOrElse("completedItem.max", 0);
             }
             return false;
         }
