@@ -150,17 +150,17 @@ namespace Game.Utils
                 }
                 // Random items split into the lowest roll group and all other groups, keeping
                 // their input order.
-                var list1 = new List<MysteryBoxItemData>(data.RandomItems.Count);
-                var list2 = new List<MysteryBoxItemData>(data.RandomItems.Count);
+                var firstGroupItems = new List<MysteryBoxItemData>(data.RandomItems.Count);
+                var remainingGroupItems = new List<MysteryBoxItemData>(data.RandomItems.Count);
                 foreach (var item in data.RandomItems)
                 {
                     if (item.RollGroup == rollZero)
                     {
-                        list1.Add(item);
+                        firstGroupItems.Add(item);
                     }
                     else
                     {
-                        list2.Add(item);
+                        remainingGroupItems.Add(item);
                     }
                 }
 
@@ -170,15 +170,15 @@ namespace Game.Utils
                     table.AddItem(context.Process("[contentsAlwaysSubtitle]"));
                     table.AddItems(data.AlwaysItems, false);
                 }
-                if (list1.Count > 0)
+                if (firstGroupItems.Count > 0)
                 {
                     table.AddItem(context.Process("[contentsFirstGroupSubtitle]"));
-                    table.AddItems(list1, false);
+                    table.AddItems(firstGroupItems, false);
                 }
-                if (list2.Count > 0)
+                if (remainingGroupItems.Count > 0)
                 {
                     table.AddItem(context.Process("[contentsRemainingGroupSubtitle]"));
-                    table.AddItems(list2, false);
+                    table.AddItems(remainingGroupItems, false);
                 }
             }
             else
