@@ -985,11 +985,11 @@ namespace Game
             module.SetCTAfx(StringUtil.EmptyStringBuilder.Append("queueTarget-").Append(key).ToString(), false);
             BaseController gb = GetBaseController;
             if(gb != null && gb.InitialDataLoaded) {
-                string text = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append(key).ToString();
-                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(text) != null) {
+                string iconTag = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append(key).ToString();
+                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(iconTag) != null) {
                     return;
                 }
-                Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) { DialogTagOverride = text});
+                Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) { DialogTagOverride = iconTag});
             }
         }
 
@@ -1008,13 +1008,13 @@ namespace Game
             if(gb != null && gb.InitialDataLoaded) {
                 // Each running queue gets two dialogs, an icon tagged with "_p_" and a timer
                 // backing tagged with "_t_"; each is queued only if missing.
-                string text = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_p_").Append(key).ToString();
-                string text2 = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_t_").Append(key).ToString();
-                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(text) == null) {
-                    Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) {DialogTagOverride = text});
+                string iconTag = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_p_").Append(key).ToString();
+                string timerTag = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_t_").Append(key).ToString();
+                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(iconTag) == null) {
+                    Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) {DialogTagOverride = iconTag});
                 }
-                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(text2) == null) {
-                    Singleton<UIManager>.Inst.QueueDialog(new ProcessCTATimerBackingInitData(module) {DialogTagOverride = text2});
+                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(timerTag) == null) {
+                    Singleton<UIManager>.Inst.QueueDialog(new ProcessCTATimerBackingInitData(module) {DialogTagOverride = timerTag});
                 }
             }
         }
