@@ -403,8 +403,8 @@ public class SimpleSlotGroupManager : TaldevexBehaviour
         {
             mLastEditedSlot = slot;
 
-            bool flag = ship_controller.EquipToHull(group.EditInstanceController.Id, slotid, moduleid);
-            if (!flag)
+            bool equipped = ship_controller.EquipToHull(group.EditInstanceController.Id, slotid, moduleid);
+            if (!equipped)
             {
                 slot.RemoveItemFromSlot();
                 Destroy(it.gameObject);
