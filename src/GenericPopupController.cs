@@ -14,10 +14,10 @@ public class GenericPopupController : DialogController
     protected override void Awake()
     {
         // Passing true includes inactive buttons, so buttons hidden at Awake still report clicks.
-        UIButton[] componentsInChildren = base.GetComponentsInChildren<UIButton>(true);
-        for (int i = 0; i < componentsInChildren.Length; ++i)
+        UIButton[] buttons = base.GetComponentsInChildren<UIButton>(true);
+        for (int i = 0; i < buttons.Length; ++i)
         {
-            UIEventListener.Get(componentsInChildren[i].gameObject).onClick += OnButtonClick;
+            UIEventListener.Get(buttons[i].gameObject).onClick += OnButtonClick;
         }
     }
 
@@ -25,10 +25,10 @@ public class GenericPopupController : DialogController
     {
         // The same set of buttons is unsubscribed; buttons added after Awake were never
         // subscribed.
-        UIButton[] componentsInChildren = base.GetComponentsInChildren<UIButton>(true);
-        for (int i = 0; i < componentsInChildren.Length; ++i)
+        UIButton[] buttons = base.GetComponentsInChildren<UIButton>(true);
+        for (int i = 0; i < buttons.Length; ++i)
         {
-            UIEventListener.Get(componentsInChildren[i].gameObject).onClick -= OnButtonClick;
+            UIEventListener.Get(buttons[i].gameObject).onClick -= OnButtonClick;
         }
 
         base.OnTaldevexDestroy();
