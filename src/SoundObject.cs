@@ -334,8 +334,7 @@ public class SoundObject : Lib.Core.Components.TaldevexBehaviour
 	//*************************************
     public void OnPosChanged(Vector2 pos)
     {
-        Vector3 temp = MathUtils.ToVector3(pos);
-        Position = temp;
+        Position = MathUtils.ToVector3(pos);
     }
 
 	//distance from listener
