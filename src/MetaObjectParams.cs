@@ -88,8 +88,7 @@ public class FxPlacementParams {
 	}
 
 	public static FxPlacementParams Create() {
-		FxPlacementParams res = new FxPlacementParams();
-		return res;
+		return new FxPlacementParams();
 	}
 }
 
