@@ -361,15 +361,15 @@ namespace Game {
         int ApplyMultiplier(int value, string res) {
             if (res != "Time") {
                 string path = GetFullMultiplierPath(res);
-                string m = string.Empty;
-                if (global::Game.Data.ObjectContext.mRoot.TryGetValue(path, out m)) {
-                    float value2 = 0;
-                    if (float.TryParse(m, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2)) {
-                        if (value2 < 1.0f) {
-                            var k = (int)UnityEngine.Mathf.CeilToInt(value2 * value);
+                string multiplierText = string.Empty;
+                if (global::Game.Data.ObjectContext.mRoot.TryGetValue(path, out multiplierText)) {
+                    float multiplier = 0;
+                    if (float.TryParse(multiplierText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out multiplier)) {
+                        if (multiplier < 1.0f) {
+                            var k = (int)UnityEngine.Mathf.CeilToInt(multiplier * value);
                             return k;
-                        } else if (value2 > 1.0f) {
-                            var k = (int)UnityEngine.Mathf.FloorToInt(value2 * value);
+                        } else if (multiplier > 1.0f) {
+                            var k = (int)UnityEngine.Mathf.FloorToInt(multiplier * value);
                             return k;
                         } else {
                             return value;
