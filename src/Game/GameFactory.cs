@@ -366,11 +366,9 @@ namespace Game {
                     float multiplier = 0;
                     if (float.TryParse(multiplierText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out multiplier)) {
                         if (multiplier < 1.0f) {
-                            var k = (int)UnityEngine.Mathf.CeilToInt(multiplier * value);
-                            return k;
+                            return UnityEngine.Mathf.CeilToInt(multiplier * value);
                         } else if (multiplier > 1.0f) {
-                            var k = (int)UnityEngine.Mathf.FloorToInt(multiplier * value);
-                            return k;
+                            return UnityEngine.Mathf.FloorToInt(multiplier * value);
                         } else {
                             return value;
                         }
