@@ -2340,7 +2340,7 @@ namespace Game
                         break;
                     case TAG_DEPENDENCY:
                         newObject = new DependencyObjectContext(name);
-                        newObject["cur"] = (int)0;
+                        newObject["cur"] = 0;
                         newObject["cb"] = 0;
                         break;
                     case TAG_CONSUMABLE:
@@ -3264,7 +3264,7 @@ namespace Game
                                     // Each stat is overwritten with its starting value plus the
                                     // bonus, so running this twice does not double it. A display
                                     // line is added only for non-zero bonuses that have text.
-                                    objectContext[destinationKey] = (float)(startingValue+boostValue);
+                                    objectContext[destinationKey] = startingValue+boostValue;
                                     if(boostValue != 0f && !string.IsNullOrEmpty(displayText)) {
                                         if (passiveBoostContext == null) {
                                             passiveBoostContext = objectContext.Get("passiveBoostStats", () => new ContextStaticStringList("passiveBoostStats", string.Empty, 0));
@@ -3274,7 +3274,7 @@ namespace Game
                                 };
                                 Action<string, string, int> addIntPassiveBoost = delegate (string sourceKey, string destinationKey, int startingValue) {
                                     int boostValue = componentContext.GetValueOrElse(sourceKey, 0);
-                                    objectContext[destinationKey] = (int)(startingValue + boostValue);
+                                    objectContext[destinationKey] = startingValue + boostValue;
                                 };
                                 Action<string, string, string> addStringPassiveBoost = delegate (string sourceKey, string destinationKey, string displayText) {
                                     string boostValue = componentContext.GetValueOrElse(sourceKey, string.Empty);
