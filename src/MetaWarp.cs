@@ -77,7 +77,7 @@ public class MetaWarp
 	{
 		return GetWarpType(fleetController.PlayerId,
 			fleetController.FleetId.ToString(),
-			(string) fleetController.CurrentContext.GetValueOrElse("abilityCompType", "none"),
+			fleetController.CurrentContext.GetValueOrElse("abilityCompType", "none"),
 			fleetController.AllianceId,
 			warpIn,
 			metaWarpType,					
