@@ -35,7 +35,7 @@ public class CombatStarsGroup : TaldevexBehaviour
 	public void HandleStarState(uint id, bool isAlienBase, bool delayed = false)
 	{
 		id -= 1u;
-		if ((ulong)id >= (ulong)((long)this.mStarStatus.Length))
+		if (id >= this.mStarStatus.Length)
 		{
 			CombatStarsGroup.log.Error("star id", new object[]
 			{
