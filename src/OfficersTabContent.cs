@@ -83,7 +83,7 @@ internal class OfficersTabContent : TabContent
             bool isLeader = false;
 
             // Ranks other than leader or officer match neither branch and get no row.
-            if ((int)member.Rank == (int)AllianceRankController.DefaultLevels.LEADER)
+            if (member.Rank == AllianceRankController.DefaultLevels.LEADER)
             {
                 table = LeaderTable;
                 isLeader = true;
