@@ -787,9 +787,9 @@ namespace Game
                     if(queueAgent.IsQueueUnlocked("build") && queueAgent.CanBuildModules()) {
                         defensiveTarget = queueAgent.GetFirstModuleWithTag("Outpost", true, true);
                         if(defensiveTarget != null && defensiveTarget != lastUpgradedModule) {
-                            Module module2 = GetModuleWithController(defensiveTarget);
-                            if(module2 != null) {
-                                queueAgent.SetCTA("build", module2);
+                            Module module = GetModuleWithController(defensiveTarget);
+                            if(module != null) {
+                                queueAgent.SetCTA("build", module);
                                 defensiveTarget.QueueRecommendation = "build";
                                 ctaDestinations.Add(defensiveTarget);
                             }
@@ -809,72 +809,72 @@ namespace Game
                     queueTargets.Add(moduleController);
                 }
             }
-            ModuleController labControllerWithTechType = queueAgent.GetLabControllerWithTechType("NAL", false);
-            ModuleController labControllerWithTechType2 = queueAgent.GetLabControllerWithTechType("TAL", false);
-            ModuleController labControllerWithTechType3 = queueAgent.GetLabControllerWithTechType("WEL", false);
+            ModuleController nalLab = queueAgent.GetLabControllerWithTechType("NAL", false);
+            ModuleController talLab = queueAgent.GetLabControllerWithTechType("TAL", false);
+            ModuleController welLab = queueAgent.GetLabControllerWithTechType("WEL", false);
             if(queueAgent.IsQueueEmpty("research_NAL")) {
                 CloseProcessCTAForQueue("research_NAL");
                 // lastUpgradedModule is passed so a lab already hinted for upgrade does not also
                 // get a research hint.
-                if(queueAgent.EnableCTA && labControllerWithTechType != null && AssignResearchQueue("research_NAL", labControllerWithTechType, lastUpgradedModule)) {
-                    ctaDestinations.Add(labControllerWithTechType);
+                if(queueAgent.EnableCTA && nalLab != null && AssignResearchQueue("research_NAL", nalLab, lastUpgradedModule)) {
+                    ctaDestinations.Add(nalLab);
                 }
             }
-            else if(labControllerWithTechType != null) {
-                queueTargets.Add(labControllerWithTechType);
-                labControllerWithTechType.QueueRecommendation = "research_NAL";
+            else if(nalLab != null) {
+                queueTargets.Add(nalLab);
+                nalLab.QueueRecommendation = "research_NAL";
             }
             if(queueAgent.IsQueueEmpty("research_TAL")) {
                 CloseProcessCTAForQueue("research_TAL");
-                if(queueAgent.EnableCTA && labControllerWithTechType2 != null && AssignResearchQueue("research_TAL", labControllerWithTechType2, lastUpgradedModule)) {
-                    ctaDestinations.Add(labControllerWithTechType2);
+                if(queueAgent.EnableCTA && talLab != null && AssignResearchQueue("research_TAL", talLab, lastUpgradedModule)) {
+                    ctaDestinations.Add(talLab);
                 }
             }
-            else if(labControllerWithTechType2 != null) {
-                queueTargets.Add(labControllerWithTechType2);
-                labControllerWithTechType2.QueueRecommendation = "research_TAL";
+            else if(talLab != null) {
+                queueTargets.Add(talLab);
+                talLab.QueueRecommendation = "research_TAL";
             }
             if(queueAgent.IsQueueEmpty("research_WEL")) {
                 CloseProcessCTAForQueue("research_WEL");
-                if(queueAgent.EnableCTA && labControllerWithTechType3 != null && AssignResearchQueue("research_WEL", labControllerWithTechType3, lastUpgradedModule)) {
-                    ctaDestinations.Add(labControllerWithTechType3);
+                if(queueAgent.EnableCTA && welLab != null && AssignResearchQueue("research_WEL", welLab, lastUpgradedModule)) {
+                    ctaDestinations.Add(welLab);
                 }
             }
-            else if(labControllerWithTechType3 != null) {
-                queueTargets.Add(labControllerWithTechType3);
-                labControllerWithTechType3.QueueRecommendation = "research_WEL";
+            else if(welLab != null) {
+                queueTargets.Add(welLab);
+                welLab.QueueRecommendation = "research_WEL";
             }
             if(!queueAgent.IsQueueEmpty("shipconstruction")) {
-                ModuleController moduleWithTag = queueAgent.GetFirstModuleWithTag("ShipFactory", false, false);
-                if(moduleWithTag != null) {
-                    queueTargets.Add(moduleWithTag);
-                    moduleWithTag.QueueRecommendation = "shipconstruction";
+                ModuleController shipFactory = queueAgent.GetFirstModuleWithTag("ShipFactory", false, false);
+                if(shipFactory != null) {
+                    queueTargets.Add(shipFactory);
+                    shipFactory.QueueRecommendation = "shipconstruction";
                 }
             }
             else {
                 CloseProcessCTAForQueue("shipconstruction");
             }
-            ModuleController moduleWithTag2 = queueAgent.GetFirstModuleWithTag("Workshop", false, false);
-            if(moduleWithTag2 != null) {
+            ModuleController workshop = queueAgent.GetFirstModuleWithTag("Workshop", false, false);
+            if(workshop != null) {
                 if(!queueAgent.IsQueueEmpty("craft")) {
-                    queueTargets.Add(moduleWithTag2);
-                    moduleWithTag2.QueueRecommendation = "craft";
+                    queueTargets.Add(workshop);
+                    workshop.QueueRecommendation = "craft";
                 } else if(queueAgent.EnableCTA) {
                     CloseProcessCTAForQueue("craft");
                     // The craft hint is only considered when the queue is empty and hints are
                     // enabled; a running craft queue is shown as a process hint instead.
-                    if(IsCraftingPatternAvailable(moduleWithTag2)) {
-                        ctaDestinations.Add(moduleWithTag2);
-                        queueAgent.SetCTA("craft", GetModuleWithController(moduleWithTag2));
-                        moduleWithTag2.QueueRecommendation = "craft";
+                    if(IsCraftingPatternAvailable(workshop)) {
+                        ctaDestinations.Add(workshop);
+                        queueAgent.SetCTA("craft", GetModuleWithController(workshop));
+                        workshop.QueueRecommendation = "craft";
                     }
                 }
             }
             if(!queueAgent.IsQueueEmpty("repair")) {
-                ModuleController moduleWithTag3 = queueAgent.GetFirstModuleWithTag("RepairYard", false, false);
-                if(moduleWithTag3 != null) {
-                    queueTargets.Add(moduleWithTag3);
-                    moduleWithTag3.QueueRecommendation = "repair";
+                ModuleController repairYard = queueAgent.GetFirstModuleWithTag("RepairYard", false, false);
+                if(repairYard != null) {
+                    queueTargets.Add(repairYard);
+                    repairYard.QueueRecommendation = "repair";
                 }
             }
             else {
@@ -893,19 +893,19 @@ namespace Game
             if(queueAgent.EnableCTA) {
                 // Idle hints are shown only on powered modules without an active tutorial
                 // breadcrumb, using the key each module was last assigned.
-                foreach(ModuleController current7 in ctaDestinations) {
-                    Module module3 = GetModuleWithController(current7);
-                    if(module3 != null && !module3.IsTutorialBreadcrumbIconActive && module3.IsPowered) {
-                        LoadCTABreadcrumb(module3, current7.QueueRecommendation);
+                foreach(ModuleController destination in ctaDestinations) {
+                    Module module = GetModuleWithController(destination);
+                    if(module != null && !module.IsTutorialBreadcrumbIconActive && module.IsPowered) {
+                        LoadCTABreadcrumb(module, destination.QueueRecommendation);
                     }
                 }
             }
-            foreach(ModuleController current8 in queueTargets) {
-                Module module4 = GetModuleWithController(current8);
+            foreach(ModuleController target in queueTargets) {
+                Module module = GetModuleWithController(target);
                 // Process hints also skip damaged, repairing or moving modules and any queue whose
                 // icon dialog already exists, so a rerun does not stack duplicates.
-                if(module4 != null && !module4.IsTutorialBreadcrumbIconActive && module4.IsPowered && !queueAgent.IsDamagedOrRepairing(current8) && !module4.IsMoving && !Singleton<UIManager>.Inst.DialogPackageWithTagExists("QueueCTAIcon" + current8.QueueRecommendation)) {
-                    LoadProcCTABreadcrumb(module4, current8.QueueRecommendation);
+                if(module != null && !module.IsTutorialBreadcrumbIconActive && module.IsPowered && !queueAgent.IsDamagedOrRepairing(target) && !module.IsMoving && !Singleton<UIManager>.Inst.DialogPackageWithTagExists("QueueCTAIcon" + target.QueueRecommendation)) {
+                    LoadProcCTABreadcrumb(module, target.QueueRecommendation);
                 }
             }
         }
