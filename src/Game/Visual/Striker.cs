@@ -238,11 +238,11 @@ namespace Game.Visual
                                 triggerSound("squadronlaunch", Position, new SoundInitParams.SoundObjectCallback(OnLunchSoundPlayed));
                                 mSoundState = true;
                             }
-                            string slotName2 = mController.SlotName();
-                            Vector3 weaponSlotPosition2 = mOwner.GetWeaponSlotPosition(slotName2);
+                            string launchSlotName = mController.SlotName();
+                            Vector3 launchSlotPosition = mOwner.GetWeaponSlotPosition(launchSlotName);
                             // Members are reset to the launch slot and fully lit every frame of
                             // the launch animation.
-                            gang.InitPositions(weaponSlotPosition2);
+                            gang.InitPositions(launchSlotPosition);
                             SetGangMemberIntensityFromIndex(0, 1f);
                             break;
                         case game.combat.comms.ComponentState.FireStatus.MOVING_TO_TARGET:
@@ -271,16 +271,16 @@ namespace Game.Visual
                             simulationType = FxGang.SimulationType.StopAtTarget;
                             targetType = FxGang.TargetType.Parent;
                             actionType = FxGang.ActionType.Idle;
-                            string slotName3 = mController.SlotName();
-                            Vector3 weaponSlotPosition3 = mOwner.GetWeaponSlotPosition(slotName3);
+                            string landingSlotName = mController.SlotName();
+                            Vector3 landingSlotPosition = mOwner.GetWeaponSlotPosition(landingSlotName);
                             // Debug marker for the landing slot.
                             if ((global::Game.Entity.Combat.Ship.sShipDebugging || Module.sModuleDebugging))
                             {
-                                Gfx.Inst.GetRenderAction("Game").Debug.AddSphere(weaponSlotPosition3, 50, 8, Color32Utils.Pink);
+                                Gfx.Inst.GetRenderAction("Game").Debug.AddSphere(landingSlotPosition, 50, 8, Color32Utils.Pink);
                             }
-                            fxObjectInternalId.PosX = weaponSlotPosition3.x;
-                            fxObjectInternalId.PosY = weaponSlotPosition3.y;
-                            fxObjectInternalId.PosZ = weaponSlotPosition3.z;
+                            fxObjectInternalId.PosX = landingSlotPosition.x;
+                            fxObjectInternalId.PosY = landingSlotPosition.y;
+                            fxObjectInternalId.PosZ = landingSlotPosition.z;
                             UpdateMembersOnHealthChange(gang);
                             // Fighters are hidden without explosions when their carrier escaped or
                             // died.
