@@ -456,9 +456,9 @@ namespace Lib.Engine.Components.GUI
 			// recalculate forces a redo after the rect or prefab has changed.
 			if (mItemDimensions == Vector2.zero || recalculate)
 			{
-				UIWidget component = m_TableItemPrefab.GetComponent<UIWidget>();
-				int num = component.width;
-				int num2 = component.height;
+				UIWidget prefabWidget = m_TableItemPrefab.GetComponent<UIWidget>();
+				int itemWidth = prefabWidget.width;
+				int itemHeight = prefabWidget.height;
 				if (m_WidthRect != null)
 				{
 					if (StretchScaleMode == ScaleMode.StretchAndFit)
@@ -468,18 +468,18 @@ namespace Lib.Engine.Components.GUI
 							// StretchAndFit divides the rect evenly across the columns and then
 							// takes half the padding per gap. Example: width 600, 3 columns and
 							// padding 20 give 200 - 20 = 180.
-							num = RectWidth / m_Columns;
+							itemWidth = RectWidth / m_Columns;
 							if (m_Columns > 1)
 							{
-								num -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
+								itemWidth -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
 							}
 						}
 						else if (m_Direction == Direction.Horizontal)
 						{
-							num2 = RectHeight / m_Columns;
+							itemHeight = RectHeight / m_Columns;
 							if (m_Columns > 1)
 							{
-								num2 -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
+								itemHeight -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
 							}
 						}
 					}
@@ -489,20 +489,20 @@ namespace Lib.Engine.Components.GUI
 						{
 							// StretchAndAdjust first picks as many columns as fit, with a minimum
 							// of 1, and then stretches them the same way.
-							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectWidth / ((float)num + m_Padding.x)), 1);
-							num = RectWidth / m_Columns;
+							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectWidth / ((float)itemWidth + m_Padding.x)), 1);
+							itemWidth = RectWidth / m_Columns;
 							if (m_Columns > 1)
 							{
-								num -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
+								itemWidth -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
 							}
 						}
 						else if (m_Direction == Direction.Horizontal)
 						{
-							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectHeight / ((float)num2 + m_Padding.y)), 1);
-							num2 = RectHeight / m_Columns;
+							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectHeight / ((float)itemHeight + m_Padding.y)), 1);
+							itemHeight = RectHeight / m_Columns;
 							if (m_Columns > 1)
 							{
-								num2 -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
+								itemHeight -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
 							}
 						}
 					}
@@ -510,40 +510,40 @@ namespace Lib.Engine.Components.GUI
 					{
 						if (m_DynamicPadding)
 						{
-							m_Columns = Mathf.FloorToInt(RectWidth / num);
+							m_Columns = Mathf.FloorToInt(RectWidth / itemWidth);
 							// Dynamic padding spreads the leftover width over the gaps between
 							// columns. The divisor is Max(columns - 1, 1) so a single column does
 							// not divide by zero.
-							m_Padding.x = (RectWidth - num * m_Columns) / Mathf.Max(m_Columns - 1, 1);
+							m_Padding.x = (RectWidth - itemWidth * m_Columns) / Mathf.Max(m_Columns - 1, 1);
 							if (m_Columns == 1)
 							{
-								num = RectWidth;
+								itemWidth = RectWidth;
 							}
 						}
 						else
 						{
-							m_Columns = Mathf.FloorToInt((float)RectWidth / ((float)num + m_Padding.x));
+							m_Columns = Mathf.FloorToInt((float)RectWidth / ((float)itemWidth + m_Padding.x));
 						}
 					}
 					else if (m_Direction == Direction.Horizontal)
 					{
 						if (m_DynamicPadding)
 						{
-							m_Columns = Mathf.FloorToInt(RectHeight / num2);
-							m_Padding.y = (RectHeight - num2 * m_Columns) / Mathf.Max(m_Columns - 1, 1);
+							m_Columns = Mathf.FloorToInt(RectHeight / itemHeight);
+							m_Padding.y = (RectHeight - itemHeight * m_Columns) / Mathf.Max(m_Columns - 1, 1);
 							if (m_Columns == 1)
 							{
-								num2 = RectHeight;
+								itemHeight = RectHeight;
 							}
 						}
 						else
 						{
-							m_Columns = Mathf.FloorToInt((float)RectHeight / ((float)num2 + m_Padding.y));
+							m_Columns = Mathf.FloorToInt((float)RectHeight / ((float)itemHeight + m_Padding.y));
 						}
 					}
 				}
-				mItemDimensions.x = num;
-				mItemDimensions.y = num2;
+				mItemDimensions.x = itemWidth;
+				mItemDimensions.y = itemHeight;
 				// Overflow depends on the column count, so it is recomputed whenever the columns
 				// change.
 				mObjectOverflow = m_Columns * m_RowOverflow;
@@ -553,18 +553,18 @@ namespace Lib.Engine.Components.GUI
 					{
 						if (!(mVisualItems[i].Visual == null))
 						{
-							UIWidget component2 = mVisualItems[i].Visual.GetComponent<UIWidget>();
-							if (component2 != null)
+							UIWidget widget = mVisualItems[i].Visual.GetComponent<UIWidget>();
+							if (widget != null)
 							{
 								if (m_Direction == Direction.Vertical)
 								{
-									component2.width = (int)mItemDimensions.x;
+									widget.width = (int)mItemDimensions.x;
 								}
 								else if (m_Direction == Direction.Horizontal)
 								{
-									component2.height = (int)mItemDimensions.y;
+									widget.height = (int)mItemDimensions.y;
 								}
-								component2.ResizeCollider();
+								widget.ResizeCollider();
 							}
 						}
 					}
@@ -573,18 +573,18 @@ namespace Lib.Engine.Components.GUI
 				{
 					foreach (DynamicTaldevexTableItem item in mPoolStack)
 					{
-						UIWidget component3 = item.GetComponent<UIWidget>();
-						if (component3 != null)
+						UIWidget widget = item.GetComponent<UIWidget>();
+						if (widget != null)
 						{
 							if (m_Direction == Direction.Vertical)
 							{
-								component3.width = (int)mItemDimensions.x;
+								widget.width = (int)mItemDimensions.x;
 							}
 							else if (m_Direction == Direction.Horizontal)
 							{
-								component3.height = (int)mItemDimensions.y;
+								widget.height = (int)mItemDimensions.y;
 							}
-							component3.ResizeCollider();
+							widget.ResizeCollider();
 						}
 					}
 				}
@@ -672,29 +672,29 @@ namespace Lib.Engine.Components.GUI
 			}
 			// A new visual is made only when the pool is empty. Popped visuals keep the size set
 			// on them by GetItemDimensions.
-			GameObject gameObject = NGUITools.AddChild(base.gameObject, m_TableItemPrefab);
-			DynamicTaldevexTableItem component = gameObject.GetComponent<DynamicTaldevexTableItem>();
-			component.Table = this;
-			Lib.Core.Utils.DebugUtils.Assert(component != null, "DynamicTaldevexTables must be populated by DynamicTaldevexTableItems");
+			GameObject itemObject = NGUITools.AddChild(base.gameObject, m_TableItemPrefab);
+			DynamicTaldevexTableItem item = itemObject.GetComponent<DynamicTaldevexTableItem>();
+			item.Table = this;
+			Lib.Core.Utils.DebugUtils.Assert(item != null, "DynamicTaldevexTables must be populated by DynamicTaldevexTableItems");
 			GetItemDimensions();
-			UIWidget component2 = gameObject.GetComponent<UIWidget>();
-			if (component2 != null)
+			UIWidget widget = itemObject.GetComponent<UIWidget>();
+			if (widget != null)
 			{
 				if (m_Direction == Direction.Vertical)
 				{
-					component2.width = (int)mItemDimensions.x;
+					widget.width = (int)mItemDimensions.x;
 				}
 				else if (m_Direction == Direction.Horizontal)
 				{
-					component2.height = (int)mItemDimensions.y;
+					widget.height = (int)mItemDimensions.y;
 				}
 				// Items sit above the background hit widget so they receive clicks before the drag
 				// collider does.
-				NGUITools.AdjustDepth(component2.gameObject, mBackgroundHitWidget.depth + 1);
+				NGUITools.AdjustDepth(widget.gameObject, mBackgroundHitWidget.depth + 1);
 			}
 			// The visual stays hidden until ShowItem has set its data and position.
-			gameObject.SetActive(false);
-			return component;
+			itemObject.SetActive(false);
+			return item;
 		}
 
 		private void ReturnAllVisualsToPool()
