@@ -790,79 +790,79 @@ namespace Lib.Engine.Components.GUI
 			{
 				return;
 			}
-			float num = m_Panel.transform.localPosition.y;
-			float num2 = 0f - m_Panel.transform.localPosition.x;
+			float scrollY = m_Panel.transform.localPosition.y;
+			float scrollX = 0f - m_Panel.transform.localPosition.x;
 			GetItemDimensions();
-			Vector3 zero = Vector3.zero;
-			zero.y = mItemDimensions.y + m_Padding.y;
-			zero.x = mItemDimensions.x + m_Padding.x;
-			int num3;
-			int num4;
+			Vector3 positionBreakdown = Vector3.zero;
+			positionBreakdown.y = mItemDimensions.y + m_Padding.y;
+			positionBreakdown.x = mItemDimensions.x + m_Padding.x;
+			int start;
+			int end;
 			if (m_Direction == Direction.Vertical)
 			{
 				// The panel's local y grows as the content scrolls down, so dividing it by the row
 				// pitch gives the first visible row, and multiplying by m_Columns gives that row's
 				// first item index.
-				num3 = Mathf.FloorToInt(num / zero.y);
-				num3 *= m_Columns;
-				num4 = num3 + mNumY * mNumX - 1;
+				start = Mathf.FloorToInt(scrollY / positionBreakdown.y);
+				start *= m_Columns;
+				end = start + mNumY * mNumX - 1;
 			}
 			else
 			{
-				num3 = Mathf.FloorToInt(num2 / zero.x);
-				num3 *= m_Columns;
-				num4 = num3 + mNumY * mNumX - 1;
+				start = Mathf.FloorToInt(scrollX / positionBreakdown.x);
+				start *= m_Columns;
+				end = start + mNumY * mNumX - 1;
 			}
 			// Widen the window by mObjectOverflow (columns × m_RowOverflow) on each side so rows
 			// just off-screen already exist while scrolling. Example: 3 columns and overflow 2 add
 			// 6 items at each end, clamped to 0 and Count - 1.
-			num3 = Mathf.Max(num3 - mObjectOverflow, 0);
-			num4 = Mathf.Min(num4 + mObjectOverflow, mDataView.Count - 1);
+			start = Mathf.Max(start - mObjectOverflow, 0);
+			end = Mathf.Min(end + mObjectOverflow, mDataView.Count - 1);
 			// Skip the rebuild when the window is unchanged, since Update calls this every frame.
-			if (num3 == mPrevStart && num4 == mPrevEnd)
+			if (start == mPrevStart && end == mPrevEnd)
 			{
 				return;
 			}
-			mPrevStart = num3;
-			mPrevEnd = num4;
-			while (mVisualItems.Count > 0 && mVisualItems[0].DataIndex < num3)
+			mPrevStart = start;
+			mPrevEnd = end;
+			while (mVisualItems.Count > 0 && mVisualItems[0].DataIndex < start)
 			{
 				DynamicTaldevexTableItem visual = mVisualItems[0].Visual;
 				mVisualItems.RemoveAt(0);
 				ReturnVisualToPool(visual);
 			}
-			while (mVisualItems.Count > 0 && mVisualItems[mVisualItems.Count - 1].DataIndex > num4)
+			while (mVisualItems.Count > 0 && mVisualItems[mVisualItems.Count - 1].DataIndex > end)
 			{
-				DynamicTaldevexTableItem visual2 = mVisualItems[mVisualItems.Count - 1].Visual;
+				DynamicTaldevexTableItem visual = mVisualItems[mVisualItems.Count - 1].Visual;
 				mVisualItems.RemoveAt(mVisualItems.Count - 1);
-				ReturnVisualToPool(visual2);
+				ReturnVisualToPool(visual);
 			}
-			int num5 = 0;
+			int frontCount = 0;
 			// Items missing before the first kept visual. When nothing is kept, the whole window
 			// [start, end] is counted here and the tail count stays 0, so no index is shown twice.
-			num5 = ((mVisualItems.Count != 0) ? (mVisualItems[0].DataIndex - num3) : (num4 - num3 + 1));
-			int num6 = 0;
+			frontCount = ((mVisualItems.Count != 0) ? (mVisualItems[0].DataIndex - start) : (end - start + 1));
+			int backCount = 0;
 			// Items missing after the last kept visual. Example: window 4..15 with visuals 6..12
 			// kept gives 2 at the front and 3 at the back.
-			num6 = ((mVisualItems.Count != 0) ? (num4 - mVisualItems[mVisualItems.Count - 1].DataIndex) : 0);
-			for (int i = num3; i < num3 + num5; i++)
+			backCount = ((mVisualItems.Count != 0) ? (end - mVisualItems[mVisualItems.Count - 1].DataIndex) : 0);
+			for (int i = start; i < start + frontCount; i++)
 			{
 				Vector2 rowPos = new Vector2(i / m_Columns, i % m_Columns);
-				VisualItem visualItem = ShowItem(i, rowPos, zero);
+				VisualItem visualItem = ShowItem(i, rowPos, positionBreakdown);
 				if (visualItem.IsValid())
 				{
 					// Inserting at i - start keeps the list sorted, because the front items are
 					// added in ascending order ahead of the kept run.
-					mVisualItems.Insert(i - num3, visualItem);
+					mVisualItems.Insert(i - start, visualItem);
 				}
 			}
-			for (int j = num4 - num6 + 1; j < num4 + 1; j++)
+			for (int j = end - backCount + 1; j < end + 1; j++)
 			{
-				Vector2 rowPos2 = new Vector2(j / m_Columns, j % m_Columns);
-				VisualItem visualItem2 = ShowItem(j, rowPos2, zero);
-				if (visualItem2.IsValid())
+				Vector2 rowPos = new Vector2(j / m_Columns, j % m_Columns);
+				VisualItem visualItem = ShowItem(j, rowPos, positionBreakdown);
+				if (visualItem.IsValid())
 				{
-					mVisualItems.Add(visualItem2);
+					mVisualItems.Add(visualItem);
 				}
 			}
 			if (mDataView != null)
