@@ -1126,22 +1126,22 @@ namespace Lib.Engine.Components.GUI
 		/// </summary>
 		private static float CalculateAlignmentPosition(Alignment align, float panelSize, float itemSize)
 		{
-			float num = 0f;
+			float offset = 0f;
 			switch (align)
 			{
 			default:
-				num -= panelSize / 2f;
-				num += itemSize / 2f;
+				offset -= panelSize / 2f;
+				offset += itemSize / 2f;
 				break;
 			case Alignment.LEFT:
-				num -= itemSize;
+				offset -= itemSize;
 				break;
 			case Alignment.RIGHT:
-				num -= panelSize;
-				num += itemSize;
+				offset -= panelSize;
+				offset += itemSize;
 				break;
 			}
-			return num;
+			return offset;
 		}
 
 		public void JumpToItem(int itemNumber, Alignment align = Alignment.CENTRE)
@@ -1154,30 +1154,30 @@ namespace Lib.Engine.Components.GUI
 				mStartingAlignment = align;
 				return;
 			}
-			Vector3 vector = Vector3.zero;
+			Vector3 scrollOffset = Vector3.zero;
 			if (m_Direction == Direction.Vertical)
 			{
 				if (mBackgroundHitWidget.height > mPanelDimensions.y)
 				{
 					itemNumber = Mathf.Clamp(itemNumber, 0, mDataView.Count - 1);
-					int num = itemNumber / m_Columns;
-					Vector3 zero = Vector3.zero;
-					zero.y = mItemDimensions.y + m_Padding.y;
-					zero.x = mItemDimensions.x + m_Padding.x;
-					vector.y = Mathf.Floor(zero.y * (float)num);
-					vector.y += CalculateAlignmentPosition(align, mPanelDimensions.y, mItemDimensions.y);
+					int row = itemNumber / m_Columns;
+					Vector3 positionBreakdown = Vector3.zero;
+					positionBreakdown.y = mItemDimensions.y + m_Padding.y;
+					positionBreakdown.x = mItemDimensions.x + m_Padding.x;
+					scrollOffset.y = Mathf.Floor(positionBreakdown.y * (float)row);
+					scrollOffset.y += CalculateAlignmentPosition(align, mPanelDimensions.y, mItemDimensions.y);
 				}
 			}
 			else if (m_Direction == Direction.Horizontal && mBackgroundHitWidget.width > mPanelDimensions.x)
 			{
 				itemNumber = Mathf.Clamp(itemNumber, 0, mDataView.Count - 1);
-				int num2 = itemNumber / m_Columns;
-				Vector3 zero2 = Vector3.zero;
-				zero2.y = mItemDimensions.y + m_Padding.y;
-				zero2.x = mItemDimensions.x + m_Padding.x;
-				vector.x = Mathf.Floor(zero2.x * (float)num2);
-				vector.x += CalculateAlignmentPosition(align, mPanelDimensions.x, mItemDimensions.x);
-				vector.x = 0f - vector.x;
+				int column = itemNumber / m_Columns;
+				Vector3 positionBreakdown = Vector3.zero;
+				positionBreakdown.y = mItemDimensions.y + m_Padding.y;
+				positionBreakdown.x = mItemDimensions.x + m_Padding.x;
+				scrollOffset.x = Mathf.Floor(positionBreakdown.x * (float)column);
+				scrollOffset.x += CalculateAlignmentPosition(align, mPanelDimensions.x, mItemDimensions.x);
+				scrollOffset.x = 0f - scrollOffset.x;
 			}
 			if (m_Direction == Direction.Vertical && mScrollView.verticalScrollBar != null)
 			{
@@ -1189,7 +1189,7 @@ namespace Lib.Engine.Components.GUI
 			{
 				mScrollView.horizontalScrollBar.value = 0f;
 			}
-			mScrollView.MoveRelative(vector);
+			mScrollView.MoveRelative(scrollOffset);
 			mScrollView.currentMomentum = Vector3.zero;
 			if (m_Direction == Direction.Vertical && mScrollView.verticalScrollBar != null)
 			{
