@@ -619,11 +619,11 @@ namespace Lib.Engine.Components.GUI
 				lastCount = 0;
 				return;
 			}
-			Vector2 vector = mPanelDimensions;
+			Vector2 oldPanelDimensions = mPanelDimensions;
 			mPanelDimensions = m_Panel.GetViewSize();
 			// Skip the relayout when neither the panel size nor the item count has changed. Clear
 			// and RemoveItem lead here through Reposition.
-			if (mPanelDimensions.x == vector.x && mPanelDimensions.y == vector.y && lastCount == mDataView.Count)
+			if (mPanelDimensions.x == oldPanelDimensions.x && mPanelDimensions.y == oldPanelDimensions.y && lastCount == mDataView.Count)
 			{
 				return;
 			}
@@ -641,25 +641,25 @@ namespace Lib.Engine.Components.GUI
 				mNumX = m_Columns;
 				mNumY = Mathf.CeilToInt(mPanelDimensions.y / (mItemDimensions.y + m_Padding.y));
 			}
-			int val = m_Columns;
+			int itemsAcross = m_Columns;
 			// Rows needed for all items, rounded up. Example: 10 items in 3 columns gives 4 rows,
 			// so the content height is 4 × (item height + padding).
-			int val2 = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
+			int itemsDown = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
 			if (m_Direction == Direction.Horizontal)
 			{
-				val = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
-				val2 = m_Columns;
+				itemsAcross = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
+				itemsDown = m_Columns;
 			}
 			UIWidget uIWidget = mBackgroundHitWidget;
 			int width;
 			// The root widget and the hit widget take the full content size, so the scroll view
 			// can scroll over items that have no visual.
-			int width2 = (width = (int)((float)val * (mItemDimensions.x + m_Padding.x)));
+			int width2 = (width = (int)((float)itemsAcross * (mItemDimensions.x + m_Padding.x)));
 			RootWidget.width = width;
 			uIWidget.width = width2;
 			UIWidget uIWidget2 = mBackgroundHitWidget;
 			int height;
-			int height2 = (height = (int)((float)val2 * (mItemDimensions.y + m_Padding.y)));
+			int height2 = (height = (int)((float)itemsDown * (mItemDimensions.y + m_Padding.y)));
 			RootWidget.height = height;
 			uIWidget2.height = height2;
 		}
@@ -987,9 +987,9 @@ namespace Lib.Engine.Components.GUI
 		{
 			for (int i = 0; i < mVisualItems.Count; i++)
 			{
-				VisualItem value = mVisualItems[i];
-				value.Data = mDataView.GetItem(value.DataIndex);
-				value.Visual.SetData(value.DataIndex, value.Data);
+				VisualItem visualItem = mVisualItems[i];
+				visualItem.Data = mDataView.GetItem(visualItem.DataIndex);
+				visualItem.Visual.SetData(visualItem.DataIndex, visualItem.Data);
 			}
 		}
 
