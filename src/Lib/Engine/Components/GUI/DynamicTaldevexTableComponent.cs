@@ -650,18 +650,14 @@ namespace Lib.Engine.Components.GUI
 				itemsAcross = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
 				itemsDown = m_Columns;
 			}
-			UIWidget uIWidget = mBackgroundHitWidget;
-			int width;
 			// The root widget and the hit widget take the full content size, so the scroll view
 			// can scroll over items that have no visual.
-			int width2 = (width = (int)((float)itemsAcross * (mItemDimensions.x + m_Padding.x)));
+			int width = (int)((float)itemsAcross * (mItemDimensions.x + m_Padding.x));
 			RootWidget.width = width;
-			uIWidget.width = width2;
-			UIWidget uIWidget2 = mBackgroundHitWidget;
-			int height;
-			int height2 = (height = (int)((float)itemsDown * (mItemDimensions.y + m_Padding.y)));
+			mBackgroundHitWidget.width = width;
+			int height = (int)((float)itemsDown * (mItemDimensions.y + m_Padding.y));
 			RootWidget.height = height;
-			uIWidget2.height = height2;
+			mBackgroundHitWidget.height = height;
 		}
 
 		protected virtual DynamicTaldevexTableItem CreateVisualItemFromPool(int pos)
