@@ -304,9 +304,9 @@ namespace Lib.Engine.Components.GUI
 				// assigned. Setting Data links the view to this table.
 				Data = new ArrayTaldevexTableDataView();
 			}
-			foreach (object @object in objects)
+			foreach (object item in objects)
 			{
-				mDataView.AddItem(@object);
+				mDataView.AddItem(item);
 			}
 			UpdateNoItemAlert();
 			if (refreshVisibleArea)
@@ -322,9 +322,9 @@ namespace Lib.Engine.Components.GUI
 				Init();
 				Data = new ArrayTaldevexTableDataView();
 			}
-			foreach (T @object in objects)
+			foreach (T item in objects)
 			{
-				mDataView.AddItem(transform(@object));
+				mDataView.AddItem(transform(item));
 			}
 			UpdateNoItemAlert();
 			if (refreshVisibleArea)
