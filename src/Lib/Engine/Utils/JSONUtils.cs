@@ -19,8 +19,8 @@ namespace Lib.Engine.Utils
 		public static T DeserialiseStr<T>( string jsonStr )
 		{
 			try {
-				using( var foo = new System.IO.MemoryStream( Encoding.UTF8.GetBytes( jsonStr ) ) ) {
-					using( var sr = new NewStreamReader( foo ) ) {
+				using( var stream = new System.IO.MemoryStream( Encoding.UTF8.GetBytes( jsonStr ) ) ) {
+					using( var sr = new NewStreamReader( stream ) ) {
 						using( var reader = new NewJsonTextReader( sr ) ) {
 							var serializer = new JsonSerializer();
 							return serializer.Deserialize<T>( reader );
@@ -39,8 +39,8 @@ namespace Lib.Engine.Utils
 		public static T Deserialise<T>( byte[] jsonBytes, string errorMsg )
 		{
 			try {
-				using( var foo = new System.IO.MemoryStream( jsonBytes ) ) {
-					using( var sr = new NewStreamReader( foo ) ) {
+				using( var stream = new System.IO.MemoryStream( jsonBytes ) ) {
+					using( var sr = new NewStreamReader( stream ) ) {
 						using( var reader = new NewJsonTextReader( sr ) ) {
 							var serializer = new JsonSerializer();
 							return serializer.Deserialize<T>( reader );
@@ -52,8 +52,8 @@ namespace Lib.Engine.Utils
 				// Re-reading the bytes as text only serves the log. Its own failure is caught, so
 				// the exception rethrown is still the parse error.
 				try{
-					using (System.IO.MemoryStream foo = new System.IO.MemoryStream(jsonBytes)){
-						using (System.IO.TextReader reader = new System.IO.StreamReader(foo)){
+					using (System.IO.MemoryStream stream = new System.IO.MemoryStream(jsonBytes)){
+						using (System.IO.TextReader reader = new System.IO.StreamReader(stream)){
 							log.Error("Failed parsing json string: ", reader.ReadToEnd(), "\n\nCallstack: \n", System.Environment.StackTrace);
 						}
 					}
@@ -67,8 +67,8 @@ namespace Lib.Engine.Utils
 
 		public static string Serialize(object data, bool prettyPrint = false)
 		{
-			using (System.IO.MemoryStream foo = new System.IO.MemoryStream()){
-				using (System.IO.TextWriter writer = new System.IO.StreamWriter(foo)){
+			using (System.IO.MemoryStream stream = new System.IO.MemoryStream()){
+				using (System.IO.TextWriter writer = new System.IO.StreamWriter(stream)){
 					using (JsonTextWriter textWriter = new JsonTextWriter(writer)){
 						if (prettyPrint){
 							textWriter.Formatting = Formatting.Indented;
@@ -78,8 +78,8 @@ namespace Lib.Engine.Utils
 						// Flushing before rewinding is required: without it buffered JSON never
 						// reaches the MemoryStream and the read returns partial or empty text.
 						textWriter.Flush();
-						foo.Position = 0;
-						using (System.IO.TextReader reader = new System.IO.StreamReader(foo)){
+						stream.Position = 0;
+						using (System.IO.TextReader reader = new System.IO.StreamReader(stream)){
 							return reader.ReadToEnd();
 						}
 					}
