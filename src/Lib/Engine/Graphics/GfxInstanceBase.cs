@@ -128,10 +128,10 @@ namespace Lib.Engine.Graphics
 			DebugUtils.Assert(exactAllocate || numVerts / 4 == numTris / 2, "ReallocateData invalid");
 			// Reallocates when the arrays are too small or much too large. Shrinking skips
 			// alignment so it does not grow again.
-			bool flag = this.mNumVerticies > numVerts + this.MaxVertexMemoryCountOverallocation;
-			if (this.mNumVerticies < numVerts || flag)
+			bool shrink = this.mNumVerticies > numVerts + this.MaxVertexMemoryCountOverallocation;
+			if (this.mNumVerticies < numVerts || shrink)
 			{
-				if (this.VertexMemoryCountAlignment > 0 && !flag)
+				if (this.VertexMemoryCountAlignment > 0 && !shrink)
 				{
 					numVerts = MathUtils.AlignTo(numVerts, this.VertexMemoryCountAlignment);
 				}
