@@ -222,13 +222,13 @@ namespace Lib.Engine.Graphics.Fx
         {
             if(numQuads > 0)
             {
-                int numDataElements = numQuads * 2;
-                int numDataElements2 = numQuads * 4;
+                int numTris = numQuads * 2;
+                int numVerts = numQuads * 4;
                 int numIndices = numQuads * 6;
-                instance.ReallocateData(numDataElements, numDataElements2, 0, false);
-                Array.Copy(mInternalVertices, instance.mVertices,numDataElements2);
-                Array.Copy(mInternalData0, instance.mUvs, numDataElements2);
-                Array.Copy(mInternalData1, instance.mTangents, numDataElements2);
+                instance.ReallocateData(numTris, numVerts, 0, false);
+                Array.Copy(mInternalVertices, instance.mVertices,numVerts);
+                Array.Copy(mInternalData0, instance.mUvs, numVerts);
+                Array.Copy(mInternalData1, instance.mTangents, numVerts);
                 Array.Copy(mInternalIndicies, instance.mIndicies, numIndices);
             }
             instance.UpdateMeshData(numQuads * 6, numQuads * 4, null, forceClearMesh);
