@@ -407,15 +407,15 @@ namespace Lib.Engine.ClientSettings
 			if (type == typeof(bool))
 			{
 				int number;
-				bool flag;
+				bool boolean;
 				if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
 				{
 					value = number != 0;
 					return true;
 				}
-				if (bool.TryParse(text, out flag))
+				if (bool.TryParse(text, out boolean))
 				{
-					value = flag;
+					value = boolean;
 					return true;
 				}
 				return false;
