@@ -74,7 +74,7 @@ namespace Lib.Engine.Graphics.Debug {
             mLineMaterial.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
             mLineMaterial.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             mLineMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
-            mLineMaterial.SetInt("_ZWrite", (int)0);
+            mLineMaterial.SetInt("_ZWrite", 0);
             mLineMaterial.SetInt("_ZTest", (int)UnityEngine.Rendering.CompareFunction.Always);
 
             mGUIStyleDebug = new GUIStyle();
