@@ -471,7 +471,7 @@ namespace Lib.Engine.Components.GUI
 							itemWidth = RectWidth / m_Columns;
 							if (m_Columns > 1)
 							{
-								itemWidth -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
+								itemWidth -= (int)(m_Padding.x / 2f * (m_Columns - 1));
 							}
 						}
 						else if (m_Direction == Direction.Horizontal)
@@ -479,7 +479,7 @@ namespace Lib.Engine.Components.GUI
 							itemHeight = RectHeight / m_Columns;
 							if (m_Columns > 1)
 							{
-								itemHeight -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
+								itemHeight -= (int)(m_Padding.y / 2f * (m_Columns - 1));
 							}
 						}
 					}
@@ -489,20 +489,20 @@ namespace Lib.Engine.Components.GUI
 						{
 							// StretchAndAdjust first picks as many columns as fit, with a minimum
 							// of 1, and then stretches them the same way.
-							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectWidth / ((float)itemWidth + m_Padding.x)), 1);
+							m_Columns = Mathf.Max(Mathf.FloorToInt(RectWidth / (itemWidth + m_Padding.x)), 1);
 							itemWidth = RectWidth / m_Columns;
 							if (m_Columns > 1)
 							{
-								itemWidth -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
+								itemWidth -= (int)(m_Padding.x / 2f * (m_Columns - 1));
 							}
 						}
 						else if (m_Direction == Direction.Horizontal)
 						{
-							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectHeight / ((float)itemHeight + m_Padding.y)), 1);
+							m_Columns = Mathf.Max(Mathf.FloorToInt(RectHeight / (itemHeight + m_Padding.y)), 1);
 							itemHeight = RectHeight / m_Columns;
 							if (m_Columns > 1)
 							{
-								itemHeight -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
+								itemHeight -= (int)(m_Padding.y / 2f * (m_Columns - 1));
 							}
 						}
 					}
@@ -522,7 +522,7 @@ namespace Lib.Engine.Components.GUI
 						}
 						else
 						{
-							m_Columns = Mathf.FloorToInt((float)RectWidth / ((float)itemWidth + m_Padding.x));
+							m_Columns = Mathf.FloorToInt(RectWidth / (itemWidth + m_Padding.x));
 						}
 					}
 					else if (m_Direction == Direction.Horizontal)
@@ -538,7 +538,7 @@ namespace Lib.Engine.Components.GUI
 						}
 						else
 						{
-							m_Columns = Mathf.FloorToInt((float)RectHeight / ((float)itemHeight + m_Padding.y));
+							m_Columns = Mathf.FloorToInt(RectHeight / (itemHeight + m_Padding.y));
 						}
 					}
 				}
@@ -644,18 +644,18 @@ namespace Lib.Engine.Components.GUI
 			int itemsAcross = m_Columns;
 			// Rows needed for all items, rounded up. Example: 10 items in 3 columns gives 4 rows,
 			// so the content height is 4 × (item height + padding).
-			int itemsDown = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
+			int itemsDown = Mathf.CeilToInt((float)mDataView.Count / m_Columns);
 			if (m_Direction == Direction.Horizontal)
 			{
-				itemsAcross = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
+				itemsAcross = Mathf.CeilToInt((float)mDataView.Count / m_Columns);
 				itemsDown = m_Columns;
 			}
 			// The root widget and the hit widget take the full content size, so the scroll view
 			// can scroll over items that have no visual.
-			int width = (int)((float)itemsAcross * (mItemDimensions.x + m_Padding.x));
+			int width = (int)(itemsAcross * (mItemDimensions.x + m_Padding.x));
 			RootWidget.width = width;
 			mBackgroundHitWidget.width = width;
-			int height = (int)((float)itemsDown * (mItemDimensions.y + m_Padding.y));
+			int height = (int)(itemsDown * (mItemDimensions.y + m_Padding.y));
 			RootWidget.height = height;
 			mBackgroundHitWidget.height = height;
 		}
@@ -1160,7 +1160,7 @@ namespace Lib.Engine.Components.GUI
 					Vector3 positionBreakdown = Vector3.zero;
 					positionBreakdown.y = mItemDimensions.y + m_Padding.y;
 					positionBreakdown.x = mItemDimensions.x + m_Padding.x;
-					scrollOffset.y = Mathf.Floor(positionBreakdown.y * (float)row);
+					scrollOffset.y = Mathf.Floor(positionBreakdown.y * row);
 					scrollOffset.y += CalculateAlignmentPosition(align, mPanelDimensions.y, mItemDimensions.y);
 				}
 			}
@@ -1171,7 +1171,7 @@ namespace Lib.Engine.Components.GUI
 				Vector3 positionBreakdown = Vector3.zero;
 				positionBreakdown.y = mItemDimensions.y + m_Padding.y;
 				positionBreakdown.x = mItemDimensions.x + m_Padding.x;
-				scrollOffset.x = Mathf.Floor(positionBreakdown.x * (float)column);
+				scrollOffset.x = Mathf.Floor(positionBreakdown.x * column);
 				scrollOffset.x += CalculateAlignmentPosition(align, mPanelDimensions.x, mItemDimensions.x);
 				scrollOffset.x = 0f - scrollOffset.x;
 			}
