@@ -351,7 +351,7 @@ namespace Lib.Engine.Graphics.Display
             if (mAnimator != null)
             {
                 // Progress 1 gives NumFrames, which SetFrame wraps back to frame 0.
-                int frame = (int)Mathf.RoundToInt(mAnimator.NumFrames * progress);
+                int frame = Mathf.RoundToInt(mAnimator.NumFrames * progress);
                 SetFrame(frame);
             }
         }
