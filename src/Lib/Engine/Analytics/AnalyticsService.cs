@@ -231,12 +231,10 @@ namespace Lib.Engine.Analytics
                 {
                         get
                         {
-                                Dictionary< string, object > result;
                                 Dictionary< string, object > versionsDictionary = new Dictionary< string, object >();
                                 versionsDictionary.Add( "client_version", Config.Inst.CLIENT_VERSION );
 
-                                result = versionsDictionary;
-                                return result;
+                                return versionsDictionary;
                         }
 		}
 		
