@@ -260,7 +260,7 @@ namespace Lib.Engine.Comms
 			// socket is tried instead of disposing.
 			if( mWaitingForInitialPing )
 			{
-				if( runningTime > 5000L )
+				if( runningTime > ConnectionConfig.PING_TIMEOUT )
 				{	
 					log.Warn( ConnectionType, " Initial Ping Timed Out. Elapsed: ", runningTime );
 
@@ -271,7 +271,7 @@ namespace Lib.Engine.Comms
             {
 				// Past 6000 ms with no data the link is flagged unstable, while the ping
 				// escalation below carries on.
-				if( runningTime > 6000L )
+				if( runningTime > ConnectionConfig.UNSTABLE_NETWORK_TIMEOUT )
                 {
 					NetworkStable = false;
 				}
@@ -280,7 +280,7 @@ namespace Lib.Engine.Comms
 				{
 					// At 5000 ms an investigate ping is sent once. mWarningMessageLogged stays set
 					// until data arrives, so it is not re-sent every frame.
-					if( runningTime > 5000L )
+					if( runningTime > ConnectionConfig.RESPONSE_TIMEOUT_WARNING )
 					{	
 						mWarningMessageLogged = true;
 
@@ -295,7 +295,7 @@ namespace Lib.Engine.Comms
 					// The investigate ping gets a further 5000 ms from the moment it was sent. For
 					// example, sent at 5100 ms, the link is disposed once more than 10100 ms have
 					// passed.
-					long failureTimeout = ( mElapsedTimeWhenInvestigatePingSent + 5000L );
+					long failureTimeout = ( mElapsedTimeWhenInvestigatePingSent + ConnectionConfig.PING_TIMEOUT );
 					if( runningTime > failureTimeout )
                     {
 						log.Warn( ConnectionType, " Investigate Ping sent with no response. Elapsed: ", runningTime );
@@ -353,7 +353,7 @@ namespace Lib.Engine.Comms
 
 		private void OnPingTimedOut() 
 		{	
-			log.Warn( ConnectionType, " Ping timed out. More than ", 5000L, " millis have elapsed" );
+			log.Warn( ConnectionType, " Ping timed out. More than ", ConnectionConfig.PING_TIMEOUT, " millis have elapsed" );
 
 			Dispose();
 		}
@@ -367,7 +367,7 @@ namespace Lib.Engine.Comms
 				return;
 			}
 
-			log.Warn( ConnectionType, " Initial Gateway Ping has timed out. Timeout: ", 5000L, " millis ", mConnection.SocketIdentifier );            
+			log.Warn( ConnectionType, " Initial Gateway Ping has timed out. Timeout: ", ConnectionConfig.PING_TIMEOUT, " millis ", mConnection.SocketIdentifier );            
 
 			DisposeConnection();
 			TryNextConnection();
