@@ -182,7 +182,7 @@ namespace Lib.Engine.Graphics
 			// The bone arrays only ever grow, and at most 30 bones are expected.
 			if (this.UseBoneWeights && (this.mBones == null || this.mBones.Length < numBones))
 			{
-				DebugUtils.Assert(numBones <= 30, "Number of bones greater than max number of bones");
+				DebugUtils.Assert(numBones <= MaxNumBones, "Number of bones greater than max number of bones");
 				this.mBones = new Transform[numBones];
 				this.mBindPoses = new Matrix4x4[numBones];
 			}
