@@ -297,7 +297,7 @@ namespace Lib.Engine.Graphics.Fx
 
             // At memory level 1 or lower the descriptor cache is cleared and reload handlers are
             // detached, so each effect prefab loads again on next use.
-            bool isLowMemory            = (int)Singleton<GfxQualitySettings>.Inst.MemoryLevel <= 1;
+            bool isLowMemory            = (int)Singleton<GfxQualitySettings>.Inst.MemoryLevel <= (int)GfxQualitySettings.Level.Low;
             if(isLowMemory)
             {
                 foreach(RealtimeParameters<FxParams> descrParams in mObjectsDescrDictionary.Values)

@@ -520,7 +520,7 @@ namespace Lib.Engine.Graphics.Fx
                             bool spawnAnyway = (ep.FxObjectData.Flags & FxObjectEventFxObjectParams.Flag.TargetFollow) != 0;
 
                             // On low FxObjects quality only target-following children are spawned.
-                            if (false == spawnAnyway && (int)Gfx.Inst.QualitySettings.FxObjects <= 2)
+                            if (false == spawnAnyway && (int)Gfx.Inst.QualitySettings.FxObjects <= (int)GfxQualitySettings.Level.Medium)
                             {
                                 continue;
                             }
@@ -655,7 +655,7 @@ namespace Lib.Engine.Graphics.Fx
                 }
             }
 
-            if ((int)Gfx.Inst.QualitySettings.FxWorldEvents > 1 && mParams.WorldEvents != null && Intensity > 0.001f && false == sequencerTimeAdjusted)
+            if ((int)Gfx.Inst.QualitySettings.FxWorldEvents > (int)GfxQualitySettings.Level.Low && mParams.WorldEvents != null && Intensity > 0.001f && false == sequencerTimeAdjusted)
             {
 	            int eventsParamsCount = mParams.WorldEvents.Count;
 	            if (eventsParamsCount > 0)
