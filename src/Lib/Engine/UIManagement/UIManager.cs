@@ -367,7 +367,7 @@ namespace Lib.Engine.UIManagement
                 int result = queue.RestoreNextDialog();
                 // A return value of 2 from RestoreNextDialog is treated as a dialog restored in
                 // this queue. Any other value falls through to the normal open path below.
-                loadableDialogFound = result == 2;
+                loadableDialogFound = result == DialogQueue.QUEUESTATE_OPENNEXT;
 
                 if (!loadableDialogFound)
                 {
