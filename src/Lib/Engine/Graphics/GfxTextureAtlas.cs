@@ -139,14 +139,14 @@ namespace Lib.Engine.Graphics
 
                 for (var i = 0; i < mDescriptor.Frames.Length; i++)
                 {
-                    FrameParams params1 = mDescriptor.Frames[i];
+                    FrameParams frameParams = mDescriptor.Frames[i];
 
                     var info = new GfxTextureAtlasInfo();
-                    for (var j = 0; j < params1.FrameInfo.Length; j++)
+                    for (var j = 0; j < frameParams.FrameInfo.Length; j++)
                     {
-                        info.AddInfo(params1.FrameInfo[j]);
+                        info.AddInfo(frameParams.FrameInfo[j]);
                     }
-                    AddInfo(params1.Key, info);
+                    AddInfo(frameParams.Key, info);
                 }
             }
 
