@@ -240,10 +240,10 @@ namespace Lib.Engine.Graphics.Fx
         {
             // One load is requested per member, each carrying its own index, so every member gets
             // its own mesh instance.
-            string url2                     = "GameAssets/" + url + "/params.prefab";
+            string paramsUrl                = "GameAssets/" + url + "/params.prefab";
             for(int i = 0; i < Count; i++)
             {
-                Singleton<Entity.EntityManager>.Inst.LoadParams(url2, Call<Entity.Entity>.Make<string, int>(OnMeshLoaded, skin, i), string.Empty);
+                Singleton<Entity.EntityManager>.Inst.LoadParams(paramsUrl, Call<Entity.Entity>.Make<string, int>(OnMeshLoaded, skin, i), string.Empty);
             }
         }
 
