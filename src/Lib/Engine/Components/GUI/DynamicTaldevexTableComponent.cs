@@ -272,20 +272,20 @@ namespace Lib.Engine.Components.GUI
 		{
 			if (mBackgroundHitWidget == null)
 			{
-				GameObject gameObject = new GameObject("Table Hit Widget");
-				gameObject.transform.parent = base.transform;
-				gameObject.layer = LayerMask.NameToLayer("HUD");
-				gameObject.AddComponent<BoxCollider>();
-				mBackgroundHitWidget = gameObject.AddComponent<UIWidget>();
+				GameObject hitObject = new GameObject("Table Hit Widget");
+				hitObject.transform.parent = base.transform;
+				hitObject.layer = LayerMask.NameToLayer("HUD");
+				hitObject.AddComponent<BoxCollider>();
+				mBackgroundHitWidget = hitObject.AddComponent<UIWidget>();
 				mBackgroundHitWidget.pivot = UIWidget.Pivot.TopLeft;
 				mBackgroundHitWidget.autoResizeBoxCollider = true;
 				// The hit widget is drawn just above the root widget. UIDragScrollView lets drags
 				// on empty space scroll the panel.
 				NGUITools.AdjustDepth(mBackgroundHitWidget.gameObject, RootWidget.depth + 1);
-				gameObject.transform.localPosition = Vector3.zero;
-				gameObject.transform.localScale = Vector3.one;
-				gameObject.transform.localRotation = Quaternion.identity;
-				gameObject.AddComponent<UIDragScrollView>();
+				hitObject.transform.localPosition = Vector3.zero;
+				hitObject.transform.localScale = Vector3.one;
+				hitObject.transform.localRotation = Quaternion.identity;
+				hitObject.AddComponent<UIDragScrollView>();
 			}
 		}
 
