@@ -95,62 +95,62 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			// Both filters are applied again in GetHullContexts, so a hull that fails either one
 			// does not appear even if it is added later by HandleOnNewBlueprint.
 			int featureVersion = Singleton<RootView>.Inst.GetFeatureVersion("tech");
-			string text = Singleton<RootView>.Inst.PlatformComms.PlatformType.ToString();
-			Context context = Context.Root.Get("objects");
+			string platformType = Singleton<RootView>.Inst.PlatformComms.PlatformType.ToString();
+			Context objects = Context.Root.Get("objects");
 			StringBuilder stringBuilder = new StringBuilder("objects.");
 			// The "objects." prefix is kept and each hull's type name is appended after it;
 			// startIndex is where each append is reset, so all paths share one builder.
 			int startIndex = stringBuilder.Length;
-			string[] array = Singleton<RootView>.Inst.HullList();
-			foreach (string text2 in array)
+			string[] hullTypes = Singleton<RootView>.Inst.HullList();
+			foreach (string hullType in hullTypes)
 			{
-				Context value = context.Get(text2);
-				global::Game.Controllers.Base.BaseShipController.HULL_CATEGORIES hullCategory = global::Game.Controllers.Base.BaseShipController.GetHullCategory(value);
+				Context hullObject = objects.Get(hullType);
+				global::Game.Controllers.Base.BaseShipController.HULL_CATEGORIES hullCategory = global::Game.Controllers.Base.BaseShipController.GetHullCategory(hullObject);
 				if (hullCategory == global::Game.Controllers.Base.BaseShipController.HULL_CATEGORIES.EmptyHull)
 				{
 					continue;
 				}
-				Context context2 = Context.Root.Exists(Singleton<ResearchHelper>.Inst.GetResearchContext(text2)) as Context;
-				if (context2 != null)
+				Context researchContext = Context.Root.Exists(Singleton<ResearchHelper>.Inst.GetResearchContext(hullType)) as Context;
+				if (researchContext != null)
 				{
-					string valueOrElse = context2.GetValueOrElse("platforms", string.Empty);
+					string platforms = researchContext.GetValueOrElse("platforms", string.Empty);
 					// A platform list that omits the current platform hides the hull unless "cb"
 					// is 1, so a hull that is already unlocked always stays listed.
-					if (!string.IsNullOrEmpty(valueOrElse) && !valueOrElse.Contains(text) && value.GetValueOrElse("cb", 0) != 1)
+					if (!string.IsNullOrEmpty(platforms) && !platforms.Contains(platformType) && hullObject.GetValueOrElse("cb", 0) != 1)
 					{
 						continue;
 					}
-					int value2;
+					int techVersion;
 					// A hull whose research needs a newer tech version than this build reports is
 					// skipped.
-					if (context2.TryGetValue("techVersion", out value2) && featureVersion < value2)
+					if (researchContext.TryGetValue("techVersion", out techVersion) && featureVersion < techVersion)
 					{
 						continue;
 					}
 				}
-				string valueOrElse2 = value.GetValueOrElse("race", string.Empty);
-				int valueOrElse3 = value.GetValueOrElse("max", 0);
+				string race = hullObject.GetValueOrElse("race", string.Empty);
+				int max = hullObject.GetValueOrElse("max", 0);
 				// Only Rebel hulls with a nonzero "max" and no Unobtainium dependency are kept.
 				// mHullContext drives the display, and mRebelHullContext excludes hulls that
 				// depend on a blueprint.
-				if (valueOrElse3 != 0 && valueOrElse2 == "Rebel" && !RequiresUnobtainium(value))
+				if (max != 0 && race == "Rebel" && !RequiresUnobtainium(hullObject))
 				{
-					if (IsNotUndiscoveredBlueprint(value))
+					if (IsNotUndiscoveredBlueprint(hullObject))
 					{
 						mHullContext.Add(new HullContext
 						{
-							ContextPath = stringBuilder.AppendAndReset(text2, startIndex),
-							TypeName = text2,
-							ObjectContext = value
+							ContextPath = stringBuilder.AppendAndReset(hullType, startIndex),
+							TypeName = hullType,
+							ObjectContext = hullObject
 						});
 					}
-					if (!IsBlueprintItem(value))
+					if (!IsBlueprintItem(hullObject))
 					{
 						mRebelHullContext.Add(new HullContext
 						{
-							ContextPath = stringBuilder.AppendAndReset(text2, startIndex),
-							TypeName = text2,
-							ObjectContext = value
+							ContextPath = stringBuilder.AppendAndReset(hullType, startIndex),
+							TypeName = hullType,
+							ObjectContext = hullObject
 						});
 					}
 				}
@@ -169,66 +169,66 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			// Timed sales are left out while a script trigger is running.
 			if (Singleton<RootView>.Inst.BaseControl != null && Singleton<RootView>.Inst.BaseControl.ScriptTriggerSystem != null && !Singleton<RootView>.Inst.BaseControl.ScriptTriggerSystem.IsTriggerRunning)
 			{
-				List<TimedSaleController> list2 = Singleton<RootView>.Inst.BaseControl.FindAllObjectsOfAsList<TimedSaleController>(null);
+				List<TimedSaleController> timedSales = Singleton<RootView>.Inst.BaseControl.FindAllObjectsOfAsList<TimedSaleController>(null);
 				// Sales are sorted by ascending "timer.rem", so the one closest to ending comes
 				// first; a missing timer counts as 0.
-				list2.Sort(delegate(TimedSaleController p1, TimedSaleController p2)
+				timedSales.Sort(delegate(TimedSaleController p1, TimedSaleController p2)
 				{
-					float valueOrElse = p1.CurrentContext.GetValueOrElse("timer.rem", 0f);
-					float valueOrElse2 = p2.CurrentContext.GetValueOrElse("timer.rem", 0f);
-					return valueOrElse.CompareTo(valueOrElse2);
+					float timeLeft1 = p1.CurrentContext.GetValueOrElse("timer.rem", 0f);
+					float timeLeft2 = p2.CurrentContext.GetValueOrElse("timer.rem", 0f);
+					return timeLeft1.CompareTo(timeLeft2);
 				});
-				foreach (TimedSaleController item in list2)
+				foreach (TimedSaleController item in timedSales)
 				{
 					list.Add(new HullSelectorItem(item.FullContextStr, item, mSaleItemPrefab));
 				}
 			}
-			List<string> list3 = new List<string>();
-			List<string> list4 = new List<string>();
+			List<string> categories = new List<string>();
+			List<string> orderedCategories = new List<string>();
 			foreach (HullContext mHull in mHullContext)
 			{
-				string value;
-				if (!mHull.ObjectContext.TryGetValue("hullCategory", out value) || list3.Contains(value))
+				string hullCategory;
+				if (!mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory) || categories.Contains(hullCategory))
 				{
 					continue;
 				}
-				string value2;
-				if (mHull.ObjectContext.TryGetValue("type", out value2))
+				string hullType;
+				if (mHull.ObjectContext.TryGetValue("type", out hullType))
 				{
-					Context context = Context.Root.Exists(StringUtil.EmptyStringBuilder.Append("objects.RES_").Append(value2).ToString()) as Context;
-					int value3;
-					int value4;
+					Context researchContext = Context.Root.Exists(StringUtil.EmptyStringBuilder.Append("objects.RES_").Append(hullType).ToString()) as Context;
+					int cur;
+					int cb;
 					// A category is counted only if at least one of its hulls is not both
 					// unresearched ("cur" < 1) and locked ("cb" < 1).
-					if (context != null && context.TryGetValue("cur", out value3) && value3 < 1 && context.TryGetValue("cb", out value4) && value4 < 1)
+					if (researchContext != null && researchContext.TryGetValue("cur", out cur) && cur < 1 && researchContext.TryGetValue("cb", out cb) && cb < 1)
 					{
 						continue;
 					}
 				}
-				list3.Add(value);
+				categories.Add(hullCategory);
 			}
-			// Iterating mCategories, not list3, means cards follow the order set in the inspector,
+			// Iterating mCategories, not categories, means cards follow the order set in the inspector,
 			// and categories absent from mCategories are dropped.
 			for (int i = 0; i < mCategories.Length; i++)
 			{
-				if (list3.Contains(mCategories[i].ToString()))
+				if (categories.Contains(mCategories[i].ToString()))
 				{
-					list4.Add(mCategories[i].ToString());
+					orderedCategories.Add(mCategories[i].ToString());
 				}
 			}
 			// With no sales, the plain string path is used and the categories are shown even when
 			// standalone.
 			if (list.Count == 0)
 			{
-				InitialiseCardsFromStrings(list4);
+				InitialiseCardsFromStrings(orderedCategories);
 				return;
 			}
 			// A standalone selector with sales shows only the sale cards.
 			if (!mIsStandalone)
 			{
-				foreach (string item2 in list4)
+				foreach (string category in orderedCategories)
 				{
-					list.Add(new HullSelectorItem(item2));
+					list.Add(new HullSelectorItem(category));
 				}
 			}
 			InitialiseCardsFromStringsAndControllers(list);
@@ -325,12 +325,12 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			}
 			List<HullContext> hullContexts = GetHullContexts(category);
 			int count = hullContexts.Count;
-			string[] array = new string[count];
+			string[] contextPaths = new string[count];
 			for (int i = 0; i < count; i++)
 			{
-				array[i] = hullContexts[i].ContextPath;
+				contextPaths[i] = hullContexts[i].ContextPath;
 			}
-			InitialiseCardsFromStrings(array);
+			InitialiseCardsFromStrings(contextPaths);
 		}
 
 		/// <summary>
@@ -343,38 +343,38 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			List<HullContext> list = new List<HullContext>();
 			foreach (HullContext mHull in mHullContext)
 			{
-				string value;
-				bool flag = true;
-				if (mHull.ObjectContext.TryGetValue("hullCategory", out value))
+				string hullCategory;
+				bool notInserted = true;
+				if (mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory))
 				{
-					if (!noCategory && value != category)
+					if (!noCategory && hullCategory != category)
 					{
 						continue;
 					}
 					for (int i = 0; i < list.Count; i++)
 					{
-						int value2;
-						int value3;
-						if (list[i].ObjectContext.TryGetValue("sortOrder", out value3) && mHull.ObjectContext.TryGetValue("sortOrder", out value2) && value2 < value3)
+						int sortOrder;
+						int listedSortOrder;
+						if (list[i].ObjectContext.TryGetValue("sortOrder", out listedSortOrder) && mHull.ObjectContext.TryGetValue("sortOrder", out sortOrder) && sortOrder < listedSortOrder)
 						{
 							list.Insert(i, mHull);
-							flag = false;
+							notInserted = false;
 							break;
 						}
 					}
-					string value4;
-					if (flag && mHull.ObjectContext.TryGetValue("type", out value4))
+					string hullType;
+					if (notInserted && mHull.ObjectContext.TryGetValue("type", out hullType))
 					{
 						// Uses Get, not Exists, so the context is used without a null check.
-						Context context = Context.Root.Get(StringUtil.EmptyStringBuilder.Append("objects.RES_").Append(value4).ToString());
-						string text = Singleton<RootView>.Inst.PlatformComms.PlatformType.ToString();
-						string value5;
-						if (context.TryGetValue("platforms", out value5) && !string.IsNullOrEmpty(value5) && !value5.Contains(text) && mHull.ObjectContext.GetValueOrElse("cb", 0) != 1)
+						Context researchContext = Context.Root.Get(StringUtil.EmptyStringBuilder.Append("objects.RES_").Append(hullType).ToString());
+						string platformType = Singleton<RootView>.Inst.PlatformComms.PlatformType.ToString();
+						string platforms;
+						if (researchContext.TryGetValue("platforms", out platforms) && !string.IsNullOrEmpty(platforms) && !platforms.Contains(platformType) && mHull.ObjectContext.GetValueOrElse("cb", 0) != 1)
 						{
 							continue;
 						}
-						int value6;
-						if (context.TryGetValue("techVersion", out value6) && featureVersion < value6)
+						int techVersion;
+						if (researchContext.TryGetValue("techVersion", out techVersion) && featureVersion < techVersion)
 						{
 							continue;
 						}
@@ -461,28 +461,28 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 				string completedTypeName = context.GetValueOrElse("type", string.Empty);
 				if (!string.IsNullOrEmpty(completedTypeName))
 				{
-					int num = Array.IndexOf(Singleton<RootView>.Inst.HullList(), completedTypeName);
-					bool flag = num >= 0;
+					int hullIndex = Array.IndexOf(Singleton<RootView>.Inst.HullList(), completedTypeName);
+					bool inHullList = hullIndex >= 0;
 					// A hull completed after the list was built is added once, only if it is in
 					// the global hull list and not already present.
-					bool flag2 = mHullContext.Exists((HullContext h) => h.TypeName == completedTypeName);
-					if (flag && !flag2)
+					bool alreadyListed = mHullContext.Exists((HullContext h) => h.TypeName == completedTypeName);
+					if (inHullList && !alreadyListed)
 					{
-						string text = "objects." + completedTypeName;
-						Context context2 = Context.Root.Exists(text) as Context;
-						if (context2 != null)
+						string contextPath = "objects." + completedTypeName;
+						Context hullObject = Context.Root.Exists(contextPath) as Context;
+						if (hullObject != null)
 						{
 							mHullContext.Add(new HullContext
 							{
 								TypeName = completedTypeName,
-								ContextPath = text,
-								ObjectContext = context2
+								ContextPath = contextPath,
+								ObjectContext = hullObject
 							});
 						}
 					}
 					// The visible list is rebuilt only when the completed item is a hull in the
 					// open category.
-					if (context.TryGetValue("filter", out string value) && value == "Hull" && context.TryGetValue("hullCategory", out string value2) && value2 == mCurrentCategory)
+					if (context.TryGetValue("filter", out string filter) && filter == "Hull" && context.TryGetValue("hullCategory", out string hullCategory) && hullCategory == mCurrentCategory)
 					{
 						DestroyCardList();
 						mScrollView.ResetPosition();
@@ -494,15 +494,15 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 
 		private bool IsBlueprintItem(Context c)
 		{
-			string value;
-			if (c.TryGetValue("dependsOn", out value) && !string.IsNullOrEmpty(value))
+			string dependsOn;
+			if (c.TryGetValue("dependsOn", out dependsOn) && !string.IsNullOrEmpty(dependsOn))
 			{
-				string[] array = value.Split(',');
-				for (int i = 0; i < array.Length; i++)
+				string[] dependencies = dependsOn.Split(',');
+				for (int i = 0; i < dependencies.Length; i++)
 				{
-					Context context = Context.Root.Get(array[i]);
-					string value2;
-					if (context.TryGetValue("tag", out value2) && value2 == "Blueprint")
+					Context context = Context.Root.Get(dependencies[i]);
+					string tag;
+					if (context.TryGetValue("tag", out tag) && tag == "Blueprint")
 					{
 						return true;
 					}
@@ -519,31 +519,31 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 
 		private bool RequiresUnobtainium(Context c)
 		{
-			string value;
-			return c.TryGetValue("dependsOn", out value) && value.Contains("Unobtainium");
+			string dependsOn;
+			return c.TryGetValue("dependsOn", out dependsOn) && dependsOn.Contains("Unobtainium");
 		}
 
 		public int GetNumberUnlocked(string category)
 		{
-			int num = 0;
+			int unlocked = 0;
 			foreach (HullContext mHull in mHullContext)
 			{
-				string value;
-				int value2;
-				if (mHull.ObjectContext.TryGetValue("hullCategory", out value) && value == category && mHull.ObjectContext.TryGetValue("cb", out value2) && value2 == 1)
+				string hullCategory;
+				int cb;
+				if (mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory) && hullCategory == category && mHull.ObjectContext.TryGetValue("cb", out cb) && cb == 1)
 				{
-					num++;
+					unlocked++;
 				}
 			}
-			return num;
+			return unlocked;
 		}
 
 		public string GetFireArc(string category)
 		{
 			foreach (HullContext mHull in mHullContext)
 			{
-				string value;
-				if (!mHull.ObjectContext.TryGetValue("hullCategory", out value) || value != category)
+				string hullCategory;
+				if (!mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory) || hullCategory != category)
 				{
 					continue;
 				}
@@ -551,16 +551,16 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 				{
 					return "360";
 				}
-				string value2;
-				if (mHull.ObjectContext.TryGetValue("turretArc", out value2))
+				string turretArc;
+				if (mHull.ObjectContext.TryGetValue("turretArc", out turretArc))
 				{
 					// "90+90" is reported as "side"; every corvette is reported as "360" whatever
 					// its data says.
-					if (value2 == "90+90")
+					if (turretArc == "90+90")
 					{
 						return "side";
 					}
-					return value2;
+					return turretArc;
 				}
 			}
 			return null;
@@ -580,8 +580,8 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 
 		protected override GameObject GetScrollingCardPrefabFromContextStr(string contextStr)
 		{
-			string valueOrElse = Context.Root.Get(contextStr).GetValueOrElse("type.tag", string.Empty);
-			if (valueOrElse == "TimedSale")
+			string tag = Context.Root.Get(contextStr).GetValueOrElse("type.tag", string.Empty);
+			if (tag == "TimedSale")
 			{
 				return mSaleItemPrefab;
 			}
