@@ -71,22 +71,22 @@ namespace Game.UIControllers.Common.ContextComponents
 			{
 				return;
 			}
-			string text = context.Process(this.BindString);
-			if (string.IsNullOrEmpty(text))
+			string boundIds = context.Process(this.BindString);
+			if (string.IsNullOrEmpty(boundIds))
 			{
 				return;
 			}
 			StringBuilder stringBuilder = StringUtil.EmptyStringBuilder;
 			// Empty entries are dropped, so "a,,b" or a trailing comma yields two items, not blank
 			// lookups.
-			string[] array = text.Split(this.m_SplitCharacter.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-			for (int i = 0; i < array.Length; i++)
+			string[] ids = boundIds.Split(this.m_SplitCharacter.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < ids.Length; i++)
 			{
 				// With the default prefix, an id "x" becomes the path "/objects.x".
-				string text2 = stringBuilder.Empty().Append(this.m_Prefix).Append(array[i]).ToString();
-				Context context2 = Context.Root.Exists(text2) as Context;
+				string path = stringBuilder.Empty().Append(this.m_Prefix).Append(ids[i]).ToString();
+				Context itemContext = Context.Root.Exists(path) as Context;
 				string tag;
-				if (context2 != null && context2.TryGetValue("tag", out tag))
+				if (itemContext != null && itemContext.TryGetValue("tag", out tag))
 				{
 					GameObject gameObject;
 					if (tag == "Blueprint")
@@ -108,11 +108,11 @@ namespace Game.UIControllers.Common.ContextComponents
 						{
 							itemType = "researchItem";
 						}
-						component.Init(text2, itemType);
+						component.Init(path, itemType);
 					}
 					else
 					{
-						gameObject.SetContext(text2);
+						gameObject.SetContext(path);
 					}
 					// Position uses the count before the add, so the first child sits at y 0 and
 					// with a height of 40 the third sits at y -80; unresolved ids leave no gap.
@@ -123,7 +123,7 @@ namespace Game.UIControllers.Common.ContextComponents
 				{
 					ContextDependsOnSpawner.log.Error("Unable to find dependency: ", new object[]
 					{
-						text2
+						path
 					});
 				}
 			}

@@ -46,18 +46,18 @@ namespace Game.UIControllers.Common.ContextComponents
 			}
 			else
 			{
-				string valueOrElse = context.GetValueOrElse(this.m_TypeNameContextPath, string.Empty);
-				int valueOrElse2 = context.GetValueOrElse(this.m_CurPiecesContextPath, 0);
-				int valueOrElse3 = context.GetValueOrElse(this.m_TotalPiecesContextPath, 0);
+				string typeName = context.GetValueOrElse(this.m_TypeNameContextPath, string.Empty);
+				int curPieces = context.GetValueOrElse(this.m_CurPiecesContextPath, 0);
+				int totalPieces = context.GetValueOrElse(this.m_TotalPiecesContextPath, 0);
 				// Missing counts default to 0, so 0 >= 0 shows an item with no piece data as
 				// equipped.
-				if (valueOrElse2 >= valueOrElse3)
+				if (curPieces >= totalPieces)
 				{
-					this.m_FormationMap.Init(valueOrElse, "equipped", false);
+					this.m_FormationMap.Init(typeName, "equipped", false);
 				}
 				else
 				{
-					this.m_FormationMap.Init(valueOrElse, "blueprint", false);
+					this.m_FormationMap.Init(typeName, "blueprint", false);
 				}
 			}
 		}

@@ -16,38 +16,38 @@ namespace Game.UIControllers.Common.ContextComponents
 	{
 		public override string GetBindString()
 		{
-			string text = string.Empty;
+			string prefix = string.Empty;
 			if (!string.IsNullOrEmpty(this.m_PathToType))
 			{
 				// The optional type path becomes a prefix, e.g. "ship" gives
 				// "[ship.instance.curPieces][ship.pieces]".
-				text = this.m_PathToType + ".";
+				prefix = this.m_PathToType + ".";
 			}
-			return StringUtil.EmptyStringBuilder.Append('[').Append(text).Append("instance.curPieces][").Append(text).Append("pieces]").ToString();
+			return StringUtil.EmptyStringBuilder.Append('[').Append(prefix).Append("instance.curPieces][").Append(prefix).Append("pieces]").ToString();
 		}
 
 		protected override void UpdateValue(Context context)
 		{
 			if (this.m_UITextureComponent != null)
 			{
-				string text = string.Empty;
-				string text2;
-				string valueOrElse;
+				string prefix = string.Empty;
+				string tag;
+				string completedItemTag;
 				if (!string.IsNullOrEmpty(this.m_PathToType))
 				{
-					text = this.m_PathToType + ".";
-					text2 = context.GetValueOrElse(text + "tag", string.Empty);
-					valueOrElse = context.GetValueOrElse(text + "completedItem.tag", string.Empty);
+					prefix = this.m_PathToType + ".";
+					tag = context.GetValueOrElse(prefix + "tag", string.Empty);
+					completedItemTag = context.GetValueOrElse(prefix + "completedItem.tag", string.Empty);
 				}
 				else
 				{
-					text2 = context.GetValueOrElse("tag", string.Empty);
-					valueOrElse = context.GetValueOrElse("completedItem.tag", string.Empty);
+					tag = context.GetValueOrElse("tag", string.Empty);
+					completedItemTag = context.GetValueOrElse("completedItem.tag", string.Empty);
 				}
-				GameContextUtils.ContextImageInfo typeImageInfo = GameContextUtils.GetTypeImageInfo(context, text2, text, this.m_Flags);
+				GameContextUtils.ContextImageInfo typeImageInfo = GameContextUtils.GetTypeImageInfo(context, tag, prefix, this.m_Flags);
 				// A blueprint counts as a formation only when its completed item is tagged
 				// "Formation".
-				if (text2 == "Formation" || (text2 == "Blueprint" && valueOrElse == "Formation"))
+				if (tag == "Formation" || (tag == "Blueprint" && completedItemTag == "Formation"))
 				{
 					if (this.m_FormationComponent != null)
 					{

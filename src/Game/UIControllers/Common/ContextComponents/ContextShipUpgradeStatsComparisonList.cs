@@ -51,19 +51,19 @@ namespace Game.UIControllers.Common.ContextComponents
 
 		private ContextStatsList.StatData GetSlotCountStat(Context baseContext, Context finalContext, string slotContext)
 		{
-			int valueOrElse = baseContext.GetValueOrElse(slotContext, 0);
-			int valueOrElse2 = finalContext.GetValueOrElse(slotContext, 0);
+			int baseCount = baseContext.GetValueOrElse(slotContext, 0);
+			int finalCount = finalContext.GetValueOrElse(slotContext, 0);
 			ContextStatsList.StatData result = ContextStatsList.StatData.New();
 			// When only differences are shown, unchanged slot counts are left out of the list.
-			result.AddStat = (!this.m_OnlyShowDifference || valueOrElse != valueOrElse2);
+			result.AddStat = (!this.m_OnlyShowDifference || baseCount != finalCount);
 			if (result.AddStat)
 			{
 				// Positive means slots gained, e.g. 3 base and 5 final gives +2.
-				int arg = valueOrElse2 - valueOrElse;
+				int difference = finalCount - baseCount;
 				string text = StringUtil.EmptyStringBuilder.Append("[/s.stats_name_").Append(slotContext).Append(']').ToString();
 				text = Context.Root.Process(text);
 				Context scratch = Context.Scratch;
-				scratch["i0"] = arg;
+				scratch["i0"] = difference;
 				// The colour is chosen by the sign of i0, and the "+" is written only for gains.
 				text = StringUtil.EmptyStringBuilder.Append(text).Append(':').Append(scratch.Process("<font color = '[i0:s(#6ED24E'>+,#ffb659'>,#FF5959'>)][i0]</font>")).ToString();
 				result.Text = text;
@@ -74,13 +74,13 @@ namespace Game.UIControllers.Common.ContextComponents
 
 		private ContextStatsList.StatData GetTitleStat(Context baseContext, Context finalContext)
 		{
-			string arg = Context.Root.Process("[/s.contextbutton_upgrade]");
+			string upgradeLabel = Context.Root.Process("[/s.contextbutton_upgrade]");
 			Context scratch = Context.Scratch;
 			scratch["i0"] = baseContext.GetValueOrElse("markLevel", 0);
 			scratch["i1"] = finalContext.GetValueOrElse("markLevel", 0);
-			string arg2 = scratch.Process("[/s.dynamic_hull_upgrd_levels]");
+			string levels = scratch.Process("[/s.dynamic_hull_upgrd_levels]");
 			ContextStatsList.StatData result = ContextStatsList.StatData.New();
-			result.Text = StringUtil.EmptyStringBuilder.Append(arg).Append(':').Append(arg2).ToString();
+			result.Text = StringUtil.EmptyStringBuilder.Append(upgradeLabel).Append(':').Append(levels).ToString();
 			result.IconPath = "ui_icons_stat_upgrade_gold";
 			return result;
 		}
