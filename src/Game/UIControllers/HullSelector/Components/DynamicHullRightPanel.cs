@@ -111,10 +111,10 @@ namespace Game.UIControllers.HullSelector.Components
                 if (controller.IsInFleet && controller.CurrentContext != null)
                 {
                     // A missing or empty "Fleet.Id" leaves the ship where it is.
-                    string valueOrElse = controller.CurrentContext.GetValueOrElse("Fleet.Id", string.Empty);
-                    if (!string.IsNullOrEmpty(valueOrElse))
+                    string fleetId = controller.CurrentContext.GetValueOrElse("Fleet.Id", string.Empty);
+                    if (!string.IsNullOrEmpty(fleetId))
                     {
-                        BaseFleetController baseFleetController = Singleton<RootView>.Inst.BaseControl.FindObj<BaseFleetController>(valueOrElse);
+                        BaseFleetController baseFleetController = Singleton<RootView>.Inst.BaseControl.FindObj<BaseFleetController>(fleetId);
                         if (baseFleetController != null)
                         {
                             System.Collections.Generic.Dictionary<int, BaseShipController> fleetShips = baseFleetController.getFleetShips();
@@ -217,10 +217,10 @@ namespace Game.UIControllers.HullSelector.Components
                     Singleton<UIManager>.Inst.QueueDialog("Upgrade Ship", "GameAssets/UI/Prefabs/Desktop/FleetManager/ShipUpgradeDialog.prefab", Call<GameObject>.Make<BaseShipController>(new Delegate<GameObject, BaseShipController>(this.OnUpgradeShipPopupLoaded), controller), 40, 0);
                     return;
                 }
-                string valueOrElse = controller.CurrentContext.GetValueOrElse("type.upgradeInfo.recipeType.type", string.Empty);
-                if (!string.IsNullOrEmpty(valueOrElse))
+                string recipeType = controller.CurrentContext.GetValueOrElse("type.upgradeInfo.recipeType.type", string.Empty);
+                if (!string.IsNullOrEmpty(recipeType))
                 {
-                    Singleton<GameEventManager>.Inst.SpawnCraftingDialog(CraftingDialog.OPEN_TO_TAB.DONT_CARE, valueOrElse);
+                    Singleton<GameEventManager>.Inst.SpawnCraftingDialog(CraftingDialog.OPEN_TO_TAB.DONT_CARE, recipeType);
                 }
             }
         }
@@ -232,10 +232,10 @@ namespace Game.UIControllers.HullSelector.Components
             {
                 // Init is skipped when the consumable product is missing, so the dialog stays
                 // uninitialised.
-                string valueOrElse = controller.CurrentContext.GetValueOrElse("type.consumableContext.type.product", string.Empty);
-                if (!string.IsNullOrEmpty(valueOrElse))
+                string product = controller.CurrentContext.GetValueOrElse("type.consumableContext.type.product", string.Empty);
+                if (!string.IsNullOrEmpty(product))
                 {
-                    shipUpgradeDialog.Init(controller, valueOrElse);
+                    shipUpgradeDialog.Init(controller, product);
                 }
             }
         }
