@@ -65,7 +65,7 @@ namespace Game.UIControllers.Common.ContextComponents
 				Context scratch = Context.Scratch;
 				scratch["i0"] = difference;
 				// The colour is chosen by the sign of i0, and the "+" is written only for gains.
-				text = StringUtil.EmptyStringBuilder.Append(text).Append(':').Append(scratch.Process("<font color = '[i0:s(#6ED24E'>+,#ffb659'>,#FF5959'>)][i0]</font>")).ToString();
+				text = StringUtil.EmptyStringBuilder.Append(text).Append(':').Append(scratch.Process(SLOT_COMPARISON_CONTEXT)).ToString();
 				result.Text = text;
 				result.IconPath = this.ICON_FROM_SLOT_CONTEXT.GetValueOrElse(slotContext, string.Empty);
 			}
