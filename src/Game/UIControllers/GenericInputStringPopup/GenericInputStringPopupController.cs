@@ -96,7 +96,7 @@ namespace Game.UIControllers.GenericInputStringPopup
 
         public void OnCancel()
         {
-            this.HandleComplete("CANCEL");
+            this.HandleComplete(CANCEL_CODE);
         }
 
         private void HandleInputTextChanged()

@@ -159,7 +159,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 
 		private void InitialiseCategorySection()
 		{
-			mDialogKeyRef = "sfhullselec.cat";
+			mDialogKeyRef = CATEGORY_KEY;
 			mIsCategorySection = true;
 			if (mHeaderContextLabel != null)
 			{
@@ -313,7 +313,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 
 		private void InitialiseHullSection(string category)
 		{
-			mDialogKeyRef = "sfhullselec.hull";
+			mDialogKeyRef = HULL_KEY;
 			mIsCategorySection = false;
 			mCurrentCategory = category;
 			if (mHeaderContextLabel != null)
