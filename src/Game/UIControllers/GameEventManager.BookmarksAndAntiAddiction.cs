@@ -168,12 +168,12 @@ namespace Game.UIControllers
                 // The first step aligns the remaining time to whole repeat periods: 250000 ms left
                 // with 60000 ms repeats waits 10000 ms, then 60000 ms each time. An exact multiple
                 // waits a full period rather than zero.
-                long num = ((timeUntilKick % timeRepeatNotif) == 0L) ? timeRepeatNotif : (timeUntilKick % timeRepeatNotif);
+                long untilNextNotif = ((timeUntilKick % timeRepeatNotif) == 0L) ? timeRepeatNotif : (timeUntilKick % timeRepeatNotif);
                 Context context = Context.Root.Get("dialog.antiaddiction");
                 // Played time in seconds, for example (3600000 - 600000) / 1000 = 3000 s.
                 context["played"] = ((maxPlayTime - timeUntilKick) / 1000f);
                 Process process = new Process();
-                process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.RenewAntiAddictionNotification), timeUntilKick - num, timeRepeatNotif, maxPlayTime), ((float) num) / 1000f, 0f);
+                process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.RenewAntiAddictionNotification), timeUntilKick - untilNextNotif, timeRepeatNotif, maxPlayTime), ((float) untilNextNotif) / 1000f, 0f);
                 this.mAntiAddictionNotif = process;
                 Singleton<Scheduler>.Inst.Register(this.mAntiAddictionNotif);
                 this.TriggerAntiAddictionPupupAndNotif();
@@ -225,8 +225,8 @@ namespace Game.UIControllers
             }
             else
             {
-                CivilWar.WarPrizeTableDialogController controller2 = dialog.GetComponent<CivilWar.WarPrizeTableDialogController>();
-                controller2.Init(type, id);
+                CivilWar.WarPrizeTableDialogController tableController = dialog.GetComponent<CivilWar.WarPrizeTableDialogController>();
+                tableController.Init(type, id);
             }
         }
 
@@ -287,11 +287,11 @@ namespace Game.UIControllers
             Context context = Context.Root.Exists(path) as Context;
             if (context != null)
             {
-                int valueOrElse = context.GetValueOrElse("endTime", 0);
-                long uTCTime = OSTime.GetUTCTime();
+                int endTime = context.GetValueOrElse("endTime", 0);
+                long utcTime = OSTime.GetUTCTime();
                 // The time is truncated to int before the subtraction, so both values are expected
                 // on the same seconds scale.
-                int time = valueOrElse - ((int) uTCTime);
+                int time = endTime - ((int) utcTime);
                 if (time > 0)
                 {
                     this.mVSecEventActive = true;
