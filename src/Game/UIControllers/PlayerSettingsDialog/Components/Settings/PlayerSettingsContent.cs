@@ -67,23 +67,23 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       if (this.mOnEmailChangedDelegate != null)
       {
         this.mEmailLabel.onChange.Remove(this.mOnEmailChangedDelegate);
-        this.mOnEmailChangedDelegate = (EventDelegate) null;
+        this.mOnEmailChangedDelegate = null;
       }
-      this.mOnEmailChangedDelegate = new EventDelegate((MonoBehaviour) this, "OnEmailChanged");
+      this.mOnEmailChangedDelegate = new EventDelegate(this, "OnEmailChanged");
       this.mEmailLabel.onChange.Add(this.mOnEmailChangedDelegate);
       int length = this.mSettings.Length;
       // With no player settings, every control is locked and the all-off switch is shown selected,
       // so nothing can be edited or saved.
       if (playerSettings == null)
       {
-        if ((Object) this.mEmailLabel != (Object) null)
+        if (this.mEmailLabel != null)
           this.mEmailLabel.GetComponent<Collider>().enabled = false;
         for (int index = 0; index < length; ++index)
         {
-          if ((Object) this.mSettings[index].Switch != (Object) null)
+          if (this.mSettings[index].Switch != null)
             this.mSettings[index].Switch.ButtonEnabled = false;
         }
-        if ((Object) this.mTurnOffAllNotifications != (Object) null)
+        if (this.mTurnOffAllNotifications != null)
         {
           this.mTurnOffAllNotifications.ButtonEnabled = false;
           this.mTurnOffAllNotifications.Selected = true;
@@ -91,13 +91,13 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       }
       else
       {
-        if ((Object) this.mEmailLabel != (Object) null)
+        if (this.mEmailLabel != null)
           this.mEmailLabel.value = playerSettings.Email;
         int num = 0;
         for (int index = 0; index < length; ++index)
         {
           NotificationSettingsButton mSetting = this.mSettings[index];
-          if ((Object) mSetting.Switch != (Object) null)
+          if (mSetting.Switch != null)
           {
             // Indexed by SettingKey here and in SaveSettings, but SwitchAllNotifications writes by
             // the GameObject name, so the two must match.
@@ -108,14 +108,14 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         }
         // All switches off means num is zero; an empty mSettings (length 0) also meets this
         // and runs SwitchAllNotifications.
-        if (num == 0 && (Object) this.mTurnOffAllNotifications != (Object) null)
+        if (num == 0 && this.mTurnOffAllNotifications != null)
         {
           this.mTurnOffAllNotifications.Selected = true;
           // Since Selected is true, SwitchAllNotifications sets each switch to off and disabled.
           this.SwitchAllNotifications();
         }
       }
-      if ((Object) this.AccountLogoutRow != (Object) null)
+      if (this.AccountLogoutRow != null)
       {
         this.AccountLogoutRow.SetActive(true);
         // Two Update passes: the table is re-laid out on two frames before it is shown.
@@ -123,9 +123,9 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         this.mRefreshTable = true;
         this.enabled = true;
       }
-      if (Singleton<Config>.Inst.ENFORCE_SINGLE_LANGUAGE && (Object) this.LangaugeSection != (Object) null)
+      if (Singleton<Config>.Inst.ENFORCE_SINGLE_LANGUAGE && this.LangaugeSection != null)
         this.LangaugeSection.SetActive(false);
-      if (!Singleton<RootView>.Inst.BaseControl.GameFeatures.IsEnabled("chat_translation") && (Object) this.TranslationGroup != (Object) null && (Object) this.GenericContainerTable != (Object) null)
+      if (!Singleton<RootView>.Inst.BaseControl.GameFeatures.IsEnabled("chat_translation") && this.TranslationGroup != null && this.GenericContainerTable != null)
       {
         this.TranslationGroup.SetActive(false);
         // Hiding the group leaves a gap until the table is repositioned.
@@ -146,10 +146,10 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     {
       this.UnregisterFromClientSettingsManager();
       this.OnTabContentDisabled();
-      if (this.mOnEmailChangedDelegate != null && (Object) this.mEmailLabel != (Object) null && this.mEmailLabel.onChange != null)
+      if (this.mOnEmailChangedDelegate != null && this.mEmailLabel != null && this.mEmailLabel.onChange != null)
       {
         this.mEmailLabel.onChange.Remove(this.mOnEmailChangedDelegate);
-        this.mOnEmailChangedDelegate = (EventDelegate) null;
+        this.mOnEmailChangedDelegate = null;
       }
       base.OnTaldevexDestroy();
     }
@@ -187,7 +187,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     /// </summary>
     private void CreateClientSettingsValues()
     {
-      if ((Object) this.GenericContainerTable == (Object) null || (Object) this.GenericBoolRowPrefab == (Object) null || (Object) this.GenericContainer == (Object) null)
+      if (this.GenericContainerTable == null || this.GenericBoolRowPrefab == null || this.GenericContainer == null)
         return;
       ClientSettingsManager.SettingsDialogDetails[] dialogDetailsArray = Singleton<ClientSettingsManager>.Inst.ValuesVisibleInSettingsDialog;
       if (dialogDetailsArray == null || dialogDetailsArray.Length <= 0)
@@ -197,12 +197,12 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       else
       {
         UIWidget component1 = this.GenericContainerTable.GetComponent<UIWidget>();
-        if ((Object) component1 == (Object) null)
+        if (component1 == null)
           return;
         UIWidget component2 = this.SettingsTable.GetComponent<UIWidget>();
         // The settings table stays invisible (alpha 0) until Update has laid it out, so rows are
         // not seen jumping into place.
-        if ((Object) component2 != (Object) null)
+        if (component2 != null)
           component2.alpha = 0.0f;
         // Stops the table from auto-laying out while rows are added; placement is done by hand
         // below.
@@ -218,7 +218,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             PlayerSettingsButton component3 = gameObject.GetComponent<PlayerSettingsButton>();
             component3.ClientSettingsDetails = dialogDetailsArray[index];
             UIWidget component4 = component3.GetComponent<UIWidget>();
-            if ((Object) component4 != (Object) null)
+            if (component4 != null)
             {
               component4.leftAnchor.target = this.GenericContainerTable.transform;
               component4.leftAnchor.Set(0.0f, 10f);
@@ -244,10 +244,10 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 
     private void UpdateTable()
     {
-      if ((Object) this.SettingsTable != (Object) null)
+      if (this.SettingsTable != null)
       {
         this.SettingsTable.UpdateNow();
-        if ((Object) this.ScrollView != (Object) null)
+        if (this.ScrollView != null)
           this.ScrollView.ResetPosition();
       }
     }
@@ -277,7 +277,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     /// </summary>
     private void OnLogoutButtonWarningResult(GameObject obj)
     {
-      if (!((Object) obj != (Object) null) || !(obj.name == "ok"))
+      if (!(obj != null) || !(obj.name == "ok"))
         return;
       Game.Inst.Logout();
     }
@@ -286,7 +286,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     {
       // Saves before leaving, as the support flow may leave the screen.
       this.SaveSettings();
-      PlayerSettingsContent.log.Info("OnCustomerSupportButtonClicked dhu: ", (object) Singleton<Config>.Inst.USE_TORVARIO_CUSTOMER_SERVICE);
+      PlayerSettingsContent.log.Info("OnCustomerSupportButtonClicked dhu: ", Singleton<Config>.Inst.USE_TORVARIO_CUSTOMER_SERVICE);
       if (Singleton<Config>.Inst.USE_TORVARIO_CUSTOMER_SERVICE)
       {
         DHCustomerService.UserInfo info = new DHCustomerService.UserInfo()
@@ -316,7 +316,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     /// </summary>
     public void SwitchAllNotifications()
     {
-      if ((Object) this.mTurnOffAllNotifications == (Object) null)
+      if (this.mTurnOffAllNotifications == null)
         return;
       bool flag = this.mTurnOffAllNotifications.Selected;
       FrameworkPlayerSettingsDescr playerSettings = Singleton<RootView>.Inst.FrameworkPlayerSettings;
@@ -324,12 +324,12 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       PlayerSettingsContent.log.Info("Switch All Offline Notifications Clicked!");
       for (int index = 0; index < length; ++index)
       {
-        if ((Object) this.mSettings[index].Switch != (Object) null)
+        if (this.mSettings[index].Switch != null)
         {
           this.mSettings[index].Switch.Selected = !flag;
           this.mSettings[index].Switch.ButtonEnabled = !flag;
-          playerSettings.NotificationSettings[((Object) this.mSettings[index]).name] = !flag;
-          PlayerSettingsContent.log.Info("Switching Offline Notification ", (object) ((Object) this.mSettings[index]).name, " to state ", (object) flag.ToString());
+          playerSettings.NotificationSettings[this.mSettings[index].name] = !flag;
+          PlayerSettingsContent.log.Info("Switching Offline Notification ", this.mSettings[index].name, " to state ", flag.ToString());
         }
       }
     }
@@ -350,9 +350,9 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     public void OnEmailChanged()
     {
       bool flag = this.IsValidEmail();
-      if ((Object) this.mValidEmailObject != (Object) null)
+      if (this.mValidEmailObject != null)
         this.mValidEmailObject.SetActive(flag);
-      if (!((Object) this.mInvalidEmailObject != (Object) null))
+      if (!(this.mInvalidEmailObject != null))
         return;
       this.mInvalidEmailObject.SetActive(!flag);
     }
@@ -365,11 +365,11 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     {
       FrameworkPlayerSettingsDescr playerSettings = Singleton<RootView>.Inst.FrameworkPlayerSettings;
       if (Singleton<Config>.Inst.BUILD_ENV != "sandbox")
-        DebugUtils.Assert(playerSettings != null, (object) "Player settings are null");
+        DebugUtils.Assert(playerSettings != null, "Player settings are null");
       if (playerSettings == null || this.mSettings == null)
         return;
       bool flag = false;
-      string str = (Object) this.mEmailLabel != (Object) null ? this.mEmailLabel.value.Trim() : string.Empty;
+      string str = this.mEmailLabel != null ? this.mEmailLabel.value.Trim() : string.Empty;
       if (str != null && str != playerSettings.Email && this.IsValidEmail())
       {
         flag = true;
@@ -381,7 +381,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       for (int index = 0; index < length; ++index)
       {
         NotificationSettingsButton mSetting = this.mSettings[index];
-        if ((Object) mSetting.Switch != (Object) null && mSetting.Switch.Selected != playerSettings.NotificationSettings[mSetting.SettingKey])
+        if (mSetting.Switch != null && mSetting.Switch.Selected != playerSettings.NotificationSettings[mSetting.SettingKey])
         {
           flag = true;
           playerSettings.NotificationSettings[mSetting.SettingKey] = mSetting.Switch.Selected;
@@ -405,7 +405,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       if (this.mRefreshCount > 0)
         return;
       UIWidget component = this.SettingsTable.GetComponent<UIWidget>();
-      if ((Object) component != (Object) null)
+      if (component != null)
         component.alpha = 1f;
       this.mRefreshTable = false;
       this.enabled = false;

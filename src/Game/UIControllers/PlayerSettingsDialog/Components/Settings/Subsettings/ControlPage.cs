@@ -16,7 +16,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsetting
     {
       // Covers Init being called before Start, when mStretch may not be assigned yet; Start
       // applies the stored pivot then.
-      if (!((Object) this.mStretch != (Object) null) || !((Object) this.mPivot != (Object) null))
+      if (!(this.mStretch != null) || !(this.mPivot != null))
         return;
       this.mStretch.container = this.mPivot;
     }
@@ -24,7 +24,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsetting
     public virtual void Init(GameObject stretchContainer)
     {
       this.mPivot = stretchContainer;
-      if (!((Object) this.mStretch != (Object) null))
+      if (!(this.mStretch != null))
         return;
       this.mStretch.container = this.mPivot;
     }

@@ -58,7 +58,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsetting
     /// </summary>
     protected void FixRowAnchors(UIWidget rowWidget)
     {
-      if (!((Object) rowWidget != (Object) null))
+      if (!(rowWidget != null))
         return;
       rowWidget.leftAnchor.target = this.m_WidthProviderWidget.gameObject.transform;
       rowWidget.leftAnchor.Set(0.0f, 10f);
@@ -80,7 +80,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsetting
 
     private void CreateClientSettingsValues()
     {
-      if ((Object) this.m_Table == (Object) null || !((Object) this.m_GenericBoolRowPrefab != (Object) null) || ((Object) this.m_Table == (Object) null || (Object) this.m_WidthProviderWidget == (Object) null) || (Object) this.m_DepthProviderWidget == (Object) null)
+      if (this.m_Table == null || !(this.m_GenericBoolRowPrefab != null) || (this.m_Table == null || this.m_WidthProviderWidget == null) || this.m_DepthProviderWidget == null)
         return;
       ClientSettingsManager.SettingsDialogDetails[] dialogDetailsArray = Singleton<ClientSettingsManager>.Inst.ValuesVisibleInSettingsDialog;
       if (dialogDetailsArray != null && dialogDetailsArray.Length > 0)
