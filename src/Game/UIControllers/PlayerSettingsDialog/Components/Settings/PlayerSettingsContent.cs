@@ -93,7 +93,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       {
         if (this.mEmailLabel != null)
           this.mEmailLabel.value = playerSettings.Email;
-        int num = 0;
+        int selectedCount = 0;
         for (int index = 0; index < length; ++index)
         {
           NotificationSettingsButton mSetting = this.mSettings[index];
@@ -103,12 +103,12 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             // the GameObject name, so the two must match.
             mSetting.Switch.Selected = playerSettings.NotificationSettings[mSetting.SettingKey];
             if (mSetting.Switch.Selected)
-              ++num;
+              ++selectedCount;
           }
         }
-        // All switches off means num is zero; an empty mSettings (length 0) also meets this
+        // All switches off means selectedCount is zero; an empty mSettings (length 0) also meets this
         // and runs SwitchAllNotifications.
-        if (num == 0 && this.mTurnOffAllNotifications != null)
+        if (selectedCount == 0 && this.mTurnOffAllNotifications != null)
         {
           this.mTurnOffAllNotifications.Selected = true;
           // Since Selected is true, SwitchAllNotifications sets each switch to off and disabled.
@@ -196,14 +196,14 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       }
       else
       {
-        UIWidget component1 = this.GenericContainerTable.GetComponent<UIWidget>();
-        if (component1 == null)
+        UIWidget containerTableWidget = this.GenericContainerTable.GetComponent<UIWidget>();
+        if (containerTableWidget == null)
           return;
-        UIWidget component2 = this.SettingsTable.GetComponent<UIWidget>();
+        UIWidget settingsTableWidget = this.SettingsTable.GetComponent<UIWidget>();
         // The settings table stays invisible (alpha 0) until Update has laid it out, so rows are
         // not seen jumping into place.
-        if (component2 != null)
-          component2.alpha = 0.0f;
+        if (settingsTableWidget != null)
+          settingsTableWidget.alpha = 0.0f;
         // Stops the table from auto-laying out while rows are added; placement is done by hand
         // below.
         this.GenericContainerTable.enabled = false;
@@ -215,24 +215,24 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
           if (!flag && dialogDetailsArray[index].ValueType == typeof (bool))
           {
             GameObject gameObject = NGUITools.AddChild(this.GenericContainerTable.gameObject, this.GenericBoolRowPrefab);
-            PlayerSettingsButton component3 = gameObject.GetComponent<PlayerSettingsButton>();
-            component3.ClientSettingsDetails = dialogDetailsArray[index];
-            UIWidget component4 = component3.GetComponent<UIWidget>();
-            if (component4 != null)
+            PlayerSettingsButton settingsButton = gameObject.GetComponent<PlayerSettingsButton>();
+            settingsButton.ClientSettingsDetails = dialogDetailsArray[index];
+            UIWidget rowWidget = settingsButton.GetComponent<UIWidget>();
+            if (rowWidget != null)
             {
-              component4.leftAnchor.target = this.GenericContainerTable.transform;
-              component4.leftAnchor.Set(0.0f, 10f);
-              component4.rightAnchor.target = this.GenericContainerTable.transform;
-              component4.UpdateAnchors();
+              rowWidget.leftAnchor.target = this.GenericContainerTable.transform;
+              rowWidget.leftAnchor.Set(0.0f, 10f);
+              rowWidget.rightAnchor.target = this.GenericContainerTable.transform;
+              rowWidget.UpdateAnchors();
               // Each row goes 20 units below the current container bottom; the height then grows
               // by row height plus twice the vertical padding. E.g. height 100, row 40, padding.y
               // 5: row at y = -120, new height 150.
-              component3.transform.localPosition = new Vector3(0.0f, (float) (-(double) this.GenericContainer.height - 20.0), 0.0f);
-              this.GenericContainer.height = (int) ((double) this.GenericContainer.height + (double) component4.height + (double) this.GenericContainerTable.padding.y * 2.0);
+              settingsButton.transform.localPosition = new Vector3(0.0f, (float) (-(double) this.GenericContainer.height - 20.0), 0.0f);
+              this.GenericContainer.height = (int) ((double) this.GenericContainer.height + (double) rowWidget.height + (double) this.GenericContainerTable.padding.y * 2.0);
             }
             // Puts the row's widgets above everything already in the table so they draw on top.
             NGUITools.AdjustDepth(gameObject, NGUITools.CalculateNextDepth(this.GenericContainerTable.gameObject));
-            this.mPlayerSettingsButtons.Add(component3);
+            this.mPlayerSettingsButtons.Add(settingsButton);
           }
         }
         NGUITools.SetActive(this.GenericContainer.gameObject, true);
@@ -318,7 +318,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     {
       if (this.mTurnOffAllNotifications == null)
         return;
-      bool flag = this.mTurnOffAllNotifications.Selected;
+      bool allOff = this.mTurnOffAllNotifications.Selected;
       FrameworkPlayerSettingsDescr playerSettings = Singleton<RootView>.Inst.FrameworkPlayerSettings;
       int length = this.mSettings.Length;
       PlayerSettingsContent.log.Info("Switch All Offline Notifications Clicked!");
@@ -326,10 +326,10 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       {
         if (this.mSettings[index].Switch != null)
         {
-          this.mSettings[index].Switch.Selected = !flag;
-          this.mSettings[index].Switch.ButtonEnabled = !flag;
-          playerSettings.NotificationSettings[this.mSettings[index].name] = !flag;
-          PlayerSettingsContent.log.Info("Switching Offline Notification ", this.mSettings[index].name, " to state ", flag.ToString());
+          this.mSettings[index].Switch.Selected = !allOff;
+          this.mSettings[index].Switch.ButtonEnabled = !allOff;
+          playerSettings.NotificationSettings[this.mSettings[index].name] = !allOff;
+          PlayerSettingsContent.log.Info("Switching Offline Notification ", this.mSettings[index].name, " to state ", allOff.ToString());
         }
       }
     }
