@@ -63,7 +63,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 
     private void OnRadioButtonSelected(string identifier)
     {
-      Debug.Log((object) ("OnRadioButtonSelected: " + identifier));
+      Debug.Log("OnRadioButtonSelected: " + identifier);
       this.SelectedLanguage = identifier;
     }
 
@@ -80,7 +80,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       // mStartTime counts elapsed seconds rather than a start time; it times out after more than
       // TIMEOUT (30) seconds.
       this.mStartTime += Time.deltaTime;
-      if ((double) this.mStartTime <= (double) this.TIMEOUT)
+      if (this.mStartTime <= this.TIMEOUT)
         return;
       this.mWaiting = false;
       this.OnFrameworkTimeout();

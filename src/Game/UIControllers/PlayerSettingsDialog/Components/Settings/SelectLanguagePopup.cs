@@ -116,7 +116,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       // Elapsed seconds since the request; going past TIMEOUT hides the loading panel and reverts
       // the choice.
       this.mStartTime += Time.deltaTime;
-      if ((double) this.mStartTime <= (double) this.TIMEOUT)
+      if (this.mStartTime <= this.TIMEOUT)
         return;
       this.mWaiting = false;
       this.OnFrameworkTimeout();

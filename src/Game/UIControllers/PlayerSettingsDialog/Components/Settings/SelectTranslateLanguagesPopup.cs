@@ -81,7 +81,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
       if (!this.mWaiting)
         return;
       this.mStartTime += Time.deltaTime;
-      if ((double) this.mStartTime <= (double) this.TIMEOUT)
+      if (this.mStartTime <= this.TIMEOUT)
         return;
       this.mWaiting = false;
       this.OnFrameworkTimeout();
