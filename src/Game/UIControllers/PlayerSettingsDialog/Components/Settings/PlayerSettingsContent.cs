@@ -211,8 +211,8 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         {
           // An entry is hidden only when it names a flag and that feature is off; an empty flag
           // always shows.
-          bool flag = !string.IsNullOrEmpty(dialogDetailsArray[index].HideBehindFlag) && !Singleton<RootView>.Inst.IsFeatureEnabled(dialogDetailsArray[index].HideBehindFlag);
-          if (!flag && dialogDetailsArray[index].ValueType == typeof (bool))
+          bool hidden = !string.IsNullOrEmpty(dialogDetailsArray[index].HideBehindFlag) && !Singleton<RootView>.Inst.IsFeatureEnabled(dialogDetailsArray[index].HideBehindFlag);
+          if (!hidden && dialogDetailsArray[index].ValueType == typeof (bool))
           {
             GameObject gameObject = NGUITools.AddChild(this.GenericContainerTable.gameObject, this.GenericBoolRowPrefab);
             PlayerSettingsButton settingsButton = gameObject.GetComponent<PlayerSettingsButton>();
@@ -349,12 +349,12 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 
     public void OnEmailChanged()
     {
-      bool flag = this.IsValidEmail();
+      bool valid = this.IsValidEmail();
       if (this.mValidEmailObject != null)
-        this.mValidEmailObject.SetActive(flag);
+        this.mValidEmailObject.SetActive(valid);
       if (!(this.mInvalidEmailObject != null))
         return;
-      this.mInvalidEmailObject.SetActive(!flag);
+      this.mInvalidEmailObject.SetActive(!valid);
     }
 
     /// <summary>
@@ -368,11 +368,11 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         DebugUtils.Assert(playerSettings != null, "Player settings are null");
       if (playerSettings == null || this.mSettings == null)
         return;
-      bool flag = false;
-      string str = this.mEmailLabel != null ? this.mEmailLabel.value.Trim() : string.Empty;
-      if (str != null && str != playerSettings.Email && this.IsValidEmail())
+      bool changed = false;
+      string email = this.mEmailLabel != null ? this.mEmailLabel.value.Trim() : string.Empty;
+      if (email != null && email != playerSettings.Email && this.IsValidEmail())
       {
-        flag = true;
+        changed = true;
         // The comparison and validation use the trimmed text, but the stored value is the
         // untrimmed input.
         playerSettings.Email = this.mEmailLabel.value;
@@ -383,11 +383,11 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         NotificationSettingsButton mSetting = this.mSettings[index];
         if (mSetting.Switch != null && mSetting.Switch.Selected != playerSettings.NotificationSettings[mSetting.SettingKey])
         {
-          flag = true;
+          changed = true;
           playerSettings.NotificationSettings[mSetting.SettingKey] = mSetting.Switch.Selected;
         }
       }
-      if (!flag)
+      if (!changed)
         return;
       Singleton<RootView>.Inst.SaveFrameworkPlayerSettings();
     }

@@ -88,8 +88,8 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsetting
         for (int index = 0; index < dialogDetailsArray.Length; ++index)
         {
           // Hidden only when a flag is named and that feature is off; an empty flag always shows.
-          bool flag = !string.IsNullOrEmpty(dialogDetailsArray[index].HideBehindFlag) && !Singleton<RootView>.Inst.IsFeatureEnabled(dialogDetailsArray[index].HideBehindFlag);
-          if (!flag && dialogDetailsArray[index].ValueType == typeof (bool))
+          bool hidden = !string.IsNullOrEmpty(dialogDetailsArray[index].HideBehindFlag) && !Singleton<RootView>.Inst.IsFeatureEnabled(dialogDetailsArray[index].HideBehindFlag);
+          if (!hidden && dialogDetailsArray[index].ValueType == typeof (bool))
           {
             PlayerSettingsButton component = NGUITools.AddChild(this.m_Table.gameObject, this.m_GenericBoolRowPrefab).GetComponent<PlayerSettingsButton>();
             // Names rows with a 1-based, zero-padded index, e.g. index 4 with key "sfx" gives
