@@ -69,8 +69,8 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
             }
             if (this.mShipsAvailable != null && handheldHullSelectorDialog != null)
             {
-                int num = handheldHullSelectorDialog.ShipsAvailableCategory(contextPath);
-                this.mShipsAvailable.text = context.Process(StringUtil.EmptyStringBuilder.Append(num.ToString()).Append(" [/s.unity_common_ships]").ToString());
+                int shipCount = handheldHullSelectorDialog.ShipsAvailableCategory(contextPath);
+                this.mShipsAvailable.text = context.Process(StringUtil.EmptyStringBuilder.Append(shipCount.ToString()).Append(" [/s.unity_common_ships]").ToString());
             }
             if (this.mCategorySprite != null)
             {
@@ -107,8 +107,8 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
             Context context = Context.Root.Get("objects");
             if (this.mShipsAvailable != null && handheldHullSelectorDialog != null)
             {
-                int num = handheldHullSelectorDialog.ShipsAvailableCategory(this.mCardId);
-                this.mShipsAvailable.text = context.Process(StringUtil.EmptyStringBuilder.Append(num.ToString()).Append(" [/s.unity_common_ships]").ToString());
+                int shipCount = handheldHullSelectorDialog.ShipsAvailableCategory(this.mCardId);
+                this.mShipsAvailable.text = context.Process(StringUtil.EmptyStringBuilder.Append(shipCount.ToString()).Append(" [/s.unity_common_ships]").ToString());
             }
         }
     }
