@@ -385,8 +385,8 @@ using System.Collections.Generic;
                 BaseView bView = Singleton<RootView>.Inst.CurrentView as BaseView;
                 // A null result means no live controller has this id, so the player gets an error
                 // popup instead of a camera move.
-                BaseObjectController foo = Singleton<RootView>.Inst.BaseControl.FindObj<BaseObjectController>(id);
-                if (foo == null)
+                BaseObjectController objectController = Singleton<RootView>.Inst.BaseControl.FindObj<BaseObjectController>(id);
+                if (objectController == null)
                 {
                     // Our controller may have somehow been disposed, open an error popup
                     GenericPopupDialogController.ButtonSetup[] buttonSetup = new GenericPopupDialogController.ButtonSetup[1];
@@ -401,28 +401,28 @@ using System.Collections.Generic;
                 }
                 else
 				{
-					BaseObject bObj = (BaseObject)bView.GetEntityFromController(foo);
+					BaseObject bObj = (BaseObject)bView.GetEntityFromController(objectController);
                     if (bObj != null)
                     {
                         // This moves the camera to the new module, all other logic/popups to be done by caller
                         bView.ScrollToBaseObject(bObj, 1f);
 
                         // If it's a module, and the button already had a context menu, and we want to open it - which we will since we were only called when either the module or settings (we close settings) were originally for a previous click
-                        Module m_thisone = bObj as Module;
-                        if (m_thisone != null && Singleton<RootView>.Inst.ContextMenu != null)
+                        Module module = bObj as Module;
+                        if (module != null && Singleton<RootView>.Inst.ContextMenu != null)
                         {
                             // When the module is already the context target, deselecting and
                             // selecting it again refreshes its menu instead of toggling it off.
-                            if (!Singleton<RootView>.Inst.ContextMenu.IsCurrentContextTarget(foo))
+                            if (!Singleton<RootView>.Inst.ContextMenu.IsCurrentContextTarget(objectController))
                             {
                                 // open the context menu no matter what, don't want to keep the old settings popup open
-                                m_thisone.ModuleSelect();
+                                module.ModuleSelect();
                             }
                             else
                             {
                                 // already the context target, so select it again
-                                m_thisone.Deselect();
-                                m_thisone.Select();
+                                module.Deselect();
+                                module.Select();
                             }
                         }
 
