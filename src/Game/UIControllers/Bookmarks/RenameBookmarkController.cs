@@ -86,8 +86,7 @@ namespace Game.UIControllers.Bookmarks
 			}
 			else
 			{
-				string temp = Context.Root.Process("[/s.untitled_bookmark]");
-				RootView.Inst.BaseComms.Property(mController.Id, "name", temp);
+				RootView.Inst.BaseComms.Property(mController.Id, "name", Context.Root.Process("[/s.untitled_bookmark]"));
 			}
 			// The colour is sent even if unchanged, so closing by any route writes the current
 			// flag to both server and context.
