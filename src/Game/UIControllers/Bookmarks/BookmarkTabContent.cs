@@ -218,10 +218,10 @@ namespace Game.UIControllers.Bookmarks
 				ContextNode dataNode = Context.Root.Get(cxtPath);
 
 				// path ends with the id
-				string[] temp = cxtPath.Split('.');
+				string[] pathParts = cxtPath.Split('.');
 				// The battle id is the last dot-separated part of the path, so "x.y.42" gives
 				// "42".
-				string battleId = temp[temp.Length - 1];
+				string battleId = pathParts[pathParts.Length - 1];
 
 				string otherPlayer = string.Empty;
 				string attackerId = string.Empty;

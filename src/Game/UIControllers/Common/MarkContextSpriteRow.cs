@@ -115,15 +115,15 @@ namespace Game.UIControllers.Common
                                 {
                                     contextPath.Path = StringUtil.EmptyStringBuilder.Append("/objects.").Append(upgradeString).ToString();
                                 }
-                                UIWidget tmp = tmpGameObject.GetComponent<UIWidget>();
-                                if (tmp != null)
+                                UIWidget spriteWidget = tmpGameObject.GetComponent<UIWidget>();
+                                if (spriteWidget != null)
                                 {
                                     int markLevel = context.GetValueOrElse("markLevel", -1);
                                     Context tmpDataContext = Context.Root.Get(StringUtil.EmptyStringBuilder.Append("/objects.").Append(upgradeString).ToString());
                                     int alphaMarkLevel = tmpDataContext.GetValueOrElse("markLevel", -1);
                                     // Marks above the viewed item's level are dimmed to 20% alpha,
                                     // and a missing level on either side defaults to -1.
-                                    tmp.alpha = markLevel >= alphaMarkLevel ? 1.0f : 0.20f;
+                                    spriteWidget.alpha = markLevel >= alphaMarkLevel ? 1.0f : 0.20f;
                                 }
                             }
                         }

@@ -365,9 +365,9 @@ namespace Game.UIControllers.ResearchDialogV2.Components
                 // Walks backwards because items are removed from the list while iterating.
                 for (int i = mPreReqList.Count - 1; i >= 0; i--)
                 {
-                    PrerequisiteItem temp = mPreReqList[i];
-                    mPreReqList.Remove(temp);
-                    NGUITools.Destroy(temp.gameObject);
+                    PrerequisiteItem prerequisite = mPreReqList[i];
+                    mPreReqList.Remove(prerequisite);
+                    NGUITools.Destroy(prerequisite.gameObject);
                 }
             }
         }

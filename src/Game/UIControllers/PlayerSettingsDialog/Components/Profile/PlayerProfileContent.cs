@@ -681,13 +681,13 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
                 }
                 
                 // update the avatar in the top left hud
-                List<BaseHUDComponent> temp = Singleton<RootView>.Inst.HudController.GetComponentsByAnchor(BaseHudController.AnchorPoint.TopLeft);
-                for(int i = 0; i < temp.Count; ++i)
+                List<BaseHUDComponent> topLeftComponents = Singleton<RootView>.Inst.HudController.GetComponentsByAnchor(BaseHudController.AnchorPoint.TopLeft);
+                for(int i = 0; i < topLeftComponents.Count; ++i)
                 {
-                    DesktopTopLeftController tmp2 = temp[i] as DesktopTopLeftController;
-                    if (tmp2 != null)
+                    DesktopTopLeftController topLeftController = topLeftComponents[i] as DesktopTopLeftController;
+                    if (topLeftController != null)
                     {
-                        PlayerProfilePicture avatarPic = tmp2.PlayerAvatar;
+                        PlayerProfilePicture avatarPic = topLeftController.PlayerAvatar;
                         if( avatarPic != null )
                         {
                             avatarPic.ResetToDefaultAvatar();

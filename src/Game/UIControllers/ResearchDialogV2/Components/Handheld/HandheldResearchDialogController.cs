@@ -623,10 +623,10 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
 			string tabType;
 			if (c.TryGetValue("researchTabCategory", out tabType))
 			{
-				TBarHelper.CATEGORY_FILTERS temp;
-				if (System.Enum.TryParse(tabType, out temp) && System.Enum.IsDefined(typeof (TBarHelper.CATEGORY_FILTERS), temp))
+				TBarHelper.CATEGORY_FILTERS category;
+				if (System.Enum.TryParse(tabType, out category) && System.Enum.IsDefined(typeof (TBarHelper.CATEGORY_FILTERS), category))
 				{
-					return temp;
+					return category;
 				}
 			}
 
