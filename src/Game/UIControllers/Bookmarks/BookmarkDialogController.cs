@@ -140,7 +140,7 @@ namespace Game.UIControllers.Bookmarks
 		public void OpenBookmarkWithId(string id)
 		{
 			// The id is not used; any non-empty id just selects the Bookmarks tab.
-			OnTabPressed(0);
+			OnTabPressed(TAB_BOOKMARKS);
 		}
 
 		public void SetRecentAttackersFunctionsLocked(bool locked)
@@ -150,7 +150,7 @@ namespace Game.UIControllers.Bookmarks
 		public void ShowBookmarks()
 		{
 			// Default to Bookmarks Tab.
-			OnTabPressed(0);
+			OnTabPressed(TAB_BOOKMARKS);
 		}
 		#endregion
 
@@ -354,19 +354,19 @@ namespace Game.UIControllers.Bookmarks
 			m_PathComp.Path = string.Empty;
 			switch (mCurrentTab)
 			{
-				case 0:
+				case TAB_BOOKMARKS:
 					m_Table.NoItemString = "[/s.bookmarks_appear_here]";
 					ShowList(mBookmarkPosList, false);
 					break;
-				case 1:
+				case TAB_TAG:
 					m_Table.NoItemString = "[/s.bookmarks_tag_explain]";
 					ShowList(mBookmarkTagList, false);
 					break;
-				case 2:
+				case TAB_RECENT:
 					m_Table.NoItemString = "[/s.bookmarks_recent_explain]";
 					ShowList(mRecentAttackersList, false);
 					break;
-				case 3:
+				case TAB_WHITELIST:
 					m_Table.NoItemString = "[/s.whitelist_explain]";
 					ShowList(mWhiteList, false);
 					if (mFriendsCont != null)
