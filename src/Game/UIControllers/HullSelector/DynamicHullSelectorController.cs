@@ -424,8 +424,7 @@ namespace Game.UIControllers.HullSelector
 		/// <param name="controller">Controller.</param>
 		/// <param name="previousId">Previous Ship Id.</param>
 		private void HandleOnShipUpgraded(BaseShipController controller, string previousId) {
-			// Tab 0 is RECENT_MODE.
-			SelectTab(0);
+			SelectTab(RECENT_MODE);
 			m_Table.FlagObjectWithData(StringUtil.EmptyStringBuilder.Append("/instances.base.").Append(controller.Id).ToString());
 		}
 
