@@ -506,7 +506,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Diplomacy
             // Only move to top if we have data otherwise, we're in limbo. Stay here.
             if (mLastResponse != null)
             {
-                SetPageTop(0);
+                SetPageTop(TOP_INDEX);
             }
         }
     }
