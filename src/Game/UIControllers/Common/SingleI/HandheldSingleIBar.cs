@@ -930,10 +930,10 @@ namespace Game.UIControllers.Common.SingleI
 		{
 			if (mCategories.ContainsKey(equipmentName.Substring(0, equipmentName.Length - 3)))
 			{
-				string str = StringUtil.EmptyStringBuilder.Append("objects.").Append(equipmentName).ToString();
-				if (!mCategories[equipmentName.Substring(0, equipmentName.Length - 3)].Contains(str))
+				string objectPath = StringUtil.EmptyStringBuilder.Append("objects.").Append(equipmentName).ToString();
+				if (!mCategories[equipmentName.Substring(0, equipmentName.Length - 3)].Contains(objectPath))
 				{
-					mCategories[equipmentName.Substring(0, equipmentName.Length - 3)].Add(str);
+					mCategories[equipmentName.Substring(0, equipmentName.Length - 3)].Add(objectPath);
 				}
 			}
 			else

@@ -551,8 +551,8 @@ namespace Game.UIControllers.ItemSelector.Components
 
 						if (!displayCount && context == "BLU")
 						{
-							string id2 = StringUtil.EmptyStringBuilder.Append("BLU_").Append(list[id]).ToString();
-							BlueprintController blu = RootView.Inst.BaseControl.GetBlueprint(id2);
+							string blueprintId = StringUtil.EmptyStringBuilder.Append("BLU_").Append(list[id]).ToString();
+							BlueprintController blu = RootView.Inst.BaseControl.GetBlueprint(blueprintId);
 							if(blu == null)
 							{
 								continue;
