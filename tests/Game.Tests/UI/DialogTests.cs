@@ -103,7 +103,7 @@ public class DialogTests : UITest
             new ButtonSetup(ButtonType.GenBlue, GenericPopupDialogController.LABEL_YES, GenericPopupDialogController.ID_YES),
             new ButtonSetup(ButtonType.GenBlue, GenericPopupDialogController.LABEL_NO, GenericPopupDialogController.ID_NO, string.Empty, true)
         };
-        GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Really?", buttons, Answer(), true, false); // the first commit's form
+        GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Really?", buttons, Answer(), true, false); // dismissable, positional as the game calls it
         GameEventManager.Inst.AddPopupDialog("ask", "Leave?", "Again?", buttons, Answer(), true);
 
         GenericPopupDialogController popup = Assert.Single(UIScene.Open()); // one per tag
