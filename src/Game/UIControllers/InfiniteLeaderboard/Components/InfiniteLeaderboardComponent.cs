@@ -90,7 +90,7 @@ namespace Game.UIControllers.InfiniteLeaderboard.Components
 		/// Alliance boards are keyed by alliance id, all others by the configured user id.
 		/// </summary>
 		protected string UserId { get { return mLeaderboardType == LeaderboardType.Alliance ? Singleton<RootView>.Inst.AllianceControl.AllianceId : Singleton<Config>.Inst.USER_ID; } }
-		protected int GetHomeMetaId { get { return (int) mLeaderboardType == (int)LeaderboardType.Planet ? Singleton<RootView>.Inst.HomePlanet : Singleton<RootView>.Inst.HomeSector; } }
+		protected int GetHomeMetaId { get { return mLeaderboardType == LeaderboardType.Planet ? Singleton<RootView>.Inst.HomePlanet : Singleton<RootView>.Inst.HomeSector; } }
 
 
 		public string CurrentUserId
