@@ -70,7 +70,7 @@ namespace Game.UIControllers.UpgradeModuleDialog.Components
             if (mController.IsMaxLevel == false)
             {
                 // A missing upgrade time reads as -1 here.
-                int unmodifiedTime = (int)mController.CurrentContext.GetValueOrElse("type.upgradesTo.cost.Time", -1);
+                int unmodifiedTime = mController.CurrentContext.GetValueOrElse("type.upgradesTo.cost.Time", -1);
                 int timeCost = Singleton<CostModifier>.Inst.ModifyCost(mController, "time", "upgrade", string.Empty, "type.upgradesTo.cost.Time", unmodifiedTime);
                 
                 // The coin price of an instant upgrade is worked out from the already modified
@@ -105,7 +105,7 @@ namespace Game.UIControllers.UpgradeModuleDialog.Components
             Context context = Singleton<RootView>.Inst.BaseControl.FindObj(mModuleId).CurrentContext;
             
             // A cost of zero or less skips the spend prompt and upgrades at once.
-            int cost = (int)context.GetValueOrElse("type.upgradesTo.cost.Coins", 0);
+            int cost = context.GetValueOrElse("type.upgradesTo.cost.Coins", 0);
             if (cost > 0)
             {
                 Singleton<UIManager>.Inst.QueueDialog(
@@ -136,7 +136,7 @@ namespace Game.UIControllers.UpgradeModuleDialog.Components
             {
                 // The instant price is read from the "build" queue's entry in the root context,
                 // not from the module.
-                int cost = (int)Context.Root.GetValueOrElse(StringUtil.EmptyStringBuilder
+                int cost = Context.Root.GetValueOrElse(StringUtil.EmptyStringBuilder
                                             .Append("/buildqueues.")
                                             .Append("build")
                                             .Append(".build.instCost").ToString(), 0);
@@ -162,7 +162,7 @@ namespace Game.UIControllers.UpgradeModuleDialog.Components
             ModuleController module = Singleton<RootView>.Inst.BaseControl.GetCurrentBuildingModule("build");
             if (module != null)
             {
-                int cost = (int)Context.Root.GetValueOrElse(StringUtil.EmptyStringBuilder
+                int cost = Context.Root.GetValueOrElse(StringUtil.EmptyStringBuilder
                                                                       .Append("/buildqueues.")
                                                                       .Append("build")
                                                                       .Append(".building.activeProcess.instCost").ToString(), 0);
