@@ -183,7 +183,7 @@ namespace Game.UIControllers.ShipFactoryDialog.InitData
             var hullContext = objectContext.Exists(hull) as Context;
             // A hull is buildable only when its "cb" flag is exactly 1; a hull missing from the
             // objects context is never buildable.
-            if (hullContext != null) return (((int)hullContext.GetValueOrElse("cb", 0)) == 1);
+            if (hullContext != null) return (hullContext.GetValueOrElse("cb", 0) == 1);
             return false;
         }
 
@@ -193,7 +193,7 @@ namespace Game.UIControllers.ShipFactoryDialog.InitData
             var factoryController = Singleton<RootView>.Inst.BaseControl.ShipFactory;
             if (factoryController.IsAlive())
             {
-                string lastHullId = (string)factoryController.CurrentContext.GetValueOrElse("lastHullId", string.Empty);
+                string lastHullId = factoryController.CurrentContext.GetValueOrElse("lastHullId", string.Empty);
                 if (!string.IsNullOrEmpty(lastHullId))
                 {
                     //the last hull constructed/refit id may either be a hull id 
@@ -211,7 +211,7 @@ namespace Game.UIControllers.ShipFactoryDialog.InitData
                             var shipController = Singleton<RootView>.Inst.BaseControl.FindObj<BaseShipController>( lastHullId );
                             if ( shipController.IsAlive() )
                             {
-                                string hull = (string)shipController.CurrentContext.GetValueOrElse( "type.type", string.Empty );
+                                string hull = shipController.CurrentContext.GetValueOrElse( "type.type", string.Empty );
                                 if (!string.IsNullOrEmpty(hull) && CanBuildShipType(objectContext, hull))
                                 {
                                     mShipType = hull;
