@@ -222,9 +222,9 @@ namespace Game.UIControllers.ManageModuleDialog
 				{
 					// Blueprint-based components are listed only when at least one blueprint of
 					// that type is owned.
-					int num;
-					Context.Root.TryGetValue("objects.BLU_" + moduleType + ".cur", out num);
-					if(num < 1)
+					int ownedBlueprints;
+					Context.Root.TryGetValue("objects.BLU_" + moduleType + ".cur", out ownedBlueprints);
+					if(ownedBlueprints < 1)
 					{
 						continue;
 					}

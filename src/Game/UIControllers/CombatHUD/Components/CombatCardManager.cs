@@ -475,7 +475,7 @@ namespace Game.UIControllers.CombatHUD.Components
                 return;
             }
 
-            int num = mCombatCardGroups.GetNumberInGroup(group);
+            int cardsInGroup = mCombatCardGroups.GetNumberInGroup(group);
 
             int order = (int)mSlots[slot].Order;
             int index = -1;
@@ -487,7 +487,7 @@ namespace Game.UIControllers.CombatHUD.Components
                 index = GetCardIndexBySlotOrder((CARD_ORDER)(order - 1));
                 if (index != -1 && mCombatCards[index].Group == group)
                 {
-                    if (num > 2)
+                    if (cardsInGroup > 2)
                     {
                         mCombatCards[index].CardGroupPos = pos;
                     }
@@ -502,7 +502,7 @@ namespace Game.UIControllers.CombatHUD.Components
                 index = GetCardIndexBySlotOrder((CARD_ORDER)(order + 1));
                 if (index != -1 && mCombatCards[index].Group == group && mCombatCards[index].Group == group)
                 {
-                    if (num > 2)
+                    if (cardsInGroup > 2)
                     {
                         mCombatCards[index].CardGroupPos = pos;
                     }
@@ -887,14 +887,14 @@ namespace Game.UIControllers.CombatHUD.Components
         {
             bool shouldAdjust = true;
             CARD_ORDER currentOrder = mSlots[card.SlotIndex].Order;
-            int num = 0;
+            int cardsInGroup = 0;
 
             for (int i = 0, imax = mCombatCards.Count; i < imax; ++i)
             {
                 CARD_ORDER slotOrder = mSlots[mCombatCards[i].SlotIndex].Order;
                 if (mCombatCards[i].Group == group)
                 {
-                    ++num;
+                    ++cardsInGroup;
                     if ((int)slotOrder - 1 == (int)currentOrder || (int)slotOrder + 1 == (int)currentOrder)
                     {
                         shouldAdjust = false;
@@ -902,7 +902,7 @@ namespace Game.UIControllers.CombatHUD.Components
                 }
             }
 
-            if (num <= 1 || !shouldAdjust)
+            if (cardsInGroup <= 1 || !shouldAdjust)
             {
                 return;
             }

@@ -200,8 +200,8 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
 		{
 			// Slots stay visible but stop responding; occupied ships are switched along with their
 			// slots.
-			int num = mSlots.Length;		
-			for (int i = 0; i < num; i++)
+			int slotCount = mSlots.Length;		
+			for (int i = 0; i < slotCount; i++)
 			{
 				mSlots[i].enabled = value;
 				if (mSlots[i].Occupied != null)
