@@ -78,14 +78,14 @@ namespace Game.Controllers.Base
 		{
 			get
 			{
-				List<PrizeGroup>.Enumerator enumerator = mGroups.GetEnumerator();
-				while (enumerator.MoveNext())
+				List<PrizeGroup>.Enumerator groupEnumerator = mGroups.GetEnumerator();
+				while (groupEnumerator.MoveNext())
 				{
-					PrizeGroup current = enumerator.Current;
-					List<ContextAndPath>.Enumerator enumerator2 = current.Prizes.GetEnumerator();
-					while (enumerator2.MoveNext())
+					PrizeGroup group = groupEnumerator.Current;
+					List<ContextAndPath>.Enumerator prizeEnumerator = group.Prizes.GetEnumerator();
+					while (prizeEnumerator.MoveNext())
 					{
-						yield return enumerator2.Current;
+						yield return prizeEnumerator.Current;
 					}
 				}
 			}
@@ -177,38 +177,38 @@ namespace Game.Controllers.Base
 		private void UpdatePrizeGroups(string prizes)
 		{
 			mGroups.Clear();
-			Context context = CurrentContext.Get("prizes");
-			Context context2 = CurrentContext.Get("prizeData");
-			string[] array = prizes.Split(';');
-			string value = StringUtil.EmptyStringBuilder.Append(">!/").Append(base.FullContextStr).Append(".prizeData.")
+			Context prizesContext = CurrentContext.Get("prizes");
+			Context prizeDataContext = CurrentContext.Get("prizeData");
+			string[] prizeIds = prizes.Split(';');
+			string prizeDataRedirect = StringUtil.EmptyStringBuilder.Append(">!/").Append(base.FullContextStr).Append(".prizeData.")
 				.ToString();
 			int i = 0;
-			for (int num = array.Length; i < num; i++)
+			for (int count = prizeIds.Length; i < count; i++)
 			{
-				string text = array[i];
-				Context item = context2.Get(text);
-				Context item2 = context.Get(text);
-				ProcessPrizeData(item, item2);
+				string prizeId = prizeIds[i];
+				Context contextItem = prizeDataContext.Get(prizeId);
+				Context instanceItem = prizesContext.Get(prizeId);
+				ProcessPrizeData(contextItem, instanceItem);
 				// Defaults are written only on the first prize list, so later lists keep per-prize
 				// values such as tierUnlocked, hasNext and barStartValue; groups are still rebuilt
 				// every time.
 				if (!mPrizesInitialised)
 				{
-					item2["id"] = text;
-					item2["isPrize"] = 1;
-					item2["reward"] = StringUtil.EmptyStringBuilder.Append(value).Append(text).Append(".instanceType")
+					instanceItem["id"] = prizeId;
+					instanceItem["isPrize"] = 1;
+					instanceItem["reward"] = StringUtil.EmptyStringBuilder.Append(prizeDataRedirect).Append(prizeId).Append(".instanceType")
 						.ToString();
 					// Sequential events start every tier locked and leave unlocking to
 					// RefreshActiveTiers; otherwise every tier starts unlocked.
-					item2["tierUnlocked"] = ((!mIsSequentialPrizes) ? 1 : 0);
-					item2["hasNext"] = 0;
-					item2["hasPrev"] = 0;
-					item2["barStartValue"] = 0;
-					item2["type"] = value + text;
-					item2["lockReason"] = string.Empty;
-					item2["owner"] = mEventRedirect;
+					instanceItem["tierUnlocked"] = ((!mIsSequentialPrizes) ? 1 : 0);
+					instanceItem["hasNext"] = 0;
+					instanceItem["hasPrev"] = 0;
+					instanceItem["barStartValue"] = 0;
+					instanceItem["type"] = prizeDataRedirect + prizeId;
+					instanceItem["lockReason"] = string.Empty;
+					instanceItem["owner"] = mEventRedirect;
 				}
-				GroupPrizeItem(item, item2, text);
+				GroupPrizeItem(contextItem, instanceItem, prizeId);
 			}
 			mPrizesInitialised = true;
 			RegeneratePrizeGroups();
@@ -219,18 +219,18 @@ namespace Game.Controllers.Base
 		{
 			if (contextItem.GetValueOrElse("instanceType.tag", string.Empty) == "Blueprint")
 			{
-				Context context = contextItem.Get("instanceType");
-				int valueOrElse = contextItem.GetValueOrElse("numPerClaim", 0);
-				int valueOrElse2 = context.GetValueOrElse("pieces", 0);
+				Context instanceType = contextItem.Get("instanceType");
+				int numPerClaim = contextItem.GetValueOrElse("numPerClaim", 0);
+				int pieces = instanceType.GetValueOrElse("pieces", 0);
 				// A blueprint whose pieces per claim meet or exceed its piece count gives the
 				// whole blueprint in one claim, so it is shown as one full blueprint. E.g. 10 per
 				// claim against 8 pieces gives numPerClaim 1.
-				if (valueOrElse >= valueOrElse2)
+				if (numPerClaim >= pieces)
 				{
 					contextItem["numPerClaim"] = 1;
 					contextItem["invCategoryData"] = ">!/categories.BlueprintFull";
-					context["numPerClaim"] = 1;
-					context["invCategoryData"] = ">!/categories.BlueprintFull";
+					instanceType["numPerClaim"] = 1;
+					instanceType["invCategoryData"] = ">!/categories.BlueprintFull";
 				}
 				else
 				{
@@ -252,55 +252,55 @@ namespace Game.Controllers.Base
 
 		private void GroupPrizeItem(Context contextItem, Context instanceItem, string key)
 		{
-			int value = default(int);
+			int order = default(int);
 			// Prizes without an "order" value join no group, so they are never offered, claimed or
 			// counted.
-			if (contextItem.TryGetValue("order", out value))
+			if (contextItem.TryGetValue("order", out order))
 			{
-				string value2 = null;
-				string key2 = StringUtil.EmptyStringBuilder.Append("groupDesc.").Append(value)
+				string descriptionId = null;
+				string descriptionKey = StringUtil.EmptyStringBuilder.Append("groupDesc.").Append(order)
 					.Append(".str")
 					.ToString();
-				if (CurrentContext.TryGetValue(key2, out value2))
+				if (CurrentContext.TryGetValue(descriptionKey, out descriptionId))
 				{
-					GameContextUtils.CreateRedirect(value2, "/themes.evt.prizeGroupDescriptions", instanceItem, "description", ">!/themes.evt.prizeGroupDescriptions.NO_DESCRIPTION", true);
+					GameContextUtils.CreateRedirect(descriptionId, "/themes.evt.prizeGroupDescriptions", instanceItem, "description", ">!/themes.evt.prizeGroupDescriptions.NO_DESCRIPTION", true);
 				}
 				else
 				{
 					instanceItem["description"] = StringUtil.EmptyStringBuilder.Append(">!/themes.evt.prizeGroupDescriptions.NO_DESCRIPTION").ToString();
 				}
-				ContextAndPath item = new ContextAndPath
+				ContextAndPath prize = new ContextAndPath
 				{
 					ContextPath = StringUtil.EmptyStringBuilder.Append(base.FullContextStr).Append(".prizes.").Append(key)
 						.ToString(),
 					PrizeId = key,
 					ContextVal = instanceItem
 				};
-				bool flag = true;
+				bool isNewGroup = true;
 				int i = 0;
 				for (int count = mGroups.Count; i < count; i++)
 				{
-					if (mGroups[i].GroupId == value)
+					if (mGroups[i].GroupId == order)
 					{
-						mGroups[i].Prizes.Add(item);
-						flag = false;
+						mGroups[i].Prizes.Add(prize);
+						isNewGroup = false;
 						break;
 					}
 				}
-				if (flag)
+				if (isNewGroup)
 				{
 					// The group cost comes from the first prize seen in that group; costs of later
 					// prizes in the same group are ignored.
-					int valueOrElse = contextItem.GetValueOrElse("cost", 0);
-					PrizeGroup item2 = new PrizeGroup
+					int cost = contextItem.GetValueOrElse("cost", 0);
+					PrizeGroup group = new PrizeGroup
 					{
-						GroupId = value,
-						Cost = valueOrElse,
+						GroupId = order,
+						Cost = cost,
 						Prizes = new List<ContextAndPath>(2),
 						IsSequentialGroup = false
 					};
-					item2.Prizes.Add(item);
-					mGroups.Add(item2);
+					group.Prizes.Add(prize);
+					mGroups.Add(group);
 				}
 			}
 		}
@@ -314,19 +314,19 @@ namespace Game.Controllers.Base
 			int count = mGroups.Count;
 			for (int i = 0; i < count; i++)
 			{
-				PrizeGroup value = mGroups[i];
-				List<ContextAndPath> list2 = value.Prizes;
-				list2.Sort(ComparePrizeIndex);
+				PrizeGroup group = mGroups[i];
+				List<ContextAndPath> prizes = group.Prizes;
+				prizes.Sort(ComparePrizeIndex);
 				// A group counts as sequential when an adjacent entry differs by exactly one, e.g.
 				// ids 5,4,2 mark 5 and 4 sequential but not 2.
-				if ((i > 0 && Mathf.Abs(mGroups[i - 1].GroupId - value.GroupId) == 1) || (i + 1 < count && Mathf.Abs(mGroups[i + 1].GroupId - value.GroupId) == 1))
+				if ((i > 0 && Mathf.Abs(mGroups[i - 1].GroupId - group.GroupId) == 1) || (i + 1 < count && Mathf.Abs(mGroups[i + 1].GroupId - group.GroupId) == 1))
 				{
-					value.IsSequentialGroup = true;
+					group.IsSequentialGroup = true;
 				}
-				int count2 = value.Prizes.Count;
-				for (int j = 0; j < count2; j++)
+				int prizeCount = group.Prizes.Count;
+				for (int j = 0; j < prizeCount; j++)
 				{
-					Context contextVal = value.Prizes[j].ContextVal;
+					Context contextVal = group.Prizes[j].ContextVal;
 					if (i < count - 1)
 					{
 						// The progress bar of a group starts at the cost of the next lower group,
@@ -334,10 +334,10 @@ namespace Game.Controllers.Base
 						// group keeps the 0 set on first load.
 						contextVal["barStartValue"] = mGroups[i + 1].Cost;
 					}
-					if (j < count2 - 1)
+					if (j < prizeCount - 1)
 					{
 						contextVal["hasNext"] = 1;
-						contextVal["next"] = StringUtil.EmptyStringBuilder.Append(">/").Append(value.Prizes[j + 1].ContextPath)
+						contextVal["next"] = StringUtil.EmptyStringBuilder.Append(">/").Append(group.Prizes[j + 1].ContextPath)
 							.ToString();
 					}
 					else
@@ -347,18 +347,18 @@ namespace Game.Controllers.Base
 					if (j > 0)
 					{
 						contextVal["hasPrev"] = 1;
-						contextVal["prev"] = StringUtil.EmptyStringBuilder.Append(">/").Append(value.Prizes[j - 1].ContextPath)
+						contextVal["prev"] = StringUtil.EmptyStringBuilder.Append(">/").Append(group.Prizes[j - 1].ContextPath)
 							.ToString();
 					}
 					else
 					{
 						contextVal["hasPrev"] = 0;
 					}
-					contextVal["isSeqGroup"] = ((!value.IsSequentialGroup) ? 0 : 1);
+					contextVal["isSeqGroup"] = ((!group.IsSequentialGroup) ? 0 : 1);
 				}
 				// PrizeGroup is a struct, so the changed IsSequentialGroup only sticks once the
 				// copy is written back into the list.
-				mGroups[i] = value;
+				mGroups[i] = group;
 			}
 		}
 
@@ -371,46 +371,46 @@ namespace Game.Controllers.Base
 				return;
 			}
 			int count = mGroups.Count;
-			for (int num = count - 1; num >= 0; num--)
+			for (int groupIndex = count - 1; groupIndex >= 0; groupIndex--)
 			{
-				bool flag = false;
-				string text = string.Empty;
+				bool unlocked = false;
+				string lockReason = string.Empty;
 				if (ShopClosed)
 				{
-					flag = false;
-					text = "closed";
+					unlocked = false;
+					lockReason = "closed";
 				}
-				else if (num == count - 1 || mGroups[num + 1].GroupId != mGroups[num].GroupId - 1)
+				else if (groupIndex == count - 1 || mGroups[groupIndex + 1].GroupId != mGroups[groupIndex].GroupId - 1)
 				{
-					flag = true;
+					unlocked = true;
 				}
 				else
 				{
-					int num2 = 0;
-					int num3 = 0;
-					List<ContextAndPath> prizes = mGroups[num + 1].Prizes;
-					foreach (ContextAndPath item in prizes)
+					int claimedCount = 0;
+					int rewardHeldCount = 0;
+					List<ContextAndPath> prizes = mGroups[groupIndex + 1].Prizes;
+					foreach (ContextAndPath prize in prizes)
 					{
 						int value = default(int);
-						if (item.ContextVal.TryGetValue("claimed", out value) && value != 0)
+						if (prize.ContextVal.TryGetValue("claimed", out value) && value != 0)
 						{
-							num2++;
+							claimedCount++;
 						}
-						if (item.ContextVal.TryGetValue("reward.cur", out value) && value != 0)
+						if (prize.ContextVal.TryGetValue("reward.cur", out value) && value != 0)
 						{
-							num3++;
+							rewardHeldCount++;
 						}
 					}
-					flag = num2 != 0 || num3 == prizes.Count;
-					if (!flag)
+					unlocked = claimedCount != 0 || rewardHeldCount == prizes.Count;
+					if (!unlocked)
 					{
-						text = "prevGrpLocked";
+						lockReason = "prevGrpLocked";
 					}
 				}
-				foreach (ContextAndPath prize in mGroups[num].Prizes)
+				foreach (ContextAndPath prize in mGroups[groupIndex].Prizes)
 				{
-					prize.ContextVal["tierUnlocked"] = (flag ? 1 : 0);
-					prize.ContextVal["lockReason"] = text;
+					prize.ContextVal["tierUnlocked"] = (unlocked ? 1 : 0);
+					prize.ContextVal["lockReason"] = lockReason;
 				}
 			}
 		}
@@ -420,77 +420,77 @@ namespace Game.Controllers.Base
 			// Sorted by type.sortOrder. The first entry is always the event's own path, with a
 			// leading "/" when fullPath is false; after it come only prizes whose type has a
 			// non-empty instanceType tag.
-			List<ContextAndPath> list = new List<ContextAndPath>(AllPrizes);
-			list.Sort(delegate(ContextAndPath a, ContextAndPath b)
+			List<ContextAndPath> prizes = new List<ContextAndPath>(AllPrizes);
+			prizes.Sort(delegate(ContextAndPath a, ContextAndPath b)
 			{
 				int valueOrElse = a.ContextVal.GetValueOrElse("type.sortOrder", 0);
 				return valueOrElse.CompareTo(b.ContextVal.GetValueOrElse("type.sortOrder", 0));
 			});
-			List<string> list2 = new List<string>(list.Count + 1);
-			list2.Add((!fullPath) ? ("/" + FullContextStr) : FullContextStr);
-			foreach (ContextAndPath item in list)
+			List<string> prizePaths = new List<string>(prizes.Count + 1);
+			prizePaths.Add((!fullPath) ? ("/" + FullContextStr) : FullContextStr);
+			foreach (ContextAndPath prize in prizes)
 			{
-				if (!string.IsNullOrEmpty(item.ContextVal.GetValueOrElse("type.instanceType.tag", string.Empty)))
+				if (!string.IsNullOrEmpty(prize.ContextVal.GetValueOrElse("type.instanceType.tag", string.Empty)))
 				{
-					list2.Add(fullPath ? item.ContextPath : item.PrizeId);
+					prizePaths.Add(fullPath ? prize.ContextPath : prize.PrizeId);
 				}
 			}
-			return list2;
+			return prizePaths;
 		}
 
 		private bool CanClaimPrize(int numPoints, Context prizeContext, bool unclaimedCheck = false)
 		{
 			int value = default(int);
-			bool flag = prizeContext.TryGetValue("tierUnlocked", out value) && value == 1;
+			bool canClaim = prizeContext.TryGetValue("tierUnlocked", out value) && value == 1;
 			// Claimable only when the tier is unlocked, the cost fits the points, and claims are
 			// below maxClaim, which defaults to 1. A blueprint also needs reward.cur equal to 0.
-			flag = flag && prizeContext.TryGetValue("type.cost", out value) && value <= numPoints;
-			int valueOrElse = prizeContext.GetValueOrElse("claimed", 0);
-			int valueOrElse2 = prizeContext.GetValueOrElse("type.maxClaim", 1);
-			flag = flag && valueOrElse < valueOrElse2;
-			string valueOrElse3 = prizeContext.GetValueOrElse("type.instanceType.tag", string.Empty);
-			if (valueOrElse3 == "Blueprint")
+			canClaim = canClaim && prizeContext.TryGetValue("type.cost", out value) && value <= numPoints;
+			int claimed = prizeContext.GetValueOrElse("claimed", 0);
+			int maxClaim = prizeContext.GetValueOrElse("type.maxClaim", 1);
+			canClaim = canClaim && claimed < maxClaim;
+			string tag = prizeContext.GetValueOrElse("type.instanceType.tag", string.Empty);
+			if (tag == "Blueprint")
 			{
-				flag = flag && prizeContext.TryGetValue("reward.cur", out value) && value == 0;
+				canClaim = canClaim && prizeContext.TryGetValue("reward.cur", out value) && value == 0;
 			}
 			// Resource prizes do not count as unclaimed, so leftover resource prizes never block
 			// point conversion.
-			if (unclaimedCheck && valueOrElse3 == "Resource")
+			if (unclaimedCheck && tag == "Resource")
 			{
-				flag = false;
+				canClaim = false;
 			}
-			return flag;
+			return canClaim;
 		}
 
 		public bool HasUnclaimedPrizes()
 		{
-			int value = default(int);
+			int points = default(int);
 			// With zero or missing points nothing is claimable, even free prizes.
-			if (IsDisposed || ShopClosed || !CurrentContext.TryGetValue("points", out value) || value == 0)
+			if (IsDisposed || ShopClosed || !CurrentContext.TryGetValue("points", out points) || points == 0)
 			{
 				return false;
 			}
-			foreach (PrizeGroup mGroup in mGroups)
+			foreach (PrizeGroup group in mGroups)
 			{
-				bool flag = false;
-				foreach (ContextAndPath prize in mGroup.Prizes)
+				bool groupUsedUp = false;
+				foreach (ContextAndPath prize in group.Prizes)
 				{
-					int valueOrElse = prize.ContextVal.GetValueOrElse("claimed", 0);
-					int valueOrElse2 = prize.ContextVal.GetValueOrElse("type.maxClaim", 1);
+					int claimed = prize.ContextVal.GetValueOrElse("claimed", 0);
+					int maxClaim = prize.ContextVal.GetValueOrElse("type.maxClaim", 1);
 					// A group with any prize at its claim limit is skipped, so one claim in a
 					// group counts as using up the whole group.
-					if (valueOrElse >= valueOrElse2)
+					if (claimed >= maxClaim)
 					{
-						flag = true;
+						groupUsedUp = true;
 					}
 				}
-				if (flag)
+				if (groupUsedUp)
 				{
 					continue;
 				}
-				foreach (ContextAndPath prize2 in mGroup.Prizes)
+				foreach (ContextAndPath prize in group.Prizes)
 				{
-					if (CanClaimPrize(value, prize2.ContextVal, true))
+					if (CanClaimPrize(points, prize.ContextVal, true))
 					{
 						return true;
 					}
@@ -501,22 +501,22 @@ namespace Game.Controllers.Base
 
 		public bool CanClaim(int groupId, string prizeId)
 		{
-			int value = default(int);
-			if (IsDisposed || ShopClosed || !CurrentContext.TryGetValue("points", out value) || value == 0)
+			int points = default(int);
+			if (IsDisposed || ShopClosed || !CurrentContext.TryGetValue("points", out points) || points == 0)
 			{
 				return false;
 			}
-			foreach (PrizeGroup mGroup in mGroups)
+			foreach (PrizeGroup group in mGroups)
 			{
-				if (mGroup.GroupId != groupId)
+				if (group.GroupId != groupId)
 				{
 					continue;
 				}
-				foreach (ContextAndPath prize in mGroup.Prizes)
+				foreach (ContextAndPath prize in group.Prizes)
 				{
 					if (prize.PrizeId == prizeId)
 					{
-						return CanClaimPrize(value, prize.ContextVal);
+						return CanClaimPrize(points, prize.ContextVal);
 					}
 				}
 				// Only the first group with a matching id is searched.
@@ -527,13 +527,13 @@ namespace Game.Controllers.Base
 
 		public bool TryFindPrizeGroup(string prizeId, out int groupId)
 		{
-			foreach (PrizeGroup mGroup in mGroups)
+			foreach (PrizeGroup group in mGroups)
 			{
-				foreach (ContextAndPath prize in mGroup.Prizes)
+				foreach (ContextAndPath prize in group.Prizes)
 				{
 					if (prize.PrizeId == prizeId)
 					{
-						groupId = mGroup.GroupId;
+						groupId = group.GroupId;
 						return true;
 					}
 				}
@@ -552,20 +552,20 @@ namespace Game.Controllers.Base
 			}
 			else
 			{
-				Context context = Context.Root.Exists(StringUtil.EmptyStringBuilder.Append(base.FullContextStr).Append(".prizeData.").Append(prizeId)
+				Context prizeData = Context.Root.Exists(StringUtil.EmptyStringBuilder.Append(base.FullContextStr).Append(".prizeData.").Append(prizeId)
 					.ToString()) as Context;
-				Context context2 = Context.Root.Exists(StringUtil.EmptyStringBuilder.Append(base.FullContextStr).Append(".prizes.").Append(prizeId)
+				Context rewardInstance = Context.Root.Exists(StringUtil.EmptyStringBuilder.Append(base.FullContextStr).Append(".prizes.").Append(prizeId)
 					.Append(".reward.instance")
 					.ToString()) as Context;
-				if (context != null && context2 != null && context2.GetValueOrElse("type.tag", string.Empty) == "Resource")
+				if (prizeData != null && rewardInstance != null && rewardInstance.GetValueOrElse("type.tag", string.Empty) == "Resource")
 				{
-					int valueOrElse = context.GetValueOrElse("numPerClaim", 0);
-					int valueOrElse2 = context2.GetValueOrElse("max", 0);
-					int valueOrElse3 = context2.GetValueOrElse("cur", 0);
+					int numPerClaim = prizeData.GetValueOrElse("numPerClaim", 0);
+					int max = rewardInstance.GetValueOrElse("max", 0);
+					int cur = rewardInstance.GetValueOrElse("cur", 0);
 					// If the resource claim would go past the storage max, e.g. cur 90 plus 20
 					// over max 100, the player is asked first and the claim goes ahead only on a
 					// "yes".
-					if (valueOrElse3 + valueOrElse > valueOrElse2)
+					if (cur + numPerClaim > max)
 					{
 						Singleton<GameEventManager>.Inst.AddPopupDialog("nesmiss", "/dialog.messagebox.nesmiss", Call<GameObject>.Make<string>(OnRewardClaimPromptReturned, prizeId), string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
 					}
@@ -691,20 +691,20 @@ namespace Game.Controllers.Base
 				return;
 			case "faction":
 			{
-				string text = value.ToString();
-				if (string.IsNullOrEmpty(text))
+				string faction = value.ToString();
+				if (string.IsNullOrEmpty(faction))
 				{
 					CurrentContext["factionData"] = GetDefaultFactionRedirect();
 				}
 				else
 				{
-					CurrentContext["factionData"] = StringUtil.EmptyStringBuilder.Append(">!/eventfactions.").Append(text)
+					CurrentContext["factionData"] = StringUtil.EmptyStringBuilder.Append(">!/eventfactions.").Append(faction)
 						.ToString();
 					// The event is raised only once the faction no longer needs choosing, so a
 					// value that leaves NeedsSelectFaction true does not notify listeners.
 					if (this.OnFactionSelected != null && !NeedsSelectFaction)
 					{
-						this.OnFactionSelected(text);
+						this.OnFactionSelected(faction);
 					}
 				}
 				return;
@@ -738,10 +738,10 @@ namespace Game.Controllers.Base
 
 		private string GetDefaultFactionRedirect()
 		{
-			string value = null;
-			if (CurrentContext.TryGetValue("factions.default", out value) && !string.IsNullOrEmpty(value))
+			string defaultFaction = null;
+			if (CurrentContext.TryGetValue("factions.default", out defaultFaction) && !string.IsNullOrEmpty(defaultFaction))
 			{
-				string path = StringUtil.EmptyStringBuilder.Append("eventfactions.").Append(value)
+				string path = StringUtil.EmptyStringBuilder.Append("eventfactions.").Append(defaultFaction)
 					.ToString();
 				// A configured default faction is used only if its data exists; otherwise the
 				// static default is used.
@@ -774,11 +774,11 @@ namespace Game.Controllers.Base
 
 		private static int ComparePrizeIndex(ContextAndPath c1, ContextAndPath c2)
 		{
-			int value;
-			int value2;
-			if (c1.ContextVal.TryGetValue("type.index", out value) && c2.ContextVal.TryGetValue("type.index", out value2))
+			int index1;
+			int index2;
+			if (c1.ContextVal.TryGetValue("type.index", out index1) && c2.ContextVal.TryGetValue("type.index", out index2))
 			{
-				return value.CompareTo(value2);
+				return index1.CompareTo(index2);
 			}
 			// Prizes lacking type.index on either side compare as -1 whatever the order of
 			// arguments, so their place after sorting is not fixed.
