@@ -307,16 +307,14 @@ namespace Game.Controllers.Base
 
 		private void RegeneratePrizeGroups()
 		{
-			List<PrizeGroup> list = mGroups;
 			// Groups are sorted highest GroupId first, so index i+1 always holds the next lower
 			// group; the neighbour checks below and in RefreshActiveTiers depend on that order.
-			list.Sort(CompareGroupIdDescending);
+			mGroups.Sort(CompareGroupIdDescending);
 			int count = mGroups.Count;
 			for (int i = 0; i < count; i++)
 			{
 				PrizeGroup group = mGroups[i];
-				List<ContextAndPath> prizes = group.Prizes;
-				prizes.Sort(ComparePrizeIndex);
+				group.Prizes.Sort(ComparePrizeIndex);
 				// A group counts as sequential when an adjacent entry differs by exactly one, e.g.
 				// ids 5,4,2 mark 5 and 4 sequential but not 2.
 				if ((i > 0 && Mathf.Abs(mGroups[i - 1].GroupId - group.GroupId) == 1) || (i + 1 < count && Mathf.Abs(mGroups[i + 1].GroupId - group.GroupId) == 1))
@@ -423,8 +421,7 @@ namespace Game.Controllers.Base
 			List<ContextAndPath> prizes = new List<ContextAndPath>(AllPrizes);
 			prizes.Sort(delegate(ContextAndPath a, ContextAndPath b)
 			{
-				int valueOrElse = a.ContextVal.GetValueOrElse("type.sortOrder", 0);
-				return valueOrElse.CompareTo(b.ContextVal.GetValueOrElse("type.sortOrder", 0));
+				return a.ContextVal.GetValueOrElse("type.sortOrder", 0).CompareTo(b.ContextVal.GetValueOrElse("type.sortOrder", 0));
 			});
 			List<string> prizePaths = new List<string>(prizes.Count + 1);
 			prizePaths.Add((!fullPath) ? ("/" + FullContextStr) : FullContextStr);
@@ -583,7 +580,7 @@ namespace Game.Controllers.Base
 
 		private void OnRewardClaimPromptReturned(GameObject g, string prizeId)
 		{
-			if (((UnityEngine.Object)g).name == "yes")
+			if (g.name == "yes")
 			{
 				ClaimEventPrize(prizeId);
 			}
