@@ -682,40 +682,40 @@ namespace Game.Entity.Combat {
       Vector2 sPos = GetServerPos();
       // The beam sweep line runs at right angles to the fire direction, centred on (x, y) and len
       // long.
-      float sPos_x = -fireDir.y;
-      float sPos_y = fireDir.x;
-      float line_x = x - sPos_x * len * 0.5f;
-      float line_y = y - sPos_y * len * 0.5f;
+      float dirx = -fireDir.y;
+      float diry = fireDir.x;
+      float line_x = x - dirx * len * 0.5f;
+      float line_y = y - diry * len * 0.5f;
       bool intersect;
-      Vector2 int0;
-      intersect = IntersectUtils.LineCircleIntersect(line_x, line_y, sPos_x * len, sPos_y * len, sPos.x, sPos.y, GetServerRadius(), out int0) != 0;
+      Vector2 targetLineBound;
+      intersect = IntersectUtils.LineCircleIntersect(line_x, line_y, dirx * len, diry * len, sPos.x, sPos.y, GetServerRadius(), out targetLineBound) != 0;
       
       // The line segment is clipped to the circle first and then to the fire arc, with both ends
       // taken as fractions 0..1 along it. If either step finds nothing, a zero-length line at (x,
       // y) is returned.
-      if (intersect && int0.x < int0.y) {
-        if (int0.x < 0f)
-          int0.x = 0f;
-        if (int0.y > 1f)
-          int0.y = 1f;
+      if (intersect && targetLineBound.x < targetLineBound.y) {
+        if (targetLineBound.x < 0f)
+          targetLineBound.x = 0f;
+        if (targetLineBound.y > 1f)
+          targetLineBound.y = 1f;
 
-        targetLine.x = line_x + sPos_x * len * int0.x;
-        targetLine.y = line_y + sPos_y * len * int0.x;
-        targetLine.z = line_x + sPos_x * len * int0.y;
-        targetLine.w = line_y + sPos_y * len * int0.y;
+        targetLine.x = line_x + dirx * len * targetLineBound.x;
+        targetLine.y = line_y + diry * len * targetLineBound.x;
+        targetLine.z = line_x + dirx * len * targetLineBound.y;
+        targetLine.w = line_y + diry * len * targetLineBound.y;
 
-        intersect = IntersectUtils.LineIntersectArc(targetLine.x, targetLine.y, targetLine.z - targetLine.x, targetLine.w - targetLine.y, arc, out int0);
-        if (int0.x < 0f) int0.x = 0f;
-        if (int0.y > 1f) int0.y = 1f;
+        intersect = IntersectUtils.LineIntersectArc(targetLine.x, targetLine.y, targetLine.z - targetLine.x, targetLine.w - targetLine.y, arc, out targetLineBound);
+        if (targetLineBound.x < 0f) targetLineBound.x = 0f;
+        if (targetLineBound.y > 1f) targetLineBound.y = 1f;
 
-        if (intersect && int0.x < int0.y) {
-          sPos_x = targetLine.z - targetLine.x;
-          sPos_y = targetLine.w - targetLine.y;
+        if (intersect && targetLineBound.x < targetLineBound.y) {
+          dirx = targetLine.z - targetLine.x;
+          diry = targetLine.w - targetLine.y;
 
-          targetLine.z = targetLine.x + sPos_x * int0.y;
-          targetLine.w = targetLine.y + sPos_y * int0.y;
-          targetLine.x = targetLine.x + sPos_x * int0.x;
-          targetLine.y = targetLine.y + sPos_y * int0.x;
+          targetLine.z = targetLine.x + dirx * targetLineBound.y;
+          targetLine.w = targetLine.y + diry * targetLineBound.y;
+          targetLine.x = targetLine.x + dirx * targetLineBound.x;
+          targetLine.y = targetLine.y + diry * targetLineBound.x;
           return;
         }
       }
