@@ -85,37 +85,37 @@ namespace Game.Controllers.Social
         /// </summary>
         public void ParseData(string data)
         {
-            string[] strArray1 = data.Split(new char[] { ';' });
+            string[] fields = data.Split(new char[] { ';' });
             // On the first parse there are no players yet, so there is no earlier state to compare
             // against.
-            bool flag = (this.mPlayerOne != null) && (this.mPlayerTwo != null);
-            bool flag2 = false;
-            if (flag)
+            bool hadPlayers = (this.mPlayerOne != null) && (this.mPlayerTwo != null);
+            bool wasRequested = false;
+            if (hadPlayers)
             {
                 // This must be read before the players are re-parsed, because afterwards it
                 // reflects the new state.
-                flag2 = this.IsRequested;
+                wasRequested = this.IsRequested;
             }
             if (this.mPlayerOne == null)
             {
-                this.mPlayerOne = new FriendshipInfo(strArray1[1]);
+                this.mPlayerOne = new FriendshipInfo(fields[1]);
             }
             else
             {
-                this.mPlayerOne.ParseData(strArray1[1]);
+                this.mPlayerOne.ParseData(fields[1]);
             }
             if (this.mPlayerTwo == null)
             {
-                this.mPlayerTwo = new FriendshipInfo(strArray1[2]);
+                this.mPlayerTwo = new FriendshipInfo(fields[2]);
             }
             else
             {
-                this.mPlayerTwo.ParseData(strArray1[2]);
+                this.mPlayerTwo.ParseData(fields[2]);
             }
-            this.mAcceptTime = long.Parse(strArray1[5]);
+            this.mAcceptTime = long.Parse(fields[5]);
             this.SetupPlayersContext();
             this.mParentController.UpdateOnlineCount(this.mOnline);
-            if ((flag && flag2) && this.IsAccepted)
+            if ((hadPlayers && wasRequested) && this.IsAccepted)
             {
                 this.mParentController.RequestAndAccept++;
             }
