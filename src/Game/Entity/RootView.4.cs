@@ -532,24 +532,24 @@ namespace Game.Entity
             int[] battlePorts = Config.Inst.COMBAT_SERVER_PORTS;
             if (!string.IsNullOrEmpty(battleId))
             {
-                string[] temp1 = battleId.Split('#');
-                if (temp1.Length > 1)
+                string[] hostAndId = battleId.Split('#');
+                if (hostAndId.Length > 1)
                 {
-                    battleId = temp1[1];
-                    battleHost = temp1[0].Split(':')[0];
-                    string[] temp2 = battleHost.Split('/');
-                    battleHost = temp2[0];
-                    if (temp2.Length > 1)
+                    battleId = hostAndId[1];
+                    battleHost = hostAndId[0].Split(':')[0];
+                    string[] hostAndIp = battleHost.Split('/');
+                    battleHost = hostAndIp[0];
+                    if (hostAndIp.Length > 1)
                     {
-                        battleIp = temp2[1];
+                        battleIp = hostAndIp[1];
                     }
                 }
 
-                string[] temp3 = battleId.Split('|');
-                mCombatInitParams.BattleId = temp3[0];
-                if (temp3.Length > 1)
+                string[] idAndUid = battleId.Split('|');
+                mCombatInitParams.BattleId = idAndUid[0];
+                if (idAndUid.Length > 1)
                 {
-                    mCombatInitParams.BattleUID = temp3[1];
+                    mCombatInitParams.BattleUID = idAndUid[1];
                 }
             }
 
