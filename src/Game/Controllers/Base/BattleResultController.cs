@@ -185,8 +185,8 @@ namespace Game.Controllers.Base
                 // written back to the context.
                 if (mWinnerName == "VEGA")
                 {
-                    string name2 = StringUtil.EmptyStringBuilder.Append("themes.npc.").Append(CurrentContext.GetValueOrElse("winnerAvId", 1)).Append(".name").ToString();
-                    mWinnerName = Context.Root.GetValueOrElse(name2, Singleton<RootView>.Inst.VEGA_NAME);
+                    string npcNameKey = StringUtil.EmptyStringBuilder.Append("themes.npc.").Append(CurrentContext.GetValueOrElse("winnerAvId", 1)).Append(".name").ToString();
+                    mWinnerName = Context.Root.GetValueOrElse(npcNameKey, Singleton<RootView>.Inst.VEGA_NAME);
                     mWinnerName = Context.Root.Process(mWinnerName);
                     CurrentContext["winner"] = mWinnerName;
                 }
@@ -196,8 +196,8 @@ namespace Game.Controllers.Base
                 mLoserName = (string)value;
                 if (mLoserName == "VEGA")
                 {
-                    string name2 = StringUtil.EmptyStringBuilder.Append("themes.npc.").Append(CurrentContext.GetValueOrElse("loserAvId", 1)).Append(".name").ToString();
-                    mLoserName = Context.Root.GetValueOrElse(name2, Singleton<RootView>.Inst.VEGA_NAME);
+                    string npcNameKey = StringUtil.EmptyStringBuilder.Append("themes.npc.").Append(CurrentContext.GetValueOrElse("loserAvId", 1)).Append(".name").ToString();
+                    mLoserName = Context.Root.GetValueOrElse(npcNameKey, Singleton<RootView>.Inst.VEGA_NAME);
                     mLoserName = Context.Root.Process(mLoserName);
                     CurrentContext["loser"] = mLoserName;
                 }
