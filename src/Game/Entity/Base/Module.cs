@@ -1301,8 +1301,7 @@ namespace Game.Entity.Base
 		
 		private void OnBankedResourceTextLoad( GameObject obj, int amount )
 		{
-			BankedResourceTextComponent text = obj.GetComponent<BankedResourceTextComponent>();
-			mBankedText = text;
+			mBankedText = obj.GetComponent<BankedResourceTextComponent>();
 			mBankedText.Init( this, amount );
 		}
 		
