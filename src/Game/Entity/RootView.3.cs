@@ -370,7 +370,7 @@ namespace Game.Entity {
                 }
 
                 case EVENT_VALIDATE_NAME: {
-                    if (OnNameValidate != null) { OnNameValidate((string) tokens[3], (string) tokens[4] == "1"); }
+                    if (OnNameValidate != null) { OnNameValidate(tokens[3], tokens[4] == "1"); }
                     return true;
                 }
 
