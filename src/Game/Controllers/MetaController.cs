@@ -419,7 +419,7 @@ namespace Game.Controllers
                 battleContext["coopLeader"] = ">/static.emptyMetaFleet";
 
             // Counts registrations into this context, starting from 0 when the key is absent.
-            battleContext["numParticipants"] = (int)battleContext.GetValueOrElse("numParticipants", 0) + 1;
+            battleContext["numParticipants"] = battleContext.GetValueOrElse("numParticipants", 0) + 1;
 
             UpdateBattleParticipantCount(battleContext, controller);
         }
@@ -554,7 +554,7 @@ namespace Game.Controllers
             // If the type data is missing or has no "type", the secondary type is mapped through
             // FALLBACK_TYPES, case-insensitively. The remote log is sent only once per controller,
             // to avoid flooding it.
-            if (typeContext == null || String.IsNullOrEmpty((string)typeContext.GetValueOrElse("type", String.Empty)))
+            if (typeContext == null || String.IsNullOrEmpty(typeContext.GetValueOrElse("type", String.Empty)))
             {
                 if (tokens.Length >= 4)
                 {
@@ -563,7 +563,7 @@ namespace Game.Controllers
                     if (FALLBACK_TYPES.TryGetValue(secondaryType.ToLower(), out fallbackTypeId) && !String.IsNullOrEmpty(fallbackTypeId))
                         typeContext = Context.Root.Exists("objects." + fallbackTypeId) as Context;
 
-                    if (typeContext == null || String.IsNullOrEmpty((string)typeContext.GetValueOrElse("type", String.Empty)))
+                    if (typeContext == null || String.IsNullOrEmpty(typeContext.GetValueOrElse("type", String.Empty)))
                     {
                         log.Error("Unable to find appropriate fallback for meta ID: ", instId, ", Type: ", typeId, ", Secondary Type: ", secondaryType, ", Fallback: ", fallbackTypeId);
                         if (!mHaveLoggedMissingTypeData)
