@@ -1076,7 +1076,7 @@ namespace Game.Entity.Meta
             if (FleetController.IsSelected)
             {
                 // If we're following a target, activate the target line instead
-                Vector2 endPoint = ((ActionNode == null) || (FleetController.Target != null)) ? FleetController.EndPos : (Vector2)ActionNode.WorldPosition;
+                Vector2 endPoint = ((ActionNode == null) || (FleetController.Target != null)) ? FleetController.EndPos : ActionNode.WorldPosition;
 
                 // If we're viewing via PlanetView, we'll use the PlanetView movement line
                 if (RootView.Inst.CurrentView is PlanetView)
