@@ -30,7 +30,7 @@ namespace Game.Workers.ViewSwitch.Meta.Sector
         {
             SectorView sectorView = Singleton<RootView>.Inst.CurrentView as SectorView;
             if (sectorView != null) {
-                Controllers.SectorController planetController = sectorView.GetSectorController as Controllers.SectorController;
+                Controllers.SectorController planetController = sectorView.GetSectorController;
                 // Searching before the initial data and bounds are set would miss planets or
                 // scroll to a wrong place, so the worker waits instead.
                 if (planetController != null && planetController.InitialDataLoaded && planetController.BoundsSet) {

@@ -42,7 +42,7 @@ namespace Game.Workers.ViewSwitch.Meta.Sector
         {
             SectorView sectorView = Singleton<RootView>.Inst.CurrentView as SectorView;
             if (sectorView != null) {
-                Controllers.SectorController sectorController = sectorView.GetSectorController as Controllers.SectorController;
+                Controllers.SectorController sectorController = sectorView.GetSectorController;
                 if (sectorController != null && sectorController.InitialDataLoaded && sectorController.BoundsSet) {
 
                     if (mIsTargetClosestToBase) {
@@ -103,7 +103,7 @@ namespace Game.Workers.ViewSwitch.Meta.Sector
             // Get the player's home planet position in the sector
             SectorView sectorView = Singleton<RootView>.Inst.CurrentView as SectorView;
             if (sectorView != null) {
-                Controllers.SectorController sectorController = sectorView.GetSectorController as Controllers.SectorController;
+                Controllers.SectorController sectorController = sectorView.GetSectorController;
                 if (sectorController != null && sectorController.PlayerPlanetController != null) {
 
                 // If no planet reports IsPlayerPlanet, distances are measured from the origin
