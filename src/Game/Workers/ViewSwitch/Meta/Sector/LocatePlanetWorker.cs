@@ -30,12 +30,12 @@ namespace Game.Workers.ViewSwitch.Meta.Sector
         {
             SectorView sectorView = Singleton<RootView>.Inst.CurrentView as SectorView;
             if (sectorView != null) {
-                Controllers.SectorController planetController = sectorView.GetSectorController;
+                Controllers.SectorController sectorController = sectorView.GetSectorController;
                 // Searching before the initial data and bounds are set would miss planets or
                 // scroll to a wrong place, so the worker waits instead.
-                if (planetController != null && planetController.InitialDataLoaded && planetController.BoundsSet) {
+                if (sectorController != null && sectorController.InitialDataLoaded && sectorController.BoundsSet) {
 
-                    Controllers.Meta.Sector.SectorPlanetController targetPlanet = planetController.FindObj<Controllers.Meta.Sector.SectorPlanetController>(delegate(Controllers.Meta.Sector.SectorPlanetController p) {
+                    Controllers.Meta.Sector.SectorPlanetController targetPlanet = sectorController.FindObj<Controllers.Meta.Sector.SectorPlanetController>(delegate(Controllers.Meta.Sector.SectorPlanetController p) {
                         return p.PlanetId == mTargetId;
                     });
                     
