@@ -23,7 +23,7 @@ namespace Game.Controllers.Base.ModuleStates {
 		}
 
 		public override int Priority{
-			get{ return 3; }
+			get{ return ModuleStateManager.PRIORITY_BUILDING; }
 		}
 
 		/// <summary>

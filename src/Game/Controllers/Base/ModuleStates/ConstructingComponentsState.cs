@@ -19,7 +19,7 @@ namespace Game.Controllers.Base.ModuleStates {
 		}
 
 		public override int Priority{
-			get{ return 3; }
+			get{ return ModuleStateManager.PRIORITY_CONSTRUCTING_COMPONENTS; }
 		}
 
 		/// <summary>

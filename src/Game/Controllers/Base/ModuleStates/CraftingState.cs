@@ -17,7 +17,7 @@ namespace Game.Controllers.Base.ModuleStates {
 		}
 		
 		public override int Priority{
-			get{ return 3; }
+			get{ return ModuleStateManager.PRIORITY_CRAFTING; }
 		}
 
 		/// <summary>

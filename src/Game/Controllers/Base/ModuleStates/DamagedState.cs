@@ -18,7 +18,7 @@ namespace Game.Controllers.Base.ModuleStates {
 		/// over damage.
 		/// </summary>
 		public override int Priority{
-			get{ return 1; }
+			get{ return ModuleStateManager.PRIORITY_DAMAGED; }
 		}
 
 		/// <summary>

@@ -17,7 +17,7 @@ namespace Game.Controllers.Base.ModuleStates {
 		/// Priority 1 is the same as damaged and dying. The visual state stays "normal".
 		/// </summary>
 		public override int Priority{
-			get{ return 1; }
+			get{ return ModuleStateManager.PRIORITY_DEAD; }
 		}
 
 		/// <summary>

@@ -20,7 +20,7 @@ namespace Game.Controllers.Base.ModuleStates {
 		/// "normal" visual.
 		/// </summary>
 		public override int Priority{
-			get{ return 1; }
+			get{ return ModuleStateManager.PRIORITY_DYING; }
 		}
 
 		/// <summary>

@@ -51,7 +51,7 @@ namespace Game.Controllers.Base.ModuleStates
         {
             get
             {
-                return 4;
+                return ModuleStateManager.PRIORITY_PRODUCING;
             }
         }
 

@@ -32,7 +32,7 @@ namespace Game.Controllers.Base.ModuleStates
         {
             get
             {
-                return 5;
+                return ModuleStateManager.PRIORITY_IDLE;
             }
         }
 

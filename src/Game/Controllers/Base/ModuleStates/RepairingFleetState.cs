@@ -39,7 +39,7 @@ namespace Game.Controllers.Base.ModuleStates
         {
             get
             {
-                return 4;
+                return ModuleStateManager.PRIORITY_REPAIRING_FLEET;
             }
         }
 

@@ -41,7 +41,7 @@ namespace Game.Controllers.Base.ModuleStates
         {
             get
             {
-                return 1;
+                return ModuleStateManager.PRIORITY_REPAIRING;
             }
         }
 

@@ -36,7 +36,7 @@ namespace Game.Controllers.Base.ModuleStates
         {
             get
             {
-                return 3;
+                return ModuleStateManager.PRIORITY_RESEARCHING;
             }
         }
 

@@ -33,7 +33,7 @@ namespace Game.Controllers.Base.ModuleStates
         {
             get
             {
-                return 2;
+                return ModuleStateManager.PRIORITY_UNPOWERED;
             }
         }
 

@@ -35,7 +35,7 @@ namespace Game.Controllers.Base.ModuleStates
         {
             get
             {
-                return 3;
+                return ModuleStateManager.PRIORITY_UPGRADING;
             }
         }
 
