@@ -990,7 +990,7 @@ namespace Game.Script
 			}
 			//This is a little goofy, but loading the battle report this way should guarantee that
 			// the controllers will be registered
-			mInstance.LoadDialog(dialogName, 50, "UIAssets/Prefabs/UI/Dialogs/BattleReportDialog.prefab", null,
+			mInstance.LoadDialog(dialogName, RootView.LAYER_PRIMARY_DIALOGS, "UIAssets/Prefabs/UI/Dialogs/BattleReportDialog.prefab", null,
 				Lib.Core.Process.Call<GameObject>.Make(OnBattleResultDialogLoaded, descr));
 		}
 
@@ -1047,7 +1047,7 @@ namespace Game.Script
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
 					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
-					201);
+					RootView.LAYER_TUTORIAL);
 			}
 			else
 			{
@@ -1068,7 +1068,7 @@ namespace Game.Script
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
 					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
-					201);
+					RootView.LAYER_TUTORIAL);
 				return;
 			}
 
@@ -1122,7 +1122,7 @@ namespace Game.Script
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
 					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
-					201);
+					RootView.LAYER_TUTORIAL);
 				return;
 			}
 
@@ -1158,7 +1158,7 @@ namespace Game.Script
 					"tutArrow", 
 					"UIAssets/Prefabs/NUX/Common/PC-TutorialArrow.prefab", 
 					Lib.Core.Process.Call<GameObject>.Make(OnArrowLoaded, call),
-					201);
+					RootView.LAYER_TUTORIAL);
 				return;
 			}
 
@@ -1492,7 +1492,7 @@ namespace Game.Script
 			}
 			else
 			{
-				mInstance.LoadDialog(name, 201, path, null,
+				mInstance.LoadDialog(name, RootView.LAYER_TUTORIAL, path, null,
 									 Lib.Core.Process.Call<GameObject>.Make(OnFollowDialogAtEntityLoaded, entityPath));
 			}
 		}
@@ -1506,7 +1506,7 @@ namespace Game.Script
 				log.Error(LogPrefix(), "Unable to find layer: '", layerName, "', Defaulting to tutorial layer");
 				// An unknown layer name falls back to layer 201, the layer all tutorial dialogs
 				// here default to.
-				uiLayerId = 201;
+				uiLayerId = RootView.LAYER_TUTORIAL;
 			}
 
 			DialogController d = mInstance.GetDialog(name);
@@ -1574,7 +1574,7 @@ namespace Game.Script
 				return;
 			}
 
-			mInstance.LoadDialog(name, 201, path, null,
+			mInstance.LoadDialog(name, RootView.LAYER_TUTORIAL, path, null,
 				Lib.Core.Process.Call<GameObject>.Make(
 					OnLoadPositionTweeenDialog,
 					fromObj,
@@ -1625,7 +1625,7 @@ namespace Game.Script
 			}
 			else
 			{
-				mInstance.LoadDialog(name, 201, path, null,
+				mInstance.LoadDialog(name, RootView.LAYER_TUTORIAL, path, null,
 					Lib.Core.Process.Call<GameObject>.Make(OnFollowDialogAtGridPositionLoaded, xGrid, yGrid));
 			}
 		}
@@ -2691,7 +2691,7 @@ namespace Game.Script
 		{
 			mInstance.LoadDialog(
 				"skipButton",
-				200,
+				RootView.LAYER_TUTORIAL_SKIP,
 				prefabPath,
 				null,
 				Lib.Core.Process.Call<GameObject>.Make((GameObject go) =>
@@ -2748,7 +2748,7 @@ namespace Game.Script
 
 		private void LoadDialogNoContext(string name, string path)
 		{
-			mInstance.LoadDialog(name, 201, path, null, null);
+			mInstance.LoadDialog(name, RootView.LAYER_TUTORIAL, path, null, null);
 		}
 
 		private void LoadDialogNoContextAtLayer(string name, string path, string layerName)
@@ -2757,7 +2757,7 @@ namespace Game.Script
 			if (!Singleton<RootView>.Inst.TryParseUILayer(layerName, out uiLayerId))
 			{
 				log.Error(LogPrefix(), "Unable to find layer: '", layerName, "', Defaulting to tutorial layer");
-				uiLayerId = 201;
+				uiLayerId = RootView.LAYER_TUTORIAL;
 			}
 
 			mInstance.LoadDialog(name, uiLayerId, path, null, null);
@@ -2765,7 +2765,7 @@ namespace Game.Script
 
 		private void LoadDialog(string name, string path, string contextStr)
 		{
-			mInstance.LoadDialog(name, 201, path, contextStr, null);
+			mInstance.LoadDialog(name, RootView.LAYER_TUTORIAL, path, contextStr, null);
 		}
 
 		#region Dialog hacking....can't think of a better way right now without writing a new state machine
@@ -2846,7 +2846,7 @@ namespace Game.Script
 		// Loads an animated prefab to a dialog and registers it with the name name
 		private void LoadAnimatedPrefab(string name, string path)
 		{
-			mInstance.LoadAnimatedDialog(name, 201, path, null,
+			mInstance.LoadAnimatedDialog(name, RootView.LAYER_TUTORIAL, path, null,
 								 Lib.Core.Process.Call<GameObject>.Make(OnAnimatedDialogLoaded, name));
 		}
 
