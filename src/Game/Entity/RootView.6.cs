@@ -421,7 +421,7 @@ namespace Game.Entity
         }
 
         #region Game Quit Popup
-        public void SpawnQuitGamePopup(int layer = 40, int subPriority = 0)
+        public void SpawnQuitGamePopup(int layer = LAYER_WARNING_DIALOGS, int subPriority = 0)
         {
             // When the platform SDK shows its own quit dialog, the in-game popup is skipped
             // entirely.

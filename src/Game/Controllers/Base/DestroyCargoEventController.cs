@@ -564,7 +564,7 @@ namespace Game.Controllers.Base
 					// "yes".
 					if (cur + numPerClaim > max)
 					{
-						Singleton<GameEventManager>.Inst.AddPopupDialog("nesmiss", "/dialog.messagebox.nesmiss", Call<GameObject>.Make<string>(OnRewardClaimPromptReturned, prizeId), string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+						Singleton<GameEventManager>.Inst.AddPopupDialog("nesmiss", "/dialog.messagebox.nesmiss", Call<GameObject>.Make<string>(OnRewardClaimPromptReturned, prizeId), string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
 					}
 					else
 					{

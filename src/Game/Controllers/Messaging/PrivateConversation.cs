@@ -374,7 +374,7 @@ namespace Game.Controllers.Messaging
                                     }
                             };
 
-                            Singleton<GameEventManager>.Inst.AddPopupDialog("privatemessagingpopup", "[/s.dialog_nesmiss_title]", content, buttons, null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+                            Singleton<GameEventManager>.Inst.AddPopupDialog("privatemessagingpopup", "[/s.dialog_nesmiss_title]", content, buttons, null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
                         }
                     }
                 }
