@@ -1237,7 +1237,7 @@ namespace Game.Entity.Base
 				}
 				else
 				{
-					Singleton<UIManager>.Inst.QueueDialog( "ModuleResources_" + Controller.Id, "UIAssets/Prefabs/UI/BankedResourceText.prefab", Call<GameObject>.Make<int>( OnBankedResourceTextLoad, amount ), 160 );
+					Singleton<UIManager>.Inst.QueueDialog( "ModuleResources_" + Controller.Id, "UIAssets/Prefabs/UI/BankedResourceText.prefab", Call<GameObject>.Make<int>( OnBankedResourceTextLoad, amount ), RootView.LAYER_SCENE );
 				}
 			}
 
