@@ -968,7 +968,7 @@ namespace Game.Entity.Meta
                "MetaUI_" + this.Id,
 				"UIAssets/Prefabs/UI/MetaHUD/FleetEffects.prefab",
 				Call<GameObject>.Make(this.OnEffectsLoaded),
-				160, 1);
+				RootView.LAYER_SCENE, 1);
 			
 		}
 
