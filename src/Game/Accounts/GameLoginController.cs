@@ -651,7 +651,7 @@ namespace Game.Accounts
                                         "LOGIN_WINDOW",
                                         prefabPath,
                                         Call<GameObject>.Make(OnLoginDialogLoaded),
-                                        50,
+                                        RootView.LAYER_PRIMARY_DIALOGS,
                                         10);
                 }
             }
