@@ -45,9 +45,7 @@ namespace Game.Controllers.Base
         {
             get
             {
-                bool flag;
-                flag = Singleton<Config>.Inst.USER_ID == mWinnerId;
-                return flag;
+                return Singleton<Config>.Inst.USER_ID == mWinnerId;
             }
         }
 
