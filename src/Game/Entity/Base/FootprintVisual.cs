@@ -167,11 +167,11 @@ namespace Game.Entity.Base
 		
         protected virtual void UpdateEffects(float posX, float posY, List<FxVisualInstance> collection)
         {
-            int num = collection.Count;
+            int count = collection.Count;
             if (collection.Count > 0)
             {
                 FxManager fxm = Gfx.Inst.FxManager;
-                for (int i = 0; i < num; ++i)
+                for (int i = 0; i < count; ++i)
                 {
                     FxVisualInstance fxvi = collection[i];
                     FxPlacementParams fxPlacement = fxvi.FxPlacement;
