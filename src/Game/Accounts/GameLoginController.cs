@@ -122,11 +122,11 @@ namespace Game.Accounts
         {
             if (PlayerPrefs.HasKey(PREFS_KEY_ACCOUNT_TYPE))
             {
-                string str = PlayerPrefs.GetString(PREFS_KEY_ACCOUNT_TYPE);
+                string accountType = PlayerPrefs.GetString(PREFS_KEY_ACCOUNT_TYPE);
 
-                if (str != null)
+                if (accountType != null)
                 {
-                    AuthPlatform network = UserAccountManager.ReadableStringToAuthPlatform(str);
+                    AuthPlatform network = UserAccountManager.ReadableStringToAuthPlatform(accountType);
                     if (network == AuthPlatform.FACEBOOK)
                     {
                         foreach (string key in PREFS_FACEBOOK_DELETE_KEYS)
