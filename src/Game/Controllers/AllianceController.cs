@@ -408,22 +408,22 @@ namespace Game.Controllers
                 obj.OnAlliancePropertySet( name, value );
         }
 
-        private bool SplitCommandParams(string[] cmd, int num, char[] split, out string[] parameters)
+        private bool SplitCommandParams(string[] cmd, int paramCount, char[] split, out string[] parameters)
         {
             // With no parameter part after the command word, the command is only valid if it
             // expects zero parameters. Otherwise the last field keeps any extra separators,
-            // because Split is capped at num.
+            // because Split is capped at paramCount.
             if (cmd.Length == 2)
             {
-                parameters = cmd[1].Split( split, num );
-                return parameters.Length == num;
+                parameters = cmd[1].Split( split, paramCount );
+                return parameters.Length == paramCount;
             }
             else
             {
                 parameters = null;
                 // Every current caller asks for at least one parameter. So a bare command word
                 // fails here and falls through to return false.
-                return num == 0;
+                return paramCount == 0;
             }
         }
 
