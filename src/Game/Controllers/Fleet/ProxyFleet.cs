@@ -48,19 +48,19 @@ namespace Game.Controllers.Fleet
 
             public event Action<ModifierInstance> OnDurationEnd;
 
-            public ModifierInstance(string t, int d, Owner o, string c)
+            public ModifierInstance(string type, int duration, Owner owner, string contextPath)
             {
-                mType = t;
-                mDuration = d;
+                mType = type;
+                mDuration = duration;
                 mOwner = Owner.Meta;
                 // The modifier map and the per-type context both live under the owning context
-                // path c, so one fleet keeps one entry per modifier type.
-                ContextMapWithDefault currentModifiers = (ContextMapWithDefault)Context.Root.Get(StringUtil.EmptyStringBuilder.Append(c).Append(".modifiers").ToString());
-                CurrentContext = Context.Root.Get(StringUtil.EmptyStringBuilder.Append(c).Append(".").Append(mType).ToString());
+                // path contextPath, so one fleet keeps one entry per modifier type.
+                ContextMapWithDefault currentModifiers = (ContextMapWithDefault)Context.Root.Get(StringUtil.EmptyStringBuilder.Append(contextPath).Append(".modifiers").ToString());
+                CurrentContext = Context.Root.Get(StringUtil.EmptyStringBuilder.Append(contextPath).Append(".").Append(mType).ToString());
                 ProgressProcess.WriteDefaultData(CurrentContext);
                 // The map entry is a ">!/" redirect to the per-type context rather than a copy, so
                 // bindings read the live "rem" values that the progress process writes.
-                currentModifiers[mType] = StringUtil.EmptyStringBuilder.Append(">!/").Append(c).Append(".").Append(mType).ToString();
+                currentModifiers[mType] = StringUtil.EmptyStringBuilder.Append(">!/").Append(contextPath).Append(".").Append(mType).ToString();
                 if (mProccess != null)
                 {
                     Singleton<Scheduler>.Inst.SafeUnregisterAndDispose(ref mProccess);
