@@ -92,8 +92,7 @@ namespace Game.Controllers.Meta {
 			protected set {
                 // The setter accepts only true; a repeat set is ignored, so OnConstVarsLoaded
                 // fires at most once per object.
-                bool t = true;
-				DebugUtils.Assert(value == t, "ConstVarsLoaded should only ever be set to true");
+				DebugUtils.Assert(value == true, "ConstVarsLoaded should only ever be set to true");
 
 				// Check if the const vars are already loaded
 				if(mConstVarsLoaded) return;
