@@ -90,9 +90,9 @@ namespace Game.Controllers.Base
 			case "clientPos":
 			{
 				// Underscores are turned into commas, so "3_4" is stored as "3,4".
-				string text = value.ToString().Replace("_", ",");
-				CurrentContext["clientPos"] = text;
-				mClientPos = text;
+				string clientPos = value.ToString().Replace("_", ",");
+				CurrentContext["clientPos"] = clientPos;
+				mClientPos = clientPos;
 				break;
 			}
 			}
