@@ -204,10 +204,10 @@ namespace Game.Data
                 return Context.mRoot.TryGetValue(key, out value);
             }
 
-            int temp;
-            if (TryGetValue(key, out temp))
+            int intValue;
+            if (TryGetValue(key, out intValue))
             {
-                value = temp;
+                value = intValue;
                 return true;
             }
 
@@ -223,10 +223,10 @@ namespace Game.Data
                 return Context.mRoot.TryGetValue(key, out value);
             }
 
-            int temp;
-            if (TryGetValue(key, out temp))
+            int intValue;
+            if (TryGetValue(key, out intValue))
             {
-                value = temp.ToString();
+                value = intValue.ToString();
                 return true;
             }
 

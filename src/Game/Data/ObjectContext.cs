@@ -749,12 +749,12 @@ namespace Game.Data
 
                 if (index >= 0)
                 {
-                    float temp;
-                    if (float.TryParse(mStringValues[mStringIndex + index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp))
+                    float parsed;
+                    if (float.TryParse(mStringValues[mStringIndex + index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out parsed))
                     {
                         // Values are parsed as float and then truncated toward zero. For example,
                         // "3.9" gives 3 and "-3.9" gives -3.
-                        value = (int) temp;
+                        value = (int) parsed;
                         return true;
                     }
                     return false;
