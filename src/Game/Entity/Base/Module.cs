@@ -329,12 +329,12 @@ namespace Game.Entity.Base
 				}
 
 				// Hack for strikers on the buildings bot.
-				int temp;
+				int numericId;
 				// Without a combat controller, a numeric entity id is used as the server index,
 				// and -1 is returned when it is not numeric.
-				if( int.TryParse( this.Id, out temp ) )
+				if( int.TryParse( this.Id, out numericId ) )
 				{
-					return temp;
+					return numericId;
 				}
 
 				return -1;
