@@ -545,7 +545,7 @@ namespace Game.UIControllers
 			// Missing feature flags are treated as disabled.
 			if (flags != null && flags.IsEnabled ("alliances")) {
 
-				UIManager.Inst.QueueDialog ("Alliance", "GameAssets/UI/Prefabs/Desktop/Alliance/Alliance.prefab", Call<GameObject>.Make<string> (OnAllianceDialogLoaded, tab), 50, 7);
+				UIManager.Inst.QueueDialog ("Alliance", "GameAssets/UI/Prefabs/Desktop/Alliance/Alliance.prefab", Call<GameObject>.Make<string> (OnAllianceDialogLoaded, tab), RootView.LAYER_PRIMARY_DIALOGS, 7);
 
 			} else {
 
@@ -708,7 +708,7 @@ namespace Game.UIControllers
         }
 
         public void AddPopupDialog(string tag, string title, string message, GenericPopupDialogController.ButtonSetup[] buttonList, Call<GameObject> callback = null,
-			bool dismissable = false, bool forceInteractableInTutorial = false, string prefab = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", int layer = 40, int subPriority = 0, string contextPath = "")
+			bool dismissable = false, bool forceInteractableInTutorial = false, string prefab = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", int layer = RootView.LAYER_WARNING_DIALOGS, int subPriority = 0, string contextPath = "")
 		{
 			UIManager.Inst.QueueDialog(new GenericPopupInitData(tag, title, message, buttonList, contextPath)
 			{
@@ -731,7 +731,7 @@ namespace Game.UIControllers
 			AddPopupDialog(tag, title, message, buttonList, callback, !blockInputOnPopup);
 		}
 
-        public void AddPopupDialog(string tag, string contextStr, Call<GameObject> callback = null, string contextPath = "", string backButtonCallback = "", string prefab = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", int layer = 40, int subPriority = 0)
+        public void AddPopupDialog(string tag, string contextStr, Call<GameObject> callback = null, string contextPath = "", string backButtonCallback = "", string prefab = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", int layer = RootView.LAYER_WARNING_DIALOGS, int subPriority = 0)
         {
             UIManager.Inst.QueueDialog(new ContextPopupInitData(tag, contextStr)
             {
@@ -781,7 +781,7 @@ namespace Game.UIControllers
 
 		public void OpenCharacterBioPopup(string character)
 		{
-			UIManager.Inst.QueueDialog("Character Bio", "UIAssets/Prefabs/UI/Popups/CharacterBioPopupDialog.prefab", Call<GameObject>.Make(OnCharacterBioPopupLoaded, character), 40);
+			UIManager.Inst.QueueDialog("Character Bio", "UIAssets/Prefabs/UI/Popups/CharacterBioPopupDialog.prefab", Call<GameObject>.Make(OnCharacterBioPopupLoaded, character), RootView.LAYER_WARNING_DIALOGS);
 		}
 
 		public void CloseCharacterBioPopup()
