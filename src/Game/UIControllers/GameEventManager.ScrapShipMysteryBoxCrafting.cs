@@ -233,7 +233,7 @@ namespace Game.UIControllers
 				"MysteryUnbox_" + controller.Id,
 				"UIAssets/Prefabs/UI/Dialogs/MysteryBox/MysteryUnboxDialog.prefab",
 				Call<GameObject>.Make<MysteryBoxController, string>(OnMysteryBoxPopup, controller, openLocation),
-				41,
+				RootView.LAYER_UNBOX_DIALOGS,
 				MysteryBoxController.BOX_PRIORITY);
 
 			// Each queued box takes the current priority and bumps it, so later boxes get a higher
@@ -253,7 +253,7 @@ namespace Game.UIControllers
 			}
 		}
 
-		public void LoadMysteryBoxInfo(MysteryBoxController controller, string lootTablePath, int layer = 50, int priority = 0)
+		public void LoadMysteryBoxInfo(MysteryBoxController controller, string lootTablePath, int layer = RootView.LAYER_PRIMARY_DIALOGS, int priority = 0)
 		{
 			// A null or disposed controller is reported remotely and no dialog is queued.
 			if (Disposable.IsNullOrDisposed(controller))
@@ -269,7 +269,7 @@ namespace Game.UIControllers
 				layer, priority);
 		}
 
-		public void LoadMysteryBoxInfo(string mysteryBoxId, string lootTablePath = "", int layer = 50, int priority = 0)
+		public void LoadMysteryBoxInfo(string mysteryBoxId, string lootTablePath = "", int layer = RootView.LAYER_PRIMARY_DIALOGS, int priority = 0)
 		{
 			if (string.IsNullOrEmpty(mysteryBoxId))
 			{
@@ -326,7 +326,7 @@ namespace Game.UIControllers
 						unboxAllPopup.Init();
 					}
 				}),
-				41,
+				RootView.LAYER_UNBOX_DIALOGS,
 				MysteryBoxController.BOX_PRIORITY
 			);
 		}
@@ -426,7 +426,7 @@ namespace Game.UIControllers
 							new UIControllers.ResearchDialogV2.InitData.ResearchDialogInitData(researchModuleID)
 							{
 								ResearchType = deviceType,
-								DialogLayerOverride = new DialogInitLayerOverride(50, 0)
+								DialogLayerOverride = new DialogInitLayerOverride(RootView.LAYER_PRIMARY_DIALOGS, 0)
 							});
 					}
 					else
@@ -445,7 +445,7 @@ namespace Game.UIControllers
 									popup.CloseOnComplete = true;
 								}
 							}),
-							45,
+							RootView.LAYER_PRIMARY_SUB_DIALOGS,
 							0);
 					}
 					return;
@@ -476,7 +476,7 @@ namespace Game.UIControllers
 				"Crafting",
 				"UIAssets/Prefabs/UI/Dialogs/Crafting/WebCraftingDialog.prefab",
 				Call<GameObject>.Make<UIControllers.Crafting.Web.CraftingDialog.OPEN_TO_TAB, string>(OnCraftingDialogLoaded, section, specificRecipe),
-				50,
+				RootView.LAYER_PRIMARY_DIALOGS,
 				0);
 
 			//Mandatory Increase
@@ -532,7 +532,7 @@ namespace Game.UIControllers
 				"CoreExtraction",
 				"UIAssets/Prefabs/UI/Dialogs/CoreExtraction/CoreExtractionDialog.prefab",
 				Call<GameObject>.Make<string>(OnCoreExtractionDialogLoaded, coreType),
-				50,
+				RootView.LAYER_PRIMARY_DIALOGS,
 				0
 			);
 		}
@@ -654,7 +654,7 @@ namespace Game.UIControllers
 				"MysteryUnbox_" + typeContextPath,
 				"UIAssets/Prefabs/ItemSplash/ItemSplashDialog.prefab",
 				Call<GameObject>.Make<string, int, string>(OnGenericItemSplashLoaded, typeContextPath, quantity, categoryOverride),
-				41,
+				RootView.LAYER_UNBOX_DIALOGS,
 				MysteryBoxController.BOX_PRIORITY);
 
 			// Shares the box priority counter so item splashes and box openings keep one relative
