@@ -238,7 +238,7 @@ using System.Collections.Generic;
                 return;
             }
 
-            Singleton<UIManager>.Inst.QueueDialog("EngagementPopup", "UIAssets/Prefabs/Engagement/EngagementInfoPopup.prefab", Call<GameObject>.Make<PurchaseManagerController.ActiveEngagement>(this.OnEngagementInfoPoupDialogLoaded, engagement), 50);
+            Singleton<UIManager>.Inst.QueueDialog("EngagementPopup", "UIAssets/Prefabs/Engagement/EngagementInfoPopup.prefab", Call<GameObject>.Make<PurchaseManagerController.ActiveEngagement>(this.OnEngagementInfoPoupDialogLoaded, engagement), RootView.LAYER_PRIMARY_DIALOGS);
         }
 
         private void OnEngagementInfoPoupDialogLoaded(GameObject go, PurchaseManagerController.ActiveEngagement engagement)
@@ -709,11 +709,11 @@ using System.Collections.Generic;
             Singleton<UIManager>.Inst.QueueDialog(new EventInitData(controller));
         }
 
-        public void SpawnEventItemInfoPopup(String itemContext, int layer=50, int subPriority = 0)
+        public void SpawnEventItemInfoPopup(String itemContext, int layer=RootView.LAYER_PRIMARY_DIALOGS, int subPriority = 0)
         {
             Singleton<UIManager>.Inst.QueueDialog("EventPopup", "UIAssets/Prefabs/UI/Popups/EventItemPopup.prefab", Call<GameObject>.Make<string>(OnEventItemPopupLoad, itemContext), layer, subPriority);
         }
-        public void SpawnItemInfoPopup(String itemContext, int layer = 50, int subPriority = 0)
+        public void SpawnItemInfoPopup(String itemContext, int layer = RootView.LAYER_PRIMARY_DIALOGS, int subPriority = 0)
         {
             Singleton<UIManager>.Inst.QueueDialog("EventPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Popups/Handheld-ItemPopup.prefab", Call<GameObject>.Make<string>(OnEventItemPopupLoad, itemContext), layer, subPriority);
         }
@@ -733,7 +733,7 @@ using System.Collections.Generic;
             Singleton<UIManager>.Inst.QueueDialog("EventInfoPopup",
                 "UIAssets/Prefabs/UI/Popups/EventInfoPopup.prefab",
                 Call<GameObject>.Make<DestroyCargoEventController>(this.OnEventInfoPopupLoaded, controller),
-                40);
+                RootView.LAYER_WARNING_DIALOGS);
         }
         private void OnEventInfoPopupLoaded(GameObject go, DestroyCargoEventController controller)
         {
@@ -757,7 +757,7 @@ using System.Collections.Generic;
                 {
                     // Layer 50 with sub-priority 10. The tab and blueprint id are passed through
                     // to Init once the prefab loads.
-                    Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", Call<GameObject>.Make<string, string>(this.OnStoreDialogLoaded, tab, blueprintId), 50, 10);
+                    Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", Call<GameObject>.Make<string, string>(this.OnStoreDialogLoaded, tab, blueprintId), RootView.LAYER_PRIMARY_DIALOGS, 10);
                 }
             }
             else
@@ -775,7 +775,7 @@ using System.Collections.Generic;
 
         public void SpawnConstructDialog()
         {
-            Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/Platforms/HandheldDevice/ConstructModule/Handheld-ConstructModuleDialog.prefab", Call<GameObject>.Make(this.OnSpawnConstructDialog), 50, 10);
+            Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/Platforms/HandheldDevice/ConstructModule/Handheld-ConstructModuleDialog.prefab", Call<GameObject>.Make(this.OnSpawnConstructDialog), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
 	}
 }
