@@ -52,7 +52,7 @@ namespace Game.UIControllers
         // Ship Factory dialog
         public void SpawnShipFactoryHullSelector(bool asStandalone = false)
         {
-            UIManager.Inst.QueueDialog("Ship Factory Hull Selector", "GameAssets/UI/Prefabs/Desktop/ShipFactoryDialog/SFHullSelectorDialog.prefab", Call<GameObject>.Make(OnHullSelectorLoaded, asStandalone), 50, 5);
+            UIManager.Inst.QueueDialog("Ship Factory Hull Selector", "GameAssets/UI/Prefabs/Desktop/ShipFactoryDialog/SFHullSelectorDialog.prefab", Call<GameObject>.Make(OnHullSelectorLoaded, asStandalone), RootView.LAYER_PRIMARY_DIALOGS, 5);
         }
 
         private void OnHullSelectorLoaded(GameObject dialog, bool asStandalone = false)
@@ -105,7 +105,7 @@ namespace Game.UIControllers
                 if (repairModule.IsPowered)
                 {
                     Singleton<UIManager>.Inst.QueueDialog("Repair Yard", "GameAssets/UI/Prefabs/Desktop/FleetManager/FleetManagerDialogV2.prefab",
-                        Call<GameObject>.Make<string>(OnFleetManagementDialogLoaded, fleetId), 50, 8);
+                        Call<GameObject>.Make<string>(OnFleetManagementDialogLoaded, fleetId), RootView.LAYER_PRIMARY_DIALOGS, 8);
                 }
                 else
                 {
@@ -130,7 +130,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("Hull Selector",
                 "GameAssets/UI/Prefabs/Desktop/FleetManager/DynamicHullSelector/DynamicHullSelector.prefab",
                 Call<GameObject>.Make<BaseFleetController, string>(OnFleetManagerHullSelectorLoaded, selectedFleet, selectedSlot),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 7);
         }
 
@@ -149,7 +149,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("PlayerSettings",
                 "GameAssets/UI/Prefabs/Desktop/PlayerSettings/PlayerSettings.prefab",
                 Call<GameObject>.Make<string>(OnPlayerSettingsDialogLoaded, tab),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 10);
         }
 
@@ -159,7 +159,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("New Player Incentives",
                 "GameAssets/UI/Prefabs/Desktop/NewPlayerIncentive/NewPlayerIncentive.prefab",
                 Call<GameObject>.Make(OnNewPlayerIncentiveDialogLoaded, contextPath),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 1);
         }
 
@@ -213,7 +213,7 @@ namespace Game.UIControllers
                 "New Player Incentives",
                 "GameAssets/UI/Prefabs/Desktop/VIP/VIPIncentivesDialog.prefab",
                 Call<GameObject>.Make(OnVIPIncentivesDialogLoaded, "/instances.base.VIP", spawnedByCoinStoreDialog, spawnedByCommerceModuleConstruct),
-                35,
+                RootView.LAYER_PRIORITY_WARNING_DIALOGS,
                 1
                 );
         }
@@ -269,7 +269,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("Blueprints",
                 "UIAssets/Prefabs/Platforms/HandheldDevice/Blueprints/Handheld-BlueprintsDialog.prefab",
                 Call<GameObject>.Make<string>(OnBlueprintsDialogLoaded, blueprintId),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 10);
         }
 
@@ -291,7 +291,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("BlueprintPopup",
                 "UIAssets/Prefabs/UI/Popups/BlueprintPopupDialog.prefab",
                 Call<GameObject>.Make<string>(OnBlueprintPopupDialogLoaded, contextPath),
-                45,
+                RootView.LAYER_PRIMARY_SUB_DIALOGS,
                 0);
         }
 
@@ -316,7 +316,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("Loot",
                 "UIAssets/Prefabs/UI/Dialogs/LootDialog/WebLootDialog.prefab",
                 Call<GameObject>.Make<List<string>>(OnLootDialogLoaded, lootTables),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 5);
         }
 
@@ -346,7 +346,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("EquipToken",
                "UIAssets/Prefabs/UI/Dialogs/HullTokenEquip/HullTokenEquipDialog.prefab",
                Call<GameObject>.Make(OnEquipTokenDialogLoaded, shipType),
-               50,
+               RootView.LAYER_PRIMARY_DIALOGS,
                0);
         }
 
@@ -364,7 +364,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("FindPersistentComponent",
                 "GameAssets/UI/Prefabs/Desktop/PersistentComponent/FindPersistentComponentDialog.prefab",
                 Call<GameObject>.Make<string>(OnFindPersistentComponentDialogLoaded, itemType),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 0);
         }
 
@@ -383,7 +383,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("Missions",
                 "UIAssets/Prefabs/Missions/Missions2/MissionsDialog.prefab",
                 Call<GameObject>.Make<string>(OnMissionsDialogLoaded, missionId),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 10);
         }
 
@@ -428,7 +428,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("PlayerInfo",
                 "UIAssets/Prefabs/PlayerInfo/PlayerInfoPopup.prefab",
                 Call<GameObject>.Make(HandleOnPlayerInfoPopupOpen, playerId, targetController, reqContextPath),
-                45,
+                RootView.LAYER_PRIMARY_SUB_DIALOGS,
                 10);
         }
 
@@ -448,7 +448,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("ShipUpgradePopup",
                 "UIAssets/Prefabs/ShipUpgrade/ShipUpgradePopupDialog.prefab",
                 Call<GameObject>.Make<BaseShipController>(OnShipUpgradePopupDialogLoaded, shipController),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 0);
         }
 
@@ -466,7 +466,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("ShipUpgradePopup",
                 "UIAssets/Prefabs/ShipUpgrade/ShipUpgradePopupDialog.prefab",
                 Call<GameObject>.Make<string>(OnShipUpgradePopupDialogLoaded, shipContext),
-                45,
+                RootView.LAYER_PRIMARY_SUB_DIALOGS,
                 5);
         }
 
@@ -485,7 +485,7 @@ namespace Game.UIControllers
             UIManager.Inst.QueueDialog("AllianceMemberManagePopup",
                 "GameAssets/UI/Prefabs/Desktop/Alliance/AllianceMemberManageDialog.prefab",
                 Call<GameObject>.Make<RosterRowController>(OnAllianceMemberManageDialog, rowControl),
-                 45,
+                 RootView.LAYER_PRIMARY_SUB_DIALOGS,
                  5);
         }
 
@@ -603,7 +603,7 @@ namespace Game.UIControllers
 
         public void SpawnTimeSalesPopupDialog(TimedSaleController tController)
         {
-            UIManager.Inst.QueueDialog("ShipPackPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/SaleItems/Handheld-PackPopup.prefab", Lib.Core.Process.Call<UnityEngine.GameObject>.Make(OnShipPackPopupLoaded, tController), 50, 4);
+            UIManager.Inst.QueueDialog("ShipPackPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/SaleItems/Handheld-PackPopup.prefab", Lib.Core.Process.Call<UnityEngine.GameObject>.Make(OnShipPackPopupLoaded, tController), RootView.LAYER_PRIMARY_DIALOGS, 4);
         }
 
         private void OnShipPackPopupLoaded(GameObject obj, TimedSaleController tController)
@@ -734,7 +734,7 @@ namespace Game.UIControllers
             mPreviousLevel = level;
         }
 
-        public void PromptUserToUpgradeFromGuest(int layer = 200)
+        public void PromptUserToUpgradeFromGuest(int layer = RootView.LAYER_TUTORIAL_SKIP)
         {
             log.Info("PromptUserToUpgradeFromGuest");
 
@@ -756,7 +756,7 @@ namespace Game.UIControllers
             // The spawner process is cleared before the popup is queued, so a later level-up can
             // schedule a new prompt.
             Singleton<Scheduler>.Inst.SafeUnregisterAndDispose(ref mGuestUpgradeSpawnerProcess);
-            AddPopupDialog("PROMPT_TO_ACCOUNT_LINK", "[/s.prompt_account_link_title]", "[/s.prompt_account_link_body]", buttonSetups, Call<GameObject>.Make(OnPromptAccountLinkButtonPressed), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+            AddPopupDialog("PROMPT_TO_ACCOUNT_LINK", "[/s.prompt_account_link_title]", "[/s.prompt_account_link_body]", buttonSetups, Call<GameObject>.Make(OnPromptAccountLinkButtonPressed), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
         }
     }
 }
