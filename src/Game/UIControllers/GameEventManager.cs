@@ -456,7 +456,7 @@ public partial class GameEventManager : Singleton<GameEventManager>
 			// queue 40 instead.
 			if (BaseInCombat)
 			{
-				AddPopupDialog("buac", "/dialog.messagebox.buac", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+				AddPopupDialog("buac", "/dialog.messagebox.buac", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
 			}
 			else
 			{
@@ -485,7 +485,7 @@ public partial class GameEventManager : Singleton<GameEventManager>
 		// The three pending values are read and reset before the dialog is queued, so each one
 		// applies to one store opening only. A later open without these arguments then starts from
 		// the defaults, not from stale values.
-		UIManager.Inst.QueueDialog("Buy Coins", "GameAssets/UI/Prefabs/Desktop/DynamicOffers/DynamicOfferDialog.prefab", Call<GameObject>.Make<string, string, bool, bool>(OnCoinStoreDialogLoaded, id, directPurchase, scrollToAds, spawnedByVIPBenefitsDialog), 35, 10);
+		UIManager.Inst.QueueDialog("Buy Coins", "GameAssets/UI/Prefabs/Desktop/DynamicOffers/DynamicOfferDialog.prefab", Call<GameObject>.Make<string, string, bool, bool>(OnCoinStoreDialogLoaded, id, directPurchase, scrollToAds, spawnedByVIPBenefitsDialog), RootView.LAYER_PRIORITY_WARNING_DIALOGS, 10);
 	}
 	
 	private void OnCoinStoreDialogLoaded(GameObject dialog, string id, string directPurchase, bool scrollToAds, bool spawnedByVIPBenefitsDialog)
@@ -532,7 +532,7 @@ public partial class GameEventManager : Singleton<GameEventManager>
 				// value 200 is passed through unchanged.
 				if (GameEventManager.Inst.IsGuest())
 				{
-					GameEventManager.Inst.PromptUserToUpgradeFromGuest(200);
+					GameEventManager.Inst.PromptUserToUpgradeFromGuest(RootView.LAYER_TUTORIAL_SKIP);
 				}
 			}
 			
