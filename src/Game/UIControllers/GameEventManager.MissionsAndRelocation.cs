@@ -37,7 +37,7 @@ namespace Game.UIControllers
         {
             log.Info("SpawnAccountLinkingDialog. New Game: ", newGame);
             Singleton<RootView>.Inst.LoadingScreen.Disable();
-            Singleton<UIManager>.Inst.QueueDialog("Account Linking", "GameAssets/UI/Prefabs/Desktop/AccountLinking/AccountLinkingDialog.prefab", Lib.Core.Process.Call<GameObject>.Make<bool>(OnAccountLinkingDialogLoaded, newGame), 50, 4);
+            Singleton<UIManager>.Inst.QueueDialog("Account Linking", "GameAssets/UI/Prefabs/Desktop/AccountLinking/AccountLinkingDialog.prefab", Lib.Core.Process.Call<GameObject>.Make<bool>(OnAccountLinkingDialogLoaded, newGame), RootView.LAYER_PRIMARY_DIALOGS, 4);
         }
         public void OnAccountLinkingDialogLoaded(UnityEngine.GameObject go, bool newGame)
         {
@@ -59,7 +59,7 @@ namespace Game.UIControllers
             string dialogId = "LINK_TO_GOOGLE";
             string prefabName = "UIAssets/Prefabs/Android-LoginWindowGPLonly.prefab";
             Call<UnityEngine.GameObject> d = Call<GameObject>.Make<Action>(OnShowLinkToGoogleDialogLoaded, callbackAfterGoogleIsPrimaryAccount);
-            Singleton<UIManager>.Inst.QueueDialog(dialogId, prefabName, d, 50, 0);
+            Singleton<UIManager>.Inst.QueueDialog(dialogId, prefabName, d, RootView.LAYER_PRIMARY_DIALOGS, 0);
         }
 
         private void OnShowLinkToGoogleDialogLoaded(UnityEngine.GameObject dialog, Action callbackAfterGoogleIsPrimaryAccount)
@@ -405,7 +405,7 @@ namespace Game.UIControllers
         public void QueryRelocate() {
             if (Lib.Core.Utils.Singleton<RootView>.Inst.CurrentViewType != RootView.ViewType.Base) {
                 if (BaseInCombat) {
-                    AddPopupDialog ("buap", "/dialog.messagebox.buap", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+                    AddPopupDialog ("buap", "/dialog.messagebox.buap", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
                 }
                 else {
                     SpawnConfirmBaseReturnDialog(Call.Make(QueryRelocate));
@@ -420,7 +420,7 @@ namespace Game.UIControllers
                 // The blocker dialog runs the server query only once it has loaded, so the UI is
                 // blocked before any response can arrive.
                 Lib.Core.Utils.Singleton<Lib.Engine.UIManagement.UIManager>.Inst.QueueDialog ("RelocationBlocker", "UIAssets/Prefabs/Relocation/RelocationBlocker.prefab", Call<GameObject>.Make<Call, string>(this.OnRelocationBlockerLoaded, Call.Make (BaseComms.QueryRelocate), "stage1"),
-                    50, 6);
+                    RootView.LAYER_PRIMARY_DIALOGS, 6);
             }
         }
 
@@ -450,7 +450,7 @@ namespace Game.UIControllers
             SetRelocateFreeTimer (freeTimer);
             SetRelocateInstTimer (instTimer);
 
-            Lib.Core.Utils.Singleton<Lib.Engine.UIManagement.UIManager>.Inst.QueueDialog ("Relocation", "UIAssets/Prefabs/Relocation/Reloc_Main.prefab", Call<GameObject>.Make(OnRelocationDialogOpen), 50, 6);
+            Lib.Core.Utils.Singleton<Lib.Engine.UIManagement.UIManager>.Inst.QueueDialog ("Relocation", "UIAssets/Prefabs/Relocation/Reloc_Main.prefab", Call<GameObject>.Make(OnRelocationDialogOpen), RootView.LAYER_PRIMARY_DIALOGS, 6);
         }
 
         private void OnRelocationDialogOpen(GameObject go) {
@@ -473,7 +473,7 @@ namespace Game.UIControllers
         public void SpawnRelocFriendSelector() {
             if (IsGuest()) {
                 // Guests cannot pick friends and are prompted to upgrade their account instead.
-                Singleton<GameEventManager>.Inst.PromptUserToUpgradeFromGuest(200);
+                Singleton<GameEventManager>.Inst.PromptUserToUpgradeFromGuest(RootView.LAYER_TUTORIAL_SKIP);
             }
             else {
                 RequestFriendsData ();
@@ -486,7 +486,7 @@ namespace Game.UIControllers
         }
 
         private void OnFriendDataReady() {
-            Singleton<UIManager>.Inst.QueueDialog ("RelocationFriends", "UIAssets/Prefabs/Relocation/Reloc_FriendSelect.prefab", Call<GameObject>.Make(OnRelocationFriendsDialogOpen), 50, 5);
+            Singleton<UIManager>.Inst.QueueDialog ("RelocationFriends", "UIAssets/Prefabs/Relocation/Reloc_FriendSelect.prefab", Call<GameObject>.Make(OnRelocationFriendsDialogOpen), RootView.LAYER_PRIMARY_DIALOGS, 5);
         }
 
         private void OnRelocationFriendsDialogOpen(GameObject go) {
@@ -536,7 +536,7 @@ namespace Game.UIControllers
 
         public void PurchaseRelocate() {
             Lib.Core.Utils.Singleton<Lib.Engine.UIManagement.UIManager>.Inst.QueueDialog ("RelocationBlocker", "UIAssets/Prefabs/Relocation/RelocationBlocker.prefab", Call<GameObject>.Make<Call, string>(this.OnRelocationBlockerLoaded, Call.Make (RelocateBase), "stage2"),
-                50, 6);
+                RootView.LAYER_PRIMARY_DIALOGS, 6);
        }
 
         private void RelocateBase() {
@@ -597,7 +597,7 @@ namespace Game.UIControllers
                                                         true,
                                                         false,
                                                         "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-                                                        40,
+                                                        RootView.LAYER_WARNING_DIALOGS,
                                                         0,
                                                         string.Empty);
         }
@@ -726,7 +726,7 @@ namespace Game.UIControllers
 
             Singleton<RootView>.Inst.RequestBaseView(null, null, null);
             Singleton<UIManager>.Inst.CloseDialogWithTag("PlayerSettings");
-            Lib.Core.Utils.Singleton<Lib.Engine.UIManagement.UIManager>.Inst.QueueDialog ("RelocationVid", "UIAssets/Prefabs/Relocation/RelocationVideo.prefab", Call<GameObject>.Make(OnRelocateAnimationLoad), 50, 1);
+            Lib.Core.Utils.Singleton<Lib.Engine.UIManagement.UIManager>.Inst.QueueDialog ("RelocationVid", "UIAssets/Prefabs/Relocation/RelocationVideo.prefab", Call<GameObject>.Make(OnRelocateAnimationLoad), RootView.LAYER_PRIMARY_DIALOGS, 1);
         }
 
         private void OnRelocateAnimationLoad(GameObject go) {
