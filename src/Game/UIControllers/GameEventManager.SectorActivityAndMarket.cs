@@ -105,7 +105,7 @@ namespace Game.UIControllers {
 				"PeakPlay", 
 				"UIAssets/Prefabs/PeakPlay/PeakPlay-Dialog.prefab", 
 				Call<GameObject>.Make(this.OnPeakPlayDialogLoaded),
-				50,
+				RootView.LAYER_PRIMARY_DIALOGS,
 				10
 			);
 		}
@@ -234,7 +234,7 @@ namespace Game.UIControllers {
 					true,
 					false,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0,
 					string.Empty
 				);
@@ -527,7 +527,7 @@ namespace Game.UIControllers {
 								"PeakPlay-Event",
 								"UIAssets/Prefabs/CivilWar/CivilWar-Dialog.prefab",
 								Call<GameObject>.Make<string, string>(this.OnPeakPlayEventDialogLoaded, contextStr, actId),
-								50,
+								RootView.LAYER_PRIMARY_DIALOGS,
 								8
 							);
 							break;
@@ -554,7 +554,7 @@ namespace Game.UIControllers {
 						"PeakPlay-Activity",
 						"UIAssets/Prefabs/PeakPlay/PeakPlay-ActivityDialog.prefab",
 						Call<GameObject>.Make<string, string>(this.OnPeakPlayDetailsDialogLoaded, contextStr, actId),
-						50,
+						RootView.LAYER_PRIMARY_DIALOGS,
 						8
 					);
 				}
@@ -581,7 +581,7 @@ namespace Game.UIControllers {
 						true,
 						false,
 						"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-						40,
+						RootView.LAYER_WARNING_DIALOGS,
 						0,
 						string.Empty
 					);
@@ -670,7 +670,7 @@ namespace Game.UIControllers {
 					"ItemMarketConfirm",
 					"UIAssets/Prefabs/ItemMarket/ItemMarketPurchaseConfirmation.prefab",
 					Call<GameObject>.Make<ItemMarketController.CanPurchaseResult, string, string, int>(this.OnPurchaseItemFromMarketConfirmLoaded, purchaseCheckResult, categoryId, itemId, quantity),
-					35,
+					RootView.LAYER_PRIORITY_WARNING_DIALOGS,
 					0
 				);
 			} else {
@@ -723,7 +723,7 @@ namespace Game.UIControllers {
 				"ItemConsCost",
 				"UIAssets/Prefabs/ItemMarket/ConsumableCostPopupDialog.prefab",
 				Call<GameObject>.Make<string>(this.OnConsCostPopupLoaded, target),
-				45, //Same as Inventory Recipes
+				RootView.LAYER_PRIMARY_SUB_DIALOGS, //Same as Inventory Recipes
 				6  //Same as Inventory Recipes
 			);
 		}
