@@ -40,7 +40,7 @@ namespace Game.UIControllers
 
         public void OnMultiContentItemInfoClick(string contextPath, string key)
         {
-            Singleton<UIManager>.Inst.QueueDialog("ItemMarketMultiPopup", "GameAssets/UI/Prefabs/Desktop/ItemMarketV2/ItemMarketOffer-Dialog.prefab", Call<GameObject>.Make<string, string>(new Delegate<GameObject, string, string>(this.OnMultiOfferPopupLoaded), contextPath, key), 0x2d, 8);
+            Singleton<UIManager>.Inst.QueueDialog("ItemMarketMultiPopup", "GameAssets/UI/Prefabs/Desktop/ItemMarketV2/ItemMarketOffer-Dialog.prefab", Call<GameObject>.Make<string, string>(new Delegate<GameObject, string, string>(this.OnMultiOfferPopupLoaded), contextPath, key), RootView.LAYER_PRIMARY_SUB_DIALOGS, 8);
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace Game.UIControllers
 
         public void SpawnSocialFriendsDialog(string tab)
         {
-            Singleton<UIManager>.Inst.QueueDialog("SocialFriends", "GameAssets/UI/Prefabs/Desktop/SocialFriends/SocialFriends.prefab", Call<GameObject>.Make<string>(new Delegate<GameObject, string>(this.OnSocialFriendsDialogLoaded), tab), 50, 10);
+            Singleton<UIManager>.Inst.QueueDialog("SocialFriends", "GameAssets/UI/Prefabs/Desktop/SocialFriends/SocialFriends.prefab", Call<GameObject>.Make<string>(new Delegate<GameObject, string>(this.OnSocialFriendsDialogLoaded), tab), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
 
         private void OnSocialFriendsDialogLoaded(GameObject dialog, string tab)
@@ -76,11 +76,11 @@ namespace Game.UIControllers
             // dialog.
             if (Singleton<RootView>.Inst.BaseInCombat)
             {
-                this.AddPopupDialog("buabm", "/dialog.messagebox.buabm", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+                this.AddPopupDialog("buabm", "/dialog.messagebox.buabm", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
             }
             else
             {
-                Singleton<UIManager>.Inst.QueueDialog("Bookmarks", "GameAssets/UI/Prefabs/Desktop/Bookmarks/BookmarksDialog.prefab", Call<GameObject>.Make<string>(new Delegate<GameObject, string>(this.OnBookmarksDialogLoaded), id), 50, 10);
+                Singleton<UIManager>.Inst.QueueDialog("Bookmarks", "GameAssets/UI/Prefabs/Desktop/Bookmarks/BookmarksDialog.prefab", Call<GameObject>.Make<string>(new Delegate<GameObject, string>(this.OnBookmarksDialogLoaded), id), RootView.LAYER_PRIMARY_DIALOGS, 10);
             }
         }
 
@@ -102,15 +102,15 @@ namespace Game.UIControllers
         {
             if (Singleton<RootView>.Inst.BaseInCombat)
             {
-                this.AddPopupDialog("buabm", "/dialog.messagebox.buabm", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+                this.AddPopupDialog("buabm", "/dialog.messagebox.buabm", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
             }
             else if (Singleton<GfxQualitySettings>.Inst.CurrentDevice != DeviceTypes.DT_IPAD)
             {
-                Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make<BaseBookmarkController>(new Delegate<GameObject, BaseBookmarkController>(this.OnBookmarkEditorOpen), controller), 0x2d, 10);
+                Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make<BaseBookmarkController>(new Delegate<GameObject, BaseBookmarkController>(this.OnBookmarkEditorOpen), controller), RootView.LAYER_PRIMARY_SUB_DIALOGS, 10);
             }
             else
             {
-                Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make<BaseBookmarkController>(new Delegate<GameObject, BaseBookmarkController>(this.OnBookmarkEditorOpen), controller), 50, 8);
+                Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make<BaseBookmarkController>(new Delegate<GameObject, BaseBookmarkController>(this.OnBookmarkEditorOpen), controller), RootView.LAYER_PRIMARY_DIALOGS, 8);
             }
         }
 
@@ -135,7 +135,7 @@ namespace Game.UIControllers
         public void SpawnAntiAdditionCountdownPopup()
         {
             log.Trace("SpawnAntiAdditionCountdownPopup", new object[0]);
-            this.AddPopupDialog("aadcs", "/dialog.messagebox.aadcs", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+            this.AddPopupDialog("aadcs", "/dialog.messagebox.aadcs", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         /// <summary>
@@ -213,7 +213,7 @@ namespace Game.UIControllers
 
         public void SpawnCivilWarPrizeDialog(string type, string id)
         {
-            Singleton<UIManager>.Inst.QueueDialog("WarPrize", "UIAssets/Prefabs/CivilWar/CivilWarPrizeDialog.prefab", Call<GameObject>.Make<string, string>(new Delegate<GameObject, string, string>(this.OnWarPrizeDialogLoaded), type, id), 50, 5);
+            Singleton<UIManager>.Inst.QueueDialog("WarPrize", "UIAssets/Prefabs/CivilWar/CivilWarPrizeDialog.prefab", Call<GameObject>.Make<string, string>(new Delegate<GameObject, string, string>(this.OnWarPrizeDialogLoaded), type, id), RootView.LAYER_PRIMARY_DIALOGS, 5);
         }
 
         private void OnWarPrizeDialogLoaded(GameObject dialog, string type, string id)
@@ -237,14 +237,14 @@ namespace Game.UIControllers
                 Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
                 Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                     g.GetComponent<LeaderboardController>().Init(section);
-                }), 50, 7);
+                }), RootView.LAYER_PRIMARY_DIALOGS, 7);
             }
             else if (LEADERBOARD_VERSION == 1)
             {
                 Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
                 Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/InfiniteLeaderboard/InfiniteLeaderboardDialog.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                     g.GetComponent<InfiniteLeaderboard.InfiniteLeaderboardDialog>().Init(section);
-                }), 50, 7);
+                }), RootView.LAYER_PRIMARY_DIALOGS, 7);
             }
         }
 
@@ -253,12 +253,12 @@ namespace Game.UIControllers
             Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
             Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/InfiniteLeaderboard/CivilWar/CWInfiniteLeaderboardDialog.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                 g.GetComponent<CivilWar.Leaderboard.CivilWarLeaderboard>().Init(section, warController);
-            }), 50, 7);
+            }), RootView.LAYER_PRIMARY_DIALOGS, 7);
         }
 
         public void SpawnMissionsResourceFullConfirmationDialog(string amount)
         {
-            this.AddPopupDialog("nesmiss", "/dialog.messagebox.nesmiss", Call<GameObject>.Make<string>(new Delegate<GameObject, string>(this.OnMissionResourcesFullConfirmation), amount), string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+            this.AddPopupDialog("nesmiss", "/dialog.messagebox.nesmiss", Call<GameObject>.Make<string>(new Delegate<GameObject, string>(this.OnMissionResourcesFullConfirmation), amount), string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         /// <summary>
