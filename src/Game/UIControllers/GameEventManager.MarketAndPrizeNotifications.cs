@@ -785,7 +785,7 @@ namespace Game.UIControllers
 					{
 						comp.Init(prizeTypeContextPath, quantity);
 					}
-				}), 45);
+				}), RootView.LAYER_PRIMARY_SUB_DIALOGS);
 		}
 
 		/// <summary>
