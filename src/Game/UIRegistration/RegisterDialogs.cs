@@ -34,6 +34,7 @@ using Game.UIControllers.SpendConfirmation.InitData;
 using Game.UIControllers.GenericInputStringPopup;
 using Game.UIControllers.GenericInputStringPopup.InitData;
 using UIControllers.FleetManagerDialogV2.Components.StackingBonuses;
+using Game.Entity;
 
 namespace Game.UIRegistration
 {
@@ -60,13 +61,13 @@ namespace Game.UIRegistration
             rm.Register<ShipFactoryDialogController, RefitShipInitData>(
                             "GameAssets/UI/Prefabs/Desktop/ShipFactoryDialog/ShipFactoryDialog.prefab",
                             "Ship Factory",
-                            50,
+                            RootView.LAYER_PRIMARY_DIALOGS,
                             6);
 
             rm.Register<ShipFactoryDialogController, EditNewShipInitData>(
                             "GameAssets/UI/Prefabs/Desktop/ShipFactoryDialog/ShipFactoryDialog.prefab",
                             "Ship Factory",
-                            50,
+                            RootView.LAYER_PRIMARY_DIALOGS,
                             6);
         }
 
@@ -75,19 +76,19 @@ namespace Game.UIRegistration
             rm.Register<MetaEscalationHUDDialogController, MetaEscalationHUDInitData>(
                             "UIAssets/Prefabs/UI/HUD/MetaEscalationHUD.prefab",
                             "MetaEscalationHUD",
-                            90,
+                            RootView.LAYER_EVENT_HUD,
                             0);
 
             rm.Register<NPCAttackBaseEventTimer, NPCAttackBaseEventTimerInitData>(
                 "UIAssets/Prefabs/UI/HUD/EventNPCAttackBaseHUD.prefab",
                 "EventNPCAttackBaseHUD",
-                90,
+                RootView.LAYER_EVENT_HUD,
                 100);
 
             rm.Register<BaseEncounterHUDDialogController, BaseEncounterHUDInitData>(
     "UIAssets/Prefabs/UI/HUD/BaseEncounterHUD.prefab",
                             "BaseEncounterHUD",
-                            90,
+                            RootView.LAYER_EVENT_HUD,
                             0);
         }
 
@@ -96,13 +97,13 @@ namespace Game.UIRegistration
             rm.Register<IResearchDialogPropertyInit, ResearchDialogInitData>(
                 "GameAssets/UI/Prefabs/Desktop/Research/ResearchDialog.prefab",
                 "Research Lab",
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 9);
 
             rm.Register<BlueprintsDialogController, BlueprintsInitData>(
                 "GameAssets/UI/Prefabs/Desktop/Blueprints/Web-DynamicBlueprints.prefab",
                 "Blueprints",
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 5);
         }
 
@@ -120,19 +121,19 @@ namespace Game.UIRegistration
             rm.Register<GenericPopupDialogController, ContextPopupInitData>(
                 "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
                 "GenericPopup_",
-                40,
+                RootView.LAYER_WARNING_DIALOGS,
                 0);
 
             rm.Register<GenericPopupDialogController, GenericPopupInitData>(
                 "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
                 "GenericPopup_",
-                40,
+                RootView.LAYER_WARNING_DIALOGS,
                 0);
 
             rm.Register<GenericPopupDialogController, ErrorPopupInitData>(
                 "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab",
                 "ErrorPopup_",
-                40,
+                RootView.LAYER_WARNING_DIALOGS,
                 0);
 
             // Same prefab and name as the regular error popup, but a lower first number (35
@@ -140,19 +141,19 @@ namespace Game.UIRegistration
             rm.Register<GenericPopupDialogController, PriorityErrorPopupInitData>(
                 "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab",
                 "ErrorPopup_",
-                35,
+                RootView.LAYER_PRIORITY_WARNING_DIALOGS,
                 0);
 
             rm.Register<SpendConfirmationPopupController, SpendConfirmInitData>(
                 "GameAssets/UI/Prefabs/Desktop/SpendConfirmationPopup/SpendConfirmationPopup.prefab",
                 "SpendConfirmation",
-                30,
+                RootView.LAYER_PRIORITY_WARNING_SUB_DIALOGS,
                 5);
 
             rm.Register<BattleReportDialogController, BattleReportInitData>(
                             "GameAssets/UI/Prefabs/Desktop/BattleReport/BattleReportDialog.prefab",
                             "BattleReport",
-                            50,
+                            RootView.LAYER_PRIMARY_DIALOGS,
                             10);
 
             rm.Register<GenericInputStringPopupController, GenericInputStringPopupInitData>(
@@ -170,13 +171,13 @@ namespace Game.UIRegistration
             rm.Register<FleetBonusesDialogController, FleetBonusesDialogInitData>(
                 "GameAssets/UI/Prefabs/Desktop/FleetManager/Web-FleetBonus-Dialog.prefab",
                 "FleetBonuses",
-                35,
+                RootView.LAYER_PRIORITY_WARNING_DIALOGS,
                 10);
 
             rm.Register<FleetBonusInfoPopupDialogController, FleetBonusInfoPopupInitData>(
                 "GameAssets/UI/Prefabs/Desktop/FleetManager/Web-FleetBonus-InfoPopup.prefab",
                 "FleetBonusInfo",
-                35,
+                RootView.LAYER_PRIORITY_WARNING_DIALOGS,
                 5);
         }
 
@@ -187,21 +188,21 @@ namespace Game.UIRegistration
             rm.Register<ProcessCTATimerBacking, ProcessCTATimerBackingInitData>(
                 "UIAssets/Prefabs/ModuleCTA/ProcessCTATimerBacking.prefab",
                 "QueueCTAIcon",
-                159,
+                RootView.LAYER_SCENE_HIDEABLE,
                 0
             );
 
             rm.Register<BreadcrumbDialogController, BreadcrumbDialogInitData>(
                 "UIAssets/Prefabs/ModuleCTA/ModuleCTABreadcrumb.prefab",
                 "QueueCTAIcon",
-                160,
+                RootView.LAYER_SCENE,
                 0
             );
 
             rm.Register<TutorialBreadcrumbDialogController, TutorialBreadcrumbInitData>(
                 "UIAssets/Prefabs/NUX/Breadcrumbs/ModuleBreadcrumbIcon.prefab",
                 "ContextBreadcrumb",
-                160,
+                RootView.LAYER_SCENE,
                 0);
         }
 
@@ -210,19 +211,19 @@ namespace Game.UIRegistration
             rm.Register<ItemMarketDialogController, ItemMarketInitData>(
                 "GameAssets/UI/Prefabs/Desktop/ItemMarketV2/ItemMarket-Dialog.prefab",
                 "MarketItem",
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 8);
             
             rm.Register<IEventDialogPropertyInit, EventInitData>(
                 "UIAssets/Prefabs/Event/EventDialog.prefab",
                 "EventDialog",
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 9);
 
             rm.Register<StoreMenuDialogController, StoreMenuInitData>(
                 "GameAssets/UI/Prefabs/Desktop/StoreMenu/Web-StoreMenuDialog.prefab",
                 "StoreMenu",
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 100);
         }
     }
