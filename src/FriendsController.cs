@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Controllers;
 using Game.Controllers.Base;
+using Game.Entity;
 using Lib.Core;
 using Lib.Core.Logging;
 using Lib.Core.Process;
@@ -109,7 +110,7 @@ public class FriendsController : Game.Controllers.Base.BaseObjectController
         // list is empty.
         if (mWhitelist.Count >= CurrentContext.GetValueOrElse("cap", 0))
         {
-            Singleton<Game.UIControllers.GameEventManager>.Inst.AddPopupDialog("whcl", "/dialog.messagebox.whcl", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40);
+            Singleton<Game.UIControllers.GameEventManager>.Inst.AddPopupDialog("whcl", "/dialog.messagebox.whcl", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS);
             return false;
         }
 
@@ -174,7 +175,7 @@ public class FriendsController : Game.Controllers.Base.BaseObjectController
         // whitelist.
         if (mFoelist.Count >= CurrentContext.GetValueOrElse("foeCap", 0))
         {
-            Singleton<Game.UIControllers.GameEventManager>.Inst.AddPopupDialog("whcl", "/dialog.messagebox.focl", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40);
+            Singleton<Game.UIControllers.GameEventManager>.Inst.AddPopupDialog("whcl", "/dialog.messagebox.focl", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS);
             return false;
         }
 
