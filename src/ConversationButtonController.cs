@@ -7,6 +7,7 @@ using Lib.Engine.GameData;
 using Game.Controllers.Messaging;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers;
+using Game.Entity;
 
 /// <summary>
 /// A table row for one private conversation, bound to that conversation's context path.
@@ -120,7 +121,7 @@ public class ConversationButtonController : DynamicTaldevexTableItem
         setup[1].label = "[/s.contextbutton_cancel:U]";
         setup[1].id = "cancel";
         setup[1].contextpath = string.Empty;
-        GameEventManager.Inst.AddPopupDialog("deleteconvconfm", "[/s.dialog_nesmiss_title]", "[/s.dialog_delete_conversation]", setup, Call<GameObject>.Make(this.OnDeleteConfirmAction), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);   
+        GameEventManager.Inst.AddPopupDialog("deleteconvconfm", "[/s.dialog_nesmiss_title]", "[/s.dialog_delete_conversation]", setup, Call<GameObject>.Make(this.OnDeleteConfirmAction), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);   
     }
 
     private void OnDeleteConfirmAction(GameObject g)
