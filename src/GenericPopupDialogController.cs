@@ -217,7 +217,7 @@ public class GenericPopupDialogController
         }
         else if (m_QuitPromptIfZeroButtons)
         {
-            Singleton<RootView>.Inst.SpawnQuitGamePopup(40, 0);
+            Singleton<RootView>.Inst.SpawnQuitGamePopup(RootView.LAYER_WARNING_DIALOGS, 0);
         }
         else
         {

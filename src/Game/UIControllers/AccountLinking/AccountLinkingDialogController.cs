@@ -1224,7 +1224,7 @@ namespace Game.UIControllers.AccountLinking
                 else
                 {
                     // With no history left, back opens the quit-game popup.
-                    Singleton<RootView>.Inst.SpawnQuitGamePopup(40, 0);
+                    Singleton<RootView>.Inst.SpawnQuitGamePopup(RootView.LAYER_WARNING_DIALOGS, 0);
                 }
                 return true;
             }
