@@ -160,7 +160,7 @@ internal class OfficersTabContent : TabContent
         Singleton<UIManager>.Inst.QueueDialog("PlayerList",
                                           "GameAssets/UI/Prefabs/Desktop/Alliance/PlayerList.prefab",
                                           Call<GameObject>.Make(OnStepDownLoaded),
-                                          50);
+                                          RootView.LAYER_PRIMARY_DIALOGS);
 
     }
 
@@ -308,7 +308,7 @@ internal class OfficersTabContent : TabContent
         Singleton<UIManager>.Inst.QueueDialog("PlayerList",
                                         "GameAssets/UI/Prefabs/Desktop/Alliance/PlayerList.prefab",
                                         Call<GameObject>.Make(OnPromoteDialogLoaded),
-                                        50);
+                                        RootView.LAYER_PRIMARY_DIALOGS);
     }
 
     private void OnPromoteDialogLoaded(GameObject dialog)

@@ -83,7 +83,7 @@ internal class OverviewTabContent : TabContent
                                                 buttons,
                                                 Call<GameObject>.Make(OnLeaveConfirmAction),
                                                 true, false,
-                                                "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40);
+                                                "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS);
     }
 
     private void OnLeaveConfirmAction(GameObject g)
@@ -102,7 +102,7 @@ internal class OverviewTabContent : TabContent
         Singleton<UIManager>.Inst.QueueDialog("PlayerList",
                                           "GameAssets/UI/Prefabs/Desktop/Alliance/Edit.prefab",
                                           Call<GameObject>.Make(OnEditLoaded),
-                                          50);
+                                          RootView.LAYER_PRIMARY_DIALOGS);
     }
 
     public void OnOpenLeaderboards()
