@@ -87,7 +87,7 @@ public class RequestRowController : DynamicTaldevexTableItem
         Singleton<UIManager>.Inst.QueueDialog("Friend Request",
             "GameAssets/UI/Prefabs/Desktop/SocialFriends/RequestConformationPopupDialog.prefab",
             Call<UnityEngine.GameObject>.Make(OnManagerDialogLoaded),
-            50,
+            RootView.LAYER_PRIMARY_DIALOGS,
             10);
 
     }
@@ -158,7 +158,7 @@ public class RequestRowController : DynamicTaldevexTableItem
             true, 
             false,
             "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-            40,
+            RootView.LAYER_WARNING_DIALOGS,
             0,
             string.Empty);
     }

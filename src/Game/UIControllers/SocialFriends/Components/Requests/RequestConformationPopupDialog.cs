@@ -72,7 +72,7 @@ namespace Game.UIControllers.SocialFriends.Components.Requests
                 true,
                 false,
                 "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-                40,
+                RootView.LAYER_WARNING_DIALOGS,
                 0,
                 string.Empty);
         }
