@@ -80,7 +80,7 @@ public class HandheldLootCard : ScrollingCardController
 		    Singleton<UIManager>.Inst.QueueDialog("BlueprintPopup",
 		                                          "UIAssets/Prefabs/UI/Popups/BlueprintPopupDialog.prefab",
 		                                          Call<GameObject>.Make(OnBlueprintPopupDialogLoaded),
-		                                          45,
+		                                          RootView.LAYER_PRIMARY_SUB_DIALOGS,
 		                                          0);
 			return;
 	    }
@@ -88,7 +88,7 @@ public class HandheldLootCard : ScrollingCardController
 		{
 			Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(data.GetValueOrElse("type", string.Empty),
 		                                                        string.Empty,
-		                                                        45,
+		                                                        RootView.LAYER_PRIMARY_SUB_DIALOGS,
 		                                                        0);
 			return;
     	}
@@ -100,7 +100,7 @@ public class HandheldLootCard : ScrollingCardController
 				Singleton<UIManager>.Inst.QueueDialog("StatsPopup",
 			                                          "UIAssets/Prefabs/Platforms/HandheldDevice/Crafting/Handheld-CraftingInventoryItemPopup.prefab",
 			                                          Call<GameObject>.Make(OnTokensPopupLoaded),
-			                                          45,
+			                                          RootView.LAYER_PRIMARY_SUB_DIALOGS,
 			                                          0);
 			return;
     		}
@@ -110,7 +110,7 @@ public class HandheldLootCard : ScrollingCardController
 		Singleton<UIManager>.Inst.QueueDialog("StatsPopup",
 	                                          "UIAssets/Prefabs/Platforms/HandheldDevice/Common/Handheld-StatsPopupDialog.prefab",
 	                                          Call<GameObject>.Make(OnStatsPopupLoaded),
-	                                          45,
+	                                          RootView.LAYER_PRIMARY_SUB_DIALOGS,
 	                                          0);
 		
 	}

@@ -76,7 +76,7 @@ namespace Game.UIControllers.LootDialog.Components
 			    Singleton<UIManager>.Inst.QueueDialog("BlueprintPopup",
 			                                          "UIAssets/Prefabs/UI/Popups/BlueprintPopupDialog.prefab",
 			                                          Call<GameObject>.Make(OnBlueprintPopupDialogLoaded),
-			                                          45, 
+			                                          RootView.LAYER_PRIMARY_SUB_DIALOGS, 
 			                                          0);
 				return;
 		    }
@@ -84,7 +84,7 @@ namespace Game.UIControllers.LootDialog.Components
 			{
 				Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(context.GetValueOrElse("type.type", string.Empty),
 						                                            string.Empty, 
-			                                                        45, 
+			                                                        RootView.LAYER_PRIMARY_SUB_DIALOGS, 
 			                                                        0);
 				return;
 			}
@@ -96,7 +96,7 @@ namespace Game.UIControllers.LootDialog.Components
 				    Singleton<UIManager>.Inst.QueueDialog("StatsPopup",
 				                                          "UIAssets/Prefabs/Platforms/HandheldDevice/Crafting/Handheld-CraftingInventoryItemPopup.prefab",
 				                                          Call<GameObject>.Make(OnTokensPopupLoaded),
-				                                          45,
+				                                          RootView.LAYER_PRIMARY_SUB_DIALOGS,
 				                                          0);
 			        return;
 				}
@@ -108,7 +108,7 @@ namespace Game.UIControllers.LootDialog.Components
 			    Singleton<UIManager>.Inst.QueueDialog("StatsPopup",
 			                                          "UIAssets/Prefabs/Platforms/HandheldDevice/Common/Handheld-StatsPopupDialog.prefab",
 			                                          Call<GameObject>.Make(OnStatsPopupLoaded),
-			                                          45,
+			                                          RootView.LAYER_PRIMARY_SUB_DIALOGS,
 			                                          0);
 			    return;
 			}
