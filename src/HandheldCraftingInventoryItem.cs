@@ -25,13 +25,13 @@ public class HandheldCraftingInventoryItem : CraftingInventoryTableItem
 
 			if(mb != null)
 			{
-				Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(mb, string.Empty, 45, 0);
+				Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(mb, string.Empty, RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 				return;
 			}
 		}
 
 		Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Crafting/Handheld-CraftingInventoryItemPopup.prefab", 
-			Call<GameObject>.Make(OnStatsPopupLoaded), 45, 0);
+			Call<GameObject>.Make(OnStatsPopupLoaded), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 	}
 
 	/// <summary>

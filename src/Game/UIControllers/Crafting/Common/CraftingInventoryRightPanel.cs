@@ -58,7 +58,7 @@ namespace Game.UIControllers.Crafting.Common
             if (tag == "MysteryBox" && context.TryGetValue("type", out typeStr))
             {
                 // Only a MysteryBox tag with a type opens box info.
-                Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(typeStr, string.Empty, 45, 0);
+                Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(typeStr, string.Empty, RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
             }
         }
         #endregion

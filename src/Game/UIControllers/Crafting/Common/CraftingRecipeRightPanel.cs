@@ -284,7 +284,7 @@ namespace Game.UIControllers.Crafting.Common
 			// stats mode unless the category is Core, Part or Scrap.
 			if (context.GetValueOrElse("productType.tag", string.Empty) != "Consumable")
 			{
-				Singleton<GameEventManager>.Inst.SpawnItemInfoPopup(Path + ".productType", 50, 0);
+				Singleton<GameEventManager>.Inst.SpawnItemInfoPopup(Path + ".productType", RootView.LAYER_PRIMARY_DIALOGS, 0);
 			}
 			else
 			{
@@ -295,7 +295,7 @@ namespace Game.UIControllers.Crafting.Common
 					isStatsPopup = false;
 				}
 
-				Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Crafting/Handheld-CraftingInventoryItemPopup.prefab", Lib.Core.Process.Call<GameObject>.Make<bool>(OnStatsPopupLoaded, isStatsPopup), 45, 0);
+				Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Crafting/Handheld-CraftingInventoryItemPopup.prefab", Lib.Core.Process.Call<GameObject>.Make<bool>(OnStatsPopupLoaded, isStatsPopup), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 			}
 		}
 

@@ -1,5 +1,6 @@
 using Game.UIControllers.Crafting.Web;
 using Game.UIControllers.Common.Crafting;
+using Game.Entity;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components.GUI;
@@ -23,7 +24,7 @@ namespace Game.UIControllers.Crafting.Handheld
 			// The object path is handed to the load callback because the popup arrives
 			// asynchronously.
 			Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Crafting/Handheld-CraftingInventoryItemPopup.prefab", 
-			Call<GameObject>.Make<string>(OnStatsPopupLoaded, fullPath), 45, 0);
+			Call<GameObject>.Make<string>(OnStatsPopupLoaded, fullPath), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 		}
 
 		private void 											OnStatsPopupLoaded(GameObject obj, string dataPath)

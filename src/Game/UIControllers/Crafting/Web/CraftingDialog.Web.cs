@@ -887,7 +887,7 @@ namespace Game.UIControllers.Crafting.Web {
                     Call<GameObject>.Make<string>(
                             OnStatsPopupLoaded,
                             itemType),
-                            45,
+                            RootView.LAYER_PRIMARY_SUB_DIALOGS,
                             0
                  );
             } else {
