@@ -341,14 +341,14 @@ namespace Game
                                     "Store",
                                     "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab",
                                     Call<UnityEngine.GameObject>.Make(OnStoreDialogLoaded, "modules", string.Empty),
-                                    50,
+                                    RootView.LAYER_PRIMARY_DIALOGS,
                                     10);
                             } else {
                                 Singleton<UIManager>.Inst.QueueDialog(
                                     "Store",
                                     "UIAssets/Prefabs/Platforms/HandheldDevice/ConstructModule/Handheld-ConstructModuleDialog.prefab",
                                     Call<UnityEngine.GameObject>.Make(OnSpawnConstructDialog),
-                                    50,
+                                    RootView.LAYER_PRIMARY_DIALOGS,
                                     10);
                             }
                     
@@ -362,7 +362,7 @@ namespace Game
                             "Upgrade Module",
                             "UIAssets/Prefabs/UI/Dialogs/UpgradeModule/UpgradeModuleDialog.prefab",
                             Call<UnityEngine.GameObject>.Make(OnUpgradeModuleDialogLoaded, mod),
-                            50, 
+                            RootView.LAYER_PRIMARY_DIALOGS, 
                             10);                                 
                         break;
                     case ContextMenuController.ContextButton.Cancel:
@@ -437,7 +437,7 @@ namespace Game
                     "Recycle Module",
                     "UIAssets/Prefabs/UI/Dialogs/RecycleModule/RecycleDialog.prefab",
                     Call<UnityEngine.GameObject>.Make(OnModuleRecycleDialogLoaded, mod),
-                    50,
+                    RootView.LAYER_PRIMARY_DIALOGS,
                     10);
             }
         }
@@ -482,7 +482,7 @@ namespace Game
                         Call<UnityEngine.GameObject>.Make(OnModuleRefundWarningLoaded, controller),
                         true,
                         false,
-                        "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+                        "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
         }
 
         private void OnModuleRefundWarningLoaded(UnityEngine.GameObject obj, ModuleController controller)
@@ -521,7 +521,7 @@ namespace Game
                 "Manage Module",
                 "GameAssets/UI/Prefabs/Desktop/ManageModule/ManageModuleV2Dialog.prefab",
                 Call<UnityEngine.GameObject>.Make(OnManageModuleDialogLoaded, moduleController),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 10);
         }
 
@@ -591,7 +591,7 @@ namespace Game
                         "Store",
                         "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab",
                         Call<UnityEngine.GameObject>.Make(OnStoreDialogLoaded, tab, blueprintId),
-                        50,
+                        RootView.LAYER_PRIMARY_DIALOGS,
                         10);
         }
 
@@ -1030,7 +1030,7 @@ namespace Game
                 "Upgrade Module",
                 "UIAssets/Prefabs/UI/Dialogs/UpgradeModule/UpgradeModuleDialog.prefab",
                 Call<UnityEngine.GameObject>.Make(OnUpgradeModuleDialogLoaded, m),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 10);
         }
 
