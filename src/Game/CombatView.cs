@@ -299,7 +299,7 @@ namespace Game
                 "ReusableIndicator",
                 "UIAssets/Prefabs/Indicator.prefab",
                 Call<GameObject>.Make<Vector3>(OnIndicatorLoaded, scenePosition),
-                160,
+                RootView.LAYER_SCENE,
                 0);
         }
 

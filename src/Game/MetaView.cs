@@ -316,7 +316,7 @@ namespace Game
             Lib.Core.Utils.Singleton<DataManager>.Inst.Load( "UIAssets/Prefabs/UI/MetaHUD/MetaActionNode.prefab", OnShipActionNodeLoaded );
 			Lib.Core.Utils.Singleton<DataManager>.Inst.Load( "UIAssets/Prefabs/UI/MetaHUD/EmptySpaceTarget.prefab", OnEmptySpaceActionNodeLoaded );
 
-			UIManager.Inst.QueueDialog("MultiObjectSelect", "UIAssets/Prefabs/UI/MultiObjectSelectMenu/MultiSelectMenu.prefab", Call<GameObject>.Make(OnMultiSelectMenuLoaded), 160, 10);
+			UIManager.Inst.QueueDialog("MultiObjectSelect", "UIAssets/Prefabs/UI/MultiObjectSelectMenu/MultiSelectMenu.prefab", Call<GameObject>.Make(OnMultiSelectMenuLoaded), RootView.LAYER_SCENE, 10);
 		}
 
         private void OnEmptySpaceActionNodeLoaded( object obj )
