@@ -112,7 +112,7 @@ namespace Game.UIControllers.AccountLinking
                 "Account Linking",
                 "GameAssets/UI/Prefabs/Desktop/AccountLinking/AccountLinkingDialog.prefab",
                 Call<GameObject>.Make(this.OnAccountLinkingDialogLoaded),
-                50
+                RootView.LAYER_PRIMARY_DIALOGS
                 );
         }
 
