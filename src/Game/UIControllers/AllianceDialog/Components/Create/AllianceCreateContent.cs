@@ -383,7 +383,7 @@ public class AllianceCreateContent : TabContent
 	
 	private void SpawnLanguageSelectPopup() 
 	{
-		Singleton<UIManager>.Inst.QueueDialog("Language Settings Popup", "GameAssets/UI/Prefabs/Desktop/Alliance/AllianceLanguagePopup.prefab", Call<GameObject>.Make(OnSelectLanguagePopupLoaded), 40, 0);
+		Singleton<UIManager>.Inst.QueueDialog("Language Settings Popup", "GameAssets/UI/Prefabs/Desktop/Alliance/AllianceLanguagePopup.prefab", Call<GameObject>.Make(OnSelectLanguagePopupLoaded), RootView.LAYER_WARNING_DIALOGS, 0);
 	}
 	
 	/// <summary>

@@ -280,7 +280,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Edit
                 "Language Settings Popup",
                 "GameAssets/UI/Prefabs/Desktop/Alliance/AllianceLanguagePopup.prefab",
                 Call<GameObject>.Make(OnSelectLanguagePopupLoaded),
-                40,
+                RootView.LAYER_WARNING_DIALOGS,
                 0);
         }
 

@@ -552,7 +552,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Join
         private void SpawnLanguageSelectPopup() 
         {
             Lib.Engine.UIManagement.UIManager.Inst.QueueDialog("Language Settings Popup", "GameAssets/UI/Prefabs/Desktop/Alliance/AllianceLanguagePopup.prefab", 
-                Lib.Core.Process.Call<GameObject>.Make(OnSelectLanguagePopupLoaded), 40, 0);
+                Lib.Core.Process.Call<GameObject>.Make(OnSelectLanguagePopupLoaded), RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         private void OnSelectLanguagePopupLoaded(object obj) 
