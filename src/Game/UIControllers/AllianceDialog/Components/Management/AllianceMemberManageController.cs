@@ -217,7 +217,7 @@ namespace Game.UIControllers.AllianceDialog.Components.Management
 				"[/s.dialog_kick_message]",
 				dialogButtons,
 				Lib.Core.Process.Call<GameObject>.Make(OnKickAction),
-				true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, m_PathComponent.FullContextPath);
+				true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, m_PathComponent.FullContextPath);
 		}
 
 		void OnKickAction(GameObject g)
