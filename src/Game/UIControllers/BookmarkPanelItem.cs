@@ -182,7 +182,7 @@ namespace Game.UIControllers {
 				                                                true,
 				                                                false,
 				                                                "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-				                                                40 );
+				                                                RootView.LAYER_WARNING_DIALOGS );
 				return;
 			}
 			
@@ -212,9 +212,9 @@ namespace Game.UIControllers {
 			
 			if (mFunctionsLocked) return;
 			if(Singleton<GfxQualitySettings>.Inst.CurrentDevice != DeviceTypes.Desktop){
-				Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make(OnBookmarkEditorOpen), 45, 10);
+				Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make(OnBookmarkEditorOpen), RootView.LAYER_PRIMARY_SUB_DIALOGS, 10);
 			}else{
-				Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make(OnBookmarkEditorOpen), 50, 8);
+				Singleton<UIManager>.Inst.QueueDialog("RenameBookmark", "GameAssets/UI/Prefabs/Desktop/Bookmarks/RenameBM.prefab", Call<GameObject>.Make(OnBookmarkEditorOpen), RootView.LAYER_PRIMARY_DIALOGS, 8);
 			}
 		}
 		
