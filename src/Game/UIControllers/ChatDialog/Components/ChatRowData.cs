@@ -497,7 +497,7 @@ namespace Game.UIControllers.ChatDialog.Components {
 						new GenericPopupDialogController.ButtonSetup {buttonType = GenericPopupDialogController.ButtonType.GenBlue, id = "ok", label = "[/s.ok:U]"}
 					};
 					Singleton<GameEventManager>.Inst.AddPopupDialog("INVALID_SECTOR", "[/s.dialog_mr_title]", "[/s.chat_hyperlink_not_in_sector]",
-					                                               buttons, null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+					                                               buttons, null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
 				}
 			}
 
@@ -595,7 +595,7 @@ namespace Game.UIControllers.ChatDialog.Components {
 								true, 
 								false, 
 								"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-								40,
+								RootView.LAYER_WARNING_DIALOGS,
 								0,
 								string.Empty);
 						}
