@@ -72,11 +72,11 @@ namespace Game.UIControllers.CivilWar
 				// generic item popup.
 				if (contextTag == "MysteryBox")
 				{
-					Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(contextType, string.Empty, 50, 0);
+					Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(contextType, string.Empty, RootView.LAYER_PRIMARY_DIALOGS, 0);
 				}
 				else
 				{
-					Singleton<GameEventManager>.Inst.SpawnEventItemInfoPopup(path, 50, 0);
+					Singleton<GameEventManager>.Inst.SpawnEventItemInfoPopup(path, RootView.LAYER_PRIMARY_DIALOGS, 0);
 				}
 			}
 		}

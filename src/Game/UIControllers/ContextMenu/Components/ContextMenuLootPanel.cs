@@ -244,7 +244,7 @@ namespace Game.UIControllers.ContextMenu.Components
 			var item = mCurrentItems[index];
 			if(item.Tag == "MysteryBox"){
 				// The numbers passed here are fixed arguments to LoadMysteryBoxInfo.
-				Lib.Core.Utils.Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(item.Type, item.FullPath, 50, 0);
+				Lib.Core.Utils.Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(item.Type, item.FullPath, RootView.LAYER_PRIMARY_DIALOGS, 0);
 			}else if(item.Tag == "LootTable"){
 				Lib.Core.Utils.Singleton<GameEventManager>.Inst.SpawnLootDialog( new List<string>(){item.Type} );
 			}else if(item.Tag == "Blueprint"){

@@ -48,12 +48,12 @@ namespace Game.UIControllers.Event.Components
             // open the generic item popup at the reward's sub-path.
             if ( tag == "MysteryBox" )
             {
-                Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo ( type, string.Empty, 50, 0 );
+                Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo ( type, string.Empty, RootView.LAYER_PRIMARY_DIALOGS, 0 );
             }
             else
             {
                 string contextPath = mContextPath + ".reward";
-                Singleton<GameEventManager>.Inst.SpawnEventItemInfoPopup ( contextPath, 50, 0 );
+                Singleton<GameEventManager>.Inst.SpawnEventItemInfoPopup ( contextPath, RootView.LAYER_PRIMARY_DIALOGS, 0 );
             }
         }
 
