@@ -372,7 +372,7 @@ namespace Game.UIControllers.CoinStore
                         true,
                         false,
                         "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-                        40,
+                        RootView.LAYER_WARNING_DIALOGS,
                         0,
                         string.Empty);
                 }
@@ -531,7 +531,7 @@ namespace Game.UIControllers.CoinStore
                 true,
                 false,
                 "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-                35,
+                RootView.LAYER_PRIORITY_WARNING_DIALOGS,
                 0,
                 string.Empty);
             }
@@ -546,7 +546,7 @@ namespace Game.UIControllers.CoinStore
                 true,
                 false,
                 "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-                35,
+                RootView.LAYER_PRIORITY_WARNING_DIALOGS,
                 0,
                 string.Empty);
             }
