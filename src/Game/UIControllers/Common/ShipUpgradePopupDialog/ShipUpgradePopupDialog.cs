@@ -254,7 +254,7 @@ namespace Game.UIControllers.Common.ShipUpgradePopupDialog
                 Singleton<UIManager>.Inst.QueueDialog(
                     "Upgrade Ship",
                     "GameAssets/UI/Prefabs/Desktop/FleetManager/ShipUpgradeDialog.prefab",
-                    Call<GameObject>.Make(OnUpgradeShipPopupLoaded), 40, 0);
+                    Call<GameObject>.Make(OnUpgradeShipPopupLoaded), RootView.LAYER_WARNING_DIALOGS, 0);
             }
             else
             {

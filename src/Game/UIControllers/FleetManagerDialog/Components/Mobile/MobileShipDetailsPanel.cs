@@ -36,7 +36,7 @@ namespace Game.UIControllers.FleetManagerDialog.Components.Mobile
         {
             // The popup comes from a prefab loaded asynchronously. The ship is bound in
             // OnStatsPopupLoaded once the prefab arrives.
-            UIManager.Inst.QueueDialog("Ship Stats Popup", "UIAssets/Prefabs/Platforms/Mobile/FleetManager/Mobile-ShipStatsPopup.prefab", Call<GameObject>.Make(OnStatsPopupLoaded), 40, 0);
+            UIManager.Inst.QueueDialog("Ship Stats Popup", "UIAssets/Prefabs/Platforms/Mobile/FleetManager/Mobile-ShipStatsPopup.prefab", Call<GameObject>.Make(OnStatsPopupLoaded), RootView.LAYER_WARNING_DIALOGS, 0);
         }
         private void OnStatsPopupLoaded(object obj)
         {
