@@ -163,7 +163,7 @@ namespace Game.UIControllers.HullSelector.Components
             BaseShipController controller = this.GetController(this.Path);
             if (controller != null)
             {
-                Singleton<UIManager>.Inst.QueueDialog("HullSelectorPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/HullSelector/Handheld-HullSelectorPopupDialog.prefab", Call<GameObject>.Make<BaseShipController>(new Delegate<GameObject, BaseShipController>(this.OnHullSelectorPopupDialogLoaded), controller), 50, 6);
+                Singleton<UIManager>.Inst.QueueDialog("HullSelectorPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/HullSelector/Handheld-HullSelectorPopupDialog.prefab", Call<GameObject>.Make<BaseShipController>(new Delegate<GameObject, BaseShipController>(this.OnHullSelectorPopupDialogLoaded), controller), RootView.LAYER_PRIMARY_DIALOGS, 6);
             }
         }
 
@@ -214,7 +214,7 @@ namespace Game.UIControllers.HullSelector.Components
                 // crafting dialog opens for the upgrade recipe type, if there is one.
                 if (controller.CurrentContext.GetValueOrElse("type.consumableContext.displayCount", 0) > 0)
                 {
-                    Singleton<UIManager>.Inst.QueueDialog("Upgrade Ship", "GameAssets/UI/Prefabs/Desktop/FleetManager/ShipUpgradeDialog.prefab", Call<GameObject>.Make<BaseShipController>(new Delegate<GameObject, BaseShipController>(this.OnUpgradeShipPopupLoaded), controller), 40, 0);
+                    Singleton<UIManager>.Inst.QueueDialog("Upgrade Ship", "GameAssets/UI/Prefabs/Desktop/FleetManager/ShipUpgradeDialog.prefab", Call<GameObject>.Make<BaseShipController>(new Delegate<GameObject, BaseShipController>(this.OnUpgradeShipPopupLoaded), controller), RootView.LAYER_WARNING_DIALOGS, 0);
                     return;
                 }
                 string recipeType = controller.CurrentContext.GetValueOrElse("type.upgradeInfo.recipeType.type", string.Empty);

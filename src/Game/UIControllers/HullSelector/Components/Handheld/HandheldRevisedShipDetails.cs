@@ -167,7 +167,7 @@ namespace Game.UIControllers.HullSelector.Components.Handheld
                         "HullSelectorPopup",
                         "UIAssets/Prefabs/Platforms/HandheldDevice/HullSelector/Handheld-HullSelectorPopupDialog.prefab",
                         Call<GameObject>.Make(OnHullSelectorPopupDialogLoaded),
-                        50,
+                        Entity.RootView.LAYER_PRIMARY_DIALOGS,
                         6);
         }
 
