@@ -804,7 +804,7 @@ namespace Game.UIControllers.Common.SingleI
 		{
 			// The bool rides along with the load callback so the dialog knows whether picking an
 			// item equips it.
-			Singleton<UIManager>.Inst.QueueDialog("ItemSelector", "UIAssets/Prefabs/Platforms/HandheldDevice/ItemSelector/Handheld-ItemSelectorDialog.prefab", Call<GameObject>.Make<bool>(OnItemSelectorDialogLoaded, equipOnSelect), 50, 5);
+			Singleton<UIManager>.Inst.QueueDialog("ItemSelector", "UIAssets/Prefabs/Platforms/HandheldDevice/ItemSelector/Handheld-ItemSelectorDialog.prefab", Call<GameObject>.Make<bool>(OnItemSelectorDialogLoaded, equipOnSelect), RootView.LAYER_PRIMARY_DIALOGS, 5);
 		}
 
 		private void OnItemSelectorDialogLoaded(GameObject obj, bool equipOnSelect)
@@ -979,20 +979,20 @@ namespace Game.UIControllers.Common.SingleI
 
 					if (blueprint != null)
 					{
-						Singleton<UIManager>.Inst.QueueDialog("BlueprintPopup", "UIAssets/Prefabs/UI/Popups/BlueprintPopupDialog.prefab", Call<GameObject>.Make<BlueprintController>(OnBlueprintPopupDialogLoaded, blueprint), 45, 0);
+						Singleton<UIManager>.Inst.QueueDialog("BlueprintPopup", "UIAssets/Prefabs/UI/Popups/BlueprintPopupDialog.prefab", Call<GameObject>.Make<BlueprintController>(OnBlueprintPopupDialogLoaded, blueprint), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 					}
 					else
 					{
-						Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Common/Handheld-StatsPopupDialog.prefab", Call<GameObject>.Make<string>(OnBPStatsPopupLoaded, CurrentSelectedItem.mContextPath.FullContextPath.Replace("objects.", "objects.BLU_")), 45, 0);
+						Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Common/Handheld-StatsPopupDialog.prefab", Call<GameObject>.Make<string>(OnBPStatsPopupLoaded, CurrentSelectedItem.mContextPath.FullContextPath.Replace("objects.", "objects.BLU_")), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 					}
 				}
 				else if (itm.ItemResearchState == ItemSlotTypeByContext.ResearchState.NotResearchable)
 				{
-					Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Common/Handheld-StatsPopupDialog.prefab", Call<GameObject>.Make<ItemSlotTypeByContext>(OnResearchPopupDialogLoaded, itm), 45, 0);
+					Singleton<UIManager>.Inst.QueueDialog("StatsPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Common/Handheld-StatsPopupDialog.prefab", Call<GameObject>.Make<ItemSlotTypeByContext>(OnResearchPopupDialogLoaded, itm), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 				}
 				else
 				{
-					Singleton<UIManager>.Inst.QueueDialog("ResearchPopup", "GameAssets/UI/Prefabs/Handheld/Research/Handheld-ResearchPopupDialog.prefab", Call<GameObject>.Make<ItemSlotTypeByContext>(OnResearchPopupDialogLoaded, itm), 45, 0);
+					Singleton<UIManager>.Inst.QueueDialog("ResearchPopup", "GameAssets/UI/Prefabs/Handheld/Research/Handheld-ResearchPopupDialog.prefab", Call<GameObject>.Make<ItemSlotTypeByContext>(OnResearchPopupDialogLoaded, itm), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
 				}
 			}
 			else if (mCurrentSelectedItem == null)
