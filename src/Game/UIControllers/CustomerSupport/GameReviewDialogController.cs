@@ -143,7 +143,7 @@ namespace Game.UIControllers.CustomerSupport
 
 			if (success)
 			{
-				Singleton<GameEventManager>.Inst.AddPopupDialog("CS_SUCCESS", "[/s.dialog_mr_title]", "[/s.customer_support_send_success]", GenericPopupDialogController.OkButtonSetup(GenericPopupDialogController.ButtonType.GenBlue), null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+				Singleton<GameEventManager>.Inst.AddPopupDialog("CS_SUCCESS", "[/s.dialog_mr_title]", "[/s.customer_support_send_success]", GenericPopupDialogController.OkButtonSetup(GenericPopupDialogController.ButtonType.GenBlue), null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
 				Singleton<AnalyticsService>.Inst.LogFunnel("rate_game", "step", "feedback_send_complete", mResponseCode, analyticsRatingParams);
 
 				// Callback fires before Close so the caller learns the result while the dialog
@@ -157,7 +157,7 @@ namespace Game.UIControllers.CustomerSupport
 				// player retry.
 				Singleton<AnalyticsService>.Inst.LogFunnel("rate_game", "step", "feedback_send_failed", mResponseCode, analyticsRatingParams);
 
-				Singleton<GameEventManager>.Inst.AddPopupDialog("CS_FAILED", "[/s.dialog_mr_title]", "[/s.customer_support_failed]", GenericPopupDialogController.OkButtonSetup(GenericPopupDialogController.ButtonType.GenBlue), null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+				Singleton<GameEventManager>.Inst.AddPopupDialog("CS_FAILED", "[/s.dialog_mr_title]", "[/s.customer_support_failed]", GenericPopupDialogController.OkButtonSetup(GenericPopupDialogController.ButtonType.GenBlue), null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
 			}
 		}
 
@@ -200,7 +200,7 @@ namespace Game.UIControllers.CustomerSupport
                 return;
             }
             mLoadingCategoryPopup = true;
-            Singleton<UIManager>.Inst.QueueDialog("Control Settings Popup", "UIAssets/Prefabs/Platforms/HandheldDevice/CustomerSupport/Handheld-GameReviewCategoryPopup.prefab", Call<GameObject>.Make(OnCategoryPopupLoaded), 40, 0);
+            Singleton<UIManager>.Inst.QueueDialog("Control Settings Popup", "UIAssets/Prefabs/Platforms/HandheldDevice/CustomerSupport/Handheld-GameReviewCategoryPopup.prefab", Call<GameObject>.Make(OnCategoryPopupLoaded), RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         private void OnCategoryPopupLoaded(UnityEngine.GameObject obj)
