@@ -10,6 +10,7 @@ using Lib.Core.Utils;
 using UnityEngine;
 using Game.Controllers.Managers;
 using Game.Controllers.Base;
+using Game.Entity;
 using Lib.Engine.GameData;
 using Lib.Engine.UIManagement;
 using Game.UIControllers.Common.Animation;
@@ -161,7 +162,7 @@ namespace Game.UIControllers.DynamicStore
             // The details popup opens only when bonuses exceed what the card can show.
             if(mTotalOffers > BONUS_DISPLAY_LIMIT)
             {
-                Singleton<UIManager>.Inst.QueueDialog("DynamicOfferInfo", "GameAssets/UI/Prefabs/Desktop/DynamicOffers/OfferDetailsPopupDialog.prefab", Call<UnityEngine.GameObject>.Make(OnOfferInfoDialogLoaded), 30, 5);
+                Singleton<UIManager>.Inst.QueueDialog("DynamicOfferInfo", "GameAssets/UI/Prefabs/Desktop/DynamicOffers/OfferDetailsPopupDialog.prefab", Call<UnityEngine.GameObject>.Make(OnOfferInfoDialogLoaded), RootView.LAYER_PRIORITY_WARNING_SUB_DIALOGS, 5);
             }
         }
 

@@ -9,6 +9,7 @@ using Lib.Engine.GameData;
 
 using Game.Controllers.Managers;
 using Game.Controllers.Base;
+using Game.Entity;
 
 namespace Game.UIControllers.DynamicStore
 {
@@ -66,12 +67,12 @@ namespace Game.UIControllers.DynamicStore
                 if (infoType == "MysteryBox")
                 {
                     //  Use the item Type, set in the gamedata's item.type
-                    Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(itemType, string.Empty, 30, 4);
+                    Singleton<GameEventManager>.Inst.LoadMysteryBoxInfo(itemType, string.Empty, RootView.LAYER_PRIORITY_WARNING_SUB_DIALOGS, 4);
                 }
                 else
                 {
                     //  Use the item Type, set in the gamedata's item.type
-                    Singleton<GameEventManager>.Inst.SpawnItemInfoPopup(StringUtil.EmptyStringBuilder.Append("/objects.").Append(itemType).ToString(), 30, 4);
+                    Singleton<GameEventManager>.Inst.SpawnItemInfoPopup(StringUtil.EmptyStringBuilder.Append("/objects.").Append(itemType).ToString(), RootView.LAYER_PRIORITY_WARNING_SUB_DIALOGS, 4);
                 }
             }
         }

@@ -5,6 +5,7 @@ using Lib.Core.Utils;
 using UnityEngine;
 using Game.Controllers.Managers;
 using Game.Controllers.Base;
+using Game.Entity;
 using Lib.Engine.UIManagement;
 
 namespace Game.UIControllers.DynamicStore
@@ -54,7 +55,7 @@ namespace Game.UIControllers.DynamicStore
 		/// </summary>
 		public void OnInfoButtonClick()
         {
-            Singleton<UIManager>.Inst.QueueDialog("DynamicOfferInfo", "GameAssets/UI/Prefabs/Desktop/DynamicOffers/SaleInfoBannerDialog.prefab", Call<UnityEngine.GameObject>.Make(OnOfferInfoDialogLoaded), 30, 6);
+            Singleton<UIManager>.Inst.QueueDialog("DynamicOfferInfo", "GameAssets/UI/Prefabs/Desktop/DynamicOffers/SaleInfoBannerDialog.prefab", Call<UnityEngine.GameObject>.Make(OnOfferInfoDialogLoaded), RootView.LAYER_PRIORITY_WARNING_SUB_DIALOGS, 6);
         }
 
         private void OnOfferInfoDialogLoaded(UnityEngine.GameObject obj)
