@@ -158,7 +158,7 @@ namespace Game.UIControllers.Event
             {
                 Singleton<UIManager>.Inst.CloseDialogWithTag("EventInfoPopup");
 
-                Singleton<UIManager>.Inst.QueueDialog( "EventSelectFaction", "UIAssets/Prefabs/UI/Popups/EventChooseFaction.prefab", Call<GameObject>.Make(OnSelectFactionDialogLoaded), 50, 0);
+                Singleton<UIManager>.Inst.QueueDialog( "EventSelectFaction", "UIAssets/Prefabs/UI/Popups/EventChooseFaction.prefab", Call<GameObject>.Make(OnSelectFactionDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 0);
             }
         }
 
