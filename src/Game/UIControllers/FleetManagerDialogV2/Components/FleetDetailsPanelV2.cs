@@ -543,7 +543,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
 				"Fleet Formation",
 				"GameAssets/UI/Prefabs/Desktop/FleetFormation/FleetFormationDialog.prefab",
 				Call<GameObject>.Make(OnFleetFormationLoaded, mFleetController.FleetController),
-				50,
+				RootView.LAYER_PRIMARY_DIALOGS,
 				7);
 		}
 

@@ -117,7 +117,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
 						// hands the fleet and slot to GameEventManager.
 						if (GameEventManager.FLEETMANAGER_VERSION == 0)
 						    Lib.Core.Utils.Singleton<UIManager>.Inst.QueueDialog("Hull Selector", "UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab",
-						                                                Call<GameObject>.Make(OnHullSelectorLoaded), 50);
+						                                                Call<GameObject>.Make(OnHullSelectorLoaded), RootView.LAYER_PRIMARY_DIALOGS);
                         else
                             Lib.Core.Utils.Singleton<GameEventManager>.Inst.SpawnFleetManagerHullSelector(FleetController, GetSlotId());
 					    // Cleared so the next programmatic SelectTab does not reopen the selector.

@@ -96,7 +96,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                     {
 						if (GameEventManager.FLEETMANAGER_VERSION == 0)
 							Lib.Core.Utils.Singleton<UIManager>.Inst.QueueDialog("Hull Selector", "UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab",
-							                                            Call<GameObject>.Make(OnHullSelectorLoaded), 50);
+							                                            Call<GameObject>.Make(OnHullSelectorLoaded), RootView.LAYER_PRIMARY_DIALOGS);
 						else
 							Lib.Core.Utils.Singleton<GameEventManager>.Inst.SpawnFleetManagerHullSelector(FleetController, GetSlotId());
                         // Cleared so a later programmatic selection does not open the selector
@@ -176,7 +176,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
             if (mOccupied != null)
             {
                     Lib.Core.Utils.Singleton<UIManager>.Inst.QueueDialog("HullSelectorPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/HullSelector/Handheld-HullSelectorPopupDialog.prefab",
-                                                                Call<GameObject>.Make(OnHullSelectorPopupDialogLoaded), 50, 6);
+                                                                Call<GameObject>.Make(OnHullSelectorPopupDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 6);
             }
         }
 
