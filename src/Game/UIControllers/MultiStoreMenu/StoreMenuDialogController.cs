@@ -325,7 +325,7 @@ namespace Game.UIControllers.MultiStoreMenu
                     });
                     break;
                 default:
-                    Singleton<UIManager>.Inst.QueueDialog(data.DialogTag, data.Prefab, Call<GameObject>.EmptyCall, 50, 0);
+                    Singleton<UIManager>.Inst.QueueDialog(data.DialogTag, data.Prefab, Call<GameObject>.EmptyCall, RootView.LAYER_PRIMARY_DIALOGS, 0);
                     break;
             }
         }

@@ -38,7 +38,7 @@ namespace Game.UIControllers.MultiStoreMenu
         {
             if (Singleton<RootView>.Inst.BaseInCombat)
             {
-                Singleton<GameEventManager>.Inst.AddPopupDialog("buaim", "/dialog.messagebox.buaim", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+                Singleton<GameEventManager>.Inst.AddPopupDialog("buaim", "/dialog.messagebox.buaim", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
                 return false;
             }
 
