@@ -386,7 +386,7 @@ namespace Game.UIControllers.MysteryBox
 
 		public void OnMysteryBoxRefund()
 		{
-			Singleton<GameEventManager>.Inst.AddPopupDialog("MysteryRefundConfirm", "/dialog.messagebox.mysteryBoxRefund", Call<GameObject>.Make(OnMysteryRefundConfirm), mController.FullContextStr, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+			Singleton<GameEventManager>.Inst.AddPopupDialog("MysteryRefundConfirm", "/dialog.messagebox.mysteryBoxRefund", Call<GameObject>.Make(OnMysteryRefundConfirm), mController.FullContextStr, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
 		}
 
 		private void OnMysteryRefundConfirm(GameObject obj)
@@ -624,7 +624,7 @@ namespace Game.UIControllers.MysteryBox
 			{
 				messageDialog = "mbcid";
 			}
-			Singleton<GameEventManager>.Inst.AddPopupDialog(messageDialog, StringUtil.FormatInvariant("/dialog.messagebox.{0}", messageDialog), null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 41, 0);
+			Singleton<GameEventManager>.Inst.AddPopupDialog(messageDialog, StringUtil.FormatInvariant("/dialog.messagebox.{0}", messageDialog), null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_UNBOX_DIALOGS, 0);
 		}
 	}
 }
