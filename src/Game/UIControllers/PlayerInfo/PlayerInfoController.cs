@@ -451,7 +451,7 @@ namespace Game.UIControllers.PlayerInfo
                                                 MessagingDialogController mdc = g.GetComponent<MessagingDialogController>();
                                                 mdc.Init(playerId);
                                             }),
-                                        50,
+                                        RootView.LAYER_PRIMARY_DIALOGS,
                                         1);
             }
             else
