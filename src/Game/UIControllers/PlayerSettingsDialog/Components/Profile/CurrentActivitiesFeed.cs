@@ -1366,7 +1366,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else
@@ -1388,7 +1388,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else
@@ -1419,7 +1419,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else
@@ -1440,7 +1440,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else
@@ -1471,7 +1471,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else
@@ -1492,7 +1492,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else if(RootView.Inst.QueueAgent.IsQueueEmpty("build") && 
@@ -1505,7 +1505,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else
@@ -1517,7 +1517,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			
