@@ -732,7 +732,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 
         public void onViralDialogButtonClick()
         {
-            Singleton<UIManager>.Inst.QueueDialog( "SocialInvite", "UIAssets/Prefabs/ViralFeature/ViralDialog.prefab", Call<GameObject>.Make(OnViralDialogLoaded), 50, 7);
+            Singleton<UIManager>.Inst.QueueDialog( "SocialInvite", "UIAssets/Prefabs/ViralFeature/ViralDialog.prefab", Call<GameObject>.Make(OnViralDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 7);
         }
 
         public void OnViralDialogLoaded(GameObject dialog)
@@ -811,7 +811,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
             } 
             else 
             {
-                Singleton<UIManager>.Inst.QueueDialog( "CSDialog", "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", Call<GameObject>.Make(OnCustomerSupportDialogLoaded), 50, 0);
+                Singleton<UIManager>.Inst.QueueDialog( "CSDialog", "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", Call<GameObject>.Make(OnCustomerSupportDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 0);
             }
         }
 

@@ -269,7 +269,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
           id = "cancel"
         }
       };
-      Singleton<GameEventManager>.Inst.AddPopupDialog("ACCOUNT_LOGOUT_WARNING", "[/s.dialog_mr_title]", "[/s.logout_warn]", buttons, Call<GameObject>.Make(new Delegate<GameObject>(this.OnLogoutButtonWarningResult)), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+      Singleton<GameEventManager>.Inst.AddPopupDialog("ACCOUNT_LOGOUT_WARNING", "[/s.dialog_mr_title]", "[/s.logout_warn]", buttons, Call<GameObject>.Make(new Delegate<GameObject>(this.OnLogoutButtonWarningResult)), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
     }
 
     /// <summary>
@@ -298,7 +298,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         DHCustomerService.Launch(info);
       }
       else
-        Singleton<UIManager>.Inst.QueueDialog("CSDialog", "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", Call<GameObject>.Make(new Delegate<GameObject>(this.OnCustomerSupportDialogLoaded)), 50, 0);
+        Singleton<UIManager>.Inst.QueueDialog("CSDialog", "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", Call<GameObject>.Make(new Delegate<GameObject>(this.OnCustomerSupportDialogLoaded)), RootView.LAYER_PRIMARY_DIALOGS, 0);
     }
 
     private void OnCustomerSupportDialogLoaded(GameObject obj)
