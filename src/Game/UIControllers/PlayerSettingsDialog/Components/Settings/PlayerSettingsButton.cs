@@ -418,7 +418,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             Lib.Core.Utils.Singleton<UIManager>.Inst.QueueDialog("Control Settings Popup", "GameAssets/UI/Prefabs/Desktop/PlayerSettings/ControlSettingsPopup.prefab",
                                                     Call<GameObject>.Make(
                                                         new Lib.Core.Process.Delegate<GameObject>(OnControlSettingsPopupLoaded)),
-                                                        40, 0);
+                                                        global::Game.Entity.RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         private void OnControlSettingsPopupLoaded(object obj)
@@ -459,7 +459,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             Lib.Core.Utils.Singleton<UIManager>.Inst.QueueDialog("Language Settings Popup", "GameAssets/UI/Prefabs/Desktop/PlayerSettings/SelectLanguagePopup.prefab",
                                                                 Call<GameObject>.Make(
                                                                      new Lib.Core.Process.Delegate<GameObject>(OnSelectLanguagePopupLoaded)),
-                                                                     40, 0);
+                                                                     global::Game.Entity.RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         private void OnSelectLanguagePopupLoaded(object obj)
@@ -486,7 +486,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             Lib.Core.Utils.Singleton<UIManager>.Inst.QueueDialog("Chat Language Settings Popup", "GameAssets/UI/Prefabs/Desktop/PlayerSettings/SelectChatLanguagePopup.prefab",
                                                                 Call<GameObject>.Make(
                                                                      new Lib.Core.Process.Delegate<GameObject>(OnSelectChatLanguagePopupLoaded)),
-                                                                     40, 0);
+                                                                     global::Game.Entity.RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         private void OnSelectChatLanguagePopupLoaded(object obj)
@@ -527,7 +527,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             Lib.Core.Utils.Singleton<UIManager>.Inst.QueueDialog("Language Settings Popup", "GameAssets/UI/Prefabs/Desktop/PlayerSettings/SelectTranslationLanguagesPopup.prefab",
                                                                 Call<GameObject>.Make(
                                                                      new Lib.Core.Process.Delegate<GameObject>(OnSelectTranslateLanguagesPopupLoaded)),
-                                                                     40, 0);
+                                                                     global::Game.Entity.RootView.LAYER_WARNING_DIALOGS, 0);
         }
 
         private void OnSelectTranslateLanguagesPopupLoaded(object obj)

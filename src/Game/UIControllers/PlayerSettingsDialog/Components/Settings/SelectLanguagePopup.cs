@@ -1,4 +1,5 @@
 using Game.UIControllers.Common;
+using Game.Entity;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.UIManagement;
@@ -77,7 +78,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
           isBackButtonDefault = true
         }
       };
-      Singleton<GameEventManager>.Inst.AddPopupDialog("LOCALE_CONFIRMATION", "[/s.settings_choose_language:U]", "[/s.settings_langauge_confirmation]", buttons, Call<GameObject>.Make(new Delegate<GameObject>(this.OnLocaleConfirmed)), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+      Singleton<GameEventManager>.Inst.AddPopupDialog("LOCALE_CONFIRMATION", "[/s.settings_choose_language:U]", "[/s.settings_langauge_confirmation]", buttons, Call<GameObject>.Make(new Delegate<GameObject>(this.OnLocaleConfirmed)), true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
     }
 
     private void OnLocaleConfirmed(GameObject obj)
