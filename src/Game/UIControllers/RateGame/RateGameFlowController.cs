@@ -120,7 +120,7 @@ namespace Game.UIControllers.RateGame
             Singleton<AnalyticsService>.Inst.LogFunnel("rate_game", phase, "open_dialog", mResponseCode);
             // The button list travels with the load callback, because the popup is created only
             // when the UI manager dequeues it.
-            Singleton<UIManager>.Inst.QueueDialog("RateGame", prefab, Call<GameObject>.Make(OnPopupLoaded, buttonList), 50, 300);
+            Singleton<UIManager>.Inst.QueueDialog("RateGame", prefab, Call<GameObject>.Make(OnPopupLoaded, buttonList), RootView.LAYER_PRIMARY_DIALOGS, 300);
         }
 
         private void OnPopupLoaded(GameObject popup, GenericPopupDialogController.ButtonSetup[] buttonList)
