@@ -250,7 +250,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components.Handheld
                     "ResearchPopup",
                     "GameAssets/UI/Prefabs/Handheld/Research/Handheld-ResearchPopupDialog.prefab",
                     Call<GameObject>.Make(OnResearchingPopupDialogLoaded),
-                    45
+                    RootView.LAYER_PRIMARY_SUB_DIALOGS
             );
         }
         

@@ -1,5 +1,6 @@
 using Game.Controllers.Base;
 using Game.UIControllers.Common.BlueprintPopupDialog.Mobile;
+using Game.Entity;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.UIManagement;
@@ -49,7 +50,7 @@ namespace Game.UIControllers.ShipFactory.Components.Mobile
 
         public void SpawnResearchPopup()
         {
-            Singleton<UIManager>.Inst.QueueDialog("BlueprintPopup", "UIAssets/Prefabs/Platforms/Mobile/Blueprint/Mobile-BlueprintPopupDialog.prefab", Call<GameObject>.Make(OnPopupDialogLoaded), 45, 0);
+            Singleton<UIManager>.Inst.QueueDialog("BlueprintPopup", "UIAssets/Prefabs/Platforms/Mobile/Blueprint/Mobile-BlueprintPopupDialog.prefab", Call<GameObject>.Make(OnPopupDialogLoaded), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
         }
 
         void OnPopupDialogLoaded(GameObject obj)

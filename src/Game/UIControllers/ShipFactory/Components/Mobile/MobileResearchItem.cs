@@ -4,6 +4,7 @@ using Lib.Engine.UIManagement;
 
 using UnityEngine;
 using Game.UIControllers.Common.ResearchPopupDialog.Mobile;
+using Game.Entity;
 
 namespace Game.UIControllers.ShipFactory.Components.Mobile
 {
@@ -35,7 +36,7 @@ namespace Game.UIControllers.ShipFactory.Components.Mobile
                 return;
             }
 
-            Singleton<UIManager>.Inst.QueueDialog("ResearchPopup", "GameAssets/UI/Prefabs/Handheld/Research/Mobile/Mobile-ResearchPopupDialog.prefab", Call<GameObject>.Make(OnPopupDialogLoaded), 45, 0);
+            Singleton<UIManager>.Inst.QueueDialog("ResearchPopup", "GameAssets/UI/Prefabs/Handheld/Research/Mobile/Mobile-ResearchPopupDialog.prefab", Call<GameObject>.Make(OnPopupDialogLoaded), RootView.LAYER_PRIMARY_SUB_DIALOGS, 0);
         }
 
         protected override void SetResearch(bool isResearching)
