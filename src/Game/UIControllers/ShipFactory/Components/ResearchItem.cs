@@ -305,7 +305,7 @@ namespace Game.UIControllers.ShipFactory.Components
 						true, 
 						false, 
 						"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-						40, 
+						RootView.LAYER_WARNING_DIALOGS, 
 						0, 
 						string.Empty
 						);
@@ -516,7 +516,7 @@ namespace Game.UIControllers.ShipFactory.Components
 						true, 
 						false, 
 						"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 
-						40, 
+						RootView.LAYER_WARNING_DIALOGS, 
 						0, 
 						string.Empty
 						);
