@@ -1,4 +1,5 @@
 using Game.UIControllers.TBar.Components;
+using Game.Entity;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.UIManagement;
@@ -35,7 +36,7 @@ namespace Game.UIControllers.Script
             {
                 // The marker loads asynchronously; a drag that starts before it has loaded is
                 // caught up by SetActive(mDragging) in the load callback.
-                UIManager.Inst.QueueDialog("EditEquipmentAnimationControllerTarget", PrefabToLoadAtTargetWhenDragging, Call<GameObject>.Make<GameObject>(OnTargetPrefabLoad, to), 201, 0);
+                UIManager.Inst.QueueDialog("EditEquipmentAnimationControllerTarget", PrefabToLoadAtTargetWhenDragging, Call<GameObject>.Make<GameObject>(OnTargetPrefabLoad, to), RootView.LAYER_TUTORIAL, 0);
             }
         }
 
