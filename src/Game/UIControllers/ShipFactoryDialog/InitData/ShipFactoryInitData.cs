@@ -30,7 +30,7 @@ namespace Game.UIControllers.ShipFactoryDialog.InitData
             // is not loaded.
             if (Singleton<RootView>.Inst.BaseInCombat)
             {
-                Singleton<GameEventManager>.Inst.AddPopupDialog("buap", "/dialog.messagebox.buap", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+                Singleton<GameEventManager>.Inst.AddPopupDialog("buap", "/dialog.messagebox.buap", null, string.Empty, string.Empty, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
                 return false;
             }
 

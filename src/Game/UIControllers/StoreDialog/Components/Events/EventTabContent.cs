@@ -201,7 +201,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
             {
                 Singleton<GameEventManager>.Inst.AddPopupDialog("cep", 
                     "/dialog.messagebox.cep", null, mController.FullContextStr, string.Empty,
-                    "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0);
+                    "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0);
             }
             else
             {
