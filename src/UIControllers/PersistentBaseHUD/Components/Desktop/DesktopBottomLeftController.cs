@@ -397,7 +397,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 					string.Empty,
 					string.Empty,
 					"UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab",
-					40,
+					RootView.LAYER_WARNING_DIALOGS,
 					0);
 			}
 			else

@@ -99,7 +99,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 			
 				// Missing tag or prefab values fall back to empty strings rather than skipping the
 				// call.
-				Singleton<UIManager>.Inst.QueueDialog(resourcesTag, resourcesPrefab, Lib.Core.Process.Call<GameObject>.EmptyCall, 50, 0);
+				Singleton<UIManager>.Inst.QueueDialog(resourcesTag, resourcesPrefab, Lib.Core.Process.Call<GameObject>.EmptyCall, RootView.LAYER_PRIMARY_DIALOGS, 0);
 			}
 			else
 			{
