@@ -616,7 +616,7 @@ namespace Game.Controllers.Messaging
         public static void OnNotifClick(string playerId) {
             Singleton<UIManager>.Inst.QueueDialog("Messaging", "GameAssets/UI/Prefabs/Desktop/Messaging/Messaging.prefab", Call<GameObject>.Make((GameObject g) => {
                 g.GetComponent<MessagingDialogController>().Init(playerId);
-            }), 50, 10);
+            }), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
 
     }
