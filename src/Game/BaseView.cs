@@ -341,14 +341,14 @@ namespace Game
                                     "Store",
                                     "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab",
                                     Call<UnityEngine.GameObject>.Make(OnStoreDialogLoaded, "modules", string.Empty),
-                                    50,
+                                    RootView.LAYER_PRIMARY_DIALOGS,
                                     10);
                             } else {
                                 Singleton<UIManager>.Inst.QueueDialog(
                                     "Store",
                                     "UIAssets/Prefabs/Platforms/HandheldDevice/ConstructModule/Handheld-ConstructModuleDialog.prefab",
                                     Call<UnityEngine.GameObject>.Make(OnSpawnConstructDialog),
-                                    50,
+                                    RootView.LAYER_PRIMARY_DIALOGS,
                                     10);
                             }
                     
@@ -362,7 +362,7 @@ namespace Game
                             "Upgrade Module",
                             "UIAssets/Prefabs/UI/Dialogs/UpgradeModule/UpgradeModuleDialog.prefab",
                             Call<UnityEngine.GameObject>.Make(OnUpgradeModuleDialogLoaded, mod),
-                            50, 
+                            RootView.LAYER_PRIMARY_DIALOGS, 
                             10);                                 
                         break;
                     case ContextMenuController.ContextButton.Cancel:
@@ -437,7 +437,7 @@ namespace Game
                     "Recycle Module",
                     "UIAssets/Prefabs/UI/Dialogs/RecycleModule/RecycleDialog.prefab",
                     Call<UnityEngine.GameObject>.Make(OnModuleRecycleDialogLoaded, mod),
-                    50,
+                    RootView.LAYER_PRIMARY_DIALOGS,
                     10);
             }
         }
@@ -482,7 +482,7 @@ namespace Game
                         Call<UnityEngine.GameObject>.Make(OnModuleRefundWarningLoaded, controller),
                         true,
                         false,
-                        "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+                        "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
         }
 
         private void OnModuleRefundWarningLoaded(UnityEngine.GameObject obj, ModuleController controller)
@@ -521,7 +521,7 @@ namespace Game
                 "Manage Module",
                 "GameAssets/UI/Prefabs/Desktop/ManageModule/ManageModuleV2Dialog.prefab",
                 Call<UnityEngine.GameObject>.Make(OnManageModuleDialogLoaded, moduleController),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 10);
         }
 
@@ -591,7 +591,7 @@ namespace Game
                         "Store",
                         "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab",
                         Call<UnityEngine.GameObject>.Make(OnStoreDialogLoaded, tab, blueprintId),
-                        50,
+                        RootView.LAYER_PRIMARY_DIALOGS,
                         10);
         }
 
@@ -787,9 +787,9 @@ namespace Game
                     if(queueAgent.IsQueueUnlocked("build") && queueAgent.CanBuildModules()) {
                         defensiveTarget = queueAgent.GetFirstModuleWithTag("Outpost", true, true);
                         if(defensiveTarget != null && defensiveTarget != lastUpgradedModule) {
-                            Module module2 = GetModuleWithController(defensiveTarget);
-                            if(module2 != null) {
-                                queueAgent.SetCTA("build", module2);
+                            Module module = GetModuleWithController(defensiveTarget);
+                            if(module != null) {
+                                queueAgent.SetCTA("build", module);
                                 defensiveTarget.QueueRecommendation = "build";
                                 ctaDestinations.Add(defensiveTarget);
                             }
@@ -809,72 +809,72 @@ namespace Game
                     queueTargets.Add(moduleController);
                 }
             }
-            ModuleController labControllerWithTechType = queueAgent.GetLabControllerWithTechType("NAL", false);
-            ModuleController labControllerWithTechType2 = queueAgent.GetLabControllerWithTechType("TAL", false);
-            ModuleController labControllerWithTechType3 = queueAgent.GetLabControllerWithTechType("WEL", false);
+            ModuleController nalLab = queueAgent.GetLabControllerWithTechType("NAL", false);
+            ModuleController talLab = queueAgent.GetLabControllerWithTechType("TAL", false);
+            ModuleController welLab = queueAgent.GetLabControllerWithTechType("WEL", false);
             if(queueAgent.IsQueueEmpty("research_NAL")) {
                 CloseProcessCTAForQueue("research_NAL");
                 // lastUpgradedModule is passed so a lab already hinted for upgrade does not also
                 // get a research hint.
-                if(queueAgent.EnableCTA && labControllerWithTechType != null && AssignResearchQueue("research_NAL", labControllerWithTechType, lastUpgradedModule)) {
-                    ctaDestinations.Add(labControllerWithTechType);
+                if(queueAgent.EnableCTA && nalLab != null && AssignResearchQueue("research_NAL", nalLab, lastUpgradedModule)) {
+                    ctaDestinations.Add(nalLab);
                 }
             }
-            else if(labControllerWithTechType != null) {
-                queueTargets.Add(labControllerWithTechType);
-                labControllerWithTechType.QueueRecommendation = "research_NAL";
+            else if(nalLab != null) {
+                queueTargets.Add(nalLab);
+                nalLab.QueueRecommendation = "research_NAL";
             }
             if(queueAgent.IsQueueEmpty("research_TAL")) {
                 CloseProcessCTAForQueue("research_TAL");
-                if(queueAgent.EnableCTA && labControllerWithTechType2 != null && AssignResearchQueue("research_TAL", labControllerWithTechType2, lastUpgradedModule)) {
-                    ctaDestinations.Add(labControllerWithTechType2);
+                if(queueAgent.EnableCTA && talLab != null && AssignResearchQueue("research_TAL", talLab, lastUpgradedModule)) {
+                    ctaDestinations.Add(talLab);
                 }
             }
-            else if(labControllerWithTechType2 != null) {
-                queueTargets.Add(labControllerWithTechType2);
-                labControllerWithTechType2.QueueRecommendation = "research_TAL";
+            else if(talLab != null) {
+                queueTargets.Add(talLab);
+                talLab.QueueRecommendation = "research_TAL";
             }
             if(queueAgent.IsQueueEmpty("research_WEL")) {
                 CloseProcessCTAForQueue("research_WEL");
-                if(queueAgent.EnableCTA && labControllerWithTechType3 != null && AssignResearchQueue("research_WEL", labControllerWithTechType3, lastUpgradedModule)) {
-                    ctaDestinations.Add(labControllerWithTechType3);
+                if(queueAgent.EnableCTA && welLab != null && AssignResearchQueue("research_WEL", welLab, lastUpgradedModule)) {
+                    ctaDestinations.Add(welLab);
                 }
             }
-            else if(labControllerWithTechType3 != null) {
-                queueTargets.Add(labControllerWithTechType3);
-                labControllerWithTechType3.QueueRecommendation = "research_WEL";
+            else if(welLab != null) {
+                queueTargets.Add(welLab);
+                welLab.QueueRecommendation = "research_WEL";
             }
             if(!queueAgent.IsQueueEmpty("shipconstruction")) {
-                ModuleController moduleWithTag = queueAgent.GetFirstModuleWithTag("ShipFactory", false, false);
-                if(moduleWithTag != null) {
-                    queueTargets.Add(moduleWithTag);
-                    moduleWithTag.QueueRecommendation = "shipconstruction";
+                ModuleController shipFactory = queueAgent.GetFirstModuleWithTag("ShipFactory", false, false);
+                if(shipFactory != null) {
+                    queueTargets.Add(shipFactory);
+                    shipFactory.QueueRecommendation = "shipconstruction";
                 }
             }
             else {
                 CloseProcessCTAForQueue("shipconstruction");
             }
-            ModuleController moduleWithTag2 = queueAgent.GetFirstModuleWithTag("Workshop", false, false);
-            if(moduleWithTag2 != null) {
+            ModuleController workshop = queueAgent.GetFirstModuleWithTag("Workshop", false, false);
+            if(workshop != null) {
                 if(!queueAgent.IsQueueEmpty("craft")) {
-                    queueTargets.Add(moduleWithTag2);
-                    moduleWithTag2.QueueRecommendation = "craft";
+                    queueTargets.Add(workshop);
+                    workshop.QueueRecommendation = "craft";
                 } else if(queueAgent.EnableCTA) {
                     CloseProcessCTAForQueue("craft");
                     // The craft hint is only considered when the queue is empty and hints are
                     // enabled; a running craft queue is shown as a process hint instead.
-                    if(IsCraftingPatternAvailable(moduleWithTag2)) {
-                        ctaDestinations.Add(moduleWithTag2);
-                        queueAgent.SetCTA("craft", GetModuleWithController(moduleWithTag2));
-                        moduleWithTag2.QueueRecommendation = "craft";
+                    if(IsCraftingPatternAvailable(workshop)) {
+                        ctaDestinations.Add(workshop);
+                        queueAgent.SetCTA("craft", GetModuleWithController(workshop));
+                        workshop.QueueRecommendation = "craft";
                     }
                 }
             }
             if(!queueAgent.IsQueueEmpty("repair")) {
-                ModuleController moduleWithTag3 = queueAgent.GetFirstModuleWithTag("RepairYard", false, false);
-                if(moduleWithTag3 != null) {
-                    queueTargets.Add(moduleWithTag3);
-                    moduleWithTag3.QueueRecommendation = "repair";
+                ModuleController repairYard = queueAgent.GetFirstModuleWithTag("RepairYard", false, false);
+                if(repairYard != null) {
+                    queueTargets.Add(repairYard);
+                    repairYard.QueueRecommendation = "repair";
                 }
             }
             else {
@@ -893,19 +893,19 @@ namespace Game
             if(queueAgent.EnableCTA) {
                 // Idle hints are shown only on powered modules without an active tutorial
                 // breadcrumb, using the key each module was last assigned.
-                foreach(ModuleController current7 in ctaDestinations) {
-                    Module module3 = GetModuleWithController(current7);
-                    if(module3 != null && !module3.IsTutorialBreadcrumbIconActive && module3.IsPowered) {
-                        LoadCTABreadcrumb(module3, current7.QueueRecommendation);
+                foreach(ModuleController destination in ctaDestinations) {
+                    Module module = GetModuleWithController(destination);
+                    if(module != null && !module.IsTutorialBreadcrumbIconActive && module.IsPowered) {
+                        LoadCTABreadcrumb(module, destination.QueueRecommendation);
                     }
                 }
             }
-            foreach(ModuleController current8 in queueTargets) {
-                Module module4 = GetModuleWithController(current8);
+            foreach(ModuleController target in queueTargets) {
+                Module module = GetModuleWithController(target);
                 // Process hints also skip damaged, repairing or moving modules and any queue whose
                 // icon dialog already exists, so a rerun does not stack duplicates.
-                if(module4 != null && !module4.IsTutorialBreadcrumbIconActive && module4.IsPowered && !queueAgent.IsDamagedOrRepairing(current8) && !module4.IsMoving && !Singleton<UIManager>.Inst.DialogPackageWithTagExists("QueueCTAIcon" + current8.QueueRecommendation)) {
-                    LoadProcCTABreadcrumb(module4, current8.QueueRecommendation);
+                if(module != null && !module.IsTutorialBreadcrumbIconActive && module.IsPowered && !queueAgent.IsDamagedOrRepairing(target) && !module.IsMoving && !Singleton<UIManager>.Inst.DialogPackageWithTagExists("QueueCTAIcon" + target.QueueRecommendation)) {
+                    LoadProcCTABreadcrumb(module, target.QueueRecommendation);
                 }
             }
         }
@@ -985,11 +985,11 @@ namespace Game
             module.SetCTAfx(StringUtil.EmptyStringBuilder.Append("queueTarget-").Append(key).ToString(), false);
             BaseController gb = GetBaseController;
             if(gb != null && gb.InitialDataLoaded) {
-                string text = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append(key).ToString();
-                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(text) != null) {
+                string iconTag = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append(key).ToString();
+                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(iconTag) != null) {
                     return;
                 }
-                Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) { DialogTagOverride = text});
+                Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) { DialogTagOverride = iconTag});
             }
         }
 
@@ -1008,13 +1008,13 @@ namespace Game
             if(gb != null && gb.InitialDataLoaded) {
                 // Each running queue gets two dialogs, an icon tagged with "_p_" and a timer
                 // backing tagged with "_t_"; each is queued only if missing.
-                string text = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_p_").Append(key).ToString();
-                string text2 = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_t_").Append(key).ToString();
-                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(text) == null) {
-                    Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) {DialogTagOverride = text});
+                string iconTag = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_p_").Append(key).ToString();
+                string timerTag = StringUtil.EmptyStringBuilder.Append("QueueCTAIcon").Append("_t_").Append(key).ToString();
+                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(iconTag) == null) {
+                    Singleton<UIManager>.Inst.QueueDialog(new BreadcrumbDialogInitData(module, key, true) {DialogTagOverride = iconTag});
                 }
-                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(text2) == null) {
-                    Singleton<UIManager>.Inst.QueueDialog(new ProcessCTATimerBackingInitData(module) {DialogTagOverride = text2});
+                if(Singleton<UIManager>.Inst.GetDialogPackageWithTag(timerTag) == null) {
+                    Singleton<UIManager>.Inst.QueueDialog(new ProcessCTATimerBackingInitData(module) {DialogTagOverride = timerTag});
                 }
             }
         }
@@ -1030,7 +1030,7 @@ namespace Game
                 "Upgrade Module",
                 "UIAssets/Prefabs/UI/Dialogs/UpgradeModule/UpgradeModuleDialog.prefab",
                 Call<UnityEngine.GameObject>.Make(OnUpgradeModuleDialogLoaded, m),
-                50,
+                RootView.LAYER_PRIMARY_DIALOGS,
                 10);
         }
 

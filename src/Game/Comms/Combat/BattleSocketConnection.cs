@@ -49,7 +49,7 @@ namespace Game.Comms.Combat
             /// </summary>
             public const int none = int.MaxValue;
 
-            public int lastFrame = int.MaxValue;
+            public int lastFrame = none;
             public int skipped = 0;
             public int outOfOrder = 0;
             public long lastFrameTime = 0;
@@ -254,9 +254,8 @@ namespace Game.Comms.Combat
             msg.connect.enablePvEReplay = CombatReplayController.sDebugPvEReplay;
             msg.connect.testBattleSide = testBattleSide;
 
-            int udp_mode = RootView.Inst.BaseControl != null && RootView.Inst.BaseControl.GameFeatures != null
+            msg.connect.udp_mode = RootView.Inst.BaseControl != null && RootView.Inst.BaseControl.GameFeatures != null
                 ? RootView.Inst.BaseControl.GameFeatures.GetState("udp_mode") : 0;
-            msg.connect.udp_mode = udp_mode;
 
             SendCommand(msg);
         }
@@ -277,8 +276,7 @@ namespace Game.Comms.Combat
             msg.connect.devicePlatform = (uint)RootView.Inst.PlatformComms.PlatformType;
             msg.connect.enablePvEReplay = CombatReplayController.sDebugPvEReplay;
 
-            int udp_mode = 0; // disable UDP for PvE
-            msg.connect.udp_mode = udp_mode;
+            msg.connect.udp_mode = 0; // disable UDP for PvE
 
             SendCommand(msg);
         }
@@ -461,7 +459,7 @@ namespace Game.Comms.Combat
 		{
 			long updateTimeDelta = (mLastUpdateTime > 0) ? OSTime.GetUTCTimeMilli() - mLastUpdateTime : 0;
 			log.Info("PingServerInternal. States ", NumQueuedStates, " last update ", updateTimeDelta);
-			SendPingCommand ((uint)0);
+			SendPingCommand (0);
 		}
 
 		private void SendPingCommand(uint id)
@@ -829,7 +827,7 @@ namespace Game.Comms.Combat
 
 					        msg = new combat::UDPClientMessage();
                             msg.ping = new combat::UDPPing();
-					        msg.ping.pingNum = (uint)v.mUDPPingNum;
+					        msg.ping.pingNum = v.mUDPPingNum;
                             msg.ping.lastFrameNum = v.mUDPStats.lastFrame;
                             msg.ping.skipped = (uint)v.mUDPStats.skipped;
                             msg.ping.outOfOrder = (uint)v.mUDPStats.outOfOrder;

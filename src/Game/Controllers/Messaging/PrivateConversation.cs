@@ -374,7 +374,7 @@ namespace Game.Controllers.Messaging
                                     }
                             };
 
-                            Singleton<GameEventManager>.Inst.AddPopupDialog("privatemessagingpopup", "[/s.dialog_nesmiss_title]", content, buttons, null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", 40, 0, string.Empty);
+                            Singleton<GameEventManager>.Inst.AddPopupDialog("privatemessagingpopup", "[/s.dialog_nesmiss_title]", content, buttons, null, true, false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", RootView.LAYER_WARNING_DIALOGS, 0, string.Empty);
                         }
                     }
                 }
@@ -616,7 +616,7 @@ namespace Game.Controllers.Messaging
         public static void OnNotifClick(string playerId) {
             Singleton<UIManager>.Inst.QueueDialog("Messaging", "GameAssets/UI/Prefabs/Desktop/Messaging/Messaging.prefab", Call<GameObject>.Make((GameObject g) => {
                 g.GetComponent<MessagingDialogController>().Init(playerId);
-            }), 50, 10);
+            }), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
 
     }

@@ -329,12 +329,12 @@ namespace Game.Entity.Base
 				}
 
 				// Hack for strikers on the buildings bot.
-				int temp;
+				int numericId;
 				// Without a combat controller, a numeric entity id is used as the server index,
 				// and -1 is returned when it is not numeric.
-				if( int.TryParse( this.Id, out temp ) )
+				if( int.TryParse( this.Id, out numericId ) )
 				{
-					return temp;
+					return numericId;
 				}
 
 				return -1;
@@ -1237,7 +1237,7 @@ namespace Game.Entity.Base
 				}
 				else
 				{
-					Singleton<UIManager>.Inst.QueueDialog( "ModuleResources_" + Controller.Id, "UIAssets/Prefabs/UI/BankedResourceText.prefab", Call<GameObject>.Make<int>( OnBankedResourceTextLoad, amount ), 160 );
+					Singleton<UIManager>.Inst.QueueDialog( "ModuleResources_" + Controller.Id, "UIAssets/Prefabs/UI/BankedResourceText.prefab", Call<GameObject>.Make<int>( OnBankedResourceTextLoad, amount ), RootView.LAYER_SCENE );
 				}
 			}
 
@@ -1301,8 +1301,7 @@ namespace Game.Entity.Base
 		
 		private void OnBankedResourceTextLoad( GameObject obj, int amount )
 		{
-			BankedResourceTextComponent text = obj.GetComponent<BankedResourceTextComponent>();
-			mBankedText = text;
+			mBankedText = obj.GetComponent<BankedResourceTextComponent>();
 			mBankedText.Init( this, amount );
 		}
 		

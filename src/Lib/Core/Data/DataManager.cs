@@ -174,8 +174,7 @@ namespace Lib.Core.Data
             }
             if (underscoreIndex >= 0)
             {
-                string mipUrl = directory + "/" + PRIORITY_SORT_KEY_MIP + "/" + fileName.Substring(0, underscoreIndex) + "_2" + fileName.Substring(underscoreIndex);
-                return mipUrl;
+                return directory + "/" + PRIORITY_SORT_KEY_MIP + "/" + fileName.Substring(0, underscoreIndex) + "_2" + fileName.Substring(underscoreIndex);
             }
             else
             {
@@ -186,8 +185,7 @@ namespace Lib.Core.Data
         public string GetMidLevelTextureUrl(string url)
         {
             // For example "tex/ship.png" becomes "tex/lodmedium/ship_lodmedium.png".
-            string midLevelUrl = Path.GetDirectoryName(url) + "/" + MID_LEVEL_TEXTURE_DIR + "/" + Path.GetFileNameWithoutExtension(url) + "_lodmedium" + Path.GetExtension(url);
-            return midLevelUrl;
+            return Path.GetDirectoryName(url) + "/" + MID_LEVEL_TEXTURE_DIR + "/" + Path.GetFileNameWithoutExtension(url) + "_lodmedium" + Path.GetExtension(url);
         }
 
         public bool LoadMidLevelTextures
@@ -208,8 +206,7 @@ namespace Lib.Core.Data
                 log.Info("Android texture format:", mAndroidTextureFormat);
             }
 
-            string platform = "apk_" + mAndroidTextureFormat;
-            return platform;
+            return "apk_" + mAndroidTextureFormat;
         }
 
         public string CalcAndroidCompressionFormat()
@@ -379,7 +376,7 @@ namespace Lib.Core.Data
         // this should be called within PendingRequest, because we need to do extra saftey checks here
         private bool ProcessDescriptorPack(BinaryDescriptorPack pack, URLRequest urlRequest)
         {
-            pack.LastAccessedTime = (float)TimeManager.GetTimeSeconds();
+            pack.LastAccessedTime = TimeManager.GetTimeSeconds();
 
             string descriptorResourceUrl = urlRequest.url;
 
@@ -490,8 +487,7 @@ namespace Lib.Core.Data
             if (mHttpRequests || Config.Inst.WAIT_FOR_CDN_PATH)
                 platform = GetPlatformToken();
             
-            string descriptorPackUrl = "descriptors/" + packName + "/" + packName + "_" + platform + DataManager.PACK_EXTENSION;
-            return descriptorPackUrl;
+            return "descriptors/" + packName + "/" + packName + "_" + platform + DataManager.PACK_EXTENSION;
         }
 
         private void LoadDescriptorPack(string filename, URLRequest urlRequest)
@@ -1739,13 +1735,13 @@ namespace Lib.Core.Data
 
         private int SumWWW(List<URLRequest> list)
         {
-            int num = 0;
+            int activeCount = 0;
             int count = list.Count;
             for (int i = 0; i < count; i++)
             {
-                if (list[i].www != null) ++num;
+                if (list[i].www != null) ++activeCount;
             }
-            return num;
+            return activeCount;
         }
 
         private void CalcRequestPriority(URLRequest request)
@@ -1761,25 +1757,25 @@ namespace Lib.Core.Data
                 }
             }
 
-            int extensionIndex;
+            int groupIndex;
             string url = request.url;
             if (url.Contains(PRIORITY_SORT_KEY_DESCRIPTORS))
             {
-                extensionIndex = 0;
+                groupIndex = 0;
             }
             else if (url.Contains(PRIORITY_SORT_KEY_MIP))
             {
-                extensionIndex = 1;
+                groupIndex = 1;
             }
             else
             {
-                extensionIndex = 2;
+                groupIndex = 2;
             }
 
             // Priority is the group times 10 (the 9 keys plus the no-match slot) plus the key
             // index, and lower sorts first. Descriptors fall in 0–9, mips in 10–19, everything
             // else in 20–29. For example a url containing "mips" and "Planets" gets 1*10+2 = 12.
-            request.priority = (extensionIndex * (SortPriority.Length + 1)) + fileSortIndex;
+            request.priority = (groupIndex * (SortPriority.Length + 1)) + fileSortIndex;
         }
 
         public void LogPendingRequests()

@@ -217,7 +217,7 @@ namespace Lib.Core.Utils
 		{
 			get
 			{
-				TimeSpan clientUpTimeSpan = TimeSpan.FromSeconds( (double)(TimeManager.GetTimeSeconds()) );
+				TimeSpan clientUpTimeSpan = TimeSpan.FromSeconds( TimeManager.GetTimeSeconds() );
 
 				string clientUpTimeStr = clientUpTimeSpan.ToString();
 
@@ -233,21 +233,21 @@ namespace Lib.Core.Utils
 					combatConnectionDetails = RootView.Inst.BattleComms.ConnectionDetails;
 				}
 
-				string playerName = string.Empty;
+				string playerLevelText = string.Empty;
 				// The level is stored as text under "game_user_level". It stays empty when there
 				// is no player info yet.
 				if (RootView.Inst.BaseControl != null  &&  RootView.Inst.BaseControl.PlayerInfo != null)
 				{
 					int playerLevel = RootView.Inst.BaseControl.PlayerInfo.PlayerLevel;
-					playerName = playerLevel.ToString();
+					playerLevelText = playerLevel.ToString();
 				}
 
-				Dictionary<string, object> rtn = new Dictionary<string, object>()
+				Dictionary<string, object> finishedDictionary = new Dictionary<string, object>()
 				{
 					{ "client_ip",						Config.Inst.CLIENT_IP },
 					{ "game_user_id",					Config.Inst.IsUserIdLastKnown() ? Config.Inst.USERID_OrLastKnown : Config.Inst.USER_ID },
 					{ "game_user_id_type",				Config.Inst.IsUserIdLastKnown() ? "Last" : "Logged" },
-					{ "game_user_level",				playerName },
+					{ "game_user_level",				playerLevelText },
 					{ "social_network",					Config.Inst.SOCIAL_NETWORK.ToString() },
 					{ "client_sessionGUID",				CLIENT_SESSION_GUID },
 					{ "tutorialState",					RootView.Inst.TutorialState },
@@ -273,7 +273,6 @@ namespace Lib.Core.Utils
 
 				// Platform IDs are added last, and only when they hold a real value, so absent IDs
 				// leave no key at all.
-				var finishedDictionary = rtn;
 
 				// Add platform IDs which aren't set to Dictionary and
 				// don't expect or parse null or "unsupported" values.

@@ -151,9 +151,7 @@ namespace Lib.Core.Utils
         {
             // Whole seconds since the Unix epoch; the fraction is truncated by the long cast.
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            long currentEpochTime = (long)(DateTime.UtcNow - epoch).TotalSeconds;
-            
-            return currentEpochTime;
+            return (long)(DateTime.UtcNow - epoch).TotalSeconds;
         }
 		/// <summary>
 		/// Default Update() call.
@@ -195,7 +193,7 @@ namespace Lib.Core.Utils
 			{
 				// Averages over the window since the last fifth-second flag. For example, 12
 				// frames in 0.24 s gives 50 FPS.
-				mFps = (float)mFramesSinceFpsUpdate / (float)mTimeSinceFpsUpdate;
+				mFps = mFramesSinceFpsUpdate / mTimeSinceFpsUpdate;
 				mFramesSinceFpsUpdate = 0;
 				mTimeSinceFpsUpdate = 0;
 			}

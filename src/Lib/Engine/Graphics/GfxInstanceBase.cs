@@ -128,10 +128,10 @@ namespace Lib.Engine.Graphics
 			DebugUtils.Assert(exactAllocate || numVerts / 4 == numTris / 2, "ReallocateData invalid");
 			// Reallocates when the arrays are too small or much too large. Shrinking skips
 			// alignment so it does not grow again.
-			bool flag = this.mNumVerticies > numVerts + this.MaxVertexMemoryCountOverallocation;
-			if (this.mNumVerticies < numVerts || flag)
+			bool shrink = this.mNumVerticies > numVerts + this.MaxVertexMemoryCountOverallocation;
+			if (this.mNumVerticies < numVerts || shrink)
 			{
-				if (this.VertexMemoryCountAlignment > 0 && !flag)
+				if (this.VertexMemoryCountAlignment > 0 && !shrink)
 				{
 					numVerts = MathUtils.AlignTo(numVerts, this.VertexMemoryCountAlignment);
 				}
@@ -182,7 +182,7 @@ namespace Lib.Engine.Graphics
 			// The bone arrays only ever grow, and at most 30 bones are expected.
 			if (this.UseBoneWeights && (this.mBones == null || this.mBones.Length < numBones))
 			{
-				DebugUtils.Assert(numBones <= 30, "Number of bones greater than max number of bones");
+				DebugUtils.Assert(numBones <= MaxNumBones, "Number of bones greater than max number of bones");
 				this.mBones = new Transform[numBones];
 				this.mBindPoses = new Matrix4x4[numBones];
 			}

@@ -272,20 +272,20 @@ namespace Lib.Engine.Components.GUI
 		{
 			if (mBackgroundHitWidget == null)
 			{
-				GameObject gameObject = new GameObject("Table Hit Widget");
-				gameObject.transform.parent = base.transform;
-				gameObject.layer = LayerMask.NameToLayer("HUD");
-				gameObject.AddComponent<BoxCollider>();
-				mBackgroundHitWidget = gameObject.AddComponent<UIWidget>();
+				GameObject hitObject = new GameObject("Table Hit Widget");
+				hitObject.transform.parent = base.transform;
+				hitObject.layer = LayerMask.NameToLayer("HUD");
+				hitObject.AddComponent<BoxCollider>();
+				mBackgroundHitWidget = hitObject.AddComponent<UIWidget>();
 				mBackgroundHitWidget.pivot = UIWidget.Pivot.TopLeft;
 				mBackgroundHitWidget.autoResizeBoxCollider = true;
 				// The hit widget is drawn just above the root widget. UIDragScrollView lets drags
 				// on empty space scroll the panel.
 				NGUITools.AdjustDepth(mBackgroundHitWidget.gameObject, RootWidget.depth + 1);
-				gameObject.transform.localPosition = Vector3.zero;
-				gameObject.transform.localScale = Vector3.one;
-				gameObject.transform.localRotation = Quaternion.identity;
-				gameObject.AddComponent<UIDragScrollView>();
+				hitObject.transform.localPosition = Vector3.zero;
+				hitObject.transform.localScale = Vector3.one;
+				hitObject.transform.localRotation = Quaternion.identity;
+				hitObject.AddComponent<UIDragScrollView>();
 			}
 		}
 
@@ -304,9 +304,9 @@ namespace Lib.Engine.Components.GUI
 				// assigned. Setting Data links the view to this table.
 				Data = new ArrayTaldevexTableDataView();
 			}
-			foreach (object @object in objects)
+			foreach (object item in objects)
 			{
-				mDataView.AddItem(@object);
+				mDataView.AddItem(item);
 			}
 			UpdateNoItemAlert();
 			if (refreshVisibleArea)
@@ -322,9 +322,9 @@ namespace Lib.Engine.Components.GUI
 				Init();
 				Data = new ArrayTaldevexTableDataView();
 			}
-			foreach (T @object in objects)
+			foreach (T item in objects)
 			{
-				mDataView.AddItem(transform(@object));
+				mDataView.AddItem(transform(item));
 			}
 			UpdateNoItemAlert();
 			if (refreshVisibleArea)
@@ -456,9 +456,9 @@ namespace Lib.Engine.Components.GUI
 			// recalculate forces a redo after the rect or prefab has changed.
 			if (mItemDimensions == Vector2.zero || recalculate)
 			{
-				UIWidget component = m_TableItemPrefab.GetComponent<UIWidget>();
-				int num = component.width;
-				int num2 = component.height;
+				UIWidget prefabWidget = m_TableItemPrefab.GetComponent<UIWidget>();
+				int itemWidth = prefabWidget.width;
+				int itemHeight = prefabWidget.height;
 				if (m_WidthRect != null)
 				{
 					if (StretchScaleMode == ScaleMode.StretchAndFit)
@@ -468,18 +468,18 @@ namespace Lib.Engine.Components.GUI
 							// StretchAndFit divides the rect evenly across the columns and then
 							// takes half the padding per gap. Example: width 600, 3 columns and
 							// padding 20 give 200 - 20 = 180.
-							num = RectWidth / m_Columns;
+							itemWidth = RectWidth / m_Columns;
 							if (m_Columns > 1)
 							{
-								num -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
+								itemWidth -= (int)(m_Padding.x / 2f * (m_Columns - 1));
 							}
 						}
 						else if (m_Direction == Direction.Horizontal)
 						{
-							num2 = RectHeight / m_Columns;
+							itemHeight = RectHeight / m_Columns;
 							if (m_Columns > 1)
 							{
-								num2 -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
+								itemHeight -= (int)(m_Padding.y / 2f * (m_Columns - 1));
 							}
 						}
 					}
@@ -489,20 +489,20 @@ namespace Lib.Engine.Components.GUI
 						{
 							// StretchAndAdjust first picks as many columns as fit, with a minimum
 							// of 1, and then stretches them the same way.
-							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectWidth / ((float)num + m_Padding.x)), 1);
-							num = RectWidth / m_Columns;
+							m_Columns = Mathf.Max(Mathf.FloorToInt(RectWidth / (itemWidth + m_Padding.x)), 1);
+							itemWidth = RectWidth / m_Columns;
 							if (m_Columns > 1)
 							{
-								num -= (int)(m_Padding.x / 2f * (float)(m_Columns - 1));
+								itemWidth -= (int)(m_Padding.x / 2f * (m_Columns - 1));
 							}
 						}
 						else if (m_Direction == Direction.Horizontal)
 						{
-							m_Columns = Mathf.Max(Mathf.FloorToInt((float)RectHeight / ((float)num2 + m_Padding.y)), 1);
-							num2 = RectHeight / m_Columns;
+							m_Columns = Mathf.Max(Mathf.FloorToInt(RectHeight / (itemHeight + m_Padding.y)), 1);
+							itemHeight = RectHeight / m_Columns;
 							if (m_Columns > 1)
 							{
-								num2 -= (int)(m_Padding.y / 2f * (float)(m_Columns - 1));
+								itemHeight -= (int)(m_Padding.y / 2f * (m_Columns - 1));
 							}
 						}
 					}
@@ -510,40 +510,40 @@ namespace Lib.Engine.Components.GUI
 					{
 						if (m_DynamicPadding)
 						{
-							m_Columns = Mathf.FloorToInt(RectWidth / num);
+							m_Columns = Mathf.FloorToInt(RectWidth / itemWidth);
 							// Dynamic padding spreads the leftover width over the gaps between
 							// columns. The divisor is Max(columns - 1, 1) so a single column does
 							// not divide by zero.
-							m_Padding.x = (RectWidth - num * m_Columns) / Mathf.Max(m_Columns - 1, 1);
+							m_Padding.x = (RectWidth - itemWidth * m_Columns) / Mathf.Max(m_Columns - 1, 1);
 							if (m_Columns == 1)
 							{
-								num = RectWidth;
+								itemWidth = RectWidth;
 							}
 						}
 						else
 						{
-							m_Columns = Mathf.FloorToInt((float)RectWidth / ((float)num + m_Padding.x));
+							m_Columns = Mathf.FloorToInt(RectWidth / (itemWidth + m_Padding.x));
 						}
 					}
 					else if (m_Direction == Direction.Horizontal)
 					{
 						if (m_DynamicPadding)
 						{
-							m_Columns = Mathf.FloorToInt(RectHeight / num2);
-							m_Padding.y = (RectHeight - num2 * m_Columns) / Mathf.Max(m_Columns - 1, 1);
+							m_Columns = Mathf.FloorToInt(RectHeight / itemHeight);
+							m_Padding.y = (RectHeight - itemHeight * m_Columns) / Mathf.Max(m_Columns - 1, 1);
 							if (m_Columns == 1)
 							{
-								num2 = RectHeight;
+								itemHeight = RectHeight;
 							}
 						}
 						else
 						{
-							m_Columns = Mathf.FloorToInt((float)RectHeight / ((float)num2 + m_Padding.y));
+							m_Columns = Mathf.FloorToInt(RectHeight / (itemHeight + m_Padding.y));
 						}
 					}
 				}
-				mItemDimensions.x = num;
-				mItemDimensions.y = num2;
+				mItemDimensions.x = itemWidth;
+				mItemDimensions.y = itemHeight;
 				// Overflow depends on the column count, so it is recomputed whenever the columns
 				// change.
 				mObjectOverflow = m_Columns * m_RowOverflow;
@@ -553,18 +553,18 @@ namespace Lib.Engine.Components.GUI
 					{
 						if (!(mVisualItems[i].Visual == null))
 						{
-							UIWidget component2 = mVisualItems[i].Visual.GetComponent<UIWidget>();
-							if (component2 != null)
+							UIWidget widget = mVisualItems[i].Visual.GetComponent<UIWidget>();
+							if (widget != null)
 							{
 								if (m_Direction == Direction.Vertical)
 								{
-									component2.width = (int)mItemDimensions.x;
+									widget.width = (int)mItemDimensions.x;
 								}
 								else if (m_Direction == Direction.Horizontal)
 								{
-									component2.height = (int)mItemDimensions.y;
+									widget.height = (int)mItemDimensions.y;
 								}
-								component2.ResizeCollider();
+								widget.ResizeCollider();
 							}
 						}
 					}
@@ -573,18 +573,18 @@ namespace Lib.Engine.Components.GUI
 				{
 					foreach (DynamicTaldevexTableItem item in mPoolStack)
 					{
-						UIWidget component3 = item.GetComponent<UIWidget>();
-						if (component3 != null)
+						UIWidget widget = item.GetComponent<UIWidget>();
+						if (widget != null)
 						{
 							if (m_Direction == Direction.Vertical)
 							{
-								component3.width = (int)mItemDimensions.x;
+								widget.width = (int)mItemDimensions.x;
 							}
 							else if (m_Direction == Direction.Horizontal)
 							{
-								component3.height = (int)mItemDimensions.y;
+								widget.height = (int)mItemDimensions.y;
 							}
-							component3.ResizeCollider();
+							widget.ResizeCollider();
 						}
 					}
 				}
@@ -619,11 +619,11 @@ namespace Lib.Engine.Components.GUI
 				lastCount = 0;
 				return;
 			}
-			Vector2 vector = mPanelDimensions;
+			Vector2 oldPanelDimensions = mPanelDimensions;
 			mPanelDimensions = m_Panel.GetViewSize();
 			// Skip the relayout when neither the panel size nor the item count has changed. Clear
 			// and RemoveItem lead here through Reposition.
-			if (mPanelDimensions.x == vector.x && mPanelDimensions.y == vector.y && lastCount == mDataView.Count)
+			if (mPanelDimensions.x == oldPanelDimensions.x && mPanelDimensions.y == oldPanelDimensions.y && lastCount == mDataView.Count)
 			{
 				return;
 			}
@@ -641,27 +641,23 @@ namespace Lib.Engine.Components.GUI
 				mNumX = m_Columns;
 				mNumY = Mathf.CeilToInt(mPanelDimensions.y / (mItemDimensions.y + m_Padding.y));
 			}
-			int val = m_Columns;
+			int itemsAcross = m_Columns;
 			// Rows needed for all items, rounded up. Example: 10 items in 3 columns gives 4 rows,
 			// so the content height is 4 × (item height + padding).
-			int val2 = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
+			int itemsDown = Mathf.CeilToInt((float)mDataView.Count / m_Columns);
 			if (m_Direction == Direction.Horizontal)
 			{
-				val = Mathf.CeilToInt((float)mDataView.Count / (float)m_Columns);
-				val2 = m_Columns;
+				itemsAcross = Mathf.CeilToInt((float)mDataView.Count / m_Columns);
+				itemsDown = m_Columns;
 			}
-			UIWidget uIWidget = mBackgroundHitWidget;
-			int width;
 			// The root widget and the hit widget take the full content size, so the scroll view
 			// can scroll over items that have no visual.
-			int width2 = (width = (int)((float)val * (mItemDimensions.x + m_Padding.x)));
+			int width = (int)(itemsAcross * (mItemDimensions.x + m_Padding.x));
 			RootWidget.width = width;
-			uIWidget.width = width2;
-			UIWidget uIWidget2 = mBackgroundHitWidget;
-			int height;
-			int height2 = (height = (int)((float)val2 * (mItemDimensions.y + m_Padding.y)));
+			mBackgroundHitWidget.width = width;
+			int height = (int)(itemsDown * (mItemDimensions.y + m_Padding.y));
 			RootWidget.height = height;
-			uIWidget2.height = height2;
+			mBackgroundHitWidget.height = height;
 		}
 
 		protected virtual DynamicTaldevexTableItem CreateVisualItemFromPool(int pos)
@@ -672,29 +668,29 @@ namespace Lib.Engine.Components.GUI
 			}
 			// A new visual is made only when the pool is empty. Popped visuals keep the size set
 			// on them by GetItemDimensions.
-			GameObject gameObject = NGUITools.AddChild(base.gameObject, m_TableItemPrefab);
-			DynamicTaldevexTableItem component = gameObject.GetComponent<DynamicTaldevexTableItem>();
-			component.Table = this;
-			Lib.Core.Utils.DebugUtils.Assert(component != null, "DynamicTaldevexTables must be populated by DynamicTaldevexTableItems");
+			GameObject itemObject = NGUITools.AddChild(base.gameObject, m_TableItemPrefab);
+			DynamicTaldevexTableItem item = itemObject.GetComponent<DynamicTaldevexTableItem>();
+			item.Table = this;
+			Lib.Core.Utils.DebugUtils.Assert(item != null, "DynamicTaldevexTables must be populated by DynamicTaldevexTableItems");
 			GetItemDimensions();
-			UIWidget component2 = gameObject.GetComponent<UIWidget>();
-			if (component2 != null)
+			UIWidget widget = itemObject.GetComponent<UIWidget>();
+			if (widget != null)
 			{
 				if (m_Direction == Direction.Vertical)
 				{
-					component2.width = (int)mItemDimensions.x;
+					widget.width = (int)mItemDimensions.x;
 				}
 				else if (m_Direction == Direction.Horizontal)
 				{
-					component2.height = (int)mItemDimensions.y;
+					widget.height = (int)mItemDimensions.y;
 				}
 				// Items sit above the background hit widget so they receive clicks before the drag
 				// collider does.
-				NGUITools.AdjustDepth(component2.gameObject, mBackgroundHitWidget.depth + 1);
+				NGUITools.AdjustDepth(widget.gameObject, mBackgroundHitWidget.depth + 1);
 			}
 			// The visual stays hidden until ShowItem has set its data and position.
-			gameObject.SetActive(false);
-			return component;
+			itemObject.SetActive(false);
+			return item;
 		}
 
 		private void ReturnAllVisualsToPool()
@@ -790,79 +786,79 @@ namespace Lib.Engine.Components.GUI
 			{
 				return;
 			}
-			float num = m_Panel.transform.localPosition.y;
-			float num2 = 0f - m_Panel.transform.localPosition.x;
+			float scrollY = m_Panel.transform.localPosition.y;
+			float scrollX = 0f - m_Panel.transform.localPosition.x;
 			GetItemDimensions();
-			Vector3 zero = Vector3.zero;
-			zero.y = mItemDimensions.y + m_Padding.y;
-			zero.x = mItemDimensions.x + m_Padding.x;
-			int num3;
-			int num4;
+			Vector3 positionBreakdown = Vector3.zero;
+			positionBreakdown.y = mItemDimensions.y + m_Padding.y;
+			positionBreakdown.x = mItemDimensions.x + m_Padding.x;
+			int start;
+			int end;
 			if (m_Direction == Direction.Vertical)
 			{
 				// The panel's local y grows as the content scrolls down, so dividing it by the row
 				// pitch gives the first visible row, and multiplying by m_Columns gives that row's
 				// first item index.
-				num3 = Mathf.FloorToInt(num / zero.y);
-				num3 *= m_Columns;
-				num4 = num3 + mNumY * mNumX - 1;
+				start = Mathf.FloorToInt(scrollY / positionBreakdown.y);
+				start *= m_Columns;
+				end = start + mNumY * mNumX - 1;
 			}
 			else
 			{
-				num3 = Mathf.FloorToInt(num2 / zero.x);
-				num3 *= m_Columns;
-				num4 = num3 + mNumY * mNumX - 1;
+				start = Mathf.FloorToInt(scrollX / positionBreakdown.x);
+				start *= m_Columns;
+				end = start + mNumY * mNumX - 1;
 			}
 			// Widen the window by mObjectOverflow (columns × m_RowOverflow) on each side so rows
 			// just off-screen already exist while scrolling. Example: 3 columns and overflow 2 add
 			// 6 items at each end, clamped to 0 and Count - 1.
-			num3 = Mathf.Max(num3 - mObjectOverflow, 0);
-			num4 = Mathf.Min(num4 + mObjectOverflow, mDataView.Count - 1);
+			start = Mathf.Max(start - mObjectOverflow, 0);
+			end = Mathf.Min(end + mObjectOverflow, mDataView.Count - 1);
 			// Skip the rebuild when the window is unchanged, since Update calls this every frame.
-			if (num3 == mPrevStart && num4 == mPrevEnd)
+			if (start == mPrevStart && end == mPrevEnd)
 			{
 				return;
 			}
-			mPrevStart = num3;
-			mPrevEnd = num4;
-			while (mVisualItems.Count > 0 && mVisualItems[0].DataIndex < num3)
+			mPrevStart = start;
+			mPrevEnd = end;
+			while (mVisualItems.Count > 0 && mVisualItems[0].DataIndex < start)
 			{
 				DynamicTaldevexTableItem visual = mVisualItems[0].Visual;
 				mVisualItems.RemoveAt(0);
 				ReturnVisualToPool(visual);
 			}
-			while (mVisualItems.Count > 0 && mVisualItems[mVisualItems.Count - 1].DataIndex > num4)
+			while (mVisualItems.Count > 0 && mVisualItems[mVisualItems.Count - 1].DataIndex > end)
 			{
-				DynamicTaldevexTableItem visual2 = mVisualItems[mVisualItems.Count - 1].Visual;
+				DynamicTaldevexTableItem visual = mVisualItems[mVisualItems.Count - 1].Visual;
 				mVisualItems.RemoveAt(mVisualItems.Count - 1);
-				ReturnVisualToPool(visual2);
+				ReturnVisualToPool(visual);
 			}
-			int num5 = 0;
+			int frontCount = 0;
 			// Items missing before the first kept visual. When nothing is kept, the whole window
 			// [start, end] is counted here and the tail count stays 0, so no index is shown twice.
-			num5 = ((mVisualItems.Count != 0) ? (mVisualItems[0].DataIndex - num3) : (num4 - num3 + 1));
-			int num6 = 0;
+			frontCount = ((mVisualItems.Count != 0) ? (mVisualItems[0].DataIndex - start) : (end - start + 1));
+			int backCount = 0;
 			// Items missing after the last kept visual. Example: window 4..15 with visuals 6..12
 			// kept gives 2 at the front and 3 at the back.
-			num6 = ((mVisualItems.Count != 0) ? (num4 - mVisualItems[mVisualItems.Count - 1].DataIndex) : 0);
-			for (int i = num3; i < num3 + num5; i++)
+			backCount = ((mVisualItems.Count != 0) ? (end - mVisualItems[mVisualItems.Count - 1].DataIndex) : 0);
+			for (int i = start; i < start + frontCount; i++)
 			{
 				Vector2 rowPos = new Vector2(i / m_Columns, i % m_Columns);
-				VisualItem visualItem = ShowItem(i, rowPos, zero);
+				VisualItem visualItem = ShowItem(i, rowPos, positionBreakdown);
 				if (visualItem.IsValid())
 				{
 					// Inserting at i - start keeps the list sorted, because the front items are
 					// added in ascending order ahead of the kept run.
-					mVisualItems.Insert(i - num3, visualItem);
+					mVisualItems.Insert(i - start, visualItem);
 				}
 			}
-			for (int j = num4 - num6 + 1; j < num4 + 1; j++)
+			for (int j = end - backCount + 1; j < end + 1; j++)
 			{
-				Vector2 rowPos2 = new Vector2(j / m_Columns, j % m_Columns);
-				VisualItem visualItem2 = ShowItem(j, rowPos2, zero);
-				if (visualItem2.IsValid())
+				Vector2 rowPos = new Vector2(j / m_Columns, j % m_Columns);
+				VisualItem visualItem = ShowItem(j, rowPos, positionBreakdown);
+				if (visualItem.IsValid())
 				{
-					mVisualItems.Add(visualItem2);
+					mVisualItems.Add(visualItem);
 				}
 			}
 			if (mDataView != null)
@@ -987,9 +983,9 @@ namespace Lib.Engine.Components.GUI
 		{
 			for (int i = 0; i < mVisualItems.Count; i++)
 			{
-				VisualItem value = mVisualItems[i];
-				value.Data = mDataView.GetItem(value.DataIndex);
-				value.Visual.SetData(value.DataIndex, value.Data);
+				VisualItem visualItem = mVisualItems[i];
+				visualItem.Data = mDataView.GetItem(visualItem.DataIndex);
+				visualItem.Visual.SetData(visualItem.DataIndex, visualItem.Data);
 			}
 		}
 
@@ -1126,22 +1122,22 @@ namespace Lib.Engine.Components.GUI
 		/// </summary>
 		private static float CalculateAlignmentPosition(Alignment align, float panelSize, float itemSize)
 		{
-			float num = 0f;
+			float offset = 0f;
 			switch (align)
 			{
 			default:
-				num -= panelSize / 2f;
-				num += itemSize / 2f;
+				offset -= panelSize / 2f;
+				offset += itemSize / 2f;
 				break;
 			case Alignment.LEFT:
-				num -= itemSize;
+				offset -= itemSize;
 				break;
 			case Alignment.RIGHT:
-				num -= panelSize;
-				num += itemSize;
+				offset -= panelSize;
+				offset += itemSize;
 				break;
 			}
-			return num;
+			return offset;
 		}
 
 		public void JumpToItem(int itemNumber, Alignment align = Alignment.CENTRE)
@@ -1154,30 +1150,30 @@ namespace Lib.Engine.Components.GUI
 				mStartingAlignment = align;
 				return;
 			}
-			Vector3 vector = Vector3.zero;
+			Vector3 scrollOffset = Vector3.zero;
 			if (m_Direction == Direction.Vertical)
 			{
 				if (mBackgroundHitWidget.height > mPanelDimensions.y)
 				{
 					itemNumber = Mathf.Clamp(itemNumber, 0, mDataView.Count - 1);
-					int num = itemNumber / m_Columns;
-					Vector3 zero = Vector3.zero;
-					zero.y = mItemDimensions.y + m_Padding.y;
-					zero.x = mItemDimensions.x + m_Padding.x;
-					vector.y = Mathf.Floor(zero.y * (float)num);
-					vector.y += CalculateAlignmentPosition(align, mPanelDimensions.y, mItemDimensions.y);
+					int row = itemNumber / m_Columns;
+					Vector3 positionBreakdown = Vector3.zero;
+					positionBreakdown.y = mItemDimensions.y + m_Padding.y;
+					positionBreakdown.x = mItemDimensions.x + m_Padding.x;
+					scrollOffset.y = Mathf.Floor(positionBreakdown.y * row);
+					scrollOffset.y += CalculateAlignmentPosition(align, mPanelDimensions.y, mItemDimensions.y);
 				}
 			}
 			else if (m_Direction == Direction.Horizontal && mBackgroundHitWidget.width > mPanelDimensions.x)
 			{
 				itemNumber = Mathf.Clamp(itemNumber, 0, mDataView.Count - 1);
-				int num2 = itemNumber / m_Columns;
-				Vector3 zero2 = Vector3.zero;
-				zero2.y = mItemDimensions.y + m_Padding.y;
-				zero2.x = mItemDimensions.x + m_Padding.x;
-				vector.x = Mathf.Floor(zero2.x * (float)num2);
-				vector.x += CalculateAlignmentPosition(align, mPanelDimensions.x, mItemDimensions.x);
-				vector.x = 0f - vector.x;
+				int column = itemNumber / m_Columns;
+				Vector3 positionBreakdown = Vector3.zero;
+				positionBreakdown.y = mItemDimensions.y + m_Padding.y;
+				positionBreakdown.x = mItemDimensions.x + m_Padding.x;
+				scrollOffset.x = Mathf.Floor(positionBreakdown.x * column);
+				scrollOffset.x += CalculateAlignmentPosition(align, mPanelDimensions.x, mItemDimensions.x);
+				scrollOffset.x = 0f - scrollOffset.x;
 			}
 			if (m_Direction == Direction.Vertical && mScrollView.verticalScrollBar != null)
 			{
@@ -1189,7 +1185,7 @@ namespace Lib.Engine.Components.GUI
 			{
 				mScrollView.horizontalScrollBar.value = 0f;
 			}
-			mScrollView.MoveRelative(vector);
+			mScrollView.MoveRelative(scrollOffset);
 			mScrollView.currentMomentum = Vector3.zero;
 			if (m_Direction == Direction.Vertical && mScrollView.verticalScrollBar != null)
 			{

@@ -681,13 +681,13 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
                 }
                 
                 // update the avatar in the top left hud
-                List<BaseHUDComponent> temp = Singleton<RootView>.Inst.HudController.GetComponentsByAnchor(BaseHudController.AnchorPoint.TopLeft);
-                for(int i = 0; i < temp.Count; ++i)
+                List<BaseHUDComponent> topLeftComponents = Singleton<RootView>.Inst.HudController.GetComponentsByAnchor(BaseHudController.AnchorPoint.TopLeft);
+                for(int i = 0; i < topLeftComponents.Count; ++i)
                 {
-                    DesktopTopLeftController tmp2 = temp[i] as DesktopTopLeftController;
-                    if (tmp2 != null)
+                    DesktopTopLeftController topLeftController = topLeftComponents[i] as DesktopTopLeftController;
+                    if (topLeftController != null)
                     {
-                        PlayerProfilePicture avatarPic = tmp2.PlayerAvatar;
+                        PlayerProfilePicture avatarPic = topLeftController.PlayerAvatar;
                         if( avatarPic != null )
                         {
                             avatarPic.ResetToDefaultAvatar();
@@ -732,7 +732,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
 
         public void onViralDialogButtonClick()
         {
-            Singleton<UIManager>.Inst.QueueDialog( "SocialInvite", "UIAssets/Prefabs/ViralFeature/ViralDialog.prefab", Call<GameObject>.Make(OnViralDialogLoaded), 50, 7);
+            Singleton<UIManager>.Inst.QueueDialog( "SocialInvite", "UIAssets/Prefabs/ViralFeature/ViralDialog.prefab", Call<GameObject>.Make(OnViralDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 7);
         }
 
         public void OnViralDialogLoaded(GameObject dialog)
@@ -811,7 +811,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
             } 
             else 
             {
-                Singleton<UIManager>.Inst.QueueDialog( "CSDialog", "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", Call<GameObject>.Make(OnCustomerSupportDialogLoaded), 50, 0);
+                Singleton<UIManager>.Inst.QueueDialog( "CSDialog", "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", Call<GameObject>.Make(OnCustomerSupportDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 0);
             }
         }
 

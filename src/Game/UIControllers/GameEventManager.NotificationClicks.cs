@@ -238,7 +238,7 @@ using System.Collections.Generic;
                 return;
             }
 
-            Singleton<UIManager>.Inst.QueueDialog("EngagementPopup", "UIAssets/Prefabs/Engagement/EngagementInfoPopup.prefab", Call<GameObject>.Make<PurchaseManagerController.ActiveEngagement>(this.OnEngagementInfoPoupDialogLoaded, engagement), 50);
+            Singleton<UIManager>.Inst.QueueDialog("EngagementPopup", "UIAssets/Prefabs/Engagement/EngagementInfoPopup.prefab", Call<GameObject>.Make<PurchaseManagerController.ActiveEngagement>(this.OnEngagementInfoPoupDialogLoaded, engagement), RootView.LAYER_PRIMARY_DIALOGS);
         }
 
         private void OnEngagementInfoPoupDialogLoaded(GameObject go, PurchaseManagerController.ActiveEngagement engagement)
@@ -385,8 +385,8 @@ using System.Collections.Generic;
                 BaseView bView = Singleton<RootView>.Inst.CurrentView as BaseView;
                 // A null result means no live controller has this id, so the player gets an error
                 // popup instead of a camera move.
-                BaseObjectController foo = Singleton<RootView>.Inst.BaseControl.FindObj<BaseObjectController>(id);
-                if (foo == null)
+                BaseObjectController objectController = Singleton<RootView>.Inst.BaseControl.FindObj<BaseObjectController>(id);
+                if (objectController == null)
                 {
                     // Our controller may have somehow been disposed, open an error popup
                     GenericPopupDialogController.ButtonSetup[] buttonSetup = new GenericPopupDialogController.ButtonSetup[1];
@@ -401,28 +401,28 @@ using System.Collections.Generic;
                 }
                 else
 				{
-					BaseObject bObj = (BaseObject)bView.GetEntityFromController(foo);
+					BaseObject bObj = (BaseObject)bView.GetEntityFromController(objectController);
                     if (bObj != null)
                     {
                         // This moves the camera to the new module, all other logic/popups to be done by caller
                         bView.ScrollToBaseObject(bObj, 1f);
 
                         // If it's a module, and the button already had a context menu, and we want to open it - which we will since we were only called when either the module or settings (we close settings) were originally for a previous click
-                        Module m_thisone = bObj as Module;
-                        if (m_thisone != null && Singleton<RootView>.Inst.ContextMenu != null)
+                        Module module = bObj as Module;
+                        if (module != null && Singleton<RootView>.Inst.ContextMenu != null)
                         {
                             // When the module is already the context target, deselecting and
                             // selecting it again refreshes its menu instead of toggling it off.
-                            if (!Singleton<RootView>.Inst.ContextMenu.IsCurrentContextTarget(foo))
+                            if (!Singleton<RootView>.Inst.ContextMenu.IsCurrentContextTarget(objectController))
                             {
                                 // open the context menu no matter what, don't want to keep the old settings popup open
-                                m_thisone.ModuleSelect();
+                                module.ModuleSelect();
                             }
                             else
                             {
                                 // already the context target, so select it again
-                                m_thisone.Deselect();
-                                m_thisone.Select();
+                                module.Deselect();
+                                module.Select();
                             }
                         }
 
@@ -709,11 +709,11 @@ using System.Collections.Generic;
             Singleton<UIManager>.Inst.QueueDialog(new EventInitData(controller));
         }
 
-        public void SpawnEventItemInfoPopup(String itemContext, int layer=50, int subPriority = 0)
+        public void SpawnEventItemInfoPopup(String itemContext, int layer=RootView.LAYER_PRIMARY_DIALOGS, int subPriority = 0)
         {
             Singleton<UIManager>.Inst.QueueDialog("EventPopup", "UIAssets/Prefabs/UI/Popups/EventItemPopup.prefab", Call<GameObject>.Make<string>(OnEventItemPopupLoad, itemContext), layer, subPriority);
         }
-        public void SpawnItemInfoPopup(String itemContext, int layer = 50, int subPriority = 0)
+        public void SpawnItemInfoPopup(String itemContext, int layer = RootView.LAYER_PRIMARY_DIALOGS, int subPriority = 0)
         {
             Singleton<UIManager>.Inst.QueueDialog("EventPopup", "UIAssets/Prefabs/Platforms/HandheldDevice/Popups/Handheld-ItemPopup.prefab", Call<GameObject>.Make<string>(OnEventItemPopupLoad, itemContext), layer, subPriority);
         }
@@ -733,7 +733,7 @@ using System.Collections.Generic;
             Singleton<UIManager>.Inst.QueueDialog("EventInfoPopup",
                 "UIAssets/Prefabs/UI/Popups/EventInfoPopup.prefab",
                 Call<GameObject>.Make<DestroyCargoEventController>(this.OnEventInfoPopupLoaded, controller),
-                40);
+                RootView.LAYER_WARNING_DIALOGS);
         }
         private void OnEventInfoPopupLoaded(GameObject go, DestroyCargoEventController controller)
         {
@@ -757,7 +757,7 @@ using System.Collections.Generic;
                 {
                     // Layer 50 with sub-priority 10. The tab and blueprint id are passed through
                     // to Init once the prefab loads.
-                    Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", Call<GameObject>.Make<string, string>(this.OnStoreDialogLoaded, tab, blueprintId), 50, 10);
+                    Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", Call<GameObject>.Make<string, string>(this.OnStoreDialogLoaded, tab, blueprintId), RootView.LAYER_PRIMARY_DIALOGS, 10);
                 }
             }
             else
@@ -775,7 +775,7 @@ using System.Collections.Generic;
 
         public void SpawnConstructDialog()
         {
-            Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/Platforms/HandheldDevice/ConstructModule/Handheld-ConstructModuleDialog.prefab", Call<GameObject>.Make(this.OnSpawnConstructDialog), 50, 10);
+            Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/Platforms/HandheldDevice/ConstructModule/Handheld-ConstructModuleDialog.prefab", Call<GameObject>.Make(this.OnSpawnConstructDialog), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
 	}
 }
