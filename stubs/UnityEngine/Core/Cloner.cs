@@ -77,9 +77,9 @@ namespace UnityEngine
 			foreach (Component c in original.Components)
 			{
 				if (c is Transform || c.IsDestroyed) continue;
-				Component cc = Component.Create(c.GetType(), go);
-				go.Components.Add(cc);
-				map[c] = cc;
+				Component copy = Component.Create(c.GetType(), go);
+				go.Components.Add(copy);
+				map[c] = copy;
 			}
 			for (int i = 0; i < original.transform.childCount; i++)
 			{
