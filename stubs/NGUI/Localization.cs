@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Localization : MonoBehaviour
 {
-	private static Localization mInstance;
+	private static Localization sInstance;
 
 	/// <summary>The language to load at start when none is loaded.</summary>
 	public string startingLanguage;
@@ -19,13 +19,13 @@ public class Localization : MonoBehaviour
 	{
 		get
 		{
-			if (mInstance == null)
+			if (sInstance == null)
 			{
 				GameObject go = new GameObject("_Localization");
 				DontDestroyOnLoad(go);
-				mInstance = go.AddComponent<Localization>();
+				sInstance = go.AddComponent<Localization>();
 			}
-			return mInstance;
+			return sInstance;
 		}
 	}
 
@@ -70,8 +70,8 @@ public class Localization : MonoBehaviour
 
 	void Awake()
 	{
-		if (mInstance == null) mInstance = this;
-		else if (mInstance != this) Destroy(gameObject);
+		if (sInstance == null) sInstance = this;
+		else if (sInstance != this) Destroy(gameObject);
 	}
 
 	void Start()
@@ -81,6 +81,6 @@ public class Localization : MonoBehaviour
 
 	void OnDestroy()
 	{
-		if (mInstance == this) mInstance = null;
+		if (sInstance == this) sInstance = null;
 	}
 }
