@@ -42,10 +42,10 @@ namespace Lib.Core.Profile
             // once per second and the last values are shown in between.
             if (TimeManager.TimeOneSecondPassed)
             {
-                List<ResourceDetails> meshes = GetLoadedList<Mesh>(ref TotalMeshSizeMB, ref TotalMeshCount);
-                List<ResourceDetails> materials = GetLoadedList<Material>(ref TotalMaterialSizeMB, ref TotalMaterialCount);
-                List<ResourceDetails> audioClips = GetLoadedList<AudioClip>(ref TotalAudioSizeMB, ref TotalAudioCount);
-                List<ResourceDetails> textures = GetLoadedList<Texture>(ref TotalTextureSizeMB, ref TotalTextureCount);
+                GetLoadedList<Mesh>(ref TotalMeshSizeMB, ref TotalMeshCount);
+                GetLoadedList<Material>(ref TotalMaterialSizeMB, ref TotalMaterialCount);
+                GetLoadedList<AudioClip>(ref TotalAudioSizeMB, ref TotalAudioCount);
+                GetLoadedList<Texture>(ref TotalTextureSizeMB, ref TotalTextureCount);
             }
 
             // The game object and component totals are never refreshed here and stay at zero.
