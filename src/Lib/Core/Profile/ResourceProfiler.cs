@@ -49,14 +49,13 @@ namespace Lib.Core.Profile
             }
 
             // The game object and component totals are never refreshed here and stay at zero.
-            string overview = "Textures: " + CountToString(TotalTextureSizeMB, TotalTextureCount) +
+            return "Textures: " + CountToString(TotalTextureSizeMB, TotalTextureCount) +
                 "\nAudio: " + CountToString(TotalAudioSizeMB, TotalAudioCount) +
                 "\nMaterial: " + CountToString(TotalMaterialSizeMB, TotalMaterialCount) +
                 "\nMesh: " + CountToString(TotalMeshSizeMB, TotalMeshCount) +
                 "\nGame Object:" + CountToString(TotalGameObjectSizeMB, TotalGameObjectCount) +
                 "\nComponent: " + CountToString(TotalComponentSizeMB, TotalComponentCount) +
                 "\tDataManager Objects Cached:" + Singleton<DataManager>.Inst.CurrentCacheQueueCount;
-            return overview;
         }
 
         public static string GetDownloadDataStatus()
