@@ -111,8 +111,8 @@ namespace Lib.Core.Logging.Targets
 			CircularBuffer<string> buffer = Game.Game.Inst.PreviousDisconnectionReasons;
 			if (buffer.Count > 0) {
 				stringBuilder.Append("\nPrevious Disconnection Reasons: ");
-				foreach (string i in buffer) {
-					stringBuilder.Append("\n\t").Append(i);
+				foreach (string reason in buffer) {
+					stringBuilder.Append("\n\t").Append(reason);
 				}
 				stringBuilder.Append('\n');
 			}
