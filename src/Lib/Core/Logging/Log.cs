@@ -427,11 +427,11 @@ namespace Lib.Core.Logging
 					string compiledLogMessage = mStringBuffer.ToString();
 
 					// for each log target, run log
-					for (int i = mTargets.Count, j = 0; j < i; ++j)
+					for (int count = mTargets.Count, i = 0; i < count; ++i)
 					{
 						mStringBuffer.Length = 0;
 
-						mTargets[j].LogRemote(key, compiledLogMessage, mStringBuffer);
+						mTargets[i].LogRemote(key, compiledLogMessage, mStringBuffer);
 					}
 
 				    this.ResetStringBuilder();
@@ -455,12 +455,12 @@ namespace Lib.Core.Logging
 				ILogTarget[] targets;
 				lock (mStringBufferThreadLock) { targets = mTargets.ToArray(); }
 				// for each log target, run log
-				for (int i = targets.Length, j = 0; j < i; ++j)
+				for (int count = targets.Length, i = 0; i < count; ++i)
 				{
-					if (targets[j] is Lib.Core.Logging.Targets.HockeyAppLogTarget)
+					if (targets[i] is Lib.Core.Logging.Targets.HockeyAppLogTarget)
 					{
 						// found the remote log access
-						var target = targets[j] as Lib.Core.Logging.Targets.HockeyAppLogTarget;
+						var target = targets[i] as Lib.Core.Logging.Targets.HockeyAppLogTarget;
 						target.RemoteGameError(key, text, stack);
 					}
 				}
