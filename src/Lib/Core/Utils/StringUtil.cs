@@ -1018,17 +1018,13 @@ namespace Lib.Core.Utils
                     case '.':
                         // Only one digit is read, so the places count is limited to 0 to 9, and
                         // this case is expected to have at least one character after it.
-                        string count = format[1].ToString();
-
-                        text = FormatNumberStr(text, int.Parse(count));
+                        text = FormatNumberStr(text, int.Parse(format[1].ToString()));
 						// Drops the digit, leaving the '.' for the shared Substring(1) below; for
 						// example ".2," formats to 2 places and then runs ','.
 						format = format.Substring(1);
                         break;
                     case '_':                            
-                        string countPerc = format[1].ToString();
-
-                        text = FormatPercentStr(text, int.Parse(countPerc));
+                        text = FormatPercentStr(text, int.Parse(format[1].ToString()));
                         format = format.Substring(1);
                         break;
                     case 'R':
