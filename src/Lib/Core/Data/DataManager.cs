@@ -773,13 +773,13 @@ namespace Lib.Core.Data
 
         private string StripExtension(string url)
         {
-            string cachedUrl = url;
-            int dotIndex = cachedUrl.LastIndexOf('.');
+            string stripped = url;
+            int dotIndex = stripped.LastIndexOf('.');
             if (dotIndex >= 0)
             {
-                cachedUrl = cachedUrl.Substring(0, dotIndex);
+                stripped = stripped.Substring(0, dotIndex);
             }
-            return cachedUrl;
+            return stripped;
         }
 
         // prevents high memory object growth
