@@ -217,9 +217,7 @@ namespace Lib.Core.Utils
 		{
 			get
 			{
-				TimeSpan clientUpTimeSpan = TimeSpan.FromSeconds( TimeManager.GetTimeSeconds() );
-
-				string clientUpTimeStr = clientUpTimeSpan.ToString();
+				string clientUpTimeStr = TimeSpan.FromSeconds( TimeManager.GetTimeSeconds() ).ToString();
 
 				string gatewayConnectionDetails = string.Empty;
 				if (RootView.Inst.GatewayComms != null && RootView.Inst.GatewayComms.IsConnected)
@@ -238,8 +236,7 @@ namespace Lib.Core.Utils
 				// is no player info yet.
 				if (RootView.Inst.BaseControl != null  &&  RootView.Inst.BaseControl.PlayerInfo != null)
 				{
-					int playerLevel = RootView.Inst.BaseControl.PlayerInfo.PlayerLevel;
-					playerLevelText = playerLevel.ToString();
+					playerLevelText = RootView.Inst.BaseControl.PlayerInfo.PlayerLevel.ToString();
 				}
 
 				Dictionary<string, object> finishedDictionary = new Dictionary<string, object>()
