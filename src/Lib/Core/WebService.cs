@@ -290,12 +290,12 @@ namespace Lib.Core
         /// <summary>
         /// Custom format
         /// </summary>
-        public string BuildUrlWithGetParams(string baseurl, Dictionary<string, string> p)
+        public string BuildUrlWithGetParams(string baseurl, Dictionary<string, string> getParams)
         {
             var sb = StringUtil.EmptyStringBuilder;
             sb.Append(baseurl);
             var first = true;
-            foreach (KeyValuePair<string, string> param in p)
+            foreach (KeyValuePair<string, string> param in getParams)
             {
                 if (first)
                 {
