@@ -743,10 +743,10 @@ namespace Lib.Engine.UIManagement
             // its queue sits. Example: 5 queues, queue at index 1 gives (5 - 1) * 2000 = 8000; the
             // last queue gets 2000. Queues earlier in the list (lower priority number) therefore
             // get a higher base.
-            int count = (mDialogQueues.Count - index) * 2000;
+            int depthModifier = (mDialogQueues.Count - index) * 2000;
 
 
-            DialogPackage package = new DialogPackage(path, subPriority, tag, onLoad, count);
+            DialogPackage package = new DialogPackage(path, subPriority, tag, onLoad, depthModifier);
 
             queue.AddDialogPackage(package);
 
