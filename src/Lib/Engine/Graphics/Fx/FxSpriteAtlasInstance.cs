@@ -142,14 +142,14 @@ namespace Lib.Engine.Graphics.Fx
                 }
 
                 // Buffer sizes are derived from the visible count, e.g. 10 visible sprites give
-                // spriteCount 20 and newVertexCount 40, which covers the 4 vertices and 6 indices
+                // numTris 20 and newVertexCount 40, which covers the 4 vertices and 6 indices
                 // each quad writes.
-                int spriteCount = inViewFrustumCounter * 2;
+                int numTris = inViewFrustumCounter * 2;
                 float particleTime = FxManager.Time;
 
-                int newVertexCount = spriteCount * 2;
+                int newVertexCount = numTris * 2;
 
-                ReallocateData(spriteCount, newVertexCount, 0, false);
+                ReallocateData(numTris, newVertexCount, 0, false);
 
                 ra.mPerformanceFxMath.Start();
 
