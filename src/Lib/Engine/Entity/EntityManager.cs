@@ -53,10 +53,10 @@ namespace Lib.Engine.Entity
                 EntityRoot.RemoveAllChildren();
             }
 
-            CreatemScriptDialogEntity();
+            CreateScriptDialogEntity();
         }
 
-        private void CreatemScriptDialogEntity()
+        private void CreateScriptDialogEntity()
         {
             mScriptDialogEntity = new Layer("scriptdialog");
             mRoot.AddChild(mScriptDialogEntity);
@@ -142,7 +142,7 @@ namespace Lib.Engine.Entity
             mTypes.Clear();
 
             mRoot = new Root();
-            CreatemScriptDialogEntity();
+            CreateScriptDialogEntity();
 
             Register<Root>("Root");
             Register<Visual>("Visual");
