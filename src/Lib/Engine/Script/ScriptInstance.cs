@@ -805,7 +805,7 @@ namespace Lib.Engine.Script
             mIsDebugScript = true;
         }
 
-        public void Run0(string responseId, string block, string line, string cmd, string[] args, bool isResumeCall=false)
+        public void RunDiscardingResult(string responseId, string block, string line, string cmd, string[] args, bool isResumeCall=false)
         {
             Run(responseId, block, line, cmd, args, isResumeCall);
         }
@@ -869,10 +869,10 @@ namespace Lib.Engine.Script
                 {
                     callArgs[i] = args[i + 2];
                 }
-                // The timeout command goes back through Run0 with isResumeCall true and null ids,
+                // The timeout command goes back through RunDiscardingResult with isResumeCall true and null ids,
                 // so it neither replaces mResponseId nor logs a fatal for arriving outside
                 // WaitingForServer.
-                SetNextSuspendTimeout(time, Call.Make<string, string, string, string, string[], bool>(Run0, null, null, null, command, callArgs, true));
+                SetNextSuspendTimeout(time, Call.Make<string, string, string, string, string[], bool>(RunDiscardingResult, null, null, null, command, callArgs, true));
                 result = true;
             }
             else
