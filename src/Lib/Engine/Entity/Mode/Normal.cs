@@ -349,19 +349,19 @@ namespace Lib.Engine.Entity.Mode
 
         private bool IsMultiObjectSelect( int action )
         {
-            return action == 56;
+            return action == (int)InputManager.GameInputAction.MultiObjectSelect;
         }
 
         private bool IsGoBackCommand( int action )
         {
-            bool backButton = action == 8;
+            bool backButton = action == (int)InputManager.GameInputAction.GoBack;
 
             return backButton;
         }
 
         private bool IsQuitGameCommand(int action)
         {
-            return action == 71;
+            return action == (int)InputManager.GameInputAction.QuitGame;
         }
 
         public override bool OnInputChanged(int action)
@@ -384,7 +384,7 @@ namespace Lib.Engine.Entity.Mode
 
             //handled default actions
             if (InputManager.Inst.LockedEvent != this && mInputDownTarget != null
-                && action != 63
+                && action != (int)InputManager.GameInputAction.Zoom
                 && mInputDownTarget.OnInputChanged(action))
             {
                 return true;
