@@ -27,8 +27,8 @@ namespace Lib.Engine.Graphics
             {
                 this.Data = new Color[w * h];
             }
-            this.mTextures = new Texture2D[2];
-            for (int i = 0; i < 2; i++)
+            this.mTextures = new Texture2D[(int)Constants.NumTextures];
+            for (int i = 0; i < (int)Constants.NumTextures; i++)
             {
                 this.mTextures[i] = this.CreateTexture(w, h);
             }
@@ -39,7 +39,7 @@ namespace Lib.Engine.Graphics
 
         public override void Dispose()
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < (int)Constants.NumTextures; i++)
             {
                 UnityEngine.Object.Destroy(this.mTextures[i]);
             }
@@ -57,7 +57,7 @@ namespace Lib.Engine.Graphics
         public void UploadData()
         {
             this.mCurrentTextureIndex++;
-            if (this.mCurrentTextureIndex >= 2)
+            if (this.mCurrentTextureIndex >= (int)Constants.NumTextures)
             {
                 this.mCurrentTextureIndex = 0;
             }
