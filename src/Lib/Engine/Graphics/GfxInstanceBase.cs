@@ -224,7 +224,7 @@ namespace Lib.Engine.Graphics
 				// from earlier frames fall outside the view.
 				for (int i = vertIndex; i < this.mVertices.Length; i++)
 				{
-					this.mVertices[i].Set(3.40282347E+38f, 3.40282347E+38f, -3.40282347E+38f);
+					this.mVertices[i].Set(float.MaxValue, float.MaxValue, -float.MaxValue);
 				}
 				if (this.UseVerticies)
 				{
