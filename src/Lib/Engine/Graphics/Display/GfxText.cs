@@ -165,28 +165,28 @@ namespace Lib.Engine.Graphics.Display
             // units.
             float scale = Scale / (float)GfxFontInstance.TextureOversampling;
 
-            float width = Area.x;
+            float alignedX = Area.x;
             if ((Alignment & TextOptions.AlignRight) != 0)
             {
-                width += Area.width - ((float)Width * scale);
+                alignedX += Area.width - ((float)Width * scale);
             }
             else if ((Alignment & TextOptions.AlignCenter) != 0)
             {
-                width += 0.5f * (Area.width - ((float)Width * scale));
+                alignedX += 0.5f * (Area.width - ((float)Width * scale));
             }
 
-            float height = Area.y;
+            float alignedY = Area.y;
             if ((Alignment & TextOptions.AlignBottomVertical) != 0)
             {
                 // Bottom alignment places the text so it ends at the bottom edge.
-                height += Area.height - ((float)Height * scale);
+                alignedY += Area.height - ((float)Height * scale);
             }
             else if ((Alignment & TextOptions.AlignCenterVertical) != 0)
             {
-                height += 0.5f * (Area.height - ((float)Height * scale));
+                alignedY += 0.5f * (Area.height - ((float)Height * scale));
             }
 
-            mAlignedArea.Set(width, height, Width * scale, Height * scale);
+            mAlignedArea.Set(alignedX, alignedY, Width * scale, Height * scale);
 
             return mAlignedArea;
         }
