@@ -163,27 +163,27 @@ namespace Lib.Engine.Graphics.Display
         {
             // Glyph metrics come from an oversampled texture, so they are divided back to display
             // units.
-            float scale = Scale / (float)GfxFontInstance.TextureOversampling;
+            float scale = Scale / GfxFontInstance.TextureOversampling;
 
             float alignedX = Area.x;
             if ((Alignment & TextOptions.AlignRight) != 0)
             {
-                alignedX += Area.width - ((float)Width * scale);
+                alignedX += Area.width - (Width * scale);
             }
             else if ((Alignment & TextOptions.AlignCenter) != 0)
             {
-                alignedX += 0.5f * (Area.width - ((float)Width * scale));
+                alignedX += 0.5f * (Area.width - (Width * scale));
             }
 
             float alignedY = Area.y;
             if ((Alignment & TextOptions.AlignBottomVertical) != 0)
             {
                 // Bottom alignment places the text so it ends at the bottom edge.
-                alignedY += Area.height - ((float)Height * scale);
+                alignedY += Area.height - (Height * scale);
             }
             else if ((Alignment & TextOptions.AlignCenterVertical) != 0)
             {
-                alignedY += 0.5f * (Area.height - ((float)Height * scale));
+                alignedY += 0.5f * (Area.height - (Height * scale));
             }
 
             mAlignedArea.Set(alignedX, alignedY, Width * scale, Height * scale);
