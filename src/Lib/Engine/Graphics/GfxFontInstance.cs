@@ -49,7 +49,7 @@ namespace Lib.Engine.Graphics
 			// _UVOffsets is a quarter of a texel, for example 0.25/1024 for a 1024-wide atlas.
 			if (this.mAtlasTextureCache != null)
 			{
-				material.SetVector("_UVOffsets", new Vector4(0.25f / (float)((Texture)this.mFont.Descr.Texture).width, 0.25f / (float)((Texture)this.mFont.Descr.Texture).height));
+				material.SetVector("_UVOffsets", new Vector4(0.25f / this.mFont.Descr.Texture.width, 0.25f / this.mFont.Descr.Texture.height));
 			}
 			Gfx.SetMaterialAlphaBlendMode(material, alphaBlendMode);
 			this.Primitive.Material = material;
@@ -70,7 +70,7 @@ namespace Lib.Engine.Graphics
 		/// </summary>
 		public static int CurrentFontSize(GfxText text)
 		{
-			return Mathf.RoundToInt((float)text.FontSize * GfxFontInstance.CurrentFontSizeMultiplier(text));
+			return Mathf.RoundToInt(text.FontSize * GfxFontInstance.CurrentFontSizeMultiplier(text));
 		}
 
 		private static float CurrentFontSizeMultiplier(GfxText text)
@@ -188,18 +188,18 @@ namespace Lib.Engine.Graphics
 								// override alpha, because color is not reset.
 								if (gfxText.AlphaOverrideIndex == k)
 								{
-									color.a = (byte)gfxText.AlphaOverride;
+									color.a = gfxText.AlphaOverride;
 								}
 								CharacterInfo ci;
 								if (font.GetCharacterInfo(text[k], out ci, fontSize))
 								{
-									float left = penX + (float)ci.minX * scale;
-									float right = penX + (float)ci.maxX * scale;
+									float left = penX + ci.minX * scale;
+									float right = penX + ci.maxX * scale;
 									// Font Y grows upward while screen Y here grows downward, so
 									// glyph Y values are measured down from maxY.
-									float top = penY + (maxY - (float)ci.maxY) * scale;
-									float bottom = penY + (maxY - (float)ci.minY) * scale;
-									penX += (float)ci.advance * scale;
+									float top = penY + (maxY - ci.maxY) * scale;
+									float bottom = penY + (maxY - ci.minY) * scale;
+									penX += ci.advance * scale;
 									this.mVertices[vertIndex].Set(left, top, depth);
 									this.mVertices[vertIndex + 1].Set(right, top, depth);
 									this.mVertices[vertIndex + 2].Set(left, bottom, depth);
@@ -263,7 +263,7 @@ namespace Lib.Engine.Graphics
 				this.OnTextureUpdate();
 				if (texture != null)
 				{
-					this.Primitive.Material.SetVector("_UVOffsets", new Vector4(0.25f / (float)texture.width, 0.25f / (float)texture.height));
+					this.Primitive.Material.SetVector("_UVOffsets", new Vector4(0.25f / texture.width, 0.25f / texture.height));
 				}
 			}
 		}

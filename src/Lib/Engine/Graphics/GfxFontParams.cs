@@ -21,7 +21,7 @@ namespace Lib.Engine.Graphics
                 Font dynamicFont = NGUIText.dynamicFont;
                 dynamicFont.RequestCharactersInTexture(" ");
                 dynamicFont.GetCharacterInfo(' ', out CharacterInfo info);
-                return (float) info.advance;
+                return info.advance;
             }
         }
 
@@ -34,7 +34,7 @@ namespace Lib.Engine.Graphics
                 dynamicFont.GetCharacterInfo(' ', out CharacterInfo info);
                 // The height is taken as an absolute value, because minY and maxY can come in
                 // either order.
-                return new Vector2((float) info.advance, Mathf.Abs((float) (info.maxY - info.minY)));
+                return new Vector2(info.advance, Mathf.Abs((float) (info.maxY - info.minY)));
             }
         }
 
