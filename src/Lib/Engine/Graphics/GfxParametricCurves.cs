@@ -21,7 +21,7 @@ namespace Lib.Engine.Graphics
 			{
 				// The reset value is full: 1.0 and 255.
 				Float = 1f;
-				Byte = (byte)255;
+				Byte = 255;
 			}
 		}
 
