@@ -171,7 +171,7 @@ namespace Lib.Engine.Graphics.Display3D
             // so that any renderers or particle systems they add are found by the calls that
             // follow.
             var fxComponents = obj.GetComponentsInChildren<FxQualityLevelComponent>();
-            if (fxComponents != null != false)
+            if (fxComponents != null)
             {
                mFxComponents = new List<FxQualityLevelComponent>();
                foreach (var comp in fxComponents)
@@ -186,7 +186,7 @@ namespace Lib.Engine.Graphics.Display3D
 
       private void UpdateMeshBehaviours()
       {
-         if (mMeshBehavious != null != false)
+         if (mMeshBehavious != null)
          {
             int count = mMeshBehavious.Count;
             for (int i = 0; i < count; ++i)
@@ -234,7 +234,7 @@ namespace Lib.Engine.Graphics.Display3D
             mAnimator.SetTrigger(hash);
          }
 
-         if (mFxComponents != null != false)
+         if (mFxComponents != null)
          for (int i = 0; i < mFxComponents.Count; ++i)
          {
             mFxComponents[i].TriggerAnimation(name);
@@ -249,7 +249,7 @@ namespace Lib.Engine.Graphics.Display3D
             mAnimator.speed = speed;
          }
 
-         if (mParticleSystems != null != false)
+         if (mParticleSystems != null)
          for (int i = 0; i < mParticleSystems.Count; ++i)
          {
             mParticleSystems[i].playbackSpeed = speed;
@@ -368,8 +368,8 @@ namespace Lib.Engine.Graphics.Display3D
             {
                OnTextureLoadParameters loadParams;
 
-               if (visualParams != null != false && 
-                   visualParams.CrunchedData != null != false && 
+               if (visualParams != null && 
+                   visualParams.CrunchedData != null && 
                    visualParams.CrunchedData.Meshes != null)
                {
             
@@ -377,7 +377,7 @@ namespace Lib.Engine.Graphics.Display3D
                   if (thisMeshData != null)
                   {
                      var meshSkinsData = thisMeshData.Skins;
-                     if (meshSkinsData != null != false && meshSkinsData.Count > 0)
+                     if (meshSkinsData != null && meshSkinsData.Count > 0)
                      {
                         var currentMeshSkin = meshSkinsData.Find(s => s.SkinName == skinName);
                         if (currentMeshSkin != null)
