@@ -322,7 +322,7 @@ namespace Lib.Engine.Graphics.Fx
             {
                 // Objects with a lifetime under 1000 s are marked dead, leaving long-lived ones
                 // alone; removal happens in the next Update.
-                if (obj != null && obj.TotalLiveTime < 1000.0d)
+                if (obj != null && obj.TotalLiveTime < 1000.0f)
                 {
                     obj.Flags |= FxObject.Flag.Dead;
                 }
@@ -344,7 +344,7 @@ namespace Lib.Engine.Graphics.Fx
                 // per description.
                 if(mObjectsDictionary.TryGetValue(projState.id, out fxObj))
                 {
-                    fxObj.ProcessState(this, projState, (uint)endStateTime);
+                    fxObj.ProcessState(this, projState, endStateTime);
 
                     if(fxObj.Params != null && projState.ricochetSpecified && projState.ricochet)
                     {
