@@ -174,7 +174,7 @@ namespace Lib.Engine.Comms
                 return true;
             }
 
-            log.Remote("ConnectionAsyncEncrypted::Certificate Error", (object)sslPolicyErrors);
+            log.Remote("ConnectionAsyncEncrypted::Certificate Error", sslPolicyErrors);
             log.Info(mLogTag, " Is Authenticated: ", mSslStream.IsAuthenticated);
 
             if (mSslStream.RemoteCertificate != null)
