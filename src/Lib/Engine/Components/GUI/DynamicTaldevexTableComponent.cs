@@ -732,7 +732,7 @@ namespace Lib.Engine.Components.GUI
 				};
 				object value;
 				value = mDataView[pos];
-				dynamicTaldevexTableItem.gameObject.name = (pos + " : ").ToString();
+				dynamicTaldevexTableItem.gameObject.name = pos + " : ";
 				dynamicTaldevexTableItem.SetData(pos, value);
 				dynamicTaldevexTableItem.gameObject.SetActive(true);
 				// The selected state comes from the item action, so a recycled visual does not
