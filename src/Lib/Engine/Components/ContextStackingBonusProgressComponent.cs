@@ -123,7 +123,7 @@ namespace Lib.Engine.Components
                     // The offset is measured from the background's centre, so half the width is
                     // subtracted. Example: width 200, threshold 3, range 0..10 gives 200 * 0.3 -
                     // 100 = -40.
-                    float minIndicatorPosition = (m_BackgroundSprite.width * ((float)requiredThreshold / ((float)maxValue - (float)minValue))) - (m_BackgroundSprite.width * 0.5f);
+                    float minIndicatorPosition = (m_BackgroundSprite.width * (requiredThreshold / (maxValue - minValue))) - (m_BackgroundSprite.width * 0.5f);
                     Vector3 localPosition = new Vector3(minIndicatorPosition, m_BackgroundSprite.transform.position.y, m_MinIndicatorObject.transform.position.z);
                     m_MinIndicatorObject.transform.localPosition = localPosition;
                 }
@@ -150,7 +150,7 @@ namespace Lib.Engine.Components
                     m_ActiveProgressBar.color = Color32Utils.ToColor32(positiveBarColour);
                     // Example: width 200, 4 positive over a range of 10 gives 80. The cast to int
                     // truncates, so 80.9 becomes 80.
-                    float tempProgressValue = m_BackgroundSprite.width * ((float)positiveCount / ((float)maxValue - (float)minValue));
+                    float tempProgressValue = m_BackgroundSprite.width * (positiveCount / (maxValue - minValue));
                     m_ActiveProgressBar.width = (int)tempProgressValue;
                 }
                 else
@@ -171,7 +171,7 @@ namespace Lib.Engine.Components
                     // The destroyed bar spans positive plus negative, so it reaches past the
                     // active bar. Example: width 200, 4 positive, 2 negative, range 10 gives 120,
                     // showing 40 beyond the active bar.
-                    float tempProgressValue = m_BackgroundSprite.width * (((float)positiveCount + (float)negativeCount) / ((float)maxValue - (float)minValue));
+                    float tempProgressValue = m_BackgroundSprite.width * ((positiveCount + negativeCount) / (maxValue - minValue));
                     m_DestroyedProgressBar.width = (int)tempProgressValue;
                 }
                 else
