@@ -150,8 +150,7 @@ namespace Lib.Engine.Components
                     m_ActiveProgressBar.color = Color32Utils.ToColor32(positiveBarColour);
                     // Example: width 200, 4 positive over a range of 10 gives 80. The cast to int
                     // truncates, so 80.9 becomes 80.
-                    float tempProgressValue = m_BackgroundSprite.width * (positiveCount / (maxValue - minValue));
-                    m_ActiveProgressBar.width = (int)tempProgressValue;
+                    m_ActiveProgressBar.width = (int)(m_BackgroundSprite.width * (positiveCount / (maxValue - minValue)));
                 }
                 else
                 {
@@ -171,8 +170,7 @@ namespace Lib.Engine.Components
                     // The destroyed bar spans positive plus negative, so it reaches past the
                     // active bar. Example: width 200, 4 positive, 2 negative, range 10 gives 120,
                     // showing 40 beyond the active bar.
-                    float tempProgressValue = m_BackgroundSprite.width * ((positiveCount + negativeCount) / (maxValue - minValue));
-                    m_DestroyedProgressBar.width = (int)tempProgressValue;
+                    m_DestroyedProgressBar.width = (int)(m_BackgroundSprite.width * ((positiveCount + negativeCount) / (maxValue - minValue)));
                 }
                 else
                 {
