@@ -354,9 +354,7 @@ namespace Lib.Engine.Entity.Mode
 
         private bool IsGoBackCommand( int action )
         {
-            bool backButton = action == (int)InputManager.GameInputAction.GoBack;
-
-            return backButton;
+            return action == (int)InputManager.GameInputAction.GoBack;
         }
 
         private bool IsQuitGameCommand(int action)
