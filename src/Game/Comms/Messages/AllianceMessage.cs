@@ -12,7 +12,7 @@ namespace Game.Comms.Messages
 	/// </summary>
 	public static class AllianceMessage
 	{
-		private const char s = ' ';
+		private const char SEPARATOR = ' ';
 		
 		/// <summary>
 		/// Pipe-separated record, e.g. ("A","B",true,"en") gives "A|B|1|en|". A '|' inside a value
@@ -33,8 +33,8 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2ManagerCheckName(string playerId, string name)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("check_name").Append(s)
-				.Append(playerId).Append(s)
+				.Append("check_name").Append(SEPARATOR)
+				.Append(playerId).Append(SEPARATOR)
 				.Append(name)
 				.ToString();
 		}
@@ -42,8 +42,8 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2ManagerCheckTag(string playerId, string tag)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("check_tag").Append(s)
-				.Append(playerId).Append(s)
+				.Append("check_tag").Append(SEPARATOR)
+				.Append(playerId).Append(SEPARATOR)
 				.Append(tag)
 				.ToString();
 		}
@@ -51,16 +51,16 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2ManagerGetBasic(string playerId, string allianceId)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("get_basic").Append(s)
-				.Append(playerId).Append(s)
+				.Append("get_basic").Append(SEPARATOR)
+				.Append(playerId).Append(SEPARATOR)
 				.Append(allianceId)
 				.ToString();
 		}
 		public static string AllianceClient2ManagerGetFull(string playerId, string allianceId)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("get_full").Append(s)
-				.Append(playerId).Append(s)
+				.Append("get_full").Append(SEPARATOR)
+				.Append(playerId).Append(SEPARATOR)
 				.Append(allianceId)
 				.ToString();
 		}
@@ -68,8 +68,8 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2ManagerGetExtra(string playerId, string allianceId)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("get_extra").Append(s)
-				.Append(playerId).Append(s)
+				.Append("get_extra").Append(SEPARATOR)
+				.Append(playerId).Append(SEPARATOR)
 				.Append(allianceId)
 				.ToString();
 		}
@@ -85,7 +85,7 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseVoteInactiveLeader(bool kick)
 		{
 			return StringUtil.EmptyStringBuilder.Append("vote")
-				.Append(s).Append(kick ? '1' : '0')
+				.Append(SEPARATOR).Append(kick ? '1' : '0')
 				.ToString();
 		}
 		public static string AllianceClient2BaseRemoveInactiveLeader()
@@ -95,49 +95,49 @@ namespace Game.Comms.Messages
 		
 		public static string AllianceClient2BaseCreate(string allianceDetails)
 		{
-			return StringUtil.EmptyStringBuilder.Append("create").Append(s).Append(allianceDetails).ToString();
+			return StringUtil.EmptyStringBuilder.Append("create").Append(SEPARATOR).Append(allianceDetails).ToString();
 		}
 		
 		public static string AllianceClient2BaseJoin(string allianceId)
 		{
-			return StringUtil.EmptyStringBuilder.Append("join").Append(s).Append(allianceId).ToString();
+			return StringUtil.EmptyStringBuilder.Append("join").Append(SEPARATOR).Append(allianceId).ToString();
 		}
 		public static string AllianceClient2BaseRequestInvite(string allianceId)
 		{
-			return StringUtil.EmptyStringBuilder.Append("ask").Append(s).Append(allianceId).ToString();
+			return StringUtil.EmptyStringBuilder.Append("ask").Append(SEPARATOR).Append(allianceId).ToString();
 		}
 		public static string AllianceClient2BaseKick(string playerId)
 		{
-			return StringUtil.EmptyStringBuilder.Append("kick").Append(s).Append(playerId).ToString();
+			return StringUtil.EmptyStringBuilder.Append("kick").Append(SEPARATOR).Append(playerId).ToString();
 		}
 		public static string AllianceClient2BaseInvite(string playerId, string playerName)
 		{
-			return StringUtil.EmptyStringBuilder.Append("invite").Append(s).Append(playerId).Append(s).Append(playerName).ToString();
+			return StringUtil.EmptyStringBuilder.Append("invite").Append(SEPARATOR).Append(playerId).Append(SEPARATOR).Append(playerName).ToString();
 		}
 		public static string AllianceClient2BaseChangeLeader(string newLeaderId) 
 		{
-			return StringUtil.EmptyStringBuilder.Append("leader").Append(s).Append(newLeaderId).ToString();
+			return StringUtil.EmptyStringBuilder.Append("leader").Append(SEPARATOR).Append(newLeaderId).ToString();
 		}
 		public static string AllianceClient2BaseIgnoreRequest(string playerId) 
 		{
-			return StringUtil.EmptyStringBuilder.Append("ignore").Append(s).Append(playerId).ToString();
+			return StringUtil.EmptyStringBuilder.Append("ignore").Append(SEPARATOR).Append(playerId).ToString();
 		}
 		public static string AllianceClient2BaseName(string name, string tag)
 		{
 			// Name and tag are joined with ':', e.g. "name Foo:FT".
-			return StringUtil.EmptyStringBuilder.Append("name").Append(s).Append(name).Append(":").Append(tag).ToString();
+			return StringUtil.EmptyStringBuilder.Append("name").Append(SEPARATOR).Append(name).Append(":").Append(tag).ToString();
 		}
 		public static string AllianceClient2BaseDescription(string description)
 		{
-			return StringUtil.EmptyStringBuilder.Append("desc").Append(s).Append(description).ToString();
+			return StringUtil.EmptyStringBuilder.Append("desc").Append(SEPARATOR).Append(description).ToString();
 		}
 		public static string AllianceClient2BaseLanguage(string language)
 		{
-			return StringUtil.EmptyStringBuilder.Append("lang").Append(s).Append(language).ToString();
+			return StringUtil.EmptyStringBuilder.Append("lang").Append(SEPARATOR).Append(language).ToString();
 		}
 		public static string AllianceClient2BasePublic(bool pub)
 		{
-			return StringUtil.EmptyStringBuilder.Append("public").Append(s).Append(pub ? '1' : '0').ToString();
+			return StringUtil.EmptyStringBuilder.Append("public").Append(SEPARATOR).Append(pub ? '1' : '0').ToString();
 		}
 		/// <summary>
 		/// The stance number sits between the id and the tag, e.g. "stance a1 2 TG Name".
@@ -145,38 +145,38 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseStance(string targetAlliance, int stance, string targetTag, string targetName)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("stance").Append(s)
+				.Append("stance").Append(SEPARATOR)
 				.Append(targetAlliance).Append(' ')
 				.Append(stance).Append(' ')
-				.Append(targetTag).Append(s)
+				.Append(targetTag).Append(SEPARATOR)
 				.Append(targetName)
 				.ToString();
 		}
 		public static string AllianceClient2BaseChatAnnounce(string announcement)
 		{
-			return StringUtil.EmptyStringBuilder.Append("announce").Append(s).Append(announcement).ToString();
+			return StringUtil.EmptyStringBuilder.Append("announce").Append(SEPARATOR).Append(announcement).ToString();
 		}
 		public static string AllianceClient2BaseNotice(long prevTime, string notice)
 		{
 			// Layout: "notice <prevTime> <notice>". The notice goes last so it may contain spaces.
-			return StringUtil.EmptyStringBuilder.Append("notice").Append(s).Append(prevTime).Append(' ').Append(notice).ToString();
+			return StringUtil.EmptyStringBuilder.Append("notice").Append(SEPARATOR).Append(prevTime).Append(' ').Append(notice).ToString();
 		}
 		/// <summary>
 		/// The defaults of "0" are sent literally, e.g. with no arguments the result is "help 0 0".
 		/// </summary>
 		public static string AllianceClient2BaseHelp(string playerId = "0", string allianceActivityId = "0")
 		{
-			return StringUtil.EmptyStringBuilder.Append("help").Append(s).Append(playerId).Append(s).Append(allianceActivityId).ToString();
+			return StringUtil.EmptyStringBuilder.Append("help").Append(SEPARATOR).Append(playerId).Append(SEPARATOR).Append(allianceActivityId).ToString();
 		}
 		
 		public static string AllianceClient2BaseChangeRank(string playerId, int rankId)
 		{
-			return StringUtil.EmptyStringBuilder.Append("rank").Append(s).Append(playerId).Append(s).Append(rankId).ToString();
+			return StringUtil.EmptyStringBuilder.Append("rank").Append(SEPARATOR).Append(playerId).Append(SEPARATOR).Append(rankId).ToString();
 		}
 		
 		public static string AllianceClient2BaseChangeCaptaincy(string playerId, int captaincy)
 		{
-			return StringUtil.EmptyStringBuilder.Append("captaincy").Append(s).Append(playerId).Append(s).Append(captaincy).ToString();
+			return StringUtil.EmptyStringBuilder.Append("captaincy").Append(SEPARATOR).Append(playerId).Append(SEPARATOR).Append(captaincy).ToString();
 		}
 		
 		/// <summary>
@@ -186,12 +186,12 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseFindByName(int index, int count, int membersMin, int membersMax, string language, string searchStr)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("find_name_8").Append(s)
-				.Append(index).Append(s)
-				.Append(count).Append(s)
-				.Append(membersMin).Append(s)
-				.Append(membersMax).Append(s)
-				.Append(language).Append(s)
+				.Append("find_name_8").Append(SEPARATOR)
+				.Append(index).Append(SEPARATOR)
+				.Append(count).Append(SEPARATOR)
+				.Append(membersMin).Append(SEPARATOR)
+				.Append(membersMax).Append(SEPARATOR)
+				.Append(language).Append(SEPARATOR)
 				.Append(searchStr)
 				.ToString();
 		}
@@ -199,12 +199,12 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseFindByTag(int index, int count, int membersMin, int membersMax, string language, string searchStr)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("find_tag_8").Append(s)
-				.Append(index).Append(s)
-				.Append(count).Append(s)
-				.Append(membersMin).Append(s)
-				.Append(membersMax).Append(s)
-				.Append(language).Append(s)
+				.Append("find_tag_8").Append(SEPARATOR)
+				.Append(index).Append(SEPARATOR)
+				.Append(count).Append(SEPARATOR)
+				.Append(membersMin).Append(SEPARATOR)
+				.Append(membersMax).Append(SEPARATOR)
+				.Append(language).Append(SEPARATOR)
 				.Append(searchStr)
 				.ToString();
 		}
@@ -215,11 +215,11 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseFindByPlanet(int index, int count, int membersMin, int membersMax, string language)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("find_planet_8").Append(s)
-				.Append(index).Append(s)
-				.Append(count).Append(s)
-				.Append(membersMin).Append(s)
-				.Append(membersMax).Append(s)
+				.Append("find_planet_8").Append(SEPARATOR)
+				.Append(index).Append(SEPARATOR)
+				.Append(count).Append(SEPARATOR)
+				.Append(membersMin).Append(SEPARATOR)
+				.Append(membersMax).Append(SEPARATOR)
 				.Append(language)
 				.ToString();
 		}
@@ -227,11 +227,11 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseFindBySector(int index, int count, int membersMin, int membersMax, string language)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("find_sector_8").Append(s)
-				.Append(index).Append(s)
-				.Append(count).Append(s)
-				.Append(membersMin).Append(s)
-				.Append(membersMax).Append(s)
+				.Append("find_sector_8").Append(SEPARATOR)
+				.Append(index).Append(SEPARATOR)
+				.Append(count).Append(SEPARATOR)
+				.Append(membersMin).Append(SEPARATOR)
+				.Append(membersMax).Append(SEPARATOR)
 				.Append(language)
 				.ToString();
 		}
@@ -239,7 +239,7 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseFindLeaderBoard(int count)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("find_lead").Append(s)
+				.Append("find_lead").Append(SEPARATOR)
 				.Append(count)
 				.ToString();
 		}
@@ -247,8 +247,8 @@ namespace Game.Comms.Messages
 		public static string AllianceClient2BaseLeaderBoard(int index, int count)
 		{
 			return StringUtil.EmptyStringBuilder
-				.Append("lead").Append(s)
-				.Append(index).Append(s)
+				.Append("lead").Append(SEPARATOR)
+				.Append(index).Append(SEPARATOR)
 				.Append(count)
 				.ToString();
 		}
@@ -258,12 +258,12 @@ namespace Game.Comms.Messages
 		/// </summary>
 		public static string AllianceClient2BaseRequestFeed(long earliestReceived)
 		{
-			return StringUtil.EmptyStringBuilder.Append("feed").Append(s).Append(earliestReceived).ToString();
+			return StringUtil.EmptyStringBuilder.Append("feed").Append(SEPARATOR).Append(earliestReceived).ToString();
 		}
 		
 		public static string AllianceClient2BaseDebug(string args)
 		{
-			return StringUtil.EmptyStringBuilder.Append("dbg").Append(s).Append(args).ToString();
+			return StringUtil.EmptyStringBuilder.Append("dbg").Append(SEPARATOR).Append(args).ToString();
 		}
 		
 	}
