@@ -552,7 +552,7 @@ namespace Game.Controllers.Combat
 					// A default warp stores a duration of 1000 rather than an end time. On the
 					// first active frame it becomes currTime + 1000, e.g. 1000 + 52000 = 53000. A
 					// custom warp already holds an absolute end time.
-					if (!this.mCustomWarpPos && (double)this.mTargetPosTime == 1000.0)
+					if (!this.mCustomWarpPos && this.mTargetPosTime == 1000f)
 					{
 						this.mTargetPosTime += currTime;
 					}
@@ -605,7 +605,7 @@ namespace Game.Controllers.Combat
 			{
 				this.Position = new Vector2(this.mInitPos.x - 5000f * this.mTargetRotVec.x, this.mInitPos.y - 5000f * this.mTargetRotVec.y);
 				this.mTargetPosTime = 1000f;
-				this.wrapCountDown = (float)UnityEngine.Random.Range(200, 1200);
+				this.wrapCountDown = UnityEngine.Random.Range(200, 1200);
 			}
 			this.mIsWrapping = true;
 		}
@@ -915,7 +915,7 @@ namespace Game.Controllers.Combat
 		{
 			if (state.entity.maxHealthSpecified)
 			{
-				this.mMaxHealth = (float)state.entity.maxHealth;
+				this.mMaxHealth = state.entity.maxHealth;
 			}
 			// spawnIdle takes precedence. It starts the spawn effect sequence in Update, while
 			// shipWasSpawned marks spawning as already finished.
