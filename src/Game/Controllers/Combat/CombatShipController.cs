@@ -808,8 +808,8 @@ namespace Game.Controllers.Combat
 		/// </summary>
 		private void CalculateMinMaxWeaponRanges()
 		{
-			Vector2 weaponRange = new Vector2(3.40282347E+38f, -3.40282347E+38f);
-			Vector2 squadronRange = new Vector2(3.40282347E+38f, -3.40282347E+38f);
+			Vector2 weaponRange = new Vector2(float.MaxValue, float.MinValue);
+			Vector2 squadronRange = new Vector2(float.MaxValue, float.MinValue);
 			int count = this.mComponents.Count;
 			for (int i = 0; i < count; i++)
 			{
@@ -843,12 +843,12 @@ namespace Game.Controllers.Combat
 					}
 				}
 			}
-			if (Mathf.Approximately(weaponRange.x, 3.40282347E+38f) || Mathf.Approximately(weaponRange.y, -3.40282347E+38f))
+			if (Mathf.Approximately(weaponRange.x, float.MaxValue) || Mathf.Approximately(weaponRange.y, float.MinValue))
 			{
 				weaponRange.x = 0f;
 				weaponRange.y = 0f;
 			}
-			if (Mathf.Approximately(squadronRange.x, 3.40282347E+38f) || Mathf.Approximately(squadronRange.y, -3.40282347E+38f))
+			if (Mathf.Approximately(squadronRange.x, float.MaxValue) || Mathf.Approximately(squadronRange.y, float.MinValue))
 			{
 				squadronRange.x = 0f;
 				squadronRange.y = 0f;
