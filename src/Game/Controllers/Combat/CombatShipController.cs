@@ -68,15 +68,15 @@ namespace Game.Controllers.Combat
 
 		public float DebugDPS;
 
-		private float wrapCountDown;
+		private float warpCountDown;
 
-		protected bool mIsWrapping;
+		protected bool mIsWarping;
 
 		protected bool mHasWarped;
 
 		private SoundInitParams mSoundWarp;
 
-		private bool mSoundWrapTriggered;
+		private bool mSoundWarpTriggered;
 
 		private bool mCustomWarpPos;
 
@@ -416,7 +416,7 @@ namespace Game.Controllers.Combat
 		{
 			get
 			{
-				return this.mIsWrapping;
+				return this.mIsWarping;
 			}
 		}
 
@@ -532,11 +532,11 @@ namespace Game.Controllers.Combat
 			// started once and then follows the ship's position each frame.
 			if (this.IsWrapping)
 			{
-				if (this.wrapCountDown <= 0f)
+				if (this.warpCountDown <= 0f)
 				{
-					if (!this.mSoundWrapTriggered)
+					if (!this.mSoundWarpTriggered)
 					{
-						this.mSoundWrapTriggered = true;
+						this.mSoundWarpTriggered = true;
 						if (this.mSoundWarp == null)
 						{
 							this.mSoundWarp = Singleton<AudioEngine>.Inst.GetSoundFromBankName("warpbattlein", this);
@@ -566,7 +566,7 @@ namespace Game.Controllers.Combat
 				{
 					// The countdown is in milliseconds, so one 16 ms frame takes 1200 down to
 					// 1184.
-					this.wrapCountDown -= dt;
+					this.warpCountDown -= dt;
 				}
 			}
 			else
@@ -583,7 +583,7 @@ namespace Game.Controllers.Combat
 		/// target heading and waits a random 200 to 1199 ms; Random.Range with ints excludes the
 		/// upper bound.
 		/// </summary>
-		public virtual void InitWorldWarp(bool customTargetPos = false, float targetPosX = 0f, float targetPosY = 0f, float rotation = 0f, float wrapTime = 1000f)
+		public virtual void InitWorldWarp(bool customTargetPos = false, float targetPosX = 0f, float targetPosY = 0f, float rotation = 0f, float warpTime = 1000f)
 		{
 			if (this.mShipSpawned)
 			{
@@ -592,8 +592,8 @@ namespace Game.Controllers.Combat
 			if (customTargetPos)
 			{
 				this.mTargetPos = new Vector2(targetPosX, targetPosY);
-				this.mTargetPosTime = wrapTime;
-				this.wrapCountDown = 0f;
+				this.mTargetPosTime = warpTime;
+				this.warpCountDown = 0f;
 				this.mCustomWarpPos = customTargetPos;
 				this.Rotation = MathUtils.Vec2FromAngle(rotation);
 				if (this.OnShipWarpStart != null)
@@ -605,9 +605,9 @@ namespace Game.Controllers.Combat
 			{
 				this.Position = new Vector2(this.mInitPos.x - 5000f * this.mTargetRotVec.x, this.mInitPos.y - 5000f * this.mTargetRotVec.y);
 				this.mTargetPosTime = 1000f;
-				this.wrapCountDown = UnityEngine.Random.Range(200, 1200);
+				this.warpCountDown = UnityEngine.Random.Range(200, 1200);
 			}
-			this.mIsWrapping = true;
+			this.mIsWarping = true;
 		}
 
 		/// <summary>
@@ -633,9 +633,9 @@ namespace Game.Controllers.Combat
 
 		public virtual void EndWorldWarp()
 		{
-			this.mIsWrapping = false;
+			this.mIsWarping = false;
 			this.mHasWarped = true;
-			this.mSoundWrapTriggered = false;
+			this.mSoundWarpTriggered = false;
 			if (this.mWarpingSound != null)
 			{
 				this.mWarpingSound.Stop();
