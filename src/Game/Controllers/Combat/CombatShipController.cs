@@ -702,8 +702,8 @@ namespace Game.Controllers.Combat
 		/// </summary>
 		private void SetStatusModifiers(string status, float time)
 		{
-			int statusModifierByKey = this.GetStatusModifierByKey(status);
-			if (statusModifierByKey == -1)
+			int modifierIndex = this.GetStatusModifierByKey(status);
+			if (modifierIndex == -1)
 			{
 				this.mShipStatusModifiers.Add(new CombatController.StatusModifier(status, time, time));
 				if (status == "DEBUFF_STASIS")
@@ -713,7 +713,7 @@ namespace Game.Controllers.Combat
 			}
 			else
 			{
-				CombatController.StatusModifier modifier = this.mShipStatusModifiers[statusModifierByKey];
+				CombatController.StatusModifier modifier = this.mShipStatusModifiers[modifierIndex];
 				if (modifier.totalTime == CombatController.STATUS_MODIFIER_NO_TIME)
 				{
 					if (time == -2f)
@@ -789,12 +789,12 @@ namespace Game.Controllers.Combat
 
 		private void RemoveStatusModifier(string status)
 		{
-			int statusModifierByKey = this.GetStatusModifierByKey(status);
-			if (statusModifierByKey == -1)
+			int modifierIndex = this.GetStatusModifierByKey(status);
+			if (modifierIndex == -1)
 			{
 				return;
 			}
-			this.mShipStatusModifiers.RemoveAt(statusModifierByKey);
+			this.mShipStatusModifiers.RemoveAt(modifierIndex);
 			if (this.OnStatusModifiersUpdate != null)
 			{
 				this.OnStatusModifiersUpdate(status, 0f);
