@@ -140,7 +140,7 @@ namespace Game.Controllers.Base
             int reqRage = int.Parse(clientPacket[2]);
             phaseContext["numWaves"] = numWaves;
             phaseContext["reqRage"] = reqRage;
-            ContextList waves = (ContextList)phaseContext.Get("waves", () => new ContextList(numWaves, "waves"));
+            ContextList waves = phaseContext.Get("waves", () => new ContextList(numWaves, "waves"));
             // Waves are cleared before being rebuilt, so a repeated phase info message replaces
             // waves instead of adding to them.
             waves.ClearData("CLEARALL");

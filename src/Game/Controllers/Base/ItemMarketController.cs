@@ -346,7 +346,7 @@ namespace Game.Controllers.Base
 
 		private void SetStaticStoreMenuPageContext(string[] storePageData)
 		{
-			ContextList storePageList = Context.Root.Get("/dialog.StoreMenu.storePages", () => { return new ContextList(storePageData.Length, "storePages"); }) as ContextList;
+			ContextList storePageList = Context.Root.Get("/dialog.StoreMenu.storePages", () => { return new ContextList(storePageData.Length, "storePages"); });
 			// The page list is emptied on each receipt, so the newest message fully replaces the
 			// pages. Each entry must be "type:sortOrder".
 			storePageList.ClearData("CLEARALL");
@@ -364,7 +364,7 @@ namespace Game.Controllers.Base
 			// The list is cleared before it is rebuilt, so a shorter new cost list leaves no stale
 			// entries.
 			itemContext.ClearData(contextKey);
-			ContextList contextList = itemContext.Get(contextKey, () => { return new ContextList(costData.Length, contextKey); }) as ContextList;
+			ContextList contextList = itemContext.Get(contextKey, () => { return new ContextList(costData.Length, contextKey); });
 
 			int actualDataCount = 0;
 			for (int i = 0; i < costData.Length; i++)

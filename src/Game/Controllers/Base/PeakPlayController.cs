@@ -1484,7 +1484,7 @@ namespace Game.Controllers.Base
                 var targetContexts = CurrentContext.Get("targets", () =>
                 {
                     return new ContextList(targets.Length, "targets");
-                }) as ContextList;
+                });
 
                 // The existing list is emptied before it is refilled; targets missing from objects
                 // are logged and skipped.
@@ -1680,7 +1680,7 @@ namespace Game.Controllers.Base
                     var activityTargetLinkList = itemTypeContext.Get("inPeakPlayList", () =>
                         {
                             return new ContextStaticStringList();
-                        }) as ContextStaticStringList;
+                        });
 
                     if (activityTargetLinkList != null)
                     {
@@ -1745,7 +1745,7 @@ namespace Game.Controllers.Base
                             var activityTargetLinkList = fleetTemplate.Get("ppActivityList", () =>
                                 {
                                     return new ContextStaticStringList();
-                                }) as ContextStaticStringList;
+                                });
 
                             if (activityTargetLinkList != null)
                             {

@@ -105,7 +105,7 @@ namespace Game.Controllers.Base.Utils {
                 // Set the admin panel box to 0 so we don't reset over and over
                 boxContext["adminPanelBox"] = 0;
                 
-                ContextList boxContents = (ContextList)boxContext.Get("contents", () => { return new ContextList("contents"); });
+                ContextList boxContents = boxContext.Get("contents", () => { return new ContextList("contents"); });
                 
                 // Deduplicates item types across both lists and skips empty ones. For example,
                 // random items A, B and always items B, C give A, B, C.
