@@ -230,7 +230,7 @@ namespace Game.Controllers {
       mBattleSetupContext[ "isBaseDef" ] = 0;
       mBattleSetupContext[ "isSpectator" ] = Singleton<global::Game.Entity.RootView>.Inst.CombatParams.IsSpectator ? 1 : 0;
       mBattleOutcomeRecieved = false;
-      mBattleModContext = Context.Root.Get( BATTLE_MODIFIERS_DATA_CONTEXT_STR, () => { return new ContextList(); } ) as ContextList;
+      mBattleModContext = Context.Root.Get( BATTLE_MODIFIERS_DATA_CONTEXT_STR, () => { return new ContextList(); } );
 
       InternetStatusComponent.CombatIssue = false;
       mBattleInstancesContext[ "weapChargeRem" ] = 0;

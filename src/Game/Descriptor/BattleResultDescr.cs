@@ -571,9 +571,9 @@ namespace Game.Descriptor
             Context player = root.Get(CONTEXT_PLAYER);
             Context attacker = root.Get(CONTEXT_ATTACKER);
             Context playerTeam = root.Get(CONTEXT_PLAYER_TEAM);
-            ContextList playerPlayers = playerTeam.Get("players", () => new ContextList("players")) as ContextList;
+            ContextList playerPlayers = playerTeam.Get("players", () => new ContextList("players"));
             Context enemyTeam = root.Get(CONTEXT_ENEMY_TEAM);
-            ContextList enemyPlayers = enemyTeam.Get("players", () => new ContextList("players")) as ContextList;
+            ContextList enemyPlayers = enemyTeam.Get("players", () => new ContextList("players"));
 
             int f = 1; // is fvf
             int i = 0; // has AI
@@ -1028,7 +1028,7 @@ namespace Game.Descriptor
             {
                 //write TYPE and health for each entity in the fleet
 
-                ContextList fleet = context.Get("fleet", () => new ContextList("fleet")) as ContextList;
+                ContextList fleet = context.Get("fleet", () => new ContextList("fleet"));
 
                 bool isFleet = true;
                 if (modules != null && modules.Length > 0)

@@ -294,7 +294,7 @@ namespace Game.Controllers.Fleet
             // "_inherits" points this context at the base fleet context, so keys not set here
             // resolve from the base fleet.
             CurrentContext["_inherits"] = ">/" + baseFleet.FullContextStr;
-            var modifiers = (ContextMapWithDefault)CurrentContext.Get("modifiers", () => new ContextMapWithDefault());
+            var modifiers = CurrentContext.Get("modifiers", () => new ContextMapWithDefault());
             // A modifier type that is not active resolves to the shared empty modifier instead of
             // a missing entry.
             modifiers["_default"] = ">!/static.emptyModifier";

@@ -69,7 +69,7 @@ namespace Game.Controllers.Meta
 			mPendingActivities = new List<ActivityInfo> ();
 			// Reuses an existing "nextSpawn" list in the context if there is one, so the display
 			// bindings keep pointing at the same object.
-			mSpawnerInfoContext = CurrentContext.Get ("nextSpawn", () => new ContextList (NUM_TIMERS, "nextSpawn")) as ContextList;
+			mSpawnerInfoContext = CurrentContext.Get ("nextSpawn", () => new ContextList (NUM_TIMERS, "nextSpawn"));
 		}
 
 		private void ClearSpawnerInfo(int pos)
