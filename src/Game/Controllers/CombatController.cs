@@ -877,7 +877,7 @@ namespace Game.Controllers {
           shipController.IsPlayerOwnShip = playerState.userid.ToString() == Singleton<Config>.Inst.USER_ID;
           // Returns -1 when the owner is not a tracked participant. Update then treats the ship as
           // not joining.
-          shipController.ParticipantIndex = GetParticipantIndex( (int)playerState.userid );
+          shipController.ParticipantIndex = GetParticipantIndex( playerState.userid );
           shipController.Side = ( playerState.side );
 
           if( shipController.IsPlayerOwnShip ) {
@@ -1065,7 +1065,7 @@ namespace Game.Controllers {
         bool isNew = moduleController == null;
 
         if( isNew ) {
-          mModuleUserId = (int)playerState.userid;
+          mModuleUserId = playerState.userid;
           string rot = null;
           if( state.rotationSpecified ) {
             // The bool rotation maps to grid rotation "1" or "0" for CreateCombatEntity.
@@ -1455,7 +1455,7 @@ namespace Game.Controllers {
       int stateCount = battleState.playerstates.Count;
       for( int stateIndex = 0; stateIndex < stateCount; ++stateIndex ) {
         var playerState = battleState.playerstates[ stateIndex ];
-        int participantIndex = GetParticipantIndex( (int)playerState.userid );
+        int participantIndex = GetParticipantIndex( playerState.userid );
         CombatView combatView = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
 
         // Only a non-spectator learns its own side, and only from its own state.
