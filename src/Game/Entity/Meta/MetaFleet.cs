@@ -815,7 +815,7 @@ namespace Game.Entity.Meta
                     Deselect();
                 }
 
-                if (mView != null && mView.ScrollCamera != null && mView.ScrollCamera.FollowTarget == (object) this)
+                if (mView != null && mView.ScrollCamera != null && mView.ScrollCamera.FollowTarget == this)
                 {
                     string homeBlackMarketId;
                     if (this.FleetController != null && 
