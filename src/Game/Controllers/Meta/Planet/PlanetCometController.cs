@@ -57,7 +57,7 @@ namespace Game.Controllers.Meta.Planet
 		void InitCurrentAngle (float angleDeg)
 		{
 			// Degrees to radians (pi/180).
-			mAngle = 0.01745329251f * angleDeg;
+			mAngle = Mathf.Deg2Rad * angleDeg;
 		}
 
 		//-------------------------------------------------------------------------------
@@ -70,7 +70,7 @@ namespace Game.Controllers.Meta.Planet
 			mSemiMajorAxis = semiMajorAxis;
 			mEccentricity = eccentricity;
 			// Degrees per hour to radians per second: 360 deg/h is about 0.001745 rad/s.
-			mAngularVelocity = 0.01745329251f * angularVelocityDegPerHour / 3600f;
+			mAngularVelocity = Mathf.Deg2Rad * angularVelocityDegPerHour / 3600f;
 		}
 
 		public Vector2 EvaluatePosition(float angle)
