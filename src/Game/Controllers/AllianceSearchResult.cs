@@ -65,15 +65,15 @@ namespace Game.Controllers
 		public static AllianceSearchResult[] GenerateSearchResults( string resultsArrayStr )
 		{
 			//clip out the first and last delimiter
-			string gogo = resultsArrayStr.Substring(1, resultsArrayStr.Length-2);
+			string body = resultsArrayStr.Substring(1, resultsArrayStr.Length-2);
 			// The input must be at least two characters, since the first and last are dropped
 			// unconditionally. For example "[]" leaves an empty body and yields an empty array
 			// rather than one bad record.
-			if( gogo != string.Empty )
+			if( body != string.Empty )
 			{
 				// Records are split on ':' and fields on '|', so neither character can appear
 				// inside a name or tag without shifting every later field.
-				string[] allResults = gogo.Split( SPLIT_CHARACTER_COLON );
+				string[] allResults = body.Split( SPLIT_CHARACTER_COLON );
 				
 				AllianceSearchResult[] searchResults = new AllianceSearchResult[allResults.Length];
 				for( int i=0; i<allResults.Length; i++ )
