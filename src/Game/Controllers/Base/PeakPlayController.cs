@@ -354,8 +354,8 @@ namespace Game.Controllers.Base
                     var lootDataSplit = lootData.Split(':');
                     // An object id is checked before a loot-table id, so an id found in both
                     // places is linked as an object.
-                    var object1 = objectsContext.Exists(lootDataSplit[0]) as Context;
-                    if (object1 != null)
+                    var lootObject = objectsContext.Exists(lootDataSplit[0]) as Context;
+                    if (lootObject != null)
                     {
                         // The table is created lazily on the first valid entry, so a list where
                         // nothing resolves leaves both loot fields empty.
@@ -378,8 +378,8 @@ namespace Game.Controllers.Base
                     }
                     else
                     {
-                        var object2 = Context.Root.Exists("lootTables." + lootDataSplit[0]) as Context;
-                        if (object2 != null)
+                        var lootTable = Context.Root.Exists("lootTables." + lootDataSplit[0]) as Context;
+                        if (lootTable != null)
                         {
                             if (lootContext == null)
                             {
