@@ -2357,17 +2357,17 @@ namespace Game.Entity.Base
 
 		public override bool OnInputChanged( int action )
 		{
-			bool bInputred = false;
+			bool inputHandled = false;
 			if( Singleton<RootView>.Inst.CurrentController != null )
 			{
 				if ( mController is CombatModuleController ) {
-					bInputred = CombatInput( action );
+					inputHandled = CombatInput( action );
 				}
 				else if ( mController is ModuleController ) {
-					bInputred = BaseInput( action );
+					inputHandled = BaseInput( action );
 				}
 			}
-			return bInputred;
+			return inputHandled;
 		}
 		
 		public bool BaseInput( int action )
@@ -2574,11 +2574,11 @@ namespace Game.Entity.Base
 			}
 			
 			KeepHeldModuleOnScreen();
-			var vec3 = Camera.main.ScreenToWorldPoint( Singleton<InputManager>.Inst.AbsoluteCurrentPosition );
+			var worldPoint = Camera.main.ScreenToWorldPoint( Singleton<InputManager>.Inst.AbsoluteCurrentPosition );
 			
 			// The two sign flips cancel out, so the module moves by the pointer's world delta
 			// since the last frame.
-			Vector2 newPos = new Vector2( oldWorldPoint.x - vec3.x, oldWorldPoint.y - vec3.y );
+			Vector2 newPos = new Vector2( oldWorldPoint.x - worldPoint.x, oldWorldPoint.y - worldPoint.y );
 			newPos.x = -newPos.x;
 			newPos.y = -newPos.y;
 			
@@ -2592,7 +2592,7 @@ namespace Game.Entity.Base
 			if( mFootprint != null )
 			{
 				// Attempt to set the footprint location based on the current position
-				if( mFootprint.SetToGridPositionFromWorld( new Vector2( vec3.x, vec3.y ) ) )
+				if( mFootprint.SetToGridPositionFromWorld( new Vector2( worldPoint.x, worldPoint.y ) ) )
 				{
 					// Play a click
 					if( mSoundInitParams_GridSnap == null )
@@ -2603,7 +2603,7 @@ namespace Game.Entity.Base
 				}
 			}
 
-			oldWorldPoint = vec3;
+			oldWorldPoint = worldPoint;
 			
 			return true;
 		}
@@ -3566,10 +3566,10 @@ namespace Game.Entity.Base
 
 				// Create the new CTA
 				uint intid = Singleton<Gfx>.Inst.FxManager.CreateFxObjectInternal( fxName, pos.x, pos.y );
-				var fav = Singleton<Gfx>.Inst.FxManager.GetFxObjectInternalId( intid );
-				if( fav != null )
+				var ctaFx = Singleton<Gfx>.Inst.FxManager.GetFxObjectInternalId( intid );
+				if( ctaFx != null )
 				{
-					mCTAfx = fav;
+					mCTAfx = ctaFx;
 				}
 			}
 		}
