@@ -768,15 +768,15 @@ namespace Game.Controllers {
       // gridSize holds one "RxC" entry per rotation, separated by commas. Example: "2x3,3x2" with
       // rotation 1 gives a size of (3, 2). A missing or non-numeric rotation stays 0.
       if( objectController is IGridPositionableController ) {
-        IGridPositionableController gridser = (IGridPositionableController)objectController;
+        IGridPositionableController gridPositionable = (IGridPositionableController)objectController;
 
         // setup the grid rot
         int gridRot = 0;
         if( !string.IsNullOrEmpty( rotation ) && int.TryParse( rotation, out gridRot ) ) {
-          gridser.GridRot = gridRot;
+          gridPositionable.GridRot = gridRot;
         }
 
-        string gridSize = gridser.CurrentContext[ "type.gridSize" ] as string;
+        string gridSize = gridPositionable.CurrentContext[ "type.gridSize" ] as string;
         if( !string.IsNullOrEmpty( gridSize ) ) {
           string[] sizesPerRot = gridSize.Split( ',' );
           DebugUtils.Assert(
@@ -790,7 +790,7 @@ namespace Game.Controllers {
             ", FullString: ", gridSize
           );
           // float.Parse throws on a part that is not numeric.
-          gridser.GridSize = new Vector2( float.Parse( rowCol[ 0 ], System.Globalization.CultureInfo.InvariantCulture ), float.Parse( rowCol[ 1 ], System.Globalization.CultureInfo.InvariantCulture ) );
+          gridPositionable.GridSize = new Vector2( float.Parse( rowCol[ 0 ], System.Globalization.CultureInfo.InvariantCulture ), float.Parse( rowCol[ 1 ], System.Globalization.CultureInfo.InvariantCulture ) );
         }
       }
 
