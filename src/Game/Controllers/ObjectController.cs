@@ -238,8 +238,8 @@ namespace Game.Controllers
                 return;
             }
 
-            int mContextBindsCount = mContextBinds.Count;
-            for(int i = 0; i < mContextBindsCount; ++i)
+            int contextBindsCount = mContextBinds.Count;
+            for(int i = 0; i < contextBindsCount; ++i)
             {
                 ContextBoundCallback contextBoundCallback = mContextBinds[i];
                 if(contextBoundCallback != null)
@@ -261,8 +261,8 @@ namespace Game.Controllers
                 return;
             }
 
-            int mContextBindsCount = mContextBinds.Count;
-            for (int i = 0; i < mContextBindsCount; ++i)
+            int contextBindsCount = mContextBinds.Count;
+            for (int i = 0; i < contextBindsCount; ++i)
             {
                 ContextBoundCallback contextBoundCallback = mContextBinds[i];
                 if(contextBoundCallback.BindPath == relativePath && contextBoundCallback.BindString == bindString)

@@ -9,20 +9,20 @@ namespace Game.Leaderboard
 		/// </summary>
 		protected override void ProcessName(string name)
 		{
-			var mAllianceId = "0";
-			var mAllianceTag = "0";
+			var allianceId = "0";
+			var allianceTag = "0";
 
 			var data = name.Split(new[] { ':' });
 			if (data.Length >= 2)
 			{
-				mAllianceId = data[0];
-				mAllianceTag = data[1];
+				allianceId = data[0];
+				allianceTag = data[1];
 				var allianceName = data.Length > 2 ? data[2] : string.Empty;
-				mName = mAllianceTag != "0" ? "&#91;" + mAllianceTag + "&#93;" + allianceName : allianceName;
+				mName = allianceTag != "0" ? "&#91;" + allianceTag + "&#93;" + allianceName : allianceName;
 			}
 
 			// With fewer than two parts the Id becomes "0".
-			Id = mAllianceId;
+			Id = allianceId;
 		}
 	}
 }

@@ -236,10 +236,10 @@ namespace Game.Entity.Meta
 
 		public virtual bool MetaObjectSelect()
 		{
-			var mObjCtrl = GetMetaObjectController;
+			var metaObjectController = GetMetaObjectController;
 
 			// Planet bases skip the generic select sound.
-			if (mObjCtrl != null && !(mObjCtrl is PlanetBaseController))
+			if (metaObjectController != null && !(metaObjectController is PlanetBaseController))
 			{
 				AudioEngine.Inst.Play(AudioEngine.Inst.GetSoundFromBankName("uiselectobject"));
 			}

@@ -89,12 +89,12 @@ namespace Game.Entity.Combat.CombatUI {
 			}
 
 			var ranges = mTargetShip.ShipController.MinMaxWeaponRange;
-			float mMaxRange = ranges[1].Max + mTargetShip.FireArcBaseRadius;
+			float maxRange = ranges[1].Max + mTargetShip.FireArcBaseRadius;
 
 			Vector2 fireArcPos = mTargetShip.FireArcPos;
 			mShape.SetArcPosition(fireArcPos.x,fireArcPos.y);
 
-			SetShapeRadiuses(mMaxRange);
+			SetShapeRadiuses(maxRange);
 		}
 
 		public float Alpha {
