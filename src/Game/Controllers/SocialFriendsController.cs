@@ -215,14 +215,14 @@ namespace Game.Controllers
 
         private void OnDataInfoReturned(IGameInfoResponse responseData)
         {
-            foreach (string str in responseData.PlayerIds)
+            foreach (string playerId in responseData.PlayerIds)
             {
-                responseData.WriteToContext(str, CurrentContext);
+                responseData.WriteToContext(playerId, CurrentContext);
                 
                 // The player info is cloned before use.
-                FriendsGameInfo playerInfo = ((FriendsGameInfo)responseData.GetPlayerInfo(str)).Clone();
+                FriendsGameInfo playerInfo = ((FriendsGameInfo)responseData.GetPlayerInfo(playerId)).Clone();
                 
-                RequestFrienship(str, playerInfo.PlayerName, playerInfo.AllianceId, playerInfo.PlayerLevel, playerInfo.MetaId, playerInfo.PlayerVIPRank);
+                RequestFrienship(playerId, playerInfo.PlayerName, playerInfo.AllianceId, playerInfo.PlayerLevel, playerInfo.MetaId, playerInfo.PlayerVIPRank);
             }
         }
 

@@ -127,10 +127,10 @@ namespace Game.Controllers.Social
         /// </summary>
         private void OnDataOnlineReturned(IGameInfoResponse responseData)
         {
-            foreach (string str in responseData.PlayerIds)
+            foreach (string playerId in responseData.PlayerIds)
             {
-                responseData.WriteToContext(str, this.CurrentContext);
-                global::Game.Utils.PlayerOnlineGameInfo playerInfo = (global::Game.Utils.PlayerOnlineGameInfo) responseData.GetPlayerInfo(str);
+                responseData.WriteToContext(playerId, this.CurrentContext);
+                global::Game.Utils.PlayerOnlineGameInfo playerInfo = (global::Game.Utils.PlayerOnlineGameInfo) responseData.GetPlayerInfo(playerId);
                 this.SetOnlineStatus(playerInfo.online);
                 if (this.IsAccepted)
                 {
