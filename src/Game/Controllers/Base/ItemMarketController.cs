@@ -769,11 +769,11 @@ namespace Game.Controllers.Base
 		public void InitCatContextRedirects()
 		{
 			Context catContext = CurrentContext.Get(CONTEXT_CATEGORIES);
-			foreach (string str in catContext.Keys)
+			foreach (string categoryId in catContext.Keys)
 			{
-				if (str != string.Empty)
+				if (categoryId != string.Empty)
 				{
-					Context category = catContext.Get(str);
+					Context category = catContext.Get(categoryId);
 					// A category with no visType is pointed at the base themes path.
 					string themeStr = ">/dialog.marketCategoryThemes." + category.GetValueOrElse("visType", string.Empty);
 					category["themePath"] = themeStr;
