@@ -168,8 +168,8 @@ namespace Game.Controllers.Social
         /// </summary>
         public void UpdatePlayerInfo(string data)
         {
-            string[] strArray = data.Split(new char[] { ':' });
-            FriendshipInfo playerById = this.GetPlayerById(strArray[0]);
+            string[] fields = data.Split(new char[] { ':' });
+            FriendshipInfo playerById = this.GetPlayerById(fields[0]);
             playerById.ParseData(data);
             this.SetupPlayersContext();
         }
