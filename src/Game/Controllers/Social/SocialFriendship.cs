@@ -169,8 +169,7 @@ namespace Game.Controllers.Social
         public void UpdatePlayerInfo(string data)
         {
             string[] fields = data.Split(new char[] { ':' });
-            FriendshipInfo playerById = this.GetPlayerById(fields[0]);
-            playerById.ParseData(data);
+            this.GetPlayerById(fields[0]).ParseData(data);
             this.SetupPlayersContext();
         }
 
