@@ -390,8 +390,7 @@ namespace Game.Entity
 				}
 				else
 				{
-					RootView.SetCurrentViewInfo setCurrentViewInfo = this.mSetCurrentViewinfo;
-					setCurrentViewInfo.delay -= dt;
+					this.mSetCurrentViewinfo.delay -= dt;
 				}
 			}
 		}
