@@ -13,18 +13,18 @@ namespace Game.Entity.Meta
         public bool DirectionAlwaysUp;
 		public bool SelectionEffect;
 
-		public MetaFxInstance(uint id0, FxPlacementDescr fxDesc, bool alwaysUp, bool selectionEffect)
+		public MetaFxInstance(uint id, FxPlacementDescr fxDesc, bool alwaysUp, bool selectionEffect)
 		{
-			this.Id = id0;
+			this.Id = id;
 			this.FxPlacement = fxDesc;
 			this.FxPlacementParams = null;
 			this.DirectionAlwaysUp = alwaysUp;
 			this.SelectionEffect = selectionEffect;
 		}
 
-		public MetaFxInstance(uint id0, FxPlacementParams fxPlacementParams, bool alwaysUp, bool selectionEffect)
+		public MetaFxInstance(uint id, FxPlacementParams fxPlacementParams, bool alwaysUp, bool selectionEffect)
 		{
-			this.Id = id0;
+			this.Id = id;
 			this.FxPlacement = null;
 			this.FxPlacementParams = fxPlacementParams;
 			this.DirectionAlwaysUp = alwaysUp;
