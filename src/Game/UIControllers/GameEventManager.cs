@@ -282,36 +282,36 @@ public partial class GameEventManager : Singleton<GameEventManager>
 	{
 		var mgr = UIManager.Inst;
 
-		mgr.AddQueue(new DialogQueue(0, 		GetUILayer("DebugTools"), 						DialogQueue.Settings.IsDebugLayer | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_DEBUG_TOOLS, 		GetUILayer("DebugTools"), 						DialogQueue.Settings.IsDebugLayer | DialogQueue.Settings.CanBeDisabled));
 
 		// Unlike SystemDialogs, this queue cannot be disabled and keeps its dialogs open when the
 		// view switches.
-		mgr.AddQueue(new DialogQueue(1, 		GetUILayer("UnclosableSystemDialogs"), 			DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.ImmuneToViewSwitchClosure));
-		mgr.AddQueue(new DialogQueue(2, 		GetUILayer("SystemDialogs"), 					DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_UNCLOSABLE_SYSTEM_DIALOG, 		GetUILayer("UnclosableSystemDialogs"), 			DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.ImmuneToViewSwitchClosure));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_SYSTEM_DIALOGS, 		GetUILayer("SystemDialogs"), 					DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
 
-		mgr.AddQueue(new DialogQueue(30,		GetUILayer("PriorityWarningSubDialogs"), 	 	DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
-		mgr.AddQueue(new DialogQueue(35,		GetUILayer("PriorityWarningDialogs"), 	 		DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
-		mgr.AddQueue(new DialogQueue(40,		GetUILayer("WarningDialogs"), 					DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.CanBeDisabled));
-		mgr.AddQueue(new DialogQueue(41,		GetUILayer("UnboxDialogs"), 					DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_PRIORITY_WARNING_SUB_DIALOGS,		GetUILayer("PriorityWarningSubDialogs"), 	 	DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_PRIORITY_WARNING_DIALOGS,		GetUILayer("PriorityWarningDialogs"), 	 		DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_WARNING_DIALOGS,		GetUILayer("WarningDialogs"), 					DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_UNBOX_DIALOGS,		GetUILayer("UnboxDialogs"), 					DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
 
-		mgr.AddQueue(new DialogQueue(45, 		GetUILayer("PrimarySubDialogs"), 				DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.CanBeDisabled));
-		mgr.AddQueue(new DialogQueue(50, 		GetUILayer("PrimaryDialogs"), 					DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_PRIMARY_SUB_DIALOGS, 		GetUILayer("PrimarySubDialogs"), 				DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_PRIMARY_DIALOGS, 		GetUILayer("PrimaryDialogs"), 					DialogQueue.Settings.UserSpawnedDialogLayer | DialogQueue.Settings.IsFullscreen | DialogQueue.Settings.DialogsHideLowerPriorityDialogs | DialogQueue.Settings.CanBeDisabled));
 
 		// SceneHide (159) sits just under Scene (160) and, together with HUD, is marked as a HUD
 		// layer that can be hidden.
-		mgr.AddQueue(new DialogQueue(159, 		GetUILayer("SceneHide"), 						DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IgnoreSubPriorities | DialogQueue.Settings.CanBeDisabled | DialogQueue.Settings.IsHideableHUDLayer));
-		mgr.AddQueue(new DialogQueue(160,		GetUILayer("Scene"), 							DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IgnoreSubPriorities | DialogQueue.Settings.CanBeDisabled));
-		mgr.AddQueue(new DialogQueue(110,		GetUILayer("ContextMenus"), 					DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled));
-		mgr.AddQueue(new DialogQueue(130,		GetUILayer("Tooltips"), 						DialogQueue.Settings.HUDLayer));
-		mgr.AddQueue(new DialogQueue(105, 		GetUILayer("HUDFleetTabs"), 					DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled));
-		mgr.AddQueue(new DialogQueue(80,		GetUILayer("HUDChat"), 							DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_SCENE_HIDEABLE, 		GetUILayer("SceneHide"), 						DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IgnoreSubPriorities | DialogQueue.Settings.CanBeDisabled | DialogQueue.Settings.IsHideableHUDLayer));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_SCENE,		GetUILayer("Scene"), 							DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IgnoreSubPriorities | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_CONTEXT_MENUS,		GetUILayer("ContextMenus"), 					DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_TOOLTIPS,		GetUILayer("Tooltips"), 						DialogQueue.Settings.HUDLayer));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_HUD_FLEET_TABS, 		GetUILayer("HUDFleetTabs"), 					DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_HUD_CHAT,		GetUILayer("HUDChat"), 							DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled));
 		// EventHUD hides lower-priority items only within its own queue, so the HUD and chat below
 		// it stay visible.
-		mgr.AddQueue(new DialogQueue(90,		GetUILayer("EventHUD"), 						DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled | DialogQueue.Settings.HideLowerPriorityOnlyWithinSameQueue));
-		mgr.AddQueue(new DialogQueue(100, 		GetUILayer("HUD"),								DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled | DialogQueue.Settings.IsHideableHUDLayer));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_EVENT_HUD,		GetUILayer("EventHUD"), 						DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled | DialogQueue.Settings.HideLowerPriorityOnlyWithinSameQueue));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_HUD, 		GetUILayer("HUD"),								DialogQueue.Settings.HUDLayer | DialogQueue.Settings.CanBeDisabled | DialogQueue.Settings.IsHideableHUDLayer));
 		//tutorial queues have the highest layer prio so they get rendered and raycasted above all else
-		mgr.AddQueue(new DialogQueue(200, 		GetUILayer("TutorialSkip"), 					DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IgnoreSubPriorities | DialogQueue.Settings.IsModalDialogTutorialLayer));
-		mgr.AddQueue(new DialogQueue(201, 		GetUILayer("Tutorial"), 						DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IsModalDialogTutorialLayer));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_TUTORIAL_SKIP, 		GetUILayer("TutorialSkip"), 					DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IgnoreSubPriorities | DialogQueue.Settings.IsModalDialogTutorialLayer));
+		mgr.AddQueue(new DialogQueue(RootView.LAYER_TUTORIAL, 		GetUILayer("Tutorial"), 						DialogQueue.Settings.HUDLayer | DialogQueue.Settings.IsModalDialogTutorialLayer));
 
 		// Toasts are not a dialog queue. They are parented directly to their layer.
 		mgr.ToastRoot = GetUILayer("Toasts");
