@@ -726,7 +726,7 @@ namespace Game.UIControllers
                     if (mPreviousLevel < lvl && level >= lvl)
                     {
                         log.Info("OnGuestLevelUp. Matched Trigger Level. Current Level: ",level, " matched prompt level: ", lvl);
-                        mGuestUpgradeSpawnerProcess = new GuestUpgradeSpawnerProcess(Call.Make<int>(PromptUserToUpgradeFromGuest, 200));
+                        mGuestUpgradeSpawnerProcess = new GuestUpgradeSpawnerProcess(Call.Make<int>(PromptUserToUpgradeFromGuest, RootView.LAYER_TUTORIAL_SKIP));
                         Singleton<Scheduler>.Inst.Register(mGuestUpgradeSpawnerProcess);
                     }
                 }
