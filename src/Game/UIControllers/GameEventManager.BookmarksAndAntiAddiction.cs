@@ -237,14 +237,14 @@ namespace Game.UIControllers
                 Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
                 Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                     g.GetComponent<LeaderboardController>().Init(section);
-                }), RootView.LAYER_PRIMARY_DIALOGS, 7);
+                }), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.LEADERBOARD_SUBPRIORITY);
             }
             else if (LEADERBOARD_VERSION == 1)
             {
                 Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
                 Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/InfiniteLeaderboard/InfiniteLeaderboardDialog.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                     g.GetComponent<InfiniteLeaderboard.InfiniteLeaderboardDialog>().Init(section);
-                }), RootView.LAYER_PRIMARY_DIALOGS, 7);
+                }), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.LEADERBOARD_SUBPRIORITY);
             }
         }
 
@@ -253,7 +253,7 @@ namespace Game.UIControllers
             Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
             Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/InfiniteLeaderboard/CivilWar/CWInfiniteLeaderboardDialog.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                 g.GetComponent<CivilWar.Leaderboard.CivilWarLeaderboard>().Init(section, warController);
-            }), RootView.LAYER_PRIMARY_DIALOGS, 7);
+            }), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.LEADERBOARD_SUBPRIORITY);
         }
 
         public void SpawnMissionsResourceFullConfirmationDialog(string amount)

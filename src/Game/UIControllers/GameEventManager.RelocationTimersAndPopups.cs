@@ -545,7 +545,7 @@ namespace Game.UIControllers
 			// Missing feature flags are treated as disabled.
 			if (flags != null && flags.IsEnabled ("alliances")) {
 
-				UIManager.Inst.QueueDialog ("Alliance", "GameAssets/UI/Prefabs/Desktop/Alliance/Alliance.prefab", Call<GameObject>.Make<string> (OnAllianceDialogLoaded, tab), RootView.LAYER_PRIMARY_DIALOGS, 7);
+				UIManager.Inst.QueueDialog ("Alliance", "GameAssets/UI/Prefabs/Desktop/Alliance/Alliance.prefab", Call<GameObject>.Make<string> (OnAllianceDialogLoaded, tab), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.ALLIANCE_SUBPRIORITY);
 
 			} else {
 

@@ -105,7 +105,7 @@ namespace Game.UIControllers
                 if (repairModule.IsPowered)
                 {
                     Singleton<UIManager>.Inst.QueueDialog("Repair Yard", "GameAssets/UI/Prefabs/Desktop/FleetManager/FleetManagerDialogV2.prefab",
-                        Call<GameObject>.Make<string>(OnFleetManagementDialogLoaded, fleetId), RootView.LAYER_PRIMARY_DIALOGS, 8);
+                        Call<GameObject>.Make<string>(OnFleetManagementDialogLoaded, fleetId), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.REPAIR_YARD_SUBPRIORITY);
                 }
                 else
                 {
@@ -150,7 +150,7 @@ namespace Game.UIControllers
                 "GameAssets/UI/Prefabs/Desktop/PlayerSettings/PlayerSettings.prefab",
                 Call<GameObject>.Make<string>(OnPlayerSettingsDialogLoaded, tab),
                 RootView.LAYER_PRIMARY_DIALOGS,
-                10);
+                DialogTags.PLAYER_SETTINGS_SUBPRIORITY);
         }
 
         // New Player Incentive
@@ -160,7 +160,7 @@ namespace Game.UIControllers
                 "GameAssets/UI/Prefabs/Desktop/NewPlayerIncentive/NewPlayerIncentive.prefab",
                 Call<GameObject>.Make(OnNewPlayerIncentiveDialogLoaded, contextPath),
                 RootView.LAYER_PRIMARY_DIALOGS,
-                1);
+                DialogTags.NEW_PLAYER_INCENTIVE_SUBPRIORITY);
         }
 
         public void OnNewPlayerIncentiveDialogLoaded(GameObject dialog, string contextPath)
