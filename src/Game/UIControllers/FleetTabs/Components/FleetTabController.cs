@@ -398,12 +398,12 @@ namespace Game.UIControllers.FleetTabs.Components
 		
 		private bool IsSelectFleetTab(int action)
 		{
-			return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == 0;
+			return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == InputActionType.SelectFleetTab;
 		}
 		
 		private bool IsDoubleTabFleetTab(int action)
 		{
-			return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == 11;
+			return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == (int)InputManager.GameInputAction.DoubleTapFleetTab;
 		}
 
         private void OnFleetTabSelected()
