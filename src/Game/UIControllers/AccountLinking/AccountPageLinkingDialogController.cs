@@ -530,7 +530,7 @@ namespace Game.UIControllers.AccountLinking
 		#region Trapdoor methods
 		private bool IsGoBackCommand(int action)
 		{
-			return (action == 8);
+			return (action == Lib.Engine.Event.InputActionType.GoBack);
 		}
 		
 		/// <summary>
