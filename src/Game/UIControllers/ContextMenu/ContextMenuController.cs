@@ -1731,14 +1731,14 @@ namespace Game.UIControllers.ContextMenu
                 // Hotkey actions 58 to 61 map to button slots 0 to 3 in that order. The Instant
                 // and Alliance_Help buttons sit beside slots 1 and 2, so keys 59 and 60 both route
                 // through TriggerInstantOrHelpKey when either of those is present.
-                if (action == 58)
+                if (action == (int)Lib.Engine.Event.InputManager.GameInputAction.ContextMenuButton1)
                 {
                     if (btns[0] != null)
                     {
                         return this.TriggerContextMenuButton(btns[0]);
                     }
                 }
-                else if (action == 59)
+                else if (action == (int)Lib.Engine.Event.InputManager.GameInputAction.ContextMenuButton2)
                 {
                     if (btns[1] != null)
                     {
@@ -1752,7 +1752,7 @@ namespace Game.UIControllers.ContextMenu
                         }
                     }
                 }
-                else if (action == 60)
+                else if (action == (int)Lib.Engine.Event.InputManager.GameInputAction.ContextMenuButton3)
                 {
                     if (btns[2] != null)
                     {
@@ -1770,7 +1770,7 @@ namespace Game.UIControllers.ContextMenu
                         return this.TriggerInstantOrHelpKey(btns[1], btns[2]);
                     }
                 }
-                else if (action == 61)
+                else if (action == (int)Lib.Engine.Event.InputManager.GameInputAction.ContextMenuButton4)
                 {
                     if (btns[3] != null)
                     {

@@ -54,7 +54,7 @@ namespace Game.UIControllers.ContextMenu.Components
         public override bool TriggerContextMenuFromKey(int action)
         {
             // Handles the key action code 70 as a scan request.
-            if (action == 70)
+            if (action == (int)Lib.Engine.Event.InputManager.GameInputAction.ResourceScan)
             {
                 StartScanRequest();
 		  	    return true;
