@@ -213,7 +213,7 @@ namespace Game.UIControllers.Bookmarks
 		{
 			int index = 0;
 
-			ContextList arr = Context.Root.Get("dialog.bookmarks.attackerList", () => new ContextList()) as ContextList;
+			ContextList arr = Context.Root.Get("dialog.bookmarks.attackerList", () => new ContextList());
 			// Clears rows from any earlier open, so list indices below start again at 0.
 			arr.ClearData("CLEARALL");
 

@@ -39,7 +39,7 @@ namespace Game.UIControllers.Common
             {
                 // The instance is made from the prefab and is not a prefab connection. Its
                 // transform is parented without keeping the world position.
-                prefabInstance = (GameObject)Instantiate(prefabTarget);
+                prefabInstance = Instantiate(prefabTarget);
                 prefabInstance.transform.parent = transform;
                 prefabInstance.transform.localPosition = lastPosition;
                 prefabInstance.transform.localRotation = lastRotation;

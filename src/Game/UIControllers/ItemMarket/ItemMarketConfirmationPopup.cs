@@ -45,7 +45,7 @@ namespace Game.UIControllers.ItemMarket
       // purchase.
       Context.Root.ClearData(DIALOG_CONTEXT_PATH);
       mDialogContext = Context.Root.Get(DIALOG_CONTEXT_PATH);
-      mListContext = mDialogContext.Get("items", () => { return new ContextList(originalContents.ListCount, "popupItems"); }) as ContextList;
+      mListContext = mDialogContext.Get("items", () => { return new ContextList(originalContents.ListCount, "popupItems"); });
 
       //Grab the type-to-max errors
       Dictionary<string, ItemMarketController.PurchaseAtMaxError> typeToMax = new Dictionary<string, ItemMarketController.PurchaseAtMaxError>(atMaxErrors.Count);   

@@ -240,7 +240,7 @@ namespace Game.UIControllers.ItemMarket
          */
         private void CreateCostItem(string itemContext, int index)
         {
-            var newCostItem = NGUITools.AddChild(m_CostTable.gameObject, m_OfferCostItemDisplay) as GameObject;
+            var newCostItem = NGUITools.AddChild(m_CostTable.gameObject, m_OfferCostItemDisplay);
             var workingIndex = (index >= 10) ? index.ToString() : new StringBuilder().Append("0").Append(index.ToString()).ToString();
             newCostItem.name = new StringBuilder().Append("OFFER_ITEM_").Append(workingIndex).ToString();
             newCostItem.SetContext(itemContext);
@@ -534,9 +534,9 @@ namespace Game.UIControllers.ItemMarket
             // Blueprint requirements are left out of the prerequisite list.
             for (int i = 0; i < data.RequirementsData.Count; i++)
             {
-                if ((data.RequirementsData[i] as RequirementData).Tag != "Blueprint")
+                if (data.RequirementsData[i].Tag != "Blueprint")
                 {
-                    AddPreRequisite(data.RequirementsData[i] as RequirementData);
+                    AddPreRequisite(data.RequirementsData[i]);
                 }
             }
 
@@ -655,7 +655,7 @@ namespace Game.UIControllers.ItemMarket
 				var newPaperDoll = NGUITools.AddChild(m_PaperDollContainer.gameObject, newHull);
 				// The loaded hull is placed at the container widget's depth, so it sits at the
 				// container's layer.
-				NGUITools.AdjustDepth(newPaperDoll, (m_PaperDollContainer.GetComponent<UIWidget>() as UIWidget).depth);
+				NGUITools.AdjustDepth(newPaperDoll, m_PaperDollContainer.GetComponent<UIWidget>().depth);
 				mCurrentPaperDoll = newPaperDoll;
 
 				mLoadingGroup = mCurrentPaperDoll.GetComponent<HullSlotGroup>();

@@ -62,7 +62,7 @@ namespace Game.UIControllers.ManageModuleDialog
 		
 		public void Init(string moduleID)
 		{
-			mController = (BaseController)Singleton<RootView>.Inst.BaseControl;
+			mController = Singleton<RootView>.Inst.BaseControl;
 			mTargetID = moduleID;
 			
 			if(TBarController != null)

@@ -76,7 +76,7 @@ namespace Game.UIControllers.MysteryBox
             //Initialise all contexts
             Context.Root.ClearData("dialog.allBoxesPopup");
             mDialogContext = Context.Root.Get("dialog.allBoxesPopup");
-            mListContext = mDialogContext.Get("items", () => new ContextList()) as ContextList;
+            mListContext = mDialogContext.Get("items", () => new ContextList());
             SetState(UnboxState.Waiting);
 
             //Unregister any previous waiting schedules

@@ -260,7 +260,7 @@ namespace Game.UIControllers.NUX {
 				mCodeVerified = true;
 				
 				// Expects the success payload to be a JSON object holding "referringUserid".
-				System.Collections.Generic.Dictionary<string, object> data = MiniJSON.Json.Deserialize(response.Data as string) as System.Collections.Generic.Dictionary<string, object>;
+				System.Collections.Generic.Dictionary<string, object> data = MiniJSON.Json.Deserialize(response.Data) as System.Collections.Generic.Dictionary<string, object>;
 				mIdReference = data["referringUserid"].ToString();
 			}
 			

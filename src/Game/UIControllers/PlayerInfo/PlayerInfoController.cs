@@ -319,7 +319,7 @@ namespace Game.UIControllers.PlayerInfo
             Close();
 
             // Bookmarking requires the current view to be a MetaView. The cast throws otherwise.
-            MetaView metaView = (MetaView)(object)Singleton<RootView>.Inst.CurrentView;
+            MetaView metaView = (MetaView)Singleton<RootView>.Inst.CurrentView;
             metaView.BookmarkObject(metaView.GetEntityFromController(mTargetController));
         }
 

@@ -582,7 +582,7 @@ namespace Game.UIControllers.CombatHUD.Components
                 }
 
                 CombatCard cam;
-                cam = ( CombatCard )mCombatCardManager.CollideWithCard( currentViewSpacePosition, this );
+                cam = mCombatCardManager.CollideWithCard( currentViewSpacePosition, this );
 
                 if ( cam != null )
                 {

@@ -431,7 +431,7 @@ namespace Game.UIControllers.Common.SingleI
 				NGUITools.AdjustDepth(mSlotGroupObject, widget.depth);
 			}
 
-			mSlotGroupManager.SetSlotGroup(mSlotGroupObject.GetComponent<DynamicSlotGroup>(), slotGroupController, (ItemScrollerManager)mItemScroller, mItemPrefab);
+			mSlotGroupManager.SetSlotGroup(mSlotGroupObject.GetComponent<DynamicSlotGroup>(), slotGroupController, mItemScroller, mItemPrefab);
 
 			if (mStatsList != null)
 			{
@@ -449,7 +449,7 @@ namespace Game.UIControllers.Common.SingleI
 		/// </summary>
 		public void UpdateSlotGroupController(BaseObjectController slotGroupController)
 		{
-			mSlotGroupManager.SetSlotGroup(mSlotGroupManager.SlotGroup, slotGroupController, (ItemScrollerManager)mItemScroller, mItemPrefab);
+			mSlotGroupManager.SetSlotGroup(mSlotGroupManager.SlotGroup, slotGroupController, mItemScroller, mItemPrefab);
 
 			if (mStatsList != null)
 			{
