@@ -150,7 +150,7 @@ namespace Game.UIControllers
             Context timer = context.Get("timer");
             ProgressProcess process = new ProgressProcess();
             // Times are in milliseconds and the process takes seconds, so 90000 ms becomes 90 s.
-            process.Init(Call.Make(new Delegate(this.CloseAntiAddictionNotification)), ((float) timeUntilKick) / 1000f, 0f, timer);
+            process.Init(Call.Make(new Delegate(this.CloseAntiAddictionNotification)), timeUntilKick / 1000f, 0f, timer);
             this.mAntiAddiction = process;
             Singleton<Scheduler>.Inst.Register(this.mAntiAddiction);
             this.RenewAntiAddictionNotification(timeUntilKick, timeRepeatNotif, maxPlayTime);
@@ -173,7 +173,7 @@ namespace Game.UIControllers
                 // Played time in seconds, for example (3600000 - 600000) / 1000 = 3000 s.
                 context["played"] = ((maxPlayTime - timeUntilKick) / 1000f);
                 Process process = new Process();
-                process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.RenewAntiAddictionNotification), timeUntilKick - untilNextNotif, timeRepeatNotif, maxPlayTime), ((float) untilNextNotif) / 1000f, 0f);
+                process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.RenewAntiAddictionNotification), timeUntilKick - untilNextNotif, timeRepeatNotif, maxPlayTime), untilNextNotif / 1000f, 0f);
                 this.mAntiAddictionNotif = process;
                 Singleton<Scheduler>.Inst.Register(this.mAntiAddictionNotif);
                 this.TriggerAntiAddictionPupupAndNotif();
@@ -205,7 +205,7 @@ namespace Game.UIControllers
             ProgressProcess process = new ProgressProcess();
             // Uses the same mAntiAddiction slot, so a later SpawnAntiAddictionNotification
             // replaces this timer.
-            process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.SpawnAntiAddictionNotification), timeUntilKick - timeUntilNotif, timeRepeatNotif, maxPlayTime), ((float) timeUntilNotif) / 1000f, 0f, timer);
+            process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.SpawnAntiAddictionNotification), timeUntilKick - timeUntilNotif, timeRepeatNotif, maxPlayTime), timeUntilNotif / 1000f, 0f, timer);
             this.mAntiAddiction = process;
             Singleton<Scheduler>.Inst.Register(this.mAntiAddiction);
             log.Trace("ANTI-ADDICTION: Kick timer set, notification in: ", new object[] { timeUntilNotif, " and kick in ", timeUntilKick });

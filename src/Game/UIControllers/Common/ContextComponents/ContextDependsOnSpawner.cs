@@ -116,7 +116,7 @@ namespace Game.UIControllers.Common.ContextComponents
 					}
 					// Position uses the count before the add, so the first child sits at y 0 and
 					// with a height of 40 the third sits at y -80; unresolved ids leave no gap.
-					gameObject.transform.localPosition = new Vector3(0f, -this.mItemHeight * (float)this.mGeneratedChildren.Count, 0f);
+					gameObject.transform.localPosition = new Vector3(0f, -this.mItemHeight * this.mGeneratedChildren.Count, 0f);
 					this.mGeneratedChildren.Add(gameObject);
 				}
 				else

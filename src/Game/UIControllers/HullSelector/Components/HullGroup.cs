@@ -50,8 +50,8 @@ namespace Game.UIControllers.HullSelector.Components
 					// table expects a corner, e.g. a 200x100 widget goes to (100, -50). The
 					// division is integer division.
 					s.gameObject.transform.localPosition = new Vector3(
-						(float)(widget.width / 2),
-						(float)-(widget.height / 2),
+						widget.width / 2,
+						-(widget.height / 2),
 						0f);
 				}
 			}

@@ -235,7 +235,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Feed {
 
 			// Example: a diff of 7,500,000 ms is 7,500 s, which falls under a day and floors to 2
 			// hours.
-			var timeDiffSeconds = (float)timeDiff / 1000f;// time diff in seconds
+			var timeDiffSeconds = timeDiff / 1000f;// time diff in seconds
 
 			// Under two minutes shows "now", so the minutes form always shows at least 2.
 			if (timeDiffSeconds < 120f)
