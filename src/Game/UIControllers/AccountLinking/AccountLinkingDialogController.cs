@@ -753,10 +753,10 @@ namespace Game.UIControllers.AccountLinking
 
             // ContentNetworkSelect has no null check here, unlike the buttons. The table is
             // repositioned after the buttons change so the hidden ones leave no gaps.
-            TableRepositionComponent 	poopoo =  ContentNetworkSelect.GetComponent<TableRepositionComponent>();
-            if (poopoo != null)
+            TableRepositionComponent 	networkSelectReposition =  ContentNetworkSelect.GetComponent<TableRepositionComponent>();
+            if (networkSelectReposition != null)
             {
-                poopoo.Reposition();
+                networkSelectReposition.Reposition();
             }
         }
 
