@@ -428,12 +428,12 @@ using System.Collections.Generic;
 
                         // However the case below should be handled already in BaseView's ScrollToBaseObject
                         // Close the context menu if we locate a station - WOULD HAVE OPENED onto one of the buttons...
-                        BonusNode b_thisone = bObj as BonusNode;
-                        if (b_thisone != null && Singleton<RootView>.Inst.ContextMenu != null)
+                        BonusNode bonusNode = bObj as BonusNode;
+                        if (bonusNode != null && Singleton<RootView>.Inst.ContextMenu != null)
                         {
                             // Sends the context input to a bonus node so it handles its own
                             // context menu.
-                            b_thisone.BaseInput(StandardInputId.InputBtnContext);
+                            bonusNode.BaseInput(StandardInputId.InputBtnContext);
                         }
                     }
                     else
@@ -537,11 +537,11 @@ using System.Collections.Generic;
                 // Builds a key like "[/s.missions_<tag>_name]". Processing it turns it into the
                 // localized mission name.
                 string notifDescription = StringUtil.EmptyStringBuilder.Append("[/s.missions_").Append(notifMissionTag).Append("_name]").ToString();
-                string desc0 = Context.Root.Process(notifDescription);
+                string missionName = Context.Root.Process(notifDescription);
 
                 // add the note
                 this.mDailyMissionNotification = this.HUDNotificationManager.AddNotification("DailyMission", "DailyMission",
-                    Context.Root.Process("[/s.notification_DailyMission_upper]"), desc0,
+                    Context.Root.Process("[/s.notification_DailyMission_upper]"), missionName,
                     true, false, true, false,
                     Time.time, "Base,Planet,Sector", 4, Call.Make<string>(this.OnNewDailyMissionClick, missionId));
 
@@ -560,29 +560,29 @@ using System.Collections.Generic;
                 this.mDailyMissionNotification = null;
             }
         }
-        private void OnNewDailyMissionClick(string mId)
+        private void OnNewDailyMissionClick(string missionId)
         {
             // kind of unnecessary, but we don't want to be taking anyone to different views for this
             if ((this.CurrentViewType == RootView.ViewType.Base && this.CurrentView is BaseView) ||
                (this.CurrentViewType == RootView.ViewType.Planet && this.CurrentView is PlanetView) ||
                (this.CurrentViewType == RootView.ViewType.Sector && this.CurrentView is SectorView))
             {
-                this.SpawnMissionsDialog(mId);
+                this.SpawnMissionsDialog(missionId);
             }
         }
 
-        private void OnMissionCompleteClick(string mId)
+        private void OnMissionCompleteClick(string missionId)
         {
             // check current view type and spawn dialog
             if ((this.CurrentViewType == RootView.ViewType.Base && this.CurrentView is BaseView) ||
                (this.CurrentViewType == RootView.ViewType.Planet && this.CurrentView is PlanetView) ||
                (this.CurrentViewType == RootView.ViewType.Sector && this.CurrentView is SectorView))
             {
-                this.SpawnMissionsDialog(mId);
+                this.SpawnMissionsDialog(missionId);
             }
 
             // Disable the notification since we are currently not going to allow multiples over time when some are completed before others
-            string noteString = StringUtil.EmptyStringBuilder.Append("Mission").Append(mId).ToString();
+            string noteString = StringUtil.EmptyStringBuilder.Append("Mission").Append(missionId).ToString();
             // Only the first matching entry is removed from the tracking list. The HUD item itself
             // is not force-closed here.
             for (int i = 0; i < this.mMissionItems.Count; i++)
