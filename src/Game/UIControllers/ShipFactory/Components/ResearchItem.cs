@@ -541,7 +541,7 @@ namespace Game.UIControllers.ShipFactory.Components
 
 			int coins = Context.Root.Get(mResearchingContextPath.FullContextPath).GetValueOrElse("research.instCost", 0);
 			// Not read by the code shown here.
-			int mana = Context.Root.GetValueOrElse(StringUtil.EmptyStringBuilder.Append("/buildqueues.").Append(activeQueue).Append(".build.instCost").ToString(), 0);
+			int queueInstCost = Context.Root.GetValueOrElse(StringUtil.EmptyStringBuilder.Append("/buildqueues.").Append(activeQueue).Append(".build.instCost").ToString(), 0);
 
 			if (coins > 0)
 			{
