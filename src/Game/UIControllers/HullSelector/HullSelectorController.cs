@@ -197,14 +197,14 @@ namespace Game.UIControllers.HullSelector
                         {
                             mHullList.AddSwitch(RECENT_HULL_CATEGORY, ship, RECENT_HULL_LABEL);
 
-                            var switc = mHullList.GetSwitch(RECENT_HULL_CATEGORY, ship.Id) as Hull;
+                            var recentHull = mHullList.GetSwitch(RECENT_HULL_CATEGORY, ship.Id) as Hull;
 
-                            if (switc != null)
+                            if (recentHull != null)
                             {
                                 // Naming as 100000000 + i keeps every index at the same digit
                                 // count, so name order matches recency order. For example, index 3
                                 // gives "100000003_<id>".
-                                switc.gameObject.name = StringUtil.EmptyStringBuilder.Append(100000000 + i)
+                                recentHull.gameObject.name = StringUtil.EmptyStringBuilder.Append(100000000 + i)
                                             .Append('_').Append(ship.Id).ToString();
                             }
                             mRecentHulls.Add(ship.Id);
@@ -377,11 +377,11 @@ namespace Game.UIControllers.HullSelector
             {
                 for (int i = 0; i < hulls.Length; ++i)
                 {
-                    var switc = mHullList.GetSwitch(RECENT_HULL_CATEGORY, hulls[i]) as Hull;
+                    var recentHull = mHullList.GetSwitch(RECENT_HULL_CATEGORY, hulls[i]) as Hull;
 
-                    if (switc != null)
+                    if (recentHull != null)
                     {
-                        switc.gameObject.name = StringUtil.EmptyStringBuilder.Append(100000000 + i)
+                        recentHull.gameObject.name = StringUtil.EmptyStringBuilder.Append(100000000 + i)
                                     .Append('_').Append(hulls[i]).ToString();
 
                     }
