@@ -377,11 +377,9 @@ namespace Game.UIControllers.InfiniteLeaderboard.Components
 			// Write my row to the context if it exists...
 			if (myIndex != -1)
 			{
-				ILeaderboardResponse data2 = data;
-
-				if (data2 != null)
+				if (data != null)
 				{
-					mUserData = data2.GetRow(myIndex);
+					mUserData = data.GetRow(myIndex);
 
 					mLeaderboardDialogContext["hasPlayer"] = mUserData == null ? 0 : 1;
 				}
