@@ -185,15 +185,15 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			}
 			List<string> categories = new List<string>();
 			List<string> orderedCategories = new List<string>();
-			foreach (HullContext mHull in mHullContext)
+			foreach (HullContext hull in mHullContext)
 			{
 				string hullCategory;
-				if (!mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory) || categories.Contains(hullCategory))
+				if (!hull.ObjectContext.TryGetValue("hullCategory", out hullCategory) || categories.Contains(hullCategory))
 				{
 					continue;
 				}
 				string hullType;
-				if (mHull.ObjectContext.TryGetValue("type", out hullType))
+				if (hull.ObjectContext.TryGetValue("type", out hullType))
 				{
 					Context researchContext = Context.Root.Exists(StringUtil.EmptyStringBuilder.Append("objects.RES_").Append(hullType).ToString()) as Context;
 					int cur;
@@ -234,19 +234,19 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			InitialiseCardsFromStringsAndControllers(list);
 		}
 
-		public void InitialiseCardsFromStringsAndControllers(List<HullSelectorItem> mItems)
+		public void InitialiseCardsFromStringsAndControllers(List<HullSelectorItem> items)
 		{
 			if (mCardList == null)
 			{
-				mCardList = new List<ScrollingCardController>(mItems.Count);
+				mCardList = new List<ScrollingCardController>(items.Count);
 			}
 			if (mLoadingCardList == null)
 			{
-				mLoadingCardList = new List<LoadingCardController>(mItems.Count);
+				mLoadingCardList = new List<LoadingCardController>(items.Count);
 			}
-			for (int i = 0; i < mItems.Count; i++)
+			for (int i = 0; i < items.Count; i++)
 			{
-				AddHullSelectorItemLoadingCard(mItems[i], i);
+				AddHullSelectorItemLoadingCard(items[i], i);
 			}
 			SetClientSettingsPaths(mDialogKeyRef);
 			RequestNewScrollPosition();
@@ -271,10 +271,10 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 				component.InstanceString = instance.ContextStr;
 			}
 			component.LoadingCardIndex = index;
-			UIDragScrollView orCreateComponent = component.gameObject.GetOrCreateComponent<UIDragScrollView>();
-			if (orCreateComponent != null)
+			UIDragScrollView dragScrollView = component.gameObject.GetOrCreateComponent<UIDragScrollView>();
+			if (dragScrollView != null)
 			{
-				orCreateComponent.scrollView = mScrollView;
+				dragScrollView.scrollView = mScrollView;
 			}
 			AddCardAtPosition(component, index);
 		}
@@ -341,11 +341,11 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 		{
 			int featureVersion = Singleton<RootView>.Inst.GetFeatureVersion("tech");
 			List<HullContext> list = new List<HullContext>();
-			foreach (HullContext mHull in mHullContext)
+			foreach (HullContext hull in mHullContext)
 			{
 				string hullCategory;
 				bool notInserted = true;
-				if (mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory))
+				if (hull.ObjectContext.TryGetValue("hullCategory", out hullCategory))
 				{
 					if (!noCategory && hullCategory != category)
 					{
@@ -355,21 +355,21 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 					{
 						int sortOrder;
 						int listedSortOrder;
-						if (list[i].ObjectContext.TryGetValue("sortOrder", out listedSortOrder) && mHull.ObjectContext.TryGetValue("sortOrder", out sortOrder) && sortOrder < listedSortOrder)
+						if (list[i].ObjectContext.TryGetValue("sortOrder", out listedSortOrder) && hull.ObjectContext.TryGetValue("sortOrder", out sortOrder) && sortOrder < listedSortOrder)
 						{
-							list.Insert(i, mHull);
+							list.Insert(i, hull);
 							notInserted = false;
 							break;
 						}
 					}
 					string hullType;
-					if (notInserted && mHull.ObjectContext.TryGetValue("type", out hullType))
+					if (notInserted && hull.ObjectContext.TryGetValue("type", out hullType))
 					{
 						// Uses Get, not Exists, so the context is used without a null check.
 						Context researchContext = Context.Root.Get(StringUtil.EmptyStringBuilder.Append("objects.RES_").Append(hullType).ToString());
 						string platformType = Singleton<RootView>.Inst.PlatformComms.PlatformType.ToString();
 						string platforms;
-						if (researchContext.TryGetValue("platforms", out platforms) && !string.IsNullOrEmpty(platforms) && !platforms.Contains(platformType) && mHull.ObjectContext.GetValueOrElse("cb", 0) != 1)
+						if (researchContext.TryGetValue("platforms", out platforms) && !string.IsNullOrEmpty(platforms) && !platforms.Contains(platformType) && hull.ObjectContext.GetValueOrElse("cb", 0) != 1)
 						{
 							continue;
 						}
@@ -378,7 +378,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 						{
 							continue;
 						}
-						list.Add(mHull);
+						list.Add(hull);
 					}
 				}
 			}
@@ -427,10 +427,10 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			else
 			{
 				loadingCard.OnLoadReady -= OnLoadingCardReady;
-				ScrollingCardController scrollingCardController2 = AddCard(loadingCard.InstanceString, mHullCardPrefab);
-				scrollingCardController2.transform.localPosition = loadingCard.transform.localPosition;
-				scrollingCardController2.LoadingCardIndex = loadingCard.LoadingCardIndex;
-				scrollingCardController2.FadeIn(0f);
+				ScrollingCardController hullCard = AddCard(loadingCard.InstanceString, mHullCardPrefab);
+				hullCard.transform.localPosition = loadingCard.transform.localPosition;
+				hullCard.LoadingCardIndex = loadingCard.LoadingCardIndex;
+				hullCard.FadeIn(0f);
 			}
 		}
 
@@ -526,11 +526,11 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 		public int GetNumberUnlocked(string category)
 		{
 			int unlocked = 0;
-			foreach (HullContext mHull in mHullContext)
+			foreach (HullContext hull in mHullContext)
 			{
 				string hullCategory;
 				int cb;
-				if (mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory) && hullCategory == category && mHull.ObjectContext.TryGetValue("cb", out cb) && cb == 1)
+				if (hull.ObjectContext.TryGetValue("hullCategory", out hullCategory) && hullCategory == category && hull.ObjectContext.TryGetValue("cb", out cb) && cb == 1)
 				{
 					unlocked++;
 				}
@@ -540,10 +540,10 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 
 		public string GetFireArc(string category)
 		{
-			foreach (HullContext mHull in mHullContext)
+			foreach (HullContext hull in mHullContext)
 			{
 				string hullCategory;
-				if (!mHull.ObjectContext.TryGetValue("hullCategory", out hullCategory) || hullCategory != category)
+				if (!hull.ObjectContext.TryGetValue("hullCategory", out hullCategory) || hullCategory != category)
 				{
 					continue;
 				}
@@ -552,7 +552,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 					return "360";
 				}
 				string turretArc;
-				if (mHull.ObjectContext.TryGetValue("turretArc", out turretArc))
+				if (hull.ObjectContext.TryGetValue("turretArc", out turretArc))
 				{
 					// "90+90" is reported as "side"; every corvette is reported as "360" whatever
 					// its data says.
@@ -597,18 +597,18 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog.Components.Handheld
 			UIPanel component = mScrollView.GetComponent<UIPanel>();
 			float x = component.GetViewSize().x;
 			float totalListWidth = GetTotalListWidth();
-			if (!Singleton<ClientSettingsManager>.Inst.TryGetSetting<float>(mClientSettingsScrollPositionPath, out var result))
+			if (!Singleton<ClientSettingsManager>.Inst.TryGetSetting<float>(mClientSettingsScrollPositionPath, out var savedScrollPosition))
 			{
 				return;
 			}
 			// The saved offset is applied in the hull section only when the saved category matches
 			// the open one, and only when the list is wider than the view; otherwise the scroll
 			// starts at 0.
-			if (mIsCategorySection || (!string.IsNullOrEmpty(mClientSettingsLastCategoryPath) && !string.IsNullOrEmpty(mCurrentCategory) && Singleton<ClientSettingsManager>.Inst.TryGetSetting<string>(mClientSettingsLastCategoryPath, out var result2) && result2 == mCurrentCategory))
+			if (mIsCategorySection || (!string.IsNullOrEmpty(mClientSettingsLastCategoryPath) && !string.IsNullOrEmpty(mCurrentCategory) && Singleton<ClientSettingsManager>.Inst.TryGetSetting<string>(mClientSettingsLastCategoryPath, out var savedCategory) && savedCategory == mCurrentCategory))
 			{
 				if (totalListWidth > x)
 				{
-					mScrollView.horizontalScrollBar.value = result;
+					mScrollView.horizontalScrollBar.value = savedScrollPosition;
 				}
 				else
 				{
