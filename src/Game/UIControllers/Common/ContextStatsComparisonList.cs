@@ -413,9 +413,9 @@ namespace Game.UIControllers.Common
 			}
 			else
 			{
-				GameObject gameObject = NGUITools.AddChild(this.m_TargetPosition, this.m_StatsListItemPrefab);
-				NGUITools.AdjustDepth(gameObject, mNextAvailDepth);
-				StatsListItem component = gameObject.GetComponent<StatsListItem>();
+				GameObject itemObject = NGUITools.AddChild(this.m_TargetPosition, this.m_StatsListItemPrefab);
+				NGUITools.AdjustDepth(itemObject, mNextAvailDepth);
+				StatsListItem component = itemObject.GetComponent<StatsListItem>();
 				
 				if (component != null)
 				{

@@ -88,17 +88,17 @@ namespace Game.UIControllers.Common.ContextComponents
 				string tag;
 				if (itemContext != null && itemContext.TryGetValue("tag", out tag))
 				{
-					GameObject gameObject;
+					GameObject child;
 					if (tag == "Blueprint")
 					{
-						gameObject = NGUITools.AddChild(this.m_TargetPosition, this.m_BlueprintPrefab);
+						child = NGUITools.AddChild(this.m_TargetPosition, this.m_BlueprintPrefab);
 					}
 					else
 					{
-						gameObject = NGUITools.AddChild(this.m_TargetPosition, this.m_Prefab);
+						child = NGUITools.AddChild(this.m_TargetPosition, this.m_Prefab);
 					}
-					NGUITools.AdjustDepth(gameObject, this.m_DepthProvider.depth);
-					PrerequisiteItem component = gameObject.GetComponent<PrerequisiteItem>();
+					NGUITools.AdjustDepth(child, this.m_DepthProvider.depth);
+					PrerequisiteItem component = child.GetComponent<PrerequisiteItem>();
 					if (component != null)
 					{
 						string itemType = string.Empty;
@@ -112,12 +112,12 @@ namespace Game.UIControllers.Common.ContextComponents
 					}
 					else
 					{
-						gameObject.SetContext(path);
+						child.SetContext(path);
 					}
 					// Position uses the count before the add, so the first child sits at y 0 and
 					// with a height of 40 the third sits at y -80; unresolved ids leave no gap.
-					gameObject.transform.localPosition = new Vector3(0f, -this.mItemHeight * this.mGeneratedChildren.Count, 0f);
-					this.mGeneratedChildren.Add(gameObject);
+					child.transform.localPosition = new Vector3(0f, -this.mItemHeight * this.mGeneratedChildren.Count, 0f);
+					this.mGeneratedChildren.Add(child);
 				}
 				else
 				{

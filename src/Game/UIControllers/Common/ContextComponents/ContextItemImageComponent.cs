@@ -77,13 +77,13 @@ namespace Game.UIControllers.Common.ContextComponents
 			// Formation handling is turned on here so the image info carries the blueprint piece
 			// paths the new component needs.
 			this.m_Flags |= GameContextUtils.TypeImageInfoFlags.HandleFormations;
-			GameObject gameObject = new GameObject();
-			gameObject.transform.SetParent(base.transform, false);
-			gameObject.name = "FormationComponent";
-			gameObject.layer = base.gameObject.layer;
-			UIWidget uiwidget = gameObject.AddComponent<UIWidget>();
-			FormationPositionMap formationMap = gameObject.AddComponent<FormationPositionMap>();
-			ContextFormationPositionMap contextFormationPositionMap = gameObject.AddComponent<ContextFormationPositionMap>();
+			GameObject formationObject = new GameObject();
+			formationObject.transform.SetParent(base.transform, false);
+			formationObject.name = "FormationComponent";
+			formationObject.layer = base.gameObject.layer;
+			UIWidget uiwidget = formationObject.AddComponent<UIWidget>();
+			FormationPositionMap formationMap = formationObject.AddComponent<FormationPositionMap>();
+			ContextFormationPositionMap contextFormationPositionMap = formationObject.AddComponent<ContextFormationPositionMap>();
 			contextFormationPositionMap.SetFormationMap(formationMap);
 			this.m_FormationComponent = contextFormationPositionMap;
 			if (this.m_UITextureComponent != null)

@@ -214,8 +214,8 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
           bool hidden = !string.IsNullOrEmpty(dialogDetailsArray[index].HideBehindFlag) && !Singleton<RootView>.Inst.IsFeatureEnabled(dialogDetailsArray[index].HideBehindFlag);
           if (!hidden && dialogDetailsArray[index].ValueType == typeof (bool))
           {
-            GameObject gameObject = NGUITools.AddChild(this.GenericContainerTable.gameObject, this.GenericBoolRowPrefab);
-            PlayerSettingsButton settingsButton = gameObject.GetComponent<PlayerSettingsButton>();
+            GameObject rowObject = NGUITools.AddChild(this.GenericContainerTable.gameObject, this.GenericBoolRowPrefab);
+            PlayerSettingsButton settingsButton = rowObject.GetComponent<PlayerSettingsButton>();
             settingsButton.ClientSettingsDetails = dialogDetailsArray[index];
             UIWidget rowWidget = settingsButton.GetComponent<UIWidget>();
             if (rowWidget != null)
@@ -231,7 +231,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
               this.GenericContainer.height = (int) ((double) this.GenericContainer.height + (double) rowWidget.height + (double) this.GenericContainerTable.padding.y * 2.0);
             }
             // Puts the row's widgets above everything already in the table so they draw on top.
-            NGUITools.AdjustDepth(gameObject, NGUITools.CalculateNextDepth(this.GenericContainerTable.gameObject));
+            NGUITools.AdjustDepth(rowObject, NGUITools.CalculateNextDepth(this.GenericContainerTable.gameObject));
             this.mPlayerSettingsButtons.Add(settingsButton);
           }
         }

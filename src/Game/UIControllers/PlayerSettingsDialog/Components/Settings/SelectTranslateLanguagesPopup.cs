@@ -57,9 +57,9 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 
     private void SetupIndividualRow(string lang, string display)
     {
-      GameObject gameObject = Object.Instantiate<GameObject>(this.ControlPrefab);
-      gameObject.transform.SetParent(this.m_ContentTable.transform, false);
-      ToggleSwitch component = gameObject.GetComponent<ToggleSwitch>();
+      GameObject rowObject = Object.Instantiate<GameObject>(this.ControlPrefab);
+      rowObject.transform.SetParent(this.m_ContentTable.transform, false);
+      ToggleSwitch component = rowObject.GetComponent<ToggleSwitch>();
       // Each toggle change is stored right away through OnToggleOption; there is no separate save
       // step.
       component.Init(display, lang, Call<ToggleSwitch>.Make(new Delegate<ToggleSwitch>(this.OnToggleOption)));
