@@ -29,13 +29,13 @@ namespace Game.UIControllers.Common
         /// A subclass must set mModifiableValues before caching, and mController must be set before
         /// CacheStatsList runs.
         /// </summary>
-        public virtual void SetController(BaseObjectController mBaseObjectController)
+        public virtual void SetController(BaseObjectController baseObjectController)
         {
             if (mController != null)
             {
                 DeregisterControllerEvents();
             }
-            mController = mBaseObjectController;
+            mController = baseObjectController;
             RegisterControllerEvents();
         }
 

@@ -527,9 +527,9 @@ namespace Game.UIControllers.ContextMenu
             // in m_ButtonOrders. A missing one throws KeyNotFoundException, and a duplicate throws
             // on Add.
             this.mButtonSlots = new Dictionary<ContextButton, int>(this.m_ButtonOrders.Length);
-            foreach (ButtonOrder m_ButtonOrder in this.m_ButtonOrders)
+            foreach (ButtonOrder buttonOrder in this.m_ButtonOrders)
             {
-                this.mButtonSlots.Add(m_ButtonOrder.Button, m_ButtonOrder.Order);
+                this.mButtonSlots.Add(buttonOrder.Button, buttonOrder.Order);
             }
 
             //  Create/Instantiate button prefabs.

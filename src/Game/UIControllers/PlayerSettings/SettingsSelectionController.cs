@@ -13,11 +13,11 @@ namespace Game.UIControllers.PlayerSettings {
         private SettingContentControllerHH mController;
         private string mId = string.Empty;
 
-		public void Init(SettingContentControllerHH controller, string id, string mTitle, string mIconPath) {
+		public void Init(SettingContentControllerHH controller, string id, string title, string iconPath) {
             mController = controller;
             mId = id;
-            mTitleText.text = mTitle;
-            mIcon.spriteName = mIconPath;
+            mTitleText.text = title;
+            mIcon.spriteName = iconPath;
         }
 
         public void OnClick() {

@@ -44,20 +44,20 @@ namespace Game.UIControllers.BattleReportDialog.Components {
             if (playerData.modules != null && playerData.modules.Length > 0) {
                 for (int i = 0, cnt = playerData.modules.Length; i < cnt; i++) {
                     BattleResultDescr.ModuleResult module = playerData.modules[i];
-                    Context mRowData = detailsContext.Get(i.ToString());
+                    Context rowData = detailsContext.Get(i.ToString());
                     // The display name is looked up from "objects.<type>.name" and is empty when
                     // the type is unknown.
-                    mRowData["name"] = objectsContext.GetValueOrElse(sb.Empty().Append(module.moduleType).Append(".name").ToString(), string.Empty);
-                    mRowData["health"] = module.health;
+                    rowData["name"] = objectsContext.GetValueOrElse(sb.Empty().Append(module.moduleType).Append(".name").ToString(), string.Empty);
+                    rowData["health"] = module.health;
 
                     this.GenerateRow(sb.Empty().Append("details.").Append(i).ToString(), i);
                 }
             } else if (playerData.ships != null && playerData.ships.Length > 0) {
                 for (int i = 0, cnt = playerData.ships.Length; i < cnt; i++) {
                     BattleResultDescr.ShipResult ship = playerData.ships[i];
-                    Context mRowData = detailsContext.Get(i.ToString());
-                    mRowData["name"] = objectsContext.GetValueOrElse(sb.Empty().Append(ship.shipType).Append(".name").ToString(), string.Empty);
-                    mRowData["health"] = ship.health;
+                    Context rowData = detailsContext.Get(i.ToString());
+                    rowData["name"] = objectsContext.GetValueOrElse(sb.Empty().Append(ship.shipType).Append(".name").ToString(), string.Empty);
+                    rowData["health"] = ship.health;
 
                     this.GenerateRow(sb.Empty().Append("details.").Append(i).ToString(), i);
                 }

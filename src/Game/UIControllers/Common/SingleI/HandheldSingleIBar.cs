@@ -948,10 +948,10 @@ namespace Game.UIControllers.Common.SingleI
 		/// Arms the deferred equip that Update runs one frame later. Calling this again before it
 		/// runs replaces the pending item and restarts the count.
 		/// </summary>
-		private void UpdateItem(string mItem)
+		private void UpdateItem(string item)
 		{
 			mFrameCounter = 0;
-			mItemToBeSelected = mItem;
+			mItemToBeSelected = item;
 			mUpdateItem = true;
 
 			enabled = true;

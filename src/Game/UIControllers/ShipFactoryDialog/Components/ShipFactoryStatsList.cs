@@ -15,9 +15,9 @@ namespace Game.UIControllers.ShipFactoryDialog.Components
         {
         }
 
-        public override void SetController(BaseObjectController mBaseObjectController)
+        public override void SetController(BaseObjectController baseObjectController)
         {
-            mShipController = mBaseObjectController as EditHullController;
+            mShipController = baseObjectController as EditHullController;
 
             // The controller is cast before the base call so the event hooks the base class
             // registers have a ship controller to attach to; a controller that is not an
@@ -26,7 +26,7 @@ namespace Game.UIControllers.ShipFactoryDialog.Components
                                               "shield_health", "rotation_speed", "strafe_speed", 
                                               "cargo_capacity", "fleetlvl6", "repair_time"};
 
-            base.SetController(mBaseObjectController);
+            base.SetController(baseObjectController);
 
             // Total health must be in the context before the stats list is cached, or the cached
             // baseline lacks it.

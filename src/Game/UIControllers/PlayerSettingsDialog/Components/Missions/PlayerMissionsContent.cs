@@ -88,10 +88,10 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions
                 // states are not listed.
                 if(key.Contains("MIS_") || key.Contains("SCRIPT_"))
                 {
-                    var mCtxt = mMissionController.CurrentContext.Get(key);
+                    var missionContext = mMissionController.CurrentContext.Get(key);
                     string state;
 
-                    if(mCtxt.TryGetValue("state", out state) && 
+                    if(missionContext.TryGetValue("state", out state) && 
                         !string.IsNullOrEmpty(state) && 
                         state != "claim" &&
                         state != "hide")

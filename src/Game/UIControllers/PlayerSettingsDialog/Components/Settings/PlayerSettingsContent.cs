@@ -171,11 +171,11 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
     /// </summary>
     private void OnClientSettingValueChanged(string key)
     {
-      foreach (PlayerSettingsButton mPlayerSettingsButton in this.mPlayerSettingsButtons)
+      foreach (PlayerSettingsButton playerSettingsButton in this.mPlayerSettingsButtons)
       {
-        if (mPlayerSettingsButton.ClientSettingsDetails.Key == key)
+        if (playerSettingsButton.ClientSettingsDetails.Key == key)
         {
-          mPlayerSettingsButton.LoadGenericSettingsButton();
+          playerSettingsButton.LoadGenericSettingsButton();
           break;
         }
       }

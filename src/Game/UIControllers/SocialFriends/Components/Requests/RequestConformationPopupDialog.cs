@@ -85,11 +85,11 @@ namespace Game.UIControllers.SocialFriends.Components.Requests
         {
             if (g.name == "ok")
             {
-                var mSocialChatController = Singleton<RootView>.Inst.ChatController;
+                var chatController = Singleton<RootView>.Inst.ChatController;
                 // The chat ignore is skipped when no chat controller exists, but the ignore
                 // command is still sent.
-                if (mSocialChatController != null)
-                    mSocialChatController.ForceIgnoreUserById(mPlayerId, true);
+                if (chatController != null)
+                    chatController.ForceIgnoreUserById(mPlayerId, true);
 
                 Singleton<RootView>.Inst.HydraComms.SendSocialFriendsCommand(mFrienshipId, Singleton<Config>.Inst.USER_ID + " plstate " + FriendshipInfo.FS_IGNORE);
 

@@ -68,11 +68,11 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings.Subsetting
 
     protected virtual void OnClientSettingValueChanged(string key)
     {
-      foreach (PlayerSettingsButton mPlayerSetting in this.mPlayerSettings)
+      foreach (PlayerSettingsButton playerSetting in this.mPlayerSettings)
       {
-        if (mPlayerSetting.ClientSettingsDetails.Key == key)
+        if (playerSetting.ClientSettingsDetails.Key == key)
         {
-          mPlayerSetting.LoadGenericSettingsButton();
+          playerSetting.LoadGenericSettingsButton();
           break;
         }
       }
