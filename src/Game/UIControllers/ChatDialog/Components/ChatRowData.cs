@@ -41,8 +41,8 @@ namespace Game.UIControllers.ChatDialog.Components {
 		private float mHeight;
 		private Transform mTransform;
 		private ChatChannelType mChannel;
-		private ChatMessageInfo mStoredMessageInfo_01;
-		private ChatMessageInfo mStoredMessageInfo_02;
+		private ChatMessageInfo mOriginalMessageInfo;
+		private ChatMessageInfo mTranslatedMessageInfo;
 		private bool mTranslationInBlock;
 
 		[SerializeField] private string m_SectorSpriteName = string.Empty;
@@ -57,8 +57,8 @@ namespace Game.UIControllers.ChatDialog.Components {
 
 		public void ResetData() {
 			mMessageInfo = default(ChatMessageInfo);
-			mStoredMessageInfo_01 = mMessageInfo;
-			mStoredMessageInfo_02 = mMessageInfo;
+			mOriginalMessageInfo = mMessageInfo;
+			mTranslatedMessageInfo = mMessageInfo;
 			ContinuationMessage = false;
 			mTranslationInBlock = false;
 			if (m_TranslateIcon != null)
@@ -627,24 +627,24 @@ namespace Game.UIControllers.ChatDialog.Components {
 			/// </summary>
 			protected override bool ShouldEnableColliderByDefault(ChatRowData row) { return !string.IsNullOrEmpty(GetTranslatedMessageInfo(row).MessageId); }
 
-			public ChatMessageInfo GetOriginalMessageInfo(ChatRowData row) { return row.mStoredMessageInfo_01; }
-			public ChatMessageInfo GetTranslatedMessageInfo(ChatRowData row) { return row.mStoredMessageInfo_02; }
+			public ChatMessageInfo GetOriginalMessageInfo(ChatRowData row) { return row.mOriginalMessageInfo; }
+			public ChatMessageInfo GetTranslatedMessageInfo(ChatRowData row) { return row.mTranslatedMessageInfo; }
 
 			public void SetTranslatedMessageInfo(ChatRowData row, ChatMessageInfo info) {
 				
 				// Store the previous messages
-				if (string.IsNullOrEmpty(row.mStoredMessageInfo_01.MessageId)) {
+				if (string.IsNullOrEmpty(row.mOriginalMessageInfo.MessageId)) {
 					// Must be the first time we've assigned - assume it's the current messageInfo
-					row.mStoredMessageInfo_01 = row.mMessageInfo;
+					row.mOriginalMessageInfo = row.mMessageInfo;
 				}
-				// Slot 01 is kept as the untranslated message. If it holds the translated one (it
+				// mOriginalMessageInfo keeps the untranslated message. If it holds the translated one (it
 				// has a target language), the two swap, e.g. when the translation arrived first.
-				if (!string.IsNullOrEmpty(row.mStoredMessageInfo_01.TargetLanguage)) {
-					// Store the translated message as message 2
-					row.mStoredMessageInfo_02 = row.mStoredMessageInfo_01;
-					row.mStoredMessageInfo_01 = info;
+				if (!string.IsNullOrEmpty(row.mOriginalMessageInfo.TargetLanguage)) {
+					// Move the translated message to mTranslatedMessageInfo
+					row.mTranslatedMessageInfo = row.mOriginalMessageInfo;
+					row.mOriginalMessageInfo = info;
 				} else {
-					row.mStoredMessageInfo_02 = info;
+					row.mTranslatedMessageInfo = info;
 				}
 			}
 
