@@ -521,7 +521,7 @@ namespace Game.UIControllers.ItemMarket
         /**
          * This function handles the display for the prereqs
          */
-        private void DisplayPreReqs(string pReques, string typeName)
+        private void DisplayPreReqs(string prerequisites, string typeName)
         {
             // clear the existing pre reqs
             ClearPreReqsList();

@@ -128,7 +128,7 @@ namespace Game.UIControllers.FleetFormation.Components
 			mForceRefresh = false;
 		}
 	
-		private void DisplayPreReqs (string pReques, string typeName)
+		private void DisplayPreReqs (string prerequisites, string typeName)
 		{
 			DependencyData dependencies	= DependencyUtils.GetDependencies (typeName);
 		

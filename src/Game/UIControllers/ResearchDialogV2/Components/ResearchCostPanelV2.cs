@@ -318,8 +318,8 @@ namespace Game.UIControllers.ResearchDialogV2.Components
         /// Display research and item prereqs for the context
         /// </summary>
         /// <param name="typename"></param>
-        /// <param name="pReques"></param>
-        private void DisplayPreRequs(string typename, string pReques)
+        /// <param name="prerequisites"></param>
+        private void DisplayPreRequs(string typename, string prerequisites)
         {
 
             DependencyData data = DependencyUtils.GetDependencies(typename);

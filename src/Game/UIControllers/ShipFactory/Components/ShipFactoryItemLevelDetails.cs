@@ -220,7 +220,7 @@ namespace Game.UIControllers.ShipFactory.Components
 			}
 		}
 
-		private void DisplayPreRequs(string typeName, string pReques)
+		private void DisplayPreRequs(string typeName, string prerequisites)
 		{
 			DependencyData dependency = DependencyUtils.GetDependencies(typeName);		
 			if(string.IsNullOrEmpty(dependency.Tag))

@@ -267,7 +267,7 @@ namespace Game.UIControllers.Common.BlueprintPopupDialog.Handheld
             }
         }
 
-        private void DisplayPreReqs(string pReques, string typeName)
+        private void DisplayPreReqs(string prerequisites, string typeName)
         {
             ClearPreReqsList();
 

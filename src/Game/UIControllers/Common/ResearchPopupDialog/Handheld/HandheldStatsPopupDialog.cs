@@ -255,7 +255,7 @@ namespace Game.UIControllers.Common.ResearchPopupDialog.Handheld
 		/// A dependency with an empty tag shows nothing. Researchable items show the cost and
 		/// research widget; items that cannot be built list their requirements instead.
 		/// </summary>
-		private void DisplayPreReqs(string pReques, string typeName)
+		private void DisplayPreReqs(string prerequisites, string typeName)
 		{
 			DependencyData dependencies = DependencyUtils.GetDependencies(typeName);
 			if(string.IsNullOrEmpty(dependencies.Tag))

@@ -140,7 +140,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events {
             }
         }
 
-        private void DisplayPreReqs(string pReques, string typeName) {
+        private void DisplayPreReqs(string prerequisites, string typeName) {
             ClearPreReqsList();
 
             var data = DependencyUtils.GetDependencies(typeName);
