@@ -274,9 +274,9 @@ namespace Game.UIControllers.ShipFactory.Components
 				for(int i = mPreReqList.Count - 1; i >= 0; i--)
 				{
 					//Destroy Prereqitem
-					PrerequisiteItem pRequs = mPreReqList[i];
-					mPreReqList.Remove(pRequs);
-					NGUITools.Destroy(pRequs.gameObject);
+					PrerequisiteItem prerequisite = mPreReqList[i];
+					mPreReqList.Remove(prerequisite);
+					NGUITools.Destroy(prerequisite.gameObject);
 				}
 			}
 		}
