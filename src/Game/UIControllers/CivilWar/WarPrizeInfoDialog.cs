@@ -71,13 +71,13 @@ namespace Game.UIControllers.CivilWar
                     // example 3 becomes "0000003".
                     itemGO.name = rewardDetails.GetValueOrElse("order", 0).ToString("0000000");
 
-                    PrizeCardItemController sfcMessage = itemGO.GetComponent<PrizeCardItemController>();
-                    if (sfcMessage != null)
+                    PrizeCardItemController prizeCard = itemGO.GetComponent<PrizeCardItemController>();
+                    if (prizeCard != null)
                     {
                         string quantity = rewardDetails.GetValueOrElse("quantity",
                             "0");
 
-                        sfcMessage.Init(quantity);
+                        prizeCard.Init(quantity);
                     }
                 }
 
