@@ -466,7 +466,7 @@ public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
 
     bool IsDeactivate(int action)
     {
-        return action == 1;
+        return action == (int)InputManager.GameInputAction.Deactivate;
     }
 
     /// <summary>
@@ -492,7 +492,7 @@ public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
 
     bool IsPan(int action)
     {
-        return (InputManager.Inst.IsMouseInput || (InputManager.Inst.NumberOfFingersDown == 1 && InputManager.Inst.HasBeenDragged())) && action == 62;
+        return (InputManager.Inst.IsMouseInput || (InputManager.Inst.NumberOfFingersDown == 1 && InputManager.Inst.HasBeenDragged())) && action == (int)InputManager.GameInputAction.Pan;
     }
 
     public bool Pan(Vector2 offset)
@@ -604,7 +604,7 @@ public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
 
         // Zoom is refused while a timed zoom ease runs, and over a UI collider unless that
         // collider allows zooming through it.
-        if (mZoomLerping == false && action == 63 && !InputManager.Inst.IsReleaseAction())
+        if (mZoomLerping == false && action == (int)InputManager.GameInputAction.Zoom && !InputManager.Inst.IsReleaseAction())
         {
             if ((InputManager.Inst.IsMouseInput || InputManager.Inst.HasBeenDragged()) && (!UICamera.lastHit.collider || zoomThrough))
                 return true;
@@ -661,7 +661,7 @@ public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
 
     bool IsMinZoom(int action)
     {
-        return action == 64 || action == 66;
+        return action == (int)InputManager.GameInputAction.ZoomMin || action == (int)InputManager.GameInputAction.ZoomMinKey;
     }
     
     public bool ZoomOut()
@@ -672,7 +672,7 @@ public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
 
     bool IsMaxZoom(int action)
     {
-        return action == 65 || action == 67;
+        return action == (int)InputManager.GameInputAction.ZoomMax || action == (int)InputManager.GameInputAction.ZoomMaxKey;
     }
 
     public bool ZoomIn()
