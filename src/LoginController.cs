@@ -98,7 +98,7 @@ public sealed class LoginController : DialogController
         base.OnTaldevexDestroy();
     }
 
-    private bool IsGoBackCommand(int action){ return action == 8;}
+    private bool IsGoBackCommand(int action){ return action == (int)Lib.Engine.Event.InputManager.GameInputAction.GoBack;}
     public override bool ProcessInput(int action) 
     {
         // Back is always consumed here, even while loading, so it cannot fall through to the base

@@ -2726,7 +2726,7 @@ namespace Game
 
         private bool IsLassoEnd(int action)
         {
-            return action == 47;
+            return action == (int)InputManager.GameInputAction.LassoEnd;
         }
 
         public bool LassoEnd()

@@ -1100,7 +1100,7 @@ namespace Game
 		
 		private bool IsEmptySpaceDefault(int action)
 		{
-			return action == 9;
+			return action == (int)InputManager.GameInputAction.AltSelect;
 		}
 
 		public bool DefaultEmptySpaceClick(Vector2 screenPosition)
@@ -1156,7 +1156,7 @@ namespace Game
 
 		private bool IsEmptySpaceClick(int action)
 		{
-			return action == 6 && !Lib.Core.Utils.Singleton<InputManager>.Inst.HasBeenDragged();
+			return action == (int)InputManager.GameInputAction.Select && !Lib.Core.Utils.Singleton<InputManager>.Inst.HasBeenDragged();
 		}
         
         public bool EmptySpaceClick(Vector2 screenPosition)
