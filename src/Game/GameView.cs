@@ -260,11 +260,11 @@ namespace Game
             {
                 mMainDirectionalLight = new GameObject();
                 mMainDirectionalLight.name = "MainDirectionalLight";
-                mMainDirectionalLight.layer = 12;
+                mMainDirectionalLight.layer = (int)CullingLayer.GfxBackgroundPlanet;
                 Light mainLight = mMainDirectionalLight.AddComponent<Light>();
 
                 mainLight.type = LightType.Directional;
-                mainLight.cullingMask = (1 << 12);
+                mainLight.cullingMask = (1 << (int)CullingLayer.GfxBackgroundPlanet);
 
                 UpdateLight(mMainDirectionalLight, mGameViewParams.Data.Background.MainLight, GetSectorIndex());
             }
@@ -273,11 +273,11 @@ namespace Game
             {
                 mGameLight = new GameObject();
                 mGameLight.name = "GameDirectionalLight";
-                mGameLight.layer = 17;
+                mGameLight.layer = (int)CullingLayer.GfxShip;
                 Light gameLight = mGameLight.AddComponent<Light>();
 
                 gameLight.type = LightType.Directional;
-                gameLight.cullingMask = (1 << 17);
+                gameLight.cullingMask = (1 << (int)CullingLayer.GfxShip);
 
                 UpdateLight(mGameLight, mGameViewParams.Data.GameLight, GetSectorIndex());
             }

@@ -282,10 +282,10 @@ namespace Game
             mMainDirectionalLight = new GameObject();
             mMainDirectionalLight.name = "MainDirectionalLight";
             // Light and mask share layer 12, so this light only affects objects on that layer.
-            mMainDirectionalLight.layer = 12;
+            mMainDirectionalLight.layer = (int)CullingLayer.GfxBackgroundPlanet;
             Light mainLight = mMainDirectionalLight.AddComponent<Light>();
             mainLight.type = LightType.Directional;
-            mainLight.cullingMask = 1 << 12;
+            mainLight.cullingMask = 1 << (int)CullingLayer.GfxBackgroundPlanet;
             {
                 CommonView.UpdateLight(mMainDirectionalLight, mPlanetViewParams.Data.Background.MainLight, GetSectorIndex());
                 UpdateLighting(mPlanetViewParams.Data.Foreground);
