@@ -447,19 +447,19 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
         {
             if (CurrentScreen == GameScreen.SPACE || CurrentScreen == GameScreen.ALIENSPACE)
             {
-                if (SecondaryStateInfo == 0)
+                if (SecondaryStateInfo == (int)CombatView.MUSIC_STATE.Tension)
                 {
                     mDesiredMusicState = (CurrentScreen == GameScreen.ALIENSPACE) ? MusicState.ALIEN_TENSION : MusicState.TENSION;
                 }
-                else if (SecondaryStateInfo == 1)
+                else if (SecondaryStateInfo == (int)CombatView.MUSIC_STATE.Low)
                 {
                     mDesiredMusicState = MusicState.COMBAT_LOW;
                 }
-                else if (SecondaryStateInfo == 2)
+                else if (SecondaryStateInfo == (int)CombatView.MUSIC_STATE.High)
                 {
                     mDesiredMusicState = MusicState.COMBAT_HIGH;
                 }
-                else if (SecondaryStateInfo == 3)
+                else if (SecondaryStateInfo == (int)CombatView.MUSIC_STATE.End)
                 {
                     mDesiredMusicState = MusicState.COMBAT_END;
                 }
