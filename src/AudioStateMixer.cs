@@ -797,8 +797,7 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
 
     public string GetAudioStateInfo()
     {
-        string info = string.Concat("\nMusic State:  | ", State, " | ", SecondaryStateInfo, " | ", CurrentScreen);
-        return info;
+        return string.Concat("\nMusic State:  | ", State, " | ", SecondaryStateInfo, " | ", CurrentScreen);
     }
 
     /// <summary>

@@ -33,9 +33,7 @@ public class DiskFileLoader
 	{
 		try
 		{
-			byte[] bytes;
-			bytes = Game.Platform.Android.VCAndroidBridge.LoadResourceFromAndroidResRaw(filename);
-			return bytes;
+			return Game.Platform.Android.VCAndroidBridge.LoadResourceFromAndroidResRaw(filename);
 		}
 		catch (Exception e)
 		{

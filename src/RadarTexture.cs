@@ -278,9 +278,7 @@ public class RadarTexture : TaldevexBehaviour, IKeyboardEvent, IEvent
     public Vector3 GetRadarTextureLocalSpaceFromScreenPoint(Vector2 screenPoint)
     {
         Vector3 worldPoint = UICamera.currentCamera.ScreenToWorldPoint(screenPoint);
-        Vector3 radarTextureLocalPoint = transform.InverseTransformPoint(worldPoint);
-
-        return radarTextureLocalPoint;
+        return transform.InverseTransformPoint(worldPoint);
     }
 
     bool IsGoToOnRadar(int action)
