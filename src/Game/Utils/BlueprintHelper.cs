@@ -40,8 +40,7 @@ namespace Game.Utils
         public static int GetNumPieces(string staticPath)
         {
             // Returns 0 when the piece count is absent.
-            var curPieces = Context.Root.Get(staticPath).GetValueOrElse(INSTANCE_CURPIECES, 0);
-            return curPieces;
+            return Context.Root.Get(staticPath).GetValueOrElse(INSTANCE_CURPIECES, 0);
         }
 
         public static BlueprintController GetController(string staticPath)

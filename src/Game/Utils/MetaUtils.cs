@@ -78,9 +78,7 @@ namespace Game.Utils
 
             // E.g. with defaults, sector map 300 gives cluster index 3 and sector index 2; cluster
             // index 0 gives -1 because C# % keeps the sign.
-            int sectorIndex = (sectorClusterIndex - 1) % 9;
-
-            return sectorIndex;
+            return (sectorClusterIndex - 1) % 9;
         }
     }
 }

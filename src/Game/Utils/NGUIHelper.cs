@@ -125,9 +125,7 @@ namespace Game.Utils
             // with a null prefab.
             DebugUtils.Assert(obj != null, "AddDialog: obj is null");
 
-            GameObject dialog = NGUITools.AddChild(Game.Inst.UIRoot, prefab);
-
-            return dialog;
+            return NGUITools.AddChild(Game.Inst.UIRoot, prefab);
         }
     }
 }
