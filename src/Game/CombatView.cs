@@ -3084,9 +3084,7 @@ namespace Game
             dir = Iso.isoToServerCoords(dir.x, dir.y);
             // The direction is normalised in iso space and converted to server space. The angle is
             // in radians from Math.Atan2.
-            float angle = (float)Math.Atan2(dir.y, dir.x);
-
-            return angle;
+            return (float)Math.Atan2(dir.y, dir.x);
         }
 
         /// <summary>

@@ -1164,8 +1164,7 @@ namespace Game
 			GameObject go = GameObject.Find(name);
 			DebugUtils.Assert(go != null, "Camera object in GetScrollCameraComponent should not be null");
 
-			ScrollCamera scrollCam = go.GetComponent<ScrollCamera>();
-			return scrollCam;
+			return go.GetComponent<ScrollCamera>();
 		}
 
 		public virtual void InitGfx()

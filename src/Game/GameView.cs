@@ -761,8 +761,7 @@ namespace Game
             // footprint, so larger modules sort by their grid origin.
             Vector2 firstPos = mIso.cartGridToIsoCellCenter(firstModule.GridPos, 1, 1);
             Vector2 secondPos = mIso.cartGridToIsoCellCenter(secondModule.GridPos, 1, 1);
-            int result = CompareBuildingDrawOrderInternal(firstModule, secondModule, firstPos, secondPos);
-            return result;
+            return CompareBuildingDrawOrderInternal(firstModule, secondModule, firstPos, secondPos);
         }
 
         protected string GetDescriptorUrl(IGridPositionableController obj)
@@ -773,8 +772,7 @@ namespace Game
             {
                 url = "type.rotateddescriptor";
             }
-            string descriptorUrl = obj.CurrentContext[url] as string;
-            return descriptorUrl;
+            return obj.CurrentContext[url] as string;
         }
 
         /// <summary>

@@ -405,9 +405,7 @@ namespace Game
 				// For a ray parallel to the plane, Raycast returns false with dist 0, and the
 				// result is the ray origin.
 				GamePlane.Raycast(ray, out dist);
-				Vector3 clickedat = ray.GetPoint(dist);
-				
-				return clickedat;
+				return ray.GetPoint(dist);
 			}
 
 			public override void FromDisplayPos(float x, float y, float screenX, float screenY,
