@@ -4098,9 +4098,7 @@ namespace Game
 
         List<string> GetObjects() {
             Context objContext = Context.Root.Get("objects");
-            List<string> allObjects = new List<string>(objContext.Keys);
-
-            return allObjects;
+            return new List<string>(objContext.Keys);
         }
 
         /// <summary>

@@ -8,9 +8,7 @@ namespace Game
 	{
 		public static List<string> PreloadList()
 		{
-			List<string> ret = new List<string>();
-
-			return ret;
+			return new List<string>();
 		}
 	}
 }
