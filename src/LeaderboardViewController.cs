@@ -751,8 +751,7 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
 
         public override bool Init(OldLeaderboardResponse data, int index)
         {
-            OldLeaderboardResponse normalData = data;
-            AllianceLeaderboardResponse allianceData = normalData as AllianceLeaderboardResponse;
+            AllianceLeaderboardResponse allianceData = data as AllianceLeaderboardResponse;
             if (allianceData != null)
             {
                 AllianceSearchResult[] allRows = allianceData.Rows;

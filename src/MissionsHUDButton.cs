@@ -40,10 +40,9 @@ public class MissionsHUDButton : HudFlyoutButton, Lib.Engine.Script.IScriptMessa
         // Registering first lets the LoadMissionList call below read the controller's mission
         // context.
         RegisterMissionsController();
-        var currentMissionContext = Lib.Engine.GameData.Context.Root;
         // Clearing the last selection means LoadMissionList falls back to its normal priority
         // order on a fresh HUD.
-        currentMissionContext["hud.lastSelectedMission"] = string.Empty;
+        Lib.Engine.GameData.Context.Root["hud.lastSelectedMission"] = string.Empty;
         mBindDispatch.OnBindUpdate += OnTargetMissionChanged;
         LoadMissionList();
         if (Lib.Core.Utils.Singleton<RootView>.Inst.TutorialState != RootView.TutorialStateType.Active)

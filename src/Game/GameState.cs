@@ -2770,9 +2770,8 @@ namespace Game
         {
             foreach (object obj in data)
             {
-                string c = DEPENDSON_KEY;
                 string value = (obj as Dictionary<string, object>)[ID_KEY].ToString();
-                string list = context[c] as string;
+                string list = context[DEPENDSON_KEY] as string;
                 int index = -1;
                 if (list == null || list.Length == 0)
                 {
@@ -2790,7 +2789,7 @@ namespace Game
                         list += ",";
                     }
                     list += OBJECT_PREFIX+value;
-                    context[c] = list;
+                    context[DEPENDSON_KEY] = list;
                 }
 
             }

@@ -114,8 +114,7 @@ namespace Game.Visual
 				// name the entry is skipped even if a high mesh exists.
 				if (!string.IsNullOrEmpty(shieldMeshParams.Mesh))
 				{
-					object o = Singleton<DataManager>.Inst.LoadFromResourcesImmediately(meshName);
-					UnityEngine.Object obj = o as UnityEngine.Object;
+					UnityEngine.Object obj = Singleton<DataManager>.Inst.LoadFromResourcesImmediately(meshName) as UnityEngine.Object;
 					if (obj != null)
 					{
 						// The prefab is instantiated only to read its mesh data, and it is
