@@ -64,7 +64,7 @@ public class FxQualityLevelComponent : MonoBehaviour
 
                         if (parentTransform != null)
                         {
-                            GameObject obj = GameObject.Instantiate(inst.Prefab) as GameObject;
+                            GameObject obj = GameObject.Instantiate(inst.Prefab);
                             // Setting the parent keeps the world pose, so the local values set
                             // next are what place the effect.
                             obj.transform.parent = parentTransform;
