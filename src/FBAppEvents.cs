@@ -48,7 +48,7 @@ public class FBAppEvents
         if ( Facebook.Unity.FB.IsInitialized )
         {
             log.Info("LogEvent event: ", eventName);
-            Facebook.Unity.FB.LogAppEvent(eventName, (float?)value, data);
+            Facebook.Unity.FB.LogAppEvent(eventName, value, data);
         }
         else if ( !string.IsNullOrEmpty(mAppId) )
         {
