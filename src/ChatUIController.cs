@@ -1734,7 +1734,7 @@ public sealed class ChatUIController : DialogController
     private void SystemMessage(ChatChannelInfo channelInfo, ChatMessageType messageType, string message, SystemMessageAddFlags flags)
     {
 
-        if ((flags & SystemMessageAddFlags.ResolveContextString) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.ResolveContextString) != 0)
         {
             message = Context.Root.Process(message);
         }
@@ -1748,18 +1748,18 @@ public sealed class ChatUIController : DialogController
 
         ChatMessageInfo msgInfo = new ChatMessageInfo(channelInfo.ChId, messageType, message, MAX_CHARACTERS);
         // Stores the message in its tab and shows it as a row only when that tab is active.
-        if ((flags & SystemMessageAddFlags.AddToTab) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.AddToTab) != 0)
         {
             tab.AddSystemMessage(msgInfo);
         }
-        if ((flags & SystemMessageAddFlags.AddToTab) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.AddToTab) != 0)
         {
             if (tab == mActiveTab)
             {
                 AddRow(msgInfo);
             }
         }
-        if ((flags & SystemMessageAddFlags.ShowFloatingText) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.ShowFloatingText) != 0)
         {
             AddFloatingMessage(msgInfo, channelInfo.Channel);
         }
@@ -1767,7 +1767,7 @@ public sealed class ChatUIController : DialogController
 
     private void SystemMessage(ChatChannelInfo channelInfo, ChatPlayerInfo player, ChatMessageType messageType, string message, SystemMessageAddFlags flags)
     {
-        if ((flags & SystemMessageAddFlags.ResolveContextString) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.ResolveContextString) != 0)
         {
             message = Context.Root.Process(message);
         }
@@ -1780,18 +1780,18 @@ public sealed class ChatUIController : DialogController
         }
 
         ChatMessageInfo msgInfo = new ChatMessageInfo(channelInfo.ChId, messageType, player, message, MAX_CHARACTERS);
-        if ((flags & SystemMessageAddFlags.AddToTab) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.AddToTab) != 0)
         {
             tab.AddSystemMessage(msgInfo);
         }
-        if ((flags & SystemMessageAddFlags.AddToTab) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.AddToTab) != 0)
         {
             if (tab == mActiveTab)
             {
                 AddRow(msgInfo);
             }
         }
-        if ((flags & SystemMessageAddFlags.ShowFloatingText) != (SystemMessageAddFlags)0)
+        if ((flags & SystemMessageAddFlags.ShowFloatingText) != 0)
         {
             AddFloatingMessage(msgInfo, channelInfo.Channel);
         }
