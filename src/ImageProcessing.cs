@@ -70,8 +70,8 @@ public class ImageProcessing : TaldevexBehaviour {
 		Texture2D result = new Texture2D( targetWidth, targetHeight, source.format, true );
 
 		Color[] rpixels = result.GetPixels( 0 );
-		float incX = 1.0f / ( float ) targetWidth;
-		float incY = 1.0f / ( float ) targetHeight;
+		float incX = 1.0f / targetWidth;
+		float incY = 1.0f / targetHeight;
 		for( int px = 0; px < rpixels.Length; px++ )
 		{
 			// Turns the flat index into column and row, then into a normalised coordinate. With

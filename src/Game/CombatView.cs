@@ -1041,7 +1041,7 @@ namespace Game
 
                 // The outposts' mean grid position is the tie-breaker for links between groups.
                 // With no outposts it stays (0,0).
-                modulePositionAccumulator = modulePositionAccumulator / (float)outpostPositions.Count;
+                modulePositionAccumulator = modulePositionAccumulator / outpostPositions.Count;
             }
 
             // Generate connections for each module in each group.

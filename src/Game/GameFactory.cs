@@ -430,7 +430,7 @@ namespace Game {
         public override bool TryGetValue(string key, out float value) {
             int k = 0;
             if (this.TryGetValue(key, out k)) {
-                value = (float)k;
+                value = k;
                 return true;
             } else {
                 value = 0;

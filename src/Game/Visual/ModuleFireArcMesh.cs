@@ -134,9 +134,9 @@ namespace Game.Visual
 
             var iso = Lib.Engine.Graphics.Fx.FxManager.mIso;
 
-            float arc = ((2 * (float)System.Math.PI) / (float)sNumSegments);
+            float arc = ((2 * (float)System.Math.PI) / sNumSegments);
             float angle = 0;
-            float u0 = (texInfo.Umax - texInfo.Umin) / (float)sNumSegments;
+            float u0 = (texInfo.Umax - texInfo.Umin) / sNumSegments;
             float u = texInfo.Umin;
             
             Vector2 dir = new Vector2(1.0f, 0.0f);
@@ -231,7 +231,7 @@ namespace Game.Visual
         {
             
             float angle = 0;
-            float arc = ((2 * (float)System.Math.PI) / (float)sNumSegments);
+            float arc = ((2 * (float)System.Math.PI) / sNumSegments);
             bool logErrorOnce = false;
             for (uint i = 0; i < sNumSegments; ++i)
             {

@@ -69,7 +69,7 @@ namespace Game.Visual
             if (mSpline.Valid)
             {
                 Vector2 p1 = DebugPoint(mSpline.EvalPositionParametrized(0f));
-                float step = 1f / (float)NumParametricPoints;
+                float step = 1f / NumParametricPoints;
                 float fraction = 0f;
                 // Walks the normalized parameter 0..1 and scales it by the total length, as the
                 // arc-length evaluation takes a distance, not a fraction.
