@@ -602,16 +602,16 @@ public class MissionsDialogHH : DialogController
 			prefab = mListItemPrefab;
 		}
 		
-		GameObject gameObject = NGUITools.AddChild(mTabList.gameObject, prefab);
+		GameObject itemObject = NGUITools.AddChild(mTabList.gameObject, prefab);
         if (mNextDepth == -1)
         {
             mNextDepth = NGUITools.CalculateNextDepth(this.gameObject);
         }
 
-        NGUITools.AdjustDepth(gameObject, mNextDepth);
+        NGUITools.AdjustDepth(itemObject, mNextDepth);
 
-        gameObject.name = name;
-        MissionHHItemController controller = gameObject.GetComponent<MissionHHItemController>();
+        itemObject.name = name;
+        MissionHHItemController controller = itemObject.GetComponent<MissionHHItemController>();
 
         if (controller != null)
         {
