@@ -475,15 +475,15 @@ namespace Game.Maintenance
 			if (mMaintenanceData != null)
 			{
 				log.Info("Standard IP and Hostname");
-				string key = "gatewayIP";
-				string key2 = "gateway";
-				gatewayIP = mMaintenanceData.GetAsTypeOrElse<string, object, string>(key, null);
-				gatewayHostname = mMaintenanceData.GetAsTypeOrElse<string, object, string>(key2, null);
+				string ipKey = "gatewayIP";
+				string hostnameKey = "gateway";
+				gatewayIP = mMaintenanceData.GetAsTypeOrElse<string, object, string>(ipKey, null);
+				gatewayHostname = mMaintenanceData.GetAsTypeOrElse<string, object, string>(hostnameKey, null);
 				log.Info("SSL IP and Hostname");
-				key = "gatewaySSLIP";
-				key2 = "gatewaySSL";
-				gatewaySSLIP = mMaintenanceData.GetAsTypeOrElse<string, object, string>(key, null);
-				string gatewaySSLHostname = mMaintenanceData.GetAsTypeOrElse<string, object, string>(key2, null);
+				ipKey = "gatewaySSLIP";
+				hostnameKey = "gatewaySSL";
+				gatewaySSLIP = mMaintenanceData.GetAsTypeOrElse<string, object, string>(ipKey, null);
+				string gatewaySSLHostname = mMaintenanceData.GetAsTypeOrElse<string, object, string>(hostnameKey, null);
 
 				log.Info("Gateway IP: ", gatewayIP, " Gateway SSL IP: ", gatewaySSLIP, " | Gateway Hostname: ", gatewayHostname, " | Gateway SSL Hostname: ", gatewaySSLHostname);
 
