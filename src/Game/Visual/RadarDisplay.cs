@@ -120,10 +120,10 @@ namespace Game.Visual
 			{
 				mTargetCamera = gameCamera;
 			}
-            int size = 255;
-            int size2 = 255;
+            int width = 255;
+            int height = 255;
 
-			mRTRadar = RenderTexture.GetTemporary(size, size2, 0, RenderTextureFormat.Default);
+			mRTRadar = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.Default);
 			mRadarCamera.targetTexture = mRTRadar;
 			if (!once)
 			{
