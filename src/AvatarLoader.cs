@@ -472,10 +472,10 @@ public class AvatarLoader : Singleton<AvatarLoader> {
 			if (dict != null) {
 				if(dict.ContainsKey("data")) {
 					log.Info("data found on root node: " + dict["data"]);
-					var dict2 = dict["data"] as Dictionary<string, object>;
-					// Reads dict2["url"] before checking that the key exists.
-					log.Info("data found on dict node: " + dict2["url"]);
-					var innerUrl = dict2.ContainsKey("url") ? dict2["url"] as string : null;
+					var dataDict = dict["data"] as Dictionary<string, object>;
+					// Reads dataDict["url"] before checking that the key exists.
+					log.Info("data found on dict node: " + dataDict["url"]);
+					var innerUrl = dataDict.ContainsKey("url") ? dataDict["url"] as string : null;
 					log.Info("url is : " + innerUrl);
 					if(!string.IsNullOrEmpty(innerUrl)) {
 						log.Warn("Avatar URL from Facebook redirect workaround: " + innerUrl);
