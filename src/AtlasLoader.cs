@@ -28,8 +28,8 @@ public static class AtlasLoader
         }
     }
 
-    private static void OnAtlasLoaded(AtlasFrameParams atlas, Call<AtlasFrameParams> atlasFrameParams, string url)
+    private static void OnAtlasLoaded(AtlasFrameParams atlas, Call<AtlasFrameParams> atlasFrameParamsLoaded, string url)
     {
-        atlasFrameParams.Process(atlas);
+        atlasFrameParamsLoaded.Process(atlas);
     }
 }
