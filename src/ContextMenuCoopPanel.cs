@@ -210,22 +210,22 @@ public class ContextMenuCoopPanel : ContextMenuPanel
             var view = Singleton<RootView>.Inst;
             if (obj is MetaFleetController || obj is PlanetBaseController)
             {
-                var myFleetController = view.CurrentController as Game.Controllers.MetaController;
-                if (myFleetController != null)
+                var metaController = view.CurrentController as Game.Controllers.MetaController;
+                if (metaController != null)
                 {
-                    var leader = myFleetController.GetCoopLeader(obj.BattleId);
+                    var leader = metaController.GetCoopLeader(obj.BattleId);
                     if (leader != null)
                     {
-                        var mCurrentSelectedFleet = Singleton<FleetManager>.Inst.CurrentSelectedFleet;
-                        if (mCurrentSelectedFleet != null)
+                        var selectedFleet = Singleton<FleetManager>.Inst.CurrentSelectedFleet;
+                        if (selectedFleet != null)
                         {
                             // A fleet without a meta fleet is launched and sent to assist; one
                             // already on the map asks the server directly by map and fleet id.
-                            if (mCurrentSelectedFleet.MetaFleet != null)
+                            if (selectedFleet.MetaFleet != null)
                             {
                                 view.SectorComms.RequestCoopAssistance(
-                                    mCurrentSelectedFleet.MetaFleet.MapId,
-                                    mCurrentSelectedFleet.MetaFleet.Id,
+                                    selectedFleet.MetaFleet.MapId,
+                                    selectedFleet.MetaFleet.Id,
                                     leader.Id);
                             }
                             else

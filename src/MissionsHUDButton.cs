@@ -47,11 +47,11 @@ public class MissionsHUDButton : HudFlyoutButton, Lib.Engine.Script.IScriptMessa
         LoadMissionList();
         if (Lib.Core.Utils.Singleton<RootView>.Inst.TutorialState != RootView.TutorialStateType.Active)
         {
-            var mButtonShowing = false;
+            var buttonShowing = false;
             // The flyout reopens only when the saved setting is true and no tutorial is active; on
             // a missing setting it stays false and the button stays closed.
-            Lib.Core.Utils.Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.Inst.TryGetSetting<bool>("interface.missionbutton", out mButtonShowing);
-            if (mButtonShowing)
+            Lib.Core.Utils.Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.Inst.TryGetSetting<bool>("interface.missionbutton", out buttonShowing);
+            if (buttonShowing)
             {
                 OnTargetsButtonPressed();
             }

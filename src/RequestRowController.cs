@@ -170,9 +170,9 @@ public class RequestRowController : DynamicTaldevexTableItem
     {
         if (g.name == "ok")
         {
-            var mSocialChatController = Singleton<RootView>.Inst.ChatController;
-            if (mSocialChatController != null)
-                mSocialChatController.ForceIgnoreUserById(ItemData.PlayerId, true);
+            var chatController = Singleton<RootView>.Inst.ChatController;
+            if (chatController != null)
+                chatController.ForceIgnoreUserById(ItemData.PlayerId, true);
 
             Singleton<RootView>.Inst.HydraComms.SendSocialFriendsCommand(ItemData.Id, Singleton<Config>.Inst.USER_ID + " plstate " + FriendshipInfo.FS_IGNORE);
 
