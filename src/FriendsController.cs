@@ -301,12 +301,12 @@ public class FriendsController : Game.Controllers.Base.BaseObjectController
         Context con = CurrentContext.Get(contextPath);
 
         // Flag the existing context for deletion (to handle race conditions where internal context is held).
-        var whiteListCon = con.Exists(playerId) as Context;
+        var playerCon = con.Exists(playerId) as Context;
         // The context is flagged before its data is cleared, so anything still holding a reference
         // sees isDeleted = 1 rather than a half-cleared entry.
-        if (whiteListCon != null)
+        if (playerCon != null)
         {
-            whiteListCon["isDeleted"] = 1;
+            playerCon["isDeleted"] = 1;
             con.ClearData(playerId);
         }
     }
