@@ -108,8 +108,8 @@ public class ItemScrollerManager : TaldevexBehaviour
         if (mResLabs == null)
         {
             mResLabs = new List<ModuleController>();
-            ModuleController[] labs = Singleton<RootView>.Inst.BaseControl.FindAllObjectsOf<ModuleController>();
-            foreach (ModuleController moduleController in labs)
+            ModuleController[] modules = Singleton<RootView>.Inst.BaseControl.FindAllObjectsOf<ModuleController>();
+            foreach (ModuleController moduleController in modules)
             {
                 var moduleModel = Lib.Engine.GameData.Context.Root.Get(moduleController.FullContextStr);
                 string category;
@@ -228,13 +228,13 @@ public class ItemScrollerManager : TaldevexBehaviour
             {
                 NGUITools.SetActive(mResearchButton.gameObject, true);
                 
-                var researchButtonTrans = itemSlotTypeByContext.transform.localPosition;
-                researchButtonTrans.x += 5;
+                var researchButtonPos = itemSlotTypeByContext.transform.localPosition;
+                researchButtonPos.x += 5;
                 // Places the button below the item: half a cell plus 10 down and 5 right, e.g.
                 // cellHeight 100 gives y minus 60.
-                researchButtonTrans.y -= ((mLayoutGrid.cellHeight) / 2) + 10; // Arbitrary offset
+                researchButtonPos.y -= ((mLayoutGrid.cellHeight) / 2) + 10; // Arbitrary offset
                 
-                mResearchButton.transform.localPosition = researchButtonTrans;
+                mResearchButton.transform.localPosition = researchButtonPos;
             }
             else
             {
@@ -264,11 +264,11 @@ public class ItemScrollerManager : TaldevexBehaviour
             {
                 NGUITools.SetActive(mBlueprintButton.gameObject, true);
                 
-                var researchButtonTrans = itemSlotTypeByContext.transform.localPosition;
-                researchButtonTrans.x += 5;
-                researchButtonTrans.y -= ((mLayoutGrid.cellHeight) / 2) + 10; // Arbitrary offset
+                var blueprintButtonPos = itemSlotTypeByContext.transform.localPosition;
+                blueprintButtonPos.x += 5;
+                blueprintButtonPos.y -= ((mLayoutGrid.cellHeight) / 2) + 10; // Arbitrary offset
                 
-                mBlueprintButton.transform.localPosition = researchButtonTrans;
+                mBlueprintButton.transform.localPosition = blueprintButtonPos;
             }
             else
             {
