@@ -45,13 +45,13 @@ public sealed class ResearchHelper : Singleton<ResearchHelper>
             ModuleController[] modules = RootView.Inst.BaseControl.FindAllObjectsOf<ModuleController>();
             for (int i = 0; i < modules.Length; ++i)
             {
-                string str;
+                string category;
                 ModuleController module = modules[i];
                 Context moduleContext = Context.Root.Get(module.FullContextStr);
                 // Only modules whose context category is "research" count as labs; edit-mode
                 // module controllers are skipped so they never shadow the live module for the same
                 // tech type.
-                if (moduleContext.TryGetValue("type.category", out str) && !string.IsNullOrEmpty(str) && str == "research")
+                if (moduleContext.TryGetValue("type.category", out category) && !string.IsNullOrEmpty(category) && category == "research")
                 {
                     if ((module is EditModuleController))
                     {
