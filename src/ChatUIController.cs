@@ -475,10 +475,10 @@ public sealed class ChatUIController : DialogController
         {
             if (mPlayerNameColourStr == null)
             {
-                int colourValue = (int)(PlayerNameColour.r * 255.0f);
+                int redValue = (int)(PlayerNameColour.r * 255.0f);
                 int greenValue = (int)(PlayerNameColour.g * 255.0f);
                 int blueValue = (int)(PlayerNameColour.b * 255.0f);
-                mPlayerNameColourStr = colourValue.ToString("X2") + greenValue.ToString("X2") + blueValue.ToString("X2");
+                mPlayerNameColourStr = redValue.ToString("X2") + greenValue.ToString("X2") + blueValue.ToString("X2");
             }
 
             return mPlayerNameColourStr;
@@ -491,10 +491,10 @@ public sealed class ChatUIController : DialogController
         {
             if (mReplayTextColourStr == null)
             {
-                int colourValue = (int)(ReplayTextColour.r * 255.0f);
+                int redValue = (int)(ReplayTextColour.r * 255.0f);
                 int greenValue = (int)(ReplayTextColour.g * 255.0f);
                 int blueValue = (int)(ReplayTextColour.b * 255.0f);
-                mReplayTextColourStr = colourValue.ToString("X2") + greenValue.ToString("X2") + blueValue.ToString("X2");
+                mReplayTextColourStr = redValue.ToString("X2") + greenValue.ToString("X2") + blueValue.ToString("X2");
             }
 
             return mReplayTextColourStr;
