@@ -101,12 +101,12 @@ public class TEST_TaldevexTable : MonoBehaviour
                 m_Tables[i].Clear(true);
                 m_Tables[i].Data = null;
                 m_Tables[i].ScrollPosition = float.Parse(m_ScrollInput.value);
-                List<int> floats = new List<int>();
+                List<int> items = new List<int>();
                 for (int j = 0; j < number; j++)
                 {
-                    floats.Add(j);
+                    items.Add(j);
                 }
-                m_Tables[i].AddItems(floats, true);
+                m_Tables[i].AddItems(items, true);
             }
         }
         if (m_MultiTable.isActiveAndEnabled)
