@@ -135,12 +135,12 @@ public class UserFacingErrorMessage : Singleton<UserFacingErrorMessage>
             SimpleButton myButton = mDialog.GetComponentsInChildren<SimpleButton>(true)[0];
             myButton.gameObject.SetActive(true);
             var myPButton = myButton.Button;
-            var blbl = myButton.GetComponentInChildren<UILocalize>();
+            var buttonLabel = myButton.GetComponentInChildren<UILocalize>();
 
-            if (blbl != null)
+            if (buttonLabel != null)
             {
-                blbl.key = label;
-                blbl.Localize();
+                buttonLabel.key = label;
+                buttonLabel.Localize();
             }
 
             mButtonCallback = callback;
