@@ -2205,14 +2205,14 @@ namespace Game
         /// </summary>
         private Context CreateObject(Dictionary<string, object> data, string contextPath, string idKey) {
 
-            object type = null;
+            object tagValue = null;
 
-            if (data.TryGetValue("tag", out type)) {
+            if (data.TryGetValue("tag", out tagValue)) {
                 Context newObject;
-                string t = type as string;
+                string tag = tagValue as string;
                 string name = data[idKey] as string;
 
-                switch (t) {
+                switch (tag) {
                     case TAG_FLEETTEMPLATE :
                         newObject = new FleetTemplateObjectContext(name);
                         break;
@@ -2278,7 +2278,7 @@ namespace Game
                         newObject["numFree"] = 0;
                         newObject["finalItemType"] = OBJECT_REFERENCE + "." + name;
                         newObject["completedItem"] = OBJECT_REFERENCE + "." + name;
-                        if (t == TAG_PERSISTENT_COMPONENT) {
+                        if (tag == TAG_PERSISTENT_COMPONENT) {
                             // The object is brand new here, so invCategory is always empty at this
                             // point and "Persistent" is always set. A value from the file will
                             // overwrite it later during ParseObject.
@@ -2323,7 +2323,7 @@ namespace Game
                     case TAG_RESEARCH:
                     case TAG_WORKSHOP:
                         newObject = new ModuleObjectContext(name);
-                        if(t != TAG_BOOKMARK) { // bookmarks can froggyback of the Module tag. it gives them everything we want, except for max modules. so we just make sure it isn't set to 1 as it might have been before
+                        if(tag != TAG_BOOKMARK) { // bookmarks can froggyback of the Module tag. it gives them everything we want, except for max modules. so we just make sure it isn't set to 1 as it might have been before
                             newObject["max"] = 1;
                         }
                         break;
@@ -3614,10 +3614,10 @@ namespace Game
                     continue;     
                 }
                 string name = data.GetValueOrElse("name", string.Empty);
-                int tag = data.GetValueOrElse("level", -1);
+                int level = data.GetValueOrElse("level", -1);
                 // Level text is a returnKey token. For example level 3 gives "[/returnKey.3:L]". A
                 // level of 0 or below gets no level text.
-                string levelString = tag <= 0 ? string.Empty : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append("[/returnKey.").Append(tag).Append(":L]").ToString();
+                string levelString = level <= 0 ? string.Empty : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append("[/returnKey.").Append(level).Append(":L]").ToString();
 
                 if (objectTag == TAG_CONSUMABLE) {
                     try {                        
@@ -3646,12 +3646,12 @@ namespace Game
                     {
                         string coloredName = Lib.Core.Utils.StringUtil.AddFontColour(name, color);
                         data["name"] = coloredName;
-                        data["nameAndLevel"] = tag <= 0 ? coloredName : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append("<font color = '").Append(color).Append("'>").Append(name).Append(" ").Append(levelString).Append("</font>").ToString();
+                        data["nameAndLevel"] = level <= 0 ? coloredName : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append("<font color = '").Append(color).Append("'>").Append(name).Append(" ").Append(levelString).Append("</font>").ToString();
                     } else if (!string.IsNullOrEmpty(name)) {
-                        data["nameAndLevel"] = tag <= 0 ? name : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append(name).Append(" ").Append(levelString).ToString();
+                        data["nameAndLevel"] = level <= 0 ? name : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append(name).Append(" ").Append(levelString).ToString();
                     }
                 } else if (!string.IsNullOrEmpty(name)) {
-                    data["nameAndLevel"] = tag <= 0 ? name : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append(name).Append(" ").Append(levelString).ToString();
+                    data["nameAndLevel"] = level <= 0 ? name : Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append(name).Append(" ").Append(levelString).ToString();
                 }
             }
 
