@@ -577,8 +577,8 @@ namespace Game
         }
 
         private void OnStoreDialogLoaded(UnityEngine.GameObject dialog, string tab, string blueprintId) {
-            var cie = dialog.GetComponent<StoreDialogController>();
-            cie.Init(tab, blueprintId);
+            var storeDialog = dialog.GetComponent<StoreDialogController>();
+            storeDialog.Init(tab, blueprintId);
         }
 
         private void OnSpawnConstructDialog(UnityEngine.GameObject dialog)
