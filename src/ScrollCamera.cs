@@ -227,9 +227,9 @@ public class ScrollCamera : TaldevexBehaviour, IKeyboardEvent, IEvent
                 CommonView view = RootView.Inst.CurrentView;
                 if (view != null)
                 {
-                    Vector2 o = Vector2.zero;
-                    view.GameToScrollPos(FollowTarget.Pos, ref o);
-                    mLerpTargetPos = o;
+                    Vector2 followPos = Vector2.zero;
+                    view.GameToScrollPos(FollowTarget.Pos, ref followPos);
+                    mLerpTargetPos = followPos;
                 }
             }
             LerpToTarget(dt);

@@ -33,9 +33,9 @@ namespace UIControllers.PeakPlay
 
         public void OnDetailsClick()
         {
-            var o = Context.Root.Exists(ItemData.ContextPath) as Context;
+            var activity = Context.Root.Exists(ItemData.ContextPath) as Context;
             // Active state 3 opens no details; a missing isActive counts as 2 and is allowed.
-            if (o != null && o.GetValueOrElse("isActive", 2) != 3)
+            if (activity != null && activity.GetValueOrElse("isActive", 2) != 3)
                 Singleton<Game.UIControllers.GameEventManager>.Inst.SpawnPeakPlaySpecificActivityDialog(ItemData.ContextPath, string.Empty);
         }
 
