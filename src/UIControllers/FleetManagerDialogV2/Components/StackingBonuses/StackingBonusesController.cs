@@ -100,9 +100,9 @@ namespace UIControllers.FleetManagerDialogV2.Components.StackingBonuses
 
                 if (stackingBonuses != null)
                 {
-                    foreach (object tempContext in stackingBonuses.GetValueIterator())
+                    foreach (object bonusObject in stackingBonuses.GetValueIterator())
                     {
-                        Context bonusContext = tempContext as Context;
+                        Context bonusContext = bonusObject as Context;
 
                         if (bonusContext != null)
                         {
@@ -202,17 +202,17 @@ namespace UIControllers.FleetManagerDialogV2.Components.StackingBonuses
             if (bonusInfo.BonusContext != null)
             {
                 // "NEW" appends a fresh child entry to the list.
-                Context tempContext = mStackingBonusesContext.Get("NEW");
+                Context bonusEntry = mStackingBonusesContext.Get("NEW");
                 string bonusType = bonusInfo.BonusContext.GetValueOrElse("type", string.Empty);
 
-                tempContext["type"] = bonusType;
+                bonusEntry["type"] = bonusType;
                 // The redirect points the entry at the bonus definition under /objects.
-                tempContext["redirect"] = ">!/objects." + bonusType;
-                tempContext["activeTally"] = bonusInfo.ActiveTally;
-                tempContext["destroyedTally"] = bonusInfo.DestroyedTally;
-                tempContext["value"] = bonusInfo.StackedValue;
+                bonusEntry["redirect"] = ">!/objects." + bonusType;
+                bonusEntry["activeTally"] = bonusInfo.ActiveTally;
+                bonusEntry["destroyedTally"] = bonusInfo.DestroyedTally;
+                bonusEntry["value"] = bonusInfo.StackedValue;
 
-                bonusInfo.SetApplicableItemsContext(tempContext);
+                bonusInfo.SetApplicableItemsContext(bonusEntry);
             }
         }
 
@@ -331,11 +331,11 @@ namespace UIControllers.FleetManagerDialogV2.Components.StackingBonuses
                 for(int i = 0; i < mApplicableItems.Count; i++)
                 {
                     string[] split = mApplicableItems[i].Split(',');
-                    Context tempContext = applicableItemsContext.Get("NEW");
+                    Context itemEntry = applicableItemsContext.Get("NEW");
 
-                    tempContext["type"] = split[0];
-                    tempContext["shipDestroyed"] = split[1];
-                    tempContext["id"] = split[2];
+                    itemEntry["type"] = split[0];
+                    itemEntry["shipDestroyed"] = split[1];
+                    itemEntry["id"] = split[2];
                 }
             }
         }
