@@ -112,9 +112,9 @@ namespace Game.Entity.Base {
 
         private bool IsBonusNodeSelect(int action)
         {
-            // Action 6 is treated as a tap only when the pointer was not dragged, so panning the
+            // The select action is treated as a tap only when the pointer was not dragged, so panning the
             // map never selects a node.
-            return action == 6 && !InputManager.Inst.HasBeenDragged();
+            return action == (int)InputManager.GameInputAction.Select && !InputManager.Inst.HasBeenDragged();
         }
 
 		private bool BonusNodeSelect()

@@ -2426,7 +2426,7 @@ namespace Game.Entity.Base
 
 		private bool IsModulePickup( int action )
 		{
-			return ( action == 38 || action == 39 );
+			return ( action == (int)InputManager.GameInputAction.PickUpModule || action == (int)InputManager.GameInputAction.PickUpModuleTouch );
 		}
 		
 		public bool ModulePickup( bool rotated = false )
@@ -2562,7 +2562,7 @@ namespace Game.Entity.Base
 
 		private bool IsModuleDrag( int action )
 		{
-			return action == 40;
+			return action == (int)InputManager.GameInputAction.DragModule;
 		}
 
 		private bool ModuleDrag()
@@ -2610,7 +2610,7 @@ namespace Game.Entity.Base
 
 		private bool IsModuleDrop( int action )
 		{
-			return action == 43;
+			return action == (int)InputManager.GameInputAction.DropModule;
 		}
 		
 		private bool ModuleDrop()
@@ -2770,7 +2770,7 @@ namespace Game.Entity.Base
 
 		private bool IsModuleSelect( int action )
 		{
-			return action == 6 && Singleton<InputManager>.Inst.HasBeenDragged() == false;
+			return action == (int)InputManager.GameInputAction.Select && Singleton<InputManager>.Inst.HasBeenDragged() == false;
 		}
 
 		public bool ModuleSelect()
@@ -2794,7 +2794,7 @@ namespace Game.Entity.Base
 		
 		private bool IsModuleRotate( int action )
 		{
-			return action == 41 || action == 42;
+			return action == (int)InputManager.GameInputAction.RotateModuleLeft || action == (int)InputManager.GameInputAction.RotateModuleRight;
 		}
 
 		private bool ModuleRotate()

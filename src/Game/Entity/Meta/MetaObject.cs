@@ -231,7 +231,7 @@ namespace Game.Entity.Meta
 		{
 			// A press counts as a select only if the pointer has not moved far enough to count as
 			// a drag, so scrolling the map does not open menus.
-			return action == 6 && !InputManager.Inst.IsValidDragDistance();
+			return action == (int)InputManager.GameInputAction.Select && !InputManager.Inst.IsValidDragDistance();
 		}
 
 		public virtual bool MetaObjectSelect()
@@ -259,7 +259,7 @@ namespace Game.Entity.Meta
 
 		private bool IsMetaObjectAltSelect(int action)
 		{
-			return action == 9;
+			return action == (int)InputManager.GameInputAction.AltSelect;
 		}
 
 		public virtual bool MetaObjectAltSelect()
