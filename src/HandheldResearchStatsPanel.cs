@@ -88,18 +88,18 @@ public class HandheldResearchStatsPanel : TaldevexBehaviour {
             StatsList.gameObject.SetActive (true);
         }
 
-        string pReques,typeName;
+        string prerequisites,typeName;
         string path = StringUtil.EmptyStringBuilder.Append(PathComponent.FullContextPath).Append(".researchItem").ToString();
         var resItem = Context.Root.Get (path);
 
-        if (resItem.TryGetValue ("dependsOn", out pReques) && !string.IsNullOrEmpty (pReques)) {
+        if (resItem.TryGetValue ("dependsOn", out prerequisites) && !string.IsNullOrEmpty (prerequisites)) {
             if (resItem.TryGetValue ("type", out typeName) && !string.IsNullOrEmpty (typeName)) {
-                DisplayPreReqs (pReques, typeName);
+                DisplayPreReqs (prerequisites, typeName);
             }
         }
     }
 
-    private void DisplayPreReqs(string pReques,string typeName) {
+    private void DisplayPreReqs(string prerequisites,string typeName) {
         // In level select, an item that already has displayable consumables shows no prerequisites
         // at all.
         if(mResearch.ResearchCardMode == HandheldResearchItem.CardMode.LevelSelect)

@@ -219,7 +219,7 @@ public class HandheldSFHullSelectorStatsPanel : TaldevexBehaviour
         }
     }
 
-    private void DisplayPreReqs(string pReques, string typeName)
+    private void DisplayPreReqs(string prerequisites, string typeName)
     {
         var info = DependencyUtils.GetDependencies(typeName);
 

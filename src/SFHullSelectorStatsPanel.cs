@@ -228,7 +228,7 @@ public class SFHullSelectorStatsPanel : TaldevexBehaviour
         }
     }
 
-    private void DisplayPreReqs(string pReques, string typeName)
+    private void DisplayPreReqs(string prerequisites, string typeName)
     {
         var info = DependencyUtils.GetDependencies(typeName);
 
