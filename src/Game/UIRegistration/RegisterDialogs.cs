@@ -98,7 +98,7 @@ namespace Game.UIRegistration
                 "GameAssets/UI/Prefabs/Desktop/Research/ResearchDialog.prefab",
                 "Research Lab",
                 RootView.LAYER_PRIMARY_DIALOGS,
-                9);
+                UIControllers.DialogTags.RESEARCH_LAB_SUBPRIORITY);
 
             rm.Register<BlueprintsDialogController, BlueprintsInitData>(
                 "GameAssets/UI/Prefabs/Desktop/Blueprints/Web-DynamicBlueprints.prefab",
