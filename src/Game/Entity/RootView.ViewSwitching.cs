@@ -193,20 +193,20 @@ namespace Game.Entity
 			{
 				reason
 			});
-			// In the combat tutorial, reason 1 (combat not found) means the tutorial battle has
+			// In the combat tutorial, combat not found means the tutorial battle has
 			// ended, so it is not shown as an error.
-			if (this.mCombatController != null && this.mCombatController is CombatTutorialController && reason == 1u)
+			if (this.mCombatController != null && this.mCombatController is CombatTutorialController && reason == BattleSocketConnection.CONNECTION_STATE_COMBAT_NOT_FOUND)
 			{
 				global::Game.Entity.RootView.log.Info("OnCombatRejected in Combat Tutorial. Tutorial is complete", new object[0]);
 				return;
 			}
 			string title;
-			if (reason == 1u)
+			if (reason == BattleSocketConnection.CONNECTION_STATE_COMBAT_NOT_FOUND)
 			{
 				title = "Combat Not Found";
 				Game.Inst.OnCombatServerFail("Combat Rejected: " + title, "bdcnotfound");
 			}
-			else if (reason == 2u)
+			else if (reason == BattleSocketConnection.CONNECTION_STATE_COMBAT_FULL)
 			{
 				title = "Combat Full. No more spectators allowed";
 				// Marked as user triggered so the coming disconnect of a full combat is not
