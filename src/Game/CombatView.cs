@@ -1802,7 +1802,7 @@ namespace Game
         {
             for (int shipIndex = 0; shipIndex < mSelectedShips.Count; shipIndex++)
             {
-                if (mSelectedShips[shipIndex].ShipController != null && mSelectedShips[shipIndex].ShipController.IsWrapping)
+                if (mSelectedShips[shipIndex].ShipController != null && mSelectedShips[shipIndex].ShipController.IsWarping)
                 {
                     return true;
                 }

@@ -412,7 +412,7 @@ namespace Game.Controllers.Combat
 			}
 		}
 
-		public bool IsWrapping
+		public bool IsWarping
 		{
 			get
 			{
@@ -530,7 +530,7 @@ namespace Game.Controllers.Combat
 			}
 			// While warping, the countdown delays the start. After it runs out, the warp sound is
 			// started once and then follows the ship's position each frame.
-			if (this.IsWrapping)
+			if (this.IsWarping)
 			{
 				if (this.warpCountDown <= 0f)
 				{
@@ -929,7 +929,7 @@ namespace Game.Controllers.Combat
 				this.mShipSpawned = state.shipWasSpawned;
 				this.mShipSpawningComplete = true;
 			}
-			if (this.IsDead || this.IsWrapping)
+			if (this.IsDead || this.IsWarping)
 			{
 				return;
 			}

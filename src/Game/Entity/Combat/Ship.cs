@@ -1696,7 +1696,7 @@ namespace Game.Entity.Combat {
           } else if (ShipController.IsPlayerOwnShip && mFadingInCount > 0f) {
               //our ship UI will be faded in after warp
               UpdateUIFading();
-          } else if (IsSelected && !ShipController.IsWrapping && mFadingInCount == 0f) {
+          } else if (IsSelected && !ShipController.IsWarping && mFadingInCount == 0f) {
             mShipCombatUI.Visible = true;
           } else {
             mShipCombatUI.Visible = false;
