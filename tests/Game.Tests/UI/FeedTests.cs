@@ -47,12 +47,12 @@ public class FeedTests : UITest
         }
 
         UIScene.Base("vp,1700000002000,1,|,1,lu,5,4");
-        UIScene.Base("vp,1700000001000,1,|,2,rln,Vega");
+        UIScene.Base("vp,1700000001000,1,|,2,rln,Rigel");
         UIScene.Base("vp,1700000003000,1,|,3,lu,6,5");
         UIScene.Base("vp,1700000000000,1,|,4,rlf,Sol");
-        Assert.Equal(new[] { "Level 6", "Level 5", "Moved to Vega", "Moved away from Sol" }, Rows());
+        Assert.Equal(new[] { "Level 6", "Level 5", "Moved to Rigel", "Moved away from Sol" }, Rows());
         // The table shows them in its (pooled) rows.
-        Assert.Equal(new[] { "Level 5", "Level 6", "Moved away from Sol", "Moved to Vega" },
+        Assert.Equal(new[] { "Level 5", "Level 6", "Moved away from Sol", "Moved to Rigel" },
                      tab.GetComponentsInChildren<FeedItem>().Select(f => f.mMessage.GetComponent<UILabel>().text).OrderBy(t => t));
 
         feed.OnFilterClick("Player");
@@ -61,10 +61,10 @@ public class FeedTests : UITest
         Assert.Equal(4, Rows().Length);
         // A forced move is filed under "Base,Official": it shows under either.
         feed.OnFilterClick("Base");
-        Assert.Equal(new[] { "Moved to Vega", "Moved away from Sol" }, Rows());
+        Assert.Equal(new[] { "Moved to Rigel", "Moved away from Sol" }, Rows());
         feed.OnFilterClick("Base");
         feed.OnFilterClick("Base,Official");
-        Assert.Equal(new[] { "Moved to Vega", "Moved away from Sol" }, Rows());
+        Assert.Equal(new[] { "Moved to Rigel", "Moved away from Sol" }, Rows());
         feed.OnFilterClick("Base,Official");
 
         // The feed keeps the newest hundred.
