@@ -40,19 +40,18 @@ public class MissionsHUDButton : HudFlyoutButton, Lib.Engine.Script.IScriptMessa
         // Registering first lets the LoadMissionList call below read the controller's mission
         // context.
         RegisterMissionsController();
-        var currentMissionContext = Lib.Engine.GameData.Context.Root;
         // Clearing the last selection means LoadMissionList falls back to its normal priority
         // order on a fresh HUD.
-        currentMissionContext["hud.lastSelectedMission"] = string.Empty;
+        Lib.Engine.GameData.Context.Root["hud.lastSelectedMission"] = string.Empty;
         mBindDispatch.OnBindUpdate += OnTargetMissionChanged;
         LoadMissionList();
         if (Lib.Core.Utils.Singleton<RootView>.Inst.TutorialState != RootView.TutorialStateType.Active)
         {
-            var mButtonShowing = false;
+            var buttonShowing = false;
             // The flyout reopens only when the saved setting is true and no tutorial is active; on
             // a missing setting it stays false and the button stays closed.
-            Lib.Core.Utils.Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.Inst.TryGetSetting<bool>("interface.missionbutton", out mButtonShowing);
-            if (mButtonShowing)
+            Lib.Core.Utils.Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.Inst.TryGetSetting<bool>("interface.missionbutton", out buttonShowing);
+            if (buttonShowing)
             {
                 OnTargetsButtonPressed();
             }

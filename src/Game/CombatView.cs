@@ -1041,7 +1041,7 @@ namespace Game
 
                 // The outposts' mean grid position is the tie-breaker for links between groups.
                 // With no outposts it stays (0,0).
-                modulePositionAccumulator = modulePositionAccumulator / (float)outpostPositions.Count;
+                modulePositionAccumulator = modulePositionAccumulator / outpostPositions.Count;
             }
 
             // Generate connections for each module in each group.
@@ -1802,7 +1802,7 @@ namespace Game
         {
             for (int shipIndex = 0; shipIndex < mSelectedShips.Count; shipIndex++)
             {
-                if (mSelectedShips[shipIndex].ShipController != null && mSelectedShips[shipIndex].ShipController.IsWrapping)
+                if (mSelectedShips[shipIndex].ShipController != null && mSelectedShips[shipIndex].ShipController.IsWarping)
                 {
                     return true;
                 }
@@ -2726,7 +2726,7 @@ namespace Game
 
         private bool IsLassoEnd(int action)
         {
-            return action == 47;
+            return action == (int)InputManager.GameInputAction.LassoEnd;
         }
 
         public bool LassoEnd()
@@ -3084,9 +3084,7 @@ namespace Game
             dir = Iso.isoToServerCoords(dir.x, dir.y);
             // The direction is normalised in iso space and converted to server space. The angle is
             // in radians from Math.Atan2.
-            float angle = (float)Math.Atan2(dir.y, dir.x);
-
-            return angle;
+            return (float)Math.Atan2(dir.y, dir.x);
         }
 
         /// <summary>

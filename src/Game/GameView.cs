@@ -260,11 +260,11 @@ namespace Game
             {
                 mMainDirectionalLight = new GameObject();
                 mMainDirectionalLight.name = "MainDirectionalLight";
-                mMainDirectionalLight.layer = 12;
+                mMainDirectionalLight.layer = (int)CullingLayer.GfxBackgroundPlanet;
                 Light mainLight = mMainDirectionalLight.AddComponent<Light>();
 
                 mainLight.type = LightType.Directional;
-                mainLight.cullingMask = (1 << 12);
+                mainLight.cullingMask = (1 << (int)CullingLayer.GfxBackgroundPlanet);
 
                 UpdateLight(mMainDirectionalLight, mGameViewParams.Data.Background.MainLight, GetSectorIndex());
             }
@@ -273,11 +273,11 @@ namespace Game
             {
                 mGameLight = new GameObject();
                 mGameLight.name = "GameDirectionalLight";
-                mGameLight.layer = 17;
+                mGameLight.layer = (int)CullingLayer.GfxShip;
                 Light gameLight = mGameLight.AddComponent<Light>();
 
                 gameLight.type = LightType.Directional;
-                gameLight.cullingMask = (1 << 17);
+                gameLight.cullingMask = (1 << (int)CullingLayer.GfxShip);
 
                 UpdateLight(mGameLight, mGameViewParams.Data.GameLight, GetSectorIndex());
             }
@@ -761,8 +761,7 @@ namespace Game
             // footprint, so larger modules sort by their grid origin.
             Vector2 firstPos = mIso.cartGridToIsoCellCenter(firstModule.GridPos, 1, 1);
             Vector2 secondPos = mIso.cartGridToIsoCellCenter(secondModule.GridPos, 1, 1);
-            int result = CompareBuildingDrawOrderInternal(firstModule, secondModule, firstPos, secondPos);
-            return result;
+            return CompareBuildingDrawOrderInternal(firstModule, secondModule, firstPos, secondPos);
         }
 
         protected string GetDescriptorUrl(IGridPositionableController obj)
@@ -773,8 +772,7 @@ namespace Game
             {
                 url = "type.rotateddescriptor";
             }
-            string descriptorUrl = obj.CurrentContext[url] as string;
-            return descriptorUrl;
+            return obj.CurrentContext[url] as string;
         }
 
         /// <summary>

@@ -230,7 +230,7 @@ namespace Game.Controllers {
       mBattleSetupContext[ "isBaseDef" ] = 0;
       mBattleSetupContext[ "isSpectator" ] = Singleton<global::Game.Entity.RootView>.Inst.CombatParams.IsSpectator ? 1 : 0;
       mBattleOutcomeRecieved = false;
-      mBattleModContext = Context.Root.Get( BATTLE_MODIFIERS_DATA_CONTEXT_STR, () => { return new ContextList(); } ) as ContextList;
+      mBattleModContext = Context.Root.Get( BATTLE_MODIFIERS_DATA_CONTEXT_STR, () => { return new ContextList(); } );
 
       InternetStatusComponent.CombatIssue = false;
       mBattleInstancesContext[ "weapChargeRem" ] = 0;
@@ -768,15 +768,15 @@ namespace Game.Controllers {
       // gridSize holds one "RxC" entry per rotation, separated by commas. Example: "2x3,3x2" with
       // rotation 1 gives a size of (3, 2). A missing or non-numeric rotation stays 0.
       if( objectController is IGridPositionableController ) {
-        IGridPositionableController gridser = (IGridPositionableController)objectController;
+        IGridPositionableController gridPositionable = (IGridPositionableController)objectController;
 
         // setup the grid rot
         int gridRot = 0;
         if( !string.IsNullOrEmpty( rotation ) && int.TryParse( rotation, out gridRot ) ) {
-          gridser.GridRot = gridRot;
+          gridPositionable.GridRot = gridRot;
         }
 
-        string gridSize = gridser.CurrentContext[ "type.gridSize" ] as string;
+        string gridSize = gridPositionable.CurrentContext[ "type.gridSize" ] as string;
         if( !string.IsNullOrEmpty( gridSize ) ) {
           string[] sizesPerRot = gridSize.Split( ',' );
           DebugUtils.Assert(
@@ -790,7 +790,7 @@ namespace Game.Controllers {
             ", FullString: ", gridSize
           );
           // float.Parse throws on a part that is not numeric.
-          gridser.GridSize = new Vector2( float.Parse( rowCol[ 0 ], System.Globalization.CultureInfo.InvariantCulture ), float.Parse( rowCol[ 1 ], System.Globalization.CultureInfo.InvariantCulture ) );
+          gridPositionable.GridSize = new Vector2( float.Parse( rowCol[ 0 ], System.Globalization.CultureInfo.InvariantCulture ), float.Parse( rowCol[ 1 ], System.Globalization.CultureInfo.InvariantCulture ) );
         }
       }
 
@@ -877,7 +877,7 @@ namespace Game.Controllers {
           shipController.IsPlayerOwnShip = playerState.userid.ToString() == Singleton<Config>.Inst.USER_ID;
           // Returns -1 when the owner is not a tracked participant. Update then treats the ship as
           // not joining.
-          shipController.ParticipantIndex = GetParticipantIndex( (int)playerState.userid );
+          shipController.ParticipantIndex = GetParticipantIndex( playerState.userid );
           shipController.Side = ( playerState.side );
 
           if( shipController.IsPlayerOwnShip ) {
@@ -1065,7 +1065,7 @@ namespace Game.Controllers {
         bool isNew = moduleController == null;
 
         if( isNew ) {
-          mModuleUserId = (int)playerState.userid;
+          mModuleUserId = playerState.userid;
           string rot = null;
           if( state.rotationSpecified ) {
             // The bool rotation maps to grid rotation "1" or "0" for CreateCombatEntity.
@@ -1455,7 +1455,7 @@ namespace Game.Controllers {
       int stateCount = battleState.playerstates.Count;
       for( int stateIndex = 0; stateIndex < stateCount; ++stateIndex ) {
         var playerState = battleState.playerstates[ stateIndex ];
-        int participantIndex = GetParticipantIndex( (int)playerState.userid );
+        int participantIndex = GetParticipantIndex( playerState.userid );
         CombatView combatView = Singleton<global::Game.Entity.RootView>.Inst.CurrentView as CombatView;
 
         // Only a non-spectator learns its own side, and only from its own state.

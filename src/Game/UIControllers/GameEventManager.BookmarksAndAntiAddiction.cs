@@ -150,7 +150,7 @@ namespace Game.UIControllers
             Context timer = context.Get("timer");
             ProgressProcess process = new ProgressProcess();
             // Times are in milliseconds and the process takes seconds, so 90000 ms becomes 90 s.
-            process.Init(Call.Make(new Delegate(this.CloseAntiAddictionNotification)), ((float) timeUntilKick) / 1000f, 0f, timer);
+            process.Init(Call.Make(new Delegate(this.CloseAntiAddictionNotification)), timeUntilKick / 1000f, 0f, timer);
             this.mAntiAddiction = process;
             Singleton<Scheduler>.Inst.Register(this.mAntiAddiction);
             this.RenewAntiAddictionNotification(timeUntilKick, timeRepeatNotif, maxPlayTime);
@@ -173,7 +173,7 @@ namespace Game.UIControllers
                 // Played time in seconds, for example (3600000 - 600000) / 1000 = 3000 s.
                 context["played"] = ((maxPlayTime - timeUntilKick) / 1000f);
                 Process process = new Process();
-                process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.RenewAntiAddictionNotification), timeUntilKick - untilNextNotif, timeRepeatNotif, maxPlayTime), ((float) untilNextNotif) / 1000f, 0f);
+                process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.RenewAntiAddictionNotification), timeUntilKick - untilNextNotif, timeRepeatNotif, maxPlayTime), untilNextNotif / 1000f, 0f);
                 this.mAntiAddictionNotif = process;
                 Singleton<Scheduler>.Inst.Register(this.mAntiAddictionNotif);
                 this.TriggerAntiAddictionPupupAndNotif();
@@ -205,7 +205,7 @@ namespace Game.UIControllers
             ProgressProcess process = new ProgressProcess();
             // Uses the same mAntiAddiction slot, so a later SpawnAntiAddictionNotification
             // replaces this timer.
-            process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.SpawnAntiAddictionNotification), timeUntilKick - timeUntilNotif, timeRepeatNotif, maxPlayTime), ((float) timeUntilNotif) / 1000f, 0f, timer);
+            process.Init(Call.Make<long, long, long>(new Delegate<long, long, long>(this.SpawnAntiAddictionNotification), timeUntilKick - timeUntilNotif, timeRepeatNotif, maxPlayTime), timeUntilNotif / 1000f, 0f, timer);
             this.mAntiAddiction = process;
             Singleton<Scheduler>.Inst.Register(this.mAntiAddiction);
             log.Trace("ANTI-ADDICTION: Kick timer set, notification in: ", new object[] { timeUntilNotif, " and kick in ", timeUntilKick });
@@ -237,14 +237,14 @@ namespace Game.UIControllers
                 Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
                 Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                     g.GetComponent<LeaderboardController>().Init(section);
-                }), RootView.LAYER_PRIMARY_DIALOGS, 7);
+                }), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.LEADERBOARD_SUBPRIORITY);
             }
             else if (LEADERBOARD_VERSION == 1)
             {
                 Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
                 Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/InfiniteLeaderboard/InfiniteLeaderboardDialog.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                     g.GetComponent<InfiniteLeaderboard.InfiniteLeaderboardDialog>().Init(section);
-                }), RootView.LAYER_PRIMARY_DIALOGS, 7);
+                }), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.LEADERBOARD_SUBPRIORITY);
             }
         }
 
@@ -253,7 +253,7 @@ namespace Game.UIControllers
             Singleton<UIManager>.Inst.CloseDialogWithTag("Leaderboard");
             Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/InfiniteLeaderboard/CivilWar/CWInfiniteLeaderboardDialog.prefab", Call<GameObject>.Make(delegate (GameObject g) {
                 g.GetComponent<CivilWar.Leaderboard.CivilWarLeaderboard>().Init(section, warController);
-            }), RootView.LAYER_PRIMARY_DIALOGS, 7);
+            }), RootView.LAYER_PRIMARY_DIALOGS, DialogTags.LEADERBOARD_SUBPRIORITY);
         }
 
         public void SpawnMissionsResourceFullConfirmationDialog(string amount)

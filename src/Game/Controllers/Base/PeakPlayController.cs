@@ -354,8 +354,8 @@ namespace Game.Controllers.Base
                     var lootDataSplit = lootData.Split(':');
                     // An object id is checked before a loot-table id, so an id found in both
                     // places is linked as an object.
-                    var object1 = objectsContext.Exists(lootDataSplit[0]) as Context;
-                    if (object1 != null)
+                    var lootObject = objectsContext.Exists(lootDataSplit[0]) as Context;
+                    if (lootObject != null)
                     {
                         // The table is created lazily on the first valid entry, so a list where
                         // nothing resolves leaves both loot fields empty.
@@ -378,8 +378,8 @@ namespace Game.Controllers.Base
                     }
                     else
                     {
-                        var object2 = Context.Root.Exists("lootTables." + lootDataSplit[0]) as Context;
-                        if (object2 != null)
+                        var lootTable = Context.Root.Exists("lootTables." + lootDataSplit[0]) as Context;
+                        if (lootTable != null)
                         {
                             if (lootContext == null)
                             {
@@ -1484,7 +1484,7 @@ namespace Game.Controllers.Base
                 var targetContexts = CurrentContext.Get("targets", () =>
                 {
                     return new ContextList(targets.Length, "targets");
-                }) as ContextList;
+                });
 
                 // The existing list is emptied before it is refilled; targets missing from objects
                 // are logged and skipped.
@@ -1680,7 +1680,7 @@ namespace Game.Controllers.Base
                     var activityTargetLinkList = itemTypeContext.Get("inPeakPlayList", () =>
                         {
                             return new ContextStaticStringList();
-                        }) as ContextStaticStringList;
+                        });
 
                     if (activityTargetLinkList != null)
                     {
@@ -1745,7 +1745,7 @@ namespace Game.Controllers.Base
                             var activityTargetLinkList = fleetTemplate.Get("ppActivityList", () =>
                                 {
                                     return new ContextStaticStringList();
-                                }) as ContextStaticStringList;
+                                });
 
                             if (activityTargetLinkList != null)
                             {

@@ -68,15 +68,15 @@ namespace Game.Controllers.Combat
 
 		public float DebugDPS;
 
-		private float wrapCountDown;
+		private float warpCountDown;
 
-		protected bool mIsWrapping;
+		protected bool mIsWarping;
 
 		protected bool mHasWarped;
 
 		private SoundInitParams mSoundWarp;
 
-		private bool mSoundWrapTriggered;
+		private bool mSoundWarpTriggered;
 
 		private bool mCustomWarpPos;
 
@@ -412,11 +412,11 @@ namespace Game.Controllers.Combat
 			}
 		}
 
-		public bool IsWrapping
+		public bool IsWarping
 		{
 			get
 			{
-				return this.mIsWrapping;
+				return this.mIsWarping;
 			}
 		}
 
@@ -530,13 +530,13 @@ namespace Game.Controllers.Combat
 			}
 			// While warping, the countdown delays the start. After it runs out, the warp sound is
 			// started once and then follows the ship's position each frame.
-			if (this.IsWrapping)
+			if (this.IsWarping)
 			{
-				if (this.wrapCountDown <= 0f)
+				if (this.warpCountDown <= 0f)
 				{
-					if (!this.mSoundWrapTriggered)
+					if (!this.mSoundWarpTriggered)
 					{
-						this.mSoundWrapTriggered = true;
+						this.mSoundWarpTriggered = true;
 						if (this.mSoundWarp == null)
 						{
 							this.mSoundWarp = Singleton<AudioEngine>.Inst.GetSoundFromBankName("warpbattlein", this);
@@ -552,7 +552,7 @@ namespace Game.Controllers.Combat
 					// A default warp stores a duration of 1000 rather than an end time. On the
 					// first active frame it becomes currTime + 1000, e.g. 1000 + 52000 = 53000. A
 					// custom warp already holds an absolute end time.
-					if (!this.mCustomWarpPos && (double)this.mTargetPosTime == 1000.0)
+					if (!this.mCustomWarpPos && this.mTargetPosTime == 1000f)
 					{
 						this.mTargetPosTime += currTime;
 					}
@@ -566,7 +566,7 @@ namespace Game.Controllers.Combat
 				{
 					// The countdown is in milliseconds, so one 16 ms frame takes 1200 down to
 					// 1184.
-					this.wrapCountDown -= dt;
+					this.warpCountDown -= dt;
 				}
 			}
 			else
@@ -583,7 +583,7 @@ namespace Game.Controllers.Combat
 		/// target heading and waits a random 200 to 1199 ms; Random.Range with ints excludes the
 		/// upper bound.
 		/// </summary>
-		public virtual void InitWorldWarp(bool customTargetPos = false, float targetPosX = 0f, float targetPosY = 0f, float rotation = 0f, float wrapTime = 1000f)
+		public virtual void InitWorldWarp(bool customTargetPos = false, float targetPosX = 0f, float targetPosY = 0f, float rotation = 0f, float warpTime = 1000f)
 		{
 			if (this.mShipSpawned)
 			{
@@ -592,8 +592,8 @@ namespace Game.Controllers.Combat
 			if (customTargetPos)
 			{
 				this.mTargetPos = new Vector2(targetPosX, targetPosY);
-				this.mTargetPosTime = wrapTime;
-				this.wrapCountDown = 0f;
+				this.mTargetPosTime = warpTime;
+				this.warpCountDown = 0f;
 				this.mCustomWarpPos = customTargetPos;
 				this.Rotation = MathUtils.Vec2FromAngle(rotation);
 				if (this.OnShipWarpStart != null)
@@ -605,9 +605,9 @@ namespace Game.Controllers.Combat
 			{
 				this.Position = new Vector2(this.mInitPos.x - 5000f * this.mTargetRotVec.x, this.mInitPos.y - 5000f * this.mTargetRotVec.y);
 				this.mTargetPosTime = 1000f;
-				this.wrapCountDown = (float)UnityEngine.Random.Range(200, 1200);
+				this.warpCountDown = UnityEngine.Random.Range(200, 1200);
 			}
-			this.mIsWrapping = true;
+			this.mIsWarping = true;
 		}
 
 		/// <summary>
@@ -633,9 +633,9 @@ namespace Game.Controllers.Combat
 
 		public virtual void EndWorldWarp()
 		{
-			this.mIsWrapping = false;
+			this.mIsWarping = false;
 			this.mHasWarped = true;
-			this.mSoundWrapTriggered = false;
+			this.mSoundWarpTriggered = false;
 			if (this.mWarpingSound != null)
 			{
 				this.mWarpingSound.Stop();
@@ -702,8 +702,8 @@ namespace Game.Controllers.Combat
 		/// </summary>
 		private void SetStatusModifiers(string status, float time)
 		{
-			int statusModifierByKey = this.GetStatusModifierByKey(status);
-			if (statusModifierByKey == -1)
+			int modifierIndex = this.GetStatusModifierByKey(status);
+			if (modifierIndex == -1)
 			{
 				this.mShipStatusModifiers.Add(new CombatController.StatusModifier(status, time, time));
 				if (status == "DEBUFF_STASIS")
@@ -713,7 +713,7 @@ namespace Game.Controllers.Combat
 			}
 			else
 			{
-				CombatController.StatusModifier modifier = this.mShipStatusModifiers[statusModifierByKey];
+				CombatController.StatusModifier modifier = this.mShipStatusModifiers[modifierIndex];
 				if (modifier.totalTime == CombatController.STATUS_MODIFIER_NO_TIME)
 				{
 					if (time == -2f)
@@ -789,12 +789,12 @@ namespace Game.Controllers.Combat
 
 		private void RemoveStatusModifier(string status)
 		{
-			int statusModifierByKey = this.GetStatusModifierByKey(status);
-			if (statusModifierByKey == -1)
+			int modifierIndex = this.GetStatusModifierByKey(status);
+			if (modifierIndex == -1)
 			{
 				return;
 			}
-			this.mShipStatusModifiers.RemoveAt(statusModifierByKey);
+			this.mShipStatusModifiers.RemoveAt(modifierIndex);
 			if (this.OnStatusModifiersUpdate != null)
 			{
 				this.OnStatusModifiersUpdate(status, 0f);
@@ -808,8 +808,8 @@ namespace Game.Controllers.Combat
 		/// </summary>
 		private void CalculateMinMaxWeaponRanges()
 		{
-			Vector2 weaponRange = new Vector2(3.40282347E+38f, -3.40282347E+38f);
-			Vector2 squadronRange = new Vector2(3.40282347E+38f, -3.40282347E+38f);
+			Vector2 weaponRange = new Vector2(float.MaxValue, float.MinValue);
+			Vector2 squadronRange = new Vector2(float.MaxValue, float.MinValue);
 			int count = this.mComponents.Count;
 			for (int i = 0; i < count; i++)
 			{
@@ -843,12 +843,12 @@ namespace Game.Controllers.Combat
 					}
 				}
 			}
-			if (Mathf.Approximately(weaponRange.x, 3.40282347E+38f) || Mathf.Approximately(weaponRange.y, -3.40282347E+38f))
+			if (Mathf.Approximately(weaponRange.x, float.MaxValue) || Mathf.Approximately(weaponRange.y, float.MinValue))
 			{
 				weaponRange.x = 0f;
 				weaponRange.y = 0f;
 			}
-			if (Mathf.Approximately(squadronRange.x, 3.40282347E+38f) || Mathf.Approximately(squadronRange.y, -3.40282347E+38f))
+			if (Mathf.Approximately(squadronRange.x, float.MaxValue) || Mathf.Approximately(squadronRange.y, float.MinValue))
 			{
 				squadronRange.x = 0f;
 				squadronRange.y = 0f;
@@ -915,7 +915,7 @@ namespace Game.Controllers.Combat
 		{
 			if (state.entity.maxHealthSpecified)
 			{
-				this.mMaxHealth = (float)state.entity.maxHealth;
+				this.mMaxHealth = state.entity.maxHealth;
 			}
 			// spawnIdle takes precedence. It starts the spawn effect sequence in Update, while
 			// shipWasSpawned marks spawning as already finished.
@@ -929,7 +929,7 @@ namespace Game.Controllers.Combat
 				this.mShipSpawned = state.shipWasSpawned;
 				this.mShipSpawningComplete = true;
 			}
-			if (this.IsDead || this.IsWrapping)
+			if (this.IsDead || this.IsWarping)
 			{
 				return;
 			}

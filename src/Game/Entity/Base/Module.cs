@@ -2357,17 +2357,17 @@ namespace Game.Entity.Base
 
 		public override bool OnInputChanged( int action )
 		{
-			bool bInputred = false;
+			bool inputHandled = false;
 			if( Singleton<RootView>.Inst.CurrentController != null )
 			{
 				if ( mController is CombatModuleController ) {
-					bInputred = CombatInput( action );
+					inputHandled = CombatInput( action );
 				}
 				else if ( mController is ModuleController ) {
-					bInputred = BaseInput( action );
+					inputHandled = BaseInput( action );
 				}
 			}
-			return bInputred;
+			return inputHandled;
 		}
 		
 		public bool BaseInput( int action )
@@ -2426,7 +2426,7 @@ namespace Game.Entity.Base
 
 		private bool IsModulePickup( int action )
 		{
-			return ( action == 38 || action == 39 );
+			return ( action == (int)InputManager.GameInputAction.PickUpModule || action == (int)InputManager.GameInputAction.PickUpModuleTouch );
 		}
 		
 		public bool ModulePickup( bool rotated = false )
@@ -2562,7 +2562,7 @@ namespace Game.Entity.Base
 
 		private bool IsModuleDrag( int action )
 		{
-			return action == 40;
+			return action == (int)InputManager.GameInputAction.DragModule;
 		}
 
 		private bool ModuleDrag()
@@ -2574,11 +2574,11 @@ namespace Game.Entity.Base
 			}
 			
 			KeepHeldModuleOnScreen();
-			var vec3 = Camera.main.ScreenToWorldPoint( Singleton<InputManager>.Inst.AbsoluteCurrentPosition );
+			var worldPoint = Camera.main.ScreenToWorldPoint( Singleton<InputManager>.Inst.AbsoluteCurrentPosition );
 			
 			// The two sign flips cancel out, so the module moves by the pointer's world delta
 			// since the last frame.
-			Vector2 newPos = new Vector2( oldWorldPoint.x - vec3.x, oldWorldPoint.y - vec3.y );
+			Vector2 newPos = new Vector2( oldWorldPoint.x - worldPoint.x, oldWorldPoint.y - worldPoint.y );
 			newPos.x = -newPos.x;
 			newPos.y = -newPos.y;
 			
@@ -2592,7 +2592,7 @@ namespace Game.Entity.Base
 			if( mFootprint != null )
 			{
 				// Attempt to set the footprint location based on the current position
-				if( mFootprint.SetToGridPositionFromWorld( new Vector2( vec3.x, vec3.y ) ) )
+				if( mFootprint.SetToGridPositionFromWorld( new Vector2( worldPoint.x, worldPoint.y ) ) )
 				{
 					// Play a click
 					if( mSoundInitParams_GridSnap == null )
@@ -2603,14 +2603,14 @@ namespace Game.Entity.Base
 				}
 			}
 
-			oldWorldPoint = vec3;
+			oldWorldPoint = worldPoint;
 			
 			return true;
 		}
 
 		private bool IsModuleDrop( int action )
 		{
-			return action == 43;
+			return action == (int)InputManager.GameInputAction.DropModule;
 		}
 		
 		private bool ModuleDrop()
@@ -2770,7 +2770,7 @@ namespace Game.Entity.Base
 
 		private bool IsModuleSelect( int action )
 		{
-			return action == 6 && Singleton<InputManager>.Inst.HasBeenDragged() == false;
+			return action == (int)InputManager.GameInputAction.Select && Singleton<InputManager>.Inst.HasBeenDragged() == false;
 		}
 
 		public bool ModuleSelect()
@@ -2794,7 +2794,7 @@ namespace Game.Entity.Base
 		
 		private bool IsModuleRotate( int action )
 		{
-			return action == 41 || action == 42;
+			return action == (int)InputManager.GameInputAction.RotateModuleLeft || action == (int)InputManager.GameInputAction.RotateModuleRight;
 		}
 
 		private bool ModuleRotate()
@@ -3566,10 +3566,10 @@ namespace Game.Entity.Base
 
 				// Create the new CTA
 				uint intid = Singleton<Gfx>.Inst.FxManager.CreateFxObjectInternal( fxName, pos.x, pos.y );
-				var fav = Singleton<Gfx>.Inst.FxManager.GetFxObjectInternalId( intid );
-				if( fav != null )
+				var ctaFx = Singleton<Gfx>.Inst.FxManager.GetFxObjectInternalId( intid );
+				if( ctaFx != null )
 				{
-					mCTAfx = fav;
+					mCTAfx = ctaFx;
 				}
 			}
 		}

@@ -231,15 +231,15 @@ namespace Game.Entity.Meta
 		{
 			// A press counts as a select only if the pointer has not moved far enough to count as
 			// a drag, so scrolling the map does not open menus.
-			return action == 6 && !InputManager.Inst.IsValidDragDistance();
+			return action == (int)InputManager.GameInputAction.Select && !InputManager.Inst.IsValidDragDistance();
 		}
 
 		public virtual bool MetaObjectSelect()
 		{
-			var mObjCtrl = GetMetaObjectController;
+			var metaObjectController = GetMetaObjectController;
 
 			// Planet bases skip the generic select sound.
-			if (mObjCtrl != null && !(mObjCtrl is PlanetBaseController))
+			if (metaObjectController != null && !(metaObjectController is PlanetBaseController))
 			{
 				AudioEngine.Inst.Play(AudioEngine.Inst.GetSoundFromBankName("uiselectobject"));
 			}
@@ -259,7 +259,7 @@ namespace Game.Entity.Meta
 
 		private bool IsMetaObjectAltSelect(int action)
 		{
-			return action == 9;
+			return action == (int)InputManager.GameInputAction.AltSelect;
 		}
 
 		public virtual bool MetaObjectAltSelect()
