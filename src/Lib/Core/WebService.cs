@@ -288,7 +288,7 @@ namespace Lib.Core
         }
 
         /// <summary>
-        /// Custom format
+        /// Custom format; each value is URL-escaped.
         /// </summary>
         public string BuildUrlWithGetParams(string baseurl, Dictionary<string, string> getParams)
         {
@@ -300,11 +300,11 @@ namespace Lib.Core
                 if (first)
                 {
                     first = false;
-                    sb.Append("?").Append(param.Key).Append("=").Append(param.Value);
+                    sb.Append("?").Append(param.Key).Append("=").Append(WWW.EscapeURL(param.Value));
                 }
                 else
                 {
-                    sb.Append("&").Append(param.Key).Append("=").Append(param.Value);
+                    sb.Append("&").Append(param.Key).Append("=").Append(WWW.EscapeURL(param.Value));
                 }
             }
 

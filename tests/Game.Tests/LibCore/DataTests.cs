@@ -233,4 +233,17 @@ public class DataTests
 		}
 		Assert.Equal(new[] { "1:{\"maintenance\":false}", "2:404 Not Found" }, results.OrderBy(r => r));
 	}
+
+	[Fact]
+	public void GetParamsKeepTheirValuesInTheUrl()
+	{
+		var go = new GameObject("Services");
+		var web = go.AddComponent<WebService>();
+		string url = web.BuildUrlWithGetParams("http://127.0.0.1/a", new Dictionary<string, string> { { "name", "Ann & Bo=1 é" }, { "id", "7" } });
+		UnityEngine.Object.Destroy(go);
+		var query = System.Web.HttpUtility.ParseQueryString(new Uri(url).Query);
+		Assert.Equal(new[] { "name", "id" }, query.AllKeys);
+		Assert.Equal("Ann & Bo=1 é", query["name"]);
+		Assert.Equal("7", query["id"]);
+	}
 }
