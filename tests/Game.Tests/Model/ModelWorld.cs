@@ -1,4 +1,5 @@
 using Game.Comms.Base;
+using Game.Comms.Platform;
 using Game.Entity;
 using Game.Utils;
 using Lib.Core.Utils;
@@ -13,14 +14,14 @@ namespace Game.Tests.Model;
 /// </summary>
 static class ModelWorld
 {
-    public static void StartModel(BaseGatewayConnection baseComms = null)
+    public static void StartModel(BaseGatewayConnection baseComms = null, IPlatformComms platform = null)
     {
         Singleton<Scheduler>.RecreateSingleton();
         Singleton<CostModifier>.RecreateSingleton();
         // The last test's objects are disposed before the tree is renewed, so they write into the old one.
         Singleton<RootView>.RecreateSingleton();
         Context.Init();
-        RootView.Inst.Init(null, null, null, null, baseComms, null, new GameState(), null);
+        RootView.Inst.Init(platform, null, null, null, baseComms, null, new GameState(), null);
         // RootView.OnDataReady without the requests it sends (no gateway here).
         RootView.Inst.BaseControl.OnDataReady();
         RootView.Inst.AllianceControl.Init();

@@ -234,9 +234,6 @@ namespace Game.Controllers.Base {
                         return true;
                     }
 
-                    // remove any outstanding pending retries for this achievement
-                    RemovePendingRetry(id);
-
                     // perform scan for existing platform achievements for this id
                     for(int idx = mPlatformAchievements.Count, i = 0; i < idx; ++i)
                     {
@@ -266,6 +263,9 @@ namespace Game.Controllers.Base {
                                 // sends these values.
                                 mPlatformAchievements[i] = descr;
 
+                                // remove any outstanding pending retries for this achievement; a
+                                // lower or equal count leaves them to send the stored progress
+                                RemovePendingRetry(id);
                                 log.Info("Updating existing achievement");
                                 comms.ReportAchievementProgress(id, cur, max, perc, Lib.Core.Process.Call<global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, cur, max, perc));
                             }
@@ -285,6 +285,7 @@ namespace Game.Controllers.Base {
                     log.Info("Platform achievement not found, adding new one");
                     // The local copy is added before posting so later events and resends find it.
                     mPlatformAchievements.Add(new global::Game.Descriptor.Achievements.PlatformAchievementDescr { id=id, percentComplete=perc, cur=cur, max=max });
+                    RemovePendingRetry(id);
 
                     comms.ReportAchievementProgress(id, cur, max, perc, Lib.Core.Process.Call<global::Game.Descriptor.Achievements.IPlatformAchievementResultDesc>.Make(OnPlatformUpdateResponse, id, cur, max, perc));
                     break;
