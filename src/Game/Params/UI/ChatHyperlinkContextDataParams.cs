@@ -76,11 +76,11 @@ namespace Game.Params.UI
 					AllMessages.Add( m.Id, m );
 				}
 			} );
-			// The messages are flattened before their conditions are resolved, so AllMessages
-			// holds copies whose Expression is still null.
+			// The conditions are resolved before the messages are flattened, so the copies that
+			// AllMessages holds carry their Expression.
 			var actorFlatpack						= new System.Action<ChatMessageFormat[]>( array=> {
-				flatpack( array );
 				actor( array );
+				flatpack( array );
 			} );
 			// Every message array walked from here must not be null, because the loops above index
 			// into it without checking.
