@@ -51,12 +51,12 @@ namespace Game.UIControllers.ContextMenu.Components
 		{
 			if(string.IsNullOrEmpty(atlas) || string.IsNullOrEmpty(value))
 			{
-				// Only logs; the image is still shown with whatever atlas was given.
+				// Only logs; the image is still shown with whatever atlas and image were given.
 				Debug.Log("!! Atlas or Image is empty - ATLAS: " + atlas + "-IMAGE:" + value);
 			}
 
 			NGUITools.SetActive(ImageSpriteContainer, true);
-			mTexture.SetRootPath(atlas);
+			mTexture.SetImageAndPath(atlas, value);
 		}
 
 		public override void SetLabel(string value, bool isDynamic, string context)
