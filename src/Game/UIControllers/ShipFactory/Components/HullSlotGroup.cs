@@ -89,9 +89,8 @@ namespace Game.UIControllers.ShipFactory.Components
                 UnregisterEditHull();
                 mEditInstanceController = value;
                 RegisterEditHull();
-                // Rebuilds the mass bar path and token marks for the new controller; InitShipMass
-                // dereferences the controller whenever a mass bar exists, so assigning null fails
-                // there.
+                // Rebuilds the mass bar path and token marks for the new controller; a null
+                // controller leaves the mass bar's path as it was.
                 InitShipMass();
                 OnTokensChanged();
             }
@@ -227,7 +226,7 @@ namespace Game.UIControllers.ShipFactory.Components
 
         private void InitShipMass()
         {
-            if (mMassBar != null)
+            if (mMassBar != null && mEditInstanceController != null)
             {
                 // Path becomes "/" plus the controller context path, for example "/ships.a" from
                 // "ships.a".
