@@ -28,4 +28,14 @@ public class ShipFittingTests : UITest
         group.EditInstanceController = null;
         Assert.Null(group.EditInstanceController);
     }
+
+    /// <summary>A paper doll hides the group's label, on a group without a mass bar too.</summary>
+    [Fact]
+    public void PaperDollOnAGroupWithoutAMassBarHidesItsLabel()
+    {
+        HullSlotGroup group = HullGroup(out GameObject label);
+
+        group.PaperDoll = true;
+        Assert.False(label.activeSelf);
+    }
 }

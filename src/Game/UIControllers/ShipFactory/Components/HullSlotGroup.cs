@@ -127,11 +127,14 @@ namespace Game.UIControllers.ShipFactory.Components
             set
             {
                 mPaperdoll = value;
-                // Only hides the mass bar and label; setting the property back to false does not
-                // show them again.
+                // Only hides the mass bar (where the group has one) and label; setting the property
+                // back to false does not show them again.
                 if(mPaperdoll)
                 {
-                    mMassBar.gameObject.SetActive(false);
+                    if (mMassBar != null)
+                    {
+                        mMassBar.gameObject.SetActive(false);
+                    }
                     mLabel.gameObject.SetActive(false);
                 }
             }
