@@ -164,10 +164,9 @@ namespace Game.UIControllers.Common.ContextComponents
             if( mNextAvailDepth == -1 )
                 mNextAvailDepth = NGUITools.CalculateNextDepth( m_DepthProvider.gameObject );
 
+            // The hidden rows stay in mStatsList, so the next pass reuses them by index.
             if( mStatsList == null )
                 mStatsList = new List<StatsListItem>();
-            else
-                mStatsList.Clear();
 
             // A fresh list each pass, so a rebind that returns early does not carry over rows from
             // the previous pass.
@@ -176,8 +175,8 @@ namespace Game.UIControllers.Common.ContextComponents
 
         protected override void UpdateValue(Context context) 
         {
-            // Clear empties mStatsList, so on this pass AddStatsItem always takes its create
-            // branch.
+            // Clear hides the rows of the last pass; AddStatsItem shows them again by index and
+            // creates only the rows beyond them.
             Clear();
 
             int statCount = 0;
