@@ -28,7 +28,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
         private LibContext mObjectContext;
         /// <summary>
         /// One-shot flags cleared by SetState: complete forces "normal", start forces registering
-        /// without changing state.
+        /// with the lab, which sets the state only when the lab already researches the item.
         /// </summary>
         private bool mForceComplete;
         private bool mForceStart;
@@ -142,14 +142,15 @@ private global::Game.UIControllers.TBar.Components.TBarHelper.CATEGORY_FILTERS m
             }
 
             // A forced start only hooks the lab events and returns; the state changes when the lab
-            // reports "research".
+            // reports "research", or at once when the lab already researches: registering then runs
+            // SetState again, which is why the flag is cleared before it.
             if (mForceStart)
             {
+                mForceStart = false;
                 if (mRegistered == false)
                 {
                     RegisterControllerEvents();
                 }
-                mForceStart = false;
                 return;
             }
             if(!mCanceled && !mForceComplete && mLabController != null && mLabController.GetCurrentStateTag() == "research")
