@@ -1,6 +1,11 @@
+using Game.Controllers.Base;
+using Game.Entity;
 using Game.UIControllers;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.FleetManagerDialog.Components.Mobile;
 using Game.UIControllers.ShipFactory.Components;
 using Lib.Engine.Components;
+using Lib.Engine.GameData;
 using UnityEngine;
 
 namespace Game.Tests.UI;
@@ -37,5 +42,28 @@ public class ShipFittingTests : UITest
 
         group.PaperDoll = true;
         Assert.False(label.activeSelf);
+    }
+
+    /// <summary>The ship popup's scrap button is off for a damaged ship, whether or not it is in a fleet.</summary>
+    [Fact]
+    public void ShipPopupKeepsScrapOffForADamagedShipInNoFleet()
+    {
+        UIScene.BuildRoot();
+        Context.Root["objects.Raider.tag"] = "Hull";
+        Context.Root["objects.Raider.type"] = "Raider";
+        UIScene.Base("t,300,Raider");
+        var ship = RootView.Inst.BaseControl.FindObj<BaseShipController>("300");
+        ship.CurrentContext["health"] = 0.5f;
+        UIScene.Register("GameAssets/UI/Prefabs/Shared/HullLayouts/Flipped/Raider.prefab", UIScene.NewPrefab("Raider"));
+
+        GameObject go = UIScene.Child(GameEventManager.Inst.GetUILayer("PrimaryDialogs"), "ShipStats");
+        var popup = go.AddComponent<MobileShipStatsPopup>();
+        popup.mScrapButton = UIScene.Child(go, "Scrap").AddComponent<MultiStateButton>();
+        UIScene.Set(popup.mScrapButton, "StateObjects", new MultiStateButton.StateObject[0]);
+        popup.mDialogContext = go.AddComponent<ContextPathComponent>();
+        popup.mPaperDollContainer = UIScene.Child(go, "PaperDoll").AddComponent<UIWidget>();
+
+        popup.Init(ship, null, null);
+        Assert.False(popup.mScrapButton.ButtonEnabled);
     }
 }

@@ -148,8 +148,8 @@ namespace Game.UIControllers.FleetManagerDialog.Components.Mobile
             }
             // Determine state of the hull area
             string fleet = mBaseShipController.CurrentContext.GetRawValue("Fleet") as string;
-            // Scrap stays enabled when the ship has no fleet at all. The health check applies only
-            // to ships that belong to a fleet.
+            // The fleet state check applies only to ships that belong to a fleet; the health check
+            // applies to every ship.
             if (!string.IsNullOrEmpty(fleet))
             {
                 string[] split = fleet.Split(new[] { '.' });
@@ -166,13 +166,13 @@ namespace Game.UIControllers.FleetManagerDialog.Components.Mobile
                         return;
                     }
                 }
+            }
 
-                float health;
-                if (mBaseShipController.CurrentContext.TryGetValue("health", out health) && health < 1f)
-                {
-                    mScrapButton.ButtonEnabled = false;
-                    return;
-                }
+            float health;
+            if (mBaseShipController.CurrentContext.TryGetValue("health", out health) && health < 1f)
+            {
+                mScrapButton.ButtonEnabled = false;
+                return;
             }
         }
 #endregion
