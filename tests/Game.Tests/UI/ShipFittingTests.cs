@@ -1,9 +1,13 @@
+using com.belvora.net.proto;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.Tests.Comms;
 using Game.UIControllers;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.FleetManagerDialog.Components.Mobile;
+using Game.UIControllers.ManageModuleDialog.Components;
 using Game.UIControllers.ShipFactory.Components;
+using Game.UIControllers.TBar.Components;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using UnityEngine;
@@ -65,5 +69,62 @@ public class ShipFittingTests : UITest
 
         popup.Init(ship, null, null);
         Assert.False(popup.mScrapButton.ButtonEnabled);
+    }
+
+    /// <summary>
+    /// A part dropped on a module slot that holds another is sent to the module; when the module
+    /// refuses it, the slot shows its part again and the module keeps it.
+    /// </summary>
+    [Fact]
+    public void RefusedPartOnAnOccupiedModuleSlotLeavesTheFittedPart()
+    {
+        using var s = new GatewaySession();
+        UIScene.BuildRoot(s);
+        Context.Root["objects.LabA.tag"] = "Module";
+        Context.Root["objects.LabEdit.tag"] = "EditModuleEquipment";
+        Context.Root["objects.GunA001.cb"] = 1;
+        Context.Root["objects.GunB001.cb"] = 1;
+        UIScene.Base("t,101,LabA");
+        UIScene.Base("t,150,LabEdit");
+
+        GameObject part = UIScene.NewPrefab("Part");
+        var partItem = part.AddComponent<ItemSlotTypeByContext>();
+        partItem.mContextPath = part.AddComponent<ContextPathComponent>();
+        UIScene.Set(partItem, "mAlertIcon", UIScene.Child(part, "Alert").AddComponent<UISprite>());
+
+        GameObject go = UIScene.Child(GameEventManager.Inst.GetUILayer("PrimaryDialogs"), "ManageModule");
+        go.SetActive(false);
+        GameObject layout = UIScene.Child(go, "Layout");
+        var group = layout.AddComponent<ModuleSlotGroup>();
+        GameObject slotObject = UIScene.Child(layout, "Slot");
+        UIScene.Set(UIScene.Child(slotObject, "Button").AddComponent<MultiStateButton>(), "StateObjects", new MultiStateButton.StateObject[0]);
+        var slot = slotObject.AddComponent<HullSlot>();
+        slot.mType = TBarHelper.SLOT_TYPE.AM; // its id: "AM_01"
+        slot.mSlotNumber = 1;
+        group.mItemPrefab = part;
+        group.mSlots = new ItemSlot[0]; // as the prefab's serializer leaves an unset array
+        var manager = go.AddComponent<ModuleSlotGroupScrollerManager>();
+        manager.mGroupSelector = go.AddComponent<UICenterOnChild>();
+        manager.mCenterOnChild = manager.mGroupSelector;
+        manager.mScrollView = go.AddComponent<UIScrollView>();
+        manager.mMassBar = UIScene.Child(go, "MassBar").AddComponent<ContextPathComponent>();
+        go.SetActive(true);
+        UIScene.Frames(1);
+        group.Controller = RootView.Inst.BaseControl.FindObj<ModuleController>("101");
+        group.Init(null, 0);
+        group.EditInstanceController = RootView.Inst.BaseControl.FindObj<EditModuleController>("150");
+        UIScene.Set(manager, "mActiveSlotGroup", group);
+        group.SetSlotContent(part, null, "AM_01", "/objects.GunA001"); // the part the module has fitted
+
+        var dragged = NGUITools.AddChild(go, part).GetComponent<ItemSlotTypeByContext>();
+        dragged.Init("/objects.GunB001", null, true);
+        manager.OnItemDroppedOnSlot(dragged, slot);
+        Assert.Equal("c 150 e,AM_01,GunB001", s.Read<GPBaseMessage>(GPActions.GP_SEND_BASE_MESSAGE).msg);
+        UIScene.Base("v,150,ad,stk,GunB001");
+        UIScene.Frames(1);
+
+        RootView.Inst.BaseComms.Ping(); // the next thing sent, so nothing went between
+        Assert.Equal("ping", s.Read<GPBaseMessage>(GPActions.GP_SEND_BASE_MESSAGE).msg);
+        Assert.Equal("/objects.GunA001", slot.Occupied.ObjectType);
     }
 }

@@ -27,6 +27,8 @@ namespace Game.UIControllers.ManageModuleDialog.Components
 		
 		[SerializeField] private ManageModuleController mManageModuleController;
 		private ItemSlot mLastEditedSlot;
+		// The item that the last drop replaced, or null; the module keeps it until the equip is confirmed.
+		private string mReplacedItemType;
 
 		private void Awake()
 		{
@@ -162,9 +164,11 @@ namespace Game.UIControllers.ManageModuleDialog.Components
 				return;
 			}
 			
+			mReplacedItemType = slot.Occupied != null ? slot.Occupied.ObjectType : null;
 			if(slot.Occupied != null)
 			{
-				// An item that was already in the slot is destroyed; the new equip replaces it.
+				// An item that was already in the slot is destroyed; the new equip replaces it, and
+				// a refused equip shows it again.
 				NGUITools.Destroy(slot.Occupied.gameObject);
 			}
 			
@@ -233,13 +237,22 @@ namespace Game.UIControllers.ManageModuleDialog.Components
 		}
 
         /// <summary>
-        /// Undoes the last drop, destroying its item and setting the slot back to empty.
+        /// Undoes the last drop, destroying its item. A slot that was empty is set back to empty;
+        /// one whose item the drop replaced shows that item again, which the module still holds.
         /// </summary>
         private void OnSlotEquipDenied()
         {
             if (mLastEditedSlot != null && mLastEditedSlot.Occupied != null)
             {
-                OnItemPickedUpFromSlot(mLastEditedSlot.Occupied, mLastEditedSlot, true);
+                if (mReplacedItemType == null)
+                {
+                    OnItemPickedUpFromSlot(mLastEditedSlot.Occupied, mLastEditedSlot, true);
+                    return;
+                }
+                ModuleSlotGroup group = (ModuleSlotGroup)mActiveSlotGroup;
+                NGUITools.Destroy(mLastEditedSlot.Occupied.gameObject);
+                mLastEditedSlot.Occupied = null;
+                group.SetSlotContent(group.mItemPrefab, mItemScroller, ((HullSlot)mLastEditedSlot).SlotId, mReplacedItemType);
             }
         }
 	}
