@@ -71,7 +71,8 @@ namespace Lib.Engine.Graphics
 
         public override void Dispose()
         {
-            for (int i = 0; i < mSprites.Count; i++)
+            // Each sprite's Dispose removes it from mSprites, so the list is walked from its end.
+            for (int i = mSprites.Count - 1; i >= 0; i--)
             {
                 mSprites[i].Dispose();
             }
@@ -119,14 +120,13 @@ namespace Lib.Engine.Graphics
 
         public void RemoveSprite(GfxSprite sprite)
         {
-            // The reference is released even when the sprite is not in the list, so removing an
-            // unknown sprite still lowers the atlas count and can unload it.
-            if (mTextureAtlas != null)
-                mTextureAtlas.Release();
-
+            // Only a sprite in the list holds an atlas reference, so an unknown sprite releases none.
             int index = GetSpriteIndex(sprite);
             if (index >= 0)
             {
+                if (mTextureAtlas != null)
+                    mTextureAtlas.Release();
+
                 mSprites.RemoveAt(index);
             }
         }
