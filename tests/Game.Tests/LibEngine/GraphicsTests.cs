@@ -1,5 +1,9 @@
+using Game.Params;
 using Lib.Core.Utils;
+using Lib.Engine.Audio;
+using Lib.Engine.ClientSettings;
 using Lib.Engine.Graphics;
+using Lib.Engine.Graphics.Fx;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.Params;
 using UnityEngine;
@@ -38,5 +42,53 @@ public class GraphicsTests
 		Assert.Null(second.SpriteAtlasInstance);
 		Assert.False(instance.TextureAtlas.IsTextureLoaded);
 		UnityEngine.Object.Destroy(root);
+	}
+
+	/// <summary>A started sound, handed to the play callbacks that its params hold, as the audio engine does.</summary>
+	private static SoundObject Start(SoundInitParams sip, GameObject parent)
+	{
+		GameObject go = new GameObject("sound");
+		go.transform.SetParent(parent.transform, false);
+		go.AddComponent<AudioSource>();
+		SoundObject sound = go.AddComponent<SoundObject>();
+		EngineLoop.RunFrame(0.02f);
+		foreach (SoundInitParams.SoundObjectCallback call in sip.OnPlay.ToArray())
+		{
+			call(sound);
+		}
+		return sound;
+	}
+
+	[Fact]
+	public void EachProjectileKeepsItsOwnFlyingSoundAndStopsOnlyThatOne()
+	{
+		Singleton<ClientSettingsManager>.RecreateSingleton();
+		GameObject settings = new GameObject("AudioSettings");
+		settings.AddComponent<global::AudioSettings>();
+		try
+		{
+			SoundInitParams flying = new SoundInitParams { IsValid = true };
+			FxObjectDescrParams shot = new FxObjectDescrParams { SoundInitParams_Flying = flying };
+			FxObject first = new FxObject(), second = new FxObject();
+			first.Reset(shot, 1);
+			second.Reset(shot, 2);
+
+			first.PlayFlyingSound();
+			SoundObject firstSound = Start(flying, settings);
+			second.PlayFlyingSound();
+			SoundObject secondSound = Start(flying, settings);
+			Assert.False(firstSound.IsDisposed);
+
+			first.Dispose(null);
+			Assert.True(firstSound.IsDisposed);
+			Assert.False(secondSound.IsDisposed);
+		}
+		finally
+		{
+			UnityEngine.Object.Destroy(settings);
+			EngineLoop.RunFrame(0.02f);
+			global::AudioSettings.Inst = null;
+			Singleton<ClientSettingsManager>.RecreateSingleton();
+		}
 	}
 }

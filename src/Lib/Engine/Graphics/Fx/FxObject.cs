@@ -83,8 +83,9 @@ namespace Lib.Engine.Graphics.Fx
             if (mParams.SoundInitParams_Flying != null && mParams.SoundInitParams_Flying.IsValid)
             {
                 mParams.SoundInitParams_Flying.SetPos(new Vector3(PosX, PosY, 0.0f));
-                // Both callbacks are added each time this is called, so repeated calls keep adding
-                // handlers to the shared params object.
+                // The params are shared by every object of this type, so only this object's
+                // callbacks are left on them for the sound that this call starts.
+                mParams.SoundInitParams_Flying.OnPlay.Clear();
                 mParams.SoundInitParams_Flying.OnPlay.Add(OnFlyingSoundPlayed);
                 mParams.SoundInitParams_Flying.OnPlay.Add(OnFlyingSoundPosChanged);
                 AudioEngine.Inst.Play(mParams.SoundInitParams_Flying);
