@@ -40,8 +40,8 @@ namespace Game
         private static string[] intKeys       = {};
         private static string[] floatKeys     = {};
         /// <summary>
-        /// rewardType and ship are filled by CustomParse from the Ship0 or Box0 entries of the raw
-        /// data.
+        /// rewardType, ship and box are filled by CustomParse from the Ship0 and Box0 entries of the
+        /// raw data.
         /// </summary>
         private static string[] contextKeys   = { "rewardType", "ship", "box" };
 
@@ -62,8 +62,8 @@ namespace Game
         #region IParseCustom
 
         /// <summary>
-        /// Handles Ship0 first and Box0 second, so when both are present the box overwrites both
-        /// references.
+        /// Handles Ship0 first and Box0 second, so when both are present the box overwrites
+        /// rewardType and the ship reference stays.
         /// </summary>
         public void CustomParse(
                 Dictionary<string, object> data
@@ -90,9 +90,8 @@ namespace Game
                 // The box name is used whole, with no comma split, unlike the ship name.
                 string rewardTypeStr = ">!/objects." + boxName;
                 this["rewardType"] = rewardTypeStr;
-                // The box reference is stored under "ship" as well as rewardType; the "box" key is
-                // never set here.
-                this["ship"] = rewardTypeStr;
+                // The box reference is set to the same value as rewardType.
+                this["box"] = rewardTypeStr;
             }
         }
 
