@@ -44,6 +44,11 @@ namespace Game.Utils
                     {
                         context["online"] = (data.ToString() == "true") ? "1" : "0";
                     }
+                    // The VIP rank is stored as a level path, as the base class stores it.
+                    else if (pair.Key == "playerVIPRank")
+                    {
+                        context[pair.Key] = global::Game.Controllers.Base.VIPIncentivesController.GetVIPLevelPath(data.ToString(), true);
+                    }
                     else
                     {
                         context[pair.Key] = data.ToString();
