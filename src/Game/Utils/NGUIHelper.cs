@@ -67,17 +67,17 @@ namespace Game.Utils
         }
 
         /// <summary>
-        /// Inverse of WorldToNGUIPosition: flip first, then UI camera to main camera.
+        /// Inverse of WorldToNGUIPosition: UI camera to main camera, then the flip.
         /// </summary>
         public static Vector3 NGUIToWorldPosition(Vector3 position)
         {
             Vector3 p = position;
+            p = UICamera.currentCamera.WorldToViewportPoint(p);
+            p = Camera.main.ViewportToWorldPoint(p);
             if (!InvertCamera.IsInverted)
             {
                 p.y *= -1;
             }
-            p = UICamera.currentCamera.WorldToViewportPoint(p);
-            p = Camera.main.ViewportToWorldPoint(p);
 
             return p;
         }
