@@ -2636,8 +2636,8 @@ namespace Game
 		
 		private void OnCommsDisconnectMainThread( string reason, Call callOnCleanupComplete )
 		{
-			if(mDisconnectInProgress){return;}
 			mDisconnectPending = false;
+			if(mDisconnectInProgress){return;}
 			mDisconnectInProgress = true;
 			CancelAnyInternetOrMaintenanceChecks();
 			DisposeComms();

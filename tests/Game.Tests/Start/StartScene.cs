@@ -43,6 +43,9 @@ namespace Game.Tests.Start
 			global::Game.Utils.DeviceInformation.RecreateSingleton();
 			global::Game.Utils.ProfanityFilter.RecreateSingleton();
 			global::Game.Maintenance.MaintenanceState.Cancel();
+			// A start that reached the base view, or a reconnection, leaves the graphics set up for
+			// the scene it ran in.
+			Lib.Engine.Graphics.Gfx.RecreateSingleton();
 			Config.Inst.InitServerConfigData(JObject.FromObject(settings).ToString());
 			// The host program's scene (stubs/Player).
 			return global::Player.MainScene.Load();

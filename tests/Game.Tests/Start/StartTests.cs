@@ -117,8 +117,8 @@ namespace Game.Tests.Start
 			Assert.True(StartScene.RunUntil(() => status.Count(STATUS_PATH) > 0));
 		}
 
-		[Fact]
-		public void Start_goes_through_the_servers_stand_in_to_the_base_view()
+		/// <summary>Starts a saved guest's game against the servers' stand-in; returns what they exchange.</summary>
+		private ConcurrentQueue<string> StartWithTheServersStandIn()
 		{
 			ConcurrentQueue<string> exchange = new ConcurrentQueue<string>();
 			mGameServers = new GameServer.Servers("127.0.0.1", 0, 0, "data", exchange.Enqueue);
@@ -134,6 +134,13 @@ namespace Game.Tests.Start
 				gatewaySslHostname = "",
 				gatewaySslPorts = mGameServers.GatewayPort.ToString()
 			}, SavedGuest);
+			return exchange;
+		}
+
+		[Fact]
+		public void Start_goes_through_the_servers_stand_in_to_the_base_view()
+		{
+			ConcurrentQueue<string> exchange = StartWithTheServersStandIn();
 
 			Assert.True(StartScene.RunUntil(() => RootView.Inst.CurrentViewType == RootView.ViewType.Base, 30));
 			Assert.Contains(exchange, line => line.StartsWith("gateway: base \"vb 1\" -> \"v,1,v\", \"hs\"", StringComparison.Ordinal));
@@ -143,6 +150,23 @@ namespace Game.Tests.Start
 			Assert.Equal("hello", global::Game.Utils.ProfanityFilter.Inst.FilterMessage("hello"));
 			// The base's data is all there: the view finishes loading and the loading screen goes.
 			Assert.True(StartScene.RunUntil(() => !LoadingScreenShown, 30));
+		}
+
+		[Fact]
+		public void Disconnection_reported_twice_reconnects_to_a_base_that_answers()
+		{
+			StartWithTheServersStandIn();
+			Assert.True(StartScene.RunUntil(() => RootView.Inst.CurrentViewType == RootView.ViewType.Base && !LoadingScreenShown, 30));
+
+			// A second report of the same loss comes while the first is being handled.
+			GameMain.Inst.ReloadGame("timeout");
+			Assert.True(StartScene.RunUntil(() => GameMain.Inst.IsDisconnecting));
+			GameMain.Inst.ReloadGame("socket lost");
+			Assert.True(StartScene.RunUntil(() => LoadingScreenShown, 30));
+			// The new connection's base messages are handled: the base loads again.
+			Assert.True(StartScene.RunUntil(() => RootView.Inst.CurrentViewType == RootView.ViewType.Base && !LoadingScreenShown, 30));
+			// It loaded from the reconnection's own messages, not after another disconnection.
+			Assert.DoesNotContain(GameMain.Inst.PreviousDisconnectionReasons, r => r.Contains("Timed Out"));
 		}
 
 		[Fact]
