@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Lib.Engine.Comms;
 
@@ -21,6 +23,26 @@ public class ConnectionTests
 			got += n;
 		}
 		return Encoding.ASCII.GetString(buffer, 0, got);
+	}
+
+	/// <summary>A transport whose writes fail, once Broken is set, with an IOException that wraps nothing.</summary>
+	private sealed class BrokenWriteStream(Stream inner) : Stream
+	{
+		public bool Broken;
+		public override bool CanRead => true;
+		public override bool CanSeek => false;
+		public override bool CanWrite => true;
+		public override long Length => throw new NotSupportedException();
+		public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+		public override void Flush() => inner.Flush();
+		public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
+		public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+		public override void SetLength(long value) => throw new NotSupportedException();
+		public override void Write(byte[] buffer, int offset, int count)
+		{
+			if (Broken) throw new IOException("connection reset");
+			inner.Write(buffer, offset, count);
+		}
 	}
 
 	[Fact]
@@ -101,5 +123,24 @@ public class ConnectionTests
 		ConnectionFallbackManager.Inst.DisconnectAll();
 		Assert.All(connections, c => Assert.False(c.IsConnected));
 		server.Stop();
+	}
+
+	[Fact]
+	public void EncryptedSendCompletesWhenTheWriteFailsWithAnIOExceptionWithoutInnerException()
+	{
+		using GatewayResponder server = new GatewayResponder();
+		using TcpClient client = new TcpClient("127.0.0.1", server.Port);
+		BrokenWriteStream transport = new BrokenWriteStream(client.GetStream());
+		using SslStream ssl = new SslStream(transport, false, (sender, certificate, chain, errors) => true);
+		Task accept = Task.Run(server.Accept);
+		ssl.AuthenticateAsClient("gateway");
+		Assert.True(accept.Wait(WAIT_MS));
+		ConnectionAsyncEncrypted connection = new ConnectionAsyncEncrypted();
+		typeof(ConnectionAsyncEncrypted).GetField("mSslStream", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connection, ssl);
+
+		transport.Broken = true;
+		IAsyncResult write = ssl.BeginWrite(new byte[] { 1 }, 0, 1, null, null);
+		MethodInfo onSend = typeof(ConnectionAsyncEncrypted).GetMethod("OnSendInternal", BindingFlags.Instance | BindingFlags.NonPublic);
+		Assert.Null(Record.Exception(() => onSend.Invoke(connection, new object[] { write })));
 	}
 }

@@ -304,7 +304,7 @@ namespace Lib.Engine.Comms
             }
             catch (System.IO.IOException e)
             {
-                log.Error(mLogTag, " OnSendInternal::IOException ", e.InnerException.Message);
+                log.Error(mLogTag, " OnSendInternal::IOException ", (e.InnerException ?? e).Message);
             }
             catch (Exception e)
             {
