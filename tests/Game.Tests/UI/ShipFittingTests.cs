@@ -48,6 +48,31 @@ public class ShipFittingTests : UITest
         Assert.False(label.activeSelf);
     }
 
+    /// <summary>
+    /// Refilling an animated group's slots after the internal slots were shown puts the hull layout
+    /// back at once, and its animator on the hull layout with it.
+    /// </summary>
+    [Fact]
+    public void AnimatedGroupRefilledAfterTheInternalViewLeavesItsAnimatorOnTheHull()
+    {
+        UIScene.Build();
+        GameObject go = UIScene.Child(GameEventManager.Inst.GetUILayer("PrimaryDialogs"), "HullLayout");
+        go.SetActive(false);
+        Animator animator = go.AddComponent<Animator>();
+        var group = go.AddComponent<HullSlotGroup>();
+        var hull = UIScene.Child(go, "Hull").AddComponent<UIWidget>();
+        UIScene.Set(group, "mHullLayout", hull);
+        UIScene.Set(group, "mInternalLayout", UIScene.Child(go, "Internal").AddComponent<UIWidget>());
+        group.mSlots = new ItemSlot[0];
+        go.SetActive(true);
+        UIScene.Frames(1);
+
+        group.OnDisplayInternalSlots();
+        group.SetSlotsContent(null, null);
+        Assert.True(hull.gameObject.activeSelf);
+        Assert.Equal(true, UIScene.Get<Dictionary<string, object>>(animator, "mValues")["ShowExternal"]);
+    }
+
     /// <summary>The ship popup's scrap button is off for a damaged ship, whether or not it is in a fleet.</summary>
     [Fact]
     public void ShipPopupKeepsScrapOffForADamagedShipInNoFleet()

@@ -274,9 +274,15 @@ namespace Game.UIControllers.ShipFactory.Components
             }
 
             // Layouts are switched directly when asked for no animation or when there is no
-            // animator to do it.
+            // animator to do it; an animator is then set to that layout, as OnEnable sets it, with
+            // no sound.
             if (noAnimation || (mAnimator == null && shouldAnimate))
             {
+                if (mAnimator != null)
+                {
+                    mAnimator.SetBool("ShowExternal", mIsHullOn);
+                    mAnimator.SetFloat("ShowExternalInitial", 1.0f);
+                }
                 EnableHullSlots();
                 DisableInternalSlots();
             }
@@ -297,6 +303,11 @@ namespace Game.UIControllers.ShipFactory.Components
             }
             if (noAnimation || (mAnimator == null && shouldAnimate))
             {
+                if (mAnimator != null)
+                {
+                    mAnimator.SetBool("ShowExternal", mIsHullOn);
+                    mAnimator.SetFloat("ShowExternalInitial", 0.0f);
+                }
                 EnableInternalSlots();
                 DisableHullSlots();
             }
